@@ -1,0 +1,12 @@
+namespace QuaneVex.Agents.BitlockerEncryptionAgent
+{
+    public enum VolumeType
+    {
+        /// <summary>
+        /// Numbering starts at 0 for the operating system volume.
+        /// </summary>
+        OSVolume = 0,
+        FixedDataVolume = 1,
+        PortableDataVolume = 2,
+    }
+}

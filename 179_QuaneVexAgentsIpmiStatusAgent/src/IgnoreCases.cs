@@ -1,0 +1,12 @@
+namespace QuaneVex.Agents.IpmiStatusAgent
+{
+    /// <summary>
+    /// Members are numbered from zero in declaration order.
+    /// </summary>
+    public enum IgnoreCases
+    {
+        WortmannMiniServerG2,
+        ASUSServer,
+        SuperMicroWarnLo
+    }
+}

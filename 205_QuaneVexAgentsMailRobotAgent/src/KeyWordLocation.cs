@@ -1,0 +1,7 @@
+namespace QuaneVex.Agents.MailRobotAgent
+{
+    /// <summary>
+    /// Describes the keyword-location
+    /// </summary>
+    public enum KeywordLocation { NotFound, Subject, Body, Attachment }
+}

@@ -1,0 +1,14 @@
+namespace QuaneVex.Agents.SecurePointHealthAgent
+{
+    /// <summary>
+    /// Undefined is -1. V10 then takes 0 and the rest count up, ending with V12 at 3.
+    /// </summary>
+    public enum SecurePointVersion
+    {
+        Undefined = -1,
+        V10,
+        V11,
+        V11_7,
+        V12
+    }
+}

@@ -1,0 +1,1356 @@
+using Microsoft.Win32;
+using QuaneVex.Agent.Common.Database;
+using QuaneVex.Utilities;
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.DirectoryServices;
+using System.DirectoryServices.ActiveDirectory;
+using System.Diagnostics;
+using System.IO;
+using System.Management;
+using System.Net;
+using System.ServiceProcess;
+
+namespace QuaneVex.Agent.Common.DetectFunctions
+{
+	/// <summary>
+	/// Static probes that report which roles and products are present on the local machine. Each
+	/// probe handles its own failures and reports "not found" (false or an empty or partial list)
+	/// rather than throwing, except the event-source and service checks noted below.
+	/// </summary>
+	public class DetectFunctions
+	{
+		private static string DEFAULT_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Adaptec Storage Manager");
+
+		private static string UTILITY = "arcconf.exe";
+
+		private static int getArchitecture()
+		{
+			string environmentVariable = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+			// Only the first three characters are compared, ignoring case, so any value not
+			// starting with "x86" counts as 64-bit. For example, "AMD64" gives 64 and "x86" gives
+			// 32. An unset or empty variable also gives 32.
+			bool flag = !string.IsNullOrEmpty(environmentVariable) && string.Compare(environmentVariable, 0, "x86", 0, 3, true) != 0;
+			int result;
+			if (flag)
+			{
+				result = 64;
+			}
+			else
+			{
+				result = 32;
+			}
+			return result;
+		}
+
+		private static string determineUtilityPath()
+		{
+			string text = string.Empty;
+			// The default install folder wins, and the registry is consulted only when arcconf.exe
+			// is missing there. If the key is absent, or TOP_PATH is missing (its ToString throws
+			// and is caught), the result is an empty string, which File.Exists treats as false.
+			bool flag = !File.Exists(Path.Combine(DetectFunctions.DEFAULT_PATH, DetectFunctions.UTILITY));
+			if (flag)
+			{
+				RegistryKey registryKey = null;
+				try
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Adaptec\\RAIDController\\AAC\\");
+					bool flag2 = registryKey != null;
+					if (flag2)
+					{
+						text = Path.Combine(registryKey.GetValue("TOP_PATH").ToString(), DetectFunctions.UTILITY);
+					}
+					return text;
+				}
+				catch (Exception)
+				{
+					return text;
+				}
+				finally
+				{
+					try
+					{
+						bool flag3 = registryKey != null;
+						if (flag3)
+						{
+							registryKey.Close();
+						}
+					}
+					catch (Exception)
+					{
+					}
+				}
+			}
+			// The file exists at the default location, so that path is returned without touching
+			// the registry.
+			return Path.Combine(DetectFunctions.DEFAULT_PATH, DetectFunctions.UTILITY);
+		}
+
+		public static bool isMovieStarInstalled()
+		{
+			RegistryKey registryKey = null;
+			bool result = false;
+			try
+			{
+				bool flag = OSTools.getArchitecture() == 64;
+				if (flag)
+				{
+					// On 64-bit the 32-bit registry view is tried first and the native path
+					// second. Either key counts as installed.
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\CG\\PACS");
+					bool flag2 = registryKey == null;
+					if (flag2)
+					{
+						registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\CG\\PACS");
+					}
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						result = true;
+					}
+				}
+				else
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\CG\\PACS");
+					bool flag4 = registryKey != null;
+					if (flag4)
+					{
+						result = true;
+					}
+				}
+				return result;
+			}
+			catch (Exception)
+			{
+				return result;
+			}
+			finally
+			{
+				try
+				{
+					bool flag5 = registryKey != null;
+					if (flag5)
+					{
+						registryKey.Close();
+						registryKey = null;
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+		}
+
+		public static bool isVirtual()
+		{
+			bool result = false;
+			RegistryKey registryKey = null;
+			try
+			{
+				string name = "SOFTWARE\\Microsoft\\Virtual Machine";
+				registryKey = Registry.LocalMachine.OpenSubKey(name);
+				bool flag = registryKey != null;
+				if (flag)
+				{
+					result = true;
+				}
+				else
+				{
+					result = false;
+				}
+				return result;
+			}
+			catch (Exception)
+			{
+				result = false;
+				return result;
+			}
+			finally
+			{
+				try
+				{
+					bool flag2 = registryKey != null;
+					if (flag2)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+		}
+
+		public static bool isDomainController()
+		{
+			bool result = false;
+			try
+			{
+				string hostName = Dns.GetHostName();
+				Domain computerDomain = Domain.GetComputerDomain();
+				foreach (DomainController domainController in computerDomain.DomainControllers)
+				{
+					// Controller names are fully qualified. Removing ".<domain>" leaves the short
+					// name, e.g. "dc1.corp.local" with domain "corp.local" gives "dc1". This is
+					// compared exactly, including case, with Dns.GetHostName. A machine outside a
+					// domain throws inside GetComputerDomain and ends up false.
+					bool flag = domainController.Name.Replace("." + domainController.Domain.Name, "") == hostName;
+					if (flag)
+					{
+						result = true;
+						break;
+					}
+				}
+			}
+			catch (Exception)
+			{
+				result = false;
+			}
+			return result;
+		}
+
+		public static List<string> getDomainControllers()
+		{
+			List<string> list = new List<string>();
+			try
+			{
+				Domain computerDomain = Domain.GetComputerDomain();
+				foreach (DomainController domainController in computerDomain.DomainControllers)
+				{
+					// Same short-name stripping as isDomainController. Any failure returns the
+					// names collected so far, which may be an empty list.
+					list.Add(domainController.Name.Replace("." + domainController.Domain.Name, ""));
+				}
+			}
+			catch (Exception)
+			{
+			}
+			return list;
+		}
+
+		public static bool isMDeamonInstalled()
+		{
+			RegistryKey registryKey = null;
+			try
+			{
+				bool flag = DetectFunctions.getArchitecture() == 64;
+				if (flag)
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Alt-N Technologies\\MDaemon");
+				}
+				else
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Alt-N Technologies\\MDaemon");
+				}
+				bool flag2 = registryKey != null;
+				if (flag2)
+				{
+					return true;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static bool isAVMKENInstalled()
+		{
+			RegistryKey registryKey = null;
+			try
+			{
+				bool flag = DetectFunctions.getArchitecture() == 64;
+				if (flag)
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\\\AVM\\KEN");
+				}
+				else
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\AVM\\KEN");
+				}
+				bool flag2 = registryKey != null;
+				if (flag2)
+				{
+					return true;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static bool isEsetInstalled()
+		{
+			bool result = false;
+			RegistryKey registryKey = null;
+			try
+			{
+				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\ESET\\ESET Security\\CurrentVersion\\InstalledVersionInfo");
+				bool flag = registryKey != null;
+				if (flag)
+				{
+					result = true;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag2 = registryKey != null;
+					if (flag2)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return result;
+		}
+
+		public static List<string> getExchangeServersInDomain()
+		{
+			List<string> list = new List<string>();
+			SearchResultCollection searchResultCollection = null;
+			DirectorySearcher directorySearcher = null;
+			try
+			{
+				// Only Exchange servers whose msExchServerSite equals this computer's site DN are
+				// matched, searching under the configuration naming context read from RootDSE.
+				string friendlyName = ActiveDirectorySite.GetComputerSite().GetDirectoryEntry().Properties["distinguishedName"].Value.ToString();
+				DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDse");
+				directorySearcher = new DirectorySearcher(new DirectoryEntry("LDAP://" + directoryEntry.Properties["configurationNamingContext"].Value));
+				string text = "objectClass=msExchExchangeServer";
+				string text2 = "msExchServerSite=" + friendlyName;
+				directorySearcher.Filter = string.Format("(&({0})({1}))", text, text2);
+				directorySearcher.PropertiesToLoad.Add("name");
+				directorySearcher.PropertiesToLoad.Add("msexchcurrentserverroles");
+				directorySearcher.PropertiesToLoad.Add("networkaddress");
+				// A non-zero page size makes FindAll page through results, so large configurations
+				// are not cut off at the server's single-response limit.
+				directorySearcher.PageSize = 1000;
+				searchResultCollection = directorySearcher.FindAll();
+				foreach (SearchResult searchResult in searchResultCollection)
+				{
+					// Only "name" is collected, although roles and network address are loaded too.
+					// Any failure returns the names gathered up to that point.
+					list.Add(searchResult.Properties["name"][0].ToString());
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					searchResultCollection.Dispose();
+					directorySearcher.Dispose();
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return list;
+		}
+
+		public static bool isMegaRaidInstalled()
+		{
+			bool result = false;
+			RegistryKey registryKey = null;
+			RegistryKey registryKey2 = null;
+			try
+			{
+				registryKey2 = Registry.LocalMachine;
+				bool flag = DetectFunctions.getArchitecture() == 64;
+				if (flag)
+				{
+					registryKey = registryKey2.OpenSubKey("Software\\Wow6432Node\\LSICorp");
+				}
+				else
+				{
+					registryKey = registryKey2.OpenSubKey("Software\\LSICorp");
+				}
+				bool flag2 = registryKey != null;
+				if (flag2)
+				{
+					// Three independent probes follow. Any hit sets the result to true, and a
+					// later miss never resets it to false.
+					string[] subKeyNames = registryKey.GetSubKeyNames();
+					for (int i = 0; i < subKeyNames.Length; i++)
+					{
+						string text = subKeyNames[i];
+						bool flag3 = text.Contains("MegaRAID");
+						if (flag3)
+						{
+							result = true;
+						}
+					}
+				}
+				bool flag4 = DetectFunctions.getArchitecture() == 64;
+				if (flag4)
+				{
+					registryKey = registryKey2.OpenSubKey("Software\\Wow6432Node\\LSI Logic Corporation");
+				}
+				else
+				{
+					registryKey = registryKey2.OpenSubKey("Software\\LSI Logic Corporation");
+				}
+				bool flag5 = registryKey != null;
+				if (flag5)
+				{
+					foreach (string text2 in registryKey.GetSubKeyNames())
+					{
+						bool flag6 = text2.Contains("QWERTYUIOP");
+						if (flag6)
+						{
+							result = true;
+						}
+					}
+				}
+				bool flag7 = DetectFunctions.getArchitecture() == 64;
+				if (flag7)
+				{
+					registryKey = registryKey2.OpenSubKey("Software\\Wow6432Node\\LSI\\LSA");
+				}
+				else
+				{
+					registryKey = registryKey2.OpenSubKey("Software\\LSI\\LSA");
+				}
+				bool flag8 = registryKey != null;
+				if (flag8)
+				{
+					result = true;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag9 = registryKey2 != null;
+					if (flag9)
+					{
+						registryKey2.Close();
+					}
+					bool flag10 = registryKey != null;
+					if (flag10)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return result;
+		}
+
+		public static bool isMozyProInstalled()
+		{
+			bool result = false;
+			RegistryKey registryKey = null;
+			RegistryKey registryKey2 = null;
+			try
+			{
+				registryKey = Registry.LocalMachine;
+				registryKey2 = registryKey.OpenSubKey("Software\\mozy");
+				bool flag = registryKey2 != null;
+				if (flag)
+				{
+					result = true;
+				}
+				// The second path is checked only when the first is absent.
+				bool flag2 = !result;
+				if (flag2)
+				{
+					registryKey2 = registryKey.OpenSubKey("Software\\mozypro");
+					bool flag3 = registryKey2 != null;
+					if (flag3)
+					{
+						result = true;
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag4 = registryKey != null;
+					if (flag4)
+					{
+						registryKey.Close();
+					}
+					bool flag5 = registryKey2 != null;
+					if (flag5)
+					{
+						registryKey2.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return result;
+		}
+
+		public static bool isAdaptecInstalled()
+		{
+			bool result = false;
+			RegistryKey registryKey = null;
+			RegistryKey registryKey2 = null;
+			try
+			{
+				registryKey = Registry.LocalMachine;
+				registryKey2 = registryKey.OpenSubKey("Software\\Adaptec\\Adaptec Storage Manager");
+				bool flag = registryKey2 == null;
+				if (flag)
+				{
+					registryKey2 = registryKey.OpenSubKey("Software\\Adaptec\\maxView Storage Manager");
+				}
+				// Either the command-line utility on disk or either storage-manager key is enough
+				// to report Adaptec as present.
+				bool flag2 = File.Exists(DetectFunctions.determineUtilityPath()) || registryKey2 != null;
+				if (flag2)
+				{
+					result = true;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+					bool flag4 = registryKey2 != null;
+					if (flag4)
+					{
+						registryKey2.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return result;
+		}
+
+		public static bool hasVCenterInstalled()
+		{
+			RegistryKey registryKey = null;
+			try
+			{
+				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\VMware, Inc.\\VMware VirtualCenter\\Install");
+				bool flag = registryKey != null;
+				if (flag)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag2 = registryKey != null;
+					if (flag2)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static bool isWorkstation()
+		{
+			QuaneVex.Agent.Common.OSInformation.OSInformation osinformation = new QuaneVex.Agent.Common.OSInformation.OSInformation();
+			string oSVersionString = osinformation.getOSVersionString(false);
+			bool result;
+			// This is an exact string match against a fixed list of client editions. Any other
+			// string, including server editions or an unrecognised version, gives false, and
+			// isIntelServer relies on that to continue.
+			if (!(oSVersionString == "Windows Vista") && !(oSVersionString == "Windows 98") && !(oSVersionString == "Windows Me") && !(oSVersionString == "Windows 7") && !(oSVersionString == "Windows XP") && !(oSVersionString == "Windows XP Professional x64 Edition") && !(oSVersionString == "Windows 8"))
+			{
+				result = false;
+			}
+			else
+			{
+				result = true;
+			}
+			return result;
+		}
+
+		public static bool isWSUS()
+		{
+			RegistryKey registryKey = null;
+			try
+			{
+				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Update Services\\Server\\Setup");
+				bool flag = registryKey != null;
+				if (flag)
+				{
+					// The Setup key alone is not enough; a ContentDir value must also exist.
+					bool flag2 = new List<string>(registryKey.GetValueNames()).Contains("ContentDir");
+					if (flag2)
+					{
+						return true;
+					}
+					return false;
+				}
+				return false;
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static bool isIntelRaidEventLogUsed()
+		{
+			bool result;
+			// Either event source is enough. EventLog.SourceExists can throw when some logs cannot
+			// be read, and nothing here catches that, so the exception reaches the caller.
+			if (!EventLog.SourceExists("IAANTmon") && !EventLog.SourceExists("IAStorDataMgrSvc"))
+			{
+				result = false;
+			}
+			else
+			{
+				result = true;
+			}
+			return result;
+		}
+
+		public static bool hasIntelRaidInstalled()
+		{
+			RegistryKey registryKey = null;
+			RegistryKey registryKey2 = null;
+			RegistryKey registryKey3 = null;
+			RegistryKey registryKey4 = null;
+			try
+			{
+				// An existing event source returns true straight away, without any registry check.
+				// The registry keys are consulted only when neither source exists.
+				bool flag = !EventLog.SourceExists("IAANTmon") && !EventLog.SourceExists("IAStorDataMgrSvc");
+				if (flag)
+				{
+					bool flag2 = OSTools.getArchitecture() == 64;
+					if (flag2)
+					{
+						registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Intel\\IRST");
+						registryKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Intel\\Intel Matrix Storage Manager");
+						bool flag3 = registryKey != null || registryKey2 != null;
+						if (flag3)
+						{
+							return true;
+						}
+						return false;
+					}
+					else
+					{
+						registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Intel\\IRST");
+						registryKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Intel\\Intel Matrix Storage Manager");
+						registryKey3 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Intel\\IRST");
+						registryKey4 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Intel\\Intel Matrix Storage Manager");
+						bool flag4 = registryKey != null || registryKey2 != null || registryKey3 != null || registryKey4 != null;
+						if (flag4)
+						{
+							return true;
+						}
+						return false;
+					}
+				}
+				else
+				{
+					return true;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag5 = registryKey != null;
+					if (flag5)
+					{
+						registryKey.Close();
+					}
+					bool flag6 = registryKey2 != null;
+					if (flag6)
+					{
+						registryKey2.Close();
+					}
+					bool flag7 = registryKey3 != null;
+					if (flag7)
+					{
+						registryKey3.Close();
+					}
+					bool flag8 = registryKey4 != null;
+					if (flag8)
+					{
+						registryKey4.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static bool hasIntelRaidWebConsoleInstalled()
+		{
+			RegistryKey registryKey = null;
+			bool result = false;
+			try
+			{
+				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\LSI Logic Corporation\\QWERTYUIOP");
+				// The empty default means a missing "Product Name" value gives false instead of a
+				// null ToString.
+				bool flag = registryKey != null && registryKey.GetValue("Product Name", "").ToString().Contains("RAID Web Console 2");
+				if (flag)
+				{
+					result = true;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag2 = registryKey != null;
+					if (flag2)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return result;
+		}
+
+		public static bool hasThirdWareRaidInstalled()
+		{
+			RegistryKey registryKey = null;
+			RegistryKey registryKey2 = null;
+			try
+			{
+				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\3ware");
+				registryKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\3ware");
+				// The 32-bit and native keys and three event sources are checked, and any one of
+				// them is enough.
+				bool flag = registryKey != null || registryKey2 != null || EventLog.SourceExists("3DM2") || EventLog.SourceExists("3wareDrv") || EventLog.SourceExists("3wDrv");
+				if (flag)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag2 = registryKey != null;
+					if (flag2)
+					{
+						registryKey.Close();
+					}
+					bool flag3 = registryKey2 != null;
+					if (flag3)
+					{
+						registryKey2.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static bool isXenCenterInstalled()
+		{
+			RegistryKey registryKey = null;
+			RegistryKey registryKey2 = null;
+			try
+			{
+				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Citrix\\XenCenter");
+				// The current-user hive is checked too, so the result can depend on the account
+				// the agent runs under.
+				registryKey2 = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Citrix\\XenCenter");
+				bool flag = registryKey != null || registryKey2 != null;
+				if (flag)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag2 = registryKey != null;
+					if (flag2)
+					{
+						registryKey.Close();
+					}
+					bool flag3 = registryKey2 != null;
+					if (flag3)
+					{
+						registryKey2.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static bool isBlackBerryEnterpriseServer()
+		{
+			ServiceController[] services = ServiceController.GetServices();
+			for (int i = 0; i < services.Length; i++)
+			{
+				// This is an exact, case-sensitive match on the service name, not the display
+				// name.
+				bool flag = services[i].ServiceName == "BAS-AS";
+				if (flag)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		public static bool hasOracleServerLocal()
+		{
+			foreach (ServiceController serviceController in new List<ServiceController>(ServiceController.GetServices()))
+			{
+				// The service needs both the "Automatic" startup type and "Oracle" in its service
+				// name (case-sensitive). Manual or disabled Oracle services are ignored.
+				bool flag = new ServiceControllerEx(serviceController.ServiceName).isStartupType("Automatic") && serviceController.ServiceName.Contains("Oracle");
+				if (flag)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		public static bool hasFujitsuServerViewSuiteInstalled()
+		{
+			RegistryKey registryKey = null;
+			try
+			{
+				bool flag = OSTools.getArchitecture() == 64;
+				if (flag)
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Fujitsu\\ServerView Suite");
+				}
+				else
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Fujitsu\\ServerView Suite");
+				}
+				bool flag2 = registryKey != null;
+				if (flag2)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static bool isIntelServer()
+		{
+			try
+			{
+				// BIOS data is queried only when the machine is not classed as a workstation.
+				bool flag = !DetectFunctions.isWorkstation();
+				if (flag)
+				{
+					string text = string.Empty;
+					using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS"))
+					{
+						using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = managementObjectSearcher.Get().GetEnumerator())
+						{
+							// Only the first Win32_BIOS instance is read. If Manufacturer is null,
+							// ToLower throws, which is caught and gives false.
+							if (enumerator.MoveNext())
+							{
+								ManagementBaseObject managementBaseObject = enumerator.Current;
+								text = (string)((ManagementObject)managementBaseObject)["Manufacturer"];
+							}
+						}
+					}
+					// This is a case-insensitive substring test, so any manufacturer string
+					// containing "intel" matches.
+					bool flag2 = text.ToLower().Contains("intel");
+					if (flag2)
+					{
+						return true;
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			return false;
+		}
+
+		public static bool hasFujitsuServerViewRaidInstalled()
+		{
+			RegistryKey registryKey = null;
+			try
+			{
+				bool flag = OSTools.getArchitecture() == 64;
+				if (flag)
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Fujitsu\\ServerView RAID");
+				}
+				else
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Fujitsu\\ServerView RAID");
+				}
+				bool flag2 = registryKey != null;
+				if (flag2)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static bool hasHPInsightInstalled()
+		{
+			RegistryKey registryKey = null;
+			try
+			{
+				bool flag = OSTools.getArchitecture() == 64;
+				if (flag)
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Compaq Insight Agent");
+				}
+				else
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Compaq Insight Agent");
+				}
+				bool flag2 = registryKey != null;
+				if (flag2)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+
+		public static List<string> getHPToolInstalled()
+		{
+			List<string> list = new List<string>();
+			RegistryKey registryKey = null;
+			try
+			{
+				bool flag = OSTools.getArchitecture() == 64;
+				if (flag)
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Hewlett-Packard\\Version Control\\HPRevisionManagement");
+				}
+				else
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Hewlett-Packard\\Version Control\\HPRevisionManagement");
+				}
+				bool flag2 = registryKey != null;
+				if (flag2)
+				{
+					// Returns subkey names as tool identifiers, in registry order. A missing key
+					// gives an empty list.
+					foreach (string text in registryKey.GetSubKeyNames())
+					{
+						list.Add(text);
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return list;
+		}
+
+		public static List<string> getDataStoreFromVCenterDB()
+		{
+			List<string> list = new List<string>();
+			DatabaseManager databaseManager = null;
+			try
+			{
+				string vcenterDBConfig = DetectFunctions.getVCenterDBConfig();
+				string text = "VIM_VCDB";
+				// An empty config means no vCenter database instance was found in the registry, so
+				// no connection is attempted and the list stays empty.
+				bool flag = vcenterDBConfig != string.Empty;
+				if (flag)
+				{
+					// Connects to the local "host\instance" SQL Server using database VIM_VCDB and
+					// the trailing flag passed to MsSql, with no user name or password supplied.
+					databaseManager = new DatabaseManager(new MsSql(text, vcenterDBConfig, 0, "", "", true));
+					bool flag2 = databaseManager.dbConnect();
+					if (flag2)
+					{
+						DbDataReader dbDataReader = databaseManager.sendSqlCommand("Select name from [dbo].[VPX_DATASTORE]", false);
+						while (dbDataReader.Read())
+						{
+							// Duplicate names are dropped, so each name appears once in first-seen
+							// order. A NULL name makes GetString throw, which is caught, and the
+							// names read so far are returned.
+							string @string = dbDataReader.GetString(dbDataReader.GetOrdinal("name"));
+							bool flag3 = !list.Contains(@string);
+							if (flag3)
+							{
+								list.Add(@string);
+							}
+						}
+						dbDataReader.Close();
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag4 = databaseManager != null;
+					if (flag4)
+					{
+						// Disconnects only when a connection was established. Both a failed
+						// connect and a failed query still reach this point.
+						bool isConnected = databaseManager.IsConnected;
+						if (isConnected)
+						{
+							databaseManager.dbDisconnect();
+						}
+						databaseManager = null;
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return list;
+		}
+
+		public static List<string> getESXHostsFromVCenterDB()
+		{
+			List<string> list = new List<string>();
+			DatabaseManager databaseManager = null;
+			try
+			{
+				string vcenterDBConfig = DetectFunctions.getVCenterDBConfig();
+				string text = "VIM_VCDB";
+				bool flag = vcenterDBConfig != string.Empty;
+				if (flag)
+				{
+					databaseManager = new DatabaseManager(new MsSql(text, vcenterDBConfig, 0, "", "", true));
+					bool flag2 = databaseManager.dbConnect();
+					if (flag2)
+					{
+						DbDataReader dbDataReader = databaseManager.sendSqlCommand("Select DNS_NAME from [dbo].[VPX_HOST]", false);
+						while (dbDataReader.Read())
+						{
+							// Host DNS names are de-duplicated the same way as datastore names. A
+							// NULL value ends the read, and the partial list is returned.
+							string @string = dbDataReader.GetString(dbDataReader.GetOrdinal("DNS_NAME"));
+							bool flag3 = !list.Contains(@string);
+							if (flag3)
+							{
+								list.Add(@string);
+							}
+						}
+						dbDataReader.Close();
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag4 = databaseManager != null;
+					if (flag4)
+					{
+						bool isConnected = databaseManager.IsConnected;
+						if (isConnected)
+						{
+							databaseManager.dbDisconnect();
+						}
+						databaseManager = null;
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return list;
+		}
+
+		private static string getVCenterDBConfig()
+		{
+			RegistryKey registryKey = null;
+			string text = string.Empty;
+			try
+			{
+				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\VMware, Inc.\\VMware VirtualCenter");
+				bool flag = registryKey != null;
+				if (flag)
+				{
+					text = registryKey.GetValue("DbInstanceName", "").ToString();
+				}
+				// A bare instance name is turned into a local SQL Server instance reference, e.g.
+				// "INST" on host "SRV1" becomes "SRV1\INST". Empty stays empty and means "no
+				// database".
+				bool flag2 = text != string.Empty;
+				if (flag2)
+				{
+					text = Dns.GetHostName() + "\\" + text;
+				}
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return text;
+		}
+
+		public static bool isPowerCLIInstalled()
+		{
+			bool result = false;
+			string name = "SOFTWARE\\Wow6432Node\\VMware, Inc.\\VMware vSphere PowerCLI";
+			string name2 = "SOFTWARE\\VMware, Inc.\\VMware vSphere PowerCLI";
+			try
+			{
+				// The 32-bit view path is tried first whatever the architecture, and the native
+				// path second. Either key counts as installed.
+				bool flag = Registry.LocalMachine.OpenSubKey(name) != null;
+				if (flag)
+				{
+					result = true;
+				}
+				else
+				{
+					bool flag2 = Registry.LocalMachine.OpenSubKey(name2) != null;
+					if (flag2)
+					{
+						result = true;
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			return result;
+		}
+
+		public static bool isSuperMicroUsed()
+		{
+			RegistryKey registryKey = null;
+			try
+			{
+				bool flag = OSTools.getArchitecture() == 64;
+				if (flag)
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\SUPERMICRO\\SuperDoctor III");
+				}
+				else
+				{
+					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\SUPERMICRO\\SuperDoctor III");
+				}
+				bool flag2 = registryKey != null;
+				if (flag2)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
+				try
+				{
+					bool flag3 = registryKey != null;
+					if (flag3)
+					{
+						registryKey.Close();
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return false;
+		}
+	}
+}

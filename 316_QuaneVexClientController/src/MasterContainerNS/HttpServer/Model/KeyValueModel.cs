@@ -1,0 +1,13 @@
+using QuaneVex.DataTypes;
+using QuaneVex.DataTypes.Enums;
+using System;
+using System.Runtime.CompilerServices;
+
+namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Model
+{
+    public class KeyValueModel
+    {
+        public string Key { get; set; }
+        public Object Value {  get; set; }
+    }
+}

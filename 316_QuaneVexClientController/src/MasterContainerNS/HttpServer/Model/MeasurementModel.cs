@@ -1,0 +1,7 @@
+namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Model
+{
+    public class MeasurementModel
+    {
+        public string Data { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace QuaneVex.Extension.Intern.Seias
+{
+    class UpdateRequest: AuthInfo
+
+    {
+        public DateTime SystemStartTime { get; set; }
+
+
+    }
+}

@@ -1,0 +1,64 @@
+namespace QuaneVex.Extension.Notifications.Avira
+{
+    /// <summary>
+    /// Enum containing values for Avira Events types.
+    /// </summary>
+    public enum EventType : uint
+    {
+        /// <summary>
+        /// Event type Information.
+        /// </summary>
+        Information = 1,
+        /// <summary>
+        /// Event type Warning.
+        /// </summary>
+        Warning = 2,
+        /// <summary>
+        /// Event type Error.
+        /// </summary>
+        Error = 3,
+        /// <summary>
+        /// Event type Detection.
+        /// </summary>
+        Detection = 4
+    }
+
+    /// <summary>
+    /// Enum containing value for Avira modules.
+    /// </summary>
+    public enum Module : uint
+    {
+        /// <summary>
+        /// Module Guard.
+        /// </summary>
+        Guard = 1,
+        /// <summary>
+        /// Module MailGuard.
+        /// </summary>
+        MailGuard = 2,
+        /// <summary>
+        /// Module Updater.
+        /// </summary>
+        Updater = 3,
+        /// <summary>
+        /// Module Scanner.
+        /// </summary>
+        Scanner = 4,
+        /// <summary>
+        /// Module Scheduler.
+        /// </summary>
+        Scheduler = 5,
+        /// <summary>
+        /// Module Firewall.
+        /// </summary>
+        Firewall = 6,
+        /// <summary>
+        /// Module WebGuard.
+        /// </summary>
+        WebGuard = 7,
+        /// <summary>
+        /// Module Backup.
+        /// </summary>
+        Backup = 8
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuaneVex.RemoteManagement.DataProvider.network
+{
+    internal class NetworkRequestPayload : IRequestPayload
+    {
+        public NetworkPayload Network { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuaneVex.RemoteManagement.DataProvider.process
+{
+    internal class ProcessRequestPayload : IRequestPayload
+    {
+        public ProcessPayload Process { get; set; }
+    }
+}

@@ -1,0 +1,71 @@
+using HtmlAgilityPack;
+using log4net;
+using RestSharp;
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace ErrorReportV2.Logic
+{
+    internal class Uploader
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        private Uri baseURl = new Uri("https://share.vendor.example");
+
+        public Uploader() { }
+
+        public string upload(string file)
+        {
+            log.InfoFormat("Uploading {0}", file);
+            string strResponse = string.Empty;
+
+            RestClient client = new RestClient();
+            client.UserAgent = "Mozilla /5.0 (Windows NT 6.3; Win64; x64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/58.0.3029.110 Safari/537.36";
+            client.BaseUrl = baseURl;
+
+            RestRequest request = new RestRequest("upload", Method.POST);
+            request.RequestFormat = DataFormat.Json;
+
+            request.AddHeader("Accept", "application/json");
+            request.AlwaysMultipartFormData = true;
+
+            FileInfo fileInfo = new FileInfo(file);
+            byte[] bytes = File.ReadAllBytes(fileInfo.FullName);
+            request.AddFile("dz-payload", bytes, fileInfo.Name, null);
+
+            try
+            {
+                strResponse = client.Execute(request).Content; //Execut sync
+            }
+            catch (Exception e)
+            {
+                log.Error(e);
+            }
+
+            return ParseHtml(strResponse);
+        }
+
+        private string ParseHtml(string htmlContent)
+        {
+            HtmlDocument doc = new HtmlDocument();
+            string hash = string.Empty;
+            doc.LoadHtml(htmlContent);
+
+            if (doc.DocumentNode != null)
+            {
+                HtmlNodeCollection spanNodes = doc.DocumentNode.SelectSingleNode("//div[@class='dz-preview-result']").ChildNodes;
+
+                foreach (HtmlNode node in spanNodes)
+                {
+                    if (node.Name == "span" && node.HasClass("text-success"))
+                    {
+                        hash = node.InnerText;
+                    }
+                }
+            }
+
+            return string.Format("{0}download/{1}", baseURl, hash);
+        }
+    }
+}
