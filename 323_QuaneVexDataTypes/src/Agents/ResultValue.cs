@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+
+namespace QuaneVex.DataTypes.Agents {
+    /// <summary>
+    /// One detail row of a Result: its own state and named values.
+    /// </summary>
+    public class ResultValue {
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+        public ResultValue() : this(ResultState.OK) { }
+
+        public ResultValue(ResultState state) {
+            State = state;
+        }
+
+        public ResultState State { get; set; }
+
+        public Dictionary<string, object> Values => values;
+
+        /// <summary>
+        /// A later value under the same key replaces the earlier one.
+        /// </summary>
+        public ResultValue addValue(string key, object value) {
+            values[key] = value;
+            return this;
+        }
+
+        /// <summary>
+        /// States go out as their numbers, like every other enum value.
+        /// </summary>
+        public JObject toJson() {
+            var json = new JObject { ["state"] = (int)State };
+            var data = new JObject();
+            foreach (var entry in values) {
+                data[entry.Key] = entry.Value == null ? JValue.CreateNull() : JToken.FromObject(entry.Value);
+            }
+            json["values"] = data;
+            return json;
+        }
+    }
+}
