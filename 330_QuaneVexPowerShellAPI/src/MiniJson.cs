@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Text;
 using System.Globalization;
 
-namespace QuaneVex.PowerShell.API
+namespace QuaneVex.PowerShell.API.Json
 {
     /// <summary>
+    /// Kept in its own sub-namespace so that code importing QuaneVex.PowerShell.API together with
+    /// Newtonsoft.Json.Linq sees only Newtonsoft's JObject/JToken/JArray/JsonConvert.
     /// Minimal JSON model covering only what the script result needs to write and read back.
     /// </summary>
     public abstract class JToken

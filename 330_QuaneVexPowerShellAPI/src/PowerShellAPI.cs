@@ -1,3 +1,4 @@
+using QuaneVex.PowerShell.API.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,3 +1,4 @@
+using QuaneVex.PowerShell.API.Json;
 using System.Collections.Generic;
 
 namespace QuaneVex.PowerShell.API
