@@ -11,7 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-namespace QuaneVex.Crypto
+namespace QuaneVex.Utilities
 {
     public class Enigma2
     {

@@ -272,6 +272,27 @@ namespace QuaneVex.Utilities {
             }
         }
 
+        public static IWebProxy getWebProxy(QuaneVex.DataTypes.ProxyConfig config) {
+            return getWebProxy(config.Type, config.Host, config.Port, config.Domain, config.Username, config.Password);
+        }
+
+        /// <summary>
+        /// Status code of a GET to url; an answer with an error status gives its code, no answer throws.
+        /// </summary>
+        public static HttpStatusCode getHttpStatusCode(string url, ICredentials credentials, bool allowRedirect) {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            request.Credentials = credentials;
+            request.AllowAutoRedirect = allowRedirect;
+            request.Proxy = SelectedProxy ?? request.Proxy;
+            try {
+                using (var response = (HttpWebResponse)request.GetResponse()) {
+                    return response.StatusCode;
+                }
+            } catch (WebException e) when (e.Response is HttpWebResponse errorResponse) {
+                return errorResponse.StatusCode;
+            }
+        }
+
         public static void setWebProxy(IWebProxy proxy) {
             selectedProxy = proxy;
             WebRequest.DefaultWebProxy = proxy;

@@ -55,5 +55,30 @@ namespace QuaneVex.Utilities {
                 return new PrincipalContext(ContextType.Machine);
             }
         }
+    
+        /// <summary>
+        /// Encrypts a secret for this machine only (DPAPI, machine scope) and returns it as Base64.
+        /// </summary>
+        public static string protectSecret(string secret) {
+            byte[] data = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(secret), null,
+                System.Security.Cryptography.DataProtectionScope.LocalMachine);
+            return System.Convert.ToBase64String(data);
+        }
+
+        /// <summary>
+        /// Creates the folder and gives access to SYSTEM and the administrators only, inheritance removed.
+        /// </summary>
+        public static void EnsureDirectoryLockedDownToAdminsOnly(string path) {
+            var info = System.IO.Directory.CreateDirectory(path);
+            var security = new System.Security.AccessControl.DirectorySecurity();
+            security.SetAccessRuleProtection(true, false);
+            var inherit = System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit;
+            foreach (var sid in new[] { System.Security.Principal.WellKnownSidType.LocalSystemSid, System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid }) {
+                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(sid, null),
+                    System.Security.AccessControl.FileSystemRights.FullControl, inherit, System.Security.AccessControl.PropagationFlags.None,
+                    System.Security.AccessControl.AccessControlType.Allow));
+            }
+            info.SetAccessControl(security);
+        }
     }
 }

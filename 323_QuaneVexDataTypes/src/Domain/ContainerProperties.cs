@@ -88,6 +88,10 @@ namespace QuaneVex.DataTypes.Domain
         /// </summary>
         public string ServletUrl { get; set; }
 
+        public ProxyConfig ProxyConfig { get; set; }
+
+        public string[] ExecutableThumbprints { get; set; }
+
         /// <summary>
         /// the base url where the push servlet is
         /// </summary>

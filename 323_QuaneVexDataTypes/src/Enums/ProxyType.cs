@@ -7,6 +7,10 @@ namespace QuaneVex.DataTypes.Enums{
     public enum ProxyType{
         NO = 0,
         DEFAULT = 1,
-        CUSTOM = 2
+        CUSTOM = 2,
+        // Other names the code uses for the same three choices.
+        none = NO, DISABLED = NO,
+        HTTP = DEFAULT, SYSTEM = DEFAULT, IE = DEFAULT,
+        manuel = CUSTOM, Custom = CUSTOM, CustomUrl_Port = CUSTOM, httpAuth = CUSTOM
     }
 }
