@@ -1,0 +1,334 @@
+// Stand-in for a host program: the central server (OCC connector) that the QuaneVex client registers with.
+// Answers the connector-mode endpoints the client calls (survey/client_chain.md 2.2 and 5.2) over plain HTTP on 127.0.0.1.
+// Every answer is computed from the request, the options and the user's agent list file.
+using System;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace QuaneVex.Stubs.CentralServer
+{
+    public sealed class StandInServer : IDisposable
+    {
+        private readonly ServerOptions options;
+        private readonly HttpListener listener = new HttpListener();
+        private readonly CancellationTokenSource stopping = new CancellationTokenSource();
+        private readonly ConcurrentDictionary<string, JObject> containers = new ConcurrentDictionary<string, JObject>();
+        private readonly SecretCipher cipher;
+
+        public StandInServer(ServerOptions options, TextWriter console)
+        {
+            this.options = options;
+            Agents = new AgentList(options.AgentsFile);
+            Log = new ReceivedLog(options.LogFile, console);
+            if (!string.IsNullOrEmpty(options.Customer) && !string.IsNullOrEmpty(options.SecretKey))
+            {
+                cipher = new SecretCipher(options.Customer, options.SecretKey);
+            }
+            BaseUrl = $"http://127.0.0.1:{options.Port}/";
+            listener.Prefixes.Add(BaseUrl);
+            listener.Prefixes.Add($"http://localhost:{options.Port}/");
+        }
+
+        public string BaseUrl { get; }
+        public AgentList Agents { get; }
+        public ReceivedLog Log { get; }
+
+        public void Start()
+        {
+            listener.Start();
+            Task.Run(AcceptLoop);
+        }
+
+        public void Dispose()
+        {
+            stopping.Cancel();
+            try { listener.Close(); } catch (ObjectDisposedException) { }
+        }
+
+        private async Task AcceptLoop()
+        {
+            while (!stopping.IsCancellationRequested)
+            {
+                HttpListenerContext ctx;
+                try
+                {
+                    ctx = await listener.GetContextAsync();
+                }
+                catch (Exception) when (stopping.IsCancellationRequested)
+                {
+                    return;
+                }
+                _ = Task.Run(() => Serve(ctx));
+            }
+        }
+
+        private async Task Serve(HttpListenerContext ctx)
+        {
+            Reply reply;
+            try
+            {
+                string body;
+                using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+                {
+                    body = await reader.ReadToEndAsync();
+                }
+                string path = ctx.Request.Url.AbsolutePath;
+                Log.FileOnly($"RECV {ctx.Request.HttpMethod} {ctx.Request.Url.PathAndQuery} {body}");
+                reply = await Handle(ctx.Request.HttpMethod, path, ctx.Request.QueryString["ids"], body);
+            }
+            catch (Exception ex)
+            {
+                Log.Line($"ERROR {ctx.Request.HttpMethod} {ctx.Request.Url.AbsolutePath}: {ex.Message}");
+                reply = Reply.Json(HttpStatusCode.InternalServerError, new JObject { ["message"] = ex.Message });
+            }
+            try
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(reply.Body);
+                ctx.Response.StatusCode = (int)reply.Status;
+                ctx.Response.ContentType = "application/json; charset=utf-8";
+                ctx.Response.ContentLength64 = bytes.Length;
+                await ctx.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+                ctx.Response.Close();
+            }
+            catch (Exception)
+            {
+                // the client went away (for example an aborted push poll)
+            }
+        }
+
+        private async Task<Reply> Handle(string method, string path, string pushIds, string body)
+        {
+            string[] s = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+            string route = method + " " + string.Join("/", s.Select((part, i) => Placeholder(s, i)));
+            string id = s.Length > 2 ? s[2] : null;
+            switch (route)
+            {
+                case "POST 2/container/{id}/validateSecret": return ValidateSecret(id, body);
+                case "POST 2/container": return Register(body);
+                case "PUT 2/container/{id}": return Attach(id, body);
+                case "GET 2/container/{id}": return AgentsOf(id);
+                case "GET 2/container/{id}/agent/{agentId}": return OneAgent(id, s[4]);
+                case "GET 2/container/{id}/settings": return Settings(id);
+                case "GET 2/container/{id}/proxydata":
+                    Log.Line($"PROXYDATA {id}");
+                    return Reply.Json(HttpStatusCode.OK, new JObject { ["data"] = "" });
+                case "POST 2/container/{id}/heartbeat":
+                    Log.Line($"HEARTBEAT {id}{Known(id)}");
+                    return Reply.Json(HttpStatusCode.OK, new JObject { ["success"] = true });
+                case "POST 2/container/{id}/sendCleanShutdown":
+                    Log.Line($"CLEANSHUTDOWN {id}");
+                    return Reply.Json(HttpStatusCode.OK, new JObject());
+                case "POST 3/connect/{id}":
+                    Log.Line($"CONNECT {id}{Known(id)}");
+                    return Reply.Json(HttpStatusCode.OK, new JObject());
+                case "POST 3/notify/{id}": return Notify(id, body);
+                case "POST 3/measurement/{id}": return Measurement(id, body);
+                case "GET 2/push/{id}": return await Push(id, pushIds);
+                case "POST 2/push/{id}/ack/{agentId}":
+                case "POST 2/push/{id}/result/{agentId}":
+                case "POST 2/push/{id}/signoff":
+                    Log.Line($"PUSH-{s[3].ToUpperInvariant()} {id}{(s.Length > 4 ? " message=" + s[4] : "")} {OneLine(body)}");
+                    return Reply.Json(HttpStatusCode.OK, new JObject());
+                default:
+                    Log.Line($"UNKNOWN {method} {path}");
+                    return Reply.Json(HttpStatusCode.NotFound, new JObject { ["message"] = $"no route {method} {path}" });
+            }
+        }
+
+        /// <summary>The route pattern of a path: the third part is the container, the fifth an agent or message id.</summary>
+        private static string Placeholder(string[] s, int i)
+        {
+            if (i == 2 && (s[0] == "2" || s[0] == "3")) return "{id}";
+            if (i == 4 && s[0] == "2") return "{agentId}";
+            return s[i];
+        }
+
+        private Reply ValidateSecret(string id, string body)
+        {
+            if (cipher == null)
+            {
+                Log.Line($"VALIDATESECRET {id} failed: the stand-in has no customer/secretKey");
+                return Reply.Json(HttpStatusCode.InternalServerError, new JObject { ["message"] = "no customer/secretKey configured" });
+            }
+            string secret = (string)ParseObject(body)?["secret"];
+            try
+            {
+                string plain = cipher.Decrypt(secret ?? "");
+                Log.Line($"VALIDATESECRET {id} ok");
+                return Reply.Json(HttpStatusCode.OK, new JObject { ["secret"] = plain });
+            }
+            catch (Exception ex) when (ex is FormatException || ex is System.Security.Cryptography.CryptographicException)
+            {
+                Log.Line($"VALIDATESECRET {id} failed: the secret does not decrypt with customer {options.Customer} and the secretKey");
+                return Reply.Json(HttpStatusCode.Forbidden, new JObject { ["message"] = "secret does not match" });
+            }
+        }
+
+        private Reply Register(string body)
+        {
+            JObject data = ParseObject(body);
+            if (data == null)
+            {
+                Log.Line("REGISTER rejected: the body is not a JSON object");
+                return Reply.Json(HttpStatusCode.BadRequest, new JObject { ["message"] = "JSON object expected" });
+            }
+            string customer = (string)data["customerId"];
+            if (!string.IsNullOrEmpty(options.Customer) && customer != options.Customer)
+            {
+                Log.Line($"REGISTER rejected: customerId {customer} is not {options.Customer}");
+                return Reply.Json(HttpStatusCode.Forbidden, new JObject { ["message"] = "unknown customer" });
+            }
+            string id = Guid.NewGuid().ToString();
+            containers[id] = data;
+            Log.Line($"REGISTER {id} customer={customer} machineName={data["machineName"]} ip={data["ip"]} os={data["osName"]}");
+            return Reply.Json(HttpStatusCode.OK, new JObject { ["id"] = id });
+        }
+
+        private Reply Attach(string id, string body)
+        {
+            JObject data = ParseObject(body) ?? new JObject();
+            string known = Known(id);
+            containers[id] = data;
+            int local = (data["localSettings"] as JObject)?.Count ?? 0;
+            Log.Line($"ATTACH {id}{known} machineName={data["machineName"]} seVersion={data["seVersion"]} localSettings={local}");
+            return Reply.Json(HttpStatusCode.OK, new JObject());
+        }
+
+        private Reply AgentsOf(string id)
+        {
+            JArray agents = Agents.ForContainer(id);
+            Log.Line($"AGENTS {id} -> {agents.Count}: " +
+                     string.Join(", ", agents.Select(a => $"{a["id"]} {a["agentTypeName"]} every {a["interval"]} min")));
+            return new Reply(HttpStatusCode.OK, agents.ToString(Formatting.None));
+        }
+
+        private Reply OneAgent(string id, string agentId)
+        {
+            JObject agent = Agents.Agent(id, agentId);
+            Log.Line($"AGENT {id} {agentId} {(agent == null ? "not in the list" : (string)agent["agentTypeName"])}");
+            return agent == null
+                ? Reply.Json(HttpStatusCode.NotFound, new JObject { ["message"] = $"no agent {agentId}" })
+                : new Reply(HttpStatusCode.OK, agent.ToString(Formatting.None));
+        }
+
+        private Reply Settings(string id)
+        {
+            JObject settings = string.IsNullOrEmpty(options.SettingsFile)
+                ? new JObject()
+                : JObject.Parse(File.ReadAllText(options.SettingsFile));
+            Log.Line($"SETTINGS {id} -> {settings.Count} keys");
+            return new Reply(HttpStatusCode.OK, settings.ToString(Formatting.None));
+        }
+
+        private async Task<Reply> Push(string id, string ids)
+        {
+            Log.Line($"PUSH {id} ids={ids} (held {options.PushHoldSeconds} s)");
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(options.PushHoldSeconds), stopping.Token);
+            }
+            catch (TaskCanceledException)
+            {
+            }
+            return new Reply(HttpStatusCode.OK, "");
+        }
+
+        /// <summary>POST /3/notify: {"customer", "data": "&lt;JSON text&gt;"}; data holds guid, error, forceError, message, ...</summary>
+        private Reply Notify(string id, string body)
+        {
+            JObject data = InnerData(body);
+            if (data == null)
+            {
+                Log.Line($"NOTIFY {id} rejected: no JSON object in 'data'");
+                return Reply.Json(HttpStatusCode.BadRequest, new JObject { ["message"] = "data must be a JSON object text" });
+            }
+            var line = new StringBuilder($"NOTIFY {data["guid"]}");
+            foreach (JProperty p in data.Properties())
+            {
+                if (p.Name is "guid" or "customer" or "message" or "utcMs" or "utcO") continue;
+                line.Append($" {p.Name}={Text(p.Value)}");
+            }
+            line.Append($" message={OneLine((string)data["message"])}");
+            Log.Line(line.ToString());
+            return Reply.Json(HttpStatusCode.OK, new JObject());
+        }
+
+        /// <summary>POST /3/measurement: {"customer", "data": "{\"measurements\":[{unit,name,value,msDate,agentId,...}]}"}.</summary>
+        private Reply Measurement(string id, string body)
+        {
+            JArray rows = InnerData(body)?["measurements"] as JArray;
+            if (rows == null)
+            {
+                Log.Line($"MEASUREMENT {id} rejected: no 'measurements' array in 'data'");
+                return Reply.Json(HttpStatusCode.BadRequest, new JObject { ["message"] = "data must hold a measurements array" });
+            }
+            foreach (JObject m in rows.OfType<JObject>())
+            {
+                Log.Line($"MEASUREMENT {m["agentId"]} {m["name"]}={Text(m["value"])} unit={Text(m["unit"])}" +
+                         $" min={Text(m["minValue"])} max={Text(m["maxValue"])} errors={Text(m["errors"])} at={Date(m["msDate"])}");
+            }
+            return Reply.Json(HttpStatusCode.OK, new JObject());
+        }
+
+        private static JObject InnerData(string body)
+        {
+            JToken data = ParseObject(body)?["data"];
+            return data?.Type == JTokenType.String ? ParseObject((string)data) : data as JObject;
+        }
+
+        private static JObject ParseObject(string text)
+        {
+            try
+            {
+                return JToken.Parse(text) as JObject;
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
+        private string Known(string id) => containers.ContainsKey(id) ? "" : " (not registered in this run)";
+
+        private static string Text(JToken t) =>
+            t == null ? "" : t.Type == JTokenType.Float ? ((double)t).ToString("R", CultureInfo.InvariantCulture)
+                : t.Type == JTokenType.String ? (string)t : t.ToString(Formatting.None);
+
+        private static string Date(JToken msDate)
+        {
+            try
+            {
+                return DateTimeOffset.FromUnixTimeMilliseconds((long)msDate).UtcDateTime.ToString("O");
+            }
+            catch (Exception)
+            {
+                return Text(msDate);
+            }
+        }
+
+        private static string OneLine(string text) =>
+            (text ?? "").Replace("\r", "").Trim().Replace("\n", " | ");
+
+        private sealed class Reply
+        {
+            public Reply(HttpStatusCode status, string body)
+            {
+                Status = status;
+                Body = body;
+            }
+
+            public HttpStatusCode Status { get; }
+            public string Body { get; }
+
+            public static Reply Json(HttpStatusCode status, JObject body) => new Reply(status, body.ToString(Formatting.None));
+        }
+    }
+}
