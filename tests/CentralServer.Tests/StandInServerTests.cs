@@ -1,0 +1,101 @@
+// Tests of the central server stand-in's own rules that the client's job rests on.
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using QuaneVex.Stubs.CentralServer;
+using Xunit;
+
+public class StandInServerTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("central-").FullName;
+    private readonly StandInServer server;
+    private readonly HttpClient http = new HttpClient();
+
+    public StandInServerTests()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        server = new StandInServer(new ServerOptions
+        {
+            Port = port, Customer = "12345678", SecretKey = "s3cret",
+            AgentsFile = Path.Combine(dir, "agents.json"), LogFile = Path.Combine(dir, "received.log"),
+        }, null);
+        server.Start();
+    }
+
+    public void Dispose()
+    {
+        server.Dispose();
+        Directory.Delete(dir, true);
+    }
+
+    private (HttpStatusCode, string) Send(HttpMethod method, string path, string body = null)
+    {
+        var req = new HttpRequestMessage(method, server.BaseUrl + path);
+        if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
+        HttpResponseMessage rsp = http.Send(req);
+        return (rsp.StatusCode, rsp.Content.ReadAsStringAsync().Result);
+    }
+
+    // What Enigma.encrypt does on the client: AES-128-CBC, PKCS7, fixed IV, PBKDF2-SHA1(secretKey, ASCII(customer), 1000).
+    private static string EnigmaEncrypt(string customer, string secretKey, string text)
+    {
+        using var aes = Aes.Create();
+        aes.Key = new Rfc2898DeriveBytes(secretKey, Encoding.ASCII.GetBytes(customer), 1000, HashAlgorithmName.SHA1).GetBytes(16);
+        aes.IV = Convert.FromHexString("12D723DFAE902390543F8AEE3423478E");
+        byte[] plain = Encoding.UTF8.GetBytes(text);
+        return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
+    }
+
+    [Fact]
+    public void ValidateSecretAnswersThePlaintextOnlyForTheRightKey()
+    {
+        string random = Guid.NewGuid().ToString();
+        var (status, body) = Send(HttpMethod.Post, "2/container/empty/validateSecret",
+            new JObject { ["secret"] = EnigmaEncrypt("12345678", "s3cret", random) }.ToString());
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal(random, (string)JObject.Parse(body)["secret"]);
+
+        (status, body) = Send(HttpMethod.Post, "2/container/empty/validateSecret",
+            new JObject { ["secret"] = EnigmaEncrypt("12345678", "other", random) }.ToString());
+        // A wrong key fails the padding check or yields other text; either way the client sees no match.
+        Assert.False(status == HttpStatusCode.OK && (string)JObject.Parse(body)["secret"] == random);
+    }
+
+    [Fact]
+    public void AgentListComesFromTheUsersFile()
+    {
+        File.WriteAllText(Path.Combine(dir, "agents.json"),
+            "// agents\n[{\"agentTypeName\":\"PingAgent\",\"id\":\"A-2\",\"name\":\"p\",\"interval\":5,\"settings\":{\"ip\":\"127.0.0.1\",\"count\":3}}]");
+        var (status, body) = Send(HttpMethod.Get, "2/container/C-7");
+        Assert.Equal(HttpStatusCode.OK, status);
+        JObject agent = (JObject)Assert.Single(JArray.Parse(body));
+        Assert.Equal("PingAgent", (string)agent["agentTypeName"]);
+        Assert.Equal("C-7", (string)agent["parentId"]);
+        Assert.Equal(5, (int)agent["interval"]);
+        Assert.Equal("[]", (string)agent["pause"]);
+        Assert.Equal(JTokenType.String, agent["settings"]["count"].Type);
+
+        (status, _) = Send(HttpMethod.Get, "2/container/C-7/agent/A-9");
+        Assert.Equal(HttpStatusCode.NotFound, status);
+    }
+
+    [Fact]
+    public void MeasurementDataStringIsParsedAndLogged()
+    {
+        string data = "{\"measurements\":[{\"unit\":3,\"name\":\"size\",\"value\":267.5,\"msDate\":0,\"agentId\":\"A-1\"}]}";
+        var (status, _) = Send(HttpMethod.Post, "3/measurement/C-7", new JObject { ["customer"] = "12345678", ["data"] = data }.ToString());
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Contains("MEASUREMENT A-1 size=267.5 unit=3", File.ReadAllText(Path.Combine(dir, "received.log")));
+
+        (status, _) = Send(HttpMethod.Post, "3/measurement/C-7", "{\"customer\":\"12345678\",\"data\":\"not json\"}");
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+    }
+}
