@@ -21,12 +21,19 @@ namespace QuaneVex.Stubs.CentralServer
             "              (--conf <client se3_cc.conf> | --customer <nr> --secret-key <key>)\n" +
             "              [--settings <container settings JSON object>] [--push-hold 25]";
 
+        private static readonly string[] Names =
+            { "--port", "--agents", "--log", "--customer", "--secret-key", "--conf", "--settings", "--push-hold" };
+
         public static ServerOptions Parse(string[] args)
         {
             var o = new ServerOptions();
             for (int i = 0; i < args.Length; i++)
             {
                 string name = args[i];
+                if (Array.IndexOf(Names, name) < 0)
+                {
+                    throw new ArgumentException($"unknown option {name}");
+                }
                 if (i + 1 >= args.Length)
                 {
                     throw new ArgumentException($"option {name} needs a value");
@@ -42,7 +49,6 @@ namespace QuaneVex.Stubs.CentralServer
                     case "--conf": o.ReadClientConf(value); break;
                     case "--settings": o.SettingsFile = value; break;
                     case "--push-hold": o.PushHoldSeconds = double.Parse(value, CultureInfo.InvariantCulture); break;
-                    default: throw new ArgumentException($"unknown option {name}");
                 }
             }
             return o;
