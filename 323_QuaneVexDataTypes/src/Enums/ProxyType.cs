@@ -7,9 +7,9 @@ namespace QuaneVex.DataTypes.Enums{
     public enum ProxyType{
         // Numbers unchanged; the other names callers use are aliases of the value they mean. Within each
         // value the canonical name sits where Enum.ToString()'s binary search lands, so ToString() gives it.
-        DISABLED = NO, none = NO, NO = 0,
-        SYSTEM = DEFAULT, IE5 = DEFAULT, DEFAULT = 1,
-        Custom = CUSTOM, HTTP = CUSTOM, CUSTOM = 2, CustomUrl_Port = CUSTOM, manuel = CUSTOM,
-        httpAuth = CUSTOM,
+        none = NO, DISABLED = NO, NO = 0,
+        HTTP = DEFAULT, SYSTEM = DEFAULT, IE = DEFAULT, DEFAULT = 1, IE5 = DEFAULT,
+        manuel = CUSTOM, CUSTOM = 2, Custom = CUSTOM, CustomUrl_Port = CUSTOM, httpAuth = CUSTOM,
+
     }
 }
