@@ -1,4 +1,3 @@
-using Lextm.SharpSnmpLib.Messaging;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.PowerShell;

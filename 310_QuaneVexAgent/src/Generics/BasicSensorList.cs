@@ -1,4 +1,3 @@
-using QuaneVex.DataTypes.Sensors;
 
 namespace QuaneVex.Agent.Generics
 {

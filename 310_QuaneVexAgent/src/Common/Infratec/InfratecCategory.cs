@@ -1,4 +1,3 @@
-using QuaneVex.DataTypes.Sensors;
 using System;
 using System.Data.Common;
 
