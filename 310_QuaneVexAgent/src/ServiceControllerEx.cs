@@ -1,7 +1,7 @@
 using System.ServiceProcess;
 using Microsoft.Win32;
 
-namespace QuaneVex.Agent
+namespace QuaneVex.Utilities
 {
     /// <summary>
     /// A ServiceController that also knows the service's startup type, read from the service's
@@ -31,6 +31,22 @@ namespace QuaneVex.Agent
                 }
             }
         }
+
+        /// <summary>The service's command line (ImagePath), or "" when unknown.</summary>
+        public string PathName
+        {
+            get
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + ServiceName))
+                    return key?.GetValue("ImagePath") as string ?? string.Empty;
+            }
+        }
+
+        public bool isAutomatic() => isStartupType("Automatic");
+
+        public bool isManual() => isStartupType("Manual");
+
+        public bool isDisabled() => isStartupType("Disabled");
 
         public bool isStartupType(string startupType) => string.Equals(StartupType, startupType, System.StringComparison.OrdinalIgnoreCase);
     }

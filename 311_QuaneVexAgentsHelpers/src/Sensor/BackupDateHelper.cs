@@ -9,11 +9,8 @@ using QuaneVex.Agents.Helpers.SNMPWrapper;
 using System.DirectoryServices.ActiveDirectory;
 using System.DirectoryServices;
 using System.Security.Principal;
-using QuaneVex.Agents.Helpers.Common;
-using QuaneVex.Agents.Helpers.RestAPI.Office365;
 using QuaneVex.Agents.Helpers.RestAPI.AzureAD;
 using Microsoft.Win32;
-using QuaneVex.Agents.Helpers.Statistics;
 using System.Diagnostics;
 using QuaneVex.DataTypes;
 using System.Security.Cryptography.X509Certificates;
@@ -525,7 +522,7 @@ namespace QuaneVex.Agents.Helpers.Sensor
         /// </summary>
         public static bool isIntelRaidEventLogUsed()
         {
-            if (!EventLog.SourceExists("IAANTmon") && !EventLog.SourceExists("IAStorDataMgrSvc"))
+            if (!System.Diagnostics.EventLog.SourceExists("IAANTmon") && !System.Diagnostics.EventLog.SourceExists("IAStorDataMgrSvc"))
             {
                 return false;
             }
@@ -545,7 +542,7 @@ namespace QuaneVex.Agents.Helpers.Sensor
             RegistryKey foundIntelKey2 = null;
             try
             {
-                if (!EventLog.SourceExists("IAANTmon") && !EventLog.SourceExists("IAStorDataMgrSvc"))
+                if (!System.Diagnostics.EventLog.SourceExists("IAANTmon") && !System.Diagnostics.EventLog.SourceExists("IAStorDataMgrSvc"))
                 {
 
                     if (OSTools.getArchitecture() == 64)
@@ -659,7 +656,7 @@ namespace QuaneVex.Agents.Helpers.Sensor
 
         public static bool isIntelVROC()
         {
-            return EventLog.SourceExists(@"VROC_UI");
+            return System.Diagnostics.EventLog.SourceExists(@"VROC_UI");
         }
 
         /// <summary>
@@ -676,7 +673,7 @@ namespace QuaneVex.Agents.Helpers.Sensor
                 key2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\3ware");
 
                 if (key != null || key2 != null ||
-                     EventLog.SourceExists("3DM2") || EventLog.SourceExists("3wareDrv") || EventLog.SourceExists("3wDrv"))
+                     System.Diagnostics.EventLog.SourceExists("3DM2") || System.Diagnostics.EventLog.SourceExists("3wareDrv") || System.Diagnostics.EventLog.SourceExists("3wDrv"))
                 {
                     return true;
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices.ComTypes;
 using System.Runtime.InteropServices;
-using QuaneVex.Utilities.Tools;
 using log4net;
 
 namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
