@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Client;
 
 using QuaneVex.Agent.Generics;
 

@@ -4,7 +4,6 @@ using System.IO;
 
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.DataTypes.Client;
 using QuaneVex.DataTypes;
 using QuaneVex.Agents.Helpers.NetworkInfo;
 
