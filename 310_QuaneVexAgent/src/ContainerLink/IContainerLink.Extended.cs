@@ -1,3 +1,4 @@
+using Lextm.SharpSnmpLib.Messaging;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.PowerShell;

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
 using Lextm.SharpSnmpLib.Pipeline;
-using QuaneVex.Agent.Common.Process;
 using log4net;
 using System.Linq;
 using Lextm.SharpSnmpLib.Security;
