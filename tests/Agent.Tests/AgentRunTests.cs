@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using QuaneVex.Agent.Generics;
+using QuaneVex.Agents.FileSizeAgent;
+using QuaneVex.Agents.PingAgent;
+using QuaneVex.Agents.RAMAgent;
+using QuaneVex.DataTypes.Agents;
+using Xunit;
+
+namespace Agent.Tests
+{
+    /// <summary>Each agent is set up the way GenericContainer.createAgent does it.</summary>
+    public class AgentRunTests
+    {
+        private static T setUp<T>(T agent, TestLink link, Dictionary<string, string> settings) where T : GenericAgent
+        {
+            agent.Guid = Guid.NewGuid().ToString();
+            agent.ContainerId = "C-test";
+            agent.ContainerLink = link;
+            agent.Parameter = settings;
+            return agent;
+        }
+
+        [Fact]
+        public void FileSizeAgent_scheduled_reports_through_container_link()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllBytes(file, new byte[2048]);
+            var link = new TestLink();
+            var agent = setUp(new FileSizeAgent(), link, new Dictionary<string, string>
+                { ["file"] = file, ["filesizeMin"] = "0", ["filesizeMax"] = "1" });
+
+            agent.restart(0, 1);
+            var result = link.next();
+            agent.stop();
+
+            Assert.NotNull(result);
+            Assert.Equal(agent.Guid, result.AgentId);
+            Assert.Equal(ResultState.OK, result.State);
+            Assert.Equal(ResultState.OK, result.Values["fileInf"].State);
+            Assert.Contains("--OK : File size of", result.Message);
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void PingAgent_pings_localhost()
+        {
+            var agent = setUp(new PingAgent(), new TestLink(), new Dictionary<string, string> { ["ip"] = "127.0.0.1" });
+
+            var result = agent.execute();
+
+            Assert.True(result.State == ResultState.OK, result.Message);
+            Assert.True(result.Values.ContainsKey("pingSuccess"));
+        }
+
+        [Fact]
+        public void RAMAgent_first_run_starts_sampling()
+        {
+            var agent = setUp(new RAMAgent(), new TestLink(), new Dictionary<string, string>
+                { ["freeRAM"] = "10|%", ["disableProcessView"] = "true" });
+
+            var result = agent.execute();
+
+            Assert.True(result.State == ResultState.OK, result.Message);
+            Assert.True(result.Values.ContainsKey("monstarted") || result.Values.ContainsKey("couldnotstartRam"), result.Message);
+            Assert.Equal(2018, agent.UniqueNumber);
+        }
+    }
+}
