@@ -110,9 +110,9 @@ namespace QuaneVex.ERS.UpdaterAction
             {
                 log4.InfoFormat("Parsing item {0}", item);
                 JObject confObject = JObject.Parse(File.ReadAllText(item));
-                file = confObject.Value<string>("downloadedFile");
-                destinationFile = confObject.Value<string>("destinationFile");
-                confObject.Value<string>("hash");
+                file = confObject.Value<string>("DownloadedFile");
+                destinationFile = confObject.Value<string>("TargetFile");
+                confObject.Value<string>("ExpectedHash");
             }
             catch (Exception ex)
             {

@@ -125,6 +125,6 @@ namespace ERS.Tests {
         }
 
         static string Item(string from, string to) =>
-            new Newtonsoft.Json.Linq.JObject { ["downloadedFile"] = from, ["destinationFile"] = to, ["hash"] = "" }.ToString();
+            new Newtonsoft.Json.Linq.JObject { ["DownloadedFile"] = from, ["TargetFile"] = to, ["ExpectedHash"] = "" }.ToString();
     }
 }
