@@ -38,7 +38,7 @@ namespace Agent.Tests
             Assert.NotNull(result);
             Assert.Equal(agent.Guid, result.AgentId);
             Assert.Equal(ResultState.OK, result.State);
-            Assert.Equal(ResultState.OK, result.Values["fileInf"].State);
+            Assert.Equal((int)ResultState.OK, (int)result.toJson()["data"]["fileInf"][0]["state"]);
             Assert.Contains("--OK : File size of", result.Message);
             File.Delete(file);
         }
@@ -51,7 +51,7 @@ namespace Agent.Tests
             var result = agent.execute();
 
             Assert.True(result.State == ResultState.OK, result.Message);
-            Assert.True(result.Values.ContainsKey("pingSuccess"));
+            Assert.NotNull(result.toJson()["data"]["pingSuccess"]);
         }
 
         [Fact]
@@ -63,7 +63,7 @@ namespace Agent.Tests
             var result = agent.execute();
 
             Assert.True(result.State == ResultState.OK, result.Message);
-            Assert.True(result.Values.ContainsKey("monstarted") || result.Values.ContainsKey("couldnotstartRam"), result.Message);
+            Assert.True(result.toJson()["data"]["monstarted"] != null || result.toJson()["data"]["couldnotstartRam"] != null, result.Message);
             Assert.Equal(2018, agent.UniqueNumber);
         }
     }

@@ -39,7 +39,7 @@ namespace Agent.Tests
 
             Assert.Equal(ResultState.Unknown, r1.State);
             Assert.Equal(ResultState.ConfigurationError, r2.State);
-            Assert.Empty(r1.Values);
+            Assert.Empty((Newtonsoft.Json.Linq.JObject)r1.toJson()["data"]);
             Assert.False(ResultState.Unknown == ResultState.Error || ResultState.ConfigurationError == ResultState.OK);
         }
 

@@ -76,7 +76,7 @@ namespace Foundation.Tests {
             Assert.NotEqual(before, result.getStateHash());
             result.OnlyMainStateRelevant = true;
             Assert.Equal(new Result("main", 100, "A-1") { OnlyMainStateRelevant = true }.getStateHash(), result.getStateHash());
-            Assert.Equal(4, (int)JObject.Parse(result.ToString())["values"]["disk"]["state"]);
+            Assert.Equal(4, (int)JObject.Parse(result.ToString())["data"]["disk"][1]["state"]);
         }
     }
 }

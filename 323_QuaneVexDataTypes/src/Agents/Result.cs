@@ -11,7 +11,10 @@ namespace QuaneVex.DataTypes.Agents {
     /// chart values. The container sends ToString() as the rsm data and getStateHash() with it.
     /// </summary>
     public class Result {
-        private readonly Dictionary<string, ResultValue> values = new Dictionary<string, ResultValue>();
+        /// <summary>
+        /// Per key either the list of detail rows added under it, or one plain value.
+        /// </summary>
+        private readonly Dictionary<string, object> data = new Dictionary<string, object>();
 
         public Result(string key, int version, string agentId) {
             Key = key;
@@ -37,34 +40,42 @@ namespace QuaneVex.DataTypes.Agents {
         public bool OnlyMainStateRelevant { get; set; }
         public Dictionary<string, string> ActionData { get; set; } = new Dictionary<string, string>();
 
-        public Dictionary<string, ResultValue> Values => values;
-
+        /// <summary>
+        /// Rows under the same key add up to a list; a plain value under a key of rows replaces them.
+        /// </summary>
         public void addValue(string key, ResultValue value) {
-            values[key] = value;
+            if (!(data.TryGetValue(key, out object rows) && rows is List<ResultValue> list)) {
+                data[key] = list = new List<ResultValue>();
+            }
+            list.Add(value);
         }
 
         public void addValue(string key, object value) {
-            addValue(key, new ResultValue(State).addValue("value", value));
+            data[key] = value;
         }
 
         public void Clear() {
-            values.Clear();
+            data.Clear();
         }
 
+        /// <summary>
+        /// {key, version, agentId, state, message, data: {key: [row, ...] or value}}; states go
+        /// out as numbers.
+        /// </summary>
         public virtual JObject toJson() {
-            var json = new JObject {
+            var rows = new JObject();
+            foreach (var entry in data) {
+                rows[entry.Key] = entry.Value is List<ResultValue> list ? new JArray(list.Select(v => v.toJson()))
+                    : entry.Value == null ? JValue.CreateNull() : JToken.FromObject(entry.Value);
+            }
+            return new JObject {
                 ["key"] = Key,
                 ["version"] = Version,
                 ["agentId"] = AgentId,
                 ["state"] = (int)State,
-                ["message"] = Message
+                ["message"] = Message,
+                ["data"] = rows
             };
-            var rows = new JObject();
-            foreach (var entry in values) {
-                rows[entry.Key] = entry.Value.toJson();
-            }
-            json["values"] = rows;
-            return json;
         }
 
         public override string ToString() {
@@ -78,8 +89,10 @@ namespace QuaneVex.DataTypes.Agents {
         public string getStateHash() {
             var text = new StringBuilder(((int)State).ToString());
             if (!OnlyMainStateRelevant) {
-                foreach (var entry in values.OrderBy(e => e.Key)) {
-                    text.Append('|').Append(entry.Key).Append('=').Append((int)entry.Value.State);
+                foreach (var entry in data.Where(e => e.Value is List<ResultValue>).OrderBy(e => e.Key)) {
+                    foreach (ResultValue row in (List<ResultValue>)entry.Value) {
+                        text.Append('|').Append(entry.Key).Append('=').Append((int)row.State);
+                    }
                 }
             }
             using (var md5 = MD5.Create()) {

@@ -27,15 +27,13 @@ namespace QuaneVex.DataTypes.Agents {
         }
 
         /// <summary>
-        /// States go out as their numbers, like every other enum value.
+        /// One flat object: "state" (as a number) beside the values.
         /// </summary>
         public JObject toJson() {
             var json = new JObject { ["state"] = (int)State };
-            var data = new JObject();
             foreach (var entry in values) {
-                data[entry.Key] = entry.Value == null ? JValue.CreateNull() : JToken.FromObject(entry.Value);
+                json[entry.Key] = entry.Value == null ? JValue.CreateNull() : JToken.FromObject(entry.Value);
             }
-            json["values"] = data;
             return json;
         }
     }
