@@ -7,7 +7,7 @@ namespace QuaneVex.Util.UPnP.Client
     /// <summary>
     /// Contains specific information for a UPnP Client Device (like printer, etc.)
     /// </summary>
-    public class UPnPClientDevice
+    public partial class UPnPClientDevice
     {
         #region Fields
         /// <summary>
