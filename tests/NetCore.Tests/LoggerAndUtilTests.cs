@@ -1,0 +1,56 @@
+using Microsoft.Extensions.Logging;
+using QuaneVex.DataTypes.Measurements;
+using QuaneVex.Logger;
+using QuaneVex.Util;
+using Xunit;
+
+namespace NetCore.Tests;
+
+public class LoggerAndUtilTests
+{
+    /// <summary>326: records in "file|line|message" form reach the file with the level padded; others are dropped.</summary>
+    [Fact]
+    public async Task SELogger_writes_caller_records_to_its_file()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "selogger-" + Guid.NewGuid().ToString("N"));
+        var options = new SELoggerOptions
+        {
+            FolderPath = folder,
+            FileName = "test.log",
+            MaxFileSizeKB = 100,
+            MaxRollBackupFiles = 2,
+            MinimumLogLevel = LogLevel.Debug,
+            ShowSourceFile = true,
+            ShortenSourceFile = true,
+            ShowLineNumber = true
+        };
+        var logger = new SELoggerProvider(options).CreateLogger("x");
+        logger.LogInformation("plain ILogger text is dropped");
+        SELogger.LogInformation("hello from the test");
+        SELogger.LogTrace("below the minimum level");
+
+        var file = Path.Combine(folder, "test.log");
+        string text = "";
+        for (int i = 0; i < 50 && !text.Contains("hello from the test"); i++)
+        {
+            await Task.Delay(100);
+            if (File.Exists(file))
+                text = File.ReadAllText(file);
+        }
+        // ShowNamespace (on by default) puts the caller's namespace before the file name.
+        Assert.Contains("[Info    ][NetCore.Tests.LoggerAndUtilTests ", text);
+        Assert.Contains(" - hello from the test", text);
+        Assert.DoesNotContain("plain ILogger text", text);
+        Assert.DoesNotContain("below the minimum level", text);
+    }
+
+    /// <summary>341: a timestamp falls into the bucket that starts at the floored multiple.</summary>
+    [Fact]
+    public void MeasurementTimings_floors_to_the_group_period()
+    {
+        var t = new DateTime(2024, 5, 1, 14, 37, 50);
+        Assert.Equal(new DateTime(2024, 5, 1, 14, 30, 0), MeasurementTimings.calcGroupValue(t, MeasurementGroup.MinutePer15));
+        Assert.Equal(new DateTime(2024, 5, 1, 12, 0, 0), MeasurementTimings.calcGroupValue(t, MeasurementGroup.HourlyPer6));
+        Assert.Equal(new DateTime(2024, 5, 1, 0, 0, 0), MeasurementTimings.calcGroupValue(t, MeasurementGroup.Daily));
+    }
+}
