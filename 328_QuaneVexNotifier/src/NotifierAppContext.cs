@@ -41,12 +41,23 @@ namespace QuaneVex.Notifier
         /// </summary>
         public static void ShowInactiveTopmost(Form frm)
         {
-            ShowWindow(frm.Handle, SW_SHOWNOACTIVATE);
-            // The handle is passed as a 32-bit int, which matches how SetWindowPos is declared
-            // above.
-            SetWindowPos(frm.Handle.ToInt32(), HWND_TOPMOST,
-            frm.Left, frm.Top, frm.Width, frm.Height,
-            SWP_NOACTIVATE);
+            try
+            {
+                ShowWindow(frm.Handle, SW_SHOWNOACTIVATE);
+                // The handle is passed as a 32-bit int, which matches how SetWindowPos is declared
+                // above.
+                SetWindowPos(frm.Handle.ToInt32(), HWND_TOPMOST,
+                frm.Left, frm.Top, frm.Width, frm.Height,
+                SWP_NOACTIVATE);
+            }
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
+            {
+                // Without user32 (Mono off Windows) the managed calls do the same: the form's
+                // ShowWithoutActivation keeps the focus where it is, TopMost pins it.
+                log4.Debug("user32 not available, showing the form through WinForms: " + e.Message);
+                frm.TopMost = true;
+                frm.Show();
+            }
         }
 
         private IContainer components;

@@ -69,10 +69,17 @@ namespace QuaneVex.Notifier
         {
             if (e.Button == MouseButtons.Left)
             {
-                ReleaseCapture();
-                // Makes a mouse down on the header act like a click on a title bar, so the
-                // borderless form can be dragged.
-                SendMessage(this.Handle, WM_NCLBUTTONDOWN, HT_CAPTION, 0);
+                try
+                {
+                    ReleaseCapture();
+                    // Makes a mouse down on the header act like a click on a title bar, so the
+                    // borderless form can be dragged.
+                    SendMessage(this.Handle, WM_NCLBUTTONDOWN, HT_CAPTION, 0);
+                }
+                catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+                {
+                    // Without user32 (Mono off Windows) the form cannot be dragged.
+                }
             }
         }
 
