@@ -218,6 +218,13 @@ namespace QuaneVex.SmartUpdates.UpdateSplash
                     return true;
                 }
             }
+            catch (NotImplementedException ex)
+            {
+                // Mono off Windows has no service control manager: CCService cannot be checked
+                // here, so the splash goes on and UpdateRunner finds no client to drive.
+                log4.Warn("No service control manager on this host, CCService not checked: " + ex.Message);
+                return true;
+            }
             catch (Exception ex)
             {
                 log4.Error("Failed to check/start CCService", ex);
