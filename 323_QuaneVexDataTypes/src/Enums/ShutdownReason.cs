@@ -69,17 +69,17 @@ namespace QuaneVex.DataTypes.Enums{
 
 
         /// <summary>
-        /// Keeps both flag bits and the low 24 bits and clears bits 24 to 29; for example,
-        /// 0xFFFFFFFF &amp; mask gives 0xC0FFFFFF.
-        /// </summary>
-        SHTDN_REASON_VALID_BIT_MASK  = 0xC0FFFFFF,
-
-        /// <summary>
         /// Short names used by the notifier (328): the planned flag, and an operating-system
         /// upgrade as major and minor reason (together 0x80020003, "Operating System: Upgrade
         /// (Planned)").
         /// </summary>
         M_FLAG_PLANNED = SHTDN_REASON_FLAG_PLANNED,
-        R_FLAG_UPGRADE = SHTDN_REASON_MAJOR_OPERATINGSYSTEM | SHTDN_REASON_MINOR_UPGRADE
+        R_FLAG_UPGRADE = SHTDN_REASON_MAJOR_OPERATINGSYSTEM | SHTDN_REASON_MINOR_UPGRADE,
+
+        /// <summary>
+        /// Keeps both flag bits and the low 24 bits and clears bits 24 to 29; for example,
+        /// 0xFFFFFFFF &amp; mask gives 0xC0FFFFFF.
+        /// </summary>
+        SHTDN_REASON_VALID_BIT_MASK  = 0xC0FFFFFF
     }
 }
