@@ -1,0 +1,20 @@
+// Written for the build: QuaneVex.WPFStyles.UserControls.ScrollViewerControl is used by
+// QuaneVex.WPFStyles.ScrollViewer but missing from the first commit. It holds the scroll viewer and
+// the three thumb colours the wrapper reads and writes (the stock scroll bar draws the thumb).
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace QuaneVex.WPFStyles.UserControls
+{
+    public partial class ScrollViewerControl : UserControl
+    {
+        public Color staticThumbColor = (Color)ColorConverter.ConvertFromString("#FFC1C1C1");
+        public Color pressedThumbColor = (Color)ColorConverter.ConvertFromString("#FF606060");
+        public Color mouseOverThumbColor = (Color)ColorConverter.ConvertFromString("#FFA8A8A8");
+
+        public ScrollViewerControl()
+        {
+            InitializeComponent();
+        }
+    }
+}
