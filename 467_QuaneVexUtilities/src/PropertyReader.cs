@@ -43,6 +43,30 @@ namespace QuaneVex.Utilities {
             }
         }
 
+        /// <summary>
+        /// With overwrite false an existing key keeps its value and only a missing key is added
+        /// (340 passes true when it saves proxy settings over the current ones).
+        /// </summary>
+        public void writeProperty(string key, string value, bool overwrite) {
+            if (!overwrite && readProperty(key) != null) {
+                return;
+            }
+            writeProperty(key, value);
+        }
+
+        /// <summary>
+        /// Removes the key's lines; the other lines stay as they are. A missing file or key is no error.
+        /// </summary>
+        public void deleteProperty(string key) {
+            lock (fileLock) {
+                if (!File.Exists(file)) {
+                    return;
+                }
+                var lines = File.ReadAllLines(file).Where(l => keyOf(l) != key).ToList();
+                File.WriteAllLines(file, lines);
+            }
+        }
+
         private Dictionary<string, string> readAll() {
             var result = new Dictionary<string, string>();
             if (!File.Exists(file)) {

@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace ErrorReportV2.Logic
 {
-    internal class ZipProcess
+    internal partial class ZipProcess
     {
         private const int compressionRate = 5;
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

@@ -12,5 +12,7 @@ namespace ErrorReportV2.Classes.LiveLogViewer
     Warning,
     Error,
     Critical,
+    // Added for the build: ErrorLevelDisplayConverter shows "-" for NULL (no level on the line).
+    NULL,
   }
 }
