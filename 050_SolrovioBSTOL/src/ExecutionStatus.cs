@@ -9,6 +9,9 @@ namespace Solrovio.BSTOL
         Success = 1,
         Error = 2,
         Timeout = 3,
-        Unavailable = 4
+        Unavailable = 4,
+
+        /// <summary>The name 049 (welraTo) uses for Error.</summary>
+        Failure = Error
     }
 }

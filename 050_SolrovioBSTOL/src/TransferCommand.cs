@@ -13,6 +13,25 @@ namespace Solrovio.BSTOL
         DownloadOnly,
         InstallOnly,
         ClearDownloads,
-        ScanAfterInstallOnly
+        ScanAfterInstallOnly,
+
+        // Names 049 (welraTo) uses, from a later version of this enum: aliases of the value they
+        // mean; the two with no counterpart here are new values after the last one.
+        None = Undetermined,
+        TRANSFER_COMMAND_SCAN = Scan,
+        TRANSFER_COMMAND_INSTALL = InstallOnly,
+        TRANSFER_COMMAND_DOWNLOAD = DownloadOnly,
+        TRANSFER_COMMAND_DOWNLOAD_AND_INSTALL = Install,
+        TRANSFER_COMMAND_CLEAR = ClearDownloads,
+        Download = DownloadOnly,
+        DownloadAndInstall = Install,
+        ClearAll = ClearDownloads,
+        AutoScan = ScanAfterInstallOnly,
+        AutoScanDownload = ScanAfterInstall,
+        InstallPatches = InstallOnly,
+        InstallPatchesAndMswUpdates = Install,
+        DownloadPatchesAndMswUpdates = DownloadOnly,
+        InstallMswUpdates = ScanAfterInstallOnly + 1,
+        InstallFeatureUpdates
     }
 }

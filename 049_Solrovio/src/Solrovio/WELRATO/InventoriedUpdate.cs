@@ -1,6 +1,7 @@
 #nullable disable
 using Solrovio.WELRATO.TransferData.RequestData;
 using WUApiLib;
+using ServerSelection = Solrovio.WELRATO.TransferData.RequestData.ServerSelection;
 
 namespace Solrovio.WELRATO
 {

@@ -12,6 +12,15 @@ namespace Solrovio.WELRATO
     /// </summary>
     public static class Log4NetExtensions
     {
+        /// <summary>
+        /// Traces the calling method by its own name (WindowsUpdateServiceHelper calls it so).
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static IDisposable Method(this ILog self)
+        {
+            return self.Method(new System.Diagnostics.StackFrame(1, false).GetMethod()?.Name ?? "?", null);
+        }
+
         public static IDisposable Method(this ILog self, string message)
         {
             return self.Method(message, null);

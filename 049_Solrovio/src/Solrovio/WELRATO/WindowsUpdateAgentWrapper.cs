@@ -10,6 +10,8 @@ using Solrovio.WELRATO.TransferData.RequestData;
 using Solrovio.WELRATO.TransferData.ResponseData;
 using WUApiLib;
 using ServerSelection = Solrovio.WELRATO.TransferData.RequestData.ServerSelection;
+using OperationResultCode = Solrovio.WELRATO.TransferData.ResponseData.OperationResultCode;
+using Solrovio.BSTOL;
 
 namespace Solrovio.WELRATO
 {

@@ -1,5 +1,5 @@
 using Solrovio.WELRATO.ActionResultData;
-using Solrovio.WELRATO.ActionResultData.OperationStatusData;
+using static Solrovio.WELRATO.ActionResultData.OperationStatusData;
 using System.Collections.Generic;
 using System.Linq;
 using CR = Solrovio.WELRATO.ActionResultData.OperationStatusData.CompletionRate;

@@ -8,14 +8,14 @@ using WUApiLib;
 namespace Solrovio.WELRATO.Helper
 {
     //https://msdn.microsoft.com/en-us/library/windows/desktop/aa387275(v=vs.85).aspx
-    public class WUACollectionHelper
+    public static class WUACollectionHelper
     {
         /// <summary>
         /// Category ID that marks an update as an upgrade, compared without regard to case.
         /// </summary>
         private const string UpgradeCategoryId = "3689bdc8-b205-4af4-8d4a-a63924c5e9d5";
 
-        public static UpdateCollection ToCollection(IEnumerable<InventoriedUpdate> inventoriedUpdates)
+        public static UpdateCollection ToCollection(this IEnumerable<InventoriedUpdate> inventoriedUpdates)
         {
             // Creates the COM UpdateCollection class from its CLSID, because the interop type
             // cannot be constructed directly.
@@ -38,7 +38,7 @@ namespace Solrovio.WELRATO.Helper
         /// The caller supplies count, normally the size of the collection that was downloaded; an
         /// index outside the result raises a COM error.
         /// </summary>
-        public static IEnumerable<IUpdateDownloadResult> ToEnumerable(IDownloadResult downloadResult, int count)
+        public static IEnumerable<IUpdateDownloadResult> ToEnumerable(this IDownloadResult downloadResult, int count)
         {
             var downloadUpdateResult = new List<IUpdateDownloadResult>();
 
@@ -49,7 +49,7 @@ namespace Solrovio.WELRATO.Helper
             return downloadUpdateResult;
         }
 
-        public static IEnumerable<IUpdateInstallationResult> ToEnumerable(IInstallationResult installationResult, int count)
+        public static IEnumerable<IUpdateInstallationResult> ToEnumerable(this IInstallationResult installationResult, int count)
         {
             var instUpdateCollection = new List<IUpdateInstallationResult>();
 
@@ -60,7 +60,7 @@ namespace Solrovio.WELRATO.Helper
             return instUpdateCollection;
         }
 
-        public static IEnumerable<IUpdate5> ToEnumerable(ISearchResult searchResult)
+        public static IEnumerable<IUpdate5> ToEnumerable(this ISearchResult searchResult)
         {
             var instUpdateCollection = new List<IUpdate5>();
 
@@ -77,7 +77,7 @@ namespace Solrovio.WELRATO.Helper
         /// <summary>
         /// Determines, whether the PatchActionFile or Patchscan contains an upgrade.
         /// </summary>
-        public static bool ContainsUpgrade(UpdateCollection collection)
+        public static bool ContainsUpgrade(this UpdateCollection collection)
         {
             foreach (IUpdate5 foundUpdate in collection)
             {

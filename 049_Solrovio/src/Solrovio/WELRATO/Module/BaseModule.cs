@@ -15,6 +15,7 @@ using log4net;
 using Solrovio.BSTOL;
 using Solrovio.BSTOL.DataTransfer;
 using Solrovio.WELRATO.Consts;
+using OperationResultCode = Solrovio.WELRATO.TransferData.ResponseData.OperationResultCode;
 
 namespace Solrovio.WELRATO.Module
 {

@@ -18,6 +18,7 @@ using Solrovio.WELRATO.TransferData.ResponseData;
 using Solrovio.WELRATO.UtilityClasses;
 using Solrovio.BSTOL;
 using log4net;
+using Action = Solrovio.WELRATO.TransferData.CommonData.Action;
 
 namespace Solrovio.WELRATO.Processors;
 
@@ -134,7 +135,7 @@ public class CommandProcessor : IDisposable
                 // when they use the null-forgiving operator.
                 if (ScopeIncludesPatches)
                 {
-                    _patchRequestData = DataUtil.DeserializeFromFile<PatchRequestData>(_commandLineArguments.PatchActionFile);
+                    _patchRequestData = DataUtil.DeserializeFromFile<PatchRequestData>(_commandLineArguments.PatchActionFile, validateObject: true);
 
                     var cmdLineValidator = new CommandLine.CommandLineValidator();
                     // Rejects a run whose command-line command does not match the action stored in
@@ -253,7 +254,7 @@ public class CommandProcessor : IDisposable
             if(patchResponseData != null)
             {
                 patchResponseData.OperationResult = _operationResult.ToOperationResultDTO;
-                string json = DataUtil.Serialize(patchResponseData);
+                string json = DataUtil.Serialize(patchResponseData, validateObject: true);
                 _resultFile.AddFile(_resultFile.GetPatchScanResultFileName(), json);
             }
         }

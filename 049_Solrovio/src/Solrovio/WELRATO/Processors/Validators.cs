@@ -1,0 +1,16 @@
+// Gap filled for 049 (not in the first commit): the two checks CommandProcessor.Validate runs, in
+// that order: the command line (CommandLineValidator) and the startup environment
+// (StartupEnvironmentValidator: pending reboot). Each throws TerminationException with its exit code.
+using Solrovio.WELRATO.CommandLine;
+
+namespace Solrovio.WELRATO.Processors
+{
+    internal static class Validators
+    {
+        internal static void ValidateCommandLineParameters(ApplicationArguments arguments) =>
+            new CommandLineValidator().ValidateCommandLineParameters(arguments);
+
+        internal static void ValidateStartupEnvironment(ApplicationArguments arguments) =>
+            new StartupEnvironmentValidator().ValidateStartupEnvironment(arguments);
+    }
+}
