@@ -15,14 +15,15 @@ namespace QuaneVex.Utilities {
         /// <summary>
         /// Calls done with the local file, or fail with the error, and then next in either case.
         /// A file downloaded less than cacheFor ago is handed out again without a download.
+        /// The file depot parameter is named filedepotHost, the name 318's ManagedSophos passes it by.
         /// </summary>
         public void download(string url, TimeSpan cacheFor = default(TimeSpan), Action<string> done = null,
-            Action<Exception> fail = null, Action next = null, string filedepot = null) {
+            Action<Exception> fail = null, Action next = null, string filedepotHost = null) {
             try {
                 string file = Path.Combine(PathTools.getDownloadPath(), MD5Hash.MD5(url) + "_" + Path.GetFileName(new Uri(url).LocalPath));
                 if (!File.Exists(file) || DateTime.UtcNow - File.GetLastWriteTimeUtc(file) >= cacheFor) {
                     Directory.CreateDirectory(PathTools.getDownloadPath());
-                    using (WebClient client = createClient(filedepot)) {
+                    using (WebClient client = createClient(filedepotHost)) {
                         client.DownloadFile(url, file + ".part");
                     }
                     File.Delete(file);
