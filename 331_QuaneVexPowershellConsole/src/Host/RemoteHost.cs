@@ -158,9 +158,18 @@ namespace QuaneVex.Powershell.Console.Host
     {
         private Size size = new Size(120, 30);
 
+        /// <summary>The terminal's size in characters as last reported (kept apart from Size, whose members only the real engine implements).</summary>
+        internal int Columns { get; private set; } = 120;
+        internal int Rows { get; private set; } = 30;
+
         internal void resize(int cols, int rows)
         {
-            if (cols > 0 && rows > 0) size = new Size(cols, rows);
+            if (cols > 0 && rows > 0)
+            {
+                Columns = cols;
+                Rows = rows;
+                size = new Size(cols, rows);
+            }
         }
 
         public override ConsoleColor BackgroundColor { get; set; } = ConsoleColor.Black;

@@ -66,7 +66,11 @@ namespace QuaneVex.Powershell.Console.Parser
                             break;
                         default:
                             value = ParserType.DEFAULT;
-                            cachedParser.Add(ParserType.DEFAULT, new DefaultParser(app, app, CommandManager, app.Host.UI.RawUI));
+                            // An unlisted type arriving after DEFAULT was cached must reuse it, not add it again.
+                            if (!cachedParser.ContainsKey(ParserType.DEFAULT))
+                            {
+                                cachedParser.Add(ParserType.DEFAULT, new DefaultParser(app, app, CommandManager, app.Host.UI.RawUI));
+                            }
                             break;
                     }
                 }
