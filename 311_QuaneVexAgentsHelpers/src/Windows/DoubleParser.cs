@@ -1,6 +1,6 @@
 using System.Globalization;
 
-namespace QuaneVex.Utilities
+namespace QuaneVex.Agents.Helpers.Windows
 {
     /// <summary>Numbers as devices and users write them: "1.5", "1,5", " 42 " (culture-independent).</summary>
     public static class DoubleParser
