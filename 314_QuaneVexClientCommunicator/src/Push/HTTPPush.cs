@@ -169,7 +169,7 @@ namespace QuaneVex.Client.Communicator.Push
                             // Random wait of 30 to 149 seconds, passed on in minutes, so 0.5 to
                             // about 2.48.
                             TimeSpan tstmRndWait = TimeSpan.FromSeconds((double)(new Random().Next(30, 150)));
-                            ReviveFileWriter.Instance.setCustom(onoff: true, tstmRndWait.TotalMinutes);
+                            ReviveFileWriter.Instance.setCustom(lastDecision: true, tstmRndWait.TotalMinutes);
                             log4.Error("Push is disabled due to Unauthorized status");
                             // Clearing the flag ends the loop after this failure is counted; the
                             // thread then exits without raising the error event.

@@ -37,6 +37,27 @@ namespace QuaneVex.DataTypes.RPC
             this.seVersion = seVersion;
         }
 
+        /// <summary>
+        /// Construtor with the machine's MAC addresses (as one string, the form the register and
+        /// container-error requests send them in).
+        /// </summary>
+        public ExtendedContainerInfo(string name, string ip, string macAddresses, bool isMAC, bool isServer, bool isVm, string osName, string osVersion, string osServicePack,
+            int numberOfProcessors, long totalRam, int architecture, string dotNetVersions, long lastBootUpTime, string pcvisitId, string publicKey, string lastRebootInfo, string publicIp, int seVersion)
+            : this(name, ip, isMAC, isServer, isVm, osName, osVersion, osServicePack, numberOfProcessors, totalRam, architecture, dotNetVersions, lastBootUpTime, pcvisitId, publicKey, lastRebootInfo, publicIp, seVersion)
+        {
+            this.macAddresses = macAddresses;
+        }
+
+        private string macAddresses;
+
+        /// <summary>
+        /// MAC addresses of the machine; null when built with the constructor without them.
+        /// </summary>
+        public string MacAddresses
+        {
+            get { return macAddresses; }
+        }
+
         // name of the machine
         private string name;
 
