@@ -1,3 +1,4 @@
+using System.Linq;
 using System.DirectoryServices.AccountManagement;
 
 namespace QuaneVex.Utilities {
@@ -67,18 +68,33 @@ namespace QuaneVex.Utilities {
 
         /// <summary>
         /// Creates the folder and gives access to SYSTEM and the administrators only, inheritance removed.
+        /// Returns true when the permissions had to be changed, false when they were already so
+        /// (callers log it: 060 ClientContainerService, 212 MasterServerService, 332 ActionHandler).
         /// </summary>
-        public static void EnsureDirectoryLockedDownToAdminsOnly(string path) {
+        public static bool EnsureDirectoryLockedDownToAdminsOnly(string path) {
             var info = System.IO.Directory.CreateDirectory(path);
+            var adminSids = new[] { System.Security.Principal.WellKnownSidType.LocalSystemSid, System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid };
+            var current = info.GetAccessControl();
+            var rules = current.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier))
+                .Cast<System.Security.AccessControl.FileSystemAccessRule>().ToList();
+            bool lockedDown = current.AreAccessRulesProtected
+                && rules.All(r => r.AccessControlType == System.Security.AccessControl.AccessControlType.Allow
+                    && adminSids.Any(sid => ((System.Security.Principal.SecurityIdentifier)r.IdentityReference).IsWellKnown(sid))
+                    && (r.FileSystemRights & System.Security.AccessControl.FileSystemRights.FullControl) == System.Security.AccessControl.FileSystemRights.FullControl)
+                && adminSids.All(sid => rules.Any(r => ((System.Security.Principal.SecurityIdentifier)r.IdentityReference).IsWellKnown(sid)));
+            if (lockedDown) {
+                return false;
+            }
             var security = new System.Security.AccessControl.DirectorySecurity();
             security.SetAccessRuleProtection(true, false);
             var inherit = System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit;
-            foreach (var sid in new[] { System.Security.Principal.WellKnownSidType.LocalSystemSid, System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid }) {
+            foreach (var sid in adminSids) {
                 security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(sid, null),
                     System.Security.AccessControl.FileSystemRights.FullControl, inherit, System.Security.AccessControl.PropagationFlags.None,
                     System.Security.AccessControl.AccessControlType.Allow));
             }
             info.SetAccessControl(security);
+            return true;
         }
     }
 }
