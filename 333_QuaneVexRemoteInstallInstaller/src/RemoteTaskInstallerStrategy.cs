@@ -81,7 +81,7 @@ namespace QuaneVex.RemoteInstall.Installer
         /// </summary>
         public override Result cleanUp()
         {
-            using (TaskService ts = new TaskService(installer.host, null, null, null, false))
+            using (TaskService ts = new TaskService(installer.host, null, null, (string)null, false))
             {
                 ts.RootFolder.DeleteTask("QuaneVex Installer", false);
             }
@@ -93,7 +93,7 @@ namespace QuaneVex.RemoteInstall.Installer
         /// </summary>
         private void runTask(ExecAction[] actions)
         {
-            using (TaskService ts = new TaskService(installer.host, null, null, null, false))
+            using (TaskService ts = new TaskService(installer.host, null, null, (string)null, false))
             {
                 TaskDefinition td = ts.NewTask();
                 td.RegistrationInfo.Description = "QuaneVex Installer";

@@ -1,0 +1,84 @@
+using System;
+using System.ServiceProcess;
+using Microsoft.Win32;
+
+namespace QuaneVex.Utilities
+{
+    /// <summary>
+    /// A ServiceController that also reads and sets the service's startup type and reads its
+    /// image path, from the service's registry key
+    /// HKLM\SYSTEM\CurrentControlSet\Services\&lt;name&gt; (Start: 0 Boot, 1 System, 2 Automatic,
+    /// 3 Manual, 4 Disabled; ImagePath), on the given machine (remote registry) or locally.
+    /// Callers: 333 RemoteServiceInstallerStrategy (remote, sets "Automatic"), 317, 318, 315 and
+    /// agents (read StartupType, PathName, isStartupType, isAutomatic).
+    /// </summary>
+    public class ServiceControllerEx : ServiceController
+    {
+        private static readonly string[] START_TYPES = { "Boot", "System", "Automatic", "Manual", "Disabled" };
+        private readonly string registryMachine;
+
+        public ServiceControllerEx(string serviceName) : base(serviceName)
+        {
+        }
+
+        /// <param name="unused">passed as "" by the callers; kept for their call form</param>
+        public ServiceControllerEx(string serviceName, string machineName, string unused)
+            : base(serviceName, string.IsNullOrEmpty(machineName) ? "." : machineName)
+        {
+            registryMachine = string.IsNullOrEmpty(machineName) || machineName == "." ? null : machineName;
+        }
+
+        public string StartupType
+        {
+            get
+            {
+                object start = readValue("Start");
+                return start is int && (int)start >= 0 && (int)start < START_TYPES.Length ? START_TYPES[(int)start] : "Unknown";
+            }
+            set
+            {
+                int start = Array.FindIndex(START_TYPES, t => string.Equals(t, value, StringComparison.OrdinalIgnoreCase));
+                if (start < 0)
+                    throw new ArgumentException("unknown startup type " + value);
+                using (RegistryKey key = openServiceKey(true))
+                {
+                    if (key == null)
+                        throw new InvalidOperationException("service " + ServiceName + " not found");
+                    key.SetValue("Start", start, RegistryValueKind.DWord);
+                }
+            }
+        }
+
+        /// <summary>The service's executable path (ImagePath), environment variables expanded.</summary>
+        public string PathName
+        {
+            get { return readValue("ImagePath") as string; }
+        }
+
+        public bool isStartupType(string startupType)
+        {
+            return string.Equals(StartupType, startupType, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public bool isAutomatic()
+        {
+            return isStartupType("Automatic");
+        }
+
+        private object readValue(string name)
+        {
+            using (RegistryKey key = openServiceKey(false))
+            {
+                return key?.GetValue(name);
+            }
+        }
+
+        private RegistryKey openServiceKey(bool writable)
+        {
+            RegistryKey hive = registryMachine == null
+                ? Registry.LocalMachine
+                : RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, registryMachine);
+            return hive.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + ServiceName, writable);
+        }
+    }
+}
