@@ -38,6 +38,14 @@ namespace QuaneVex.Utilities {
             return os != null && os.IndexOf("server", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+        /// <summary>
+        /// For an Active Directory computer entry: its operating system name says Windows
+        /// (334 Discover; AD names like "Windows Server 2019 Standard", "Windows 10 Pro").
+        /// </summary>
+        public static bool isWindows(string osVersion, string os) {
+            return os != null && os.IndexOf("windows", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
         public static bool isHigherOrEqualThanWindowsVersion(WindowsVersion version) {
             return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= versionNumbers[(int)version];
         }
