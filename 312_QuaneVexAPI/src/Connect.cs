@@ -54,7 +54,7 @@ namespace QuaneVex.API
             client = new RestClient(this.apiUrl);
             // The key travels as a query-string default parameter, so it is appended to every
             // request made through this client.
-            client.AddDefaultParameter(new Parameter {Name = "apiKey", Value=this.apiKey, Type = ParameterType.QueryString});
+            client.AddDefaultParameter(new Parameter("apiKey", this.apiKey, ParameterType.QueryString));
             // Resource paths in the call classes use "{version}". Without this default segment
             // they would be sent with the placeholder left unresolved.
             client.AddDefaultUrlSegment("version", apiVersion);
@@ -88,7 +88,7 @@ namespace QuaneVex.API
             // all.
             foreach (var responseCookie in responseCookies)
             {
-                client.AddDefaultParameter(new Parameter { Name = responseCookie.Name, Value = responseCookie.Value, Type = ParameterType.Cookie });
+                client.AddDefaultParameter(new Parameter(responseCookie.Name, responseCookie.Value, ParameterType.Cookie));
             }
 
             client.AddDefaultUrlSegment("version", apiVersion);
