@@ -1,5 +1,5 @@
 using System;
-using QuaneVex.Client.Container.Networking;
+using QuaneVex.Utilities.Firewall;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.Interfaces;
 using OpenSource.UPnP;

@@ -1,5 +1,5 @@
 using System.Net;
-using QuaneVex.Client.Container.Networking;
+using QuaneVex.Utilities.Firewall;
 using QuaneVex.DataTypes.Enums;
 using OpenSource.UPnP;
 using OpenSource.Utilities;

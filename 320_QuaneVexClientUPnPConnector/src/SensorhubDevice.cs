@@ -1,4 +1,4 @@
-using QuaneVex.Client.Container.Networking;
+using QuaneVex.Utilities.Firewall;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.Interfaces;
 using OpenSource.UPnP;
