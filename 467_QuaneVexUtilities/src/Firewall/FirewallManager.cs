@@ -15,8 +15,9 @@ namespace QuaneVex.Utilities.Firewall
     /// </summary>
     public class FirewallManager
     {
-        public static FirewallManager Instance = new FirewallManager();
+        // the logger is set up before Instance, whose constructor logs
         private static readonly ILog log4 = LogManager.GetLogger(typeof(FirewallManager));
+        public static FirewallManager Instance = new FirewallManager();
 
         private readonly dynamic policy;
 
