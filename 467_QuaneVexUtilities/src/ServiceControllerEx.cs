@@ -10,7 +10,7 @@ namespace QuaneVex.Utilities
     /// HKLM\SYSTEM\CurrentControlSet\Services\&lt;name&gt; (Start: 0 Boot, 1 System, 2 Automatic,
     /// 3 Manual, 4 Disabled; ImagePath), on the given machine (remote registry) or locally.
     /// Callers: 333 RemoteServiceInstallerStrategy (remote, sets "Automatic"), 317, 318, 315 and
-    /// agents (read StartupType, PathName, isStartupType, isAutomatic).
+    /// agents (read StartupType, PathName, isStartupType, isAutomatic/isManual/isDisabled).
     /// </summary>
     public class ServiceControllerEx : ServiceController
     {
@@ -49,10 +49,10 @@ namespace QuaneVex.Utilities
             }
         }
 
-        /// <summary>The service's executable path (ImagePath), environment variables expanded.</summary>
+        /// <summary>The service's command line (ImagePath, environment variables expanded), or "" when unknown.</summary>
         public string PathName
         {
-            get { return readValue("ImagePath") as string; }
+            get { return readValue("ImagePath") as string ?? string.Empty; }
         }
 
         public bool isStartupType(string startupType)
@@ -63,6 +63,16 @@ namespace QuaneVex.Utilities
         public bool isAutomatic()
         {
             return isStartupType("Automatic");
+        }
+
+        public bool isManual()
+        {
+            return isStartupType("Manual");
+        }
+
+        public bool isDisabled()
+        {
+            return isStartupType("Disabled");
         }
 
         private object readValue(string name)
