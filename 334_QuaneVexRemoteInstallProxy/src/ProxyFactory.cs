@@ -250,6 +250,28 @@ namespace QuaneVex.RemoteInstall.Proxy
             }
         }
 
+        /// <summary>
+        /// Deletes the downloaded setup packages (OCC action "deleteDownload", 315 MasterContainer),
+        /// the version marker first, so a later job downloads them again. While a download is
+        /// running nothing is deleted.
+        /// </summary>
+        public void deleteCachedPackages()
+        {
+            if (downloadCore != null || downloadVendor != null)
+            {
+                log4.Warn("A download of the setup packages is running; cached packages are kept.");
+                return;
+            }
+            foreach (string file in new[] { doneFile, Path.Combine(PathTools.getRemoteInstallSetupPath(), "QuaneVex.msi"), Path.Combine(PathTools.getRemoteInstallSetupPath(), "Vendor.msi") })
+            {
+                if (File.Exists(file))
+                {
+                    File.Delete(file);
+                    log4.InfoFormat("deleted cached package file {0}", file);
+                }
+            }
+        }
+
         private void downloadCore_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             try
