@@ -6,6 +6,7 @@ using QuaneVex.Agents.Helpers.Windows;
 using QuaneVex.Agents.Helpers.Windows.PowerShell;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
+using QuaneVex.Utilities;
 using System;
 using System.Collections.Generic;
 

@@ -16,6 +16,16 @@ namespace QuaneVex.Utilities {
         }
 
         /// <summary>
+        /// Reads the whole text like File.ReadAllText, also while another process still has the file open for writing.
+        /// </summary>
+        public static string ReadAllText(string path) {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var reader = new StreamReader(stream, Encoding.UTF8, true)) {
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
         /// Writes the text as UTF-8, with a byte order mark when withBom is set; creates the folder.
         /// </summary>
         public static void WriteAlltext(string path, string content, bool withBom) {

@@ -11,6 +11,6 @@ namespace QuaneVex.DataTypes.PowerShell
         public string Password { get; set; }
         public string Domain { get; set; }
         public string AuthenticationMethod { get; set; }
-        public bool UseRemote { get; set; }
+        public int UseRemote { get; set; }
     }
 }
