@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.Agent.Common.AgentCommon;
 using QuaneVex.DataTypes;
-using QuaneVex.Agent.Common.XmlHandling;
-using QuaneVex.Utilities.Exception;
 using QuaneVex.Utilities;
 using log4net;
 
@@ -16,15 +13,11 @@ using System.Diagnostics;
 
 using Microsoft.Win32;
 using System.Runtime;
-using QuaneVex.Agent.Common.Error;
 using QuaneVex.Agent.Common.DetectFunctions;
 
 using System.ServiceProcess;
-using QuaneVex.Agent.Common.Service;
 
 using System.Management;
-using QuaneVex.Agent.Common.System.Management;
-using QuaneVex.Agent.Common.Eventlog;
 
 using QuaneVex.Agents.ExchangeHealthAgent;
 

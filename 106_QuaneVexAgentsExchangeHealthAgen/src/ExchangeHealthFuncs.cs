@@ -565,7 +565,7 @@ namespace QuaneVex.Agents.ExchangeHealthAgent
                                             result.State = ResultState.UNKNOWN;
                                         }
 
-                                        JObject resultJObject = JObject.Parse(((QuaneVex.PowerShell.API.JToken)resultPsObj.extraData).ToJsonString());
+                                        JObject resultJObject = JObject.Parse(((QuaneVex.PowerShell.API.Json.JToken)resultPsObj.extraData).ToJsonString());
 
                                         // Only the first serverInfo entry is read. The roles and
                                         // version fields must be present, because a missing key
@@ -2372,7 +2372,7 @@ namespace QuaneVex.Agents.ExchangeHealthAgent
 
                         if (resultPsObj != null)
                         {
-                            JObject resultJObject = JObject.Parse(((QuaneVex.PowerShell.API.JToken)resultPsObj.extraData).ToJsonString());
+                            JObject resultJObject = JObject.Parse(((QuaneVex.PowerShell.API.Json.JToken)resultPsObj.extraData).ToJsonString());
                             var certs = (JArray)resultJObject["Get-ExchangeCertificate"];
                             foreach (JObject cert in certs)
                             {
