@@ -3,7 +3,6 @@ using QuaneVex.Agents;
 using QuaneVex.Agents.Helpers;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Sensors;
 using QuaneVex.Utilities;
 using System;
 using System.ServiceProcess;

@@ -12,7 +12,6 @@ using System.Reflection;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.DataTypes.PowerShell.Builtin;
 
 namespace QuaneVex.Agents.TerminalServerUserLoadAgent
 {

@@ -9,7 +9,6 @@ using QuaneVex.Agent.Common.DetectFunctions;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
-using SE_HelperFunctions;
 
 namespace QuaneVex.Agents.ExchangeQueueAgent
 {
