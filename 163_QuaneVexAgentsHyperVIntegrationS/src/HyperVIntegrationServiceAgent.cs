@@ -1,6 +1,5 @@
 using log4net;
 using Newtonsoft.Json;
-using PScriptAgent;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Common.WMI;
 using QuaneVex.Agent.Generics;
@@ -13,7 +12,7 @@ using System.Management;
 
 namespace QuaneVex.Agents.HyperVIntegrationServiceAgent
 {
-    [Agent(agentName: "HyperVIntegrationServiceAgent", agentGUID: "B473D0B1-8B43-44C7-86A9-49CDAD55DE8E", dynamicUI: false, Author = "Jordan Miller", Version = "1.0", CreateDate = "10.06.2015", Category = "Operating System")]
+    [Agent("HyperVIntegrationServiceAgent", "B473D0B1-8B43-44C7-86A9-49CDAD55DE8E", false, Author = "Jordan Miller", Version = "1.0", CreateDate = "10.06.2015", Category = "Operating System")]
     public class HyperVIntegrationServiceAgent : GenericAgent
     {
         private static readonly ILog log4 = LogManager.GetLogger(typeof(HyperVIntegrationServiceAgent));
@@ -170,7 +169,7 @@ namespace QuaneVex.Agents.HyperVIntegrationServiceAgent
 
     }
 
-    public class HyperVIntegrationFuncs
+    public partial class HyperVIntegrationFuncs
     {
         private static readonly ILog log4 = LogManager.GetLogger(typeof(HyperVIntegrationServiceAgent));
 
