@@ -16,7 +16,6 @@ using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.PowerShell;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.DataTypes.Attributes;
 
 using QuaneVex.Agent;
 using QuaneVex.Agent.ContainerLink;

@@ -11,14 +11,8 @@ using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
 
 using QuaneVex.Utilities;
-using QuaneVex.Utilities.AccessProtocol;
-using QuaneVex.Utilities.Quanevex_Service;
-using QuaneVex.Utilities.Json;
 
-using QuaneVex.Agent.API;
-using QuaneVex.Agent.API.Templates;
 using QuaneVex.Agent.Generics;
-using QuaneVex.Agent.Helpers;
 
 using log4net;
 
