@@ -15,7 +15,6 @@ using QuaneVex.Agent.ContainerLink;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Client.Container.ClientContainerNS.Task;
 using QuaneVex.Client.Container.RemoteExecution;
-using QuaneVex.Client.Container.SmartDeploy.Intercom;
 using QuaneVex.Database;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
@@ -30,7 +29,6 @@ using QuaneVex.Interfaces.SyslogServer;
 using QuaneVex.RemoteActions.RemoteActionHandler;
 using QuaneVex.Utilities;
 using QuaneVex.Utilities.FileWriter;
-using QuaneVex.Utilities.PowerShellScript;
 using QuaneVex.Syslog;
 
 namespace QuaneVex.Client.Container
@@ -498,7 +496,7 @@ namespace QuaneVex.Client.Container
             }
         }
 
-        public virtual void sendResult(Result result)
+        public virtual void sendResult(QuaneVex.DataTypes.Agents.Result result)
         {
             if (!killFlag)
             {

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using QuaneVex.ModuleCommunication.Pipes;
+using QuaneVex.Utilities.NamedPipes;
 using QuaneVex.Paths;
 using Timer = System.Threading.Timer;
 using System.Threading.Tasks.Dataflow;

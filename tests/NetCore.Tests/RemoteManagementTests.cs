@@ -1,7 +1,7 @@
 using System.IO.Pipes;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using QuaneVex.ModuleCommunication.Pipes;
+using QuaneVex.Utilities.NamedPipes;
 using QuaneVex.RemoteManagement;
 using QuaneVex.RemoteManagement.Authentication;
 using QuaneVex.RemoteManagement.DataProvider;

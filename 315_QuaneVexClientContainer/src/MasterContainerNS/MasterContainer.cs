@@ -8,7 +8,6 @@ using QuaneVex.Agent;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Interfaces;
 using QuaneVex.Interfaces.ClientPush;
-using QuaneVex.Interfaces.Common;
 using QuaneVex.Interfaces.Container;
 using QuaneVex.Interfaces.Remote;
 using QuaneVex.Interfaces.Task;
@@ -37,16 +36,14 @@ using QuaneVex.RemoteInstall.Proxy;
 using QuaneVex.DataTypes.Events;
 
 using QuaneVex.Client.Container.MasterContainerNS.ClientPush;
-using QuaneVex.DataTypes.HttpMessages;
 using QuaneVex.Interfaces.Communicator;
 using QuaneVex.Client.Communicator.Rest;
-using QuaneVex.Agent.Utilities;
 using log4net.Core;
 using System.Net.Http;
 
 namespace QuaneVex.Client.Container.MasterContainerNS
 {
-    public class MasterContainer : GenericContainer, IMasterContainer, IDisposable
+    public partial class MasterContainer : GenericContainer, IMasterContainer, IDisposable
     {
         private static readonly ILog log4 = LogManager.GetLogger(typeof(MasterContainer));
 

@@ -6,7 +6,6 @@ using QuaneVex.Interfaces.Remote;
 using QuaneVex.Interfaces.RemoteExecution;
 using QuaneVex.Interfaces.Task;
 using QuaneVex.DataTypes.Domain;
-using QuaneVex.DataTypes.Tools;
 using QuaneVex.Utilities;
 using log4net;
 using System;

@@ -1,4 +1,3 @@
-using QuaneVex.Client.Container.Storage;
 using QuaneVex.Client.Container.ContainerNS;
 using QuaneVex.Client.Container.RemoteExecution;
 using QuaneVex.Interfaces.Task;

@@ -20,7 +20,7 @@ using System.Web;
 
 namespace QuaneVex.Client.Container.Module.ManagedDeploy
 {
-    class ManagedDeployInformation : GenericExecutionInformation
+    partial class ManagedDeployInformation : GenericExecutionInformation
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(ManagedDeployInformation));
         private ClientContainerProperties properties;

@@ -17,6 +17,8 @@ using System.Timers;
 
 namespace QuaneVex.Client.Container.ClientContainerNS.Module.Managed_Deploy
 {
+    using Task = System.Threading.Tasks.Task;
+
     /// <summary>
     /// Hosts the local deployment helper process and keeps a hub connection to it. The helper
     /// receives the container id, configuration address and token once connected, and a fresh token

@@ -3,7 +3,6 @@ using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agent;
 using QuaneVex.Agent.ContainerLink;
-using QuaneVex.DataTypes.Configuration;
 using QuaneVex.Interfaces.Communicator;
 using QuaneVex.Utilities;
 using System;

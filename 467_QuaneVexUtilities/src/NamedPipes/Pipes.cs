@@ -1,15 +1,12 @@
-// Missing for 336: QuaneVex.ModuleCommunication.Pipes (ClientPipe and its BasicPipe base), the
-// client end of the named pipe over which 315's RmmModule (ServerPipe, WriteString) hands over the
-// program arguments as JSON. Only what Program.getArguments calls. Framing: each message is a
-// 4-byte little-endian length followed by that many bytes of UTF-8, the classic BasicPipe format;
-// 315's ServerPipe must write the same.
+// Named pipes between the client and its helper programs (315's RmmModule is the server end, 336
+// the client end). Each message is a 4-byte little-endian length followed by that many bytes.
 using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace QuaneVex.ModuleCommunication.Pipes
+namespace QuaneVex.Utilities.NamedPipes
 {
     public class PipeEventArgs : EventArgs
     {
@@ -132,6 +129,36 @@ namespace QuaneVex.ModuleCommunication.Pipes
         public void Connect()
         {
             clientPipeStream.Connect();
+            asyncReaderStart?.Invoke(this);
+        }
+    }
+
+    public class ServerPipe : BasicPipe
+    {
+        public event EventHandler<EventArgs> Connected;
+
+        private readonly NamedPipeServerStream serverPipeStream;
+
+        /// <summary>Waits in the background for the client; once it connects, Connected is raised and asyncReaderStart runs.</summary>
+        public ServerPipe(string pipeName, Action<BasicPipe> asyncReaderStart)
+        {
+            this.asyncReaderStart = asyncReaderStart;
+            serverPipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            pipeStream = serverPipeStream;
+            serverPipeStream.BeginWaitForConnection(clientConnected, null);
+        }
+
+        private void clientConnected(IAsyncResult result)
+        {
+            try
+            {
+                serverPipeStream.EndWaitForConnection(result);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            Connected?.Invoke(this, EventArgs.Empty);
             asyncReaderStart?.Invoke(this);
         }
     }
