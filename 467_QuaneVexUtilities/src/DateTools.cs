@@ -37,6 +37,14 @@ namespace QuaneVex.Utilities
             return result;
         }
 
+        /// <summary>
+        /// Milliseconds since 1970-01-01 UTC of a local time (DateTime.Now, as 329's WelratoJob passes).
+        /// </summary>
+        public static long getMilliseconds(DateTime TheDate)
+        {
+            return getMilliseconds(TheDate, TheDate.Kind == DateTimeKind.Utc);
+        }
+
         public static long getMilliseconds(DateTime TheDate, bool isUtc)
         {
             DateTime d1 = new DateTime(1970, 1, 1);

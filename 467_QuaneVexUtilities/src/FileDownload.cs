@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace QuaneVex.Utilities {
     /// <summary>
@@ -40,6 +42,31 @@ namespace QuaneVex.Utilities {
         public string downloadString(string url, string filedepot, TimeSpan cacheFor) {
             using (WebClient client = createClient(filedepot)) {
                 return client.DownloadString(url);
+            }
+        }
+
+        /// <summary>
+        /// The Authorization value welrato (049) sends to the file depot's authDownload route
+        /// (--AuthHeader=, unquoted on its command line, so it holds no spaces): Base64 of
+        /// "&lt;container guid&gt;:&lt;unix seconds&gt;:&lt;HMAC-SHA256 of the two with the container secret, hex&gt;",
+        /// guid and secretKey read from se3_cc.conf. Empty when the configuration has no guid.
+        /// </summary>
+        public string createAuthHeader() {
+            PropertyReader config;
+            string guid;
+            try {
+                config = new PropertyReader("se3_cc.conf");
+                guid = config.readProperty("guid");
+            } catch (Exception) {
+                return string.Empty;
+            }
+            if (string.IsNullOrEmpty(guid)) {
+                return string.Empty;
+            }
+            string payload = guid + ":" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(config.readProperty("secretKey") ?? string.Empty))) {
+                string signature = BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload))).Replace("-", "").ToLowerInvariant();
+                return Convert.ToBase64String(Encoding.UTF8.GetBytes(payload + ":" + signature));
             }
         }
 

@@ -72,5 +72,12 @@ namespace QuaneVex.Utilities {
                 ((uint)reason >> 16) & 0xff, (uint)reason & 0xff, message);
             Process.Start(new ProcessStartInfo("shutdown.exe", args) { UseShellExecute = false, CreateNoWindow = true });
         }
+
+        /// <summary>
+        /// The same with the delay as uint, the way the patch engine (329) passes it.
+        /// </summary>
+        public static void Shutdown(bool force, bool restart, string message, ShutdownReason reason, uint delaySeconds) {
+            Shutdown(force, restart, message, reason, (int)Math.Min(delaySeconds, int.MaxValue));
+        }
     }
 }

@@ -77,6 +77,13 @@ namespace QuaneVex.DataTypes.Enums{
         R_FLAG_UPGRADE = SHTDN_REASON_MAJOR_OPERATINGSYSTEM | SHTDN_REASON_MINOR_UPGRADE,
 
         /// <summary>
+        /// Short names used by the patch engine (329's ForceRestartManager): software as major
+        /// reason, installation as minor reason (together 0x00030002, "Software: Installation").
+        /// </summary>
+        MajorSoftware = SHTDN_REASON_MAJOR_SOFTWARE,
+        MinorInstallation = SHTDN_REASON_MINOR_INSTALLATION,
+
+        /// <summary>
         /// Keeps both flag bits and the low 24 bits and clears bits 24 to 29; for example,
         /// 0xFFFFFFFF &amp; mask gives 0xC0FFFFFF.
         /// </summary>
