@@ -59,8 +59,8 @@ namespace QuaneVex.SmartUpdates.UpdateSplash
             else
             {
                 // GPO launch — read signal files
-                string signalAlways = @"C:\ProgramData\QuaneVex3\suForceAlways.signal";
-                string signalRequired = @"C:\ProgramData\QuaneVex3\suSplashRequired.signal";
+                string signalAlways = PathTools.getDataFolder("suForceAlways.signal");
+                string signalRequired = PathTools.getDataFolder("suSplashRequired.signal");
 
                 // suForceAlways wins without any check. suSplashRequired is only honored if its
                 // content passes evaluateSignalFile.
