@@ -28,6 +28,7 @@ using QuaneVex.Interfaces.RemoteExecution;
 using QuaneVex.Interfaces.SyslogServer;
 using QuaneVex.RemoteActions.RemoteActionHandler;
 using QuaneVex.Utilities;
+using QuaneVex.Util;
 using QuaneVex.Utilities.FileWriter;
 using QuaneVex.Syslog;
 

@@ -11,14 +11,25 @@ namespace QuaneVex.Utilities {
             }
         }
 
-        public static void killProcess(int pid) {
-            kill(Process.GetProcessById(pid));
+        /// <summary>
+        /// True when the process was killed or had already ended.
+        /// </summary>
+        public static bool killProcess(int pid) {
+            try {
+                return kill(Process.GetProcessById(pid));
+            } catch (System.ArgumentException) {
+                return true;
+            }
         }
 
-        private static void kill(Process process) {
+        private static bool kill(Process process) {
             try {
                 process.Kill();
+                return true;
             } catch (System.InvalidOperationException) {
+                return true;
+            } catch (System.ComponentModel.Win32Exception) {
+                return false;
             } finally {
                 process.Dispose();
             }

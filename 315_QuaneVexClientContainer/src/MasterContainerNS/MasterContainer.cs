@@ -1,3 +1,4 @@
+using FileWriter = QuaneVex.Utilities.FileWriter;
 using System;
 using System.Collections.Generic;
 using System.IO;

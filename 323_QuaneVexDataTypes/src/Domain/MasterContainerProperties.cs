@@ -19,5 +19,6 @@ namespace QuaneVex.DataTypes.Domain
         public string FiledepotPath { get; set; }
         public int FiledepotPort { get; set; }
         public int FiledepotPortRange { get; set; }
+        public OnlineProperties OnlineProperties { get; } = new OnlineProperties();
     }
 }

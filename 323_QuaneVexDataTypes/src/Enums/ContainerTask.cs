@@ -7,6 +7,7 @@ namespace QuaneVex.DataTypes.Enums{
             MEASUREMENT = 1,
             SHADOWS = 2,
             INVENTORY = 3,
-            UPDATE = 4
+            UPDATE = 4,
+            SHADOW = SHADOWS
     }
 }

@@ -14,6 +14,10 @@ namespace QuaneVex.DataTypes.Enums
 
         CRITICAL,
 
-        ENFORCE
+        ENFORCE,
+        off = OFF,
+        critical = CRITICAL,
+        enforce = ENFORCE,
+        Local = AUDIT
     }
 }

@@ -10,6 +10,8 @@ namespace QuaneVex.DataTypes.PowerShell {
         public string Result { get; set; }
         public int EstimatedWaitingTime { get; set; }
         public int TimeoutInMinutes { get; set; }
+        public System.DateTime StartTime { get; set; }
+        public System.DateTime EndTime { get; set; }
         public ManualResetEvent WaitEvent { get; set; } = new ManualResetEvent(false);
     }
 }

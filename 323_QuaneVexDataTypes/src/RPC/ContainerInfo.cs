@@ -15,6 +15,10 @@ namespace QuaneVex.DataTypes.RPC
         public string secretKey;
         public string os;
         public ExtendedContainerInfo extended;
+        /// <summary>
+        /// What went wrong, when the container reports an error.
+        /// </summary>
+        public string message;
 
         public ContainerInfo(string guid, string type, string url, string name, string description, int customerNr,
             string parentGuid, string secretKey, string os, ExtendedContainerInfo extended)

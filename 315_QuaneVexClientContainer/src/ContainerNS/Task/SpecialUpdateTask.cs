@@ -1,3 +1,4 @@
+using FileWriter = QuaneVex.Utilities.FileWriter;
 using QuaneVex.Client.Container.ContainerNS;
 using QuaneVex.Client.Container.RemoteExecution;
 using QuaneVex.Interfaces.Task;

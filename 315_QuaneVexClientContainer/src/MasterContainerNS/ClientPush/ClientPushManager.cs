@@ -9,6 +9,8 @@ using QuaneVex.Interfaces.ClientPush;
 
 namespace QuaneVex.Client.Container.MasterContainerNS.ClientPush
 {
+    using Task = System.Threading.Tasks.Task;
+
     /// <summary>
     /// Holds push messages for registered sub-agents and serves them by long-poll. A container
     /// counts as live while its last heartbeat is at most MAX_IDLE_MINUTES old.

@@ -46,7 +46,7 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
             this.containerLink = containerLink;
             CredentialInterceptor = interceptor;
             this.properties = properties;
-            mdPath = Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), "quanevex.ManagedDeploy.exe");
+            mdPath = System.IO.Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), "quanevex.ManagedDeploy.exe");
         }
 
         public override bool IsService { get => true; }
@@ -270,14 +270,14 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
             if (WindowsIdentity.GetCurrent().User.Value == "S-1-5-18")
             {
                 string programW6432 = Environment.GetEnvironmentVariable("ProgramW6432");
-                programW6432 = Path.Combine(programW6432, "WindowsApps");
+                programW6432 = System.IO.Path.Combine(programW6432, "WindowsApps");
                 string searchfolder = "Microsoft.DesktopAppInstaller_*_x64__8wekyb3d8bbwe";
                 string[] directories = Directory.GetDirectories(programW6432, searchfolder);
 
                 Regex versionRegex = new Regex(@"Microsoft\.DesktopAppInstaller_(\d+\.\d+\.\d+\.\d+)_x64__8wekyb3d8bbwe", RegexOptions.IgnoreCase);
 
                 result = directories
-                    .Select(dir => new Tuple<string, Match>(dir, versionRegex.Match(Path.GetFileName(dir))))
+                    .Select(dir => new Tuple<string, Match>(dir, versionRegex.Match(System.IO.Path.GetFileName(dir))))
                     .Where(x => x.Item2.Success)
                     .Select(x => new Tuple<string, Version>(x.Item1, Version.Parse(x.Item2.Groups[1].Value)))
                     .OrderByDescending(x => x.Item2)
@@ -291,7 +291,7 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
                     versionRegex = new Regex(@"Microsoft\.DesktopAppInstaller_(\d+\.\d+\.\d+\.\d+)_arm64__8wekyb3d8bbwe", RegexOptions.IgnoreCase);
 
                     result = directories
-                        .Select(dir => new Tuple<string, Match>(dir, versionRegex.Match(Path.GetFileName(dir))))
+                        .Select(dir => new Tuple<string, Match>(dir, versionRegex.Match(System.IO.Path.GetFileName(dir))))
                         .Where(x => x.Item2.Success)
                         .Select(x => new Tuple<string, Version>(x.Item1, Version.Parse(x.Item2.Groups[1].Value)))
                         .OrderByDescending(x => x.Item2)
@@ -301,12 +301,12 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
             }
             else
             {
-                result = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\WindowsApps");
+                result = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\WindowsApps");
             }
 
             if (Directory.Exists(result))
             {
-                result = Path.Combine(result, @"winget.exe");
+                result = System.IO.Path.Combine(result, @"winget.exe");
             }
             return result;
         }
@@ -325,7 +325,7 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
                     return "";
                 }                
 
-                var wingetExe = Path.Combine(appInstallerDir.FullName, "winget.exe");
+                var wingetExe = System.IO.Path.Combine(appInstallerDir.FullName, "winget.exe");
                 if (!File.Exists(wingetExe))
                 {
                     log.Info("winget.exe nicht gefunden");
@@ -427,20 +427,20 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
                     if (!regCheck.Item1)
                     {
                         log.Info("Visual C++ Redistributable not found. Download installer and install");
-                        string vcInstaller = Path.Combine(Path.GetTempPath(), "vc_redist.x64.exe");                        
+                        string vcInstaller = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "vc_redist.x64.exe");                        
                         try
                         {
-                            if(File.Exists(Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller)))
+                            if(File.Exists(System.IO.Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller)))
                             {
                                 //Read version from the existing vc++ installer
-                                var versionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller));
+                                var versionInfo = FileVersionInfo.GetVersionInfo(System.IO.Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller));
                                 if(versionInfo != null)
                                 {                                    
                                     Version localVCVersion = new Version(versionInfo.FileVersion); 
                                     if (localVCVersion >= vcMinVersion)
                                     {
                                         log.Info(string.Format("Found existing Visual C++ Redistributable installer with version {0} which is equal or higher than minimum required version {1}. Try to install from existing file.", localVCVersion,vcMinVersion));
-                                        vcInstaller = Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller);
+                                        vcInstaller = System.IO.Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller);
                                         return installVCRedist(vcInstaller);
                                     }
                                 }                                
@@ -459,7 +459,7 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
                                         //Check if there is an existing vc++ installer in managed deploy folder
                                         if (File.Exists(vcInstaller))
                                         {
-                                            vcInstaller = Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller);
+                                            vcInstaller = System.IO.Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller);
                                             log.Info("Try to install from existing vc++ redist installation file. Beware: It might be outdated");                                            
                                         }                                                                                    
                                     }
@@ -470,9 +470,9 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
                             try
                             {
                                 log.Info("Copy vc redist installer to managed deploy folder for installation.");
-                                File.Copy(vcInstaller, Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller), true);
+                                File.Copy(vcInstaller, System.IO.Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller), true);
                                 //set vcInstaller to new path
-                                vcInstaller = Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller);
+                                vcInstaller = System.IO.Path.Combine(PathTools.getServicePath("quanevex.ManagedDeploy"), vcRedistInstaller);
                                 log.Info("Copy successful to "+vcInstaller);
                             }
                             catch(Exception ex)
@@ -592,7 +592,7 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
         private void checkMDVersion()
         {
             bool downloadInstaller = false;
-            string tempFilePath = Path.Combine(seDownloadPath, "quanevex.ManagedDeploy.exe"); //used to wait for the service to install and then temp. store the new service file, so its replaced after kill
+            string tempFilePath = System.IO.Path.Combine(seDownloadPath, "quanevex.ManagedDeploy.exe"); //used to wait for the service to install and then temp. store the new service file, so its replaced after kill
             Version onlineMDVersion = new Version();
 
             //Start Download            
@@ -623,8 +623,8 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
             }
             else
             {                
-                if (!Directory.Exists(Path.GetDirectoryName(mdPath)))
-                    Directory.CreateDirectory(Path.GetDirectoryName(mdPath));
+                if (!Directory.Exists(System.IO.Path.GetDirectoryName(mdPath)))
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(mdPath));
                 downloadInstaller = true;
             }
 

@@ -62,7 +62,7 @@ namespace NetFwTypeLib
     {
         string Name { get; set; }
         string Description { get; set; }
-        NET_FW_IP_PROTOCOL_ Protocol { get; set; }
+        int Protocol { get; set; }
         string LocalPorts { get; set; }
         NET_FW_RULE_DIRECTION_ Direction { get; set; }
         string InterfaceTypes { get; set; }

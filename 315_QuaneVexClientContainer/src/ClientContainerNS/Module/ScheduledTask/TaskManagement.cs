@@ -60,7 +60,7 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
             if (PowerShellRuntimes == null || PowerShellRuntimes.Count == 0)
                 throw new InvalidOperationException("No PowerShell runtime available.");
 
-            if (task.DefaultPowerShellKind == PowerShellKind.Unknown)
+            if (task.DefaultPowerShellKind == PowerShellRuntimeKind.Unknown)
                 throw new InvalidOperationException("Preferred PowerShell runtime kind is unknown.");
 
             // Try preferred kind first

@@ -11,10 +11,12 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
     }
 
     /// <summary>
-    /// The PowerShell a task runs with; Windows PowerShell 5.1 is the zero member.
+    /// The PowerShell a task runs with; Unknown is the zero member, what an unparsable
+    /// preference gives.
     /// </summary>
     public enum PowerShellRuntimeKind
     {
+        Unknown,
         WINDOWS_POWER_SHELL_5_1,
         POWER_SHELL_7
     }
