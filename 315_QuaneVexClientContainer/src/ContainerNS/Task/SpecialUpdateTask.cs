@@ -1,4 +1,4 @@
-using QuaneVex.Client.Container.Storage;
+using FileWriter = QuaneVex.Utilities.FileWriter;
 using QuaneVex.Client.Container.ContainerNS;
 using QuaneVex.Client.Container.RemoteExecution;
 using QuaneVex.Interfaces.Task;
