@@ -98,7 +98,7 @@ namespace QuaneVex.Agents.WSUSCheckAgent
                 // namespace path exactly, or the stream lookup fails and the outer catch reports
                 // exPSError.
                 byte[] wsusScript = StreamTools.convertStreamToByteArray(Assembly.GetExecutingAssembly().GetManifestResourceStream("QuaneVex.Agents.WSUSCheckAgent.WSUSCheckAgent.ps1"));
-                IDictionary<string, object> parameters = new Dictionary<string, object>();
+                Dictionary<string, object> parameters = new Dictionary<string, object>();
                 PSInitArgs args = new PSInitArgs();
 
                 PSResult psResult = new PSResult();
