@@ -52,6 +52,14 @@ namespace QuaneVex.DataTypes
             return JObject.FromObject(obj);
         }
 
+        /// <summary>
+        /// The same proxy without user name and password.
+        /// </summary>
+        public ProxyConfig withoutCredentials()
+        {
+            return new ProxyConfig(type, host, port) { Domain = domain };
+        }
+
         public string toJsonString()
         {
             return toJson().ToString();

@@ -18,7 +18,7 @@ namespace QuaneVex.Client.Controller.ClientContainer {
     /// Starts the client container: loads config, starts health monitoring, begins connector
     /// discovery and periodically checks health.
     /// </summary>
-    public class ClientContainerController: IContainerController, IContainerCommunicationController {
+    public partial class ClientContainerController: IContainerController, IContainerCommunicationController {
 
         private const string CONF_NAME = "se3_cc.conf";
         private static readonly ILog log4 = LogManager.GetLogger(typeof(ClientContainerController));

@@ -1,7 +1,6 @@
 using QuaneVex.Client.Container.ContainerNS;
 using Newtonsoft.Json.Linq;
 using log4net;
-using QuaneVex.DataTypes.Enumeration;
 using QuaneVex.Utilities;
 
 namespace QuaneVex.Client.Controller.Command {

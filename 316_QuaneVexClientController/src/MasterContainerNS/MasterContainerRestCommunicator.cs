@@ -427,8 +427,8 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
       }
       log4.ErrorFormat("Rest {0} to {1} failed", method, url);
       return new RestResult(
-          status: HttpStatusCode.BadGateway,
-          message: "call to occ connector failed");
+          httpStatus: HttpStatusCode.BadGateway,
+          statusDescription: "call to occ connector failed");
     }
 
 
@@ -449,8 +449,8 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
       }
       log4.ErrorFormat("Rest {0} to {1} failed", method, url);
       return new RestResult(
-          status: HttpStatusCode.BadGateway,
-          message: "call to occ connector failed");
+          httpStatus: HttpStatusCode.BadGateway,
+          statusDescription: "call to occ connector failed");
     }
 
 

@@ -21,7 +21,10 @@ namespace QuaneVex.Database.Log
         DISCONNECT,
         CONNECT,
         ERROR,
-        INFO
+        INFO,
+        // Stored by name, so these have values of their own.
+        EXCEPTION,
+        END
     }
 
     public class LogDB

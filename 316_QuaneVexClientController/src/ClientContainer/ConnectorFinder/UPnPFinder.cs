@@ -4,7 +4,6 @@ using log4net;
 using QuaneVex.Client.Controller.Command;
 using QuaneVex.Client.Controller.MasterContainerNS;
 using QuaneVex.DataTypes.Domain;
-using QuaneVex.DataTypes.Enumeration;
 using QuaneVex.Interfaces;
 using QuaneVex.Utilities;
 using System.Threading;

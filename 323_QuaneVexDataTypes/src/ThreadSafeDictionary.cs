@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace QuaneVex.Utilities {
+namespace QuaneVex.DataTypes {
     /// <summary>
     /// A dictionary whose every call is made under one lock; Values is a copy.
     /// </summary>
