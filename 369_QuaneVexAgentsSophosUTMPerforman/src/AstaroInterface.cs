@@ -126,5 +126,15 @@ namespace QuaneVex.Agents.SophosUTMPerformanceAgent
                 outPerc = value;
             }
         }
+
+        /// <summary>
+        /// Second link value ("link_status"), read beside LinkStatus ("net_status").
+        /// </summary>
+        public int LinkStatusOther { get; set; }
+
+        /// <summary>
+        /// -1 when the interface has no VLAN.
+        /// </summary>
+        public int VlanID { get; set; } = -1;
     }
 }

@@ -99,5 +99,10 @@ namespace QuaneVex.Agents.SophosUTMPerformanceAgent
         public AstaroWlanInfo()
         {
         }
+
+        /// <summary>
+        /// Set when the access point is on the user's ignore list.
+        /// </summary>
+        public bool IsIgnored { get; set; }
     }
 }

@@ -80,6 +80,11 @@ namespace QuaneVex.Agents.SophosUTMPerformanceAgent{
         public AstaroWlanStatus()
         {
         }
+
+        /// <summary>
+        /// Access points on the ignore list, connected (AstaroWlanInfo2) and disconnected alike.
+        /// </summary>
+        public List<AstaroWlanInfo> IgnoredAP { get; set; } = new List<AstaroWlanInfo>();
     }
 
 }

@@ -14,6 +14,11 @@ namespace QuaneVex.Agents.SophosUTMPerformanceAgent
         UNKNOWN = 4,
         DORMANT = 5,
         NOT_PRESENT = 6,
+        /// <summary>
+        /// The dashboard shows "-" for a port that is not in use; it is read as -6.
+        /// </summary>
+        UNUSED = -6,
+        LINKUP = 8,
         LOWER_LAYER_DOWN = 7
     }
 }

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The Astaro health agent (030) uses this part's Astaro classes, AstaroApplication.RedManagement among them.
+[assembly: InternalsVisibleTo("QuaneVex.Agents.AstaroHealthAgent")]
