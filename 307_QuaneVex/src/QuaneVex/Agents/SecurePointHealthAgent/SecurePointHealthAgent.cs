@@ -14,9 +14,9 @@ namespace QuaneVex.Agents.SecurePointHealthAgent
     /// <summary>
     /// The name and GUID identify this agent to the host. isTemplate marks it as a template agent.
     /// </summary>
-    [AgentAttribute(AgentName: "SecurePointHealthAgent",
-                    AgentGuid: "726DE60E-654D-4e10-8E4C-7E98F4E3DDA5",
-                    isTemplate: true,
+    [AgentAttribute("SecurePointHealthAgent",
+                    "726DE60E-654D-4e10-8E4C-7E98F4E3DDA5",
+                    true,
                     Author = "Alex Sample",
                     Version = "1.0.511.0",
                     CreateDate = "29.02.2012",

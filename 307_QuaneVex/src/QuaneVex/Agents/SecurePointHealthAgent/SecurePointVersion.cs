@@ -5,6 +5,10 @@ namespace QuaneVex.Agents.SecurePointHealthAgent
     /// </summary>
     public enum SecurePointVersion
     {
+        /// <summary>
+        /// The older appliance generation that SecurePoint.cs still tells apart; detection never returns it.
+        /// </summary>
+        MaintenTankV2 = -2,
         Undefined = -1,
         V10,
         V11,
