@@ -83,7 +83,7 @@ namespace QuaneVex.Agents.MsSqlReplicationStateAgent
                         var domain = string.Empty;
                         // The helper splits the configured user into name and domain; an empty
                         // domain leads to a credential without a domain.
-                        var inf = Helpers.Windows.OSTools.getUserInfoFromUserandDomainSetting(username, domain);
+                        var inf = QuaneVex.Utilities.OSTools.getUserInfoFromUserandDomainSetting(username, domain);
                         username = inf[0];
                         domain = inf[1];
                         log4.Debug("Runs with impersonation, user: " + username + ",domain:" + domain);

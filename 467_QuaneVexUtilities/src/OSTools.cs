@@ -46,6 +46,23 @@ namespace QuaneVex.Utilities {
             return os != null && os.IndexOf("windows", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+        /// <summary>
+        /// Splits a configured user into { user, domain }: "DOMAIN\user" and "user@domain" carry
+        /// their own domain, which wins; a plain user name keeps the configured domain (or "").
+        /// </summary>
+        public static string[] getUserInfoFromUserandDomainSetting(string user, string domain) {
+            user = user ?? string.Empty;
+            int slash = user.IndexOf('\\');
+            if (slash >= 0) {
+                return new[] { user.Substring(slash + 1), user.Substring(0, slash) };
+            }
+            int at = user.IndexOf('@');
+            if (at >= 0) {
+                return new[] { user.Substring(0, at), user.Substring(at + 1) };
+            }
+            return new[] { user, domain ?? string.Empty };
+        }
+
         public static bool isHigherOrEqualThanWindowsVersion(WindowsVersion version) {
             return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= versionNumbers[(int)version];
         }
