@@ -143,8 +143,8 @@ namespace QuaneVex.Agents.SoftwareDistributionAgent
                     token,
                     TOKEN_QUERY | TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE,
                     ref sa,
-                    (int)SecurityImpersonationLevel.SecurityIdentification,
-                    (int)TokenType.TokenPrimary,
+                    (int)SECURITY_IMPERSONATION_LEVEL.SecurityIdentification,
+                    (int)TOKEN_TYPE.TokenPrimary,
                     ref primaryToken);
 
                 CloseHandle(token);
