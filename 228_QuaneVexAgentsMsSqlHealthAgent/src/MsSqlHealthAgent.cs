@@ -252,7 +252,7 @@ namespace QuaneVex.Agents.MsSqlHealthAgent
                 {
                     string domain = String.Empty;
                     if (!isParameterEmpty("domain")) domain = Parameter["domain"];
-                    string[] userPlusDomain = QuaneVex.Agents.Helpers.Windows.OSTools.getUserInfoFromUserandDomainSetting(username, domain);
+                    string[] userPlusDomain = QuaneVex.Utilities.OSTools.getUserInfoFromUserandDomainSetting(username, domain);
                     username = userPlusDomain[0];
                     domain = userPlusDomain[1];
 
