@@ -159,7 +159,7 @@ namespace QuaneVex.Agents.SMARTAgent
 
                     ResultValue diskValue = null;
 
-                    if (cR.Health != HealthState.Good)
+                    if (cR.Health != HealthState.GOOD)
                     {
                         // A disk that is not Good sets the whole result to Unknown, but later Good
                         // disks do not set it back.
