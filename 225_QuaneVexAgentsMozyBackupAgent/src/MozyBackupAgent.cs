@@ -4,11 +4,9 @@ using log4net;
 
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Attributes;
 using QuaneVex.DataTypes.Events;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.DataTypes;
-using QuaneVex.DataTypes.Attributes.DataTypes;
 
 namespace QuaneVex.Agents.MozyBackupAgent
 {

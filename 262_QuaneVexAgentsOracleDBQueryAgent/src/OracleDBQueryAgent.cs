@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Generics;
-using QuaneVex.DataTypes.Agents.Attributes;
 using QuaneVex.DataTypes.Enums;
 using Oracle.ManagedDataAccess.Client;
 using QuaneVex.Agent.Common.SpecialFunctions;

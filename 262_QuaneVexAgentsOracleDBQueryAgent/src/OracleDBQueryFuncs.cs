@@ -5,7 +5,6 @@ using System.Text;
 using System.Data;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Generics;
-using QuaneVex.DataTypes.Agents.Attributes;
 using QuaneVex.DataTypes.Enums;
 using Oracle.ManagedDataAccess.Client;
 using System.Collections;

@@ -6,8 +6,6 @@ using XenAPI;
 using QuaneVex.DataTypes.Events;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.Agent.Generics.Classes;
-using QuaneVex.Agent.Attributes;
 using System.Security.Cryptography;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent.Common.DetectFunctions;
