@@ -70,6 +70,13 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
             if (defaultVersion == 3)
                 this.defaultVersion = VersionCode.V3;
         }
+
+        /// <summary>The SNMP version by name, for the constructor: v2 means v2c.</summary>
+        public enum Version { v1 = 1, v2 = 2, v3 = 3 }
+
+        public SNMP(Version defaultVersion) : this((int)defaultVersion)
+        {
+        }
         public bool isPossible(string target)
         {
             return isPossible(target, "public");
