@@ -39,6 +39,7 @@ namespace QuaneVex.Extension.Intern
         /// Job has been deleted before being executed, e.g. if a job is too old.
         /// </summary>
         Deleted,
+        Rescheduled,
     }
 
     /// <summary>

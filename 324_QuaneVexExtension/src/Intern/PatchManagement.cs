@@ -643,7 +643,7 @@ namespace QuaneVex.Extension.Intern {
 
         private bool isAlreadyKnownJob(JsonExtJob jsonJob) {
 
-            SolrovioCommand[] queuedCommands = patchManagementQueue.getQueuedCommands();
+            SolrovioCommand[] queuedCommands = patchManagementQueue.getQueuedCommands().ToArray();
 
             // search queue for jobId
             foreach (SolrovioCommand cmd in queuedCommands) {

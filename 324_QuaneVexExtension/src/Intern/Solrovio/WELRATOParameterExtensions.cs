@@ -1,6 +1,5 @@
 namespace QuaneVex.Extension.Intern.Solrovio
 {
-    using QuaneVex.DataTypes.SolrovioClientRemoteTool;
     using System;
 
     static class WELRATOParameterExtensions {
