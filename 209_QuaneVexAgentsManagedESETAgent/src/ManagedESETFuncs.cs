@@ -5,7 +5,6 @@ using QuaneVex.Agents.Helpers;
 using QuaneVex.Agents.Helpers.EventLog;
 using QuaneVex.Agents.Helpers.OCC;
 using QuaneVex.Agents.Helpers.Sensor;
-using QuaneVex.Agents.Helpers.WMIHelper;
 using QuaneVex.Client.MAV;
 using QuaneVex.Client.MAV.ESET;
 using QuaneVex.DataTypes;
