@@ -3,7 +3,6 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
 using log4net;
-using QuaneVex.DataTypes.Agents.Parameters;
 
 
 namespace QuaneVex.Agents.MySqlDBConnectionAgent

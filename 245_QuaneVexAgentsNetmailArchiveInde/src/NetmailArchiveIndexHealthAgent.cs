@@ -4,7 +4,6 @@ using QuaneVex.DataTypes;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using log4net;
-using QuaneVex.DataTypes.AgentConfiguration;
 
 namespace QuaneVex.Agents.NetmailArchiveIndexHealthAgent
 {

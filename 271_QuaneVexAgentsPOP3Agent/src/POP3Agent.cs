@@ -2,8 +2,6 @@ using System;
 using QuaneVex.DataTypes.Agents;
 using log4net;
 using QuaneVex.Agent.Generics;
-using QuaneVex.Agent.Communication.TCPChannel;
-using QuaneVex.Agent.Communication;
 
 namespace QuaneVex.Agents.POP3Agent
 {

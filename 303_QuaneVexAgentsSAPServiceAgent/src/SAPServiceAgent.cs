@@ -1,5 +1,3 @@
-using QuaneVex.DataTypes.DataTransfer;
-using QuaneVex.DataTypes.DataTransfer.JsonTransferClasses;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,8 +6,6 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Generics;
 using log4net;
 using QuaneVex.DataTypes;
-using QuaneVex.DataTypes.Helper;
-using QuaneVex.DataTypes.Agents.Settings;
 using QuaneVex.Agent;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
