@@ -3,7 +3,6 @@ namespace QuaneVex.Agents.MySqlQueryDurationAgent
     using System;
     using System.Linq;
     using DataTypes.Agents;
-    using DataTypes.Agents.ParameterTypes;
     using DataTypes.Enums;
     using Agent.Common.Database;
     using log4net;
