@@ -1,4 +1,3 @@
-using QuaneVex.DataTypes.Health;
 
 namespace QuaneVex.Agents.NetworkBoxHealthAgent
 {
