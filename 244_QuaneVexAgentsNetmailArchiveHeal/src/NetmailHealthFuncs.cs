@@ -22,6 +22,7 @@ namespace QuaneVex.Agents.NetmailArchiveHealthAgent
     public enum LicenseStatus
     {
         OK = 0,
+        VALID = OK,
         Expired = 1,
         Invalid = 3,
         FileError = 6,
