@@ -1,6 +1,7 @@
 using log4net;
 using QuaneVex.Agent.Common.Database;
 using QuaneVex.Agents.Helpers.Sensor;
+using QuaneVex.Agents.Helpers.HDD;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;

@@ -124,7 +124,7 @@ namespace QuaneVex.Agents.RAMicroServerAgent {
     /// The GUID identifies this agent and is also passed to Result and SensorDB through this.Guid,
     /// so changing it separates new results from stored ones.
     /// </summary>
-    [Agent("RAMicroServerAgent", "5816D5FB-0D0B-46EC-9B93-5E8A4B34E807", isClassInHiddenFolderPath: true, Author = "Alex Example", Version = "6.0.0.0", CreateDate = "17.12.2019", Category = "Operating System")]
+    [Agent("RAMicroServerAgent", "5816D5FB-0D0B-46EC-9B93-5E8A4B34E807", true, Author = "Alex Example", Version = "6.0.0.0", CreateDate = "17.12.2019", Category = "Operating System")]
     /// <summary>
     /// Unser RA Micro ECO Server Agent
     /// </summary>

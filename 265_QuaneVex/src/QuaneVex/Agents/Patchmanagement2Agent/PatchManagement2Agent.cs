@@ -28,7 +28,7 @@ namespace QuaneVex.Agents.Patchmanagement2Agent
     /// <summary>
     /// Retrieves the patch state from the server and reports it as rsm data.
     /// </summary>
-    [Agent(name: "PatchManagement2Agent", guid: "ECD47FE1-36DF-4F6F-976D-AC26BA9BFB7C", configurable: true, Author = "Alex Sample",
+    [Agent("PatchManagement2Agent", "ECD47FE1-36DF-4F6F-976D-AC26BA9BFB7C", true, Author = "Alex Sample",
         CreateDate = "2019-01-10", Version = "1.0", Category = "Operating System")]
     internal class PatchManagement2Agent : GenericAgent
     {
