@@ -1,5 +1,4 @@
 using log4net;
-using QuaneVex.DataTypes.Services;
 
 namespace QuaneVex.Agents.OracleHealthAgent
 {
