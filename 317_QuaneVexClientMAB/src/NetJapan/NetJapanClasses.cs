@@ -86,6 +86,7 @@ namespace QuaneVex.Client.MAB.NetJapan
 
     public enum BackupState
     {
+        Success = OK,
         OK,
         Warning,
         Failed
