@@ -87,7 +87,7 @@ namespace QuaneVex.Client.MAB.NetJapan
     public enum BackupState
     {
         Success = OK,
-        OK,
+        OK = 0,
         Warning,
         Failed
     }
