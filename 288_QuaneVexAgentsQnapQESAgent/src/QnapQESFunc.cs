@@ -5,7 +5,6 @@ using System.Text;
 using System.Security;
 using System.Net;
 using System.Threading;
-using QuaneVex.DataTypes.Enums.AgentCommunication;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agents.Helpers.OCC;
 using Lextm.SharpSnmpLib;

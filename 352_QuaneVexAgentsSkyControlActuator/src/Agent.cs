@@ -6,14 +6,11 @@ using log4net;
 using Lextm.SharpSnmpLib;
 using QuaneVex.DataTypes.Events;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.DataTypes.Tasks;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.Configurations;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Common.SnmpWrapper;
 using System.Text;
 using QuaneVex.Agent.Generics;
-using QuaneVex.DataTypes.Messages;
 using socket = System.Net.Sockets;
     
 namespace QuaneVex.Agents.SkyControlActuatorElementCheckAgent {
