@@ -5,6 +5,7 @@ using QuaneVex.Agents.Helpers.Sensor;
 using QuaneVex.Agents.Helpers.ServiceInfo;
 using QuaneVex.Agents.Helpers.Software;
 using QuaneVex.DataTypes.Agents;
+using QuaneVex.Client.MAB.NetJapan;
 using QuaneVex.Utilities;
 using System;
 using System.Collections.Generic;
