@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.Agents.Helpers.Win32;
 using Microsoft.Win32;
 using System.IO;
 using System.Collections.Generic;

@@ -228,4 +228,14 @@ namespace WUApiLib
             public string CategoryID => (string)Get("CategoryID");
         }
     }
+
+    /// <summary>
+    /// Microsoft.Update.SystemInfo as 295 casts it. Only the name and member are known here, not the
+    /// type library's interface id, so a raw COM object does not implement it: the cast throws
+    /// InvalidCastException, which the caller reports like any Windows Update failure.
+    /// </summary>
+    public interface SystemInformation
+    {
+        bool RebootRequired { get; }
+    }
 }
