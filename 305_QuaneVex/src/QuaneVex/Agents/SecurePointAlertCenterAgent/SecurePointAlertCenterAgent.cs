@@ -10,7 +10,7 @@ using QuaneVex.Agent;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent.Common;
 using QuaneVex.Agents.Helpers;
-using static QuaneVex.Agent.Common.SnmpWrapper;
+using SnmpWrapper = QuaneVex.Agent.Common.SnmpWrapper;
 using SecurePointHealthAgent;
 using System.Threading;
 
