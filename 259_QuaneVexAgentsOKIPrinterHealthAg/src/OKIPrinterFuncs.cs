@@ -1,4 +1,3 @@
-using Agents.PrinterAlarmStatusAgent;
 using log4net;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agents.Helpers.Printer;

@@ -5,7 +5,7 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.Agents.Helpers;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agents.PrinterTonerAgent;
-using PrinterAlarmStatusAgent;
+using QuaneVex.Agents.PrinterAlarmStatusAgent;
 
 namespace QuaneVex.Agents.OKIPrinterHealthAgent
 {
