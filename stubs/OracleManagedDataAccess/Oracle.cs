@@ -1,6 +1,6 @@
 // Stands in for Oracle.ManagedDataAccess.Client (ODP.NET managed; only the .NET Core package is
 // served, not the net48 one). Called members only: OracleConnection(string), CreateCommand(), OracleCommand(string),
-// ExecuteReader(), OracleDataReader.Read(), OracleException.
+// ExecuteReader(), OracleDataReader (the ADO.NET reader members), OracleException.
 // No Oracle wire protocol here: opening a connection fails with NotSupportedException, which the
 // callers catch like any connection error.
 namespace Oracle.ManagedDataAccess.Client
@@ -20,12 +20,10 @@ namespace Oracle.ManagedDataAccess.Client
         public new OracleDataReader ExecuteReader() => throw new System.InvalidOperationException("connection is not open");
     }
 
-    /// <summary>The rows of a query; none are ever read here (no command runs).</summary>
-    public sealed class OracleDataReader
+    /// <summary>The rows of a query, read through the ADO.NET reader members; none exists here (no command runs).</summary>
+    public abstract class OracleDataReader : System.Data.Common.DbDataReader
     {
-        private OracleDataReader() { }
-
-        public bool Read() => false;
+        private protected OracleDataReader() { }
     }
 
     /// <summary>An error the Oracle server reports; never raised here (no Oracle wire protocol).</summary>
