@@ -8,7 +8,7 @@ namespace QuaneVex.Utilities {
     /// </summary>
     public static class PathTools {
         public static string getExecutingAssemblyPath() {
-            return Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+            return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
 
         public static string getServicePath() {
