@@ -10,7 +10,7 @@ namespace QuaneVex.DataTypes.Agents {
     /// What one run of an agent's execute() reports: a main state and message, detail rows and
     /// chart values. The container sends ToString() as the rsm data and getStateHash() with it.
     /// </summary>
-    public class Result {
+    public partial class Result {
         /// <summary>
         /// Per key either the list of detail rows added under it, or one plain value.
         /// </summary>
