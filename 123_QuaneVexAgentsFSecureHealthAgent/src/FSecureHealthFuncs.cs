@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Management;
 using System.ServiceProcess;
+using System.Text;
 using System.Threading;
 using log4net;
 using QuaneVex.Agents.Helpers;
