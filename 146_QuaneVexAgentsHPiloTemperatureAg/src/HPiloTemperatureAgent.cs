@@ -110,7 +110,7 @@ namespace QuaneVex.Agents.HPiloTemperatureAgent
             {
                 // A configuration is offered only when the detected HP tool list names
                 // hponcfg.exe; any failure leaves the list empty.
-                string supportedHardware = DetectFunctions.getHPToolInstalled();
+                List<string> supportedHardware = DetectFunctions.getHPToolInstalled();
                 if (supportedHardware.Contains("hponcfg.exe"))
                 {
 
