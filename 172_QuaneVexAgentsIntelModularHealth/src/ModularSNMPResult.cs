@@ -30,6 +30,7 @@ namespace QuaneVex.Agents.IntelModularHealthAgent {
         Identify = -4,
         DataNotAvailable = -1,
 
+        FaultOff = Normal,
         Normal = 0,
         Degraded = 1,
         Fault = 2,
