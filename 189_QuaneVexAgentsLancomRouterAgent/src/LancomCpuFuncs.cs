@@ -60,7 +60,7 @@ namespace QuaneVex.Agents.LancomRouterAgent
                 {
 	                // The device OID is needed to build the CPU usage OID. It is looked up only
 	                // once the device has answered both ping and SNMP.
-	                deviceOid = Lancom.Lancom.initDeviceOID(rIP, community);
+	                deviceOid = Lancom.initDeviceOID(rIP, community);
                 }
 	        } catch (Exception e) {
 	            log4.Error("Lancom CPU , init snmp. ", e);
