@@ -91,6 +91,7 @@ namespace QuaneVex.Agents.LenovoFlexHealthAgent
 
     public enum TestChassisResult : Int32
     {
+        OK = Test_Succeeded,
         /// <summary>
         /// Success is zero, so a default or uninitialized value reads as success.
         /// </summary>
