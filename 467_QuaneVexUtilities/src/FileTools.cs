@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 namespace QuaneVex.Utilities {
-    public static class FileTools {
+    public static partial class FileTools {
         /// <summary>
         /// SHA-256 of the file's bytes as lower-case hex.
         /// </summary>
