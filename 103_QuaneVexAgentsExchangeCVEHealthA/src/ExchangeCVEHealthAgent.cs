@@ -33,7 +33,7 @@ namespace QuaneVex.Agents.ExchangeCVEHealthAgent
         public override Result execute()
         {
 
-            Result overallResult = new Result(name: "main", percent: 100, guid: Guid);
+            Result overallResult = new Result("main", 100, Guid);
 
             // Main part of the Agent
             // Define parameters and check for null values
