@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 namespace QuaneVex.Utilities {
-    public static partial class FileTools {
+    public static class FileTools {
         /// <summary>
         /// SHA-256 of the file's bytes as lower-case hex.
         /// </summary>
@@ -12,6 +12,16 @@ namespace QuaneVex.Utilities {
             using (var sha = SHA256.Create())
             using (var stream = File.OpenRead(path)) {
                 return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+            }
+        }
+
+        /// <summary>
+        /// Reads the whole text like File.ReadAllText, also while another process still has the file open for writing.
+        /// </summary>
+        public static string ReadAllText(string path) {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var reader = new StreamReader(stream, Encoding.UTF8, true)) {
+                return reader.ReadToEnd();
             }
         }
 
@@ -36,6 +46,21 @@ namespace QuaneVex.Utilities {
                 }
                 stream.Write(script, 0, script.Length);
             }
+        }
+
+        /// <summary>
+        /// Reads the lines like File.ReadAllLines, also while another process still has the file open for writing.
+        /// </summary>
+        public static string[] ReadAllLines(string path) {
+            var lines = new System.Collections.Generic.List<string>();
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var reader = new StreamReader(stream, Encoding.UTF8, true)) {
+                string line;
+                while ((line = reader.ReadLine()) != null) {
+                    lines.Add(line);
+                }
+            }
+            return lines.ToArray();
         }
     }
 }
