@@ -6,9 +6,6 @@ using log4net;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.UIElements;
-using QuaneVex.DataTypes.UIElements.ResultElements;
-using QuaneVex.DataTypes.UIElements.ParameterElements;
 using QuaneVex.Agents.Helpers.SNMPDiscover;
 
 namespace QuaneVex.Agents.FujitsuEternusAgent
