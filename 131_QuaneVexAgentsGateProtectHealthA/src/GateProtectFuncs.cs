@@ -2,7 +2,6 @@ namespace QuaneVex.Agents.GateProtectHealthAgent
 {
     using Agent.Common.SnmpWrapper;
     using DataTypes.Agents;
-    using DataTypes.Constants;
     using Lextm.SharpSnmpLib;
     using System;
     using System.Collections.Generic;
