@@ -4,12 +4,8 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Common;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent;
-using QuaneVex.Agents.Helpers.Interfaces;
-using QuaneVex.Agents.Helpers.Async;
-using QuaneVex.Agents.Helpers.Async.Generics;
 using log4net;
 using QuaneVex.DataTypes;
-using QuaneVex.Agents.Helpers.Async.DataObjects;
 
 namespace QuaneVex.Agents.HpRouterMemoryAgent
 {
