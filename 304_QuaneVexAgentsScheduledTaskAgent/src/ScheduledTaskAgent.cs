@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.Interfaces;
 using QuaneVex.DataTypes.Enums;
 
 namespace QuaneVex.Agents.ScheduledTaskAgent

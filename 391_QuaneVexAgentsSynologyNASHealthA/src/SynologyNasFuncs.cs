@@ -1,7 +1,6 @@
 using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
 
-using QuaneVex.Agent.Common.Interfaces;
 using QuaneVex.Agent.Common.SnmpWrapper;
 
 using QuaneVex.DataTypes.Agents;
