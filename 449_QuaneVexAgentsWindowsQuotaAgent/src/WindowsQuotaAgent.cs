@@ -2,7 +2,6 @@ using System;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.Agent.Functions;
 using QuaneVex.Agent.Common;
 using log4net;
 using System.Runtime.CompilerServices;

@@ -7,7 +7,6 @@ using System.Management;
 using log4net;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Common;
-using QuaneVex.Agent.Functions;
 
 namespace QuaneVex.Agents.WindowsQuotaAgent
 {
