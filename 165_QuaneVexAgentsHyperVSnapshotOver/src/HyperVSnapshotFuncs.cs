@@ -2,7 +2,6 @@ using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agent.ContainerLink;
-using QuaneVex.Agents.Helpers.Functions;
 using QuaneVex.DataTypes.Agents;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
