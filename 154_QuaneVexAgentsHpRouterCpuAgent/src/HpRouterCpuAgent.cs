@@ -5,6 +5,7 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Common;
+using SnmpWrapper = QuaneVex.Agent.Common.SnmpWrapper;
 using System.Collections.Generic;
 using QuaneVex.Agents.Helpers.SNMPDiscover;
 using log4net;

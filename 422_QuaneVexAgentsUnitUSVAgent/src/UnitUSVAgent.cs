@@ -4,6 +4,7 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes;
 using log4net;
 using QuaneVex.Agent.Common;
+using SnmpWrapper = QuaneVex.Agent.Common.SnmpWrapper;
 using System.Net;
 using QuaneVex.DataTypes.Enums;
 
