@@ -8,7 +8,6 @@ using QuaneVex.Agent;
 using QuaneVex.Agents.Helpers;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.Enums;
 using QuaneVex.DataTypes.Enums;
 using System.Data.SqlClient;
 using QuaneVex.Agents.Helpers.OCC;
