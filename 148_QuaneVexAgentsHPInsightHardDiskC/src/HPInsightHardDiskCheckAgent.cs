@@ -7,9 +7,7 @@ using QuaneVex.Agent;
 using QuaneVex.Agent.Common.SnmpWrapper;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.Generics.Images;
 
-using QuaneVex.DataTypes.Agents.Generics.Pies;
 
 namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
 {

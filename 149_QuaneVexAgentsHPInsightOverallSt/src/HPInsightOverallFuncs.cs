@@ -10,9 +10,7 @@ using System.Threading;
 using System.Text;
 using QuaneVex.DataTypes;
 using Microsoft.Win32;
-using QuaneVex.Agent.Common.Misc;
 using QuaneVex.Agent.Common;
-using QuaneVex.Agent.Common.Misc.ReadingWritingValues;
 using Lextm.SharpSnmpLib;
 using QuaneVex.DataTypes.Agents;
 

@@ -3,8 +3,6 @@ using System;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Generics;
 
-using QuaneVex.DataTypes.Base;
-using QuaneVex.DataTypes.Agents.Logic;
 using QuaneVex.DataTypes.Agents;
 
 using log4net;

@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Schedule;
 
 using log4net;
 using log4net.Config;

@@ -8,7 +8,6 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Common.DetectFunctions;
 using QuaneVex.Agents.Helpers.OCC;
-using QuaneVex.DataTypes.responses;
 using QuaneVex.Utilities;
 using QuaneVex.Agents.Helpers.Windows;
 using static QuaneVex.Agents.Helpers.Windows.ActiveDirectory;
