@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using QuaneVex.Agents.Helpers.Windows;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
+using QuaneVex.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,6 +1,5 @@
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Notify;
 using System;
 using System.Collections.Generic;
 using QuaneVex.Agent;
