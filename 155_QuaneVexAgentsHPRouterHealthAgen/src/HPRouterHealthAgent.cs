@@ -2,7 +2,6 @@ using log4net;
 using log4net.Config;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Generics;
-using QuaneVex.Agent.Interface;
 using QuaneVex.Agents.Helpers.SNMPDiscover;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
