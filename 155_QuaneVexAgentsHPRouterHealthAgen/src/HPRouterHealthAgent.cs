@@ -94,7 +94,7 @@ namespace QuaneVex.Agents.HPRouterHealthAgent
 
             try
             {
-                Dictionary<string, SNMPDiscover.DiscoverInfo> discovedHosts = SNMPDiscover.getDiscoverResults();
+                Dictionary<string, DiscoverInfo> discovedHosts = SNMPDiscover.getDiscoverResults();
                 foreach (var host in discovedHosts)
                 {
                     // Matching is case-insensitive on the discovery text: Aruba or HP need

@@ -110,8 +110,10 @@ namespace QuaneVex.Agents.HPRouterHealthAgent
     public enum EntityOperState
     {
         ok = 1,
-        unavailable,
-        nonoperational,
+        unknown = unavailable,
+        unavailable = 2,
+        disabled = nonoperational,
+        nonoperational = 3,
         /// <summary>
         /// 99 stands apart from the 1..3 range, so values 4..98 match no member.
         /// </summary>
