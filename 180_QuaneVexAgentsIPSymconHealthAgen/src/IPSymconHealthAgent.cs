@@ -8,7 +8,7 @@ using System;
 
 namespace QuaneVex.Agents.IPSymconHealthAgent
 {
-    [AgentAttribute("IPSymconHealthAgent", "903AD4B3-CF3A-46E9-A698-3E43F02E38CF", reportsProgress: true,
+    [AgentAttribute("IPSymconHealthAgent", "903AD4B3-CF3A-46E9-A698-3E43F02E38CF", true,
         Author = "Jane Doe",
         Version = "1.0",
         CreateDate = "29.07.2019",
