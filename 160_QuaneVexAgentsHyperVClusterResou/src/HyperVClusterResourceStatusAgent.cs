@@ -7,12 +7,9 @@ using Newtonsoft.Json;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agents.HyperVClusterResourceStatusAgent;
 using log4net.Config;
-using QuaneVex.Agent.Implementations.ContainerCommand;
-using QuaneVex.DataTypes.Container;
 using QuaneVex.Agents.Helpers.Windows.Server;
 using QuaneVex.Agent;
 using QuaneVex.Agents.Helpers.OCC;
-using QuaneVex.DataTypes.Security;
 using QuaneVex.DataTypes.PowerShell;
 namespace QuaneVex.Agents.HyperVClusterResourceStatusAgent
 {
