@@ -8,8 +8,6 @@ using Newtonsoft.Json.Linq;
 using System.IO;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Communicator;
-using QuaneVex.Agents.AgentHelper;
 using QuaneVex.DataTypes;
 using System.ServiceProcess;
 
