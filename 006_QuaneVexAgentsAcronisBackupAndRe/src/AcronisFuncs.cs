@@ -1,9 +1,7 @@
 using log4net;
-using QuaneVex.Agent.Types;
 using QuaneVex.Agents.Helpers.Sensor;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.Utilities;
-using QuaneVex.Utilities.Helper;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
