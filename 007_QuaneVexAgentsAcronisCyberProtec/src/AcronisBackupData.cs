@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using QuaneVex.Core.DataTypes;
 
 namespace QuaneVex.Agents.AcronisCyberProtectAgent
 {

@@ -1,4 +1,3 @@
-using QuaneVex.Core.DataTypes;
 
 namespace QuaneVex.Agents.AcronisCyberProtectAgent
 {
