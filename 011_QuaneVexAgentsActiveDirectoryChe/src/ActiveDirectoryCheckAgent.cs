@@ -92,7 +92,7 @@ namespace QuaneVex.Agents.ActiveDirectoryCheckAgent
                 {
                     // The helper returns the user in element 0 and the domain in element 1,
                     // overwriting the values read from the parameters.
-                    String[] userInfos = QuaneVex.Agents.Helpers.Windows.OSTools.getUserInfoFromUserandDomainSetting(username, domain);
+                    String[] userInfos = QuaneVex.Utilities.OSTools.getUserInfoFromUserandDomainSetting(username, domain);
                     username = userInfos[0];
                     domain = userInfos[1];
 

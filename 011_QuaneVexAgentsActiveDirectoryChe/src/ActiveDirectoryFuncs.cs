@@ -7,7 +7,6 @@ using QuaneVex.Agents.Helpers.EventLog;
 using QuaneVex.Agents.Helpers.Sensor;
 using QuaneVex.Agents.Helpers.Windows;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.Enums;
 using QuaneVex.Utilities;
 using System;
 using System.Collections.Generic;

@@ -6,6 +6,8 @@ namespace QuaneVex.Agents.ActiveDirectoryCheckAgent
     /// </summary>
     public enum FunctionalLevel
     {
+        // Names ActiveDirectoryFuncs uses, aliases of the levels; placed so ToString() gives the Win* names.
+        Windows2003 = Win2003, Windows2008 = Win2008, Windows2008R2 = Win2008R2, Windows2012 = Win2012, Windows2012R2 = Win2012R2, Windows2016 = Win2016,
         Win2000 = 0,
         Win2003_MixedDomain = 1,
         Win2003 = 2,
@@ -15,6 +17,7 @@ namespace QuaneVex.Agents.ActiveDirectoryCheckAgent
         Win2012R2 = 6,
         Win2016 = 7,
         Win2025 = 10,
+        Windows2025 = Win2025,
 
     }
 }

@@ -101,5 +101,26 @@ namespace QuaneVex.Utilities
                 if (logonToken != IntPtr.Zero) CloseHandle(logonToken);
             }
         }
+
+        /// <summary>
+        /// Runs program with arguments as user in domain, in workingDirectory, and waits for it.
+        /// Returns { exit code, standard output }.
+        /// </summary>
+        public static object[] startAndGetStandardOut(string user, string domain, string password, string program, string arguments, string workingDirectory)
+        {
+            log4.InfoFormat("startAndGetStandardOut {0} for user {1}\\{2}", program, domain, user);
+            System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(program, arguments)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true,
+                WorkingDirectory = workingDirectory, UserName = user, Domain = domain, Password = new System.Security.SecureString()
+            };
+            foreach (char c in password) psi.Password.AppendChar(c);
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return new object[] { p.ExitCode, output };
+            }
+        }
     }
 }
