@@ -8,7 +8,6 @@ using QuaneVex.DataTypes.Enums;
 using log4net;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agents.Helpers.OCC;
-using QuaneVex.Agents.Helpers.MoveFileHelpers;
 using QuaneVex.Agent.Common.DetectFunctions;
 using System.DirectoryServices;
 

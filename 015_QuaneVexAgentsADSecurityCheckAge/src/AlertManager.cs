@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Xml;
 using QuaneVex.Agents.Helpers.EventLog;
+using EventLog = QuaneVex.Agents.Helpers.EventLog.EventLog;
 using log4net;
 
 namespace QuaneVex.Agents.ADSecurityCheckAgent
