@@ -13,7 +13,6 @@ using QuaneVex.DataTypes.Enums;
 using QuaneVex.Agents.Helpers.Windows.ProcessInfo;
 using System.Threading;
 using QuaneVex.Agents.Helpers.Windows.Server;
-using QuaneVex.DataTypes.Agents.DataChangePublisher;
 using Newtonsoft.Json.Linq;
 
 
