@@ -6,7 +6,6 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agents.Helpers;
 using log4net;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Notification;
 using QuaneVex.Utilities;
 using QuaneVex.DataTypes.SensorConfig;
 using QuaneVex.Agent.Generics;
