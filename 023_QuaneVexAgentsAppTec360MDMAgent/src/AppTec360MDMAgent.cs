@@ -5,14 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 
-using QuaneVex.DataTypes.BonDoc.AgentMessages.Remote;
-using QuaneVex.DataTypes.BonDoc.AgentMessages.Remote.ActionMessages;
-using QuaneVex.DataTypes.BonDoc.AgentMessages.Remote.ConfigurationMessages;
-using QuaneVex.DataTypes.BonDoc.BonDocControlSendMessage;
-using QuaneVex.DataTypes.BonDoc.Control.Configuration;
-using QuaneVex.DataTypes.BonDoc.RemoteControl;
-using QuaneVex.DataTypes.BonDoc.ServerMessages;
-using QuaneVex.DataTypes.Configuration;
 
 namespace QuaneVex.Agents.AppTec360MDMAgent
 {
