@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using QuaneVex.Agent.Generics;
-using QuaneVex.Agent.Common.EventLogReader;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
 using System.Diagnostics;
