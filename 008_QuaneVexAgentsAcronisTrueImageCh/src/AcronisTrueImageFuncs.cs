@@ -9,7 +9,7 @@ using System.ServiceProcess;
 using System.Text;
 using System.Xml;
 using QuaneVex.Agents.Helpers.Software;
-using static QuaneVex.Agents.Helpers.ServiceInfo;
+using QuaneVex.Agents.Helpers.ServiceInfo;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Utilities;
 namespace QuaneVex.Agents.AcronisTrueImageCheckAgent

@@ -494,7 +494,7 @@ namespace QuaneVex.Agents.AlbisHealthAgent
 
                     // Every automatic service is visited so that each controller can be closed,
                     // but only names containing one of these markers are reported and counted.
-                    foreach (ServiceController serviceController in ServiceInfo.Services.getAutomaticServices())
+                    foreach (ServiceController serviceController in Helpers.ServiceInfo.Services.getAutomaticServices())
                     {
 
                         if (serviceController.ServiceName.Contains("CGM_ALBIS_")

@@ -11,7 +11,7 @@ using System.ServiceProcess;
 using System.Management;
 using System.Text;
 using System.Threading;
-using static QuaneVex.Agents.Helpers.ServiceInfo;
+using QuaneVex.Agents.Helpers.ServiceInfo;
 
 namespace QuaneVex.Agents.AltaroHyperVBackupAgent
 {

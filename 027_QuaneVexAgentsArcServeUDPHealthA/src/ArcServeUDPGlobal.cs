@@ -5,6 +5,9 @@ namespace QuaneVex.Agents.ArcServeUDPHealthAgent
     /// </summary>
     public enum JobType
     {       
+        // Names isInternal uses, aliases of the codes they mean; placed so ToString() gives the names below.
+        Backup = BackupJob, Restore = RestoreJob, Copy = CopyRecoveryPointJob, Full = BackupJobVMBackup, Restore_Local = RestoreJobVMBackup,
+        Archive = FileCopyBackupJob, BackupVirtualStandby = VirtualConversionVStandby, Conversion = VirtualConversionVStandbyRPS,
         BackupJob                       = 0,
         RestoreJob                      = 1,      
         CopyRecoveryPointJob            = 2,
@@ -25,7 +28,8 @@ namespace QuaneVex.Agents.ArcServeUDPHealthAgent
         MergeJobRPS                     = 32,
         VirtualConversionVStandby       = 40,
         VirtualConversionVStandbyRPS    = 41,
-        BareMetalRecovery               = 42
+        BareMetalRecovery               = 42,
+        Replication = OutBoundReplicationJob, CreateVMfromLastRestorePoint = BareMetalRecovery, Restore_Remote = InboundReplicationJob
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ using System.Linq;
 using System.Management;
 using System.ServiceProcess;
 using System.Text;
-using static QuaneVex.Agents.Helpers.ServiceInfo;
+using QuaneVex.Agents.Helpers.ServiceInfo;
 
 namespace QuaneVex.Agents.AvastUpdateHealthAgent
 {

@@ -215,7 +215,7 @@ namespace QuaneVex.Agents.FSecureHealthAgent
 
                     // If no service matches the product patterns, the result is reported as an
                     // error.
-                    List<ServiceController> svcCntls = ServiceInfo.Services.getAutomaticServices(PRODUCTPATTERN, true);
+                    List<ServiceController> svcCntls = Helpers.ServiceInfo.Services.getAutomaticServices(PRODUCTPATTERN, true);
 
                     if (svcCntls.Count == 0)
                     {

@@ -281,7 +281,7 @@ namespace QuaneVex.Agents.GDataManagementServerAgent
 
             try
             {
-                if (ServiceInfo.Services.IsServiceInstalled("Gdmms"))
+                if (Helpers.ServiceInfo.Services.IsServiceInstalled("Gdmms"))
                 {
                     QuaneVex.Agent.AgentConfiguration configGeneral = new QuaneVex.Agent.AgentConfiguration(this.AgentType, "Gdata Management Server Overview", 10);
                     configs.Add(configGeneral);

@@ -11,7 +11,7 @@ using QuaneVex.Agent;
 using QuaneVex.Agent.ContainerLink;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agents.Helpers.EventLog;
-using static QuaneVex.Agents.Helpers.ServiceInfo;
+using QuaneVex.Agents.Helpers.ServiceInfo;
 using QuaneVex.Client.MAB.NetJapan;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Utilities;

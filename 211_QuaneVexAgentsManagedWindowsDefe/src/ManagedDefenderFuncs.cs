@@ -8,7 +8,7 @@ using log4net;
 
 using QuaneVex.Agents.Helpers;
 using QuaneVex.Agents.Helpers.OCC;
-using static QuaneVex.Agents.Helpers.ServiceInfo;
+using QuaneVex.Agents.Helpers.ServiceInfo;
 using QuaneVex.Agents.Helpers.Windows;
 
 using QuaneVex.Client.MAV;

@@ -54,7 +54,7 @@ namespace QuaneVex.Agents.NovaStorLocalBackupAgent
                 // Either the registry entry or the presence of the engine service counts as
                 // installed. Because isInstalled runs first, isPraxis is set before the log folder
                 // is chosen below.
-                if (!(this.isInstalled() || ServiceInfo.Services.IsServiceInstalled(SERVICE_NAME)))
+                if (!(this.isInstalled() || Helpers.ServiceInfo.Services.IsServiceInstalled(SERVICE_NAME)))
                 {
                     sb.AppendLine("--ERROR: No installation of NovaBackup has been found!");
                     result.State = ResultState.Failed;

@@ -272,7 +272,7 @@ namespace QuaneVex.Agents.OracleHealthAgent
             try
             {
                 //  Check if needed services are running
-                List<ServiceController> services = ServiceInfo.Services.getAutomaticServices(new List<string>() { "Oracle", "DBConsole", "JobScheduler" }, true);
+                List<ServiceController> services = Helpers.ServiceInfo.Services.getAutomaticServices(new List<string>() { "Oracle", "DBConsole", "JobScheduler" }, true);
                 bool oneSvcIsRunning = false;
                 sb.AppendLine();
 

@@ -156,7 +156,7 @@ namespace QuaneVex.Agents.PopBeamerCheckAgent
                     try
                     {
                         //aktuelle Dienste holen, die den PopBeamer-Pattern enthalten
-                        List<ServiceController> svcList = ServiceInfo.Services.getAutomaticServices(this.PRODUCTPATTERN, true);
+                        List<ServiceController> svcList = Helpers.ServiceInfo.Services.getAutomaticServices(this.PRODUCTPATTERN, true);
 
                         if (svcList.Count == 0)
                         {

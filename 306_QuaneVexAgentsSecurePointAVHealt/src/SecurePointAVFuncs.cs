@@ -545,7 +545,7 @@ namespace QuaneVex.Agents.SecurePointAVHealthAgent
                     return true;
                 }
 
-                retVal = ServiceInfo.Services.IsServiceInstalled("GuardX");
+                retVal = Helpers.ServiceInfo.Services.IsServiceInstalled("GuardX");
             }
             catch (Exception ex)
             {
@@ -601,7 +601,7 @@ namespace QuaneVex.Agents.SecurePointAVHealthAgent
             bool retVal = false;
             try
             {
-                if (ServiceInfo.Services.IsServiceInstalled("GuardX"))
+                if (Helpers.ServiceInfo.Services.IsServiceInstalled("GuardX"))
                 {
                     using (var ctrl = new ServiceControllerEx("GuardX"))
                     {

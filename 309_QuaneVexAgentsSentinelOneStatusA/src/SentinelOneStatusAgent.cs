@@ -424,7 +424,7 @@ namespace QuaneVex.Agents.SentinelOneStatusAgent
 
             try
             {
-                if (ServiceInfo.Services.IsServiceInstalled("SentinelAgent"))
+                if (Helpers.ServiceInfo.Services.IsServiceInstalled("SentinelAgent"))
                 {
                     // This is only reached when the service exists, so an empty return means
                     // either no service or a failure that was logged at debug level.

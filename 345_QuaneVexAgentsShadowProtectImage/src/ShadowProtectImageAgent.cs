@@ -9,7 +9,7 @@ using System.ServiceProcess;
 using QuaneVex.Agent.Common.WMI;
 
 using QuaneVex.Agents.Helpers.Windows;
-using static QuaneVex.Agents.Helpers.ServiceInfo;
+using QuaneVex.Agents.Helpers.ServiceInfo;
 using QuaneVex.Agents.Helpers.EventLog;
 
 namespace QuaneVex.Agents.ShadowProtectImageAgent

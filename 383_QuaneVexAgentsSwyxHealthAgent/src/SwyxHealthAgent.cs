@@ -122,7 +122,7 @@ namespace QuaneVex.Agents.SwyxHealthAgent
             try
             {
                 // Check if Swyx is installed on the target System
-                if (ServiceInfo.Services.IsServiceInstalled("IpPbxSrv") == true)
+                if (Helpers.ServiceInfo.Services.IsServiceInstalled("IpPbxSrv") == true)
                 {
                     //it is installed, so we return the needed config
                     AgentConfiguration conf = new AgentConfiguration(base.AgentType, "Health check for Swyx", 5);

@@ -506,7 +506,7 @@ namespace QuaneVex.Agents.TanssHealthAgent
                                                 svcOv.Add(svc);
                                             }
 
-                                            if (ServiceInfo.Services.IsServiceInstalled("MariaDB"))
+                                            if (Helpers.ServiceInfo.Services.IsServiceInstalled("MariaDB"))
                                             {
                                                 ServiceController svcMgr = new ServiceController("MariaDB");
                                                 try
@@ -541,7 +541,7 @@ namespace QuaneVex.Agents.TanssHealthAgent
                                                 svcOv.Add(svc);
 
                                             }
-                                            else if (ServiceInfo.Services.IsServiceInstalled("MySQL57"))
+                                            else if (Helpers.ServiceInfo.Services.IsServiceInstalled("MySQL57"))
                                             {
                                                 ServiceController svcMgr = new ServiceController("MySQL57");
                                                 try
@@ -576,7 +576,7 @@ namespace QuaneVex.Agents.TanssHealthAgent
 
                                             }
 
-                                            if (ServiceInfo.Services.IsServiceInstalled(svcWeb))
+                                            if (Helpers.ServiceInfo.Services.IsServiceInstalled(svcWeb))
                                             {
                                                 ServiceController svcPhp = new ServiceController(svcWeb);
 
@@ -613,7 +613,7 @@ namespace QuaneVex.Agents.TanssHealthAgent
 
                                             if (!string.IsNullOrEmpty(svcNameTanssAPI))
                                             {
-                                                if (ServiceInfo.Services.IsServiceInstalled(svcNameTanssAPI))
+                                                if (Helpers.ServiceInfo.Services.IsServiceInstalled(svcNameTanssAPI))
                                                 {
                                                     ServiceController svcPhp = new ServiceController(svcNameTanssAPI);
 
@@ -1022,7 +1022,7 @@ namespace QuaneVex.Agents.TanssHealthAgent
 
             if (!string.IsNullOrEmpty(svc))
             {
-                if (ServiceInfo.Services.IsServiceInstalled(svc))
+                if (Helpers.ServiceInfo.Services.IsServiceInstalled(svc))
                 {
                     ServiceControllerEx scv = new ServiceControllerEx(svc);
                     string path = scv.PathName;

@@ -149,7 +149,7 @@ namespace QuaneVex.Agents.TrendMicroScanMailAgent
 					msgBuilder.AppendLine("---------------------------------");
 
 					// get the trendmicro services and store their status
-					var svcs = ServiceInfo.Services.getAutomaticServices(new List<string>() { "ScanMail_" }, false);
+					var svcs = Helpers.ServiceInfo.Services.getAutomaticServices(new List<string>() { "ScanMail_" }, false);
 					if (svcs.Count == 0)
 					{
 						msgBuilder.AppendLine("--ERROR: No services found");

@@ -4,11 +4,8 @@ using System.ServiceProcess;
 using Microsoft.Win32;
 using QuaneVex.Utilities;
 
-namespace QuaneVex.Agents.Helpers
+namespace QuaneVex.Agents.Helpers.ServiceInfo
 {
-    // ServiceInfo is a class holding Services: agents call ServiceInfo.Services.x and
-    // `using static QuaneVex.Agents.Helpers.ServiceInfo;`.
-    public static class ServiceInfo {
     public static class Services
     {
         private static readonly log4net.ILog log4 = log4net.LogManager.GetLogger(typeof(Services));
@@ -200,5 +197,5 @@ namespace QuaneVex.Agents.Helpers
             return found;
         }
     }
-    }
+
 }
