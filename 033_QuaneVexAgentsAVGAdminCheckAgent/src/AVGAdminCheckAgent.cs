@@ -15,7 +15,7 @@ using QuaneVex.Agent.Common.Database;
 namespace QuaneVex.Agents.AVGAdminCheckAgent
 {
     [AgentAttribute("AVGAdminCheckAgent", "B70CF667-4ED6-49aa-ACFE-F60BF3B09D59", false, Author = "Alex Sample", 
-        Version = "1.0.417.0", CreateDate = "23.07.2013", Category = new string[] { "Operating System" })]
+        Version = "1.0.417.0", CreateDate = "23.07.2013", Category = "Operating System")]
     public class AVGAdminCheckAgent : GenericAgent             
     {
         private static readonly ILog log4 = LogManager.GetLogger(typeof(AVGAdminCheckAgent));

@@ -18,6 +18,7 @@ using System.DirectoryServices;
 using System.Management;
 
 using QuaneVex.Agents.Helpers.Windows;
+using QuaneVex.Utilities;
 using System.Data;
 using System.Data.Common;
 using System.Threading;
