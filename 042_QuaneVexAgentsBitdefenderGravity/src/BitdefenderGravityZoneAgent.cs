@@ -1,7 +1,6 @@
 using System;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Informations;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using log4net;
