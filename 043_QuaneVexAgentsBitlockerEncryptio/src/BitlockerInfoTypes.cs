@@ -1,5 +1,3 @@
-using Log;
-using QuaneVex.Agent.Tools;
 using QuaneVex.Agents.Helpers;
 using QuaneVex.DataTypes;
 using QuaneVex.PowerShell;

@@ -8,5 +8,6 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
         OSVolume = 0,
         FixedDataVolume = 1,
         PortableDataVolume = 2,
+        RemovableVolume = PortableDataVolume, // name the funcs use; after it so ToString() gives PortableDataVolume
     }
 }
