@@ -10,7 +10,6 @@ using System.Threading;
 
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent;
-using QuaneVex.Agent.DriveLetter;
 using QuaneVex.Agent.ContainerLink;
 using QuaneVex.Agent.Common.WMI;
 
