@@ -3,19 +3,11 @@ using System;
 using System.Collections.Generic;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.Agents.Helpers.Container;
-using QuaneVex.Agents.Helpers.LogReader;
-using QuaneVex.DataTypes.Generics;
 using QuaneVex.Agents.Helpers;
 using QuaneVex.Agent;
 using QuaneVex.Agents.Helpers.Sensor;
-using QuaneVex.Agents.Helpers.Sensor.LogDBSensor.LogDB;
-using QuaneVex.Agents.Helpers.Sensor.LogDBSensor;
-using QuaneVex.Agents.Helpers.IniReader;
-using QuaneVex.DataTypes.Agents.Monitoring;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agents.Helpers.Misavia;
-using QuaneVex.DataTypes.Agents.Parameters;
 
 namespace QuaneVex.Agents.WelteRix
 {
