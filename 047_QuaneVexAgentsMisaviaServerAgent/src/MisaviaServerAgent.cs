@@ -1,7 +1,6 @@
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.Attribute;
 using System;
 using System.Collections.Generic;
 using System.Linq;
