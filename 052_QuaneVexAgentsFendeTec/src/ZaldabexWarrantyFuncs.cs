@@ -1,6 +1,7 @@
 using log4net;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agents.Helpers.Windows;
+using QuaneVex.Agents.Helpers.Lenovo;
 using QuaneVex.DataTypes.Agents;
 using System;
 using System.Collections.Generic;

@@ -49,6 +49,7 @@ namespace QuaneVex.Agents.Helpers.Lenovo {
 					// Get JSON values
 					try {
 						theLenovoProduct.Product = ((JValue)result["Product"]).Value.ToString();
+						theLenovoProduct.Model = (string)result["Model"] ?? String.Empty;
 						theLenovoProduct.DataFound = true;
 
 						theLenovoProduct.InWarranty = Boolean.Parse(((JValue)result["InWarranty"]).Value.ToString());
@@ -114,7 +115,14 @@ namespace QuaneVex.Agents.Helpers.Lenovo {
 		}
 	}
 
-	public class LenovoWarrantyDetails {
+	/// <summary>
+	/// Sorts the warranty that ends last first: that one decides how long the device is covered.
+	/// </summary>
+	public class LenovoWarrantyDetails : IComparable<LenovoWarrantyDetails> {
+		public int CompareTo(LenovoWarrantyDetails other) {
+			return other == null ? -1 : other.ExpiresAt.CompareTo(ExpiresAt);
+		}
+
 		private String id = String.Empty;
 		private String name = String.Empty;
 		private String desc = String.Empty;
@@ -167,6 +175,23 @@ namespace QuaneVex.Agents.Helpers.Lenovo {
 		public bool DataFound {
 			get { return dataFound; }
 			set { dataFound = value; }
+		}
+		public string Model { get; set; } = String.Empty;
+
+		/// <summary>
+		/// Fills this object from the warranty service (LenovoAPI); when no reply can be read,
+		/// DataFound stays false.
+		/// </summary>
+		public void getProductInformation(string serial) {
+			LenovoProductDetails found = new LenovoAPI().getProductInformation(serial);
+			if (found == null) {
+				return;
+			}
+			Product = found.Product;
+			Model = found.Model;
+			InWarranty = found.InWarranty;
+			Warranties = found.Warranties;
+			DataFound = found.DataFound;
 		}
 	}
 }
