@@ -14,7 +14,7 @@ namespace QuaneVex.DataTypes.PowerShell
         public string Password { get; set; }
         public string Domain { get; set; }
         public string AuthenticationMethod { get; set; }
-        public bool UseRemote { get; set; }
+        public int UseRemote { get; set; }
 
         /// <summary>
         /// The folder the shell of these arguments takes its scripts from, once created.
