@@ -13,7 +13,6 @@ using System.Xml.Linq;
 
 using QuaneVex.Agents.Helpers.NetworkInfo;
 using QuaneVex.Agents.Helpers.OCC;
-using QuaneVex.Agent.Common.ResultTypeExtension;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;

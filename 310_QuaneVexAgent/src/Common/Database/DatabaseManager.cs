@@ -273,7 +273,7 @@ namespace QuaneVex.Agent.Common.Database
         ///// <param name="sqlQuery">The sql query to execute on the db</param>
         ///// <param name="injectionTest">If true the sql query is checked for known sql injection commands, else the query is send as is</param>
         ///// <returns>the DbDataReader the query returned</returns>
-        public DbDataReader sendSqlCommand(string sqlQuery, bool injectionTest)
+        public DbDataReader sendSqlCommand(string sqlQuery, bool injectionTest = true)
         {
             if (dbConn.State != ConnectionState.Open)
                 throw new Exception("Please connect to the database first");
