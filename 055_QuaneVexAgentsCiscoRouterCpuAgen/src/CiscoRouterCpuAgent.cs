@@ -2,7 +2,6 @@ namespace QuaneVex.Agents.CiscoRouterCpuAgent
 {
     using QuaneVex.Agent.Generics;
     using QuaneVex.DataTypes.Agents;
-    using QuaneVex.DataTypes.SensorDefinitions;
     using System;
     using System.Text;
 
