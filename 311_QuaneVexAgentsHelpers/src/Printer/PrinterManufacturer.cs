@@ -4,7 +4,11 @@ namespace QuaneVex.Agents.Helpers.Printer {
     /// or stored numbers shift.
     /// </summary>
     public enum PrinterManufacturer {
-        Brother,
+        // Names the click count agent uses, aliases of the makes they mean (TA: Triumph-Adler, sold as Utax);
+        // placed so ToString() gives the names below (Brother = 0 keeps the numbers).
+        KONICAMINOLTA = KonicaMinolta, RICOH_BASE_WIDE = Ricoh, RICOH_MEDIATE = Ricoh, GENERIC = Generic, SHARP = Sharp,
+        KYOCERA = Kyocera, DEVELOP = Develop, LEXMARK = Lexmark, SAMSUNG = Samsung, TA = Utax,
+        Brother = 0,
         Canon,
         Develop,
         Generic,
@@ -23,6 +27,8 @@ namespace QuaneVex.Agents.Helpers.Printer {
         Default,
         Unknown,
         Olivetti,
-        Epson
+        Epson,
+        RISO_KAGAKU, // a make no detection gives: the click count agent names it
+        UNKNOWN = Unknown, XEROX = Xerox, OLIVETTI = Olivetti, EPSON = Epson
     }
 }
