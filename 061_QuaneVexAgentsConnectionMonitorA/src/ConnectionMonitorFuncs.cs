@@ -5,8 +5,6 @@ using QuaneVex.DataTypes.Agents;
 using System.Text;
 using log4net;
 using QuaneVex.DataTypes.Enums;
-using DataType = QuaneVex.DataTypes.Types;
-using QuaneVex.DataTypes.Agents.Networks;
 
 namespace QuaneVex.Agents.ConnectionMonitorAgent
 {
