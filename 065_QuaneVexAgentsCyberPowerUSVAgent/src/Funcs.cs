@@ -34,6 +34,7 @@ namespace QuaneVex.Agents.CyberPowerUSVAgent
 
     public enum Personal_BatState
     {
+        NORMAL = OK, // name the funcs use; before OK so ToString() gives OK
         OK = 0,
         Unknown = 999
     }
