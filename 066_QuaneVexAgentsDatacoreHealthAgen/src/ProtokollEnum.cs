@@ -6,6 +6,7 @@ namespace QuaneVex.Agents.DatacoreHealthAgent
     /// </summary>
     public enum DiskPoolStatus
     {
+        OK = Running, // name the funcs use; before Running so ToString() gives Running
         Running = 0,
         Initializing = 1,
         MissingDisks = 4,
@@ -37,6 +38,7 @@ namespace QuaneVex.Agents.DatacoreHealthAgent
     public enum LogicalDiskStatus
     {
         Online,
+        OK = Online, // name the funcs use; after Online so ToString() gives Online
         Offline,
         NotPresent,
         NotReady
@@ -52,6 +54,7 @@ namespace QuaneVex.Agents.DatacoreHealthAgent
         Attention = 4,
         Warning = 8,
         Critical = 16,
+        RestartRequired = 32, // a state the funcs report as healthy
         ALL = Undefined | Healthy | Attention | Warning | Critical
     }
 
