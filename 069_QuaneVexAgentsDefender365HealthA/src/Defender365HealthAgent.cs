@@ -6,7 +6,6 @@ using System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.Agents.Helpers.Azure;
 
 namespace QuaneVex.Agents.Defender365HealthAgent
 {
