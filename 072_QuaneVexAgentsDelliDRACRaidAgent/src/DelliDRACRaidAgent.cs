@@ -18,7 +18,7 @@ namespace QuaneVex.Agents.DelliDRACRaidAgent
     /// This agent checks the status of the RAID of a Dell device managed with an iDRAC controller.
     /// In order to use the agent, SNMP is required.
     /// </summary>
-    [Agent("DelliDRACRaidAgent", "80661F02-2F96-4851-90B1-425D735050EE", isRemoteCapable: true, Author = "Alex Sample", Version = "1.0", CreateDate = "11.05.2017", Category = "Operating System")]
+    [Agent("DelliDRACRaidAgent", "80661F02-2F96-4851-90B1-425D735050EE", true, Author = "Alex Sample", Version = "1.0", CreateDate = "11.05.2017", Category = "Operating System")]
     public class DelliDRACRaidAgent : GenericAgent
     {
         private static readonly ILog log4 = LogManager.GetLogger(typeof(DelliDRACRaidAgent));
@@ -133,7 +133,7 @@ namespace QuaneVex.Agents.DelliDRACRaidAgent
 
             // The larger timeout trades check duration for fewer empty answers from slowly
             // responding devices.
-            SNMP snmp = new SNMP(InstanceSNMPVersion: 2);
+            SNMP snmp = new SNMP(2);
             snmp.Timeout = 25000; // setting the timeout to 25 seconds, higher than the usual 5, because otherwise sometimes the SNMP request reutrn null on some devices because they responde too slow
             IPAddress ipAddress = null;
 

@@ -26,6 +26,8 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
         private const int DEFAULT_MAX_REPITION = 50;
         /// <summary>Version number for SNMP(int): v2c.</summary>
         public const int VERSION_2 = 2;
+        /// <summary>Version numbers for SNMP(VERSION).</summary>
+        public enum VERSION { V2 = 2 }
         /// <summary>
         /// One event is shared by all retry waits on this instance, and each wait resets it after
         /// use. Calls on the same instance should therefore run one at a time, or one caller's
@@ -73,6 +75,9 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                 this.defaultVersion = VersionCode.V3;
         }
         public SNMP(QuaneVex.DataTypes.Agents.SnmpVersion defaultVersion) : this((int)defaultVersion)
+        {
+        }
+        public SNMP(VERSION defaultVersion) : this((int)defaultVersion)
         {
         }
         public bool isPossible(string target)
