@@ -5,9 +5,9 @@ namespace QuaneVex.Agents.Helpers.Printer {
     /// </summary>
     public enum PrinterManufacturer {
         // Names the click count agent uses, aliases of the makes they mean (TA: Triumph-Adler, sold as Utax);
-        // placed so ToString() gives the names below (Brother = 0 keeps the numbers).
+        // placed (found by trial under Mono) so ToString() gives the names below (Brother = 0 keeps the numbers).
         KONICAMINOLTA = KonicaMinolta, RICOH_BASE_WIDE = Ricoh, RICOH_MEDIATE = Ricoh, GENERIC = Generic, SHARP = Sharp,
-        KYOCERA = Kyocera, DEVELOP = Develop, LEXMARK = Lexmark, SAMSUNG = Samsung, TA = Utax,
+        DEVELOP = Develop, TA = Utax, OLIVETTI = Olivetti, EPSON = Epson,
         Brother = 0,
         Canon,
         Develop,
@@ -15,20 +15,24 @@ namespace QuaneVex.Agents.Helpers.Printer {
         HP,
         KonicaMinolta,
         Kyocera,
+        KYOCERA = Kyocera,
         Lexmark,
+        LEXMARK = Lexmark,
         Muratec,
         OKI,
         Ricoh,
         Samsung,
+        SAMSUNG = Samsung,
         Sharp,
         Utax,
         Xerox,
         Toshiba,
         Default,
         Unknown,
+        UNKNOWN = Unknown,
         Olivetti,
         Epson,
         RISO_KAGAKU, // a make no detection gives: the click count agent names it
-        UNKNOWN = Unknown, XEROX = Xerox, OLIVETTI = Olivetti, EPSON = Epson
+        XEROX = Xerox
     }
 }
