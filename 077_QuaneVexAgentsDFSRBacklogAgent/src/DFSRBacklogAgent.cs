@@ -7,7 +7,6 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.Agent.Helpers;
 using QuaneVex.Agents.Helpers.Sensor;
 using Newtonsoft.Json;
 

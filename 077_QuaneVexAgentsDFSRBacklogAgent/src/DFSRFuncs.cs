@@ -8,7 +8,6 @@ using log4net;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.Agent.Helpers;
 using QuaneVex.Utilities;
 using QuaneVex.Agents.Helpers.Sensor;
 using QuaneVex.Agents.Helpers.EventLog;
