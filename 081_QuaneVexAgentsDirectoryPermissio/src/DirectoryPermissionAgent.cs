@@ -6,7 +6,6 @@ using log4net.Config;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.Agent;
-using QuaneVex.DataTypes.Contacts;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Utilities;

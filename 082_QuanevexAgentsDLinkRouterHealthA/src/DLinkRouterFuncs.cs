@@ -2,7 +2,6 @@ using Lextm.SharpSnmpLib;
 using log4net;
 using QuaneVex.Agent.Common.SnmpWrapper;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.CustomExceptions;
 using QuaneVex.DataTypes.Enums;
 using System;
 using System.Collections.Generic;

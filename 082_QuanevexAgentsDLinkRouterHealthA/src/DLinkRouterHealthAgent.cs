@@ -4,7 +4,6 @@ using QuaneVex.Agent.Common.SnmpWrapper;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.DataTypes.CustomExceptions;
 using System;
 using System.Collections.Generic;
 

@@ -5,7 +5,6 @@ using QuaneVex.Agent;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
 using System.Net.Mail;
-using QuaneVex.DataTypes.Agents.DataResponses;
 using log4net;
 using System.Net.NetworkInformation;
 using System.Net;

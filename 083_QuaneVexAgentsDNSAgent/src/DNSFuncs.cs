@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.DataTypes.Agents.DataResponses;
 using log4net;
 using System.Net.NetworkInformation;
 using System.Net;
