@@ -10,7 +10,6 @@ using log4net;
 using QuaneVex.DataTypes.Agents;
 using Microsoft.Win32;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.DataTypes.CommandManagement;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes;
 using QuaneVex.Utilities;
