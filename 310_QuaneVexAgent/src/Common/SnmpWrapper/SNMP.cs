@@ -80,6 +80,13 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
         public SNMP(VERSION defaultVersion) : this((int)defaultVersion)
         {
         }
+
+        /// <summary>The SNMP version by name, for the constructor: v2 means v2c.</summary>
+        public enum Version { v1 = 1, v2 = 2, v3 = 3 }
+
+        public SNMP(Version defaultVersion) : this((int)defaultVersion)
+        {
+        }
         public bool isPossible(string target)
         {
             return isPossible(target, "public");
