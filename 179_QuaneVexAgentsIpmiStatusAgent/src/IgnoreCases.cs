@@ -7,6 +7,8 @@ namespace QuaneVex.Agents.IpmiStatusAgent
     {
         WortmannMiniServerG2,
         ASUSServer,
-        SuperMicroWarnLo
+        SuperMicroWarnLo,
+        Critical001, // asked for by the Misavia IPMI agent on every run; no check here reads it
+        SensorUnavailable = WortmannMiniServerG2 // the Misavia IPMI agent's name for its Mini-Server models
     }
 }
