@@ -47,5 +47,20 @@ namespace QuaneVex.Utilities {
                 stream.Write(script, 0, script.Length);
             }
         }
+
+        /// <summary>
+        /// Reads the lines like File.ReadAllLines, also while another process still has the file open for writing.
+        /// </summary>
+        public static string[] ReadAllLines(string path) {
+            var lines = new System.Collections.Generic.List<string>();
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var reader = new StreamReader(stream, Encoding.UTF8, true)) {
+                string line;
+                while ((line = reader.ReadLine()) != null) {
+                    lines.Add(line);
+                }
+            }
+            return lines.ToArray();
+        }
     }
 }
