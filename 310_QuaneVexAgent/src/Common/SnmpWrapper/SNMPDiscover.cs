@@ -12,7 +12,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
     /// Holds discovered agents keyed by address text. There is one shared instance, created on the
     /// first access to Instance.
     /// </summary>
-    public class SNMPDiscover
+    internal class SNMPDiscover
     {
         private static readonly log4net.ILog log4 = log4net.LogManager.GetLogger(typeof(SNMPDiscover));
         /// <summary>
