@@ -9,7 +9,9 @@ namespace QuaneVex.Database.Log
     {
         SERVICE,
         PUSH,
-        HTTP
+        HTTP,
+        // used by the OCC connector service (212); stored by name, so a value of its own
+        Unknown
     }
 
     public enum LogType
@@ -24,7 +26,12 @@ namespace QuaneVex.Database.Log
         INFO,
         // Stored by name, so these have values of their own.
         EXCEPTION,
-        END
+        END,
+        // the OCC connector service's (212) names, each a value of its own
+        Message,
+        Warning,
+        Error,
+        Exception
     }
 
     public class LogDB
