@@ -323,7 +323,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
       if (isOccConnector) {
         IRestResult res = dispatcher.get(urls.Config, string.Format("/2/container/{0}/filedepot", props.ContainerId));
         if (isSuccessfull(res)) {
-          return (string)res.Json["url"];
+          return (string)res.Json["data"];
         } else {
           log4.Error("have not been able to request filedepot. will continue without filedepot.");
           return string.Empty;

@@ -27,7 +27,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Route
                 var returnObject = new
                 {
                     success = !String.IsNullOrEmpty(generatedId),
-                    containerId = generatedId
+                    id = generatedId
                 };
                 
                 return Response.AsJson(returnObject, HttpStatusCode.OK);
@@ -91,7 +91,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Route
                 
                 var returnObject = new
                 {
-                    success = successfull
+                    secret = successfull
                 };
                 
                 return Response.AsJson(returnObject, HttpStatusCode.OK);

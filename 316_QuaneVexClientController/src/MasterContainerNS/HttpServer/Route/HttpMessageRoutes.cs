@@ -41,7 +41,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Route
                 {
                     log4.Error(String.Format("have not been able to request {0}", model.Url), e);
                 }
-                var resp = new { result = result };
+                var resp = new { response = result };
                 return Response.AsJson(resp, HttpStatusCode.OK);
             };
 
@@ -69,7 +69,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Route
                 {
                     log4.Error(String.Format("have not been able to request {0}", model.Url), e);
                 }
-                var resp = new { result = result };
+                var resp = new { response = result };
                 return Response.AsJson(resp, HttpStatusCode.OK);
             };
 
@@ -105,9 +105,9 @@ namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Route
                     log4.Error(String.Format("have not been able to request {0}", model.Url), e);
                 }
                 if (result == null)
-                    return Response.AsJson(new { status = HttpStatusCode.MethodNotAllowed }, HttpStatusCode.OK);
+                    return Response.AsJson(new { statusCode = HttpStatusCode.MethodNotAllowed }, HttpStatusCode.OK);
                 else
-                    return Response.AsJson(new { status = result.HttpStatus, body = result.Body }, HttpStatusCode.OK);
+                    return Response.AsJson(new { statusCode = result.HttpStatus, body = result.Body }, HttpStatusCode.OK);
             };
         }
     }

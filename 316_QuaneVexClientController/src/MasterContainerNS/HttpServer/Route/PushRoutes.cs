@@ -42,7 +42,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Route
 					return base.Response.AsJson<BasicSuccessResponseModel>(new BasicSuccessResponseModel(), HttpStatusCode.OK);
 				}
 				string data = $"{clientPushMessage.SenderId}|{clientPushMessage.OccControl}|{clientPushMessage.Information}|{clientPushMessage.ContainerId}|{clientPushMessage.MessageId}";
-				return base.Response.AsJson<DataResponseModel<bool, string>>(new DataResponseModel<bool, string>(true, data), HttpStatusCode.OK);
+				return base.Response.AsJson<DataResponseModel<bool, object[]>>(new DataResponseModel<bool, object[]>(true, new object[] { new { message = data } }), HttpStatusCode.OK);
 			};
 			base.Post["/2/push/{containerId}/ack/{messageId}"] = (parameters) =>
 			{

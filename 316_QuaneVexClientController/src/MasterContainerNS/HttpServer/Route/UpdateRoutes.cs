@@ -10,7 +10,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Route
             {
                 var container = MasterContainerHttpServer.Container;
                 var data = container.getUpdateInfo((int) Request.Query["installedVersion"]);
-                return Response.AsJson(new { required = data.required, version = data.version }, HttpStatusCode.OK);
+                return Response.AsJson(new { update = data.required, availableVersion = data.version }, HttpStatusCode.OK);
             };
         }
     }
