@@ -3,6 +3,8 @@
 # the Mono registry values, the developer override for unsigned plug-ins), starts the central server
 # stand-in on 127.0.0.1, then the service under mono-service. Stop: ./start.sh stop
 # Usage: ./start.sh [agent list JSON]   (default stubs/CentralServer/agents.example.json)
+# CONNECTOR_URL=http://127.0.0.1:11000/ ./start.sh: the client goes through the OCC connector that
+# ./start-connector.sh started (a new run/config/se3_cc.conf points there); no stand-in of its own.
 set -euo pipefail
 cd "$(dirname "$0")"
 RUN=$PWD/run/service/current
@@ -25,7 +27,7 @@ if [ ! -f run/config/se3_cc.conf ]; then
 customer=$CUSTOMER
 secretKey=$SECRET
 guid=
-connectorUrl=http://127.0.0.1:$PORT/
+connectorUrl=${CONNECTOR_URL:-http://127.0.0.1:$PORT/}
 allowInsecureNetworkCommunication=true
 disableUpdate=true
 disableRemoteManagement=true
@@ -46,10 +48,12 @@ csharp -r:"$RUN/QuaneVex.Utilities.dll" -r:"$RUN/log4net.dll" -e "
   debug.SetValue(\"UnsignedPluginsEnabledBy\", \"start.sh\");
   debug.Close();"
 
+[ -n "${CONNECTOR_URL:-}" ] || {
 [ -f stubs/CentralServer/bin/Debug/CentralServer.dll ] || dotnet build stubs/CentralServer/CentralServer.csproj
 nohup dotnet stubs/CentralServer/bin/Debug/CentralServer.dll --port "$PORT" --agents "$AGENTS" \
   --conf run/config/se3_cc.conf --log run/log/central-received.log > run/log/central.out 2>&1 &
 echo $! > run/central.pid
 sleep 2
+}
 mono-service -d:"$RUN" -l:"$PWD/run/client.lock" "$RUN/ClientAgentContainerService.exe"
 echo "client started; the stand-in writes what it receives to run/log/central.out and run/log/central-received.log"

@@ -1,5 +1,6 @@
 // Stand-in for a host program: the central server (OCC connector) that the QuaneVex client registers with.
-// Answers the connector-mode endpoints the client calls (survey/client_chain.md 2.2 and 5.2) over plain HTTP on 127.0.0.1.
+// Answers the connector-mode endpoints the client calls (survey/client_chain.md 2.2 and 5.2) over plain HTTP on 127.0.0.1,
+// and the token handshake of cloud mode (5.3) that an OCC connector (212) uses towards the OCC.
 // Every answer is computed from the request, the options and the user's agent list file.
 using System;
 using System.Collections.Concurrent;
@@ -22,6 +23,8 @@ namespace QuaneVex.Stubs.CentralServer
         private readonly CancellationTokenSource stopping = new CancellationTokenSource();
         private readonly ConcurrentDictionary<string, JObject> containers = new ConcurrentDictionary<string, JObject>();
         private readonly SecretCipher cipher;
+        private readonly ConcurrentDictionary<string, string> challenges = new ConcurrentDictionary<string, string>();
+        private readonly ConcurrentDictionary<string, string> refreshTokens = new ConcurrentDictionary<string, string>();
 
         public StandInServer(ServerOptions options, TextWriter console)
         {
@@ -82,7 +85,7 @@ namespace QuaneVex.Stubs.CentralServer
                 }
                 string path = ctx.Request.Url.AbsolutePath;
                 Log.FileOnly($"RECV {ctx.Request.HttpMethod} {ctx.Request.Url.PathAndQuery} {body}");
-                reply = await Handle(ctx.Request.HttpMethod, path, ctx.Request.QueryString["ids"], body);
+                reply = await Handle(ctx.Request.HttpMethod, path, ctx.Request.QueryString, body);
             }
             catch (Exception ex)
             {
@@ -104,7 +107,7 @@ namespace QuaneVex.Stubs.CentralServer
             }
         }
 
-        private async Task<Reply> Handle(string method, string path, string pushIds, string body)
+        private async Task<Reply> Handle(string method, string path, System.Collections.Specialized.NameValueCollection query, string body)
         {
             string[] s = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
             string route = method + " " + string.Join("/", s.Select((part, i) => Placeholder(s, i)));
@@ -131,7 +134,10 @@ namespace QuaneVex.Stubs.CentralServer
                     return Reply.Json(HttpStatusCode.OK, new JObject());
                 case "POST 3/notify/{id}": return Notify(id, body);
                 case "POST 3/measurement/{id}": return Measurement(id, body);
-                case "GET 2/push/{id}": return await Push(id, pushIds);
+                case "GET 2/push/{id}": return await Push(id, query["ids"]);
+                case "GET 2/auth": return Challenge(query["customerId"], query["containerId"]);
+                case "POST 2/auth/token": return Token(body);
+                case "POST 2/auth/refresh": return Refresh(body);
                 case "POST 2/push/{id}/ack/{agentId}":
                 case "POST 2/push/{id}/result/{agentId}":
                 case "POST 2/push/{id}/signoff":
@@ -146,7 +152,7 @@ namespace QuaneVex.Stubs.CentralServer
         /// <summary>The route pattern of a path: the third part is the container, the fifth an agent or message id.</summary>
         private static string Placeholder(string[] s, int i)
         {
-            if (i == 2 && (s[0] == "2" || s[0] == "3")) return "{id}";
+            if (i == 2 && (s[0] == "2" || s[0] == "3") && s[1] != "auth") return "{id}";
             if (i == 4 && s[0] == "2") return "{agentId}";
             return s[i];
         }
@@ -172,6 +178,61 @@ namespace QuaneVex.Stubs.CentralServer
             }
         }
 
+        /// <summary>GET /2/auth?customerId=..: a challenge the container answers with HEX(SHA1(ASCII(secretKey + auth))).</summary>
+        private Reply Challenge(string customer, string containerId)
+        {
+            if (!string.IsNullOrEmpty(options.Customer) && customer != options.Customer)
+            {
+                Log.Line($"AUTH rejected: customerId {customer} is not {options.Customer}");
+                return Reply.Json(HttpStatusCode.Forbidden, new JObject { ["error"] = "unknown customer" });
+            }
+            string id = Guid.NewGuid().ToString("N");
+            string auth = Guid.NewGuid().ToString("N");
+            challenges[id] = auth;
+            Log.Line($"AUTH challenge for customer {customer}{(string.IsNullOrEmpty(containerId) ? "" : " container " + containerId)}");
+            return Reply.Json(HttpStatusCode.OK, new JObject { ["id"] = id, ["auth"] = auth });
+        }
+
+        /// <summary>POST /2/auth/token {customerId, id, auth}: a token once auth answers the challenge with the secretKey.</summary>
+        private Reply Token(string body)
+        {
+            JObject data = ParseObject(body) ?? new JObject();
+            string id = (string)data["id"] ?? "";
+            if (string.IsNullOrEmpty(options.SecretKey) || !challenges.TryRemove(id, out string challenge))
+            {
+                Log.Line("TOKEN rejected: unknown challenge or no secretKey configured");
+                return Reply.Json(HttpStatusCode.Unauthorized, new JObject { ["error"] = "unknown challenge" });
+            }
+            string expected = Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(Encoding.ASCII.GetBytes(options.SecretKey + challenge)));
+            if ((string)data["auth"] != expected)
+            {
+                Log.Line($"TOKEN rejected for customer {data["customerId"]}: auth does not answer the challenge with the secretKey");
+                return Reply.Json(HttpStatusCode.Unauthorized, new JObject { ["error"] = "auth does not match" });
+            }
+            return NewToken($"TOKEN issued to customer {data["customerId"]}");
+        }
+
+        /// <summary>POST /2/auth/refresh {containerId, token, refreshToken}: a new pair for a refresh token this run issued.</summary>
+        private Reply Refresh(string body)
+        {
+            JObject data = ParseObject(body) ?? new JObject();
+            if (!refreshTokens.TryRemove((string)data["refreshToken"] ?? "", out _))
+            {
+                Log.Line($"REFRESH rejected for container {data["containerId"]}");
+                return Reply.Json(HttpStatusCode.Unauthorized, new JObject { ["error"] = "unknown refresh token" });
+            }
+            return NewToken($"REFRESH container {data["containerId"]}");
+        }
+
+        private Reply NewToken(string line)
+        {
+            string token = Guid.NewGuid().ToString("N");
+            string refresh = Guid.NewGuid().ToString("N");
+            refreshTokens[refresh] = token;
+            Log.Line(line);
+            return Reply.Json(HttpStatusCode.OK, new JObject { ["token"] = token, ["refreshToken"] = refresh });
+        }
+
         private Reply Register(string body)
         {
             JObject data = ParseObject(body);
@@ -188,7 +249,8 @@ namespace QuaneVex.Stubs.CentralServer
             }
             string id = Guid.NewGuid().ToString();
             containers[id] = data;
-            Log.Line($"REGISTER {id} customer={customer} machineName={data["machineName"]} ip={data["ip"]} os={data["osName"]}");
+            Log.Line($"REGISTER {id} customer={customer} machineName={data["machineName"]} ip={data["ip"]} os={data["osName"]}" +
+                     (data["isOccConnector"] != null ? $" isOccConnector={Text(data["isOccConnector"])} parentId={Text(data["parentId"])}" : ""));
             return Reply.Json(HttpStatusCode.OK, new JObject { ["id"] = id });
         }
 
