@@ -39,7 +39,14 @@ namespace Nancy
         internal static IEnumerable<Type> FindTypes<T>() =>
             AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => {
                 try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
-            }).Where(t => t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters && typeof(T).IsAssignableFrom(t));
+            }).Where(t => t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters && IsA<T>(t));
+
+        // A type whose fields name a class this runtime lacks (Mono has no System.Diagnostics.Eventing.Reader)
+        // throws on loading; it is no module or bootstrapper of the application.
+        private static bool IsA<T>(Type t)
+        {
+            try { return typeof(T).IsAssignableFrom(t); } catch (TypeLoadException) { return false; }
+        }
     }
 }
 

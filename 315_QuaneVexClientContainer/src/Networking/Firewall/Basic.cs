@@ -44,6 +44,8 @@ namespace QuaneVex.Client.Container.Networking.Firewall
             try
             {
                 Type objectType = Type.GetTypeFromCLSID(new Guid(CLSID_FIREWALL_MANAGER));
+                // Off Windows (Mono) activating the COM class aborts the runtime instead of throwing.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT) return null;
                 return Activator.CreateInstance(objectType) as NetFwTypeLib.INetFwMgr;
             }
             catch(Exception)
