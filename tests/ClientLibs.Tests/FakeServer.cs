@@ -22,9 +22,9 @@ namespace ClientLibs.Tests {
         public readonly BlockingCollection<Request> Requests = new BlockingCollection<Request>();
         public readonly string Url;
 
-        public FakeServer(Func<Request, Tuple<int, string>> answer) {
+        public FakeServer(Func<Request, Tuple<int, string>> answer, int port = 0) {
             this.answer = answer;
-            int port = freePort();
+            port = port == 0 ? freePort() : port;
             Url = "http://127.0.0.1:" + port + "/";
             listener.Prefixes.Add(Url);
             listener.Start();
