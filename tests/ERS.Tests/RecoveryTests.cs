@@ -21,6 +21,14 @@ namespace ERS.Tests {
             .GetType("QuaneVex.ERS.EmergencyRecoveryService.Local");
         static readonly MemoryAppender Log = new MemoryAppender();
 
+        /// <summary>
+        /// Revive files a client left behind would add their own restarts to each tick.
+        /// </summary>
+        public RecoveryTests() {
+            Directory.CreateDirectory(Data);
+            foreach (var stray in Directory.GetFiles(Data, "*.revive")) File.Delete(stray);
+        }
+
         static RecoveryTests() {
             BasicConfigurator.Configure(Log);
             Directory.CreateDirectory(Path.Combine(Data, "update"));

@@ -64,6 +64,7 @@ namespace Foundation.Tests {
             Assert.False(ReviveFileWriter.Instance.isStartupBlocked());
             Assert.Equal(string.Empty, File.ReadAllText(file));
             File.Delete(file);
+            File.Delete(PathTools.getDataFolder("service_test.decision"));
         }
 
         [Fact]
