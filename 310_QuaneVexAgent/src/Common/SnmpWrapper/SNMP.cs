@@ -87,6 +87,11 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
         public SNMP(Version defaultVersion) : this((int)defaultVersion)
         {
         }
+        /// <summary>Version numbers for SNMP(SNMPVersion).</summary>
+        public enum SNMPVersion { V1 = 1 }
+        public SNMP(SNMPVersion defaultVersion) : this((int)defaultVersion)
+        {
+        }
         public bool isPossible(string target)
         {
             return isPossible(target, "public");
