@@ -8,7 +8,6 @@ using log4net;
 using System.IO;
 
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.Agent.Common.OSInformation.SystemInformationHelpder;
 using QuaneVex.Agent.Common.OSInformation;
 using QuaneVex.Agent.Common.DetectFunctions;
 using QuaneVex.Agents.Helpers.EventLog;
