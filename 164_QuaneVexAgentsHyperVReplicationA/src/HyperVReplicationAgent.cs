@@ -1,13 +1,6 @@
 using Newtonsoft.Json;
-using QuaneVex.Agents.Helpers.PowerShell;
 using QuaneVex.Agents.Helpers.Windows.Server;
-using QuaneVex.Agents.Helpers.Windows.Server.WindowsPowerShell;
-using QuaneVex.Agents.PowerShell;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.ResultValueTypes;
-using QuaneVex.Utilities.json.converter;
-using QuaneVex.Utilities.log;
-using QuaneVexPowershell;
 using System;
 using System.Collections.Generic;
 namespace QuaneVex.Agents.HyperVReplicationAgent {

@@ -11,6 +11,9 @@ namespace QuaneVex.Agents.Helpers.Windows.Server
     /// </summary>
     public class ServerFeatures
     {
+        /// <summary>Role ids of Win32_ServerFeature by name.</summary>
+        public enum EWindowsServerFeature : uint { HYPER_V_HOST = 20 }
+
         [DllImport("kernel32", EntryPoint = "GetVersionEx")]
         static extern bool GetVersionEx(ref OSVERSIONINFOEX osvi);
 
