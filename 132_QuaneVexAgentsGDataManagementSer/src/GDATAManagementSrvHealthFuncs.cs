@@ -432,7 +432,7 @@ namespace QuaneVex.Agents.GDataManagementServerAgent
                         // Services are matched on "g data" in the display name,
                         // case-insensitively. Only those set to automatic start are judged. A
                         // stopped manual service therefore never causes an error.
-                        ServiceController[] gdataServices = Helpers.ServiceInfo.Services.getAutomaticServices(parameter, true);
+                        List<ServiceController> gdataServices = Helpers.ServiceInfo.Services.getAutomaticServices(parameter, true);
                         foreach (ServiceController sc in gdataServices)
                         {
                             if (sc.DisplayName.ToLower().Contains("g data"))

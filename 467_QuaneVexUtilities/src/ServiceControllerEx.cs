@@ -55,6 +55,26 @@ namespace QuaneVex.Utilities
             get { return readValue("ImagePath") as string ?? string.Empty; }
         }
 
+        /// <summary>
+        /// The program file of a service command line: the quoted part, else everything up to ".exe",
+        /// else up to the first space; environment variables expanded.
+        /// "C:\G DATA\GDMMS.exe" -service and C:\G DATA\GDMMS.exe -service both give C:\G DATA\GDMMS.exe.
+        /// </summary>
+        public static string getFullPathFromBinaryPath(string binaryPath)
+        {
+            string path = Environment.ExpandEnvironmentVariables(binaryPath ?? string.Empty).Trim();
+            if (path.StartsWith("\""))
+            {
+                int end = path.IndexOf('"', 1);
+                return end > 0 ? path.Substring(1, end - 1) : path.Substring(1);
+            }
+            int exe = path.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            if (exe >= 0)
+                return path.Substring(0, exe + 4);
+            int space = path.IndexOf(' ');
+            return space > 0 ? path.Substring(0, space) : path;
+        }
+
         public bool isStartupType(string startupType)
         {
             return string.Equals(StartupType, startupType, StringComparison.OrdinalIgnoreCase);
