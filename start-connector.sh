@@ -50,5 +50,7 @@ nohup dotnet stubs/CentralServer/bin/Debug/CentralServer.dll --port "$OCC_PORT" 
   --conf run/config/se3_mac.conf --log run/log/occ-received.log > run/log/occ.out 2>&1 &
 echo $! > run/occ.pid
 sleep 2
+# mono-service refuses to start while its lock file exists; one left by a stopped run is removed
+[ -f run/mac.lock ] && ! kill -0 "$(cat run/mac.lock)" 2>/dev/null && rm -f run/mac.lock
 mono-service -d:"$RUN" -l:"$PWD/run/mac.lock" "$RUN/MasterAgentContainerService.exe"
 echo "connector started (log run/log/MasterAgentContainerService.log); the OCC stand-in writes what it receives to run/log/occ.out and run/log/occ-received.log"

@@ -98,4 +98,30 @@ public class StandInServerTests : IDisposable
         (status, _) = Send(HttpMethod.Post, "3/measurement/C-7", "{\"customer\":\"12345678\",\"data\":\"not json\"}");
         Assert.Equal(HttpStatusCode.BadRequest, status);
     }
+
+    [Fact]
+    public void TokenIsIssuedOnlyForTheChallengeAnsweredWithTheSecretKey()
+    {
+        // cloud mode (TokenCredentialInterceptor): GET /2/auth, then auth = HEX(SHA1(ASCII(secretKey + challenge)))
+        var (status, body) = Send(HttpMethod.Get, "2/auth?customerId=12345678");
+        Assert.Equal(HttpStatusCode.OK, status);
+        JObject challenge = JObject.Parse(body);
+        string Answer(string key) => Convert.ToHexString(SHA1.HashData(Encoding.ASCII.GetBytes(key + (string)challenge["auth"])));
+
+        (status, body) = Send(HttpMethod.Post, "2/auth/token",
+            new JObject { ["customerId"] = 12345678, ["id"] = challenge["id"], ["auth"] = Answer("wrong") }.ToString());
+        Assert.Equal(HttpStatusCode.Unauthorized, status);
+
+        challenge = JObject.Parse(Send(HttpMethod.Get, "2/auth?customerId=12345678").Item2);
+        (status, body) = Send(HttpMethod.Post, "2/auth/token",
+            new JObject { ["customerId"] = 12345678, ["id"] = challenge["id"], ["auth"] = Answer("s3cret") }.ToString());
+        Assert.Equal(HttpStatusCode.OK, status);
+        JObject token = JObject.Parse(body);
+        Assert.False(string.IsNullOrEmpty((string)token["token"]));
+
+        (status, body) = Send(HttpMethod.Post, "2/auth/refresh",
+            new JObject { ["containerId"] = "C", ["token"] = token["token"], ["refreshToken"] = token["refreshToken"] }.ToString());
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.NotEqual((string)token["token"], (string)JObject.Parse(body)["token"]);
+    }
 }
