@@ -12,6 +12,7 @@ namespace Agents.PrinterAlarmStatusAgent
         Unknown = 2,                                  // index 3, PrtAlertTrainingLevel == unknown(2)
         Untrained = 3,                                // index 3, PrtAlertTrainingLevel == untrained(3)
         Trained = 4,                                  // index 3, PrtAlertTrainingLevel == trained(4)
+        warning = Trained,                            // 259's name: 4 is also PrtAlertSeverityLevel warning(4); ToString() gives Trained
         FieldService = 5,                             // index 3, PrtAlertTrainingLevel == fieldService(5)
         Manufacturer = 6,                             // index 3, PrtAlertTrainingLevel == manufacturer(6)
     }
