@@ -7,7 +7,6 @@ using QuaneVex.Agents.Helpers;
 using log4net;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Utilities;
-using QuaneVex.DataTypes.SensorConfig;
 using QuaneVex.Agent.Generics;
 using Newtonsoft.Json;
 
