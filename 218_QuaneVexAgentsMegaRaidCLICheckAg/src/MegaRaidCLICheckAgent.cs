@@ -7,12 +7,9 @@ using System.Linq;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent.Common.DetectFunctions;
-using QuaneVex.Agent.Helpers;
 
-using QuaneVex.Agents.Helpers.funcs;
 
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.RemoteActions;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.DataTypes.Events;
 
