@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using tik4net.Objects.Certificates;
 using tik4net;
 using System.Globalization;
 

@@ -3,12 +3,8 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes;
 using System;
 using QuaneVex.DataTypes.Events;
-using QuaneVex.DataTypes.Helpers;
 using log4net;
 using tik4net;
-using tik4net.Objects.System;
-using tik4net.Objects;
-using tik4net.Objects.Certificates;
 
 namespace QuaneVex.Agents.MikrotikRouterOSAgent
 {
