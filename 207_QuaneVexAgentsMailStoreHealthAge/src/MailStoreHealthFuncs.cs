@@ -2,7 +2,6 @@ using log4net;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agent.Common.WMI;
 using QuaneVex.Agents.Helpers.EventLog;
-using QuaneVex.Agents.Helpers.FileManagement;
 using QuaneVex.Agents.Helpers.Sensor;
 using QuaneVex.DataTypes.Agents;
 using System;
