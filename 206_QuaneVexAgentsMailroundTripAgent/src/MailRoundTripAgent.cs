@@ -2,8 +2,6 @@ using log4net;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Common.DetectFunctions;
 using QuaneVex.Agent.Generics;
-using QuaneVex.Agent.Groups;
-using QuaneVex.Agents.Helpers.RestAPI.AzureAD.Authentication;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
 using System;

@@ -21,7 +21,7 @@ namespace QuaneVex.Agent.Generics
     /// legacy ones, which override only action()) gets action() called instead, and reports through
     /// the Fire*Event methods.
     /// </summary>
-    public abstract class GenericAgent : IAgent, IGenericAgent
+    public abstract partial class GenericAgent : IAgent, IGenericAgent
     {
         private static readonly ILog log4 = LogManager.GetLogger(typeof(GenericAgent));
 
