@@ -1,8 +1,8 @@
+using Agents.PrinterAlarmStatusAgent;
 using log4net;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agents.Helpers.Printer;
 using QuaneVex.Agents.PrinterAlarmStatusAgent;
-using Agents.PrinterAlarmStatusAgent;
 using QuaneVex.Agents.PrinterTonerAgent;
 using QuaneVex.DataTypes.Agents;
 using System;
