@@ -166,7 +166,7 @@ namespace QuaneVex.Agents.QnapQESAgent
                 List<string> searchForString = new List<string>();
                 searchForString.Add("TES-1885U");
 
-                foreach (KeyValuePair<string, SNMPDiscover.DiscoverInfo> endpoint in SNMPDiscover.getDiscoverResults())
+                foreach (KeyValuePair<string, DiscoverInfo> endpoint in SNMPDiscover.getDiscoverResults())
                 {
                     // One configuration is added per matching model string, so an endpoint
                     // matching several entries would be listed more than once.
