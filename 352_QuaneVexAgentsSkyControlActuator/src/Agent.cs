@@ -110,7 +110,7 @@ namespace QuaneVex.Agents.SkyControlActuatorElementCheckAgent {
             }
 
             // SNMP
-            snmp = new SNMP(SNMP.VersionCode.V2);
+            snmp = new SNMP(SNMP.VERSION.V2);
             snmp.Timeout = 10000;
 
             if (!IPAddress.TryParse(Parameter["ip"].ToString(), out IP)){
