@@ -28,7 +28,7 @@ namespace QuaneVex.Agents.SecurepointHealthSNMPAgent
         /// <returns>Result, containing all results fetched by your agent</returns>
         public override Result execute()
         {
-            Result result = new Result(name: "main", serviceId: 101, agentGuid: Guid);
+            Result result = new Result("main", 101, Guid);
 
             try
             {

@@ -358,7 +358,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
         /// this returns false.
         /// </summary>
         public bool isPossible(string target, string community, string user, string secLevel,
-            string authentication, string authPhrase, string privPhrase)
+            string authentication, string authPhrase, string privPhrase = "")
         {
             try
             {
@@ -1088,7 +1088,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
         /// sent, and the user name identifies the request.
         /// </summary>
         public string getSNMPValueVersion3(IPAddress targetIp, string oid, string community, 
-            string user, string secLevel, string authentication, string authPhrase, string privPhrase)
+            string user, string secLevel, string authentication, string authPhrase, string privPhrase = "")
         {
 
             if (oid != string.Empty && oid[0] == '.')
@@ -1296,7 +1296,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
         /// matching was received.
         /// </summary>
         public Lextm.SharpSnmpLib.ISnmpData getSNMPValueRAWVersion3(IPAddress targetIp, string oid, string community, 
-            string user, string secLevel, string authentication, string authPhrase, string privPhrase)
+            string user, string secLevel, string authentication, string authPhrase, string privPhrase = "")
         {
 
             if (oid != string.Empty && oid[0] == '.')
@@ -1485,7 +1485,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
         /// indexed walk. The user name is passed where the community goes.
         /// </summary>
         public Variable[,] getSNMPTableViaWalkVersion3(IPAddress targetIP, string oid, string community, int indexCount, int tableElements, 
-            string user, string secLevel, string authentication, string authPhrase, string privPhrase)
+            string user, string secLevel, string authentication, string authPhrase, string privPhrase = "")
         {
             IList<Variable> result_list = new List<Variable>();
             // Same table layout as the v2 walk with indexes: one row per distinct index suffix and
