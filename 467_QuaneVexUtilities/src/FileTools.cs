@@ -52,9 +52,16 @@ namespace QuaneVex.Utilities {
         /// Reads the lines like File.ReadAllLines, also while another process still has the file open for writing.
         /// </summary>
         public static string[] ReadAllLines(string path) {
+            return ReadAllLines(path, Encoding.UTF8);
+        }
+
+        /// <summary>
+        /// ReadAllLines in the given encoding (a byte order mark in the file still wins).
+        /// </summary>
+        public static string[] ReadAllLines(string path, Encoding encoding) {
             var lines = new System.Collections.Generic.List<string>();
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var reader = new StreamReader(stream, Encoding.UTF8, true)) {
+            using (var reader = new StreamReader(stream, encoding, true)) {
                 string line;
                 while ((line = reader.ReadLine()) != null) {
                     lines.Add(line);
