@@ -10,7 +10,7 @@ namespace QuaneVex.Agents.Helpers.Windows
     /// only: elsewhere each call throws (DllNotFoundException/EntryPointNotFoundException), which
     /// the callers catch.
     /// </summary>
-    internal static class NativeMethods
+    public static class NativeMethods
     {
         public const int TOKEN_QUERY = 0x0008;
         public const int TOKEN_ADJUST_PRIVILEGES = 0x0020;
@@ -183,5 +183,34 @@ namespace QuaneVex.Agents.Helpers.Windows
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool DuplicateHandle(HandleRef sourceProcess, IntPtr sourceHandle, HandleRef targetProcess, out SafeWaitHandle targetHandle, int access, bool inherit, int options);
+
+        /// <summary>psapi PERFORMANCE_INFORMATION: commit and memory figures in pages of PageSize bytes.</summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public struct PsApiPerformanceInformation
+        {
+            public int Size;
+            public UIntPtr CommitTotal, CommitLimit, CommitPeak, PhysicalTotal, PhysicalAvailable, SystemCache, KernelTotal, KernelPaged, KernelNonPaged, PageSize;
+            public int HandlesCount, ProcessCount, ThreadCount;
+        }
+
+        /// <summary>psapi ENUM_PAGE_FILE_INFORMATION: one page file's sizes in pages.</summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public struct ENUM_PAGE_FILE_INFORMATION
+        {
+            public uint cb;
+            public uint Reserved;
+            public UIntPtr TotalSize;
+            public UIntPtr TotalInUse;
+            public UIntPtr PeakUsage;
+        }
+
+        /// <summary>Called once per page file; returning true asks for the next one.</summary>
+        public delegate bool EnumPageFilesCallback(IntPtr context, ref ENUM_PAGE_FILE_INFORMATION pageFileInfo, [MarshalAs(UnmanagedType.LPWStr)] string fileName);
+
+        [DllImport("psapi.dll", SetLastError = true)]
+        public static extern bool GetPerformanceInfo(ref PsApiPerformanceInformation info, int size);
+
+        [DllImport("psapi.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "EnumPageFilesW")]
+        public static extern bool EnumPageFiles(EnumPageFilesCallback callback, IntPtr context);
     }
 }

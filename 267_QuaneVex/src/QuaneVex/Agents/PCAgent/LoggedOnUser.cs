@@ -1,5 +1,6 @@
 using System;
 using System.Xml.Linq;
+using QuaneVex.Agents.Helpers.EventLog;
 
 namespace QuaneVex.Agents.PCAgent
 {
