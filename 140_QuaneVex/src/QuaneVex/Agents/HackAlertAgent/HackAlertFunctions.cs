@@ -13,6 +13,7 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.Utilities;
 using HackAlertAgent;
+using LogonType = HackAlertAgent.LogonType;
 
 namespace QuaneVex.Agents.HackAlertAgent
 {
