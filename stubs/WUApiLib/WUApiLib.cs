@@ -1,10 +1,12 @@
 // stubs/WUApiLib: replacement for the interop assembly that Visual Studio generates from the
 // Windows Update Agent type library (wuapi.dll, "WUApiLib"). No package registry serves it, and
 // tlbimp only runs on Windows. Only the members that the notifier (328, Logic.initializeUpgrade)
-// calls are here. They do the real work: each object wraps the real WUA automation object
-// (ProgIDs Microsoft.Update.Session / Microsoft.Update.UpdateColl) and calls it late-bound through
-// IDispatch by member name, the way scripts drive WUA. On a host without WUA (Linux, Mono) the
-// constructors throw, which the callers catch.
+// calls are here, and those that ManagedDeploy's OSUpdateHandler (327) calls. They do the real work:
+// each object wraps the real WUA automation object (ProgIDs Microsoft.Update.Session /
+// Microsoft.Update.UpdateColl) and calls it late-bound through IDispatch by member name, the way
+// scripts drive WUA. UpdateSession and UpdateCollection create their COM object on first use, so
+// on a host without WUA (Linux, Mono) the first call throws, which the callers catch (a service
+// that only holds a session, like ManagedDeploy's, still starts).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,12 +28,21 @@ namespace WUApiLib
     /// <summary>Base of the wrappers: holds the COM object and calls it by name.</summary>
     public abstract class ComWrapper
     {
+        private readonly Lazy<object> com;
+
         protected ComWrapper(object comObject)
         {
-            Com = comObject ?? throw new ArgumentNullException(nameof(comObject));
+            if (comObject == null) throw new ArgumentNullException(nameof(comObject));
+            com = new Lazy<object>(() => comObject);
         }
 
-        public object Com { get; }
+        /// <summary>For the creatable classes: the COM object is made on first use.</summary>
+        protected ComWrapper(Func<object> create)
+        {
+            com = new Lazy<object>(create);
+        }
+
+        public object Com => com.Value;
 
         internal static object Create(string progId)
         {
@@ -58,15 +69,36 @@ namespace WUApiLib
         }
     }
 
+    /// <summary>UpdateType of the type library.</summary>
+    public enum UpdateType
+    {
+        utSoftware = 1,
+        utDriver = 2
+    }
+
     public interface ICategory
     {
         string CategoryID { get; }
+        string Name { get; }
+    }
+
+    public interface IUpdateIdentity
+    {
+        string UpdateID { get; }
+        int RevisionNumber { get; }
     }
 
     public interface IUpdate
     {
         string Title { get; }
         IEnumerable Categories { get; }
+        IUpdateIdentity Identity { get; }
+        string Description { get; }
+        UpdateType Type { get; }
+        string SupportUrl { get; }
+        IEnumerable KBArticleIDs { get; }
+        DateTime LastDeploymentChangeTime { get; }
+        decimal RecommendedHardDiskSpace { get; }
     }
 
     public interface ISearchResult
@@ -114,7 +146,7 @@ namespace WUApiLib
     /// <summary>Microsoft.Update.Session.</summary>
     public class UpdateSession : ComWrapper
     {
-        public UpdateSession() : base(Create("Microsoft.Update.Session")) { }
+        public UpdateSession() : base(() => Create("Microsoft.Update.Session")) { }
 
         public IUpdateSearcher CreateUpdateSearcher() => new Searcher(Call("CreateUpdateSearcher"));
         public UpdateDownloader CreateUpdateDownloader() => new Downloader(Call("CreateUpdateDownloader"));
@@ -184,7 +216,7 @@ namespace WUApiLib
     /// <summary>Microsoft.Update.UpdateColl: a list of updates, enumerable as IUpdate.</summary>
     public class UpdateCollection : ComWrapper, IEnumerable
     {
-        public UpdateCollection() : base(Create("Microsoft.Update.UpdateColl")) { }
+        public UpdateCollection() : base(() => Create("Microsoft.Update.UpdateColl")) { }
         internal UpdateCollection(object com) : base(com) { }
 
         public int Count => Convert.ToInt32(Get("Count"));
@@ -206,6 +238,26 @@ namespace WUApiLib
         {
             public Update(object com) : base(com) { }
             public string Title => (string)Get("Title");
+            public IUpdateIdentity Identity => new Identity(Get("Identity"));
+            public string Description => (string)Get("Description");
+            public UpdateType Type => (UpdateType)Convert.ToInt32(Get("Type"));
+            public string SupportUrl => (string)Get("SupportUrl");
+            public DateTime LastDeploymentChangeTime => Convert.ToDateTime(Get("LastDeploymentChangeTime"));
+            public decimal RecommendedHardDiskSpace => Convert.ToDecimal(Get("RecommendedHardDiskSpace"));
+            public IEnumerable KBArticleIDs
+            {
+                get
+                {
+                    object ids = Get("KBArticleIDs");
+                    int count = Convert.ToInt32(ids.GetType().InvokeMember("Count", System.Reflection.BindingFlags.GetProperty, null, ids, null));
+                    var list = new List<string>();
+                    for (int i = 0; i < count; i++)
+                    {
+                        list.Add((string)ids.GetType().InvokeMember("Item", System.Reflection.BindingFlags.GetProperty, null, ids, new object[] { i }));
+                    }
+                    return list;
+                }
+            }
             public IEnumerable Categories
             {
                 get
@@ -226,6 +278,14 @@ namespace WUApiLib
         {
             public Category(object com) : base(com) { }
             public string CategoryID => (string)Get("CategoryID");
+            public string Name => (string)Get("Name");
+        }
+
+        private sealed class Identity : ComWrapper, IUpdateIdentity
+        {
+            public Identity(object com) : base(com) { }
+            public string UpdateID => (string)Get("UpdateID");
+            public int RevisionNumber => Convert.ToInt32(Get("RevisionNumber"));
         }
     }
 

@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.SignalR;
 using QuaneVex.Logger;
-using QuaneVex.ManagedDeploy.Intercom;
+using QuaneVex.SmartDeploy.Intercom;
 using QuaneVex.ManagedDeploy.WingetManagementService.Communication.DTOs;
 using QuaneVex.ManagedDeploy.WingetManagementService.Interfaces;
 using QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement;

@@ -33,7 +33,7 @@ public class HttpMessageHandlerFactory
     // Method to configure proxy
     private IWebProxy? ConfigureProxy(ProxySettings proxySettings)
     {
-        switch (proxySettings.Type)
+        switch (proxySettings?.Type)
         {
             case ProxyType.DEFAULT:
                 SELogger.LogInformation("Proxy type: DEFAULT");

@@ -17,7 +17,10 @@ public enum OSUpdateStatus
     Downloaded,
     InstallationFailed,
     RestartRequired,
-    Installed
+    Installed,
+    Available = Pending,
+    Failed = DownloadFailed,
+    Installed_Reboot = RestartRequired
 }
 
 /// <summary>
@@ -31,7 +34,10 @@ public enum OSUpdateWishlistStatus
     Pending,
     RestartRequired,
     Succeeded,
-    Failed
+    Failed,
+    InProgress = Pending,
+    RequiresReboot = RestartRequired,
+    Successful = Succeeded
 }
 
 /// <summary>

@@ -210,7 +210,11 @@ public enum LocalAction
     /// <summary>
     /// Removed a package.
     /// </summary>
-    remove
+    remove,
+    None = none,
+    NoAction = none,
+    Install = install,
+    Uninstall = remove
 }
 /// <summary>
 /// Indicates a resulting status code.
@@ -252,7 +256,14 @@ public enum StatusCode
     /// <summary>
     /// An installer related error.
     /// </summary>
-    InstallerError = 300
+    InstallerError = 300,
+    OperationSuccess = Success,
+    NoRetry = ChangeNotNeeded,
+    OperationFailed = InternalError,
+    GeneralError = InternalError,
+    UnknownError = InternalError,
+    Error = InternalError,
+    PostProcessingFailed = InstallerError
 }
 /// <summary>
 /// Indicates the importance of the message.

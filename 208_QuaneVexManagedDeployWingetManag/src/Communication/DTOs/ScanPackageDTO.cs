@@ -15,25 +15,26 @@ public class ScanPackageDTO : GenericDTO
     /// </summary>
     [Required]
     [JsonPropertyName("id")]
-    public string Id { get; set; }
+    public string PackageIdentifier { get; set; }
     /// <summary>
     /// The package name.
     /// </summary>
     [Required]
     [JsonPropertyName("name")]
-    public string Name { get; set; }
+    public string PackageName { get; set; }
     /// <summary>
     /// The detected source.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     [JsonPropertyName("source")]
-    public string Source { get; set; }
+    [JsonConverter(typeof(JsonStringEnumConverter))]
+    public QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget.WingetCatalog? Catalog { get; set; }
     /// <summary>
     /// The version that are currently installed. This is <see langword="null"/> is the package is currently not installed.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     [JsonPropertyName("installedVersion")]
-    public string InstalledVersion { get; set; }
+    public string PackageVersion { get; set; }
     /// <summary>
     /// The latest version that are available in the catalog.
     /// </summary>

@@ -11,7 +11,10 @@ public enum PackageAction
 {
     installed,
     removed,
-    patched
+    patched,
+    Install = installed,
+    Uninstall = removed,
+    Patch = patched
 }
 
 /// <summary>
@@ -41,5 +44,6 @@ public enum InstallScope
     /// <summary>
     /// Install a package for the current user.
     /// </summary>
-    User
+    User,
+    System = Machine
 }
