@@ -399,6 +399,10 @@ public sealed class PackageManager
         progress?.Report(new InstallProgress { State = PackageInstallProgressState.Installing, InstallationProgress = 0.5 });
 
         var definition = target.Definition;
+        if (definition.InstallDurationMs > 0)
+        {
+            Task.Delay(definition.InstallDurationMs, token).GetAwaiter().GetResult();
+        }
         if (definition.InstallStatus != InstallResultStatus.Ok)
         {
             return new InstallResult(definition.InstallStatus, definition.InstallerErrorCode, false, unchecked((int)0x8A150011));

@@ -7,7 +7,8 @@
 // {
 //   "catalogs": { "winget": [ { "id": "Vendor.App", "name": "App",
 //       "versions": [ { "version": "1.2.0", "installers": [ { "type": "Msi", "scope": "System" } ],
-//                       "installStatus": "Ok", "installerErrorCode": 0, "rebootRequired": false } ] } ] },
+//                       "installStatus": "Ok", "installerErrorCode": 0, "rebootRequired": false,
+//                       "installDurationMs": 200 } ] } ] },
 //   "installed": [ { "id": "Vendor.App", "name": "App", "version": "1.1.0", "catalog": "winget" } ]
 // }
 using System.Text.Json;
@@ -92,6 +93,8 @@ public sealed class StandInVersion
     public Microsoft.Management.Deployment.InstallResultStatus InstallStatus { get; set; } = Microsoft.Management.Deployment.InstallResultStatus.Ok;
     public uint InstallerErrorCode { get; set; }
     public bool RebootRequired { get; set; }
+    /// <summary>How long installing this version takes once it reports Installing (an installer is not instant).</summary>
+    public int InstallDurationMs { get; set; } = 200;
 }
 
 public sealed class StandInInstaller

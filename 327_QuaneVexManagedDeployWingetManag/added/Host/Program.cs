@@ -32,7 +32,8 @@ public static class Program
         app.Run();
     }
 
-    public static WebApplication Build(string[] args)
+    /// <summary>Builds the host; configureServices (tests) may add or replace registrations.</summary>
+    public static WebApplication Build(string[] args, Action<IServiceCollection>? configureServices = null)
     {
         var configFile = Path.Combine(AppContext.BaseDirectory, "ManagedDeployConfig.json");
         ManagedDeployLocalConfigHelper.CreateOrUpdateLocalConfig(configFile);
@@ -74,6 +75,7 @@ public static class Program
         services.AddSingleton<IWishlistHandler, WishlistHandler>();
         services.AddSingleton<IOSUpdateHandler, OSUpdateHandler>();
         services.AddHostedService<PatchManagementService>();
+        configureServices?.Invoke(services);
 
         var app = builder.Build();
 

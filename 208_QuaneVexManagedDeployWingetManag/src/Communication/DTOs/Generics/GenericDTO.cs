@@ -30,6 +30,6 @@ public abstract class GenericDTO
             Encoder = JavaScriptEncoder.Create(UnicodeRanges.BasicLatin, UnicodeRanges.All)
         };
 
-        return JsonSerializer.Serialize(this, options);
+        return JsonSerializer.Serialize(this, GetType(), options);
     }
 }
