@@ -1,0 +1,79 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using QuaneVex.ManagedDeploy.WingetManagementService;
+using QuaneVex.ManagedDeploy.WingetManagementService.Interfaces;
+using QuaneVex.SmartDeploy.Intercom;
+using WindowsPackageManager.Interop;
+using Host = QuaneVex.ManagedDeploy.WingetManagementService.Host.Program;
+
+namespace ManagedDeploy.Tests;
+
+internal sealed class RecordingShutdown : IShutdownHandler
+{
+    public List<int> ExitCodes { get; } = new();
+    public int ShutdownEnvironment(int exitCode) { lock (ExitCodes) ExitCodes.Add(exitCode); return exitCode; }
+}
+
+/// <summary>The program as the client (315's ManagedDeployModule) meets it: the host's hub on /SDHub, reached over SignalR.</summary>
+public class HubTests
+{
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task InitData_and_NewToken_set_the_container_and_the_token_the_backend_calls_carry()
+    {
+        WinGetStandInState.Current = Support.State([Support.Package("Vendor.App", "1.0")], ("Vendor.App", "1.0"));
+        int port = FreePort();
+        var backend = new RecordingBackend();
+        var shutdown = new RecordingShutdown();
+        var app = Host.Build(
+            [$"--Urls=http://127.0.0.1:{port}", $"--ManagedDeployOptions:StatusDatabasePath={Support.TempFile("status.json")}", "--SELogger:ConsoleLogging=false"],
+            services =>
+            {
+                services.AddSingleton<IHttpClientFactory>(backend);
+                services.AddSingleton<IShutdownHandler>(shutdown);
+            });
+        await app.StartAsync();
+        try
+        {
+            var com = app.Services.GetRequiredService<IComService>();
+            Assert.False(com.IsInitialized);
+
+            await using var client = new HubConnectionBuilder().WithUrl($"http://127.0.0.1:{port}{Host.HubPath}").Build();
+            await client.StartAsync();
+            await client.InvokeAsync("InitData", new InitData { ContainerId = "C-42", ConfigUrl = "http://ignored.example/", Token = "t1" });
+
+            Assert.True(com.IsInitialized);
+            Assert.Equal("C-42", com.ContainerId);
+
+            await client.InvokeAsync("NewToken", "t2");
+            await com.GetPackageWishlist();
+            (HttpMethod method, string url, string token, string _) = backend.Requests.Last(r => r.Url.EndsWith("/wishlist"));
+            Assert.Equal((HttpMethod.Get, "https://beta-config.example/managed-deploy/C-42/wishlist", "t2"), (method, url, token));
+
+            // After InitData the hosted service sends its first scan (the stand-in's installed package).
+            for (int i = 0; i < 100 && !backend.Requests.ToList().Any(r => r.Url.EndsWith("/scanresult")); i++) await Task.Delay(100);
+            var scan = backend.Requests.ToList().First(r => r.Url.EndsWith("/scanresult"));
+            Assert.Contains("Vendor.App", scan.Body);
+            Assert.Contains("\"containerId\":\"C-42\"", scan.Body);
+
+            await client.InvokeAsync("Shutdown", new ShutdownRequest { Reason = "test" });
+            Assert.Contains(0, shutdown.ExitCodes);
+        }
+        finally
+        {
+            await app.StopAsync();
+            await app.DisposeAsync();
+        }
+    }
+}
