@@ -77,3 +77,18 @@ public class HubTests
         }
     }
 }
+
+public class ProxyTests
+{
+    [Fact]
+    public void The_clients_proxy_lines_become_ProxySettings()
+    {
+        var proxy = QuaneVex.ManagedDeploy.WingetManagementService.Services.LegacyClientConfigReader.Parse(
+            ["# client", "proxyType=CUSTOM", "proxyUrl=proxy.lan", "proxyPort=3128", "proxyUser=u", "proxyDomain=d", "proxyPassword=p"]);
+        Assert.Equal((QuaneVex.ManagedDeploy.WingetManagementService.Enums.ProxyType.CUSTOM, "proxy.lan", (int?)3128, "u", "d", "p"),
+            (proxy.Type, proxy.Url, proxy.Port, proxy.User, proxy.Domain, proxy.Password));
+
+        var legacyType = QuaneVex.ManagedDeploy.WingetManagementService.Services.LegacyClientConfigReader.Parse(["proxyType=HTTP", "proxyUrl=proxy.lan"]);
+        Assert.Equal(QuaneVex.ManagedDeploy.WingetManagementService.Enums.ProxyType.CUSTOM, legacyType.Type);
+    }
+}

@@ -49,7 +49,7 @@ public sealed class DiskChecker : IDiskChecker
 /// The proxy of the installed client: its config folder is HKLM\SOFTWARE\QuaneVex "Path" + \config,
 /// and se3_mac.conf (else se3_cc.conf) holds proxyType, proxyUrl, proxyPort, proxyDomain, proxyUser
 /// and proxyPassword as key=value lines, the way the toolkit (340) and the client (315) read them.
-/// Null when there is no such file or no registry.
+/// Null when there is no such file, or off Windows.
 /// </summary>
 public sealed class LegacyClientConfigReader : ILegacyClientConfigReader
 {
@@ -59,12 +59,18 @@ public sealed class LegacyClientConfigReader : ILegacyClientConfigReader
 
     public ProxySettings? GetProxySettings()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // The client's registry exists only on Windows (off it, Registry.LocalMachine is null).
+            return null;
+        }
+
         string? installPath;
         try
         {
             installPath = _registry.GetValueFromMachine("Path");
         }
-        catch (Exception ex) when (ex is PlatformNotSupportedException or UnauthorizedAccessException or System.Security.SecurityException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
         {
             SELogger.LogDebug("No client registry to read the proxy from: " + ex.Message);
             return null;
