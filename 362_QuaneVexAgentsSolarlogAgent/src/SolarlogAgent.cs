@@ -226,7 +226,7 @@ namespace QuaneVex.Agents.SolarlogAgent
                                     log4.Debug("Downloading history file from: " + remoteHistoryPath + " to: " + localDownloadPath);
                                     try
                                     {
-                                        client.DownloadFile(localDownloadPath, remoteHistoryPath, true);
+                                        client.DownloadFile(localDownloadPath, remoteHistoryPath, FtpLocalExists.Overwrite);
 
                                     }
                                    catch(Exception e)
@@ -236,7 +236,7 @@ namespace QuaneVex.Agents.SolarlogAgent
                                         // This second attempt has no catch of its own, so a
                                         // failure here reaches the outer handler. It also skips
                                         // reading the file and building the inverter report.
-                                        client.DownloadFile(localDownloadPath, remoteHistoryPath, true);
+                                        client.DownloadFile(localDownloadPath, remoteHistoryPath, FtpLocalExists.Overwrite);
                                     }
 
                             }
