@@ -781,7 +781,7 @@ namespace QuaneVex.Agents.SophosUpdateAgent
                         {
 
                             String os = item.GetDirectoryEntry().Properties["operatingsystem"].Value.ToString();
-                            return QuaneVex.Agents.Helpers.Windows.OSTools.isServer(item.GetDirectoryEntry().Properties["operatingsystemversion"].Value.ToString(), os);
+                            return QuaneVex.Utilities.OSTools.isServer(item.GetDirectoryEntry().Properties["operatingsystemversion"].Value.ToString(), os);
 
                         }
                     }
@@ -850,7 +850,7 @@ namespace QuaneVex.Agents.SophosUpdateAgent
                                 name = name.Replace("CN=", "");
                                 String os = item.GetDirectoryEntry().Properties["operatingsystem"].Value.ToString();
 
-                                bool isServer = QuaneVex.Agents.Helpers.Windows.OSTools.isServer(item.GetDirectoryEntry().Properties["operatingsystemversion"].Value.ToString(), os);
+                                bool isServer = QuaneVex.Utilities.OSTools.isServer(item.GetDirectoryEntry().Properties["operatingsystemversion"].Value.ToString(), os);
                                 CLientInfo.Add(name, isServer);
                                 log4.Debug("added " + name + " isServer: " + isServer);
                             }
