@@ -812,7 +812,7 @@ namespace QuaneVex.Agents.SophosXGSNMPAgent
                             {
                                 ResultValue itemValue = null;
                                 // Every status other than Connected is reported as disconnected.
-                                if (item.Status == ApState.Connected)
+                                if (item.Status == APStatus.connected)
                                 {
                                     itemValue = new ResultValue(ResultState.Success);
                                     this.oldMessage.AppendLine("---OK: AP " + item.Name + " with the MAC " + item.MacAdress + " is connected");
