@@ -4,7 +4,7 @@ using QuaneVex.Agent.Common.SpecialFunctions;
 using QuaneVex.Agents.Helpers.OCC;
 using QuaneVex.Agents.Helpers.Windows;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.ThirtyTwoBitInterface.ThirtyTwoBitOperations;
+using static QuaneVex.ThirtyTwoBitInterface.ThirtyTwoBitOperations;
 using QuaneVex.Utilities;
 using System;
 using System.Collections.Generic;
@@ -111,7 +111,7 @@ namespace QuaneVex.Agents.SymantecEndpointProtectionAgent
               try
               {
                 new ProcessHelper().saveLastProcessID(ExternalProcessType.SymantecEndpointAgent, guid, process.Id);
-                ILog log4 = SymantecEndpointFuncs.log4;
+                log4 = SymantecEndpointFuncs.log4;
                 string str3 = "saved procID ";
                 num1 = process.Id;
                 string str4 = num1.ToString();
@@ -567,8 +567,8 @@ namespace QuaneVex.Agents.SymantecEndpointProtectionAgent
                   ++num3;
                 }
               }
-              // num5 is not used.
-              double num5 = -1.0;
+              // num6 is not used.
+              double num6 = -1.0;
               if (appendedData.appendedData.ContainsKey("Expiration In Days"))
               {
                 // The value is rounded to whole days. -1 is treated as "no licence data", and then

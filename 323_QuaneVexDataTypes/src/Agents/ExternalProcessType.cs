@@ -4,6 +4,7 @@ namespace QuaneVex.DataTypes.Agents {
     /// </summary>
     public enum ExternalProcessType{
         PowerShellWrapper = 1,
-        ThirtyTwoBitWrapper = 2
+        ThirtyTwoBitWrapper = 2,
+        SymantecEndpointAgent = ThirtyTwoBitWrapper
     }
 }
