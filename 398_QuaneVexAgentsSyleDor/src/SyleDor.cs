@@ -15,7 +15,7 @@ namespace QuaneVex.Agents.SyleDor
 {
     [QuaneVex.DataTypes.Agents.AgentAttribute("SyleDor", "CF4F005C-FEA8-4b89-8A28-7F3907D744FA",
         true, Author = "Alex Example", Version = "1.0", CreateDate = "09.01.2013",
-        Category=AgentCategory.OperatingSystem)]
+        Category="Operating System")]
     public class SyleDor : GenericAgent
     {
         private static readonly ILog log4 = LogManager.GetLogger(typeof(SyleDor));
