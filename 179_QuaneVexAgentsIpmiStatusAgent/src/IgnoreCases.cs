@@ -6,7 +6,9 @@ namespace QuaneVex.Agents.IpmiStatusAgent
     public enum IgnoreCases
     {
         WortmannMiniServerG2,
+        MiniServerMissingMemorySensors = WortmannMiniServerG2,
         ASUSServer,
+        SoftwareCheckNotSupportForEmbeddedAndProp = ASUSServer,
         SuperMicroWarnLo
     }
 }
