@@ -4,7 +4,7 @@ using QuaneVex.DataTypes.Agents;
 using System;
 
 namespace QuaneVex.Agents.UptimeAgent {
-    [Agent("UptimeAgent", "FB25F308-EFCF-4B87-A5C0-CC4153FF79D5", mustBeActivated: true, Author = "Alex Example", Version = "1.0", CreateDate = "26.01.2021", Category = "Operating System")]
+    [Agent("UptimeAgent", "FB25F308-EFCF-4B87-A5C0-CC4153FF79D5", true, Author = "Alex Example", Version = "1.0", CreateDate = "26.01.2021", Category = "Operating System")]
     public class UptimeAgent : GenericAgent {
         private static readonly ILog log4 = LogManager.GetLogger(typeof(UptimeAgent));
         private UptimeFuncs funcs = new UptimeFuncs();
