@@ -11,9 +11,9 @@ using System.Collections.Generic;
 namespace QuaneVex.Agents.TerraRaidAgent
 {
     [Agent(
-        name: "TerraRaidAgent",
-        guid: "7EDDB225-6D85-4269-9CF7-C189FAE143BD",
-        supportsRunAs: true,
+        "TerraRaidAgent",
+        "7EDDB225-6D85-4269-9CF7-C189FAE143BD",
+        true,
         Author = "Jane Doe",
         Version = "1.0.0.367",
         CreateDate = "11.09.2014",
