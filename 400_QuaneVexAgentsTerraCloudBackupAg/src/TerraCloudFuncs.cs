@@ -10,6 +10,7 @@ using QuaneVex.Agents.Helpers;
 using log4net;
 using System.IO;
 using QuaneVex.Client.MAB.TerraCloud;
+using static QuaneVex.Client.MAB.TerraCloud.ManagedTerraCloud;
 using QuaneVex.Agents.Helpers.OCC;
 using System.Text;
 using System.Reflection;

@@ -495,6 +495,8 @@ namespace QuaneVex.Client.MAB.TerraCloud
             get { return productName; }
             set { productName = value; }
         }
+        /// <summary>Job encryption in use (Global.vvc holds an Enc_Password entry); set by 400's TerraCloudFuncs.</summary>
+        public bool UseJobEnc { get; set; }
         public bool isUpdateAvailable()
         {
             return installedVersion < availableVersion;
