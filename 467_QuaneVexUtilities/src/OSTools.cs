@@ -67,24 +67,6 @@ namespace QuaneVex.Utilities {
             return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= versionNumbers[(int)version];
         }
 
-        /// <summary>
-        /// { user, domain } from a user setting that may carry its domain ("DOMAIN\user" or
-        /// "user@domain"); a domain setting that is given wins over the one in the user name.
-        /// </summary>
-        public static string[] getUserInfoFromUserandDomainSetting(string user, string domain) {
-            string userDomain = string.Empty;
-            int slash = user.IndexOf('\\');
-            int at = user.LastIndexOf('@');
-            if (slash >= 0) {
-                userDomain = user.Substring(0, slash);
-                user = user.Substring(slash + 1);
-            } else if (at >= 0) {
-                userDomain = user.Substring(at + 1);
-                user = user.Substring(0, at);
-            }
-            return new[] { user, string.IsNullOrEmpty(domain) ? userDomain : domain };
-        }
-
         public static TimeSpan GetUpTime() {
             return TimeSpan.FromMilliseconds(Environment.TickCount & int.MaxValue);
         }
