@@ -1,7 +1,6 @@
 using log4net;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.Sockets;
 using System;
 using System.Collections.Generic;
 

@@ -1,7 +1,6 @@
 using log4net;
 using QuaneVex.Agents.Helpers.OCC;
 using QuaneVex.DataTypes.Agents;
-using QuaneVex.DataTypes.Agents.Sockets;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

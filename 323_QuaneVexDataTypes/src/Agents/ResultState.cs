@@ -66,6 +66,7 @@ namespace QuaneVex.DataTypes.Agents{
         MissingParameter = ParamMissing, MissingParameters = ParamMissing,
         MissingArgument = ParamMissing, MISSING_ARGS = ParamMissing, missingArgs = ParamMissing,
         argMissing = ParamMissing, ARGUMENT_MISSING = ParamMissing, NoArguments = ParamMissing,
+        NO_ARGUMENTS = ParamMissing,
         NO_AGENT_ARG = ParamMissing, WRONG_ARGUMENTS = ParamMissing,
         ERROR_WRONG_PARAMETERS = ParamMissing, Error_InvalidArguments = ParamMissing,
         InvalidParameters = ParamMissing, InvalidParameterState = ParamMissing,
