@@ -2,6 +2,7 @@ extern alias pscriptagent60623;
 using QuaneVex.Agent.ContainerLink;
 using QuaneVex.Agents.Helpers.Windows.PowerShell;
 using QuaneVex.DataTypes.Agents;
+using QuaneVex.DataTypes.Enums;
 using QuaneVex.DataTypes.PowerShell;
 using QuaneVex.PowerShell.API;
 using QuaneVex.Utilities;

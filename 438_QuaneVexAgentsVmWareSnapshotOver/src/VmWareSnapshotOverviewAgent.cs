@@ -6,6 +6,7 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Common.DetectFunctions;
 using QuaneVex.Agents.Helpers.Windows;
+using QuaneVex.Utilities;
 
 namespace QuaneVex.Agents.VmWareSnapshotOverviewAgent
 {
