@@ -14,6 +14,7 @@ namespace QuaneVex.Agents.UserChangesAgent
 	using System.Text;
 	using System.Text.RegularExpressions;
 	using System.Threading;
+	using QuaneVex.Agents.ActiveDirectoryGroupChangeAgent;
 	using QuaneVex.Agents.Helpers.OCC;
 	using QuaneVex.DataTypes.Agents;
 	using QuaneVex.Utilities;
