@@ -2,7 +2,6 @@ using log4net;
 using log4net.Config;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Generics;
-using QuaneVex.Agent.Interface;
 using QuaneVex.Agents.Helpers.SNMPDiscover;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
@@ -95,7 +94,7 @@ namespace QuaneVex.Agents.HPRouterHealthAgent
 
             try
             {
-                Dictionary<string, SNMPDiscover.DiscoverInfo> discovedHosts = SNMPDiscover.getDiscoverResults();
+                Dictionary<string, DiscoverInfo> discovedHosts = SNMPDiscover.getDiscoverResults();
                 foreach (var host in discovedHosts)
                 {
                     // Matching is case-insensitive on the discovery text: Aruba or HP need

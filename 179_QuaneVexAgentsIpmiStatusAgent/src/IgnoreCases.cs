@@ -5,10 +5,12 @@ namespace QuaneVex.Agents.IpmiStatusAgent
     /// </summary>
     public enum IgnoreCases
     {
-        WortmannMiniServerG2,
-        MiniServerMissingMemorySensors = WortmannMiniServerG2,
+        MiniServerMissingMemorySensors = WortmannMiniServerG2, // declared first (WortmannMiniServerG2 then needs its 0) so that ToString() stays WortmannMiniServerG2
+        WortmannMiniServerG2 = 0,
         ASUSServer,
         SoftwareCheckNotSupportForEmbeddedAndProp = ASUSServer,
-        SuperMicroWarnLo
+        SuperMicroWarnLo,
+        Critical001, // asked for by the Misavia IPMI agent on every run; no check here reads it
+        SensorUnavailable = WortmannMiniServerG2 // the Misavia IPMI agent's name for its Mini-Server models
     }
 }

@@ -86,7 +86,8 @@ namespace QuaneVex.Client.MAB.NetJapan
 
     public enum BackupState
     {
-        OK,
+        Success = OK,
+        OK = 0,
         Warning,
         Failed
     }
