@@ -16,7 +16,7 @@ using Lextm.SharpSnmpLib.Security;
 
 namespace QuaneVex.Agent.Common.SnmpWrapper
 {
-    public partial class SNMP
+    public class SNMP
     {
         private static readonly log4net.ILog log4 = log4net.LogManager.GetLogger(typeof(SNMP));
         /// <summary>
