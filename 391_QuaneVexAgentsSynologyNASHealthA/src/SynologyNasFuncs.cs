@@ -2,6 +2,7 @@ using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
 
 using QuaneVex.Agent.Common.SnmpWrapper;
+using SNMPVersion = QuaneVex.Agent.Common.SnmpWrapper.SNMP.SNMPVersion;
 
 using QuaneVex.DataTypes.Agents;
 
