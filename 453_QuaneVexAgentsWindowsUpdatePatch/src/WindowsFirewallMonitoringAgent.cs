@@ -3,7 +3,6 @@ using System.IO;
 using System.Diagnostics;
 
 using QuaneVex.Agent.Common.DetectFunctions;
-using QuaneVex.Agent.Common.OutputFormats;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
