@@ -5,7 +5,6 @@ using System.Net.Mail;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
-using GuidHandling = QuaneVex.DataTypes.Agents.GuidHandling;
 using System.Net;
 using System.Data.SqlTypes;
 using QuaneVex.DataTypes.Events;
