@@ -1,3 +1,4 @@
+using Agents.PrinterAlarmStatusAgent;
 using log4net;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agents.Helpers.Printer;
