@@ -84,17 +84,11 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
         /// <summary>The SNMP version by name, for the constructor: v2 means v2c.</summary>
         public enum Version { v1 = 1, v2 = 2, v3 = 3 }
 
-        /// <summary>The SNMP version by name as 391 and 098 write it (SNMPv2c is v2c); the number is the version.</summary>
-        public enum SNMPVersion { V1 = 1, SNMPv2c = 2, SNMPv3 = 3 }
-        public SNMP(SNMPVersion defaultVersion) : this((int)defaultVersion)
-        {
-        }
-
         public SNMP(Version defaultVersion) : this((int)defaultVersion)
         {
         }
         /// <summary>Version numbers for SNMP(SNMPVersion).</summary>
-        public enum SNMPVersion { V1 = 1 }
+        public enum SNMPVersion { V1 = 1, SNMPv2c = 2, SNMPv3 = 3 }
         public SNMP(SNMPVersion defaultVersion) : this((int)defaultVersion)
         {
         }
