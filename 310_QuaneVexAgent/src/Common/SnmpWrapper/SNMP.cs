@@ -88,7 +88,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
         {
         }
         /// <summary>Version numbers for SNMP(SNMPVersion).</summary>
-        public enum SNMPVersion { V1 = 1 }
+        public enum SNMPVersion { V1 = 1, SNMPv2c = 2, SNMPv3 = 3 }
         public SNMP(SNMPVersion defaultVersion) : this((int)defaultVersion)
         {
         }
