@@ -6,11 +6,6 @@ using System.Collections.Generic;
 namespace OpenSource.UPnP
 {
     /// <summary>Bridge from a generated service wrapper to its UPnPService.</summary>
-    public interface IUPnPService
-    {
-        UPnPService GetUPnPService();
-    }
-
     /// <summary>Names the out argument that carries a device-side method's return value.</summary>
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.ReturnValue)]
     public class ReturnArgumentAttribute : Attribute

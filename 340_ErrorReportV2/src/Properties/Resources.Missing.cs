@@ -18,6 +18,9 @@ namespace ErrorReportV2.Properties {
         public static string dateTimePickerSelectDate => ResourceManager.GetString("dateTimePickerSelectDate", Culture);
         public static string dateTimePickerSelectFutureDate => ResourceManager.GetString("dateTimePickerSelectFutureDate", Culture);
         public static string dateTimePickerSelectFutureTime => ResourceManager.GetString("dateTimePickerSelectFutureTime", Culture);
+        public static string occConnectorNotFound => ResourceManager.GetString("occConnectorNotFound", Culture);
+        public static string containerIdNotFound => ResourceManager.GetString("containerIdNotFound", Culture);
+        public static string fdTesterNoFileDepot => ResourceManager.GetString("fdTesterNoFileDepot", Culture);
         public static string errorGeneric => ResourceManager.GetString("errorGeneric", Culture);
         public static string fdTesterError => ResourceManager.GetString("fdTesterError", Culture);
         public static string fdTesterNewTestCreateNew => ResourceManager.GetString("fdTesterNewTestCreateNew", Culture);
