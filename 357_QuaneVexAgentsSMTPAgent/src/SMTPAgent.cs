@@ -9,7 +9,6 @@ using System.Net;
 using System.Data.SqlTypes;
 using QuaneVex.DataTypes.Events;
 using System.Net.Mime;
-using QuaneVex.DataTypes.Exceptions;
 
 
 
