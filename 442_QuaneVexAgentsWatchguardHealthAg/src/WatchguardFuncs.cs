@@ -6,7 +6,6 @@ using QuaneVex.Agent.Common.SnmpWrapper;
 using System.Net;
 using log4net;
 using Lextm.SharpSnmpLib;
-using QuaneVex.Common.Helper;
 
 namespace QuaneVex.Agents.WatchguardHealthAgent
 {

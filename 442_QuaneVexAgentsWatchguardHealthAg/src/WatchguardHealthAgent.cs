@@ -2,8 +2,6 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using System;
 using log4net;
-using QuaneVex.Agent.Helper.ServiceInfo;
-using QuaneVex.Common.Helper;
 
 namespace QuaneVex.Agents.WatchguardHealthAgent
 {
