@@ -7,7 +7,6 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.DataTypes.Exceptions;
 using System.Text;
 using log4net;
 using System.Runtime.InteropServices;

@@ -1,12 +1,19 @@
 // stubs/WUApiLib: replacement for the interop assembly that Visual Studio generates from the
 // Windows Update Agent type library (wuapi.dll, "WUApiLib"). No package registry serves it, and
 // tlbimp only runs on Windows. Only the members that the notifier (328, Logic.initializeUpgrade)
-// calls are here, and those that ManagedDeploy's OSUpdateHandler (327) calls. They do the real work:
+// calls are here, and those that ManagedDeploy's OSUpdateHandler (327) calls, WindowsUpdateAgent (452)
+// and WindowsUpdatePatchAgent (453) call. They do the real work:
 // each object wraps the real WUA automation object (ProgIDs Microsoft.Update.Session /
 // Microsoft.Update.UpdateColl) and calls it late-bound through IDispatch by member name, the way
 // scripts drive WUA. UpdateSession and UpdateCollection create their COM object on first use, so
 // on a host without WUA (Linux, Mono) the first call throws, which the callers catch (a service
 // that only holds a session, like ManagedDeploy's, still starts).
+// The interfaces that the real COM objects must implement themselves, or that WUA calls back into
+// (the search callback, the search job, the automatic-updates and system-information classes), are
+// [ComImport] declarations with the type library's interface ids. They are dispatch interfaces
+// without DispIds, so the runtime looks each member up by name (IDispatch::GetIDsOfNames) and no
+// vtable layout is copied by hand; only ISearchCompletedCallback, which WUA calls through its vtable,
+// is declared IUnknown-based with its one method.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -99,16 +106,111 @@ namespace WUApiLib
         IEnumerable KBArticleIDs { get; }
         DateTime LastDeploymentChangeTime { get; }
         decimal RecommendedHardDiskSpace { get; }
+        bool IsInstalled { get; }
+        bool IsHidden { get; }
+    }
+
+    [ComImport]
+    [Guid("144FE9B0-D23D-4A8B-8634-FB4457533B7A")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface IUpdate2 : IUpdate
+    {
+        bool RebootRequired { get; }
+    }
+
+    /// <summary>Windows 10 1511 and later; on older hosts 452 falls back to IUpdate2.</summary>
+    [ComImport]
+    [Guid("112EDA6B-95B3-476F-9D90-AEE82C6B8181")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface IUpdate3 : IUpdate2
+    {
+        bool BrowseOnly { get; }
+    }
+
+    /// <summary>ServerSelection of the type library.</summary>
+    public enum ServerSelection
+    {
+        ssDefault = 0,
+        ssManagedServer = 1,
+        ssWindowsUpdate = 2,
+        ssOthers = 3
+    }
+
+    /// <summary>UpdateExceptionContext of the type library.</summary>
+    public enum UpdateExceptionContext
+    {
+        uecGeneral = 1,
+        uecWindowsDriver = 2,
+        uecWindowsInstaller = 3,
+        uecSearchIncomplete = 4
+    }
+
+    public interface IUpdateException
+    {
+        string Message { get; }
+        int HResult { get; }
+        UpdateExceptionContext Context { get; }
+    }
+
+    public interface IUpdateHistoryEntry
+    {
+        OperationResultCode ResultCode { get; }
+        DateTime Date { get; }
+        string Title { get; }
+    }
+
+    public interface IUpdateHistoryEntryCollection
+    {
+        IUpdateHistoryEntry this[int index] { get; }
+    }
+
+    [ComImport]
+    [Guid("7366EA16-7A1A-4EA2-B042-973D3E9CD99B")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface ISearchJob
+    {
+        void CleanUp();
+        void RequestAbort();
+    }
+
+    [ComImport]
+    [Guid("A700A634-2850-4C47-938A-9E4B6E5AF9A6")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface ISearchCompletedCallbackArgs
+    {
+    }
+
+    /// <summary>Implemented by the caller and handed to IUpdateSearcher.BeginSearch; WUA calls Invoke.</summary>
+    [ComImport]
+    [Guid("88AEE058-D4B0-4725-A2F1-814A67AE964C")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface ISearchCompletedCallback
+    {
+        void Invoke([In, MarshalAs(UnmanagedType.Interface)] ISearchJob searchJob, [In, MarshalAs(UnmanagedType.Interface)] ISearchCompletedCallbackArgs callbackArgs);
+    }
+
+    public interface WebProxy
+    {
+        string Address { get; set; }
+        string UserName { get; set; }
+        void SetPassword(string value);
     }
 
     public interface ISearchResult
     {
         UpdateCollection Updates { get; }
+        OperationResultCode ResultCode { get; }
+        IEnumerable Warnings { get; }
     }
 
     public interface IUpdateSearcher
     {
         ISearchResult Search(string criteria);
+        ServerSelection ServerSelection { get; set; }
+        string ClientApplicationID { get; set; }
+        ISearchJob BeginSearch(string criteria, object onCompleted, object state);
+        ISearchResult EndSearch(ISearchJob searchJob);
+        IUpdateHistoryEntryCollection QueryHistory(int startIndex, int count);
     }
 
     public interface IDownloadResult
@@ -151,17 +253,85 @@ namespace WUApiLib
         public IUpdateSearcher CreateUpdateSearcher() => new Searcher(Call("CreateUpdateSearcher"));
         public UpdateDownloader CreateUpdateDownloader() => new Downloader(Call("CreateUpdateDownloader"));
         public IUpdateInstaller CreateUpdateInstaller() => new Installer(Call("CreateUpdateInstaller"));
+        public WebProxy WebProxy => new Proxy(Get("WebProxy"));
+
+        private sealed class Proxy : ComWrapper, WebProxy
+        {
+            public Proxy(object com) : base(com) { }
+            public string Address
+            {
+                get => (string)Get("Address");
+                set => Set("Address", value);
+            }
+            public string UserName
+            {
+                get => (string)Get("UserName");
+                set => Set("UserName", value);
+            }
+            public void SetPassword(string value) => Call("SetPassword", value);
+        }
 
         private sealed class Searcher : ComWrapper, IUpdateSearcher
         {
             public Searcher(object com) : base(com) { }
             public ISearchResult Search(string criteria) => new SearchResult(Call("Search", criteria));
+            public ServerSelection ServerSelection
+            {
+                get => (ServerSelection)Convert.ToInt32(Get("ServerSelection"));
+                set => Set("ServerSelection", (int)value);
+            }
+            public string ClientApplicationID
+            {
+                get => (string)Get("ClientApplicationID");
+                set => Set("ClientApplicationID", value);
+            }
+            /// <summary>The job is the WUA object itself, cast to the [ComImport] ISearchJob.</summary>
+            public ISearchJob BeginSearch(string criteria, object onCompleted, object state) => (ISearchJob)Call("BeginSearch", criteria, onCompleted, state);
+            public ISearchResult EndSearch(ISearchJob searchJob) => new SearchResult(Call("EndSearch", searchJob));
+            public IUpdateHistoryEntryCollection QueryHistory(int startIndex, int count) => new HistoryCollection(Call("QueryHistory", startIndex, count));
         }
 
         private sealed class SearchResult : ComWrapper, ISearchResult
         {
             public SearchResult(object com) : base(com) { }
             public UpdateCollection Updates => new UpdateCollection(Get("Updates"));
+            public OperationResultCode ResultCode => (OperationResultCode)Convert.ToInt32(Get("ResultCode"));
+            public IEnumerable Warnings
+            {
+                get
+                {
+                    object warnings = Get("Warnings");
+                    int count = Convert.ToInt32(warnings.GetType().InvokeMember("Count", System.Reflection.BindingFlags.GetProperty, null, warnings, null));
+                    var list = new List<IUpdateException>();
+                    for (int i = 0; i < count; i++)
+                    {
+                        list.Add(new UpdateException(warnings.GetType().InvokeMember("Item", System.Reflection.BindingFlags.GetProperty, null, warnings, new object[] { i })));
+                    }
+                    return list;
+                }
+            }
+        }
+
+        private sealed class UpdateException : ComWrapper, IUpdateException
+        {
+            public UpdateException(object com) : base(com) { }
+            public string Message => (string)Get("Message");
+            public int HResult => Convert.ToInt32(Get("HResult"));
+            public UpdateExceptionContext Context => (UpdateExceptionContext)Convert.ToInt32(Get("Context"));
+        }
+
+        private sealed class HistoryCollection : ComWrapper, IUpdateHistoryEntryCollection
+        {
+            public HistoryCollection(object com) : base(com) { }
+            public IUpdateHistoryEntry this[int index] => new HistoryEntry(Com.GetType().InvokeMember("Item", System.Reflection.BindingFlags.GetProperty, null, Com, new object[] { index }));
+        }
+
+        private sealed class HistoryEntry : ComWrapper, IUpdateHistoryEntry
+        {
+            public HistoryEntry(object com) : base(com) { }
+            public OperationResultCode ResultCode => (OperationResultCode)Convert.ToInt32(Get("ResultCode"));
+            public DateTime Date => Convert.ToDateTime(Get("Date"));
+            public string Title => (string)Get("Title");
         }
 
         private sealed class DownloadResult : ComWrapper, IDownloadResult
@@ -234,7 +404,7 @@ namespace WUApiLib
 
         private object Get(string name, int index) => Com.GetType().InvokeMember(name, System.Reflection.BindingFlags.GetProperty, null, Com, new object[] { index });
 
-        private sealed class Update : ComWrapper, IUpdate
+        private sealed class Update : ComWrapper, IUpdate3
         {
             public Update(object com) : base(com) { }
             public string Title => (string)Get("Title");
@@ -244,6 +414,11 @@ namespace WUApiLib
             public string SupportUrl => (string)Get("SupportUrl");
             public DateTime LastDeploymentChangeTime => Convert.ToDateTime(Get("LastDeploymentChangeTime"));
             public decimal RecommendedHardDiskSpace => Convert.ToDecimal(Get("RecommendedHardDiskSpace"));
+            public bool IsInstalled => Convert.ToBoolean(Get("IsInstalled"));
+            public bool IsHidden => Convert.ToBoolean(Get("IsHidden"));
+            public bool RebootRequired => Convert.ToBoolean(Get("RebootRequired"));
+            /// <summary>Missing before Windows 10 1511: the late-bound call then throws, as the cast to IUpdate3 does there.</summary>
+            public bool BrowseOnly => Convert.ToBoolean(Get("BrowseOnly"));
             public IEnumerable KBArticleIDs
             {
                 get
@@ -290,12 +465,64 @@ namespace WUApiLib
     }
 
     /// <summary>
-    /// Microsoft.Update.SystemInfo as 295 casts it. Only the name and member are known here, not the
-    /// type library's interface id, so a raw COM object does not implement it: the cast throws
-    /// InvalidCastException, which the caller reports like any Windows Update failure.
+    /// Microsoft.Update.SystemInfo: 295 casts the COM object it creates by CLSID, 452 creates it with
+    /// new. Where WUA is missing, creating it throws, which both callers report like any Windows
+    /// Update failure.
     /// </summary>
-    public interface SystemInformation
+    [ComImport]
+    [Guid("ADE87BF7-7B56-4275-8FAB-B9B0E591844B")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface ISystemInformation
     {
         bool RebootRequired { get; }
+    }
+
+    [ComImport]
+    [Guid("ADE87BF7-7B56-4275-8FAB-B9B0E591844B")]
+    [CoClass(typeof(SystemInformationClass))]
+    public interface SystemInformation : ISystemInformation
+    {
+    }
+
+    /// <summary>CLSID_SystemInformation.</summary>
+    [ComImport]
+    [Guid("C01B9BA0-BEA7-41BA-B604-D0A36F469133")]
+    [ClassInterface(ClassInterfaceType.None)]
+    public class SystemInformationClass
+    {
+    }
+
+    [ComImport]
+    [Guid("E7A4D634-7942-4DD9-A111-82228BA33901")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface IAutomaticUpdatesResults
+    {
+        /// <summary>A VARIANT: a UTC date, or empty when there was none.</summary>
+        object LastSearchSuccessDate { get; }
+        object LastInstallationSuccessDate { get; }
+    }
+
+    /// <summary>Microsoft.Update.AutoUpdate: 453 creates it by CLSID and casts it, 452 creates it with new.</summary>
+    [ComImport]
+    [Guid("4A2F5C31-CFD9-410E-B7FB-29A653973A0F")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface IAutomaticUpdates2
+    {
+        IAutomaticUpdatesResults Results { get; }
+    }
+
+    [ComImport]
+    [Guid("4A2F5C31-CFD9-410E-B7FB-29A653973A0F")]
+    [CoClass(typeof(AutomaticUpdatesClass))]
+    public interface AutomaticUpdates : IAutomaticUpdates2
+    {
+    }
+
+    /// <summary>CLSID_AutomaticUpdates.</summary>
+    [ComImport]
+    [Guid("BFE18E9C-6D87-4450-B37C-E02F0B373803")]
+    [ClassInterface(ClassInterfaceType.None)]
+    public class AutomaticUpdatesClass
+    {
     }
 }
