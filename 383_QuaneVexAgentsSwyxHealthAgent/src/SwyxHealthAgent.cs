@@ -4,7 +4,6 @@ using System.Management;
 
 using log4net;
 using QuaneVex.Agent;
-using QuaneVex.Agent.Events;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agents.Helpers;
 using QuaneVex.DataTypes.Agents;
