@@ -9,6 +9,9 @@ namespace NetFwTypeLib
     [TypeIdentifier]
     public interface INetFwPolicy2
     {
+        // Skips the CurrentProfileTypes getter, the first slot after IDispatch.
+        void _VtblGap1_1();
+
         /// <summary>
         /// Indexed property keyed by firewall profile; reading or writing it sends DispId 2 through
         /// the COM interface rather than calling managed code.

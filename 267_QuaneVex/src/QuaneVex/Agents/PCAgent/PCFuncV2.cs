@@ -19,9 +19,6 @@ using QuaneVex.Agents.VdsDiskHealthAgent;
 using QuaneVex.Agents.WindowsUpdateAgent;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
-using QuaneVex.DataTypes.ReportTypes;
-using QuaneVex.DataTypes.ReportTypes.CPU;
-using QuaneVex.DataTypes.ReportTypes.PC;
 using QuaneVex.Utilities;
 using System;
 using System.Collections.Generic;
@@ -601,9 +598,9 @@ namespace QuaneVex.Agents.PCAgent
                             bool isFirewallEnabled = false;
                             // The Windows Firewall counts as enabled when any of the domain,
                             // private or public profiles is on.
-                            if (fwPolicy2.get_FirewallEnabled(NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_DOMAIN)
-                                || fwPolicy2.get_FirewallEnabled(NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE)
-                                    || fwPolicy2.get_FirewallEnabled(NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC))
+                            if (fwPolicy2[NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_DOMAIN]
+                                || fwPolicy2[NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE]
+                                    || fwPolicy2[NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC])
                             {
                                 isFirewallEnabled = true;
                             }
@@ -1846,7 +1843,7 @@ namespace QuaneVex.Agents.PCAgent
                                 {
                                     switch (item.Health)
                                     {
-                                        case HealthState.OK:
+                                        case HealthState.GOOD:
                                             localPoints = 0;
                                             break;
 
@@ -1864,7 +1861,7 @@ namespace QuaneVex.Agents.PCAgent
                                             }
                                             break;
 
-                                        case HealthState.WARNING:
+                                        case HealthState.BAD:
                                         case HealthState.UNKNOWN:
                                             localPoints = 15;
                                             break;
