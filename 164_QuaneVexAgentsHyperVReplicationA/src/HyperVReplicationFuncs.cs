@@ -7,6 +7,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agent.ContainerLink;
+using QuaneVex.Agents.PScriptAgent;
 using QuaneVex.DataTypes.PowerShell;
 
 namespace QuaneVex.Agents.HyperVReplicationAgent {
@@ -121,19 +122,7 @@ namespace QuaneVex.Agents.HyperVReplicationAgent {
         private static JArray runScript(IContainerLink link, string guid)
         {
             PSResult psResult = link.DirectPowerShell(guid, Encoding.UTF8.GetBytes(SCRIPT), new Dictionary<string, object>(), new PSResult());
-            if (psResult.CurrentState != QueueStatus.FULLFILLED || string.IsNullOrEmpty(psResult.Result))
-            {
-                log4.Debug("HyperV Replication script: " + psResult.CurrentState + ", " + psResult.Result);
-                return null;
-            }
-            string output = psResult.Result;
-            int start = output.IndexOfAny(new char[] { '{', '[' });
-            if (start < 0)
-                throw new Exception("Script execution has failed. Error Message from the power shell: " + output);
-            JToken data = JToken.ReadFrom(new JsonTextReader(new StringReader(output.Substring(start))));
-            if (data is JObject && data["Error"] != null)
-                throw new Exception((string)data["Error"]);
-            return (JArray)data;
+            return (JArray)PScriptFuncs.readJson(psResult, log4, "HyperV Replication");
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agent.ContainerLink;
+using QuaneVex.Agents.PScriptAgent;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.PowerShell;
 
@@ -133,20 +134,7 @@ try {
             if (snapshots)
                 args.Add("snapshots", "");
             PSResult psResult = link.DirectPowerShell(guid, Encoding.UTF8.GetBytes(SCRIPT), args, new PSResult());
-            if (psResult.CurrentState != QueueStatus.FULLFILLED || string.IsNullOrEmpty(psResult.Result))
-            {
-                log4.Debug("HyperV Snapshot script: " + psResult.CurrentState + ", " + psResult.Result);
-                return null;
-            }
-
-            string output = psResult.Result;
-            int start = output.IndexOfAny(new char[] { '{', '[' });
-            if (start < 0)
-                throw new Exception("Script execution has failed. Error Message from the power shell: " + output);
-            JToken data = JToken.ReadFrom(new JsonTextReader(new StringReader(output.Substring(start))));
-            if (data is JObject && data["Error"] != null)
-                throw new Exception((string)data["Error"]);
-            return data;
+            return PScriptFuncs.readJson(psResult, log4, "HyperV Snapshot");
         }
     }
 }

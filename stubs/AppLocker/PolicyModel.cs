@@ -111,12 +111,28 @@ namespace Microsoft.Security.ApplicationId.PolicyManagement.PolicyModel
     }
 
     /// <summary>What the three rule kinds share: the attributes and the Conditions element.</summary>
-    internal static class RuleXml
+    public abstract class RuleXml
     {
-        internal static string ToXml(string element, Id id, string name, string description, SecurityIdentifier userOrGroup,
-            AppLockerRuleActionType action, IEnumerable<XElement> conditions)
+        private readonly Id id;
+        private readonly string name;
+        private readonly string description;
+        private readonly SecurityIdentifier userOrGroup;
+        private readonly AppLockerRuleActionType action;
+        protected readonly List<XElement> conditions = new List<XElement>();
+
+        protected RuleXml(Id id, string name, string description, SecurityIdentifier userOrGroup, AppLockerRuleActionType action)
         {
-            return new XElement(element,
+            this.id = id;
+            this.name = name;
+            this.description = description;
+            this.userOrGroup = userOrGroup;
+            this.action = action;
+        }
+
+        /// <summary>The rule element, named after the rule class.</summary>
+        public string ToXml()
+        {
+            return new XElement(GetType().Name,
                 new XAttribute("Id", id),
                 new XAttribute("Name", name ?? string.Empty),
                 new XAttribute("Description", description ?? string.Empty),
@@ -146,32 +162,16 @@ namespace Microsoft.Security.ApplicationId.PolicyManagement.PolicyModel
         }
     }
 
-    public class FilePathRule
+    public class FilePathRule : RuleXml
     {
-        private readonly Id id;
-        private readonly string name;
-        private readonly string description;
-        private readonly SecurityIdentifier userOrGroup;
-        private readonly AppLockerRuleActionType action;
-        private readonly List<XElement> conditions = new List<XElement>();
-
         public FilePathRule(Id id, string name, string description, SecurityIdentifier userOrGroup, AppLockerRuleActionType action)
+            : base(id, name, description, userOrGroup, action)
         {
-            this.id = id;
-            this.name = name;
-            this.description = description;
-            this.userOrGroup = userOrGroup;
-            this.action = action;
         }
 
         public void AddCondition(FilePathCondition condition)
         {
             conditions.Add(condition.Element);
-        }
-
-        public string ToXml()
-        {
-            return RuleXml.ToXml("FilePathRule", id, name, description, userOrGroup, action, conditions);
         }
     }
 
@@ -213,32 +213,16 @@ namespace Microsoft.Security.ApplicationId.PolicyManagement.PolicyModel
         }
     }
 
-    public class FilePublisherRule
+    public class FilePublisherRule : RuleXml
     {
-        private readonly Id id;
-        private readonly string name;
-        private readonly string description;
-        private readonly SecurityIdentifier userOrGroup;
-        private readonly AppLockerRuleActionType action;
-        private readonly List<XElement> conditions = new List<XElement>();
-
         public FilePublisherRule(Id id, string name, string description, SecurityIdentifier userOrGroup, AppLockerRuleActionType action)
+            : base(id, name, description, userOrGroup, action)
         {
-            this.id = id;
-            this.name = name;
-            this.description = description;
-            this.userOrGroup = userOrGroup;
-            this.action = action;
         }
 
         public void AddCondition(FilePublisherCondition condition)
         {
             conditions.Add(condition.Element);
-        }
-
-        public string ToXml()
-        {
-            return RuleXml.ToXml("FilePublisherRule", id, name, description, userOrGroup, action, conditions);
         }
     }
 
@@ -277,32 +261,16 @@ namespace Microsoft.Security.ApplicationId.PolicyManagement.PolicyModel
         }
     }
 
-    public class FileHashRule
+    public class FileHashRule : RuleXml
     {
-        private readonly Id id;
-        private readonly string name;
-        private readonly string description;
-        private readonly SecurityIdentifier userOrGroup;
-        private readonly AppLockerRuleActionType action;
-        private readonly List<XElement> conditions = new List<XElement>();
-
         public FileHashRule(Id id, string name, string description, SecurityIdentifier userOrGroup, AppLockerRuleActionType action)
+            : base(id, name, description, userOrGroup, action)
         {
-            this.id = id;
-            this.name = name;
-            this.description = description;
-            this.userOrGroup = userOrGroup;
-            this.action = action;
         }
 
         public void AddCondition(FileHashCondition condition)
         {
             conditions.Add(condition.Element);
-        }
-
-        public string ToXml()
-        {
-            return RuleXml.ToXml("FileHashRule", id, name, description, userOrGroup, action, conditions);
         }
     }
 }

@@ -1,6 +1,10 @@
 using System;
+using System.IO;
 using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using QuaneVex.DataTypes.Agents;
+using QuaneVex.DataTypes.PowerShell;
 using QuaneVex.PowerShell.API;
 
 namespace QuaneVex.Agents.PScriptAgent
@@ -72,6 +76,28 @@ namespace QuaneVex.Agents.PScriptAgent
             }
 
             return new object[] { result, message };
+        }
+
+        /// <summary>
+        /// The JSON (object or array) a DirectPowerShell script wrote from its first '{' or '['; null when the
+        /// container got no output, the script's {"Error": text} as exception.
+        /// </summary>
+        public static JToken readJson(PSResult psResult, log4net.ILog log, string scriptName)
+        {
+            if (psResult.CurrentState != QueueStatus.FULLFILLED || string.IsNullOrEmpty(psResult.Result))
+            {
+                log.Debug(scriptName + " script: " + psResult.CurrentState + ", " + psResult.Result);
+                return null;
+            }
+
+            string output = psResult.Result;
+            int start = output.IndexOfAny(new char[] { '{', '[' });
+            if (start < 0)
+                throw new Exception("Script execution has failed. Error Message from the power shell: " + output);
+            JToken data = JToken.ReadFrom(new JsonTextReader(new StringReader(output.Substring(start))));
+            if (data is JObject && data["Error"] != null)
+                throw new Exception((string)data["Error"]);
+            return data;
         }
 
         private static void setError(Result result, StringBuilder message, string text)
