@@ -33,7 +33,7 @@ namespace ErrorReportV2.Logic
 
         public string getAgentsPath()
         {
-            return Path.Combine(installationRoot, "Agents") + @"\";
+            return new ProcessHandler("CCService").ServiceFolder + @"\";
         }
     }
 }
