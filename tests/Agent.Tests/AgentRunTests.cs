@@ -4,6 +4,7 @@ using System.IO;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agents.FileSizeAgent;
 using QuaneVex.Agents.PingAgent;
+using QuaneVex.Agents.PopConHealthAgent;
 using QuaneVex.Agents.RAMAgent;
 using QuaneVex.DataTypes.Agents;
 using Xunit;
@@ -65,6 +66,27 @@ namespace Agent.Tests
             Assert.True(result.State == ResultState.OK, result.Message);
             Assert.True(result.toJson()["data"]["monstarted"] != null || result.toJson()["data"]["couldnotstartRam"] != null, result.Message);
             Assert.Equal(2018, agent.UniqueNumber);
+        }
+
+        [Fact]
+        public void PopConHealthAgent_reports_failing_mailbox_of_last_cycles()
+        {
+            var log = Path.GetTempFileName();
+            File.WriteAllLines(log, new[] {
+                "2026-12-13 19:00:00 --- Mail Zyklus startet ---",
+                "2026-12-13 19:00:01 Hole Mail für Postfach info/pop.example.de [127.0.0.1]",
+                "2026-12-13 19:00:02 Keine Verbindung zu pop.example.de",
+                "2026-12-13 19:00:03 Hole Mail für Postfach vertrieb/pop.example.de [127.0.0.1]",
+                "2026-12-13 19:00:04 --- Mail Zyklus beendet ---" }, System.Text.Encoding.GetEncoding(1252));
+            var agent = setUp(new PopConHealthAgent(), new TestLink(), new Dictionary<string, string>
+                { ["logfile"] = log, ["cycles"] = "1" });
+
+            var result = agent.execute();
+
+            Assert.Equal(ResultState.ERROR, result.State);
+            Assert.Contains("[ERROR]info", result.Message);
+            Assert.Contains("[OK]vertrieb", result.Message);
+            File.Delete(log);
         }
     }
 }
