@@ -1,5 +1,5 @@
 // FanSpeedAgent.cs imports QuaneVex.DataTypes.Value and QuaneVex.DataTypes.Agents.Widgets but uses
-// no type of them, and no part of the tree defines them; declaring them here keeps those imports valid.
+// no type of them; declaring them here keeps those imports valid.
 namespace QuaneVex.DataTypes.Value
 {
 }

@@ -4,7 +4,7 @@ using QuaneVex.Agent.ContainerLink;
 namespace QuaneVex.Agents.GDataManagementServerAgent
 {
     /// <summary>
-    /// G DATA online version information. The tree names no source for it (no update server URL or
+    /// G DATA online version information. No source for it is set (no update server URL or
     /// format), and the check ignores the outcome, so checkForUpdates only records that none was read.
     /// </summary>
     class GDATA_OnlineInfo

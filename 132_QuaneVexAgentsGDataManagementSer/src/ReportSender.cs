@@ -2,8 +2,8 @@ namespace QuaneVex.Agents.GDataManagementServerAgent
 {
     /// <summary>
     /// Which G DATA component filed a report (column Sender of the ManagementServer's report table, cast from int).
-    /// G DATA's numbers are not in the tree: the members are numbered in the order the agent lists them, Unknown
-    /// (InfectedClient's default) first. Until they are G DATA's own, a real database's reports are misread.
+    /// The members are numbered in the order the agent lists them, Unknown (InfectedClient's default) first.
+    /// Until they are G DATA's own, a real database's reports are misread.
     /// </summary>
     public enum ReportSender
     {

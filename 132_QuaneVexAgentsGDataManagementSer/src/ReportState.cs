@@ -1,8 +1,8 @@
 namespace QuaneVex.Agents.GDataManagementServerAgent
 {
     /// <summary>
-    /// What became of a G DATA report's finding (column State, cast from int). G DATA's numbers are not in the tree:
-    /// the members are numbered in the order the agent lists them, Virus (a plain detection) first.
+    /// What became of a G DATA report's finding (column State, cast from int).
+    /// The members are numbered in the order the agent lists them, Virus (a plain detection) first.
     /// </summary>
     public enum ReportState
     {

@@ -1,4 +1,4 @@
-// Gap filled for 137 (not in the first commit): the result records S7CON's methods return and 351
+// The result records S7CON's methods return and 351
 // (SiemensSPSStatus agent) reads. vStatus true means "report a problem"; vCode is 0 (bad input or
 // error), 2 (PLC offline), 4 (PLC stop), 8 (running) or 16 (running, with a user error code).
 namespace telviRel

@@ -6,9 +6,8 @@ namespace QuaneVex.Agents.SecurePointAVHealthAgent
 {
     /// <summary>
     /// Access to the IKARUS scanner's IIMACI COM interface, the fallback where guardx publishes no
-    /// status in the registry. The interface holds the calls the funcs make. The COM class and
-    /// interface ids of the IKARUS server are not in the tree, so no instance can be created here:
-    /// getInstanceToInterface returns null, which the funcs catch and log as a failed COM read.
+    /// status in the registry. The interface holds the calls the funcs make. No instance of the
+    /// IKARUS server is created here: getInstanceToInterface returns null, which the funcs catch and log as a failed COM read.
     /// </summary>
     public class IIMACIWrapper
     {

@@ -1,8 +1,7 @@
-// Added: namespaces that first-commit files import but from which they use nothing that the tree
-// lacks (327: Models in WishlistHandler.2.cs, PatchManagement.Rest and .DataManagement in
-// IOSUpdateHandler.cs/IWishlistWorkerManager.cs/WishlistWorkerManager.cs, PatchManagement.Interfaces in
-// WishlistWorkerManager.cs, QuaneVex.Helpers in WishlistHandler.cs). Declared empty so the imports
-// resolve; WPMLib (OSUpdateHandler.cs) is declared in stubs/WinGet/WPMLib.cs.
+// Namespaces that files import without using a type of them (Models in WishlistHandler.2.cs,
+// PatchManagement.Rest and .DataManagement in IOSUpdateHandler.cs/IWishlistWorkerManager.cs/
+// WishlistWorkerManager.cs, PatchManagement.Interfaces in WishlistWorkerManager.cs, QuaneVex.Helpers
+// in WishlistHandler.cs). Declared empty so the imports resolve; WPMLib (OSUpdateHandler.cs) is declared in stubs/WinGet/WPMLib.cs.
 namespace QuaneVex.ManagedDeploy.WingetManagementService.Models { }
 namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Rest { }
 namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.DataManagement { }

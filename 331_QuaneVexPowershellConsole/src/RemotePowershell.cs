@@ -16,9 +16,8 @@ using QuaneVex.Powershell.Console.Parser;
 namespace QuaneVex.Powershell.Console
 {
     /// <summary>
-    /// One remote PowerShell terminal session: the host class the first commit's parsers and
-    /// commands are written against (it is their ICommunicatonChannel and IPowershellExecutor),
-    /// missing from the tree and written from those callers.
+    /// One remote PowerShell terminal session: the host class the parsers and commands are
+    /// written against (it is their ICommunicatonChannel and IPowershellExecutor).
     ///
     /// The connection to the server is the caller's: it hands over two senders (terminal text,
     /// terminal commands) and feeds what arrives into receiveInput (keystrokes and pasted text)

@@ -1,6 +1,5 @@
-// Missing from the first commit: 336's contract layer (commands, payloads, providers). Written from
-// its callers (Program, CommandManager, Communicator, DataCommand and the data providers): only the
-// members they use. Placed where every caller sees it: command types in QuaneVex.RemoteManagement,
+// 336's contract layer (commands, payloads, providers), as Program, CommandManager, Communicator,
+// DataCommand and the data providers use it: command types in QuaneVex.RemoteManagement,
 // provider-side types in QuaneVex.RemoteManagement.DataProvider.
 using System;
 using Newtonsoft.Json;

@@ -1,5 +1,5 @@
-// Missing for 336: Communicator was written against a SocketIOClient 3.x whose SocketIOOptions has
-// Proxy and EnabledSslProtocols; the served 3.0.6 has neither, and its SocketIOOptions is sealed.
+// Communicator sets Proxy and EnabledSslProtocols on its SocketIOOptions; SocketIOClient 3.0.6 has
+// neither, and its SocketIOOptions is sealed.
 // These two classes, in Communicator's own namespace, take the places of SocketIOClient.SocketIO and
 // SocketIOOptions for it: the options carry Proxy and EnabledSslProtocols, and the SocketIO applies
 // them to both transports (HTTP polling through its HttpClient, WebSocket through a ClientWebSocket

@@ -5,8 +5,7 @@ using System.Windows.Forms;
 namespace QuaneVex.SmartUpdates.UpdateSplash
 {
     /// <summary>
-    /// Progress bar that SecondUC drives with smoothed fractional values (the first commit lacks
-    /// it). It paints itself: a light track, the filled share and the percent as text over it.
+    /// Progress bar that SecondUC drives with smoothed fractional values. It paints itself: a light track, the filled share and the percent as text over it.
     /// </summary>
     public class CustomProgressBar : ProgressBar
     {

@@ -7,7 +7,7 @@ using QuaneVex.SmartUpdates.UpdateSplash.Enums;
 namespace QuaneVex.SmartUpdates.UpdateSplash
 {
     /// <summary>
-    /// First screen of the splash (the first commit lacks it; Splash puts it into panel1). It
+    /// First screen of the splash (Splash puts it into panel1). It
     /// ends by raising Splash.UpdateHandler, which switches to SecondUC and starts the
     /// UpdateRunner. In force mode (force argument or signal file) that happens after a short
     /// notice, without a choice. Otherwise the user can install now or skip; skipping ends the

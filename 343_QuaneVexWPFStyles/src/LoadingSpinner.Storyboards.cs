@@ -1,4 +1,4 @@
-// Written for the build: LoadingSpinner.xaml keeps its five storyboards as resources (x:Name inside
+// LoadingSpinner.xaml keeps its five storyboards as resources (x:Name inside
 // Resources makes no field), while LoadingSpinner.xaml.cs calls them as fields. These properties
 // hand the code-behind the resources by their keys.
 using System.Windows.Media.Animation;

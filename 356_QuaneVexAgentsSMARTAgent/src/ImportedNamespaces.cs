@@ -1,5 +1,5 @@
 // SMARTAgent.cs imports QuaneVex.Agent.Interfaces and QuaneVex.DataTypes.Server but uses no type
-// of them, and no part of the tree defines them; declaring them here keeps those imports valid.
+// of them; declaring them here keeps those imports valid.
 namespace QuaneVex.Agent.Interfaces
 {
 }

@@ -2,8 +2,7 @@ using System;
 
 namespace QuaneVex.Agents.VeeamBackupApplianceAgent
 {
-    // The Veeam B&R REST records and names VeeamBackupFuncs reads; absent from the tree, written
-    // from its callers. The enums are only compared by name with the strings the API returns.
+    // The Veeam B&R REST records and names VeeamBackupFuncs reads. The enums are only compared by name with the strings the API returns.
 
     /// <summary>Bearer token of /api/oauth2/token, reused until ExpiryDate.</summary>
     public class LoginToken

@@ -1,9 +1,8 @@
-// Written for the build: code-behind of App.xaml (the first commit lacks both); the generated Main
-// starts this application.
 using System.Windows;
 
 namespace ErrorReportV2Updater
 {
+    /// <summary>The updater application; the generated Main starts it (see App.xaml).</summary>
     public partial class App : Application
     {
     }

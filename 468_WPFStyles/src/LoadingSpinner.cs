@@ -1,7 +1,9 @@
-// Written for the build: 340 and 466 use WPFStyles:LoadingSpinner, which this older library lacks.
-// The control is 343's QuaneVex.WPFStyles.LoadingSpinner; this name only points at it.
 namespace WPFStyles
 {
+    /// <summary>
+    /// WPFStyles:LoadingSpinner as 340 and 466 use it: 343's QuaneVex.WPFStyles.LoadingSpinner
+    /// under this name.
+    /// </summary>
     public class LoadingSpinner : QuaneVex.WPFStyles.LoadingSpinner
     {
     }

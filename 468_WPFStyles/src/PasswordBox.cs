@@ -1,7 +1,6 @@
-// Written for the build: 340 uses WPFStyles:PasswordBox, which this older library lacks. The control
-// is 343's QuaneVex.WPFStyles.PasswordBox; this name only points at it.
 namespace WPFStyles
 {
+    /// <summary>WPFStyles:PasswordBox as 340 uses it: 343's QuaneVex.WPFStyles.PasswordBox under this name.</summary>
     public class PasswordBox : QuaneVex.WPFStyles.PasswordBox
     {
     }

@@ -1,7 +1,7 @@
 // Interop declarations of Windows' own Windows Update Agent API (wuapi.dll, type library WUApiLib,
-// LIBID b596cc9f-56e5-419e-a622-e01bb457431e), added to the first commit's embedded-interop
-// fragments for the members welraTo calls. No behaviour: COM serves them on Windows; under Mono
-// creating UpdateSession throws, and WindowsUpdateAgentWrapper's caller turns that into a result.
+// LIBID b596cc9f-56e5-419e-a622-e01bb457431e), for the members welraTo calls. No behaviour: COM
+// serves them on Windows; under Mono creating UpdateSession throws, and
+// WindowsUpdateAgentWrapper's caller turns that into a result.
 // Dispatch interfaces without DispIds: the runtime looks each member up by name
 // (IDispatch::GetIDsOfNames), so only the called members are declared and no vtable layout or
 // DispId is copied by hand. IIDs/CLSIDs as in wuapi.h (the ones in mingw-w64's wuapi.h checked

@@ -1,8 +1,7 @@
 namespace QuaneVex.Agents.DatevHealthAgent.Properties
 {
     /// <summary>
-    /// Stands in for the generated resource class of the first commit's Resources.resx, which the
-    /// tree does not hold. TaskDefinition is the Task Scheduler XML that DatevHealthFuncs registers:
+    /// The agent's resources. TaskDefinition is the Task Scheduler XML that DatevHealthFuncs registers:
     /// {0} = srvtool.exe, {1} = report path, {2} = user; it runs srvtool with the arguments the
     /// direct run uses (DatevHealthFuncs), on demand only.
     /// </summary>

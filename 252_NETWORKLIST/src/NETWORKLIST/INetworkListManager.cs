@@ -1,5 +1,5 @@
-// Interop declarations of Windows' own Network List Manager API (netprofm, netlistmgr.h), added
-// to the first commit's NETWORKLIST fragment for what its one user calls
+// Interop declarations of Windows' own Network List Manager API (netprofm, netlistmgr.h) for what
+// its one user calls
 // (NetworkInterfaceProfileAgent: NetworkListManager.GetNetworks(...) enumerated as INetwork).
 // Same style as INetwork: dual interfaces whose members stand in vtable order after IDispatch;
 // only the first slots are used, so no gaps are needed. IIDs and the CLSID as in netlistmgr.h.

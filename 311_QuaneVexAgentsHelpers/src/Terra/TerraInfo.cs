@@ -10,8 +10,8 @@ namespace QuaneVex.Agents.Helpers.Terra
     /// <summary>
     /// Verifies a machine as a Wortmann/Terra system by its serial number at the vendor's service
     /// and holds what the service returns (model, warranty end, ASUS board). The Terra agents (403,
-    /// 404, 406, 407) run their checks only when Detected is true. The service's address and reply
-    /// are not in the tree: like MisaviaInformation, the request goes out through the container
+    /// 404, 406, 407) run their checks only when Detected is true. Like
+    /// MisaviaInformation, the request goes out through the container
     /// link (or directly), and the reply is read as a JSON object with model, warranty and
     /// manufacturer. Anything else, or no reply, leaves Detected false.
     /// </summary>

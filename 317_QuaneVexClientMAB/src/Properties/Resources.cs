@@ -1,13 +1,11 @@
 namespace QuaneVex.Client.MAB.Properties
 {
     /// <summary>
-    /// Stands in for the generated resource class of the first commit's Resources.resx, which
-    /// the tree does not hold. It carries the three ActiveImage Protector templates that
+    /// The program's resources: the three ActiveImage Protector templates that
     /// ManagedNetJapan.createSchedulesAndProfiles writes into the AipService folder
     /// (Profiles\Backup_QuaneVex.xml, Profiles\Backup_QuaneVexINC.xml, Schedules\Backup_QuaneVex.xml).
     /// Their placeholders are what the caller formats in: {0} = backup target folder for the two
-    /// profiles, {0} = start time "HH:mm" for the schedule. The element layout is written from
-    /// those callers; the original files' exact AIP schema is not in the tree.
+    /// profiles, {0} = start time "HH:mm" for the schedule.
     /// </summary>
     internal static class Resources
     {

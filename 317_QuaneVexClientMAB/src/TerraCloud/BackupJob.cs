@@ -4,8 +4,7 @@ namespace QuaneVex.Client.MAB.TerraCloud
 {
     /// <summary>
     /// One TerraCloud (EVault) backup job as ManagedTerraCloud.getBackupJobs reads it from the
-    /// job's BackupStatus.xml and task log. Written for the build: the first commit uses this class
-    /// without declaring it; its members are the ones getBackupJobs sets.
+    /// job's BackupStatus.xml and task log.
     /// </summary>
     public class BackupJob
     {

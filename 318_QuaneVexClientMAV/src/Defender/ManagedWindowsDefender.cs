@@ -14,8 +14,7 @@ using Microsoft.Win32.TaskScheduler;
 namespace QuaneVex.Client.MAV.Defender
 {
     /// <summary>
-    /// Reads and sets Microsoft Defender Antivirus for agent 211 (Managed Windows Defender). The
-    /// first commit instantiates this class without holding it; it is written from 211's calls.
+    /// Reads and sets Microsoft Defender Antivirus for agent 211 (Managed Windows Defender).
     /// Defender is reached through its WMI provider root\Microsoft\Windows\Defender
     /// (MSFT_MpComputerStatus, MSFT_MpPreference with its static Add/Set methods,
     /// MSFT_MpThreat/MSFT_MpThreatDetection), MpCmdRun.exe for signature updates and scans, and

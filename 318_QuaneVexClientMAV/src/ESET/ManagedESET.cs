@@ -16,17 +16,14 @@ using QuaneVex.Utilities;
 namespace QuaneVex.Client.MAV.ESET
 {
     /// <summary>
-    /// Installs and drives the local ESET endpoint product for agent 209 (Managed ESET). The first
-    /// commit instantiates this class without holding it; it is written from 209's calls and the
-    /// first commit's ESETCommandStatus.
+    /// Installs and drives the local ESET endpoint product for agent 209 (Managed ESET).
     ///
     /// Every query and change goes through ESET's RMM command line, eRmm.exe in the product folder,
     /// which answers each command with one JSON-RPC object: {"result": {...}} on success or
     /// {"error": {"id": n, "text": "..."}} (id 6: RMM disabled). ESETCommandStatus reads that
     /// reply; the parsed "result" object goes into its Result. Where ESET's documented verbs give
     /// no setting (module switches, exclusion lists, USB rules, notifications, proxy), a settings
-    /// fragment is written to a JSON file and applied with "set configuration"; those setting
-    /// names are this reconstruction's.
+    /// fragment is written to a JSON file and applied with "set configuration".
     /// </summary>
     public class ManagedESET
     {

@@ -1,10 +1,3 @@
-// Added (missing from 208/327): the host. Neither folder has a Main, a Startup or any service
-// registration; this is the plainest wiring of what the code defines: the settings
-// (ManagedDeployConfig.json beside the exe, made from the embedded defaults), SELogger (326), the
-// services with the lifetimes their use needs (one hub context, one status store), the backend
-// HTTP client named after ComService with the client's proxy, the hosted PatchManagementService,
-// and the SignalR hub IntercomHub on http://localhost:19480/SDHub, where the client (315's
-// ManagedDeployModule) connects.
 using Microsoft.Extensions.Logging;
 using QuaneVex.Logger;
 using QuaneVex.ManagedDeploy.WingetManagementService;
@@ -21,6 +14,13 @@ using QuaneVex.ManagedDeploy.WingetManagementService.Services;
 
 namespace QuaneVex.ManagedDeploy.WingetManagementService.Host;
 
+/// <summary>
+/// The host: the settings (ManagedDeployConfig.json beside the exe, made from the embedded
+/// defaults), SELogger (326), the services with the lifetimes their use needs (one hub context, one
+/// status store), the backend HTTP client named after ComService with the client's proxy, the
+/// hosted PatchManagementService, and the SignalR hub IntercomHub on
+/// http://localhost:19480/SDHub, where the client (315's ManagedDeployModule) connects.
+/// </summary>
 public static class Program
 {
     public const string Url = "http://localhost:19480";

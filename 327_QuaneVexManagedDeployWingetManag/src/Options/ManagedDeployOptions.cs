@@ -1,11 +1,12 @@
-// Added (missing from 208/327): the settings section "ManagedDeployOptions" that the services take
-// as IOptions<ManagedDeployOptions>. The defaults here are what the embedded
-// Assets/ManagedDeployConfig.json falls back to: its entries are "default", which
-// ManagedDeployLocalConfigHelper.AddJsonFileWithFilteredDefaults removes, so these values apply
-// unless the local ManagedDeployConfig.json sets others. The numbers are this project's choice; the
-// first commit has none.
 namespace QuaneVex.ManagedDeploy.WingetManagementService.Options;
 
+/// <summary>
+/// The settings section "ManagedDeployOptions" that the services take as
+/// IOptions&lt;ManagedDeployOptions&gt;. The defaults here are what the embedded
+/// Assets/ManagedDeployConfig.json falls back to: its entries are "default", which
+/// ManagedDeployLocalConfigHelper.AddJsonFileWithFilteredDefaults removes, so these values apply
+/// unless the local ManagedDeployConfig.json sets others.
+/// </summary>
 public class ManagedDeployOptions
 {
     public const string SectionName = "ManagedDeployOptions";

@@ -1,8 +1,3 @@
-// Added (missing from 327): the status store that PatchManagementService, WishlistHandler,
-// WishlistStatusTracker and OSUpdateHandler share. It keeps what must outlive a restart: wishlist
-// results not yet accepted by the backend (resent at the next start), the attempt counts per
-// package and desired version, and the OS update attempt counters. The first commit names it a
-// DBContext; here it is a JSON file (ManagedDeployOptions.StatusDatabasePath), written on each change.
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using QuaneVex.ManagedDeploy.WingetManagementService.Options;
@@ -39,6 +34,13 @@ public class OSUpdateAttemptRecord
     public int Count { get; set; }
 }
 
+/// <summary>
+/// The status store that PatchManagementService, WishlistHandler, WishlistStatusTracker and
+/// OSUpdateHandler share. It keeps what must outlive a restart: wishlist results not yet accepted
+/// by the backend (resent at the next start), the attempt counts per package and desired version,
+/// and the OS update attempt counters, in a JSON file (ManagedDeployOptions.StatusDatabasePath)
+/// written on each change.
+/// </summary>
 public class WishlistStatusDBContext
 {
     private sealed class Content

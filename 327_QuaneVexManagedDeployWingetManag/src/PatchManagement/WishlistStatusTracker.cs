@@ -1,9 +1,3 @@
-// Added (missing from 327): counts the attempts per package and desired version, as WishlistHandler
-// calls it: StartTracking before the install/uninstall work (a package whose last attempts at the
-// same desired version all failed, ManagedDeployOptions.MaxAttempts times, is taken out of the
-// workload and reported as MaxAttemptsExceeded), TrackStatus after each winget operation (one more
-// attempt; returns the count for the report), GetAttempts to read it, FinaliseTracking at the end
-// (forgets packages that are no longer on the wishlist). A new desired version starts again at 0.
 using Microsoft.Extensions.Options;
 using QuaneVex.ManagedDeploy.WingetManagementService.Communication.DTOs;
 using QuaneVex.ManagedDeploy.WingetManagementService.Options;
@@ -11,6 +5,14 @@ using QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Wishlist;
 
 namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement;
 
+/// <summary>
+/// Counts the attempts per package and desired version, as WishlistHandler calls it: StartTracking
+/// before the install/uninstall work (a package whose last attempts at the same desired version all
+/// failed, ManagedDeployOptions.MaxAttempts times, is taken out of the workload and reported as
+/// MaxAttemptsExceeded), TrackStatus after each winget operation (one more attempt; returns the
+/// count for the report), GetAttempts to read it, FinaliseTracking at the end (forgets packages that
+/// are no longer on the wishlist). A new desired version starts again at 0.
+/// </summary>
 public class WishlistStatusTracker
 {
     private readonly WishlistStatusDBContext _store;

@@ -1,5 +1,4 @@
-// Added (missing from 327): implementations of the interfaces 327 declares and uses but that have
-// none in the tree: IShutdownHandler (hub: client asked to shut down, or the client connection is
+// The host's implementations of 327's service interfaces: IShutdownHandler (hub: client asked to shut down, or the client connection is
 // gone), IDiskChecker (free space before installs), ILegacyClientConfigReader (the proxy the
 // installed client is configured with, for the backend HTTP client).
 using Microsoft.Extensions.Hosting;

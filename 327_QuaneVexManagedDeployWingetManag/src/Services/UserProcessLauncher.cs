@@ -1,15 +1,16 @@
-// Added (missing from 327): starts the per-session worker (ManagedDeploy.Worker.exe) in a user's
-// session, as WishlistWorker and WishlistWorkerManager call it. On Windows, through the Terminal
-// Services API: the active sessions from WTSEnumerateSessions, the user's token from
-// WTSQueryUserToken (the service runs as LocalSystem), and CreateProcessAsUser on winsta0\default.
-// Elsewhere there are no Windows user sessions: GetActiveUserSessionIds is empty and StartAsUser
-// throws PlatformNotSupportedException.
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace QuaneVex.ManagedDeploy.WingetManagementService.Services;
 
+/// <summary>
+/// Starts the per-session worker (ManagedDeploy.Worker.exe) in a user's session, as WishlistWorker
+/// and WishlistWorkerManager call it. On Windows, through the Terminal Services API: the active
+/// sessions from WTSEnumerateSessions, the user's token from WTSQueryUserToken (the service runs as
+/// LocalSystem), and CreateProcessAsUser on winsta0\default. Elsewhere there are no Windows user
+/// sessions: GetActiveUserSessionIds is empty and StartAsUser throws PlatformNotSupportedException.
+/// </summary>
 public static class UserProcessLauncher
 {
     public static uint[] GetActiveUserSessionIds()

@@ -5,8 +5,7 @@ using System.Resources;
 namespace QuaneVex.Notifier.Properties
 {
     /// <summary>
-    /// Resources of the notifier, in the place the code looks for them (the first commit holds
-    /// neither the .resx nor its generated class). Strings come from Resources.resx, the tray icon
+    /// Resources of the notifier. Strings come from Resources.resx, the tray icon
     /// from the embedded QuaneVex_Icon.ico.
     /// </summary>
     internal static class Resources

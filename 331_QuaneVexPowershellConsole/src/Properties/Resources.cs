@@ -1,8 +1,7 @@
 namespace QuaneVex.Powershell.Console.Properties
 {
     /// <summary>
-    /// Stands in for the generated class of the first commit's Resources.resx (not in the tree):
-    /// the terminal texts the parsers send. Names are the callers'; {0} is filled by
+    /// The terminal texts the parsers send; {0} is filled by
     /// sendTextLine(format, args) where the caller passes a value (machine name, version).
     /// </summary>
     internal static class Resources

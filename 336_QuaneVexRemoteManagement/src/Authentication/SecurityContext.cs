@@ -1,9 +1,3 @@
-// Missing for 336: Authentication.SecurityContext, the per-room login state CommandManager keeps
-// (validateCredentials). Written from that caller: a room is bound to the first credentials it
-// used; local credentials are checked by a Windows logon (LogonUser) and the logged-on user must
-// be an administrator; Entra ID credentials must be complete and stay the same within the room.
-// Off Windows a logon cannot happen, so local credentials never validate there (use the server's
-// SkipCredentials, as the code allows).
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -12,6 +6,13 @@ using NLog;
 
 namespace QuaneVex.RemoteManagement.Authentication
 {
+    /// <summary>
+    /// The per-room login state CommandManager keeps (validateCredentials): a room is bound to the
+    /// first credentials it used; local credentials are checked by a Windows logon (LogonUser) and the
+    /// logged-on user must be an administrator; Entra ID credentials must be complete and stay the same
+    /// within the room. Off Windows a logon cannot happen, so local credentials never validate there
+    /// (use the server's SkipCredentials, as the code allows).
+    /// </summary>
     class SecurityContext
     {
         private static readonly Logger log = LogManager.GetCurrentClassLogger();

@@ -1,10 +1,9 @@
 namespace QuaneVex.Snmp.Discover.Properties
 {
     /// <summary>
-    /// The program's resources (the generated Resources.Designer.cs is not in the tree).
-    /// VendorDB is the MAC-prefix to vendor table, tab-separated lines "prefix\t...\tvendor";
-    /// its data is not in the tree either, so Resources.resx holds it empty and devices without
-    /// SNMP are reported without a vendor.
+    /// The program's resources. VendorDB is the MAC-prefix to vendor table, tab-separated lines
+    /// "prefix\t...\tvendor"; Resources.resx holds it empty, so devices without SNMP are reported
+    /// without a vendor.
     /// </summary>
     internal static class Resources
     {

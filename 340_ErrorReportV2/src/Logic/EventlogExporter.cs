@@ -1,12 +1,14 @@
-// Written for the build: EventlogExporter is missing from the first commit. NoGuiExecutor and
-// ReportStep2Create call Export(folder) while gathering the report, to put the Windows event logs into
-// the report folder ("eventlog" subfolder, .evtx files as UnifyLogic names them). It uses wevtutil,
-// so it works on Windows only; elsewhere the failure reaches the caller's catch, which logs it.
 using System.Diagnostics;
 using System.IO;
 
 namespace ErrorReportV2.Logic
 {
+    /// <summary>
+    /// Puts the Windows event logs into the report folder ("eventlog" subfolder, .evtx files as
+    /// UnifyLogic names them); NoGuiExecutor and ReportStep2Create call Export(folder) while gathering
+    /// the report. It uses wevtutil, so it works on Windows only; elsewhere the failure reaches the
+    /// caller's catch, which logs it.
+    /// </summary>
     public static class EventlogExporter
     {
         private static readonly string[] LOGS = { "Application", "System", "QuaneVex Client History" };

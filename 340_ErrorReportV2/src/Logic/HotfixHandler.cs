@@ -1,14 +1,16 @@
-// Written for the build: HotfixHandler is missing from the first commit. Its callers (NoGuiExecutor,
-// HotfixStep2Install, RollbackFunctions, UnifyLogic) build it from the installation root and a hotfix
-// number, download the hotfix zip with downloadHotfix(path) (a failed download surfaces as
-// WebException), then unzip it into getAgentsPath(). The zip is taken from the share that publishes
-// the hotfix list (RollbackFunctions.downloadHotfixInfoFile), as <number>.zip; the agents path is the
-// client service folder (CCService) below the installation root, as UPnPHandler.getAgentsPath reads it.
 using System.IO;
 using System.Net;
 
 namespace ErrorReportV2.Logic
 {
+    /// <summary>
+    /// Downloads and unpacks one hotfix. Its callers (NoGuiExecutor, HotfixStep2Install,
+    /// RollbackFunctions, UnifyLogic) build it from the installation root and a hotfix number, download
+    /// the hotfix zip with downloadHotfix(path) (a failed download surfaces as WebException), then unzip
+    /// it into getAgentsPath(). The zip is taken from the share that publishes the hotfix list
+    /// (RollbackFunctions.downloadHotfixInfoFile), as &lt;number&gt;.zip; the agents path is the client
+    /// service folder (CCService) below the installation root, as UPnPHandler.getAgentsPath reads it.
+    /// </summary>
     public class HotfixHandler
     {
         private const string HOTFIX_URL = "https://cloud.example/public.php/dav/files/SHARE_TOKEN/{0}.zip";

@@ -1,5 +1,5 @@
-// Written for the build: RollbackFunctions calls ZipProcess.ExtractZipFastContact(overwrite) and
-// UnifyLogic calls extractZip(overwrite, rollbackDir, date), both missing from the first commit.
+// The rollback side of ZipProcess: RollbackFunctions calls ExtractZipFastContact(overwrite) and
+// UnifyLogic calls extractZip(overwrite, rollbackDir, date).
 // - ExtractZipFastContact: a Fast Contact rollback zip holds the files of the Fast Contact folder,
 //   which RollbackFunctions has already set as the output path; it is extracted like any other.
 // - extractZip(overwrite, rollbackDir, date): applies a hotfix and keeps a rollback: every file the

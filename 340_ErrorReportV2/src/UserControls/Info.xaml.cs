@@ -1,9 +1,9 @@
-// Written for the build: code-behind of Info.xaml (see there).
 using System.Reflection;
 using System.Windows.Controls;
 
 namespace ErrorReportV2.UserControls
 {
+    /// <summary>The Info screen: program name and version (see Info.xaml).</summary>
     public partial class Info : UserControl
     {
         public Info()

@@ -1,5 +1,5 @@
-// Written for the build: MainWindow members that the rollback, certificate-skip-mode and file-depot
-// screens call but this (older, 4-item) MainWindow lacks; state and helpers only, no navigation.
+// MainWindow members that the rollback, certificate-skip-mode and file-depot screens call; state
+// and helpers only, no navigation.
 // - loadStepBar(..., visibility): the step bar as before, shown or hidden (Rollback hides it while
 //   the list loads).
 // - IconBlink(): draws attention to the window when a job finished in the background (flashes the

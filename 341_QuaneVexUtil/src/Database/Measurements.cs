@@ -1,6 +1,6 @@
-// Missing from the first commit: the .NET (Core) generation of QuaneVex.DataTypes that 341 imports
-// as QuaneVex.DataTypes.Measurements / QuaneVex.DataTypes.Enums (the net48 323 has an older, different
-// MeasurementGroup). Only the members 341 calls, shaped from MeasurementDB.cs and MeasurementTimings.cs.
+// The .NET (Core) generation of QuaneVex.DataTypes that 341 imports as QuaneVex.DataTypes.Measurements
+// / QuaneVex.DataTypes.Enums (the net48 323 has an older, different MeasurementGroup), with the
+// members MeasurementDB.cs and MeasurementTimings.cs use.
 using QuaneVex.DataTypes.Enums;
 
 namespace QuaneVex.DataTypes.Enums

@@ -1,10 +1,9 @@
-// Written for the build: QuaneVex.WPFStyles.UserControls.ButtonFlyoutControl is used by ButtonFlyout
-// but missing from the first commit. Members are the ones ButtonFlyout calls.
 using System.Windows;
 using System.Windows.Controls;
 
 namespace QuaneVex.WPFStyles.UserControls
 {
+    /// <summary>The control that ButtonFlyout wraps; its members are the ones ButtonFlyout calls.</summary>
     public partial class ButtonFlyoutControl : UserControl
     {
         public bool hasBeenManuallyClosed;

@@ -1,9 +1,3 @@
-// Written for the build: QuaneVex.WPFStyles.UserControls.SEFlyoutControl is used by SEFlyout and
-// Flyout but missing from the first commit. Members are the ones they call; behaviour from their
-// comments: the flyout holds the wrapped content, is shown and hidden, remembers a close by the
-// user, may close itself when the mouse leaves (AutoClose), and is placed relative to the owner
-// control with a distance offset (negative = above the owner) and, with distance measuring, a
-// switch distance.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -11,6 +5,12 @@ using System.Windows.Media;
 
 namespace QuaneVex.WPFStyles.UserControls
 {
+    /// <summary>
+    /// The control that SEFlyout and Flyout wrap: the flyout holds the wrapped content, is shown and
+    /// hidden, remembers a close by the user, may close itself when the mouse leaves (AutoClose), and is
+    /// placed relative to the owner control with a distance offset (negative = above the owner) and,
+    /// with distance measuring, a switch distance.
+    /// </summary>
     public partial class SEFlyoutControl : UserControl
     {
         public bool isVisible;

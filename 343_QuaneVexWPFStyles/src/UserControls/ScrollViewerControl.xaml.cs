@@ -1,11 +1,12 @@
-// Written for the build: QuaneVex.WPFStyles.UserControls.ScrollViewerControl is used by
-// QuaneVex.WPFStyles.ScrollViewer but missing from the first commit. It holds the scroll viewer and
-// the three thumb colours the wrapper reads and writes (the stock scroll bar draws the thumb).
 using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace QuaneVex.WPFStyles.UserControls
 {
+    /// <summary>
+    /// The control that QuaneVex.WPFStyles.ScrollViewer wraps. It holds the scroll viewer and the
+    /// three thumb colours the wrapper reads and writes (the stock scroll bar draws the thumb).
+    /// </summary>
     public partial class ScrollViewerControl : UserControl
     {
         public Color staticThumbColor = (Color)ColorConverter.ConvertFromString("#FFC1C1C1");

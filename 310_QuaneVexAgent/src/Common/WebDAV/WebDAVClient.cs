@@ -8,8 +8,7 @@ using System.Xml;
 namespace QuaneVex.Agent.Common.WebDAV
 {
     /// <summary>
-    /// WebDAV client of the agents (443 WebDavSyncAgent); absent from the tree beside its delegates,
-    /// written from its callers with the members they use. List() sends a PROPFIND (Depth 1) for
+    /// WebDAV client of the agents (443 WebDavSyncAgent). List() sends a PROPFIND (Depth 1) for
     /// Server + BasePath and reports the entries' paths through ListComplete, on a thread-pool
     /// thread, with the HTTP status code (0 when no answer came).
     /// </summary>

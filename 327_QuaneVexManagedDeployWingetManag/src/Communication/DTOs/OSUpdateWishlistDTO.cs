@@ -1,12 +1,14 @@
-// Added (missing from 208/327): the OS update wishlist (GET .../os-update-wishlist) and the result
-// that OSUpdateHandler posts after each stage (POST .../os-update-wishlist/result), with the members
-// OSUpdateHandler and ComService use. Enums are 208's (OSUpdateStatus, OSUpdateWishlistStatus,
-// OSUpdateType in OSUpdateScanResultDTO.cs).
 using System.Text.Json.Serialization;
 using QuaneVex.ManagedDeploy.WingetManagementService.Communication.DTOs.Generics;
 
 namespace QuaneVex.ManagedDeploy.WingetManagementService.Communication.DTOs;
 
+/// <summary>
+/// The OS update wishlist (GET .../os-update-wishlist), as OSUpdateHandler and ComService read it;
+/// OSUpdateWishlistResultDTO is the result OSUpdateHandler posts after each stage
+/// (POST .../os-update-wishlist/result). Enums are 208's (OSUpdateStatus, OSUpdateWishlistStatus,
+/// OSUpdateType in OSUpdateScanResultDTO.cs).
+/// </summary>
 public class OSUpdateWishlistDTO : GenericDTO
 {
     /// <summary>Identifies this request; every stage report carries it back.</summary>

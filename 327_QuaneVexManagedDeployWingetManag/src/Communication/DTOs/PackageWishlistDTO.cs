@@ -1,13 +1,14 @@
-// Added (missing from 208/327): the package wishlist that the backend serves at
-// GET managed-deploy/<containerId>/wishlist, as ComService, WishlistHandler and WingetManager read
-// it: Packages, each with PackageId, DesiredVersion ("latest" or null = newest), DesiredState and
-// Parameters. JSON names follow the report DTO the same backend receives (packageIdentifier,
-// desiredState, desiredVersion).
 using System.Text.Json.Serialization;
 using QuaneVex.ManagedDeploy.WingetManagementService.Communication.DTOs.Generics;
 
 namespace QuaneVex.ManagedDeploy.WingetManagementService.Communication.DTOs;
 
+/// <summary>
+/// The package wishlist that the backend serves at GET managed-deploy/&lt;containerId&gt;/wishlist, as
+/// ComService, WishlistHandler and WingetManager read it: Packages, each with PackageId,
+/// DesiredVersion ("latest" or null = newest), DesiredState and Parameters. JSON names follow the
+/// report DTO the same backend receives (packageIdentifier, desiredState, desiredVersion).
+/// </summary>
 public class PackageWishlistDTO : GenericDTO
 {
     [JsonPropertyName("packages")]

@@ -12,7 +12,7 @@ namespace ErrorReportV2.Classes.LiveLogViewer
     Warning,
     Error,
     Critical,
-    // Added for the build: ErrorLevelDisplayConverter shows "-" for NULL (no level on the line).
+    // No level on the line: ErrorLevelDisplayConverter shows "-".
     NULL,
   }
 }

@@ -1,7 +1,7 @@
-// Written for the build: ReportStep2Create reads its texts as Resources.<name> (ErrorReportV2.Properties),
-// also in field initializers; inside a UserControl that name meets FrameworkElement.Resources first.
-// This nested name points Resources back at the string resources (their static members are reached
-// through the derived class).
+// ReportStep2Create reads its texts as Resources.<name> (ErrorReportV2.Properties), also in field
+// initializers; inside a UserControl that name meets FrameworkElement.Resources first. This nested
+// name points Resources back at the string resources (their static members are reached through the
+// derived class).
 namespace ErrorReportV2.UserControls.ReportSteps
 {
     public partial class ReportStep2Create

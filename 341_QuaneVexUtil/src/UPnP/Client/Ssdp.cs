@@ -1,7 +1,6 @@
-// Missing from the first commit: the SSDP side of 341's UPnP client (UPnPControlPoint, MessageInfo,
-// DeviceInfo, the unsubscribers, DeviceCreationException and the UPnPClientDevice members that
-// UPnPInternalSmartControlPoint and UPnPClientDeviceFactory call). Written from those callers:
-// M-SEARCH over UDP multicast 239.255.255.250:1900 (IPv4) / [ff02::c]:1900 (IPv6), answers and
+// The SSDP side of 341's UPnP client (UPnPControlPoint, MessageInfo, DeviceInfo, the unsubscribers,
+// DeviceCreationException and the UPnPClientDevice members that UPnPInternalSmartControlPoint and
+// UPnPClientDeviceFactory call): M-SEARCH over UDP multicast 239.255.255.250:1900 (IPv4) / [ff02::c]:1900 (IPv6), answers and
 // NOTIFY messages handed to observers as MessageInfo, the device description parsed from its XML.
 using System.Net;
 using System.Net.Sockets;

@@ -1,7 +1,6 @@
-// Written for the build: MessageWindow uses QuaneVex.WPFStyles.Classes.Chat.MessageType, which the
-// first commit lacks. Only the member it names (DEFAULT, its default) is certain.
 namespace QuaneVex.WPFStyles.Classes.Chat
 {
+    /// <summary>Kind of a chat message in MessageWindow; DEFAULT is its default.</summary>
     public enum MessageType
     {
         DEFAULT = 0

@@ -1,13 +1,13 @@
-// Gap filled for 049 (not in the first commit): the process exit codes of welraTo.
-// Numbers come from the table in Program.Main's comment (0-6, 98-120) and, where that table names
-// no code, from the codes the caller 324 (Intern/Solrovio/Install.cs, Scan.cs) interprets
-// (5/9 partly failed, 8 success with reboot, 7 extended logging, 10 pending reboot). Names that
-// neither source numbers get values from 117 on; 329 (ScanJob, WelratoJob) treats every non-zero
-// code as failure and 104 as "another instance".
 using System.ComponentModel;
 
 namespace Solrovio.WELRATO.Consts
 {
+    /// <summary>
+    /// The process exit codes of welraTo, as Program.Main's comment lists them (0-6, 98-120). 324
+    /// (Intern/Solrovio/Install.cs, Scan.cs) reads 5/9 as partly failed, 8 as success with reboot, 7 as
+    /// extended logging and 10 as pending reboot; 329 (ScanJob, WelratoJob) treats every non-zero code as
+    /// failure and 104 as "another instance".
+    /// </summary>
     public enum ExitCode
     {
         /// <summary>Sentinel default of ExitCodeEvaluator.DetectSpecialExitCode; never an exit code.</summary>

@@ -1,11 +1,13 @@
-// Gap filled for 049 (not in the first commit): texts for Windows Update and Windows Installer
-// result codes. Callers look a code up in the two maps (ExitCodeEvaluator) or ask for a text for
-// any Win32/HRESULT code (WindowsUpdateAgentWrapper, PatchScanModule, PatchesProcessor).
 using System.Collections.Generic;
 using System.ComponentModel;
 
 namespace Solrovio.WELRATO.Helper
 {
+    /// <summary>
+    /// Texts for Windows Update and Windows Installer result codes. Callers look a code up in the
+    /// two maps (ExitCodeEvaluator) or ask for a text for any Win32/HRESULT code
+    /// (WindowsUpdateAgentWrapper, PatchScanModule, PatchesProcessor).
+    /// </summary>
     public static class ExitCodeHelper
     {
         /// <summary>Windows Update Agent HRESULTs (WU_E_*), keyed as unsigned values.</summary>

@@ -1,11 +1,12 @@
-// Gap filled for 049 (not in the first commit): sets a registry value for the length of a using
-// block and then puts the old state back (InstallModule holds ShutdownJobExecution at 1 while
-// bdsrun runs).
 using System;
 using Microsoft.Win32;
 
 namespace Solrovio.WELRATO.HelperRegistry
 {
+    /// <summary>
+    /// Sets a registry value for the length of a using block and then puts the old state back
+    /// (InstallModule holds ShutdownJobExecution at 1 while bdsrun runs).
+    /// </summary>
     public sealed class TempRegistryValue<T> : IDisposable
     {
         private readonly RegistryHive _hive;

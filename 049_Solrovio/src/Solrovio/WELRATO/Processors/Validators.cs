@@ -1,10 +1,12 @@
-// Gap filled for 049 (not in the first commit): the two checks CommandProcessor.Validate runs, in
-// that order: the command line (CommandLineValidator) and the startup environment
-// (StartupEnvironmentValidator: pending reboot). Each throws TerminationException with its exit code.
 using Solrovio.WELRATO.CommandLine;
 
 namespace Solrovio.WELRATO.Processors
 {
+    /// <summary>
+    /// The two checks CommandProcessor.Validate runs, in that order: the command line
+    /// (CommandLineValidator) and the startup environment (StartupEnvironmentValidator: pending reboot).
+    /// Each throws TerminationException with its exit code.
+    /// </summary>
     internal static class Validators
     {
         internal static void ValidateCommandLineParameters(ApplicationArguments arguments) =>

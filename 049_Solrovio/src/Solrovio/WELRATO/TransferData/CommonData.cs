@@ -1,9 +1,8 @@
-// Gap filled for 049 (not in the first commit): Solrovio.WELRATO.TransferData.CommonData, the
-// action named in a patch action file (request) and echoed in the patch result (response).
 namespace Solrovio.WELRATO.TransferData.CommonData
 {
     /// <summary>
-    /// The patch action. CommandLineValidator pairs each with the RunMode of the same name, so the
+    /// The patch action, named in a patch action file and echoed in the patch result.
+    /// CommandLineValidator pairs each with the RunMode of the same name, so the
     /// values follow ApplicationArguments.RunMode (none is 0, so DataUtil's default-value
     /// omission never drops it from a result file).
     /// </summary>

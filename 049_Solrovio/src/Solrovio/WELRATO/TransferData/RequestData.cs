@@ -1,5 +1,3 @@
-// Gap filled for 049 (not in the first commit): Solrovio.WELRATO.TransferData.RequestData, the
-// patch action file (--patchactionfile) that CommandProcessor reads with DataUtil and validates.
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;
@@ -10,7 +8,8 @@ using Action = Solrovio.WELRATO.TransferData.CommonData.Action;
 namespace Solrovio.WELRATO.TransferData.RequestData
 {
     /// <summary>
-    /// What the server asks for: the action, the Windows Update search criteria and, for
+    /// The patch action file (--patchactionfile) that CommandProcessor reads with DataUtil and
+    /// validates. What the server asks for: the action, the Windows Update search criteria and, for
     /// Download/Install/DownloadAndInstall, the update IDs (PatchRequestDataValidator).
     /// </summary>
     [CustomValidation(typeof(PatchRequestDataValidator), nameof(PatchRequestDataValidator.ValidateConditionalRequiredFields))]

@@ -1,6 +1,3 @@
-// Gap filled for 049 (not in the first commit): Solrovio.WELRATO.TransferData.ResponseData, the
-// patch result written as Patch[<JobId>].json. 329 (WelratoJob) reads "InstallationResult" and
-// "DownloadResult" from it, keeping "HRESULT", "OperationResultCode" and "Message" of each entry.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -12,6 +9,10 @@ using Action = Solrovio.WELRATO.TransferData.CommonData.Action;
 
 namespace Solrovio.WELRATO.TransferData.ResponseData
 {
+    /// <summary>
+    /// The patch result, written as Patch[&lt;JobId&gt;].json. 329 (WelratoJob) reads "InstallationResult"
+    /// and "DownloadResult" from it, keeping "HRESULT", "OperationResultCode" and "Message" of each entry.
+    /// </summary>
     [CustomValidation(typeof(PatchResponseDataValidator), nameof(PatchResponseDataValidator.ValidateConditionalRequiredFields))]
     public class PatchResponseData
     {

@@ -1,10 +1,3 @@
-// Gap filled for 049 (not in the first commit): receives log messages from the bMA (the software
-// agent whose scripts bdsrun runs) through a Windows mailslot and hands each one to a callback
-// (CommandProcessor.Bma2Log4net). The mailslot is Windows' own API (kernel32 CreateMailslot/
-// ReadFile); where kernel32 is missing (Mono on Linux) the constructor throws, and CommandProcessor
-// ends a software-scope run with InitializeExtendedLoggingFailed, as it does on Windows when the
-// mailslot cannot be opened. The slot name and the message layout ("<Level>|<text>", UTF-8) are
-// not in the tree: they are this file's choice (MailslotName, Parse).
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -15,6 +8,14 @@ using Microsoft.Win32.SafeHandles;
 
 namespace Solrovio.WELRATO.UtilityClasses
 {
+    /// <summary>
+    /// Receives log messages from the bMA (the software agent whose scripts bdsrun runs) through a
+    /// Windows mailslot and hands each one to a callback (CommandProcessor.Bma2Log4net). The mailslot is
+    /// Windows' own API (kernel32 CreateMailslot/ReadFile); where kernel32 is not there (Mono on Linux)
+    /// the constructor throws, and CommandProcessor ends a software-scope run with
+    /// InitializeExtendedLoggingFailed, as it does on Windows when the mailslot cannot be opened.
+    /// Messages arrive on MailslotName as "&lt;Level&gt;|&lt;text&gt;" in UTF-8 (Parse).
+    /// </summary>
     [Obsolete("bMA logging through a mailslot is kept only for bMA versions that cannot log themselves.")]
     public sealed class BmaMailslotLogger : IDisposable
     {

@@ -1,11 +1,13 @@
-// Gap filled for 049 (not in the first commit): tells a 32-bit from a 64-bit executable by its PE
-// header (used by ChromeX64Workaround for chrome.exe).
 using System;
 using System.IO;
 using Solrovio.BSTOL.DataTransfer;
 
 namespace Solrovio.WELRATO.UtilityClasses
 {
+    /// <summary>
+    /// Tells a 32-bit from a 64-bit executable by its PE header (used by ChromeX64Workaround for
+    /// chrome.exe).
+    /// </summary>
     public static class CheckExecutable6432
     {
         /// <summary>

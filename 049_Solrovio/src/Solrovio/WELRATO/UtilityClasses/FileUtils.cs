@@ -1,8 +1,3 @@
-// Gap filled for 049 (not in the first commit): the file helpers Program, CommandProcessor and
-// SystemCallsProxy call. The hard-link count is read with kernel32's GetFileInformationByHandle
-// (Windows' own API): where that call is not available (Mono on Linux) the file counts as not
-// evaluated, and Program ends the run with InsecureContentInProgramFolder, as the code does for
-// any file it cannot check.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,6 +10,12 @@ using Solrovio.WELRATO.Module;
 
 namespace Solrovio.WELRATO.UtilityClasses
 {
+    /// <summary>
+    /// The file helpers Program, CommandProcessor and SystemCallsProxy call. The hard-link count is
+    /// read with kernel32's GetFileInformationByHandle (Windows' own API): where that call is not
+    /// available (Mono on Linux) the file counts as not evaluated, and Program ends the run with
+    /// InsecureContentInProgramFolder, as it does for any file it cannot check.
+    /// </summary>
     public static class FileUtils
     {
         /// <summary>Result of FindMultiplyHardlinkedFiles.</summary>

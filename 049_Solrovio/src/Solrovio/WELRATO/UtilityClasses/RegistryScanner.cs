@@ -1,6 +1,3 @@
-// Gap filled for 049 (not in the first commit): reads the registry for the software scan (the
-// Uninstall keys of both registry views) and the Windows Update group policy values
-// (FeatureUpdateGPOSettings).
 using System;
 using System.Collections.Generic;
 using log4net;
@@ -11,6 +8,10 @@ using Solrovio.WELRATO.Workarounds;
 
 namespace Solrovio.WELRATO.UtilityClasses
 {
+    /// <summary>
+    /// Reads the registry for the software scan (the Uninstall keys of both registry views) and the
+    /// Windows Update group policy values (FeatureUpdateGPOSettings).
+    /// </summary>
     public static class RegistryScanner
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(RegistryScanner));

@@ -1,12 +1,13 @@
-// Gap filled for 049 (not in the first commit): writes one registry value (Program writes the WER
-// LocalDumps settings for welraTo.exe with it). Failures are logged, never thrown: a missing dump
-// setting must not stop a patch run.
 using System;
 using log4net;
 using Microsoft.Win32;
 
 namespace Solrovio.WELRATO.UtilityClasses
 {
+    /// <summary>
+    /// Writes one registry value (Program writes the WER LocalDumps settings for welraTo.exe with it).
+    /// Failures are logged, never thrown: a missing dump setting must not stop a patch run.
+    /// </summary>
     public static class RegistrySetter
     {
         /// <param name="keyPath">Full key path starting with the hive, e.g. HKEY_LOCAL_MACHINE\SOFTWARE\...</param>

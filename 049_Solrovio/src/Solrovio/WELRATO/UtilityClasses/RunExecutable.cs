@@ -1,11 +1,13 @@
-// Gap filled for 049 (not in the first commit): runs an installer process (bdsrun) with a time
-// limit and reports how it ended, as InstallModule.PrepareAndExecuteBds expects.
 using System;
 using System.Diagnostics;
 using log4net;
 
 namespace Solrovio.WELRATO.UtilityClasses
 {
+    /// <summary>
+    /// Runs an installer process (bdsrun) with a time limit and reports how it ended, as
+    /// InstallModule.PrepareAndExecuteBds expects.
+    /// </summary>
     public static class RunExecutable
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(RunExecutable));

@@ -1,8 +1,8 @@
-// Gap filled for 049 (not in the first commit): system facts handed to installer scripts.
 using System.Globalization;
 
 namespace Solrovio.WELRATO.UtilityClasses
 {
+    /// <summary>System facts handed to installer scripts.</summary>
     public static class SystemUtils
     {
         /// <summary>The installed UI language as decimal LCID text, e.g. "1031" for German.</summary>

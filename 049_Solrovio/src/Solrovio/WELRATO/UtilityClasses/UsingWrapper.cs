@@ -1,9 +1,11 @@
-// Gap filled for 049 (not in the first commit): runs an action now and another one on Dispose, so
-// a using block can bracket work (Log4NetExtensions.Method, SoftwareScanModule's temp file).
 using System;
 
 namespace Solrovio.WELRATO.UtilityClasses
 {
+    /// <summary>
+    /// Runs an action now and another one on Dispose, so a using block can bracket work
+    /// (Log4NetExtensions.Method, SoftwareScanModule's temp file).
+    /// </summary>
     public sealed class UsingWrapper : IDisposable
     {
         private Action _exit;

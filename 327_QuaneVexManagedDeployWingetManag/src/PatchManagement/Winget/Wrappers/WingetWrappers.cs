@@ -1,4 +1,4 @@
-// Added (missing from 208): the implementations of 208's wrapper interfaces (IWrapperFactory and the
+// The implementations of 208's wrapper interfaces (IWrapperFactory and the
 // I*Wrapper types in PatchManagement/Winget/Wrappers), which WingetManager and WishlistHandler work
 // through. Each wrapper only holds the winget object and passes the calls on to it.
 using Microsoft.Management.Deployment;

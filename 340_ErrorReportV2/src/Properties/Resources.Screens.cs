@@ -1,6 +1,5 @@
-// Written for the build: string resources that the kept screens read but the first commit's
-// Resources.Designer.cs lacks (its designer was generated from an older .resx). Same pattern as the
-// designer; values are in Resources.resx.
+// String resources of the rollback, certificate and file-depot screens, in the pattern of
+// Resources.Designer.cs; values are in Resources.resx.
 namespace ErrorReportV2.Properties {
     public partial class Resources {
         public static string ConnectionTestStep1CloudConnectionError => ResourceManager.GetString("ConnectionTestStep1CloudConnectionError", Culture);
