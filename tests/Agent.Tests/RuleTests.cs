@@ -83,6 +83,22 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void Rows_under_one_key_of_a_row_pile_up_as_flat_rows()
+        {
+            var result = new Result("main", 100, "A-1");
+            var summary = new ResultValue(ResultState.Critical).addValue("count", 1).addValue("count", 2);
+            summary.addValue("items", new ResultValue(ResultState.OK).addValue("name", "eth0"));
+            summary.addValue("items", new ResultValue(ResultState.Critical).addValue("name", "eth1"));
+            result.addValue("ifInfo", summary);
+
+            var row = result.toJson()["data"]["ifInfo"][0];
+
+            Assert.Equal(2, (int)row["count"]);
+            Assert.Equal(new[] { "eth0", "eth1" }, row["items"].Select(i => (string)i["name"]));
+            Assert.Equal((int)ResultState.Critical, (int)row["items"][1]["state"]);
+        }
+
+        [Fact]
         public void Alias_names_mean_their_value_and_canonical_names_go_out()
         {
             Assert.Equal(ResultState.Error, ResultState.Critical);
