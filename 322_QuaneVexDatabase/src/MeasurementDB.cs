@@ -10,6 +10,7 @@ using System.Data;
 using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 
 namespace QuaneVex.Database
 {
@@ -395,8 +396,8 @@ namespace QuaneVex.Database
         }
 
         /// <summary>
-        /// Reads at most 50 unsent rows from each requested group, so one call returns up to 50
-        /// times the number of groups. Callers must loop until the result is empty.
+        /// Reads at most 50 unsent rows from each requested table, once per table even where two
+        /// group names share it. Callers must loop until the result is empty.
         /// </summary>
         public List<Measurement> findUnsent(List<MeasurementGroup> groups)
         {
@@ -411,7 +412,7 @@ namespace QuaneVex.Database
                 sqlite_conn = connect();
                 sqlite_cmd = sqlite_conn.CreateCommand();
 
-                foreach (MeasurementGroup g in groups)
+                foreach (MeasurementGroup g in groups.Distinct())
                 {
                     string sql = string.Format(SQL_SELECT, getTableName(g), false);
                     sqlite_cmd.CommandText = sql;

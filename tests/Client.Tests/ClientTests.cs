@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -11,7 +12,10 @@ using QuaneVex.Client.Communicator.Rest;
 using QuaneVex.Client.Container;
 using QuaneVex.Client.Container.ContainerNS;
 using QuaneVex.Client.Controller.MasterContainerNS;
+using QuaneVex.Database;
+using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Domain;
+using QuaneVex.DataTypes.Enums;
 using QuaneVex.Utilities;
 using Xunit;
 
@@ -107,6 +111,19 @@ namespace Client.Tests {
 
                 Assert.Equal(new[] { "first", "second" }, sent);
             }
+        }
+
+        [Fact]
+        public void AnUnsentMeasurementIsReadOnceForTheGroupsTheTaskSends() {
+            var db = MeasurementDB.Instance;
+            string agent = Guid.NewGuid().ToString();
+            var values = new MeasurementValues(MeasurementUnit.CustomDigits);
+            values.setValue("load", 42);
+            Assert.True(db.saveMeasurementValues(agent, 0, DateTime.UtcNow, values));
+
+            var groups = new List<MeasurementGroup> { MeasurementGroup.Live, MeasurementGroup.Fast, MeasurementGroup.Minutely, MeasurementGroup.FiveMinutely, MeasurementGroup.Twointervall };
+
+            Assert.Single(db.findUnsent(groups).Where(m => m.AgentId == agent));
         }
     }
 }
