@@ -20,19 +20,16 @@ namespace QuaneVex.DataTypes.Agents {
             this.data = rsmData;
         }
 
-        /// <summary>
-        /// Throws if setRsmData was never called or was given null, because toJson then returns
-        /// null.
-        /// </summary>
         public override string ToString () {
             return toJson().ToString(Formatting.None);
         }
 
         /// <summary>
-        /// Returns the stored object itself, so changes made by the caller also change this result.
+        /// Returns the stored object itself, so changes made by the caller also change this result;
+        /// without one (e.g. a skipped run) the plain Result JSON with its state.
         /// </summary>
         public override JObject toJson () {
-            return this.data;
+            return this.data ?? base.toJson();
         }
     }
 }
