@@ -124,9 +124,9 @@ namespace QuaneVex.Agents.ArecaRaidStatusAgent
                                 RaidSet rInfo = new RaidSet();
                                 rInfo.Number = strList[1];
                                 rInfo.Name = strList[2];
-                                rInfo.Disks = strList[4];
-                                rInfo.TotalCap = strList[5];
-                                rInfo.FreeCap = strList[6];
+                                rInfo.Disks = strList[3];
+                                rInfo.TotalCap = strList[4];
+                                rInfo.FreeCap = strList[5];
                                 rInfo.Status = strList[7];
                                 raidSets.Add(rInfo);
                             }
@@ -359,6 +359,11 @@ namespace QuaneVex.Agents.ArecaRaidStatusAgent
                 }
                 // The next piece starts at this column.
                 currPos = split;
+            }
+            // The last column runs from its start to the end of the line.
+            if (currPos <= line.Length)
+            {
+                result.Add(line.Substring(currPos).Trim());
             }
             return result.ToArray();
         }

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using QuaneVex.Agent.Generics;
+using QuaneVex.Agents.ArecaRaidStatusAgent;
 using QuaneVex.Agents.FileSizeAgent;
 using QuaneVex.Agents.PingAgent;
 using QuaneVex.Agents.RAMAgent;
@@ -65,6 +68,27 @@ namespace Agent.Tests
             Assert.True(result.State == ResultState.OK, result.Message);
             Assert.True(result.toJson()["data"]["monstarted"] != null || result.toJson()["data"]["couldnotstartRam"] != null, result.Message);
             Assert.Equal(2018, agent.UniqueNumber);
+        }
+
+        [Theory]
+        [InlineData("Normal", ResultState.OK)]
+        [InlineData("Degraded", ResultState.Critical)]
+        public void ArecaRaidStatusAgent_reads_the_state_column_of_rsf_info(string state, ResultState expected)
+        {
+            var cli = Path.GetTempFileName();
+            File.WriteAllText(cli, "#!/bin/sh\n[ \"$1\" = rsf ] || exit 0\n"
+                + "echo ' #  Name             Disks TotalCap  FreeCap MinDiskCap         State'\necho '======'\n"
+                + "echo ' 1  Raid Set # 000       3 3000.0GB  500.0GB   1000.0GB         " + state + "'\necho 'GuiErrMsg<0x00>: Success.'\n");
+            Process.Start("chmod", "+x " + cli).WaitForExit();
+            var agent = setUp(new ArecaRaidStatusAgent(), new TestLink(), new Dictionary<string, string> { ["utilityPath"] = cli });
+
+            var result = agent.execute();
+            var row = result.toJson()["data"]["raidInfo"][0]["items"][0];
+
+            Assert.Equal(expected, result.State);
+            Assert.Equal((int)expected, (int)row["state"]);
+            Assert.Equal(new[] { "3", "3000.0GB", "500.0GB", state }, new[] { "disks", "total", "freecap", "stateStr" }.Select(k => (string)row[k]));
+            File.Delete(cli);
         }
     }
 }
