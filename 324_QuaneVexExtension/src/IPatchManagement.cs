@@ -28,12 +28,15 @@ namespace QuaneVex.Extension
     }
 
     /// <summary>
-    /// Hands out the one patch management of the process.
+    /// Hands out the one patch management and the one antivirus management of the process.
     /// </summary>
     public static class QuaneVexExtensionFactory
     {
         private static readonly Lazy<IPatchManagement> patchManagement = new Lazy<IPatchManagement>(() => new Intern.PatchManagement());
+        private static readonly Lazy<IVirusManagement> aviraManagement = new Lazy<IVirusManagement>(() => new Intern.VirusManagement());
 
         public static IPatchManagement GetPatchManagement() => patchManagement.Value;
+
+        public static IVirusManagement GetAviraManagement() => aviraManagement.Value;
     }
 }

@@ -22,6 +22,13 @@ namespace QuaneVex.Utilities {
             }
         }
 
+        /// <summary>
+        /// Starts the program with the arguments, without a window, in the working directory when one is given.
+        /// </summary>
+        public static Process startProcess(string fileName, string arguments, string workingDirectory) {
+            return Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = workingDirectory ?? string.Empty });
+        }
+
         private static bool kill(Process process) {
             try {
                 process.Kill();

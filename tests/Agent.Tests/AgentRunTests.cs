@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using QuaneVex.Agent.Generics;
+using QuaneVex.Agents.Antivirus;
 using QuaneVex.Agents.FileSizeAgent;
 using QuaneVex.Agents.PingAgent;
 using QuaneVex.Agents.RAMAgent;
@@ -65,6 +66,21 @@ namespace Agent.Tests
             Assert.True(result.State == ResultState.OK, result.Message);
             Assert.True(result.toJson()["data"]["monstarted"] != null || result.toJson()["data"]["couldnotstartRam"] != null, result.Message);
             Assert.Equal(2018, agent.UniqueNumber);
+        }
+
+        [Fact]
+        public void AntivirusAgent_without_Avira_tries_to_install_it()
+        {
+            var settings = new Dictionary<string, string> { ["ScanStartHour"] = "12", ["licenseCheckInterval"] = "24", ["ScanMode"] = "weekly", ["ScanOnDays"] = "mo" };
+            foreach (var key in new[] { "GuardEnabled", "MailGuardEnabled", "WebGuardEnabled", "UpdateInternetPriorityUrl", "iasUrl", "accessToken", "workstationSetupUrl", "serverSetupUrl", "definitionsUpdateUrl", "contextPath", "licenseOwner" })
+                settings[key] = key == "iasUrl" ? "http://127.0.0.1:9" : "x";
+            var agent = setUp(new AntivirusAgent(), new TestLink(), settings);
+
+            var result = agent.execute();
+
+            Assert.Equal(ResultState.OK, result.State);
+            Assert.Contains("OK: Downloading Avira connect setup file.", result.Message);
+            Assert.Contains("Error: Obtaining license failed. Aborting installation.", result.Message);
         }
     }
 }

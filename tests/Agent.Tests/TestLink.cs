@@ -35,7 +35,7 @@ namespace Agent.Tests
         public int getSyslogTotalMessageCount() => throw no();
         public List<ISyslogMessage> getLast5SyslogMessages() => throw no();
         public string findFiledepot() => throw no();
-        public string getProxyData() => throw no();
+        public string getProxyData() => string.Empty;
         public void download(string url, TimeSpan cacheFor, Action<string> done, Action<Exception> fail, Action next) => throw no();
         public void downloadDirect(string url, Action<string> done, Action<Exception> fail, Action next) => throw no();
         public IRestResult restPost(string url, Dictionary<string, object> data) => throw no();

@@ -9,8 +9,9 @@ namespace QuaneVex.Extension.Avira
         Immediately,
         Daily,
         Weekly,
-        AtIntervals,
-        Once
+        Interval,
+        Once,
+        None
     }
 
     public enum GuiMode
@@ -51,6 +52,15 @@ namespace QuaneVex.Extension.Avira
         ProtectProcesses,
         UserAccountScanAllowed,
         ExclListUrlX,
-        DeviceProtection
+        DeviceProtection,
+        IS_GUARD_ENABLED,
+        IS_WEBGUARD_ENABLED,
+        IS_PERIODIC_SCAN_DISABLED,
+        IS_QUARANTAINE_DISABLED,
+        BLOCKED_URLS,
+        BLOCK_OTHERS_PROTOCOL,
+        RESTRICT_OTHERS_PROTOCOL,
+        GUARD_EXCLUSION_DIRECTORIES,
+        PROXY_PASS
     }
 }

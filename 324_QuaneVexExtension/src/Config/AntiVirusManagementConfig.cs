@@ -30,6 +30,8 @@ namespace QuaneVex.Extension
 
         public string AviraTempDir => Path.Combine(PathTools.getDataFolder("antivirusmanagement"), "tmp");
         public string AviraInstallDestinationPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Avira\Antivirus");
+        /// <summary>Avira writes this file when a product update waits for a restart.</summary>
+        public string AviraPendingRebootFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Avira\Antivirus\CONFIG\rebootpending.txt");
     }
 
     /// <summary>Kind of machine the container runs on; a workstation is a client.</summary>

@@ -919,7 +919,7 @@ namespace QuaneVex.Extension.Intern
             {
                 foreach (var command in this.aviraCommandQueue.getQueuedCommands())
                 {
-                    if (command.State == AsyncCommandState.Waiting)
+                    if (command.State == Command.CommandState.QUEUED)
                     {
                         if (command.GetType() == newCommand.GetType())
                         {

@@ -26,6 +26,6 @@ namespace QuaneVex.Extension.Notifications
         InvalidLicense,
         InstallationFailed,
         InstallationFailedOtherAntiVirusInstalled,
-        InstallationSuccessful
+        InstallationSucceeded
     }
 }

@@ -24,6 +24,21 @@ namespace QuaneVex.Extension.Intern.Avira
             return new ManagementObject(new ManagementScope(AviraScope), new ManagementPath(string.Format("{0}.{1}=\"{2}\"", wmiClass, key, value)), null);
         }
 
+        /// <summary>A new, not yet stored instance of the Avira class (stored with Put).</summary>
+        internal static ManagementObject CreateInstance(AviraWMIClass wmiClass)
+        {
+            using (var cls = new ManagementClass(new ManagementScope(AviraScope), new ManagementPath(wmiClass.ToString()), null))
+            {
+                return cls.CreateInstance();
+            }
+        }
+
+        /// <summary>Watches the events of the Avira class (not yet started).</summary>
+        internal static ManagementEventWatcher GetManagementEventWatcher(AviraWMIClass wmiClass)
+        {
+            return new ManagementEventWatcher(new ManagementScope(AviraScope), new EventQuery("SELECT * FROM " + wmiClass));
+        }
+
         /// <summary>Calls a static method of the Avira class.</summary>
         internal static object Invoke(AviraWMIClass wmiClass, string method, object[] args)
         {

@@ -16,11 +16,19 @@ namespace QuaneVex.Extension.Notifications.Avira
         /// <summary>
         /// Event type Error.
         /// </summary>
-        Error = 3,
+        ERROR = 3,
         /// <summary>
         /// Event type Detection.
         /// </summary>
-        Detection = 4
+        Detection = 4,
+        /// <summary>
+        /// Detection as the guards, the scanner and the network security report it.
+        /// </summary>
+        FIREWALL = Detection,
+        /// <summary>
+        /// Event type automatic start of the scanner.
+        /// </summary>
+        SCANNER_AUTOMATIC_START = 5
     }
 
     /// <summary>
@@ -49,9 +57,9 @@ namespace QuaneVex.Extension.Notifications.Avira
         /// </summary>
         Scheduler = 5,
         /// <summary>
-        /// Module Firewall.
+        /// Module Firewall (network security).
         /// </summary>
-        Firewall = 6,
+        NetSecurity = 6,
         /// <summary>
         /// Module WebGuard.
         /// </summary>
