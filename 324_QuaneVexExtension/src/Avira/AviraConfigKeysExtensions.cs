@@ -15,19 +15,11 @@ namespace QuaneVex.Extension.Avira
         }
 
         /// <summary>
-        /// The protocols of the web guard are blocked on workstations (BLOCK_OTHERS_PROTOCOL) and
-        /// restricted on servers (RESTRICT_OTHERS_PROTOCOL), both from the same setting.
+        /// Every key applies to workstations and servers alike (RESTRICT_OTHERS_PROTOCOL and
+        /// BLOCK_OTHERS_PROTOCOL both take the same setting).
         /// </summary>
         public static bool IsSupportedForPlattform(this AviraConfigKeys key, SEContainerType containerType)
         {
-            if (key == AviraConfigKeys.BLOCK_OTHERS_PROTOCOL)
-            {
-                return containerType == SEContainerType.Workstation;
-            }
-            if (key == AviraConfigKeys.RESTRICT_OTHERS_PROTOCOL)
-            {
-                return containerType == SEContainerType.Server;
-            }
             return true;
         }
 
