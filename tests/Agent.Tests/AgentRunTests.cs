@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agents.ArecaRaidStatusAgent;
+using QuaneVex.Agents.Antivirus;
 using QuaneVex.Agents.FileSizeAgent;
 using QuaneVex.Agents.PingAgent;
 using QuaneVex.Agents.PopConHealthAgent;
@@ -111,6 +112,21 @@ namespace Agent.Tests
             Assert.Equal((int)expected, (int)row["state"]);
             Assert.Equal(new[] { "3", "3000.0GB", "500.0GB", state }, new[] { "disks", "total", "freecap", "stateStr" }.Select(k => (string)row[k]));
             File.Delete(cli);
+        }
+
+        [Fact]
+        public void AntivirusAgent_without_Avira_tries_to_install_it()
+        {
+            var settings = new Dictionary<string, string> { ["ScanStartHour"] = "12", ["licenseCheckInterval"] = "24", ["ScanMode"] = "weekly", ["ScanOnDays"] = "mo" };
+            foreach (var key in new[] { "GuardEnabled", "MailGuardEnabled", "WebGuardEnabled", "UpdateInternetPriorityUrl", "iasUrl", "accessToken", "workstationSetupUrl", "serverSetupUrl", "definitionsUpdateUrl", "contextPath", "licenseOwner" })
+                settings[key] = key == "iasUrl" ? "http://127.0.0.1:9" : "x";
+            var agent = setUp(new AntivirusAgent(), new TestLink(), settings);
+
+            var result = agent.execute();
+
+            Assert.Equal(ResultState.OK, result.State);
+            Assert.Contains("OK: Downloading Avira connect setup file.", result.Message);
+            Assert.Contains("Error: Obtaining license failed. Aborting installation.", result.Message);
         }
     }
 }
