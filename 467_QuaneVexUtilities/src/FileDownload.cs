@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 
 namespace QuaneVex.Utilities {
     /// <summary>
@@ -15,28 +16,31 @@ namespace QuaneVex.Utilities {
         private FileDownload() { }
 
         /// <summary>
-        /// Calls done with the local file, or fail with the error, and then next in either case.
+        /// Downloads in the background and calls done with the local file, or fail with the error,
+        /// and then next in either case; callers wait for those calls.
         /// A file downloaded less than cacheFor ago is handed out again without a download.
         /// The file depot parameter is named filedepotHost, the name 318's ManagedSophos passes it by.
         /// </summary>
         public void download(string url, TimeSpan cacheFor = default(TimeSpan), Action<string> done = null,
             Action<Exception> fail = null, Action next = null, string filedepotHost = null) {
-            try {
-                string file = Path.Combine(PathTools.getDownloadPath(), MD5Hash.MD5(url) + "_" + Path.GetFileName(new Uri(url).LocalPath));
-                if (!File.Exists(file) || DateTime.UtcNow - File.GetLastWriteTimeUtc(file) >= cacheFor) {
-                    Directory.CreateDirectory(PathTools.getDownloadPath());
-                    using (WebClient client = createClient(filedepotHost)) {
-                        client.DownloadFile(url, file + ".part");
+            ThreadPool.QueueUserWorkItem(_ => {
+                try {
+                    string file = Path.Combine(PathTools.getDownloadPath(), MD5Hash.MD5(url) + "_" + Path.GetFileName(new Uri(url).LocalPath));
+                    if (!File.Exists(file) || DateTime.UtcNow - File.GetLastWriteTimeUtc(file) >= cacheFor) {
+                        Directory.CreateDirectory(PathTools.getDownloadPath());
+                        using (WebClient client = createClient(filedepotHost)) {
+                            client.DownloadFile(url, file + ".part");
+                        }
+                        File.Delete(file);
+                        File.Move(file + ".part", file);
                     }
-                    File.Delete(file);
-                    File.Move(file + ".part", file);
+                    done?.Invoke(file);
+                } catch (Exception e) {
+                    fail?.Invoke(e);
+                } finally {
+                    next?.Invoke();
                 }
-                done?.Invoke(file);
-            } catch (Exception e) {
-                fail?.Invoke(e);
-            } finally {
-                next?.Invoke();
-            }
+            });
         }
 
         public string downloadString(string url, string filedepot, TimeSpan cacheFor) {
