@@ -15,14 +15,16 @@ namespace QuaneVex.Stubs.CentralServer
         public string SecretKey { get; set; }
         public string SettingsFile { get; set; }
         public double PushHoldSeconds { get; set; } = 25;
+        public string UpdateFolder { get; set; }
 
         public const string Usage =
             "CentralServer [--port 8088] [--agents agents.json] [--log ./central-received.log]\n" +
             "              (--conf <client se3_cc.conf> | --customer <nr> --secret-key <key>)\n" +
-            "              [--settings <container settings JSON object>] [--push-hold 25]";
+            "              [--settings <container settings JSON object>] [--push-hold 25]\n" +
+            "              [--update <folder with QuaneVexUpdater.exe(.config) and QuaneVexUpdate_<version>.zip>]";
 
         private static readonly string[] Names =
-            { "--port", "--agents", "--log", "--customer", "--secret-key", "--conf", "--settings", "--push-hold" };
+            { "--port", "--agents", "--log", "--customer", "--secret-key", "--conf", "--settings", "--push-hold", "--update" };
 
         public static ServerOptions Parse(string[] args)
         {
@@ -49,6 +51,7 @@ namespace QuaneVex.Stubs.CentralServer
                     case "--conf": o.ReadClientConf(value); break;
                     case "--settings": o.SettingsFile = value; break;
                     case "--push-hold": o.PushHoldSeconds = double.Parse(value, CultureInfo.InvariantCulture); break;
+                    case "--update": o.UpdateFolder = value; break;
                 }
             }
             return o;

@@ -1,6 +1,7 @@
 // Stand-in for a host program: the central server (OCC connector) that the QuaneVex client registers with.
 // Answers the connector-mode endpoints the client calls (survey/client_chain.md 2.2 and 5.2) over plain HTTP on 127.0.0.1,
-// and the token handshake of cloud mode (5.3) that an OCC connector (212) uses towards the OCC.
+// the token handshake of cloud mode (5.3) that an OCC connector (212) uses towards the OCC, the inventory upload,
+// the update check with its files (from the folder --update names) and the http/occ messages it performs for the client.
 // Every answer is computed from the request, the options and the user's agent list file.
 using System;
 using System.Collections.Concurrent;
@@ -8,6 +9,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -94,9 +97,9 @@ namespace QuaneVex.Stubs.CentralServer
             }
             try
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(reply.Body);
+                byte[] bytes = reply.File ?? Encoding.UTF8.GetBytes(reply.Body);
                 ctx.Response.StatusCode = (int)reply.Status;
-                ctx.Response.ContentType = "application/json; charset=utf-8";
+                ctx.Response.ContentType = reply.File == null ? "application/json; charset=utf-8" : "application/octet-stream";
                 ctx.Response.ContentLength64 = bytes.Length;
                 await ctx.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
                 ctx.Response.Close();
@@ -138,6 +141,12 @@ namespace QuaneVex.Stubs.CentralServer
                 case "GET 2/auth": return Challenge(query["customerId"], query["containerId"]);
                 case "POST 2/auth/token": return Token(body);
                 case "POST 2/auth/refresh": return Refresh(body);
+                case "POST 2/container/{id}/inventory":
+                case "PUT 2/container/{id}/inventory": return Inventory(id, body);
+                case "GET 2/update/{id}": return UpdateCheck(id, query["installedVersion"]);
+                case "GET update/{file}": return UpdateFile(s[1]);
+                case "POST 2/container/{id}/httpmessage":
+                case "POST 2/container/{id}/occmessage": return await HttpMessage(id, s[3], body);
                 case "POST 2/push/{id}/ack/{agentId}":
                 case "POST 2/push/{id}/result/{agentId}":
                 case "POST 2/push/{id}/signoff":
@@ -154,6 +163,7 @@ namespace QuaneVex.Stubs.CentralServer
         {
             if (i == 2 && (s[0] == "2" || s[0] == "3") && s[1] != "auth") return "{id}";
             if (i == 4 && s[0] == "2") return "{agentId}";
+            if (i == 1 && s[0] == "update") return "{file}";
             return s[i];
         }
 
@@ -340,6 +350,103 @@ namespace QuaneVex.Stubs.CentralServer
             return Reply.Json(HttpStatusCode.OK, new JObject());
         }
 
+        /// <summary>POST (full, "inventory") or PUT (changeset, "changeset") /2/container/{id}/inventory {"containerId", ...}.</summary>
+        private Reply Inventory(string id, string body)
+        {
+            JObject data = ParseObject(body);
+            string kind = data?["changeset"] != null ? "changeset" : "inventory";
+            if (data?[kind] is not JObject inventory)
+            {
+                Log.Line($"INVENTORY {id} rejected: no 'inventory' or 'changeset' object");
+                return Reply.Json(HttpStatusCode.BadRequest, new JObject { ["message"] = "inventory or changeset object expected" });
+            }
+            // each section is an array of entries (the scanner's HASH per entry)
+            Log.Line($"INVENTORY {id}{Known(id)} {kind} containerId={data["containerId"]} " +
+                     string.Join(" ", inventory.Properties().Select(p => $"{p.Name}={(p.Value as JArray)?.Count ?? 1}")));
+            foreach (JProperty section in inventory.Properties())
+            {
+                Log.FileOnly($"INVENTORY {id} {section.Name} {section.Value.ToString(Formatting.None)}");
+            }
+            return Reply.Json(HttpStatusCode.OK, new JObject());
+        }
+
+        /// <summary>The highest version N of the QuaneVexUpdate_N.zip files in the --update folder, 0 without one.</summary>
+        private int OfferedVersion() =>
+            string.IsNullOrEmpty(options.UpdateFolder) || !Directory.Exists(options.UpdateFolder) ? 0
+                : Directory.GetFiles(options.UpdateFolder, "QuaneVexUpdate_*.zip")
+                    .Select(f => Regex.Match(Path.GetFileName(f), @"^QuaneVexUpdate_(\d+)\.zip$"))
+                    .Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture))
+                    .DefaultIfEmpty(0).Max();
+
+        /// <summary>GET /2/update/{id}?installedVersion=n: an update only when the --update folder offers a higher version.</summary>
+        private Reply UpdateCheck(string id, string installedVersion)
+        {
+            if (!int.TryParse(installedVersion, NumberStyles.Integer, CultureInfo.InvariantCulture, out int installed))
+            {
+                Log.Line($"UPDATE {id} rejected: installedVersion '{installedVersion}' is not a number");
+                return Reply.Json(HttpStatusCode.BadRequest, new JObject { ["message"] = "installedVersion must be a number" });
+            }
+            int offered = OfferedVersion();
+            bool update = offered > installed;
+            Log.Line($"UPDATE {id}{Known(id)} installed={installed} offered={offered} update={update}");
+            return Reply.Json(HttpStatusCode.OK, new JObject { ["availableVersion"] = update ? offered : installed, ["update"] = update });
+        }
+
+        /// <summary>GET /update/{file}: a file of the --update folder (the client adds ?&lt;guid&gt;).</summary>
+        private Reply UpdateFile(string name)
+        {
+            string file = string.IsNullOrEmpty(options.UpdateFolder) ? null : Path.Combine(options.UpdateFolder, Path.GetFileName(name));
+            if (file == null || !File.Exists(file))
+            {
+                Log.Line($"UPDATE-FILE {name} not found{(file == null ? " (no --update folder)" : "")}");
+                return Reply.Json(HttpStatusCode.NotFound, new JObject { ["message"] = $"no update file {name}" });
+            }
+            byte[] bytes = File.ReadAllBytes(file);
+            Log.Line($"UPDATE-FILE {name} {bytes.Length} bytes");
+            return new Reply(HttpStatusCode.OK, null) { File = bytes };
+        }
+
+        /// <summary>
+        /// POST /2/container/{id}/httpmessage and /occmessage {"content":[{key,value}],"user","password","timeout","url"}:
+        /// the request is sent as the client's HttpRequest sends it (content as a form POST, none as GET; an occmessage
+        /// URL is relative to this server, the OCC), and its text comes back as "response" ("" when it fails).
+        /// </summary>
+        private async Task<Reply> HttpMessage(string id, string kind, string body)
+        {
+            JObject data = ParseObject(body) ?? new JObject();
+            string url = (string)data["url"] ?? "";
+            if (kind == "occmessage")
+            {
+                url = BaseUrl + url.TrimStart('/');
+            }
+            string form = string.Join("&", (data["content"] as JArray ?? new JArray()).OfType<JObject>()
+                .Select(c => $"{c["key"]}={Text(c["value"])}"));
+            string user = (string)data["user"];
+            using var handler = new HttpClientHandler { UseProxy = false };
+            if (!string.IsNullOrEmpty(user))
+            {
+                handler.Credentials = new NetworkCredential(user, (string)data["password"]);
+            }
+            int timeout = (int?)data["timeout"] ?? 0;
+            using var http = new HttpClient(handler) { Timeout = TimeSpan.FromMilliseconds(timeout > 0 ? timeout : 30000) };
+            string method = form.Length > 0 ? "POST" : "GET";
+            string response = "";
+            try
+            {
+                HttpResponseMessage rsp = form.Length > 0
+                    ? await http.PostAsync(url, new StringContent(form, Encoding.ASCII, "application/x-www-form-urlencoded"))
+                    : await http.GetAsync(url);
+                rsp.EnsureSuccessStatusCode();
+                response = await rsp.Content.ReadAsStringAsync();
+                Log.Line($"{kind.ToUpperInvariant()} {id} {method} {url} -> {(int)rsp.StatusCode}, {response.Length} chars");
+            }
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is UriFormatException || ex is InvalidOperationException)
+            {
+                Log.Line($"{kind.ToUpperInvariant()} {id} {method} {url} failed: {ex.Message}");
+            }
+            return Reply.Json(HttpStatusCode.OK, new JObject { ["response"] = response });
+        }
+
         private static JObject InnerData(string body)
         {
             JToken data = ParseObject(body)?["data"];
@@ -389,6 +496,7 @@ namespace QuaneVex.Stubs.CentralServer
 
             public HttpStatusCode Status { get; }
             public string Body { get; }
+            public byte[] File { get; init; }
 
             public static Reply Json(HttpStatusCode status, JObject body) => new Reply(status, body.ToString(Formatting.None));
         }
