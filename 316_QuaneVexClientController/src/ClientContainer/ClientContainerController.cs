@@ -80,13 +80,14 @@ namespace QuaneVex.Client.Controller.ClientContainer {
         /// Stop leaves the monitoring timer and health sampling running.
         /// </summary>
         public bool stop() {
+            // Discovery first: it waits for a container start in progress, which is then stopped.
+            if (connectorFinder != null) {
+                connectorFinder.Dispose();
+            }
+
             if (container != null) {
                 container.stopService("controller stop");
                 container = null;
-            }
-
-            if (connectorFinder != null) {
-                connectorFinder.Dispose();
             }
 
             return true;

@@ -37,6 +37,7 @@ namespace QuaneVex.Client.Controller.ClientContainer.ConnectorFinder {
         private ClientContainerProperties props;
         private IRemoteMasterContainer communicator;
         private bool isCloudConnection;
+        private bool disposed;
         
         public MainFinder(ClientContainerProperties props, Func<IRemoteMasterContainer,bool> foundConnector) {
             this.props = props;
@@ -99,6 +100,10 @@ namespace QuaneVex.Client.Controller.ClientContainer.ConnectorFinder {
         private bool addToMasterContainer(MasterContainerRestUrls urls, IRestData server) {
             // nothing to do, if we have a connection
             lock(lockObj) {
+                // Once disposed (service stop) no connector is started any more.
+                if (disposed) {
+                    return false;
+                }
                 // A cloud connection may be replaced by a local one, but a local one is never
                 // replaced.
                 if (communicator != null && !isCloudConnection) {
@@ -204,6 +209,10 @@ namespace QuaneVex.Client.Controller.ClientContainer.ConnectorFinder {
         }
 
         public void Dispose() {
+            // Waits for a start-up with a found connector in progress; none starts afterwards.
+            lock(lockObj) {
+                disposed = true;
+            }
             try {
                 connectorFinder.cancel();
                 cloudConnectorTimer.Dispose();
