@@ -124,4 +124,44 @@ public class StandInServerTests : IDisposable
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.NotEqual((string)token["token"], (string)JObject.Parse(body)["token"]);
     }
+    [Fact]
+    public void UpdateIsOfferedOnlyAboveTheInstalledVersionAndItsFilesComeFromTheFolder()
+    {
+        string folder = Directory.CreateDirectory(Path.Combine(dir, "update")).FullName;
+        File.WriteAllText(Path.Combine(folder, "QuaneVexUpdate_12.zip"), "zip");
+        server.Dispose();
+        var withUpdate = new StandInServer(new ServerOptions
+        {
+            Port = new Uri(server.BaseUrl).Port, AgentsFile = Path.Combine(dir, "agents.json"),
+            LogFile = Path.Combine(dir, "received.log"), UpdateFolder = folder,
+        }, null);
+        withUpdate.Start();
+        try
+        {
+            JObject answer = JObject.Parse(Send(HttpMethod.Get, "2/update/C-7?installedVersion=12").Item2);
+            Assert.False((bool)answer["update"]);
+            answer = JObject.Parse(Send(HttpMethod.Get, "2/update/C-7?installedVersion=11").Item2);
+            Assert.True((bool)answer["update"]);
+            Assert.Equal(12, (int)answer["availableVersion"]);
+            Assert.Equal((HttpStatusCode.OK, "zip"), Send(HttpMethod.Get, "update/QuaneVexUpdate_12.zip?" + Guid.NewGuid()));
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "update/QuaneVexUpdater.exe").Item1);
+        }
+        finally
+        {
+            withUpdate.Dispose();
+        }
+    }
+
+    [Fact]
+    public void HttpMessageAnswersWhatTheDescribedRequestReturns()
+    {
+        // an occmessage URL is relative to the stand-in itself; a request that fails answers ""
+        string body = new JObject { ["content"] = new JArray(), ["url"] = "2/update/C-7?installedVersion=3", ["timeout"] = 5000 }.ToString();
+        var (status, answer) = Send(HttpMethod.Post, "2/container/C-7/occmessage", body);
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.False((bool)JObject.Parse((string)JObject.Parse(answer)["response"])["update"]);
+
+        body = new JObject { ["content"] = new JArray(), ["url"] = server.BaseUrl + "no/route" }.ToString();
+        Assert.Equal("", (string)JObject.Parse(Send(HttpMethod.Post, "2/container/C-7/httpmessage", body).Item2)["response"]);
+    }
 }
