@@ -56,4 +56,8 @@ echo $! > run/central.pid
 sleep 2
 }
 mono-service -d:"$RUN" -l:"$PWD/run/client.lock" "$RUN/ClientAgentContainerService.exe"
-echo "client started; the stand-in writes what it receives to run/log/central.out and run/log/central-received.log"
+if [ -n "${CONNECTOR_URL:-}" ]; then
+  echo "client started; it goes to $CONNECTOR_URL, a server started separately (./start-connector.sh logs what arrives to run/log/occ.out)"
+else
+  echo "client started; the stand-in writes what it receives to run/log/central.out and run/log/central-received.log"
+fi
