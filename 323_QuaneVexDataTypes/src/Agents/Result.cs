@@ -44,10 +44,7 @@ namespace QuaneVex.DataTypes.Agents {
         /// Rows under the same key add up to a list; a plain value under a key of rows replaces them.
         /// </summary>
         public void addValue(string key, ResultValue value) {
-            if (!(data.TryGetValue(key, out object rows) && rows is List<ResultValue> list)) {
-                data[key] = list = new List<ResultValue>();
-            }
-            list.Add(value);
+            ResultValue.addRow(data, key, value);
         }
 
         public void addValue(string key, object value) {
@@ -63,11 +60,7 @@ namespace QuaneVex.DataTypes.Agents {
         /// out as numbers.
         /// </summary>
         public virtual JObject toJson() {
-            var rows = new JObject();
-            foreach (var entry in data) {
-                rows[entry.Key] = entry.Value is List<ResultValue> list ? new JArray(list.Select(v => v.toJson()))
-                    : entry.Value == null ? JValue.CreateNull() : JToken.FromObject(entry.Value);
-            }
+            var rows = ResultValue.toJson(data, new JObject());
             return new JObject {
                 ["key"] = Key,
                 ["version"] = Version,
