@@ -3,8 +3,9 @@
 // of a JSON file the user writes: each entry is emitted as a "room" or "data" event, in order,
 // after the previous one was answered. The first one (a room JOIN_ROOM, as in the example) is
 // offered again every second until the client answers it: the client listens only once its
-// connect has returned, and the server plays the session once the client has joined. Every "call" the client makes (joinRoom, leaveRoom, data
-// replies) is printed as one JSON line on stdout. Nothing in it knows the answers.
+// connect has returned, and the server plays the session once the client has joined. Every "call"
+// the client makes (joinRoom, leaveRoom, data replies) is printed as one JSON line on stdout.
+// Nothing in it knows the answers.
 //
 //   node server.js <port> <commands.json> [--exit-when-done]
 //
