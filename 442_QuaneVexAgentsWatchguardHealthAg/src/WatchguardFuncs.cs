@@ -135,7 +135,7 @@ namespace QuaneVex.Agents.WatchguardHealthAgent
                 // skips every SNMP check.
                 if (result.State == ResultState.OK)
                 {
-                    if (!(isV3 ? snmp.isPossible(ip, community, snmpUser, "AUTHPRIV", authentication, authPhrase, privPhrase) : snmp.isPossible(ip, community)))
+                    if (!(isV3 ? snmp.isPossible(ipAddr.ToString(), community, snmpUser, "AUTHPRIV", authentication, authPhrase, privPhrase) : snmp.isPossible(ip, community)))
                     {
                         result.State = ResultState.CriticalError;
                         oldMessage.AppendLine("Standard information from snmp could not be received. Please make sure snmp is working properly. Other possible reasons could be networking problems.");

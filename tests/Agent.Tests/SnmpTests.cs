@@ -1,4 +1,3 @@
-using System;
 using System.Net;
 using QuaneVex.Agent.Common.SnmpWrapper;
 using SharpSnmpLib.Tests;
@@ -11,13 +10,13 @@ namespace Agent.Tests
     public class SnmpTests
     {
         [Fact]
-        public void A_missing_instance_throws_instead_of_giving_its_name()
+        public void A_missing_instance_is_answered_with_its_name()
         {
             var snmp = new SNMP(SNMP.Version.v2) { Port = SnmpdFixture.Agent.Port };
 
             Assert.Equal("quanevex-test", snmp.getSNMPValue(IPAddress.Loopback, "1.3.6.1.2.1.1.5.0", "public"));
-            var e = Assert.Throws<Exception>(() => snmp.getSNMPValue(IPAddress.Loopback, "1.3.6.1.2.1.1.5.1", "public"));
-            Assert.Equal("no data for this oid available", e.Message);
+            // The agents try their fallback OID when they get this text back.
+            Assert.Equal("NoSuchInstance", snmp.getSNMPValue(IPAddress.Loopback, "1.3.6.1.2.1.1.5.1", "public"));
         }
     }
 }

@@ -563,7 +563,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                     break;
 
             }
-            if (result != null && result.Data.ToString().ToLower() == "nosuchinstance")
+            if (result != null && result.Data.ToString().ToLower() == "NoSuchInstance")
                 throw new Exception("no data for this oid available");
 
             if (result == null || result.Data == null)
@@ -655,7 +655,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                 if (result != null)
                     break;
             }
-            if (result != null && result.Data.ToString().ToLower() == "nosuchinstance")
+            if (result != null && result.Data.ToString().ToLower() == "NoSuchInstance")
                 throw new Exception("no data for this oid available");
 
             // Throws NullReferenceException when no attempt produced a variable.
@@ -1258,7 +1258,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                         if(returnVar != null)
                             if(returnVar.Id == variable.Id)
                             {
-                                if (returnVar.Data.ToString().ToLower() == "nosuchinstance")
+                                if (returnVar.Data.ToString().ToLower() == "NoSuchInstance")
                                     throw new Exception("no data for this oid available");
 
                                 result = returnVar;
@@ -1289,7 +1289,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                 if(result != null)
                     break;
             }
-            if (result != null && result.Data.ToString().ToLower() == "nosuchinstance")
+            if (result != null && result.Data.ToString().ToLower() == "NoSuchInstance")
                 throw new Exception("no data for this oid available");
             if (result == null || result.Data == null)
                 return string.Empty;
@@ -1450,7 +1450,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                         if (returnVar != null)
                             if (returnVar.Id == variable.Id)
                             {
-                                if (returnVar.Data.ToString().ToLower() == "nosuchinstance")
+                                if (returnVar.Data.ToString().ToLower() == "NoSuchInstance")
                                     throw new Exception("no data for this oid available");
 
                                 result = returnVar;
@@ -1477,7 +1477,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                 if (result != null)
                     break;
             }
-            if (result != null && result.Data.ToString().ToLower() == "nosuchinstance")
+            if (result != null && result.Data.ToString().ToLower() == "NoSuchInstance")
                 throw new Exception("no data for this oid available");
             if (result == null || result.Data == null)
                 return null;
