@@ -15,8 +15,8 @@ namespace Solrovio.BSTOL
         ClearDownloads,
         ScanAfterInstallOnly,
 
-        // Names 049 (welraTo) uses, from a later version of this enum: aliases of the value they
-        // mean; the two with no counterpart here are new values after the last one.
+        // Names 049 (welraTo) uses: aliases of the value they mean; the two with no counterpart
+        // above are values of their own after the last one.
         None = Undetermined,
         TRANSFER_COMMAND_SCAN = Scan,
         TRANSFER_COMMAND_INSTALL = InstallOnly,

@@ -1,7 +1,8 @@
 // Namespaces that files import without using a type of them (Models in WishlistHandler.2.cs,
 // PatchManagement.Rest and .DataManagement in IOSUpdateHandler.cs/IWishlistWorkerManager.cs/
 // WishlistWorkerManager.cs, PatchManagement.Interfaces in WishlistWorkerManager.cs, QuaneVex.Helpers
-// in WishlistHandler.cs). Declared empty so the imports resolve; WPMLib (OSUpdateHandler.cs) is declared in stubs/WinGet/WPMLib.cs.
+// in WishlistHandler.cs); declaring them here lets those usings resolve. WPMLib (OSUpdateHandler.cs)
+// is declared in stubs/WinGet/WPMLib.cs.
 namespace QuaneVex.ManagedDeploy.WingetManagementService.Models { }
 namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Rest { }
 namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.DataManagement { }

@@ -4,10 +4,7 @@
 // WindowsUpdateAgentWrapper's caller turns that into a result.
 // Dispatch interfaces without DispIds: the runtime looks each member up by name
 // (IDispatch::GetIDsOfNames), so only the called members are declared and no vtable layout or
-// DispId is copied by hand. IIDs/CLSIDs as in wuapi.h (the ones in mingw-w64's wuapi.h checked
-// against it; IUpdate2/5, IUpdateSession2, IUpdateSearcher2, IUpdateInstaller2-4,
-// IUpdateServiceManager(2), UpdateDownloader, UpdateServiceManager, UpdateCollection and
-// StringCollection are newer than that header).
+// DispId is copied by hand. IIDs and CLSIDs are those of wuapi.h.
 using System.Runtime.InteropServices;
 
 namespace WUApiLib

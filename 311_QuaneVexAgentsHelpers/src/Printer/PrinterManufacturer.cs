@@ -5,7 +5,7 @@ namespace QuaneVex.Agents.Helpers.Printer {
     /// </summary>
     public enum PrinterManufacturer {
         // Names the click count agent uses, aliases of the makes they mean (TA: Triumph-Adler, sold as Utax);
-        // placed (found by trial under Mono) so ToString() gives the names below (Brother = 0 keeps the numbers).
+        // placed so that ToString() under Mono gives the names below (Brother = 0 keeps the numbers).
         KONICAMINOLTA = KonicaMinolta, RICOH_BASE_WIDE = Ricoh, RICOH_MEDIATE = Ricoh, GENERIC = Generic, SHARP = Sharp,
         DEVELOP = Develop, TA = Utax, OLIVETTI = Olivetti, EPSON = Epson,
         Brother = 0,

@@ -1,6 +1,6 @@
-// The .NET (Core) generation of QuaneVex.DataTypes that 341 imports as QuaneVex.DataTypes.Measurements
-// / QuaneVex.DataTypes.Enums (the net48 323 has an older, different MeasurementGroup), with the
-// members MeasurementDB.cs and MeasurementTimings.cs use.
+// The QuaneVex.DataTypes.Measurements and QuaneVex.DataTypes.Enums types that 341 imports, with the
+// members MeasurementDB.cs and MeasurementTimings.cs use. Their MeasurementGroup (Seconds to Yearly,
+// one table each) is not 323's.
 using QuaneVex.DataTypes.Enums;
 
 namespace QuaneVex.DataTypes.Enums

@@ -6,7 +6,6 @@ using System.Xml.XPath;
 using ErrorReportV2.UserControls.ProxySteps;
 using System.Windows.Media.Animation;
 using ErrorReportV2.UserControls.ActivationSteps;
-// using ErrorReportV2.QuaneVex;  (build: no type of it is used, and a namespace ErrorReportV2.QuaneVex would hide QuaneVex.* from all code inside ErrorReportV2)
 using ErrorReportV2.PostTestQuestionTree;
 
 namespace ErrorReportV2.UserControls.ProxySteps
