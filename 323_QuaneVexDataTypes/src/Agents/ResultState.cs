@@ -8,9 +8,10 @@ namespace QuaneVex.DataTypes.Agents{
     /// members are added.
     /// </summary>
     public enum ResultState{
-        // Numbers unchanged; the other names callers use are aliases of the value they mean. Within each
-        // value the canonical name sits where Enum.ToString()'s binary search lands, so ToString() gives it.
-        // failedWarning/failedAlarm/failedEscalating/failedForceAlarm stay four distinct values (GenericContainer.sendResult).
+        // The other names callers use are aliases of the value they mean. Within each value the
+        // canonical name sits where Enum.ToString()'s binary search lands, so ToString() gives it.
+        // failedWarning/failedAlarm/failedEscalating/failedForceAlarm stay four distinct values
+        // (GenericContainer.sendResult).
         Info = Information, INFO = Information, INFORMATION = Information, info = Information,
         information = Information, INFORMATIONAL = Information, Informational = Information,
         informational = Information, informal = Information, Notify = Information,
@@ -18,7 +19,9 @@ namespace QuaneVex.DataTypes.Agents{
         NOTE = Information, InfoAgent = Information, OUTPUT = Information, DATA = Information,
         check = Information, Job = Information, Neutral = Information, neutral = Information,
         Nothing = Information, NoValue = Information, NOINFORMATION = Information,
-        NoInformation = Information, NotAvailable = Information, Information = 1, NA = Information,
+        NoInformation = Information, NotAvailable = Information,
+        Information = 1,
+        NA = Information,
         NoData = Information, None = Information, NONE = Information, none = Information,
         Null = Information, NoState = Information, Undefined = Information,
         undefined = Information, Uncertain = Information, other = Information, debug = Information,
@@ -27,19 +30,23 @@ namespace QuaneVex.DataTypes.Agents{
         Waiting = Information, awaitingMeasureData = Information, Scriptexecution = Information,
         ReturnedResults = Information, Off = Information, Disabled = Information,
         Inactive = Information, inactive = Information,
-        Ok = OK, OK = 2, ok = OK, OKAY = OK, Okay = OK, Success = OK, success = OK, SUCCESS = OK,
+        Ok = OK,
+        OK = 2,
+        ok = OK, OKAY = OK, Okay = OK, Success = OK, success = OK, SUCCESS = OK,
         Successful = OK, Successfull = OK, SUCCESSFUL = OK, Good = OK, NORMAL = OK, Normal = OK,
         PerfectAgent = OK, Positive = OK, Healthy = OK, OkState = OK, OK_RESULT = OK,
         state_ok = OK, OkCool = OK, SuccessMaskValue = OK,
         WARNING = Warning, warning = Warning, WARN = Warning, WarningState = Warning,
-        NeutralWarning = Warning, commonIssue = Warning, SoftError = Warning, Warning = 3,
+        NeutralWarning = Warning, commonIssue = Warning, SoftError = Warning,
+        Warning = 3,
         GreaterNull = Warning, failedWarning = Warning,
         Critical = Error, ERROR = Error, CRITICAL = Error, error = Error, Failed = Error,
         Failure = Error, critical = Error, Bad = Error, CriticalError = Error, FAILURE = Error,
         UnknownError = Error, BAD = Error, criticalError = Error, NotOK = Error,
         criticalerror = Error, SystemError = Error, CRIT = Error, CriticalState = Error,
         AlarmAgent = Error, Crit = Error, failure = Error, Danger = Error, ExecutionFailed = Error,
-        crit = Error, ERROR_VERY_BAD = Error, IterableError = Error, Error = 4,
+        crit = Error, ERROR_VERY_BAD = Error, IterableError = Error,
+        Error = 4,
         SCRIPT_ERROR = Error, UnknowMonitorError = Error, state_critical = Error,
         EvalCritical = Error, FAILED = Error, UnkownExecpetion = Error, SeriousError = Error,
         E_BAD_INIT = Error, unknownError = Error, PendingError = Error, userFailure = Error,
@@ -47,9 +54,12 @@ namespace QuaneVex.DataTypes.Agents{
         TIMEOUT = Error, NotExisting = Error, protection = Error, UserNotInGroupForEnv = Error,
         Malformed = Error, INVALID_DATA = Error, NotReceived = Error, notReady = Error,
         Stopped = Error, failedAlarm = Error,
-        FATAL = Fatal, FatalError = Fatal, Fatal = 5, CATASTROPHIC_FAILURE = Fatal,
+        FATAL = Fatal, FatalError = Fatal,
+        Fatal = 5,
+        CATASTROPHIC_FAILURE = Fatal,
         Disastrous = Fatal, failedEscalating = Fatal,
-        failedForceAlarm = ForcedError, ForcedError = 6,
+        failedForceAlarm = ForcedError,
+        ForcedError = 6,
         Unknown = ParamMissing, UNKNOWN = ParamMissing, unknown = ParamMissing,
         Unkown = ParamMissing, UNKOWN = ParamMissing, UnknownDefined = ParamMissing,
         IterableUnknown = ParamMissing, ConfigurationError = ParamMissing,
@@ -58,7 +68,8 @@ namespace QuaneVex.DataTypes.Agents{
         Configuration = ParamMissing, CONFIGURATION_PROBLEM = ParamMissing,
         InvalidConfiguration = ParamMissing, INVALID_CONF = ParamMissing,
         WRONGCONFIG = ParamMissing, WrongOrNoConfigured = ParamMissing,
-        NotConfigured = ParamMissing, NOT_CONFIGURED = ParamMissing, NO_ARGUMENTS = ParamMissing, ParamMissing = 7,
+        NotConfigured = ParamMissing, NOT_CONFIGURED = ParamMissing, NO_ARGUMENTS = ParamMissing,
+        ParamMissing = 7,
         UnConfigured = ParamMissing, Unconfigured = ParamMissing, NoConfiguration = ParamMissing,
         CheckConfiguration = ParamMissing, ParameterError = ParamMissing,
         PARAMETER_ERROR = ParamMissing, UnknownParameter = ParamMissing, Parameter = ParamMissing,
@@ -79,8 +90,9 @@ namespace QuaneVex.DataTypes.Agents{
         INIT = ParamMissing, INCOMPLETE = ParamMissing, NotImplemented = ParamMissing,
         NOT_IMPLEMENTED = ParamMissing, NotSupported = ParamMissing, NOT_SUPPORTED = ParamMissing,
         NOTAPPLICABLE = ParamMissing, not_licensed = ParamMissing, SNMPRequired = ParamMissing,
-        Ignored = Hidden, Ignore = Hidden, Hidden = 100, Skip = Hidden, Skipped = Hidden,
-        SKIPPED = Hidden,
-
+        Ignored = Hidden, Ignore = Hidden,
+        Hidden = 100,
+        Skip = Hidden, Skipped = Hidden,
+        SKIPPED = Hidden
     }
 }

@@ -9,9 +9,10 @@ namespace QuaneVex.Extension.Avira
         Immediately,
         Daily,
         Weekly,
-        Interval,
+        AtIntervals,
         Once,
-        None
+        None,
+        Interval = AtIntervals
     }
 
     public enum GuiMode

@@ -26,6 +26,7 @@ namespace QuaneVex.Extension.Notifications
         InvalidLicense,
         InstallationFailed,
         InstallationFailedOtherAntiVirusInstalled,
-        InstallationSucceeded
+        InstallationSuccessful,
+        InstallationSucceeded = InstallationSuccessful
     }
 }

@@ -165,7 +165,7 @@ namespace QuaneVex.Extension.Intern.Avira
 
                 if (exitCode == AVIRA_INSTALLATION_SUCCESS)
                 {
-                    if (Notification != null) Notification(this, new InstallationError(InstallationState.InstallationSucceeded, exitCode));
+                    if (Notification != null) Notification(this, new InstallationError(InstallationState.InstallationSuccessful, exitCode));
                     return true;
                 }
                 else if(Notification != null){

@@ -16,7 +16,8 @@ namespace QuaneVex.Extension.Notifications.Avira
         /// <summary>
         /// Event type Error.
         /// </summary>
-        ERROR = 3,
+        Error = 3,
+        ERROR = Error,
         /// <summary>
         /// Event type Detection.
         /// </summary>
@@ -57,9 +58,10 @@ namespace QuaneVex.Extension.Notifications.Avira
         /// </summary>
         Scheduler = 5,
         /// <summary>
-        /// Module Firewall (network security).
+        /// Module Firewall.
         /// </summary>
-        NetSecurity = 6,
+        Firewall = 6,
+        NetSecurity = Firewall,
         /// <summary>
         /// Module WebGuard.
         /// </summary>
