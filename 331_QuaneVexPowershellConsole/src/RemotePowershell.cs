@@ -8,8 +8,6 @@ using System.Security;
 using log4net;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Powershell.Console.Commands;
-using QuaneVex.Powershell.Console.Encryption;
-using QuaneVex.Powershell.Console.Helper;
 using QuaneVex.Powershell.Console.Host;
 using QuaneVex.Powershell.Console.Parser;
 
@@ -58,22 +56,6 @@ namespace QuaneVex.Powershell.Console
             commandManager = new CommandManager(this);
             ParserManager = new ParserManager(this, commandManager);
             ParserManager.CurrentParserType = ParserType.PRE_CONNECT;
-        }
-
-        /// <summary>
-        /// As above with the password as the server sends it: "ENC:"-encrypted with the client's
-        /// customer number and secret key (se3_cc.conf), or plain.
-        /// </summary>
-        public static RemotePowershell withEncryptedPassword(string context, string username, string encryptedPassword, Action<string> sendText, Action<TerminalCommands, string> sendCommand)
-        {
-            SecureString password = null;
-            if (!string.IsNullOrEmpty(encryptedPassword))
-            {
-                SE3_CC cc = SEConfigHelper.readCC();
-                CryptoService.Instance.init(cc.Customer.ToString(), cc.SecretKey.ToString());
-                password = CryptoService.Instance.decryptAndConvert(encryptedPassword);
-            }
-            return new RemotePowershell(context, username, password, sendText, sendCommand);
         }
 
         /// <summary>Raised once the session is over (END sent); the caller closes its connection.</summary>

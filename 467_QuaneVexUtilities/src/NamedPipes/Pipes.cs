@@ -52,11 +52,6 @@ namespace QuaneVex.Utilities.NamedPipes
             _ = readLoop(bytes => DataReceived?.Invoke(this, new PipeEventArgs(Encoding.UTF8.GetString(bytes).TrimEnd('\0'))));
         }
 
-        public void StartByteReaderAsync()
-        {
-            _ = readLoop(bytes => DataReceived?.Invoke(this, new PipeEventArgs(bytes)));
-        }
-
         public Task WriteString(string str)
         {
             return WriteBytes(Encoding.UTF8.GetBytes(str));
