@@ -72,6 +72,16 @@ namespace ClientLibs.Tests {
         }
 
         [Fact]
+        public void ARestPathGoesToTheServerAndAnotherHostIsRejected() {
+            RestConfig path = RemoteRestCallPreparator.prepare("/2/agents/C-0001", "https://occ.quanevex.de/", "https://occ.quanevex.de/");
+            Assert.Equal("https://occ.quanevex.de/", path.url);
+            Assert.Equal("2/agents/C-0001", path.path);
+            Assert.True(path.addCredentials);
+
+            Assert.Null(RemoteRestCallPreparator.prepare("//evil.example/2/agents", "https://occ.quanevex.de/", "https://occ.quanevex.de/").url);
+        }
+
+        [Fact]
         public void PushTextBecomesAGuiMessageAndIsAcknowledged() {
             int polls = 0;
             using (var server = new FakeServer(r => {

@@ -28,8 +28,9 @@ namespace QuaneVex.Client.Communicator.Rest
                 if (!(Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)))
                 {
                     // Reject any URI that was parsed as absolute but uses a non-http(s) scheme.
-                    // (Mono on Unix parses a path "/2/..." as an absolute file URI: that one is relative.)
-                    if (uri != null && uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps && !url.StartsWith("/"))
+                    // (Mono on Unix parses a path "/2/..." as an absolute file URI: that one is relative;
+                    // "//host/..." names another host and is rejected.)
+                    if (uri != null && uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps && !(url.StartsWith("/") && !url.StartsWith("//")))
                     {
                         log.Error($"Rejected URL with unsupported scheme '{uri.Scheme}'.");
                         return config;
