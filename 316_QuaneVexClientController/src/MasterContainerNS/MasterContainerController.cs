@@ -1,12 +1,20 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using log4net;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using QuaneVex.Client.Communicator;
 using QuaneVex.Client.Communicator.Rest;
 using QuaneVex.Client.Container;
 using QuaneVex.Client.Container.MasterContainerNS;
 using QuaneVex.Client.Controller.MasterContainerNS.HttpServer;
+using QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Model;
+using QuaneVex.Client.Controller.MasterContainerNS.HttpServer.SSL;
 using QuaneVex.Client.Controller.Monitoring;
+using QuaneVex.Client.UPnP.Connector;
+using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Domain;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.DataTypes.RPC;
@@ -18,10 +26,10 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
     /// <summary>
     /// Starts the OCC connector (MACService, 212): loads se3_mac.conf, connects to the OCC in cloud
     /// mode (token credentials; servletUrl, queueUrl, pushUrl), registers the connector there on its
-    /// first start, creates the MasterContainer and opens the REST server the sensorhubs talk to.
-    /// The sibling of ClientContainerController.
+    /// first start, creates the MasterContainer, opens the REST server the sensorhubs talk to and
+    /// announces it on UPnP (320's OccConnectorDevice). The sibling of ClientContainerController.
     /// </summary>
-    public class MasterContainerController : IContainerController {
+    public class MasterContainerController : IContainerController, IContainerCommunicationController {
 
         private const string CONF_NAME = "se3_mac.conf";
         private static readonly ILog log4 = LogManager.GetLogger(typeof(MasterContainerController));
@@ -32,6 +40,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
         private OccCommunicator occ;
         private MasterContainer container;
         private MasterContainerHttpServer httpServer;
+        private OccConnectorDevice device;
         private ServiceHealth serviceHealth;
         private Enigma enigma;
         private Timer monitoringTimer;
@@ -84,6 +93,11 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
                 httpServer = new MasterContainerHttpServer(containerProperties, container, enigma);
                 log4.InfoFormat("OCC connector listens on {0}", httpServer.PublicUrl);
 
+                // the UPnP root device the clients' discovery (424) finds, carrying the REST url
+                device = new OccConnectorDevice(this, 2869, containerProperties.ContainerId, Environment.MachineName,
+                    OsInformation.Instance.SeVersion, httpServer.PublicUrl, SslCertificateManager.CurrentThumbprint);
+                device.Start();
+
                 if (monitoringTimer == null) {
                     monitoringTimer = new Timer(calculateServiceHealth, null,
                         containerProperties.MonitoringCheckInterval,
@@ -119,6 +133,10 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
 
         public bool stop() {
             lock (lockObj) {
+                if (device != null) {
+                    device.Stop();
+                    device = null;
+                }
                 if (container != null) {
                     container.stopService("controller stop");
                     container = null;
@@ -140,6 +158,28 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
                 return container.restartService("controller restart");
             }
             return start();
+        }
+
+        public JObject sendData(string method, string key, string value) {
+            return sendData(method, new Dictionary<string, string> { [key] = value });
+        }
+
+        /// <summary>Posts data to the OCC path method, as the restmessage route does.</summary>
+        public JObject sendData(string method, Dictionary<string, string> data) {
+            var result = container.restPost(method, data.ToDictionary(entry => entry.Key, entry => (object)entry.Value));
+            return new JObject { ["success"] = result.IsOK, ["status"] = (int)result.HttpStatus, ["body"] = result.Body };
+        }
+
+        /// <summary>
+        /// data is an OCC message of container guid, the body the occmessage route takes; the
+        /// reply is the OCC's answer.
+        /// </summary>
+        public string handle(string guid, string data) {
+            var model = JsonConvert.DeserializeObject<HttpMessageModel>(data);
+            var message = new HttpRequest(model.Url, model.User, model.Password);
+            message.timeout = model.Timeout;
+            message.content = model.Content.ToDictionary(item => item.Key, item => item.Value);
+            return container.sendOCCMessage(message);
         }
 
         private void calculateServiceHealth(object state) {
