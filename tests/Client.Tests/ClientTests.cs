@@ -11,11 +11,13 @@ using QuaneVex.Client.Communicator.Message;
 using QuaneVex.Client.Communicator.Rest;
 using QuaneVex.Client.Container;
 using QuaneVex.Client.Container.ContainerNS;
+using QuaneVex.Client.Container.PowerShell;
 using QuaneVex.Client.Controller.MasterContainerNS;
 using QuaneVex.Database;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Domain;
 using QuaneVex.DataTypes.Enums;
+using QuaneVex.DataTypes.PowerShell;
 using QuaneVex.Utilities;
 using Xunit;
 
@@ -62,6 +64,20 @@ namespace Client.Tests {
                 using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true;
             } catch (System.Net.Sockets.SocketException) {
                 return false;
+            }
+        }
+
+        [Fact]
+        public void ThePowerShellManagerWritesTheDeamonWithTheInitAndDisposeScriptOfEachKind() {
+            string folder = new DeamonInfo(ShellType.Normal, new PSInitArgs()).Location;
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+
+            Assert.NotNull(PowerShellManager.Instance);
+
+            Assert.Equal(File.ReadAllText(Path.Combine(Root, "315_QuaneVexClientContainer/src/PowerShell/DeamonV3.ps1")), File.ReadAllText(Path.Combine(folder, "Deamon.ps1")));
+            foreach (string kind in new[] { "Exchange", "VmWare", "Normal", "Office365" }) {
+                Assert.True(File.Exists(Path.Combine(folder, "Init" + kind + ".ps1")), "Init" + kind);
+                Assert.True(File.Exists(Path.Combine(folder, "Dispose" + kind + ".ps1")), "Dispose" + kind);
             }
         }
 
