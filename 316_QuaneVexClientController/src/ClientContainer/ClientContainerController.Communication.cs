@@ -15,6 +15,14 @@ namespace QuaneVex.Client.Controller.ClientContainer {
         }
 
         public JObject sendData(string method, Dictionary<string, string> data) {
+            return post(container, method, data);
+        }
+
+        /// <summary>
+        /// Posts data to the REST path method through the container's link and answers with the
+        /// outcome; the OCC connector's controller sends the same way through its master container.
+        /// </summary>
+        internal static JObject post(Container.GenericContainer container, string method, Dictionary<string, string> data) {
             if (container == null) {
                 return new JObject { ["success"] = false, ["message"] = "no container" };
             }

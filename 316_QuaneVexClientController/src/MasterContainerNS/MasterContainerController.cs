@@ -9,6 +9,7 @@ using QuaneVex.Client.Communicator;
 using QuaneVex.Client.Communicator.Rest;
 using QuaneVex.Client.Container;
 using QuaneVex.Client.Container.MasterContainerNS;
+using QuaneVex.Client.Controller.ClientContainer;
 using QuaneVex.Client.Controller.MasterContainerNS.HttpServer;
 using QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Model;
 using QuaneVex.Client.Controller.MasterContainerNS.HttpServer.SSL;
@@ -166,8 +167,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
 
         /// <summary>Posts data to the OCC path method, as the restmessage route does.</summary>
         public JObject sendData(string method, Dictionary<string, string> data) {
-            var result = container.restPost(method, data.ToDictionary(entry => entry.Key, entry => (object)entry.Value));
-            return new JObject { ["success"] = result.IsOK, ["status"] = (int)result.HttpStatus, ["body"] = result.Body };
+            return ClientContainerController.post(container, method, data);
         }
 
         /// <summary>

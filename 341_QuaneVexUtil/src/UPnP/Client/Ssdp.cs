@@ -84,12 +84,13 @@ namespace QuaneVex.Util.UPnP.Client
         public IPEndPoint PendingSourceEP;
     }
 
-    internal sealed class MessageInfoUnsubscriber : IDisposable
+    /// <summary>Removes its observer from the observer list when disposed.</summary>
+    internal class Unsubscriber<T> : IDisposable
     {
-        private readonly List<IObserver<MessageInfo>> observers;
-        private readonly IObserver<MessageInfo> observer;
+        private readonly List<IObserver<T>> observers;
+        private readonly IObserver<T> observer;
 
-        public MessageInfoUnsubscriber(List<IObserver<MessageInfo>> observers, IObserver<MessageInfo> observer)
+        public Unsubscriber(List<IObserver<T>> observers, IObserver<T> observer)
         {
             this.observers = observers;
             this.observer = observer;
@@ -102,22 +103,16 @@ namespace QuaneVex.Util.UPnP.Client
         }
     }
 
-    internal sealed class UPnPClientDeviceUnsubscriber : IDisposable
+    internal sealed class MessageInfoUnsubscriber : Unsubscriber<MessageInfo>
     {
-        private readonly List<IObserver<UPnPClientDevice>> observers;
-        private readonly IObserver<UPnPClientDevice> observer;
+        public MessageInfoUnsubscriber(List<IObserver<MessageInfo>> observers, IObserver<MessageInfo> observer)
+            : base(observers, observer) { }
+    }
 
+    internal sealed class UPnPClientDeviceUnsubscriber : Unsubscriber<UPnPClientDevice>
+    {
         public UPnPClientDeviceUnsubscriber(List<IObserver<UPnPClientDevice>> observers, IObserver<UPnPClientDevice> observer)
-        {
-            this.observers = observers;
-            this.observer = observer;
-        }
-
-        public void Dispose()
-        {
-            lock (observers)
-                observers.Remove(observer);
-        }
+            : base(observers, observer) { }
     }
 
     /// <summary>Raised to factory observers when a device description could not be fetched or parsed.</summary>
