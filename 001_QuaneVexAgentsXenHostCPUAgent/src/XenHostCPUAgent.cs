@@ -62,6 +62,7 @@ namespace QuaneVex.Agents.XenHostCPUAgent
                 if (hosts.Count == 0)
                 {
                     FireExecuteFailedEvent(this, new QuaneVex.DataTypes.Events.ExecuteEventArgs(0, Guid, "No hosts could be found"));
+                    destroySession(session);
                     return;
                 }
 
@@ -82,11 +83,13 @@ namespace QuaneVex.Agents.XenHostCPUAgent
             {
                 log4.Error("XenHostCPU getting hosts", ex);
                 FireExecuteFailedEvent(this, new QuaneVex.DataTypes.Events.ExecuteEventArgs(0, Guid, ex.Message));
+                destroySession(session);
                 return;
             }
             if (host == null)
             {
                  FireExecuteFailedEvent(this, new QuaneVex.DataTypes.Events.ExecuteEventArgs(0, Guid, "Chosen host could not be found"));
+                destroySession(session);
                 return;
             }
 
@@ -96,6 +99,7 @@ namespace QuaneVex.Agents.XenHostCPUAgent
                 if (!Host_metrics.get_live(session, host.metrics.opaque_ref))
                 {
                     FireExecuteFailedEvent(this, new QuaneVex.DataTypes.Events.ExecuteEventArgs(0, Guid, "Host " + host.name_label + " is not live"));
+                    destroySession(session);
                     return;
                 }
             }
@@ -103,6 +107,7 @@ namespace QuaneVex.Agents.XenHostCPUAgent
             {
                 log4.Error("XenHostCPU info", ex);
                  FireExecuteFailedEvent(this, new QuaneVex.DataTypes.Events.ExecuteEventArgs(0, Guid, "Failed to read live status"));
+                destroySession(session);
                 return;
             }
 
@@ -179,11 +184,11 @@ namespace QuaneVex.Agents.XenHostCPUAgent
             {
                 log4.Error("XenHostCPU metrics", ex);
                 FireExecuteFailedEvent(this, new QuaneVex.DataTypes.Events.ExecuteEventArgs(0, Guid, ex.Message));
+                destroySession(session);
                 return;
             }
 
-            // The session is only destroyed on this path; every earlier return after createSession
-            // leaves it open.
+            // The session is destroyed here and on every earlier return after createSession.
             destroySession(session);
 
             if (fail)
