@@ -61,6 +61,7 @@ namespace QuaneVex.Agents.XenVmCPUAgent
                 if (vms.Count == 0)
                 {
                     FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "No vm could be found"));
+                    destroySession(sess);
                     return;
                 }
                 foreach (XenRef<VM> vmRef in vms)
@@ -76,6 +77,7 @@ namespace QuaneVex.Agents.XenVmCPUAgent
                         if (!(vm.power_state == vm_power_state.Running))
                         {
                             FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "VM " + vm.name_label + " state is : " + vm.power_state.ToString()));
+                            destroySession(sess);
                             return;
                         }
                         else
@@ -90,6 +92,7 @@ namespace QuaneVex.Agents.XenVmCPUAgent
             {
                 log4.Error("XenVmCPU vm get", e1);
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "Failed to read virtual machine information"));
+                destroySession(sess);
                 return;
             }
 
@@ -98,6 +101,7 @@ namespace QuaneVex.Agents.XenVmCPUAgent
             if (chosenVM == null)
             {
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "Chosen vm could not be found"));
+                destroySession(sess);
                 return;
             }
 
@@ -162,6 +166,7 @@ namespace QuaneVex.Agents.XenVmCPUAgent
                 {
                     log4.Error("XenVmCPU metrics", e1);
                     FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, e1.Message));
+                    destroySession(sess);
                     return;
                 }
 
@@ -170,9 +175,10 @@ namespace QuaneVex.Agents.XenVmCPUAgent
                 if (infomsg.ToString().Equals(""))
                 {
                     FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "To view cpu data for this vm, XenTools must be installed and the time synchronized"));
+                    destroySession(sess);
                     return;
                 }
-                // The session is destroyed only on this path. Every earlier return leaves it open.
+                // The session is destroyed here and before each earlier return after it was created.
                 destroySession(sess);
                 // The collected message and the values are sent whether the run fails or succeeds,
                 // so the receiver always sees every sensor line.
