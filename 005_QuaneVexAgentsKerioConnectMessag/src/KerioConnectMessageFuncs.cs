@@ -437,7 +437,7 @@ namespace QuaneVex.Agents.KerioConnectMessageAgent
 
             string data = jResult.ToString();
 
-            var buf = Encoding.ASCII.GetBytes(data);
+            var buf = Encoding.UTF8.GetBytes(data);
 
             httpWebRequest.ContentLength = buf.Length;
 
