@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using log4net;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent;
@@ -55,14 +56,14 @@ namespace QuaneVex.Agents.AcronisBackupAndRecoveryAgent
                 if (!isParameterEmpty("maxDaysWithoutBackup"))
                 {
                     string tempnumber = Parameter["maxDaysWithoutBackup"];
-                    // The dot is replaced by a comma before parsing. This assumes the agent runs
-                    // under a culture with a comma as the decimal separator. If parsing fails,
+                    // A comma is replaced by a dot before parsing, and the value is parsed
+                    // with the invariant culture regardless of the agent's culture. If parsing fails,
                     // TryParse sets maxDaysWithoutBackup to 0 instead of keeping 4.
-                    if (tempnumber.Contains('.'))
+                    if (tempnumber.Contains(','))
                     {
-                        tempnumber = tempnumber.Replace(".", ",");
+                        tempnumber = tempnumber.Replace(",", ".");
                     }
-                    double.TryParse(tempnumber, out maxDaysWithoutBackup);
+                    double.TryParse(tempnumber, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutBackup);
                 }
                 else
                 {
