@@ -527,11 +527,11 @@ namespace QuaneVex.Agents.AcronisCyberProtectAgent
                     if (selectedAgents.Count > 0)
                     {
                         StringBuilder ignoredDevices = new StringBuilder();
-                        // In positive mode, the number of listed devices is compared with the
+                        // In positive mode, the number of checked devices is compared with the
                         // number of selected names. Any difference is reported as a faulty
                         // selection, and only names never seen in the device list are printed as
                         // missing.
-                        if ((jobMode == "positive") && (deviceValues.Count != selectedAgents.Count))
+                        if ((jobMode == "positive") && (total_count != selectedAgents.Count))
                         {
                             result.State = ResultState.ERROR;
                             strBuilder.AppendLine("");
@@ -1039,6 +1039,7 @@ namespace QuaneVex.Agents.AcronisCyberProtectAgent
             catch (Exception ex)
             {
                 log4.Debug("Acronis getting alerts failed", ex);
+                throw;
             }
             return alerts;
         }
@@ -1214,6 +1215,7 @@ namespace QuaneVex.Agents.AcronisCyberProtectAgent
             catch (Exception ex)
             {
                 log4.Debug("Acronis getting devices failed", ex);
+                throw;
             }
 
             return devices;
