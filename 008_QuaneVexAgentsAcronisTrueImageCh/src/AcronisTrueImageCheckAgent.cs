@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
 {
@@ -63,17 +64,16 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
                 if (!isParameterEmpty("maxDaysWithoutBackup"))
                 {
                     String stTmp = Parameter["maxDaysWithoutBackup"];
-                    // The text is rewritten to use a comma as the decimal separator before parsing
-                    // with the current culture, so "1.5" and "1,5" read the same only where a
-                    // comma is that culture's separator.
-                    if (stTmp.Contains("."))
+                    // The text is rewritten to use a dot as the decimal separator before parsing
+                    // with the invariant culture, so "1.5" and "1,5" read the same on any host.
+                    if (stTmp.Contains(","))
                     {
-                        stTmp = stTmp.Replace(".", ",");
+                        stTmp = stTmp.Replace(",", ".");
                     }
 
                     // If parsing fails, TryParse sets the limit to 0 rather than keeping the
                     // previous value, so a malformed entry makes the check stricter.
-                    double.TryParse(stTmp, out maxDaysWithoutBackup);
+                    double.TryParse(stTmp, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutBackup);
                 }
                 // The helper returns the result object that is used from here on, so the state and
                 // values it sets replace the initial ones.
