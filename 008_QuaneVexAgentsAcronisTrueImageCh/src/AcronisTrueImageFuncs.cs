@@ -110,11 +110,12 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
                 catch (Exception)
                 {
                     log4.Debug("Exception in version checking. Using old way. ");
-                    if (acronisVersion.Substring(0, 2).Equals("20") || acronisVersion.Substring(0, 2).Equals("21"))
+                    string versionPrefix = acronisVersion.Length >= 2 ? acronisVersion.Substring(0, 2) : acronisVersion;
+                    if (versionPrefix.Equals("20") || versionPrefix.Equals("21"))
                     {
                         isVersion2017 = true;
                     }
-                    else if (acronisVersion.Substring(0, 2).Equals("22") || acronisVersion.Substring(0, 2).Equals("23") || acronisVersion.Substring(0, 2).Equals("26"))
+                    else if (versionPrefix.Equals("22") || versionPrefix.Equals("23") || versionPrefix.Equals("26"))
                     {
                         isVersion2018 = true;
                     }
@@ -184,10 +185,15 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
                                 {
                                     log4.Debug("Using folder> " + folder);
                                     // Newest file first, ordered by last write time. If no file
-                                    // matches, fileList[0] throws ArgumentOutOfRangeException,
-                                    // which is not an IOException, so the outer catch turns it
-                                    // into "unknownInitError".
+                                    // matches, the backup is recorded as not run yet.
                                     List<FileInfo> fileList = getBackupFilesInDescendingOrderFilteredByName(folder, kvPair.Key);
+                                    if (fileList.Count == 0)
+                                    {
+                                        BackupInformation backInfoNotRun = new BackupInformation(kvPair.Key, kvPair.Value);
+                                        backInfoNotRun.setLastBkupDateState(ResultState.Error);
+                                        backupInfo.Add(kvPair.Key, backInfoNotRun);
+                                        continue;
+                                    }
                                     log4.Debug("### ACRONIS LOGFILE LIST  ###");
                                     foreach (FileInfo file in fileList)
                                     {
@@ -205,13 +211,14 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
                                             StringBuilder multilIine = new StringBuilder();
                                             while ((line = reader.ReadLine()) != null)
                                             {
-                                                // Lines starting with "|" are continuation text. All
-                                                // of them are collected and appended to the last
-                                                // ordinary line, so the status text can span several
+                                                // Lines starting with "|" are continuation text. Those
+                                                // following the last ordinary line are collected and
+                                                // appended to it, so the status text can span several
                                                 // lines.
                                                 if (!line.StartsWith("|"))
                                                 {
                                                     lines.Add(line);
+                                                    multilIine.Clear();
                                                 }
                                                 else 
                                                 { 
@@ -287,12 +294,12 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
                             {
                                 if (!backupInfo.ContainsKey(backupId))
                                 {
+                                    backInfoCurrent = null;
                                     // Loop over the backups
                                     foreach (KeyValuePair<String, String> kvPair in backups)
                                     {
-                                        // If the ID is not in backups, backInfoCurrent keeps the
-                                        // previous iteration's object, or stays null, and that
-                                        // value is added under this ID.
+                                        // If the ID is not in backups, backInfoCurrent stays null
+                                        // and nothing is added under this ID.
                                         if (kvPair.Key == backupId)
                                         {
                                             // Create the backup object
@@ -300,7 +307,10 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
                                             backInfoCurrent.setLastBkupDateState(ResultState.Error);
                                         }
                                     }
-                                    backupInfo.Add(backupId, backInfoCurrent);
+                                    if (backInfoCurrent != null)
+                                    {
+                                        backupInfo.Add(backupId, backInfoCurrent);
+                                    }
                                 }
                             }
                              
@@ -542,15 +552,17 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
             if (Directory.Exists(bkupScriptsFolder))
             {
                 String[] files = Directory.GetFiles(bkupScriptsFolder);
-                try
+                foreach (string file in files)
                 {
-                    foreach (string file in files)
+                    try
                     {
                         // Read only XML files with backup definitions
                         if (!Path.GetExtension(file).Equals(".db"))
                         {
                             XmlDocument doc = new XmlDocument();
                             string backupFile = String.Empty;
+                            name = string.Empty;
+                            uid = string.Empty;
                             // FileShare.ReadWrite lets the file be read while the product still
                             // has it open for writing.
                             using (var fileStream = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -560,15 +572,13 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
                             }
                             doc.LoadXml(backupFile);
                             // A file without a <batch> root makes SelectSingleNode return null and
-                            // throws. The catch is outside the loop, so the remaining files are
-                            // skipped.
+                            // throws. The catch skips only that file.
                             XmlNodeList childNodes = doc.SelectSingleNode("batch").ChildNodes;
                             log4.Debug("node count: " + childNodes.Count);
                             foreach (XmlNode childNode in childNodes)
                             {
-                                // name and uid are declared outside the loop and are not reset per
-                                // file. A file that lacks <uuid> reuses the previous file's uid,
-                                // and Add then throws on the duplicate.
+                                // name and uid are reset for each file, so a file that lacks
+                                // <uuid> or <display> does not take the previous file's values.
                                 if (childNode.Name.Equals("display"))
                                 {
                                     name = childNode.InnerText;
@@ -587,7 +597,7 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
                             }
                             if (!String.IsNullOrEmpty(uid) && !String.IsNullOrEmpty(name))
                             {
-                                // Throws if two files share a uuid, which ends the scan through
+                                // Throws if two files share a uuid, which skips that file through
                                 // the catch below.
                                 tmpBackups.Add(uid, name);
                             }
@@ -595,10 +605,10 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
 
                         }
                     }
-                }
-                catch (Exception ex2)
-                {
-                    log4.Debug(ex2.Message, ex2);
+                    catch (Exception ex2)
+                    {
+                        log4.Debug(ex2.Message, ex2);
+                    }
                 }
             }
             return tmpBackups;
@@ -643,14 +653,13 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
 
             XmlDocument doc = new XmlDocument();
             String backupFile =  String.Empty;
-            using (var fileStream = File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (StreamReader reader = new StreamReader(fileStream, Encoding.UTF8))
-            {
-                backupFile = reader.ReadToEnd();
-            }
-
             try
             {
+                using (var fileStream = File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (StreamReader reader = new StreamReader(fileStream, Encoding.UTF8))
+                {
+                    backupFile = reader.ReadToEnd();
+                }
                 doc.LoadXml(backupFile);
                 // "/log" selects only the root element, so at most one node is looped over.
                 XmlNodeList logs = doc.SelectNodes("/log");
