@@ -354,6 +354,8 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                 username = username.Replace("\\","\\\\");
             }
 
+            pw = pw.Replace("\\", "\\\\").Replace("\"", "\\\"");
+
                 request = (HttpWebRequest)WebRequest.Create("https://" + host + "/wcs/?command=login&product_version="+productVersion);
                 string json = "{\"action\":\"service\",\"method\":\"login\",\"data\":[\""+username+"\",\""+pw+"\"],\"type\":\"rpc\",\"tid\":4,\"client\":{\"vsphere\":false,\"version\":\""+productVersion+"\"}}";
 
@@ -438,6 +440,8 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                 }
                 
                 request = (HttpWebRequest)WebRequest.Create("https://" + host + "/wcs/?command=logout&product_version=" + productVersion);
+
+                pw = pw.Replace("\\", "\\\\").Replace("\"", "\\\"");
 
                 string json = "{\"action\":\"service\",\"method\":\"logout\",\"data\":[\"" + username + "\",\"" + pw + "\"],\"type\":\"rpc\",\"tid\":4,\"client\":{\"vsphere\":false,\"version\":\"" + productVersion + "\"}}";
 
