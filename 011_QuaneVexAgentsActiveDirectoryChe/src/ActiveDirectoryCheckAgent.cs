@@ -96,6 +96,10 @@ namespace QuaneVex.Agents.ActiveDirectoryCheckAgent
                     username = userInfos[0];
                     domain = userInfos[1];
 
+                    funcs.username = username;
+                    funcs.password = password;
+                    funcs.domain = domain;
+
                     log4.Debug("Runs with impersonation, user: " + username + ",domain:" + domain);
 
                     _result = funcs.getActiveDirectoryHealth(useImpersonation, skipKerberosCheck, skipWindowEventLog, checkserviceContinuousFailures,
