@@ -923,6 +923,7 @@ namespace QuaneVex.Agents.ActiveDirectoryCheckAgent
         {
             
             Process proc = null;
+            bool started = false;
             string arguments = string.Empty;
             KeyValuePair<string, string> result = new KeyValuePair<string, string>();
             if (dcdiag)
@@ -951,6 +952,7 @@ namespace QuaneVex.Agents.ActiveDirectoryCheckAgent
                     info.RedirectStandardOutput = true;
                     proc.StartInfo = info;
                     proc.Start();
+                    started = true;
                     message = proc.StandardOutput.ReadToEnd();
                     if (test.TestName == "Services")
                     {
@@ -967,7 +969,10 @@ namespace QuaneVex.Agents.ActiveDirectoryCheckAgent
                 {
                     if (proc != null)
                     {
-                        proc.WaitForExit();
+                        if (started)
+                        {
+                            proc.WaitForExit();
+                        }
                         proc.Close();
                     }
                 }
