@@ -91,6 +91,11 @@ namespace QuaneVex.Agents.ActiveDirectoryGroupChangeAgent
                     this.oldMessage.Append("--ERROR: Couldn't load reference from DB");
                 }
             }
+            else if (currentList == null || currentList.Count == 0 || this.groupsWithErrors.Count != 0)
+            {
+                // A missing or partial read is not stored, so a later run can still create the reference.
+                reference = currentList;
+            }
             else
             {
                 reference = currentList;
