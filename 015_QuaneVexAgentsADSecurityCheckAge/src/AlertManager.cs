@@ -323,13 +323,15 @@ namespace QuaneVex.Agents.ADSecurityCheckAgent
         }
 
         /// <summary>
-        /// Deduplicates by hostname and type, not by host key. Two IPs that report the same
+        /// Deduplicates by hostname and type, or by IP and type when the hostname is empty, not by
+        /// host key. Two IPs that report the same
         /// workstation name share one alert, and the later event overwrites its fields. The host
         /// argument is not used.
         /// </summary>
         private void InsertAlert(Host host, Alert insert_alert)
         {
-            int i = alerts.FindIndex(a => a.hostname == insert_alert.hostname && a.type == insert_alert.type);
+            int i = alerts.FindIndex(a => a.hostname == insert_alert.hostname && a.type == insert_alert.type
+                && (!string.IsNullOrEmpty(insert_alert.hostname) || a.ip == insert_alert.ip));
             if (i >= 0)
             {
                 alerts[i].details = insert_alert.details;
@@ -530,7 +532,8 @@ namespace QuaneVex.Agents.ADSecurityCheckAgent
         private static bool IsSuccessAudit(string entrytype)
         {
             return string.Equals(entrytype, "SecurityAuditSuccess", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(entrytype, "SuccessAudit", StringComparison.OrdinalIgnoreCase);
+                || string.Equals(entrytype, "SuccessAudit", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(entrytype, "Success", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
