@@ -68,9 +68,9 @@ namespace QuaneVex.Agents.ADSecurityCheckAgent
             // entries.
             var encryptionMapping = new Dictionary<int, string>
                 {
-                    { 1, "RC4-HMAC" },
-                    { 2, "DES_CBC_CRC" },
-                    { 4, "DES_CBC_MD5" },
+                    { 1, "DES_CBC_CRC" },
+                    { 2, "DES_CBC_MD5" },
+                    { 4, "RC4-HMAC" },
                     { 8, "AES128_HMAC_SHA1" },
                     { 16, "AES256_HMAC_SHA1" },
                     { 32, "Future encryption types" }
