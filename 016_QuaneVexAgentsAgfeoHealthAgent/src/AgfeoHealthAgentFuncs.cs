@@ -247,10 +247,10 @@ namespace QuaneVex.Agents.AgfeoHealthAgent
                             double cpuLoad = 0.0;
                             try
                             {
-                                // The dot is swapped for a comma before parsing with the current
-                                // culture. If parsing throws, the same cell is fetched again
-                                // directly (column 3, index 2) and converted from its hex bytes.
-                                cpuLoad = double.Parse(temparray[i, 2].Data.ToString().Replace('.', ','));
+                                // The value is parsed with the invariant culture. If parsing
+                                // throws, the same cell is fetched again directly (column 3,
+                                // index 2) and converted from its hex bytes.
+                                cpuLoad = double.Parse(temparray[i, 2].Data.ToString(), CultureInfo.InvariantCulture);
                             }
                             catch (Exception ex)
                             {
@@ -290,10 +290,10 @@ namespace QuaneVex.Agents.AgfeoHealthAgent
                     double availMemReal = double.Parse(snmp.getSNMPValue(ipAddress, MEM_AVAIL_REAL, community));
                     double freeMemReal = double.Parse(snmp.getSNMPValue(ipAddress, MEM_TOTAL_FREE, community));
 
-                    // Ratio of available to total real memory, rounded to a whole percent. For
-                    // example, 524288 available of 2097152 total gives 25. This value is what gets
-                    // compared against maxRamUsage.
-                    double perc_curr_usage = Math.Round(availMemReal / totalMemReal * 100, 0);
+                    // Ratio of used (total minus available) to total real memory, rounded to a
+                    // whole percent. For example, 524288 available of 2097152 total gives 75. This
+                    // value is what gets compared against maxRamUsage.
+                    double perc_curr_usage = Math.Round((totalMemReal - availMemReal) / totalMemReal * 100, 0);
                     // Divides by 1024 twice and rounds to two decimals for display only. For
                     // example, 2097152 becomes 2. The percentage above is computed first, on the
                     // raw values.
@@ -530,9 +530,9 @@ namespace QuaneVex.Agents.AgfeoHealthAgent
                                     }
 
 
-                                    // This is a case-sensitive substring test on the raw state
-                                    // text, not an exact comparison.
-                                    if (!state.Contains("valid"))
+                                    // The raw state text must contain "valid" and must not
+                                    // contain "invalid" in any case.
+                                    if (!state.Contains("valid") || state.IndexOf("invalid", StringComparison.OrdinalIgnoreCase) >= 0)
                                     {
                                         strRes.AppendLine("-----ERROR: License State is  " + state);
                                         summaryState = false;
