@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using log4net;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Generics;
@@ -27,14 +28,16 @@ namespace QuaneVex.Agents.AltaroHyperVBackupAgent
                     var maxlag = Parameter["maxDaysWithoutABackup"];
                     if (maxlag.Contains("."))
                     {
-                        // Dots become commas before parsing, so "1.5" parses as 1.5 only under a
-                        // culture with a comma decimal separator; the culture-dependent TryParse
-                        // decides.
-                        maxlag = maxlag.Replace(".", ",");
+                        // A dot is read as the decimal separator regardless of the host culture,
+                        // so "1.5" always parses as 1.5.
+                        double.TryParse(maxlag, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
                     }
-                    // A failed parse leaves 0, not the default of 8, because TryParse writes zero
-                    // to its out value on failure.
-                    double.TryParse(maxlag, out maxDaysWithoutABackup);
+                    else
+                    {
+                        // A failed parse leaves 0, not the default of 8, because TryParse writes zero
+                        // to its out value on failure.
+                        double.TryParse(maxlag, out maxDaysWithoutABackup);
+                    }
                 }
                 try
                 {
