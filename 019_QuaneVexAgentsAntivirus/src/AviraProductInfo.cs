@@ -83,7 +83,7 @@ namespace QuaneVex.Agents.Antivirus
             ProductDate = AviraHelper.getAviraWMIDate(oProperty.Value == null ? "" : oProperty.Value.ToString());
 
             oProperty = oMo.Properties["Product_Version"];
-            ProductVersion = oProperty.Value.ToString();
+            ProductVersion = oProperty.Value == null ? "" : oProperty.Value.ToString();
 
             oProperty = oMo.Properties["Update_Required_State"];
             // Null defaults to "1", so a missing state counts as required; any nonzero number
