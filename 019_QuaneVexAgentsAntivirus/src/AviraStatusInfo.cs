@@ -92,9 +92,9 @@ namespace QuaneVex.Agents.Antivirus
             // unparseable, which gives InternalError.
             if (this.PropertyExisits(oMo, "Guard_Status"))
             {
-                // A present property with a null value throws on ToString rather than falling to
+                // A present property with a null value converts to empty text and falls to
                 // InternalError.
-                if (UInt16.TryParse(oMo.Properties["Guard_Status"].Value.ToString(), out value))
+                if (UInt16.TryParse(Convert.ToString(oMo.Properties["Guard_Status"].Value), out value))
                 {
                     // Enum.ToObject does not range-check, so a number above 7 yields an undefined
                     // AviraServiceStates value rather than an error.
@@ -114,7 +114,7 @@ namespace QuaneVex.Agents.Antivirus
 
             if (this.PropertyExisits(oMo, "MailGuard_Status"))
             {
-                if (UInt16.TryParse(oMo.Properties["MailGuard_Status"].Value.ToString(), out value))
+                if (UInt16.TryParse(Convert.ToString(oMo.Properties["MailGuard_Status"].Value), out value))
                 {
                     MailGuard = (AviraServiceStates)Enum.ToObject(typeof(AviraServiceStates), value);
                 }
@@ -130,7 +130,7 @@ namespace QuaneVex.Agents.Antivirus
 
             if (this.PropertyExisits(oMo, "WebGuard_Status"))
             {
-                if (UInt16.TryParse(oMo.Properties["WebGuard_Status"].Value.ToString(), out value))
+                if (UInt16.TryParse(Convert.ToString(oMo.Properties["WebGuard_Status"].Value), out value))
                 {
                     WebGuard = (AviraServiceStates)Enum.ToObject(typeof(AviraServiceStates), value);
                 }
@@ -146,7 +146,7 @@ namespace QuaneVex.Agents.Antivirus
 
             if (this.PropertyExisits(oMo, "Firewall_Status"))
             {
-                if (UInt16.TryParse(oMo.Properties["Firewall_Status"].Value.ToString(), out value))
+                if (UInt16.TryParse(Convert.ToString(oMo.Properties["Firewall_Status"].Value), out value))
                 {
                     Firewall = (AviraServiceStates)Enum.ToObject(typeof(AviraServiceStates), value);
                 }
@@ -162,7 +162,7 @@ namespace QuaneVex.Agents.Antivirus
 
             if (this.PropertyExisits(oMo, "Scheduler_Status"))
             {
-                if (UInt16.TryParse(oMo.Properties["Scheduler_Status"].Value.ToString(), out value))
+                if (UInt16.TryParse(Convert.ToString(oMo.Properties["Scheduler_Status"].Value), out value))
                 {
                     Scheduler = (AviraServiceStates)Enum.ToObject(typeof(AviraServiceStates), value);
                 }
@@ -178,7 +178,7 @@ namespace QuaneVex.Agents.Antivirus
 
             if (this.PropertyExisits(oMo, "AntiSpam_Status"))
             {
-                if (UInt16.TryParse(oMo.Properties["AntiSpam_Status"].Value.ToString(), out value))
+                if (UInt16.TryParse(Convert.ToString(oMo.Properties["AntiSpam_Status"].Value), out value))
                 {
                     AntiSpam = (AviraServiceStates)Enum.ToObject(typeof(AviraServiceStates), value);
                 }
@@ -194,7 +194,7 @@ namespace QuaneVex.Agents.Antivirus
 
             if (this.PropertyExisits(oMo, "ProActiv_Status"))
             {
-                if (UInt16.TryParse(oMo.Properties["ProActiv_Status"].Value.ToString(), out value))
+                if (UInt16.TryParse(Convert.ToString(oMo.Properties["ProActiv_Status"].Value), out value))
                 {
                     ProActiv = (AviraServiceStates)Enum.ToObject(typeof(AviraServiceStates), value);
                 }
@@ -210,7 +210,7 @@ namespace QuaneVex.Agents.Antivirus
 
             if (this.PropertyExisits(oMo, "ShellExtension_Status"))
             {
-                if (UInt16.TryParse(oMo.Properties["ShellExtension_Status"].Value.ToString(), out value))
+                if (UInt16.TryParse(Convert.ToString(oMo.Properties["ShellExtension_Status"].Value), out value))
                 {
                     ShellExtension = (AviraServiceStates)Enum.ToObject(typeof(AviraServiceStates), value);
                 }
@@ -226,7 +226,7 @@ namespace QuaneVex.Agents.Antivirus
 
             if (this.PropertyExisits(oMo, "AntiRootkit_Status"))
             {
-                if (UInt16.TryParse(oMo.Properties["AntiRootkit_Status"].Value.ToString(), out value))
+                if (UInt16.TryParse(Convert.ToString(oMo.Properties["AntiRootkit_Status"].Value), out value))
                 {
                     AntiRootkit = (AviraServiceStates)Enum.ToObject(typeof(AviraServiceStates), value);
                 }
