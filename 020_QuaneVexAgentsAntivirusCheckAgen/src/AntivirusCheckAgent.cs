@@ -168,8 +168,8 @@ internal class AntiVirusFuncs {
                                             returnString.AppendLine("Only workstation operating systems are supported. You are using : " + info.getOSVersionString(false));
                                 } else {
                                                 // The value from DetermineSecurityCenter is passed
-                                                // along, but the list is always read from
-                                                // SecurityCenter2. A null list means the query
+                                                // along and picks the namespace the list is read
+                                                // from. A null list means the query
                                                 // failed, not that no product exists.
                                                 avs = SecurityCenter.GetAllAVsFromWMIList(SecurityCenter.DetermineSecurityCenter());
                                                 if (avs == null) {
@@ -532,14 +532,14 @@ public static class SecurityCenter {
   }
 
   /// <summary>
-  /// The query always goes to SecurityCenter2, whatever vers is passed. This returns an empty list
+  /// The query goes to SecurityCenter for V1 and to SecurityCenter2 otherwise. This returns an empty list
   /// when no product is registered, but null when the query itself fails. Callers must tell these
   /// two cases apart.
   /// </summary>
   public static List < AntiVirusObject > GetAllAVsFromWMIList(SecurityCenterVersion vers = SecurityCenterVersion.SECURITY_CENTER_V2) {
                   List<AntiVirusObject> ret = new List<AntiVirusObject>();
 
-                  Agent.Common.WMI.WMI wmi = new Agent.Common.WMI.WMI("localhost", "SecurityCenter2");
+                  Agent.Common.WMI.WMI wmi = new Agent.Common.WMI.WMI("localhost", vers == SecurityCenterVersion.SECURITY_CENTER_V1 ? "SecurityCenter" : "SecurityCenter2");
                   try {
                                   ManagementObjectCollection avs = wmi.query("select * from AntiVirusProduct");
                                   if (avs.Count >= 1) {
@@ -554,6 +554,15 @@ public static class SecurityCenter {
                                                                                   // throws here. Only that entry is skipped, and the
                                                                                   // rest of the list is still read.
                                                                                   name = avObject.GetPropertyValue("displayName").ToString();
+                                                                                  // The older namespace has no productstate; it gives the
+                                                                                  // update and scan engine states as two boolean properties.
+                                                                                  if (vers == SecurityCenterVersion.SECURITY_CENTER_V1) {
+                                                                                                  AntiVirusObject oldAntiVirus = new AntiVirusObject(name, state);
+                                                                                                  oldAntiVirus.ProductUpToDate = Boolean.Parse(avObject.GetPropertyValue("productUpToDate").ToString());
+                                                                                                  oldAntiVirus.ScanEngineActive = Boolean.Parse(avObject.GetPropertyValue("onAccessScanningEnabled").ToString());
+                                                                                                  ret.Add(oldAntiVirus);
+                                                                                                  continue;
+                                                                                  }
                                                                                   state = avObject.GetPropertyValue("productstate").ToString();
 
                                                                                   // A missing or unparsable timestamp is ignored and
