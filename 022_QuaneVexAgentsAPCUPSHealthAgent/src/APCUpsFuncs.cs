@@ -99,7 +99,7 @@ namespace QuaneVex.Agents.APCUPSHealthAgent
             // The string "-1" for battReplDate and -1 for maxSelfTestDateDays turn off the
             // replacement-date check and the self-test age check. alertEnvironmental is false, so
             // probe alarms are only reported and never graded.
-            return this.getAPCHealthInformation(ip, community, ignoreSelfTest, maxTemp, maxLoad, minCapacity, -1, port, false, -1, "-1", -1, result);
+            return this.getAPCHealthInformation(ip, community, ignoreSelfTest, maxTemp, maxLoad, minCapacity, -1, port, false, -1, "-1", minLoad, result);
         }
 
         /// <summary>
