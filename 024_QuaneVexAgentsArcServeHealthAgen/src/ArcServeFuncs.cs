@@ -214,6 +214,7 @@ namespace QuaneVex.Agents.ArcServeHealthAgent
             {
                 // Reset here so the next run starts empty, even after an exception.
                 twentFourJobs = new Dictionary<string, JobInfo>();
+                totalJobCountSinceThreshhold = 0;
             }
 
             return result;
@@ -375,8 +376,8 @@ namespace QuaneVex.Agents.ArcServeHealthAgent
             string datetimeOutput = ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddDays(-maxLastBackupInDays));
 
             string eventsource = ARCSRV_SOURCE;
-            // The query selects EventType, TimeGenerated and Message, while the loop below reads
-            // EventCode for the level.
+            // The query selects EventType, TimeGenerated and Message; the loop below derives the
+            // level from EventType.
             ObjectQuery oQuery = new ObjectQuery("SELECT EventType,TimeGenerated,Message From Win32_NTLogEvent where Logfile ='Application' AND SourceName ='" + eventsource + "' AND TimeGenerated > '" + datetimeOutput + "'");
 
             using (ManagementObjectSearcher oSearcher = new ManagementObjectSearcher(oMs, oQuery))
@@ -388,7 +389,8 @@ namespace QuaneVex.Agents.ArcServeHealthAgent
 
                     string eventMessage = item["Message"].ToString();
                     // This value is compared with "2", "3" and "4" when the status is worked out.
-                    string eventLevel = item["EventCode"].ToString();
+                    // EventType 1 (error), 2 (warning) and 3 (information) map to levels 2, 3 and 4.
+                    string eventLevel = (Convert.ToInt32(item["EventType"]) + 1).ToString();
 
                     if (eventMessage != string.Empty)
                     {
