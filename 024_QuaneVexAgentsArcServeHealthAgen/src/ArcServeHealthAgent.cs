@@ -6,6 +6,7 @@ using QuaneVex.DataTypes.Enums;
 using System.Diagnostics;
 using QuaneVex.DataTypes.Events;
 using System.Xml.XPath;
+using System.Globalization;
 using QuaneVex.Agent;
 using log4net;
 using QuaneVex.DataTypes;
@@ -50,15 +51,15 @@ namespace QuaneVex.Agents.ArcServeHealthAgent
                 if (!this.isParameterEmpty("maxDaysSinceLastBackup"))
                 {
                     string intervalString = this.Parameter["maxDaysSinceLastBackup"];
-                    // Use a comma as decimal separator before parsing the parameter.
-                    if (intervalString.Contains("."))
+                    // Use a dot as decimal separator before parsing the parameter.
+                    if (intervalString.Contains(","))
                     {
-                        // A dot is turned into a comma; "1.5" reads as 1.5 only where the current
-                        // culture uses a comma as decimal separator.
-                        intervalString = intervalString.Replace(".", ",");
+                        // A comma is turned into a dot; the value is then read with the invariant
+                        // culture, so "1.5" and "1,5" both read as 1.5 on any machine.
+                        intervalString = intervalString.Replace(",", ".");
                     }
 
-                    Double.TryParse(intervalString, out maxLastBackupInDays);
+                    Double.TryParse(intervalString, NumberStyles.Float, CultureInfo.InvariantCulture, out maxLastBackupInDays);
                 }
 
                 // get the job-status/health of ArcSrv
