@@ -138,6 +138,7 @@ namespace QuaneVex.Agents.ArcServeSQLHealthAgent
                         //no backup in twenty four hours
                         msg.AppendLine("No backup done in the last 24 hours");
                         result.addValue("noBackTwentyFour", new ResultValue(ResultState.warning));
+                        result.State = ResultState.warning;
 
                         DataTable tableLastJob = dbManager.sendSqlCommandV2(GET_LAST_JOB, false);
                         // DateTime.MinValue stays when no job row exists at all, which then always
