@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using QuaneVex.Agent;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent.Common.Database;
@@ -49,10 +50,9 @@ namespace QuaneVex.Agents.ArcServeSQLHealthAgent
                     string temp = Parameter["maxDaysWithoutABackup"];
                     if (temp.Contains("."))
                     {
-                        // Dots become commas so the value parses under a comma-decimal culture.
-                        // Under a dot-decimal culture the comma is read as a group separator, so
-                        // "1.5" would parse as 15.
-                        temp = temp.Replace(".",",");
+                        // Dots become the current culture's decimal separator so the value parses
+                        // under any culture.
+                        temp = temp.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                     }
                     // A failed parse sets the value to 0, not 8. Then any last backup older than
                     // now is reported as critical.
