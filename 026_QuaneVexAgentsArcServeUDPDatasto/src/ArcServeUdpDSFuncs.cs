@@ -550,6 +550,8 @@ namespace QuaneVex.Agents.ArcServeUDPDatastoreAgent
             List<DataStoreInfo> parsedInfo = this.parseDataStoreListData(dataStoreList);
             foreach (DataStoreInfo item in parsedInfo)
             {
+                string dsName = (item.Name.Contains(" ") || item.Name.Contains("\"")) ? "\"" + item.Name.Replace("\"", "\\\"") + "\"" : item.Name;
+                item.parseExtendedDataStoreInfo(this.startUtility(cmdPath, (cmdPath.EndsWith("ca_dsmgr.exe") ? "/DSSta " : "/DSStat ") + dsName));
                 dataStores.Add(item.Name, item.DeduplicationEnabled);
             }
 
