@@ -1441,14 +1441,13 @@ namespace QuaneVex.Agents.AstaroHealthAgent
                                 List<DataTypes.Agents.ResultValue> serverValueSetList = new List<DataTypes.Agents.ResultValue>();
 
                                 int succCnt = 0;
-                                // succCnt and serverValueSetList are compared at the end. The
-                                // agent state is counted here, and each server branch below adds a
-                                // list entry.
+                                // succCnt and serverValueSetList are compared at the end. Each
+                                // server branch below counts the agent state and adds a list
+                                // entry.
                                 if (health.AppStatus.AgentState)
                                 {
                                     oldMessage.AppendLine("----OK: Agent status is OK");
                                     agentOVVal = new DataTypes.Agents.ResultValue(DataTypes.Agents.ResultState.OK);
-                                    succCnt++;
                                 }
                                 else
                                 {
@@ -1465,6 +1464,7 @@ namespace QuaneVex.Agents.AstaroHealthAgent
                                         // "srvState", "host" and the rest belong to that server
                                         // only.
                                         agentOVVal = new DataTypes.Agents.ResultValue(DataTypes.Agents.ResultState.OK);
+                                        succCnt++;
                                     }
                                     else
                                     {
@@ -2804,7 +2804,7 @@ namespace QuaneVex.Agents.AstaroHealthAgent
         /// </summary>
         public List<string> getAllOptionalTests()
         {
-            return new List<string>() {"WLAN", "RED", "AGENT", "IPSEC-CONN", "FIRMWARE-UPDATES"};
+            return new List<string>() {"WLAN", "RED", "AGENT", "ATP", "FIRMWARE-UPDATES"};
         }
     }
 }
