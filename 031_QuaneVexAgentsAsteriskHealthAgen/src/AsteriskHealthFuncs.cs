@@ -390,6 +390,9 @@ namespace QuaneVex.Agents.AsteriskHealthAgent
                 }
                 catch (Exception ex)
                 {
+                    log4.Error("Asterisk funcs, main session", ex);
+                    result.IsError = true;
+                    result.Message.AppendLine("Asterisk information: Unavailable");
                 }
                 finally
                 {
