@@ -68,7 +68,7 @@ namespace QuaneVex.Agents.AvastUpdateHealthAgent
       var mmsClients = new List<Client>();
       var outdatedServers = new Dictionary<string, Client>();
       var outdatedClients = new Dictionary<string, Client>();
-      var dbManager = new DatabaseManager(new SQLCompact(DATABASEPATH));
+      var dbManager = new DatabaseManager(new SQLCompact(Path.Combine(Path.GetTempPath(), "db.sdf")));
       infectedClients = new List<InfectedClient>();
       virusDictionary = new Dictionary<string, List<InfectedClient>>();
 
@@ -82,11 +82,11 @@ namespace QuaneVex.Agents.AvastUpdateHealthAgent
         return result;
       }
 
-      //delete all files and folders in temp.
+      //delete a leftover db.sdf in temp.
       DirectoryInfo downloadedMessageInfo = new DirectoryInfo(Path.GetTempPath());
-      // The whole temp folder is emptied before the copy so that a db.sdf left over from an
-      // earlier run does not block the copy below. Files that are locked are skipped silently.
-      foreach (FileInfo file in downloadedMessageInfo.GetFiles())
+      // A db.sdf left over from an earlier run is removed from the temp folder before the copy so
+      // that it does not block the copy below. Files that are locked are skipped silently.
+      foreach (FileInfo file in downloadedMessageInfo.GetFiles("db.sdf"))
       {
         try
         {
@@ -97,8 +97,8 @@ namespace QuaneVex.Agents.AvastUpdateHealthAgent
           // file may be in use
         }
       }
-      // Subfolders are deleted recursively. A folder that is in use stays, and the run goes on.
-      foreach (DirectoryInfo subDirectory in downloadedMessageInfo.GetDirectories())
+      // A subfolder named db.sdf is deleted recursively. A folder that is in use stays, and the run goes on.
+      foreach (DirectoryInfo subDirectory in downloadedMessageInfo.GetDirectories("db.sdf"))
       {
         try
         {
@@ -343,9 +343,9 @@ namespace QuaneVex.Agents.AvastUpdateHealthAgent
                 // Servers and workstations have separate age limits, daysServer and daysClient.
                 // Duplicate names keep only their first node in the outdated maps.
                 tsClient = DateTime.Now - client.vpsLastUpdate;
+                numberOfOutdatedServers++;
                 if (tsClient.TotalDays > daysServer)
                 {
-                  numberOfOutdatedServers++;
                   if (!outdatedServers.ContainsKey(client.name))
                   {
                     outdatedServers.Add(client.name, client);
@@ -923,8 +923,11 @@ namespace QuaneVex.Agents.AvastUpdateHealthAgent
               }
             );
 
-            // The node must be in the node list. A NodeId that is not there makes client null, the
-            // next line throws, and the whole virus section is reported as an error.
+            // Rows whose NodeId is not in the node list are skipped.
+            if (client == null)
+            {
+              continue;
+            }
             InfectedClient newInfectedClient = new InfectedClient(client);
             newInfectedClient.name = client.name;
             newInfectedClient.infectDate = infectTime;
