@@ -36,8 +36,8 @@ namespace QuaneVex.Agents.AVGAdminCheckAgent
         /// The plain queries serve MSSQL and MSDE; the _BIRD variants quote identifiers for
         /// Firebird, which is case-sensitive on quoted names.
         /// </summary>
-        private const string SERVER_STATE = "Select AVG_LASTUPDATECHECK,AVG_LASTUPDATERESULT,AVG_SERVERNAME from AVG_Servers";
-        private const string SERVER_STATE_BIRD = "Select AVG_LASTUPDATECHECK,AVG_LASTUPDATERESULT,AVG_SERVERNAME from \"AVG_Servers\"";
+        private const string SERVER_STATE = "Select AVG_LASTUPDATECHECK,AVG_LASTCALL,AVG_LASTUPDATERESULT,AVG_SERVERNAME from AVG_Servers";
+        private const string SERVER_STATE_BIRD = "Select AVG_LASTUPDATECHECK,AVG_LASTCALL,AVG_LASTUPDATERESULT,AVG_SERVERNAME from \"AVG_Servers\"";
 
         private const string STATION_STATES = "Select a.AVG_WinVersion,a.AVG_ExpirationDate,a.avg_ipaddress,a.AVG_StationName,b.Antivirus_State,b.NeedRestart,b.AntiVirus_ReleaseDate,b.License_State From AVG_Stations as a LEFT JOIN AVG_StationsStates as b ON a.AVG_Code = b.AVG_Code";
         private const string STATION_STATES_BIRD = "Select * from \"view_sp_allstations\"";
@@ -175,24 +175,24 @@ namespace QuaneVex.Agents.AVGAdminCheckAgent
                                     {
                                         if (line.Contains("DatabaseType="))
                                         {
-                                            // Only the text between the first and second '=' is
-                                            // kept, so a value that itself contains '=' is cut
-                                            // short, e.g. "a=b=c" gives "b".
-                                            conf.Add("DBType", line.Split(new string[] { "=" }, StringSplitOptions.None)[1].Trim());
+                                            // Everything after the first '=' is kept, so a value
+                                            // that itself contains '=' stays whole, e.g. "a=b=c"
+                                            // gives "b=c".
+                                            conf.Add("DBType", line.Split(new string[] { "=" }, 2, StringSplitOptions.None)[1].Trim());
                                         }
 
                                         if (line.Contains("DBAUserName="))
                                         {
-                                            conf.Add("DBUser", line.Split(new string[] { "=" }, StringSplitOptions.None)[1].Trim());
+                                            conf.Add("DBUser", line.Split(new string[] { "=" }, 2, StringSplitOptions.None)[1].Trim());
                                         }
 
                                         if (line.Contains("DBAPassword="))
                                         {
-                                            conf.Add("DBPass", line.Split(new string[] { "=" }, StringSplitOptions.None)[1].Trim());
+                                            conf.Add("DBPass", line.Split(new string[] { "=" }, 2, StringSplitOptions.None)[1].Trim());
                                         }
                                         if (line.Contains("ConnectionString="))
                                         {
-                                            conf.Add("connInfo", line.Split(new string[] { "=" }, StringSplitOptions.None)[1].Trim());
+                                            conf.Add("connInfo", line.Split(new string[] { "=" }, 2, StringSplitOptions.None)[1].Trim());
                                         }
                                     }
                                 }
