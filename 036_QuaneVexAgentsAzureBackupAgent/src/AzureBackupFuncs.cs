@@ -473,7 +473,7 @@ namespace QuaneVex.Agents.AzureBackupAgent
             {
                 // The vault id already begins with "/", so it is concatenated straight onto the
                 // host without a separator.
-                var protectedItemRequest = (HttpWebRequest)WebRequest.Create("https://management.azure.com" + vaultID + "/backupProtectedItems?api-version=2021-01-01&$filter=( backupManagementType ne 'DPM )");
+                var protectedItemRequest = (HttpWebRequest)WebRequest.Create("https://management.azure.com" + vaultID + "/backupProtectedItems?api-version=2021-01-01&$filter=( backupManagementType ne 'DPM' )");
 
                 protectedItemRequest.Method = "GET";
                 protectedItemRequest.PreAuthenticate = true;
