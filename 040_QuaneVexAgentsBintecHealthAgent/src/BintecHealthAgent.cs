@@ -55,13 +55,15 @@ namespace QuaneVex.Agents.BintecHealthAgent
                 bool checkBandwidth = true;
 
                 if (!isParameterEmpty("checkBandwidth"))
-                    bool.TryParse(Parameter["checkBandwidth"], out checkBandwidth);
+                    if (!bool.TryParse(Parameter["checkBandwidth"], out checkBandwidth))
+                        checkBandwidth = true;
 
                 int maxBandwidth = 90;
                 try
                 {
                     if (!isParameterEmpty("maxBandwidth"))
-                        int.TryParse(Parameter["maxBandwidth"], out maxBandwidth);
+                        if (!int.TryParse(Parameter["maxBandwidth"], out maxBandwidth))
+                            maxBandwidth = 90;
                 }
                 catch (Exception)
                 {
