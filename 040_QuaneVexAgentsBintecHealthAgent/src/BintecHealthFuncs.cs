@@ -215,9 +215,9 @@ namespace QuaneVex.Agents.BintecHealthAgent
                     // CPU measurement is already set by then, but perfInfo is not added.
                     int memBtsUsage = int.Parse(snmp.getSNMPValue(addr, MEMORY_USAGE_BYTES, community));
                     int memBtsTotal = int.Parse(snmp.getSNMPValue(addr, MEMORY_TOTAL_BYTES, community));
-                    // The ratio is rounded to one decimal before scaling, so the result moves in
-                    // 10-point steps, e.g. 60 MB of 128 MB gives 0.46875, then 0.5, then 50.
-                    double memPercUsage = Math.Round((double)((double)memBtsUsage / (double)memBtsTotal), 1) * 100;
+                    // The ratio is scaled to a percentage and then rounded to one decimal, e.g.
+                    // 60 MB of 128 MB gives 46.875, then 46.9.
+                    double memPercUsage = Math.Round((double)((double)memBtsUsage / (double)memBtsTotal) * 100, 1);
                     result.MeasurementValues.setValue("Memory Usage", memPercUsage);
                     perfInf.addValue("memUsage", memPercUsage);
 
@@ -525,8 +525,8 @@ namespace QuaneVex.Agents.BintecHealthAgent
                                                     }
 
                                                     // The elapsed time since the previous completed
-                                                    // interface pass, multiplied by 60.
-                                                    double diffTime = (DateTime.Now - lastCheckIf).TotalSeconds * 60;
+                                                    // interface pass, in seconds.
+                                                    double diffTime = (DateTime.Now - lastCheckIf).TotalSeconds;
 
                                                     log4.Debug("CurrentIFC: " + intName + ", lastIN: " + bandValIF.inBand + ",newIN: " + valIn + ",lastOut:" + bandValIF.outBand + ",newOut:" + valOut + ", speed: " + speed + ", Last Date: " + lastCheckIf.ToString() + ",DiffMins: " + diffTime);
 
@@ -646,10 +646,9 @@ namespace QuaneVex.Agents.BintecHealthAgent
                         strBld.AppendLine();
                         strBld.AppendLine("VPN Tunnels Overview");
                         strBld.AppendLine("------------------------------------");
-                        // This uses IPAddress.Parse on ip directly rather than the resolved addr,
-                        // so ip must be a literal address here. A hostname throws into the tunnel
-                        // error branch.
-                        Variable[,] result_table = snmp.getSnmpTableViaWalk(IPAddress.Parse(ip), IPSEC_PEER, community, 2, 86);
+                        // This uses the resolved addr, so ip may be a hostname or a literal
+                        // address.
+                        Variable[,] result_table = snmp.getSnmpTableViaWalk(addr, IPSEC_PEER, community, 2, 86);
                         int rows = result_table.GetLength(0);
                         int colms = result_table.GetLength(1);
 
@@ -680,7 +679,7 @@ namespace QuaneVex.Agents.BintecHealthAgent
 
                         // The status table is expected to list peers in the same row order as the
                         // peer table, because the two are joined only by row position.
-                        result_table = snmp.getSnmpTableViaWalk(IPAddress.Parse(ip), IPSEC_PEER_STAT, community, 2, 47);
+                        result_table = snmp.getSnmpTableViaWalk(addr, IPSEC_PEER_STAT, community, 2, 47);
                         rows = result_table.GetLength(0);
                         colms = result_table.GetLength(1);
 
