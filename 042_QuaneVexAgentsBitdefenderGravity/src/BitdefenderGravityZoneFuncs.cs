@@ -413,9 +413,10 @@ namespace QuaneVex.Agents.BitdefenderGravityZoneAgent
                                 if (endpoint.isManaged)
                                 {
                                     //Get Endpoint's details
-                                    var endpointDetails = getEndpointsDetail(domain, apiKey, endpoint.id);
+                                    JObject endpointDetails = null;
                                     try
                                     {
+                                        endpointDetails = getEndpointsDetail(domain, apiKey, endpoint.id);
                                         endpoint.engineVers = (((JValue)endpointDetails["result"]["agent"]["engineVersion"]).Value.ToString());
                                         endpoint.lastUpdate = DateTime.Parse(((JValue)endpointDetails["result"]["agent"]["lastUpdate"]).Value.ToString());
                                         string primaryEngineString = (((JValue)endpointDetails["result"]["agent"]["primaryEngine"]).Value.ToString());
@@ -528,7 +529,7 @@ namespace QuaneVex.Agents.BitdefenderGravityZoneAgent
                                     }
                                     catch (Exception epex)
                                     {
-                                        log4.Debug("Endpoint " + endpoint.id + " has no data: " + endpointDetails.ToString(), epex);
+                                        log4.Debug("Endpoint " + endpoint.id + " has no data: " + endpointDetails?.ToString(), epex);
                                         // A managed endpoint whose details can't be read is
                                         // dropped from both lists and is not counted as failed. It
                                         // still counts in the allClientList.Count denominator.
