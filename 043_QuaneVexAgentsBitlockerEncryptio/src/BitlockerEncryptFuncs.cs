@@ -160,6 +160,13 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                                 }
                             }
 
+                            // Protectors were removed above, so a stored recovery key is dropped
+                            // and a new one is created and saved on enable.
+                            if (this.db != null)
+                            {
+                                this.db.deleteFromDB("recoveryKey");
+                            }
+
                             //set registry -> tpm or not
                             log4.Debug("BITLOCKER, detect TPM and set registry");
                             // Policy keys are written after decryption and before any enable, so
@@ -169,9 +176,11 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                         }
 
                         bool setInProgress = false;
+                        bool keyChecked = false;
                         // Volumes are read again because the decryption above changed their
-                        // conversion state.
-                        volOO = getBitLockerVolumesViaWMI();
+                        // conversion state. The OS volume goes first so its recovery key check
+                        // runs before any data volume.
+                        volOO = getBitLockerVolumesViaWMI().OrderBy(v => v.VolumeType == VolumeType.OSVolume ? 0 : 1).ToList();
                         //enable
                         foreach (BitlockerVolumeInfo volume in volOO)
                         {
@@ -182,8 +191,9 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                                 // already encrypting or encrypted are left alone on this pass.
                                 if (volume.ConState == ConversionStatus.FULLY_DECRYPTED)
                                 {
-                                    if (volume.VolumeType == VolumeType.OSVolume)
+                                    if (volume.VolumeType == VolumeType.OSVolume || !keyChecked)
                                     {
+                                        keyChecked = true;
                                         //get rec key
                                         recoveryKey = getRecoveryKey(volume.DriveLetter);
                                         log4.Debug("Found and set rec key: " + !string.IsNullOrEmpty(recoveryKey));
@@ -301,9 +311,12 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                                 {
                                     encryptionDone++;
                                 }
-                                // Auto-unlock is attempted on every in-progress check, for the OS
-                                // volume too. Failures are only logged inside enableAutoUnlock.
-                                enableAutoUnlock(volume.DriveLetter);
+                                // Auto-unlock is attempted on every in-progress check for data
+                                // volumes only. Failures are only logged inside enableAutoUnlock.
+                                if (volume.VolumeType != VolumeType.OSVolume)
+                                {
+                                    enableAutoUnlock(volume.DriveLetter);
+                                }
                                 ResultValue volumeVale = new ResultValue(ResultState.NotInitialized);
                                 volumeVale.addValue("name", (object)namei.Name);
                                 // Progress comes from the list read at the top of this block, not
@@ -444,8 +457,8 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
         }
 
         /// <summary>
-        /// Adds an external-key protector to the volume and turns on auto-unlock with it. The
-        /// IsAutoUnlockEnabled query result is read but does not gate anything. Every failure is
+        /// Adds an external-key protector to the volume and turns on auto-unlock with it. Nothing
+        /// is done when IsAutoUnlockEnabled reports it as already on. Every failure is
         /// only logged.
         /// </summary>
         private void enableAutoUnlock(string name)
@@ -458,6 +471,10 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                     ManagementBaseObject inParams = volumeOO.GetMethodParameters("IsAutoUnlockEnabled");
                     ManagementBaseObject qryResults = volumeOO.InvokeMethod("IsAutoUnlockEnabled", inParams, null);
                     bool isAutoUnlockEnabled = (bool)qryResults["IsAutoUnlockEnabled"];
+                    if (isAutoUnlockEnabled)
+                    {
+                        return;
+                    }
                     string volumeKeyProtectorID = qryResults["VolumeKeyProtectorID"].ToString();
 
                     //enable auto unlock
@@ -917,8 +934,11 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
                     BitlockerVolumeInfo volumeInfo = new BitlockerVolumeInfo();
-                    // A volume without a drive letter has a null DriveLetter, so this throws and
-                    // the whole enumeration fails.
+                    // A volume without a drive letter has a null DriveLetter and is skipped.
+                    if (queryObj.Properties["DriveLetter"].Value == null)
+                    {
+                        continue;
+                    }
                     string driveLetter = queryObj.Properties["DriveLetter"].Value.ToString();
                     volumeInfo.DriveLetter = driveLetter;
 
@@ -1061,7 +1081,7 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
             {
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
-                    if (queryObj.Properties["DriveLetter"].Value.ToString() == name)
+                    if (Convert.ToString(queryObj.Properties["DriveLetter"].Value) == name)
                     {
                         CurrentVolume = queryObj;
                         break;
