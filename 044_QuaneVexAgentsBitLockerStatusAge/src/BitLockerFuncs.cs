@@ -404,8 +404,12 @@ namespace QuaneVex.Agents.BitLockerStatusAgent
                 {
                     LockerVolumeInfo bitLockerVolume = new LockerVolumeInfo();
 
-                    // Value is null for volumes without a drive letter, so ToString throws and
-                    // aborts the whole scan, not just this volume.
+                    // Value is null for volumes without a drive letter, such as a recovery
+                    // partition; such a volume is skipped.
+                    if (lockedVolume.Properties["DriveLetter"].Value == null)
+                    {
+                        continue;
+                    }
                     string volume = lockedVolume.Properties["DriveLetter"].Value.ToString();
                     string volID = lockedVolume.Properties["DeviceID"].Value.ToString();
                     int volumeType = int.Parse(lockedVolume.Properties["VolumeType"].Value.ToString());
