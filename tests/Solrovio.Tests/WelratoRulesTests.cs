@@ -1,11 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
 using Solrovio.BSTOL;
 using Solrovio.WELRATO;
 using Solrovio.WELRATO.CommandLine;
 using Solrovio.WELRATO.Consts;
 using Solrovio.WELRATO.Exceptions.BaseExceptions;
+using Solrovio.WELRATO.Module;
 using Solrovio.WELRATO.TransferData.RequestData;
 using Xunit;
 using Action = Solrovio.WELRATO.TransferData.CommonData.Action;
@@ -75,6 +82,51 @@ namespace Solrovio.Tests
             File.WriteAllText(file, "{ \"Action\": \"Scan\", \"Query\": \"IsInstalled=0\" }");
             var scan = DataUtil.DeserializeFromFile<PatchRequestData>(file, validateObject: true);
             Assert.Equal(Action.Scan, scan.Action);
+        }
+
+        private class Downloader : InstallModule
+        {
+            public ExternalProcessResult Get(string url, string target, string checkSum, string depotUrl, string signature) =>
+                DownloadFile(url, target, checkSum, depotUrl, "authDownload", signature, TimeSpan.FromDays(14), true);
+        }
+
+        [Fact]
+        public void FallbackDownloadFromTheOriginalUrlCarriesNoDepotAuthorization()
+        {
+            // A closed port stands for a depot that is down, so both depot attempts fail and the
+            // original URL is tried.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int depotPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var origin = new TcpListener(IPAddress.Loopback, 0);
+            origin.Start();
+            int originPort = ((IPEndPoint)origin.LocalEndpoint).Port;
+            origin.Stop();
+
+            byte[] content = Encoding.UTF8.GetBytes("setup");
+            var authorizations = new List<string>();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add("http://127.0.0.1:" + originPort + "/");
+                listener.Start();
+                var server = new Thread(() =>
+                {
+                    var context = listener.GetContext();
+                    authorizations.Add(context.Request.Headers["Authorization"]);
+                    context.Response.OutputStream.Write(content, 0, content.Length);
+                    context.Response.Close();
+                });
+                server.Start();
+
+                string target = Path.Combine(Path.GetTempPath(), "welrato-dl-" + Guid.NewGuid(), "setup.exe");
+                string checkSum = Convert.ToBase64String(SHA1.Create().ComputeHash(content));
+                var result = new Downloader().Get("http://127.0.0.1:" + originPort + "/setup.exe", target, checkSum, "http://127.0.0.1:" + depotPort + "/", "Basic c2VjcmV0");
+                server.Join(5000);
+
+                Assert.True(result.Success);
+                Assert.Equal(new string[] { null }, authorizations);
+            }
         }
     }
 }

@@ -306,18 +306,18 @@ namespace Solrovio.WELRATO.Module
                     using (var wc = new WebClient())
                     {
                         int attempt = 0;
-                        // The signature is sent as the Authorization header on every attempt,
-                        // including attempts against the original URL.
-                        if (!string.IsNullOrWhiteSpace(signature))
-                        {
-                            wc.Headers.Add(HttpRequestHeader.Authorization, signature);
-                        }
-
                         foreach (var attempt_entry in attempts)
                         {
                             // The wait comes before the attempt, so a 10 s entry delays that retry
                             // itself.
                             Thread.Sleep(attempt_entry.WaitDuration);
+                            // The signature is sent as the Authorization header only on attempts
+                            // against the file depot.
+                            wc.Headers.Remove(HttpRequestHeader.Authorization);
+                            if (!string.IsNullOrWhiteSpace(signature) && !string.IsNullOrEmpty(fileDepotUrl) && attempt_entry.Url == url)
+                            {
+                                wc.Headers.Add(HttpRequestHeader.Authorization, signature);
+                            }
                             _log.DebugFormat($"Download attempt [{++attempt}/{attempts.Count}]: '{attempt_entry.Url}' -> '{targetFileName}'");
                             try
                             {
