@@ -167,7 +167,7 @@ namespace Solrovio.WELRATO.Module
 					// taken from there.
 					string iniPath = new FileInfo("install.ini").FullName;
 					ProcessStartInfo startInfo = new ProcessStartInfo(_bdsRunExecutable,
-						"/Script:" + tempfile + " /Vars:\"" + iniPath + "\" /s /hideprogress" ?? string.Empty);
+						"/Script:\"" + tempfile + "\" /Vars:\"" + iniPath + "\" /s /hideprogress" ?? string.Empty);
 					startInfo.CreateNoWindow = true;
 					startInfo.ErrorDialog = false;
 					startInfo.UseShellExecute = false;
