@@ -42,9 +42,9 @@ namespace Solrovio.WELRATO.Processors
             // SelectMany keeps request order, and a request that matches several inventoried
             // updates adds each of them. A duplicated request ID adds its matches twice.
             var requestedInventoriedUpdates = updateRequests.SelectMany(i => inventoriedUpdates.Where(u => u.Update.Identity.UpdateID.Equals(i.UpdateID, StringComparison.OrdinalIgnoreCase))).ToList();
-            // This check compares u.ID with ==, which is case-sensitive, while the match above
-            // ignores case, so the two lists are not built by the same rule.
-            var notFoundInventoriedUpdates = updateRequests.Where(r => !requestedInventoriedUpdates.Where(u => u.ID == r.UpdateID).Any()).ToList();
+            // This check uses the same identity ID and case-insensitive rule as the match above,
+            // so the two lists are built by the same rule.
+            var notFoundInventoriedUpdates = updateRequests.Where(r => !requestedInventoriedUpdates.Where(u => u.Update.Identity.UpdateID.Equals(r.UpdateID, StringComparison.OrdinalIgnoreCase)).Any()).ToList();
             return (requestedInventoriedUpdates, notFoundInventoriedUpdates);
         }
 
