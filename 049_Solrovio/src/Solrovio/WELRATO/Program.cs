@@ -127,8 +127,8 @@ namespace Solrovio.WELRATO
             catch (Exception exception)
             {
                 _log.Fatal(exception.Message);
-                // 199 is the code for any other unhandled exception.
-                return 199;
+                // 101 is the code for any other unhandled exception.
+                return 101;
             }
         }
 
