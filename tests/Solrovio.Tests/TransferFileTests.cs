@@ -1,9 +1,11 @@
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Solrovio.BSTOL;
+using Solrovio.BSTOL.DataTransfer;
 using Xunit;
 
 namespace Solrovio.Tests
@@ -69,6 +71,22 @@ namespace Solrovio.Tests
         public void ArchiveWithoutDcdfIsRejected()
         {
             Assert.Throws<System.InvalidOperationException>(() => new TransferFile(Zip(("other.json", "{}"))));
+        }
+
+        [Fact]
+        public void InstallationPackageRoundTripsThroughDataContractSerializer()
+        {
+            var package = new ScanInstallationInformation("pkg-1", "http://127.0.0.1/setup.exe", "setup.exe", "setup.exe", "/S", "abc123", false, true);
+            var serializer = new DataContractSerializer(typeof(ScanInstallationInformation));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, package);
+            stream.Position = 0;
+
+            var copy = (ScanInstallationInformation)serializer.ReadObject(stream);
+            Assert.Equal("pkg-1", copy.Identity);
+            Assert.Equal("http://127.0.0.1/setup.exe", copy.Url);
+            Assert.Equal("/S", copy.InstallArguments);
+            Assert.True(copy.RebootRequired);
         }
     }
 }

@@ -57,28 +57,28 @@ namespace Solrovio.BSTOL.DataTransfer
         }
 
         /// <summary>
-        /// All members are get-only and are set only by the public constructor.
+        /// All members are read-only to callers and are set only by the public constructor or by deserialization.
         /// </summary>
         [DataMember]
-        public string Identity { get; }
+        public string Identity { get; private set; }
 
         [DataMember]
-        public string Url { get; }
+        public string Url { get; private set; }
         
         [DataMember]
-        public string FileName { get; }
+        public string FileName { get; private set; }
         
         [DataMember]
-        public string InstallArguments { get; }
+        public string InstallArguments { get; private set; }
         
         [DataMember]
-        public string InstallCommand { get;  }
+        public string InstallCommand { get; private set; }
         [DataMember]
-        public bool ExtractPriorInstallation { get; }
+        public bool ExtractPriorInstallation { get; private set; }
         [DataMember]
-        public string Checksum { get; }
+        public string Checksum { get; private set; }
         [DataMember]
-        public bool RebootRequired { get; }
+        public bool RebootRequired { get; private set; }
         public override string ToString()
         {
             return "Identity='" + Identity + "' FileName='" + FileName + "'; Command='" + InstallCommand +
