@@ -235,7 +235,14 @@ namespace QuaneVex.Agents.SelvaZa
                 string serviceExe = GetServiceExeFromRegistry(service.ServiceName);
                 if (!string.IsNullOrEmpty(serviceExe))
                 {
-                    version = FileVersionInfo.GetVersionInfo(serviceExe).FileVersion;
+                    try
+                    {
+                        version = FileVersionInfo.GetVersionInfo(serviceExe).FileVersion;
+                    }
+                    catch (Exception ex)
+                    {
+                        log4.Error("--ERROR: Could not read version of exe '" + serviceExe + "'", ex);
+                    }
 
                     // Only these names get a config lookup. Every other service keeps
                     // configIsvalid = true, and its "configFound" is reported as "1".
@@ -396,9 +403,9 @@ namespace QuaneVex.Agents.SelvaZa
                 double logSize = 0;
                 string serviceStateStr = string.Empty;
 
+                DatabaseManager dbManager = null;
                 try
                 {
-                    DatabaseManager dbManager = null;
                     // "MSSQL" is the only supported type, matched case-insensitively. Any other
                     // type leaves dbManager null, which leads to the errorType "2" branch below.
                     if (config.DbServerType.ToUpper() == "MSSQL")
@@ -530,6 +537,11 @@ namespace QuaneVex.Agents.SelvaZa
                     result.addValue("noDbDetailInfo", im);
                     break;
                 }
+                finally
+                {
+                    if (dbManager != null)
+                        dbManager.Dispose();
+                }
 
                 ResultValue svcDbInfoVal = new ResultValue(ResultState.Ok);
                 ResultState dbSizeState = ResultState.Ok;
@@ -624,9 +636,9 @@ namespace QuaneVex.Agents.SelvaZa
                 string productEdition = string.Empty;
                 string engineEdition = string.Empty;
 
+                DatabaseManager dbManager = null;
                 try
                 {
-                    DatabaseManager dbManager = null;
                     if (config.DbServerType.ToUpper() == "MSSQL")
                     {
                         dbManager = new DatabaseManager(new MsSql(config.DbName, config.DbServerName, -1, dbUsername, dbPassword, useWindowsAuthentication));
@@ -687,6 +699,11 @@ namespace QuaneVex.Agents.SelvaZa
                     im.addValue("errorType", "3");
                     result.addValue("noDbVersionInfo", im);
                     break;
+                }
+                finally
+                {
+                    if (dbManager != null)
+                        dbManager.Dispose();
                 }
 
                 ResultValue svcDbInfoVal = null;
@@ -762,9 +779,9 @@ namespace QuaneVex.Agents.SelvaZa
                 DateTime lastSuccessfulBackup = new DateTime(2099, 12, 31);
 
 
+                DatabaseManager dbManager = null;
                 try
                 {
-                    DatabaseManager dbManager = null;
                     if (config.DbServerType.ToUpper() == "MSSQL")
                     {
                         dbManager = new DatabaseManager(new MsSql(config.DbName, config.DbServerName, -1, dbUsername, dbPassword, useWindowsAuthentication));
@@ -849,6 +866,11 @@ namespace QuaneVex.Agents.SelvaZa
                     im.addValue("errorType", "3");
                     result.addValue("noDbBackupInfo", im);
                     break;
+                }
+                finally
+                {
+                    if (dbManager != null)
+                        dbManager.Dispose();
                 }
 
                 int countInvalidBackup = 0;
