@@ -186,6 +186,7 @@ namespace QuaneVex.Agents.CheckDiskAgent
             oldMessage.AppendLine("-----------------------------------");
             
             System.Management.ManagementObject driveObj = null;
+            bool setRunning = false;
             try
             {
                 this.db = db;
@@ -230,6 +231,7 @@ namespace QuaneVex.Agents.CheckDiskAgent
                         lock (this.lockObj)
                         {
                             this.isCurrentlyRunning = true;
+                            setRunning = true;
                         }
                         // lastDay keeps only the day of month. Runs a month apart on the same day
                         // number still count as the same day.
@@ -375,6 +377,13 @@ namespace QuaneVex.Agents.CheckDiskAgent
             finally
             {
                
+                if (setRunning)
+                {
+                    lock (this.lockObj)
+                    {
+                        this.isCurrentlyRunning = false;
+                    }
+                }
                 if (driveObj != null)
                 {
                     try { driveObj.Dispose(); }
