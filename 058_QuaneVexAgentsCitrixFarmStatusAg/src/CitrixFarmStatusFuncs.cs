@@ -50,11 +50,14 @@ namespace QuaneVex.Agents.CitrixFarmStatusAgent
                     Process process = new Process();
                     process.StartInfo = processInfo;
                     process.Start();
-                    // Waits at most 15 seconds. ReadToEnd afterwards still blocks until the
-                    // process closes its output, and a large output can fill the pipe before exit,
-                    // so the wait may simply time out.
-                    process.WaitForExit(15000);
-                    output = process.StandardOutput.ReadToEnd();
+                    // The output is read while waiting, so a large output cannot fill the pipe.
+                    // After 15 seconds the process is killed, so the read ends.
+                    var readTask = process.StandardOutput.ReadToEndAsync();
+                    if (!process.WaitForExit(15000))
+                    {
+                        process.Kill();
+                    }
+                    output = readTask.Result;
                 }
                 catch (Exception e)
                 {
@@ -275,8 +278,12 @@ namespace QuaneVex.Agents.CitrixFarmStatusAgent
                 Process process = new Process();
                 process.StartInfo = processInfo;
                 process.Start();
-                process.WaitForExit(15000);
-                string output = process.StandardOutput.ReadToEnd();
+                var readTask = process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(15000))
+                {
+                    process.Kill();
+                }
+                string output = readTask.Result;
 
                 if (output.Contains(@"-------"))
                 {
@@ -287,9 +294,8 @@ namespace QuaneVex.Agents.CitrixFarmStatusAgent
 
                         while ((line = reader.ReadLine()) != null)
                         {
-                            // Only the longer header is skipped here. Any other header reaches
-                            // Int32.Parse, throws, and ends parsing with a partial list.
-                            if (line.Contains(@"----") || line.Contains(@"Last.dross.last"))
+                            // Header lines in either language and length are skipped here.
+                            if (line.Contains(@"----") || line.Contains(@"Last.dross.last") || line.Contains(@"Serverlast") || line.Contains(@"Server Load"))
                             {
                                 continue;
                             }
