@@ -823,6 +823,8 @@ namespace QuaneVex.Agents.ClickCountAgent
                     }
 
                     //SET LAST KNOWN
+                    if (!isLastCheck)
+                    {
                     lastCheck = DateTime.Now;
                     // The cache holds this same result object, not a copy.
                     lastRes = result;
@@ -830,6 +832,7 @@ namespace QuaneVex.Agents.ClickCountAgent
                     // The message is stored now so a later stale-data fallback can show this
                     // overview.
                     lastRes.Message = oldMessage.ToString();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -1153,7 +1156,7 @@ namespace QuaneVex.Agents.ClickCountAgent
 
 
                 foundCounters.Add(new ClickCountObject(
-                                                                   new List<string>() { ".1.3.6.1.4.1.11.2.3.9.4.2.1.4.1.10.1.1.12.1.0" },
+                                                                   new List<string>() { ".1.3.6.1.4.1.11.2.3.9.4.2.1.5.1.64.0" },
                                                                    CounterCategory.Copy,
                                                                    CounterValueType.Color));
 
@@ -1617,7 +1620,7 @@ namespace QuaneVex.Agents.ClickCountAgent
                 foundCounters.Add(new ClickCountObject(
                                     new List<string>() { ".1.3.6.1.4.1.1347.42.2.1.1.1.8.1.7" },
                                     CounterCategory.Statement,
-                                    CounterValueType.Black));
+                                    CounterValueType.Color));
 
                 foundCounters.Add(new ClickCountObject(
                                     new List<string>() { ".1.3.6.1.4.1.1347.42.2.1.1.1.6.1.8" },
