@@ -434,8 +434,7 @@ namespace QuaneVex.Client.SensorhubService {
                         shutdownHandler.HandleCustomCommand(command, ServiceHandle);
                         System.Threading.Tasks.Task.Run(() => {
                             try {
-                                log4.Info("Starting patch shutdown after receiving preshutdown notification.");
-                                controller.OnPatchShutdown();
+                                shutdownHandler?.PreshutdownCallback?.Invoke();
                             }
                             catch (Exception ex) {
                                 log4.Error("Preshutdown patch run failed", ex);
