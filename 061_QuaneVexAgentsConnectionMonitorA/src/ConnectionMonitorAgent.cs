@@ -60,7 +60,7 @@ namespace QuaneVex.Agents.ConnectionMonitorAgent
         {
             List<AgentConfiguration> acList = new List<AgentConfiguration>();
             AgentConfiguration ac = new AgentConfiguration("ConnectionMonitor", "TCP Monitor",1);
-            ac.addSetting("maxAllowTCPConnections", "100");
+            ac.addSetting("maxAllowedTCPConnections", "100");
             ac.isChecked = true;
             acList.Add(ac);
 
