@@ -42,6 +42,7 @@ namespace QuaneVex.Agents.CyberPowerUSVAgent
 
         private const string ALARMS_PRESENT = ".1.3.6.1.2.1.33.1.6.1.0"; //upsAlarmsPresent
         private const string ALARM_TABLE = ".1.3.6.1.2.1.33.1.6.2"; //upsAlarmTable
+        private const string SYS_UPTIME = ".1.3.6.1.2.1.1.3.0"; //sysUpTime
 
         // indices to the values in the upsAlarmTable
         private const int ALARM_DESC = 2;
@@ -373,6 +374,16 @@ namespace QuaneVex.Agents.CyberPowerUSVAgent
                                 timeSpanTime = new GenericTime(timeSpanAlerts);
                             }
 
+                            TimeSpan? upTime = null;
+                            try
+                            {
+                                upTime = ((TimeTicks)snmp.getSNMPValueRAW(ipAddr, SYS_UPTIME, community)).ToTimeSpan();
+                            }
+                            catch (Exception ex)
+                            {
+                                log4.Debug("CyberPower sysUpTime, not available", ex);
+                            }
+
                             for (int e = 0; e < alarmTable.GetLength(0); e++)
                             {
                                 ResultValue alert = new ResultValue(ResultState.Error);
@@ -384,10 +395,10 @@ namespace QuaneVex.Agents.CyberPowerUSVAgent
                                 summaryBuilder.AppendLine("--Description: " + translateAlarmOIDToName(description));
                                 try
                                 {
-                                    // The alarm time is a TimeTicks value, converted to minutes
-                                    // and rounded to one decimal. For example, 36000 ticks of
-                                    // 1/100 s is 360 s, which gives 6.0 minutes.
-                                    double minutes = Math.Round(((TimeTicks)alarmTable[e, ALARM_TIME - 1].Data).ToTimeSpan().TotalMinutes, 1);
+                                    // The alarm time is the sysUpTime at detection, so the time
+                                    // active is the current sysUpTime minus it, converted to
+                                    // minutes and rounded to one decimal.
+                                    double minutes = Math.Round((upTime.Value - ((TimeTicks)alarmTable[e, ALARM_TIME - 1].Data).ToTimeSpan()).TotalMinutes, 1);
 
                                     // A zero time span, either from the "-1|MIN" setting or from a
                                     // span of zero, means no time filter. Otherwise an alarm that
