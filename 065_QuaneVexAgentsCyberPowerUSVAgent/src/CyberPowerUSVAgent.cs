@@ -98,9 +98,9 @@ namespace QuaneVex.Agents.CyberPowerUSVAgent
                     {
                     }
 
-                    // The port falls back to 1 on a missing or unparsable setting, just like the
-                    // version above.
-                    int snmpPort = 1;
+                    // The port falls back to the standard SNMP port 161 on a missing or unparsable
+                    // setting.
+                    int snmpPort = 161;
                     try
                     {
                         if (!isParameterEmpty("snmpPort"))
