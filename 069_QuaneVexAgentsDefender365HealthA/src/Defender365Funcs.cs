@@ -510,17 +510,17 @@ namespace QuaneVex.Agents.Defender365HealthAgent
 
                     // The flags are compared with the text "True", so any other value or a JSON
                     // null leaves them false.
-                    if (((JValue) single["avIsEngineUpToDate"]).Value.ToString() == "True")
+                    if (((JValue) single["avIsEngineUpToDate"]).Value?.ToString() == "True")
                     {
                         ep.isEngUpToDate = true;
                     }
 
-                    if (((JValue) single["avIsPlatformUpToDate"]).Value.ToString() == "True")
+                    if (((JValue) single["avIsPlatformUpToDate"]).Value?.ToString() == "True")
                     {
                         ep.isPlatUpToDate = true;
                     }
 
-                    if (((JValue) single["avIsSignatureUpToDate"]).Value.ToString() == "True")
+                    if (((JValue) single["avIsSignatureUpToDate"]).Value?.ToString() == "True")
                     {
                         ep.isSigUpToDate = true;
                     }
