@@ -35,10 +35,9 @@ namespace QuaneVex.Agents.DellOpenManagePowerSupplyAgent
                 // Fallback community string used when no "community" parameter is supplied.
                 string community = "public"; 
                 
-                // The parameter is read only when isParameterEmpty returns true, so despite the
-                // name that call acts as a "parameter is present" test here; a value TryParse
+                // The parameter is read only when it is supplied; a value TryParse
                 // cannot read leaves redundancyIgnored false.
-                if (isParameterEmpty("ignoreRedundancyFailures"))
+                if (!isParameterEmpty("ignoreRedundancyFailures"))
                 {
                     Boolean.TryParse(this.Parameter["ignoreRedundancyFailures"], out redundancyIgnored);
                 }
@@ -47,7 +46,7 @@ namespace QuaneVex.Agents.DellOpenManagePowerSupplyAgent
                 // default is kept.
                 try
                 {
-                    if (isParameterEmpty("community"))
+                    if (!isParameterEmpty("community"))
                     {
                         community = this.Parameter["community"];
                     }
