@@ -736,9 +736,8 @@ namespace QuaneVex.Agents.DellOpenManagePowerSupplyAgent
                                     if (isDiscreteReading != tmpValue)
                                     {
 
-                                        // Integer division truncates before the value becomes a
-                                        // double. A raw 125 gives 12, not 12.5.
-                                        volRead = tmpValue / 10;
+                                        // The raw value is in tenths. A raw 125 gives 12.5.
+                                        volRead = tmpValue / 10.0;
                                         result.MeasurementValues.setValue("Voltage(" + name + ") in W", volRead);
 
                                     }
@@ -821,9 +820,9 @@ namespace QuaneVex.Agents.DellOpenManagePowerSupplyAgent
 
                                         if (isDiscreteReading != tmpValue)
                                         {
-                                            // Integer division truncates here as well; a raw 37 is
-                                            // stored as 3.
-                                            double amper = tmpValue / 10;
+                                            // The raw value is in tenths; a raw 37 is stored as
+                                            // 3.7.
+                                            double amper = tmpValue / 10.0;
                                             result.MeasurementValues.setValue("Amperage(" + name + ") in Amp", amper);
                                         }
                                     }
