@@ -329,7 +329,9 @@ namespace QuaneVex.Agents.DFSRBacklogAgent
                                                             // it still has to send. For example, a returned 12
                                                             // adds 12 to the total.
                                                             string verVecBytes = (string)queryResultConsObjIn.InvokeMethod("GetVersionVector", inbParams, null)["VersionVector"];
-                                                            UInt32 backlogCount = (UInt32)queryResultConsObjOut.InvokeMethod("GetOutboundBacklogFileCount", new object[] { verVecBytes });
+                                                            object[] backlogArgs = new object[] { verVecBytes, null };
+                                                            queryResultConsObjOut.InvokeMethod("GetOutboundBacklogFileCount", backlogArgs);
+                                                            UInt32 backlogCount = (UInt32)backlogArgs[1];
 
                                                             backLogCountTotal += (int)backlogCount;
                                                             // Add throws if the same group, folder and partner
@@ -428,7 +430,9 @@ namespace QuaneVex.Agents.DFSRBacklogAgent
                                                     {
                                                         ManagementBaseObject inbParams = queryResultConsObjOut.GetMethodParameters("GetVersionVector");
                                                         string verVecBytes = (string)queryResultConsObjOut.InvokeMethod("GetVersionVector", inbParams, null)["VersionVector"];
-                                                        UInt32 backlogCount = (UInt32)queryResultConsObjIn.InvokeMethod("GetOutboundBacklogFileCount", new object[] { verVecBytes });
+                                                        object[] backlogArgs = new object[] { verVecBytes, null };
+                                                        queryResultConsObjIn.InvokeMethod("GetOutboundBacklogFileCount", backlogArgs);
+                                                        UInt32 backlogCount = (UInt32)backlogArgs[1];
 
                                                         backLogCountTotal += (int)backlogCount;
                                                         //add for top folders-value
