@@ -45,8 +45,10 @@ namespace QuaneVex.Agents.DHCPAddressAgent {
                 }
 
                 int maxUsage = 90;
-                // Parses the configured limit in percent; 90 is the value set before parsing.
-                int.TryParse(Parameter["maxUsage"], out maxUsage);
+                // Parses the configured limit in percent; 90 is used when parsing fails.
+                if (!int.TryParse(Parameter["maxUsage"], out maxUsage)) {
+                    maxUsage = 90;
+                }
 
                 result = funcs.getDhcpAddressUsage(server, maxUsage, result);
 
