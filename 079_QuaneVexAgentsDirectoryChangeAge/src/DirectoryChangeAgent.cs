@@ -119,9 +119,8 @@ namespace QuaneVex.Agents.DirectoryChangeAgent
         {
             // Each run builds a new message, so text from earlier runs is never carried over.
             oldMessage = new StringBuilder();
-            // The existence test runs before any share login, so a share that needs credentials
-            // may be reported as missing.
-            if (System.IO.Directory.Exists(dirPath))
+            // A share path is logged into first, and its existence is tested after the login.
+            if (UNCAccess.isUNCPath(dirPath) || System.IO.Directory.Exists(dirPath))
             {
                 try {
                     if (UNCAccess.isUNCPath(dirPath)) {
@@ -166,6 +165,17 @@ namespace QuaneVex.Agents.DirectoryChangeAgent
 
                 }catch (Exception){
                     //ignore
+                }
+                if (!System.IO.Directory.Exists(dirPath))
+                {
+                    oldMessage.AppendLine("Directory doesn't exist");
+                    if (result.State != ResultState.Critical)
+                    {
+                        result.addValue("uncPathErr", new ResultValue(ResultState.Critical));
+                    }
+                    result.State = ResultState.Critical;
+                    result.Message = oldMessage.ToString();
+                    return result;
                 }
                 oldMessage.AppendLine("Directory Change Overview");
                 oldMessage.AppendLine("------------------------------------");
