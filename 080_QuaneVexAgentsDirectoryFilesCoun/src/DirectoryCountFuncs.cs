@@ -193,7 +193,7 @@ namespace QuaneVex.Agents.DirectoryFilesCountAgent
                         message.AppendLine("--OK: File count in directory " + System.IO.Path.GetDirectoryName(dirPath) + " is " + fileCount + " and defined max value is " + maxFiles);
                     }
 
-                    string dirPathForResult = System.IO.Path.GetDirectoryName(dirPath);
+                    string dirPathForResult = System.IO.Path.GetDirectoryName(dirPath) ?? dirPath;
                     //--> here the workaround comes in
                     //beacause the output length for the result package is limited to 64 a > 64 dir path output will not be parsed correctly (webinterface could not map the result to a related quanevex check)
                     //due to this we have to reduce the output to a length of <= 64. 
