@@ -169,9 +169,9 @@ namespace Quanevex.Agents.DLinkRouterHealthAgent
             {
 
                 #region set snmp version che
-                // The model only picks the base when init left the state at OK. After an init
-                // failure the default .14 base is always used.
-                if (result.State == ResultState.OK)
+                // The model picks the base whatever state init left; an unknown model keeps the
+                // default .14 base.
+                if (model != null)
                 {
                     switch (model)
                     {
