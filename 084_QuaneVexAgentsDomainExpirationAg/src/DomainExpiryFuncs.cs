@@ -99,8 +99,12 @@ namespace QuaneVex.Agents.DomainExpirationAgent {
                     {
                         dateString = dateString.Substring(0, dateString.Length - 1);
                     }
-                    expiryDate = convertStrangeToDateTime(dateString);
-                    hit = true;
+                    var parsedDate = convertStrangeToDateTime(dateString);
+                    if (parsedDate != DateTime.MinValue)
+                    {
+                        expiryDate = parsedDate;
+                        hit = true;
+                    }
                 }
             }
         }
@@ -131,7 +135,7 @@ namespace QuaneVex.Agents.DomainExpirationAgent {
 			
 			TcpClient tcpClient = null;
 			if (!secondTryMarkMonitor) {
-				tcpClient = new TcpClient(whoisServer,43);
+				tcpClient = new TcpClient(whoisServer ?? getWhoisServer(domain),43);
 			} else {
 				
 				if (!String.IsNullOrEmpty(hereWhoisServer)) {
@@ -172,9 +176,9 @@ namespace QuaneVex.Agents.DomainExpirationAgent {
 		}
 		
 		private int getDistanceInDays() {
-			var subDateTime = DateTime.Now.Subtract(expiryDate);
+			var subDateTime = expiryDate.Subtract(DateTime.Now);
 			
-			return Math.Abs(Convert.ToInt32(subDateTime.TotalDays));
+			return Convert.ToInt32(subDateTime.TotalDays);
 		}
 		private string getWhoisServer(string internalDomain) {
 			var retVal = getTLD(internalDomain) + ".whois-servers.net";
