@@ -6,6 +6,7 @@ using QuaneVex.DataTypes.Enums;
 using QuaneVex.Utilities;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -217,16 +218,15 @@ namespace QuaneVex.Agents.DriveSnapshotHealthAgent
                 if (!isParameterEmpty("maxDaysWithoutABackup"))
                 {
                     string rawDays = Parameter["maxDaysWithoutABackup"];
-                    // Dots become commas so that "1.5" parses under a culture whose decimal
-                    // separator is a comma; under a dot-separated culture this same swap can make
-                    // the value unparsable.
-                    if(rawDays.Contains("." )){
-                        rawDays = rawDays.Replace(".", ",");
+                    // Commas become dots so that both "1,5" and "1.5" parse with the invariant
+                    // culture, whatever the system culture is.
+                    if(rawDays.Contains("," )){
+                        rawDays = rawDays.Replace(",", ".");
                     }
                     // TryParse writes 0 into maxDaysWithoutABackup on failure, so an unparsable
                     // value becomes a zero-day window rather than the default of 8, and no error
                     // is reported.
-                    Double.TryParse(rawDays, out maxDaysWithoutABackup);
+                    Double.TryParse(rawDays, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
                 }
                 else
                 {
