@@ -75,7 +75,6 @@ namespace QuaneVex.Agents.EatonUPSHealthAgent
                         batThresh = Int32.Parse(this.Parameter["batThresh"]);
                 }
                 catch (Exception) { }
-                batThresh = 80;
 
                 // The funcs overload that takes batThresh is called, so the charge is compared
                 // against a threshold.
