@@ -1547,10 +1547,15 @@ namespace QuaneVex.Agents.EMCStorageSystemHealthAgent
                 process.StartInfo = startInfo;
                 process.Start();
 
+                var readTask = process.StandardOutput.ReadToEndAsync();
+
                 //Warte bis zu 5 Sekunden auf die Antwort 
-                process.WaitForExit(5 * 1000);
+                if (!process.WaitForExit(5 * 1000))
+                {
+                    try { process.Kill(); } catch (InvalidOperationException) { }
+                }
                                 
-                output = process.StandardOutput.ReadToEnd();
+                output = readTask.Result;
             }
             catch (Exception e)
             {
