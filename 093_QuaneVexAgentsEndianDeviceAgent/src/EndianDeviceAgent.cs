@@ -280,7 +280,7 @@ namespace QuaneVex.Agents.EndianDeviceAgent
                             }
                         }
                         // When no entry matches the requested device, no "device" value is added
-                        // and the state is not changed here.
+                        // and the state is set to critical.
                         if (devValLst.Count > 0)
                         {
                             ResultValue devOOVal = null;
@@ -298,6 +298,12 @@ namespace QuaneVex.Agents.EndianDeviceAgent
                                 devOOVal.addValue("items", items);
                             });
                             result.addValue("device", devOOVal);
+                        }
+                        else
+                        {
+                            result.State = ResultState.CRITICAL;
+                            result.addValue("noDevFound", new ResultValue(ResultState.CRITICAL));
+                            customMessage.AppendLine("Device " + deviceName + " not found.");
                         }
                     }
                 }
@@ -371,7 +377,7 @@ namespace QuaneVex.Agents.EndianDeviceAgent
                             // Share of used space in percent. Example: 900 used and 1000 total
                             // units of 4096 bytes give 3686400 / 4096000 * 100 = 90.0. Both values
                             // share the same allocation unit, so the unit cancels out.
-                            double percent = (((double)(_storUsed.getAsByte()) / (double)_sSiz.getAsByte()) * 100);
+                            double percent = (double)_sSiz.getAsByte() == 0 ? 0 : (((double)(_storUsed.getAsByte()) / (double)_sSiz.getAsByte()) * 100);
                             // Rounded to one decimal through decimal, so 89.96 becomes 90.0. The
                             // limit check later uses this rounded value.
                             percent = (double)Math.Round((decimal)percent, 1);
