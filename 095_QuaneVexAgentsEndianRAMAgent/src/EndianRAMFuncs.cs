@@ -61,12 +61,12 @@ namespace QuaneVex.Agents.EndianRAMAgent
                     try
                     {
                         //Get all informations needed
-                        var totalReal = new GenericUnit(long.Parse(snmp.getSNMPValue(targetIp, oidTotalReal)), MeasurementUnit.Byte);
-                        var totalSwap = new GenericUnit(long.Parse(snmp.getSNMPValue(targetIp, oidTotalSwap)), MeasurementUnit.Byte);
+                        var totalReal = new GenericUnit(long.Parse(snmp.getSNMPValue(targetIp, oidTotalReal)) * 1024, MeasurementUnit.Byte);
+                        var totalSwap = new GenericUnit(long.Parse(snmp.getSNMPValue(targetIp, oidTotalSwap)) * 1024, MeasurementUnit.Byte);
                         // Maximum is real plus swap, e.g. 512 MB real and 1024 MB swap give 1536
                         // MB.
                         var maxRam = totalReal + totalSwap;
-                        var freeRamNow = new GenericUnit(long.Parse(snmp.getSNMPValue(targetIp, oidTotalFree)), MeasurementUnit.Byte);
+                        var freeRamNow = new GenericUnit(long.Parse(snmp.getSNMPValue(targetIp, oidTotalFree)) * 1024, MeasurementUnit.Byte);
                         // The configured threshold is stored as the second measurement value, in
                         // the threshold's own unit.
                         result.MeasurementValues = new MeasurementValues(Convert.ToDouble(maxRam.getAsByte()), Convert.ToDouble(freeRam.getAsByte()), freeRam.Unit);
