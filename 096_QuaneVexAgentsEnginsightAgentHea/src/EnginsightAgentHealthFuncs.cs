@@ -563,7 +563,7 @@ namespace QuaneVex.Agents.EnginsightAgentHealthAgent
             {
                 host = string.Format(HOST_URL_WITH_PORT, host, port);
             }
-            string apiRes = getAPIResult(string.Format(HOSTS_LIST_URL, host), clientID, clientSecret, "GET", "");
+            string apiRes = getAPIResultWithPages(string.Format(HOSTS_LIST_URL, host), clientID, clientSecret, "GET");
             hosts = initializeAllHosts(apiRes);
             foreach (EnginsightHost singleHost in hosts)
             {
@@ -637,10 +637,12 @@ namespace QuaneVex.Agents.EnginsightAgentHealthAgent
 
                 Process enginsight = Process.Start(startInfo);
                 enginsight.PriorityClass = ProcessPriorityClass.High;
+                var errorTask = enginsight.StandardError.ReadToEndAsync();
+                var outputTask = enginsight.StandardOutput.ReadToEndAsync();
                 enginsight.WaitForExit(60000);
 
-                string standardError = enginsight.StandardError.ReadToEnd();
-                string standardOutput = enginsight.StandardOutput.ReadToEnd();
+                string standardError = errorTask.Result;
+                string standardOutput = outputTask.Result;
                 log4.Debug("stadardOutput " + standardOutput);
                 int exitCode = enginsight.ExitCode;
                 if (exitCode != 0)
