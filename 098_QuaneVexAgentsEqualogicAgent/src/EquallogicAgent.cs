@@ -41,7 +41,7 @@ namespace QuaneVex.Agents.EqualogicAgent
 
         private StringBuilder oldMessage = new StringBuilder();
 
-        private static string lastIP;
+        private string lastIP;
         public Result getEqualogicInfo(string ip, string community, string level, List<string> ignoredDisks, int diskSpaceError, Result result)
         {
             oldMessage = new StringBuilder();
@@ -64,7 +64,7 @@ namespace QuaneVex.Agents.EqualogicAgent
                 {
                     multipleIPsTransmitted = true;
                     // Several comma-separated addresses are reduced to one reachable address; the
-                    // choice is kept in the static lastIP so later runs try it first.
+                    // choice is kept in lastIP so later runs try it first.
                     ip = getUsedIP(ip, community, snmp);
                     lastIP = ip;
                 }
