@@ -186,6 +186,7 @@ namespace QuaneVex.Agents.ExchangeCVEHealthAgent {
                             } else { //doesnt matter how we got here, the script has been executed sometime
                                 log4.Debug("Exchange CVE scan, successfully executed and finished (internally)");
                                 lastScan = DateTime.Now;
+                                problemCount = 0;
                                 if (db != null) {
                                     try {
                                         db.saveInDB("lastCVEScan", lastScan.ToString());
@@ -216,7 +217,7 @@ namespace QuaneVex.Agents.ExchangeCVEHealthAgent {
                     }
                 }
                 ResultValue retVal = null;
-                if (timeSpan.TotalHours > 48) {
+                if ((DateTime.Now - lastScan).TotalHours > 48) {
                     retVal = new ResultValue(ResultState.Error);
                     result.State = ResultState.Error;
                     this.oldMessage.AppendLine("---ERROR: Last successfull CVE scan is from : " + lastScan.ToString());
