@@ -920,11 +920,15 @@ namespace QuaneVex.Agents.ExchangeDatabasolmeDor
                                                         }
                                                         if (bError == true)
                                                         {
-                                                            // logFileSizeInGB is still 0 here for every
-                                                            // database, because it is only read further down.
-                                                            // That makes the total equal the free space and the
-                                                            // log free percentage 100, or NaN when the free
-                                                            // space is 0.
+                                                            // The log size is read here so the total and the
+                                                            // log free percentage include it.
+                                                            try
+                                                            {
+                                                                logFileSizeInGB = Math.Round((((long.Parse(((JValue)entries["LogSize"]).Value.ToString()) / 1024d) / 1024d) / 1024d), 1);
+                                                            }
+                                                            catch (Exception)
+                                                            {
+                                                            }
                                                             logTotalFilesize = logFileSizeInGB + logFreeFilesize;
                                                             logFreePerc = 100 - (Math.Round((logFileSizeInGB / logTotalFilesize) * 100, 1));
                                                             logFreePerc = Math.Round(logFreePerc, 1);
@@ -1065,9 +1069,8 @@ namespace QuaneVex.Agents.ExchangeDatabasolmeDor
                                                 {
                                                     try
                                                     {
-                                                        // This runs after the log free-space figures are
-                                                        // computed and after the sensor values are set, so
-                                                        // only the "|LogFile" measurement gets this size.
+                                                        // The log size is read again here for the "|LogFile"
+                                                        // measurement.
                                                         logFileSizeInGB = Math.Round((((long.Parse(((JValue)entries["LogSize"]).Value.ToString()) / 1024d) / 1024d) / 1024d), 1);
                                                         result.MeasurementValues.setValue(name + "|LogFile", logFileSizeInGB);
                                                     }
