@@ -52,11 +52,12 @@ namespace QuaneVex.Agents.ExchangeDatabasolmeDor
                 bool isVirtual = false;
                 try
                 {
-                    // Any non-empty value turns this on, including "false". The parameter's text
-                    // is never parsed.
+                    // A value that parses as false leaves this off; any other non-empty value
+                    // turns it on.
                     if (!isParameterEmpty("isVirtual"))
                     {
-                        isVirtual = true;
+                        bool parsedVirtual;
+                        isVirtual = !bool.TryParse(Parameter["isVirtual"], out parsedVirtual) || parsedVirtual;
                     }
                 }
                 catch (Exception)
