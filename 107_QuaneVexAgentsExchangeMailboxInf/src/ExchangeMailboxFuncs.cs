@@ -164,7 +164,7 @@ namespace QuaneVex.Agents.ExchangeMailboxInfoAgent
                             // The first run may leave problemCount at 1. restartHelper then
                             // retries, and its result becomes what this method returns.
                             result = getExchangeInformationFromPowerShell(maxUsed, isVirtual, interval, checkQuarantine, guid, link, serverShellType, result);
-                            restartHelper(serverShellType, link, maxUsed, isVirtual, interval, checkQuarantine, guid, result);
+                            result = restartHelper(serverShellType, link, maxUsed, isVirtual, interval, checkQuarantine, guid, result);
                         }
 
                         break;
@@ -399,6 +399,13 @@ namespace QuaneVex.Agents.ExchangeMailboxInfoAgent
                                 problemCount++;
                                 //go to restarter
                                 result.State = ResultState.Pending;
+                                return result;
+                            }
+                            else
+                            {
+                                result.State = ResultState.Critical;
+                                result.addValue("exPSError", new ResultValue(ResultState.Critical));
+                                oldMessage.AppendLine("--No information via powershell available!!");
                                 return result;
                             }
                         }
@@ -1002,6 +1009,7 @@ namespace QuaneVex.Agents.ExchangeMailboxInfoAgent
             this.username = username;
             this.password = password;
             this.domain = domain;
+            this.server = servername;
 
             string hostname = System.Net.Dns.GetHostName();
 
