@@ -342,6 +342,7 @@ namespace QuaneVex.Agents.ExchangeMessageOverviewAgent
                         // From here the run counts as answered, so the retry counter is reset.
                         // Without this, later runs would inherit old failures and reach the
                         // warning limit too early.
+                        int previousCount = problemCount;
                         problemCount = 0;
                         // The returned array holds the updated Result at index 0 and the message
                         // builder at index 1. Both must be taken back, because the helper may
@@ -366,9 +367,9 @@ namespace QuaneVex.Agents.ExchangeMessageOverviewAgent
                                     if (data == null)
                                     {
                                         //try to restart 
-                                        if (problemCount <= 2)
+                                        if (previousCount <= 2)
                                         {
-                                            problemCount++;
+                                            problemCount = previousCount + 1;
                                             result.State = ResultState.Unknown;
                                             return result;
                                         }
