@@ -932,10 +932,10 @@ namespace QuaneVex.Agents.ExchangeQueueAgent
 
                                 // Matches the configured server name, or the local host name when
                                 // none is set, against the AD "name" without regard to case. A
-                                // fully qualified server setting never equals the short AD name.
+                                // fully qualified server setting is compared by its host part.
                                 if (server != string.Empty)
                                 {
-                                    if (queryEntry.Properties["name"].Value.ToString().ToLower().Equals(server.ToLower()))
+                                    if (queryEntry.Properties["name"].Value.ToString().ToLower().Equals(server.Split('.')[0].ToLower()))
                                     {
 
                                         tmpString = queryEntry.Properties["serialNumber"].Value.ToString();
