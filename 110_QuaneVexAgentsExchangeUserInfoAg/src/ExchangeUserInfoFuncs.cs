@@ -388,6 +388,7 @@ namespace QuaneVex.Agents.ExchangeUserInfoAgent
                         
                         // Any output that reaches this point resets the counter, so restartHelper
                         // stops after this run even when the parse below fails.
+                        int previousProblemCount = problemCount;
                         problemCount = 0;
                         // getErrorMsg returns the updated Result and message as a two-element
                         // array: [0] is the Result, [1] is the StringBuilder.
@@ -404,11 +405,10 @@ namespace QuaneVex.Agents.ExchangeUserInfoAgent
                                     if (results == null)
                                     {
                                         // Output that could not be converted is retried while the
-                                        // counter is at most 2. This runs after the reset above,
-                                        // so this branch usually re-arms one retry.
-                                        if (problemCount <= 2)
+                                        // count from before the reset above is at most 2.
+                                        if (previousProblemCount <= 2)
                                         {
-                                            problemCount++;
+                                            problemCount = previousProblemCount + 1;
                                             result.State = ResultState.Timeout;
                                             return result;
                                         }
@@ -730,7 +730,7 @@ namespace QuaneVex.Agents.ExchangeUserInfoAgent
             try
             {
                 // The lookup depends on the machine being joined to a domain. If that or the
-                // search throws, the fixed fallback string below is used instead.
+                // search throws, the version stays undetected and is looked up again next run.
                 string domain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain().ToString();
 
                 using (DirectoryEntry dseRoot = new DirectoryEntry(String.Format("LDAP://{0}/rootDSE", domain)))
@@ -772,7 +772,7 @@ namespace QuaneVex.Agents.ExchangeUserInfoAgent
             catch (Exception ex)
             {
                 log4.Error("Exchange Health, server Version detection error :'(", ex);
-                versionString = "8.3.083.6";
+                versionString = String.Empty;
             }
             try
             {
