@@ -38,9 +38,13 @@ namespace QuaneVex.Agents.FileAgent
                 try
                 {
                     bool shouldExist = true;
-                    // If "shouldExist" is absent or not a valid boolean, TryParse sets the flag to
-                    // false, so the check then expects the file to be absent.
-                    bool.TryParse(this.Parameter["shouldExist"], out shouldExist);
+                    // If "shouldExist" is absent or not a valid boolean, the flag keeps its default
+                    // of true, so the check then expects the file to exist.
+                    bool parsedShouldExist;
+                    if (!this.isParameterEmpty("shouldExist") && bool.TryParse(this.Parameter["shouldExist"], out parsedShouldExist))
+                    {
+                        shouldExist = parsedShouldExist;
+                    }
                     string filePath = this.Parameter["file"];
 
                     // Credentials default to empty strings, and FileFuncs only attempts a share

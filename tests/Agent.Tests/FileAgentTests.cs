@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using QuaneVex.Agents.FileAgent;
+using QuaneVex.DataTypes.Agents;
+using Xunit;
+
+namespace Agent.Tests
+{
+    public class FileAgentTests
+    {
+        [Fact]
+        public void FileAgent_with_only_a_file_expects_it_to_exist()
+        {
+            var file = Path.GetTempFileName();
+            var agent = new FileAgent
+            {
+                Guid = Guid.NewGuid().ToString(),
+                ContainerId = "C-test",
+                ContainerLink = new TestLink(),
+                Parameter = new Dictionary<string, string> { ["file"] = file }
+            };
+
+            var result = agent.execute();
+            File.Delete(file);
+
+            Assert.True(result.State == ResultState.OK, result.Message);
+            Assert.Contains("--OK: File exists", result.Message);
+        }
+    }
+}
