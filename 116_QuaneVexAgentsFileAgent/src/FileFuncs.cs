@@ -44,8 +44,8 @@ namespace QuaneVex.Agents.FileAgent
                 if (shouldExist)
                 {
                     // Starts at the failing value (0 if the file should exist, 1 if it should be
-                    // absent). Only the wildcard branch later overwrites it with the actual match
-                    // count as 0 or 1.
+                    // absent). The existence check later overwrites it with the actual outcome
+                    // as 0 or 1.
                     result.MeasurementValues = new MeasurementValues(0, MeasurementUnit.NONE);
                 }
                 else
@@ -186,9 +186,12 @@ namespace QuaneVex.Agents.FileAgent
                 // Marks the outcome as "exists" whether that was wanted or not; the OK/ERROR state
                 // of resVal records whether it matched the expectation.
                 resVal.addValue("exists", 1);
+                result.MeasurementValues.setValue("File", 1);
             }
             else
             {
+                result.MeasurementValues.setValue("File", 0);
+
                 if (shouldExist)
                 {
                     oldMessage.AppendLine("--Error: File doesn't exist, but it should!");
