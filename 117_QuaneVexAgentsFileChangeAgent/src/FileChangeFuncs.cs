@@ -34,9 +34,9 @@ namespace QuaneVex.Agents.FileChangeAgent
             // The message buffer is reset on each call because the instance is reused across runs.
             oldMessage.Clear();
 
-            // File.Exists runs before any UNC login, so a share that needs credentials not yet
-            // established can end up reported as nonexistent.
-            if (File.Exists(filePath))
+            // For UNC paths the existence check follows the login, so a share
+            // that needs credentials is not reported as nonexistent.
+            if (UNCAccess.isUNCPath(filePath) || File.Exists(filePath))
             {
                 FileStream fileStream = null;
                 try
@@ -84,6 +84,15 @@ namespace QuaneVex.Agents.FileChangeAgent
                             log4.Debug("UNC Exception: " + e.ToString());
                             log4.Debug("Last Error was: " + uncAccess.LastError);
                         }
+                    }
+
+                    // After the login a share path is checked for the file as a local path is above.
+                    if (result.State != ResultState.Error && !File.Exists(filePath))
+                    {
+                        oldMessage.AppendLine("File don't exist");
+                        result.State = ResultState.Error;
+                        result.Message = oldMessage.ToString();
+                        return result;
                     }
 
                     // FileShare.ReadWrite lets the file be read while other processes have it open
