@@ -99,9 +99,9 @@ namespace QuaneVex.Agents.FileSizeAgent
                                 if (!Directory.Exists(filePath))
                                 {
                                     int LastError = netAccDir.LastError;
-                                    // Codes 1219 and 85 do not mark the result as failed;
+                                    // Codes 0, 1219 and 85 do not mark the result as failed;
                                     // processing continues to the file listing.
-                                    if (LastError != 1219 && LastError != 85)
+                                    if (LastError != 0 && LastError != 1219 && LastError != 85)
                                     {
                                         switch (LastError)
                                         {
