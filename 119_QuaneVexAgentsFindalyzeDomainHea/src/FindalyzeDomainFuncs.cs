@@ -920,7 +920,7 @@ namespace QuaneVex.Agents.FindalyzeDomainHealthAgent
                     // caught below and yields an empty URL.
                     Cookie session = cookies.Cast<Cookie>().FirstOrDefault(c => c.Name == "api_session");
                     string sessionStringBase64 = session.Value;
-                    url = "https://app.findalyze.com/sign-up/?s=" + HttpUtility.HtmlEncode(sessionStringBase64);
+                    url = "https://app.findalyze.com/sign-up/?s=" + HttpUtility.UrlEncode(sessionStringBase64);
 
                     // Any non-empty argument triggers the logoff, since doLogoff only checks for
                     // emptiness.
