@@ -408,7 +408,8 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                                 System.Version reportCenterMerging = new System.Version(6, 4, 2);
                                 // This release is forced back to 18 columns even though it passes
                                 // the check above.
-                                if (firewallVersion == reportCenterMerging) {
+                                if (firewallVersion.Major == reportCenterMerging.Major && firewallVersion.Minor == reportCenterMerging.Minor &&
+                                    firewallVersion.Build == reportCenterMerging.Build) {
                                     use20Counters = false;
                                 }
                             } catch (Exception) {
@@ -683,7 +684,8 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                                 legacyModeOn = true;
                             }
 
-                            if (firewallVersion == fixedOidReport3298Change2) {
+                            if (firewallVersion.Major == fixedOidReport3298Change2.Major && firewallVersion.Minor == fixedOidReport3298Change2.Minor &&
+                                firewallVersion.Build == fixedOidReport3298Change2.Build) {
                                 legacyModeOn = false;
                             }
                         } catch (Exception) { }
