@@ -1321,7 +1321,7 @@ namespace QuaneVex.Agents.FritzBoxHealthAgent
 												time = s;
 												logVal.addValue("time", time);
 											}
-											else if (line.Contains("war nicht erfolgreich"))
+											else if (line.Contains("war nicht erfolgreich") || line.Contains("failed"))
                                             {
 												//German version missing anonymous
 												if(line.Contains("Internettelefonie mit anonymous über anonymous"))
