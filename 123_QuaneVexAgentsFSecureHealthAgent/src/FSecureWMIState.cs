@@ -94,17 +94,16 @@ namespace QuaneVex.Agents.FSecureHealthAgent
             {
                 try
                 {
-                    // The definitions-age entry is checked here even though this block is entered
-                    // on updAvDate, so when only updAvDate is present the cast throws and only the
-                    // debug message results.
-                    if ((TimeSpan)updateData["updAvDefOutdated"] > maxAge)
+                    // The AntiVirus age entry is checked here, matching the updAvDate key that
+                    // this block is entered on.
+                    if ((TimeSpan)updateData["updAvOutdated"] > maxAge)
                     {
                         outdated = true;
                     }
                 }
                 catch (Exception)
                 {
-                    log4.Debug("Could not find updAvDefOutdated in updAvDate");
+                    log4.Debug("Could not find updAvOutdated in updAvDate");
                 }
             }
 
