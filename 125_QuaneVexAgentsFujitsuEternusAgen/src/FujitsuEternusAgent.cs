@@ -17,7 +17,7 @@ namespace QuaneVex.Agents.FujitsuEternusAgent
         {
             Result result = new Result("main", 102, this.Guid);
 
-            // Without both parameters the check is reported as UNKNOWN and no summary value is
+            // Without the "ip" parameter the check is reported as UNKNOWN and no summary value is
             // added.
             if (no_arguments())
             {
@@ -85,12 +85,12 @@ namespace QuaneVex.Agents.FujitsuEternusAgent
         }
 
         /// <summary>
-        /// Both "ip" and "community" are required here, so the "public" fallback applied later in
-        /// execute() is never reached when "community" is empty.
+        /// Only "ip" is required here; an empty "community" uses the "public" fallback applied
+        /// later in execute().
         /// </summary>
         private bool no_arguments()
         {
-            return (isParameterEmpty("community") || isParameterEmpty("ip"));
+            return isParameterEmpty("ip");
         }
 
         public override List<AgentConfiguration> getConfigurations()
