@@ -739,9 +739,9 @@ namespace QuaneVex.Agents.FujitsuEternusAgent
                                     }
                                     else
                                     {
-                                        // A controller fault marks the item and the conModInfo
-                                        // summary critical. result.State is not changed here, so
-                                        // an otherwise clean run still finishes ok.
+                                        // A controller fault marks the item, the conModInfo
+                                        // summary and the overall result critical.
+                                        result.State = ResultState.critical;
                                         CmValue.addValue("stateCm", ResultState.critical);
                                         resultText.AppendLine("----ERROR: Controller state is " + cmState.ToString());
                                         hasOK = false;
@@ -756,6 +756,7 @@ namespace QuaneVex.Agents.FujitsuEternusAgent
                                     }
                                     else
                                     {
+                                        result.State = ResultState.critical;
                                         CmValue.addValue("subStateCm", ResultState.critical);
                                         resultText.AppendLine("----ERROR: Controller sub state is " + cmSubState.ToString());
                                         hasOK = false;
