@@ -413,6 +413,7 @@ namespace QuaneVex.Agents.FujitsuSiemensRAIDHealthAgent
                         string def_bbuStateBuf = string.Empty;
                         string def_stateBuf = string.Empty;
                         bool isIgnored = false;
+                        ctrl_error = false;
                         try
                         {
                             DataTypes.Agents.ResultValue ctrl_rVal = new DataTypes.Agents.ResultValue(ResultState.INFO);
