@@ -135,10 +135,10 @@ namespace QuaneVex.Agents.FujitsuSiemensRAIDHealthAgent
             string privPhrase = String.Empty;
             bool isV3 = false;
 
-            // Unlike execute, these reads are not guarded, so a missing or non-numeric snmpVers
-            // throws here before the try block is reached.
             community = Parameter["community"];
-            snmpVers = int.Parse(Parameter["snmpVers"]);
+            // As in execute, snmpVers falls back to its default when the value is missing or
+            // malformed.
+            try { if (!isParameterEmpty("snmpVers")) snmpVers = int.Parse(Parameter["snmpVers"]); } catch (Exception e) { }
             ip = Parameter["ip"];
             // Missing SNMPv3 settings are not checked here; whatever Parameter holds is passed
             // straight to the query.
