@@ -45,10 +45,10 @@ namespace QuaneVex.Agents.FujitsuSiemensSystemhealthAgent
                 // if snmpV3
                 try
                 {
-                    // Any non-empty value turns on SNMPv3, even "false"; the value itself is never
-                    // parsed.
+                    // Any non-empty value turns on SNMPv3, except a value that parses as "false".
+                    bool parsedV3;
                     if (!isParameterEmpty("isV3"))
-                        isV3 = true;
+                        isV3 = !(Boolean.TryParse(Parameter["isV3"], out parsedV3) && !parsedV3);
                 }
                 catch (Exception) { }
 
