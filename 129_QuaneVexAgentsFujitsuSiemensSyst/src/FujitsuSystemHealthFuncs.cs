@@ -137,8 +137,33 @@ namespace QuaneVex.Agents.FujitsuSiemensSystemhealthAgent
                 targetIp = SNMP.getIPFromHostName(ip);
                 #endregion
 
-                // The encryption mapping and the early global-status probe run only when no IP was
-                // given, so only the loopback target gets the requirement diagnosis. A remote
+                if (isV3)
+                {
+                    switch (encryption)
+                    {
+                        case "DES":
+                            snmp.EncryptionV3 = SNMPV3Encryption.DES;
+                            break;
+                        case "AES":
+                            snmp.EncryptionV3 = SNMPV3Encryption.AES128;
+                            break;
+                        case "AES192":
+                            snmp.EncryptionV3 = SNMPV3Encryption.AES192;
+                            break;
+                        case "AES256":
+                            snmp.EncryptionV3 = SNMPV3Encryption.AES256;
+                            break;
+                        default:
+                            snmp.EncryptionV3 = SNMPV3Encryption.Default;
+                            break;
+                    }
+
+                    log4.Debug("authentication: " + authentication);
+                    log4.Debug("Encryption: " + snmp.EncryptionV3.ToString());
+                }
+
+                // The early global-status probe runs only when no IP was given, so only the
+                // loopback target gets the requirement diagnosis. A remote
                 // target that fails is handled by the outer catch of the detail block instead.
                 if (localhost)
                 {
@@ -147,30 +172,6 @@ namespace QuaneVex.Agents.FujitsuSiemensSystemhealthAgent
                     try
                     {
 
-                        if (isV3)
-                        {
-                            switch (encryption)
-                            {
-                                case "DES":
-                                    snmp.EncryptionV3 = SNMPV3Encryption.DES;
-                                    break;
-                                case "AES":
-                                    snmp.EncryptionV3 = SNMPV3Encryption.AES128;
-                                    break;
-                                case "AES192":
-                                    snmp.EncryptionV3 = SNMPV3Encryption.AES192;
-                                    break;
-                                case "AES256":
-                                    snmp.EncryptionV3 = SNMPV3Encryption.AES256;
-                                    break;
-                                default:
-                                    snmp.EncryptionV3 = SNMPV3Encryption.Default;
-                                    break;
-                            }
-
-                            log4.Debug("authentication: " + authentication);
-                            log4.Debug("Encryption: " + snmp.EncryptionV3.ToString());
-                        }
                         // check global status 
                         getSNMPValueUniVer(snmp, isV3, targetIp, OVERALL_SUBSYSTEM_STATUS, community, snmpUser, authentication, authPhrase, privPhrase);
                     }
@@ -949,9 +950,9 @@ namespace QuaneVex.Agents.FujitsuSiemensSystemhealthAgent
                         message.AppendLine("-------------------------------------------");
                         try
                         {
-                            // This walk always uses the community-based call with 3 and 8, whether
-                            // or not the poll is v3.
-                            Variable[,] msgTable = snmp.getSnmpTableViaWalk(targetIp, MESSAGELOG_TABLE, community, 3, 8);
+                            // This walk uses 3 and 8, with the v3 credentials when the poll is v3
+                            // and the community-based call otherwise.
+                            Variable[,] msgTable = isV3 ? snmp.getSNMPTableViaWalkVersion3(targetIp, MESSAGELOG_TABLE, community, 3, 8, snmpUser, "AUTHPRIV", authentication, authPhrase, privPhrase) : snmp.getSnmpTableViaWalk(targetIp, MESSAGELOG_TABLE, community, 3, 8);
                             GenericTime timespan = new GenericTime(alertSpan);
 
                             tableElements = msgTable.GetLength(0);
@@ -977,6 +978,7 @@ namespace QuaneVex.Agents.FujitsuSiemensSystemhealthAgent
 
                                     if (isReportLevelValid(sev, reportLevel))
                                     {
+                                        alertOccoured = true;
                                         cnt++;
 
                                         // Only the first 10 matching entries, in table order, are
