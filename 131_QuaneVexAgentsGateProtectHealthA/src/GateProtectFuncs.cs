@@ -258,19 +258,24 @@ namespace QuaneVex.Agents.GateProtectHealthAgent
 					double diskUsage = double.Parse(snmp.getSNMPValue(device, DISK_PERC, community));
 					double diskTotal = Math.Round((double.Parse(snmp.getSNMPValue(device, DISK_TOTAL, community)) / 1024 / 1024 / 1024),1);
 					double diskUsed = Math.Round((double.Parse(snmp.getSNMPValue(device, DISK_USAGE, community)) / 1024 / 1024 / 1024), 1);
-					// Unlike the CPU and RAM checks, there is no "0 disables" branch here. With
-					// maxDiskUsage at 0, any usage above 0% is reported as an error.
-					if (diskUsage > maxDiskUsage)
+					// As with the CPU and RAM checks, a maxDiskUsage of 0 disables the limit and
+					// the usage is only reported as info.
+					if (maxDiskUsage > 0 && diskUsage > maxDiskUsage)
 					{
 						anyError = true;
 						result.State = QuaneVex.DataTypes.Agents.ResultState.Error;
 						sb.AppendLine("---ERROR: DISK usage is " + diskUsage.ToString() + "%");
 						sysInfo.addValue("diskState", QuaneVex.DataTypes.Agents.ResultState.Error);
 					}
-					else
+					else if (maxDiskUsage > 0)
 					{
 						sb.AppendLine("---OK: DISK usage is " + diskUsage.ToString() + "%");
 						sysInfo.addValue("diskState", QuaneVex.DataTypes.Agents.ResultState.OK);
+					}
+					else
+					{
+						sb.AppendLine("---INFO: DISK usage is " + diskUsage.ToString() + "%");
+						sysInfo.addValue("diskState", QuaneVex.DataTypes.Agents.ResultState.Info);
 					}
 					sysInfo.addValue("diskUsage", diskUsage);
 					sysInfo.addValue("diskTotal", diskTotal);
