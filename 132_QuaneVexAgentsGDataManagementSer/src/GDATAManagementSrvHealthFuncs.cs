@@ -206,9 +206,10 @@ namespace QuaneVex.Agents.GDataManagementServerAgent
                 }
                 catch (Exception ex)
                 {
-                    // An unexpected exception here is only logged. The state keeps whatever the
-                    // sections had set before the throw.
+                    // An unexpected exception here is logged and sets the error state.
                     log4.Error("GDATA Management Server ex, unknown", ex);
+                    result.State = ResultState.Error;
+                    oldMessage.AppendLine("--An error has occured during the access of the Management Server information!");
                 }
 
             }
