@@ -61,11 +61,11 @@ namespace QuaneVex.Agents.GenericModbusAgent
             // is parsed only to validate and is not passed on.
             try
             {
-                int wordsToConvert = int.Parse(Parameter["wordsToConvert"]);
                 convertMethod = Parameter["convertMethod"];
                 bitshift = Parameter["bitshift"];
                 dataType = Parameter["dataType"];
                 registerIntervall = int.Parse(Parameter["registerinterval"]);
+                int wordsToConvert = int.Parse(Parameter["wordsToConvert"]);
             }
             catch(Exception e) { }
             string rpnListRAW = Parameter["rpnList"];
@@ -351,10 +351,11 @@ namespace QuaneVex.Agents.GenericModbusAgent
                             //if floats or doubles are contained, as well if startaddress == addressOfRegister 
                             else if (valueChanged && addressOfRegister == startAddress.ToString())
                             {
-                                // The whole expression is replaced by the converted number, so for
-                                // a multi-register value the condition text itself is discarded
-                                // and the RPN parser sees only the number.
-                                modbusValue = valueConverted;
+                                // The bracketed address in the expression is replaced by the
+                                // converted number, so the condition is evaluated against the
+                                // combined multi-register value.
+                                Regex regex = new Regex(Regex.Escape("[" + addressOfRegister + "]"));
+                                modbusValue = regex.Replace(expression, valueConverted);
                                 // Double.Parse uses the current culture, matching the culture used
                                 // by ToString in getValueConverted; the two must stay in step or
                                 // parsing fails on the decimal separator.
