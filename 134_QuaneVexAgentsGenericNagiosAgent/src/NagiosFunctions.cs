@@ -5,6 +5,7 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -19,6 +20,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 	{
 		private SSH sshClient;
 		private static readonly log4net.ILog log4 = log4net.LogManager.GetLogger(typeof(GenericNagiosAgent));
+		private static readonly NumberFormatInfo commaDecimalFormat = new NumberFormatInfo() { NumberDecimalSeparator = "," };
 
 		/// <summary>
 		/// Connects to the ssh server, runs the given Nagios commands and fills the result
@@ -43,6 +45,14 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 			try
 			{
 				commands = OCCRemoteListParser.parseRemoteList(nagiosCommandsRAW);
+			}
+			catch (Exception ex)
+			{
+				log4.Debug("Nagios command list could not be parsed: ", ex);
+			}
+
+			try
+			{
 
 				if (port != SSH.SSH_DEFAULT_PORT)
 				{
@@ -369,8 +379,8 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 						//Perform min/max/warn/critical stuff after all
 						double min = -1, max = -1, warn = -1, critical = -1;
 
-						// Dots are turned into commas so that double.TryParse reads decimals under
-						// a culture using the comma separator.
+						// Dots are turned into commas, which double.TryParse reads with the comma
+						// decimal format.
 						if (valueArea[0].Contains("."))
 						{
 							valueArea[0] = valueArea[0].Replace(".", ",");
@@ -387,7 +397,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 							// Position 1 is stored in min, 2 in max, 3 in warn and 4 in critical,
 							// though the comments above name them warn, critical, min and max. -1
 							// means absent.
-							double.TryParse(valueArea[1], out min);
+							double.TryParse(valueArea[1], NumberStyles.Float, commaDecimalFormat, out min);
 						}
 						//Critical value
 						if (valueArea.Length > 2)
@@ -397,7 +407,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 								valueArea[2] = valueArea[2].Replace(".", ",");
 							}
 
-							double.TryParse(valueArea[2], out max);
+							double.TryParse(valueArea[2], NumberStyles.Float, commaDecimalFormat, out max);
 						}
 						//Min value
 						if (valueArea.Length > 3)
@@ -407,7 +417,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 								valueArea[3] = valueArea[3].Replace(".", ",");
 							}
 
-							double.TryParse(valueArea[3], out warn);
+							double.TryParse(valueArea[3], NumberStyles.Float, commaDecimalFormat, out warn);
 						}
 						//Max value
 						if (valueArea.Length == 5)
@@ -417,15 +427,14 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 								valueArea[4] = valueArea[4].Replace(".", ",");
 							}
 
-							double.TryParse(valueArea[4], out critical);
+							double.TryParse(valueArea[4], NumberStyles.Float, commaDecimalFormat, out critical);
 						}
 
 						string unit = string.Empty;
 						double multiplier = 1;
 
-						// The unit is looked for in the whole perf string, so the first unit found
-						// is used for every key.
-						if (mRaw.Contains("MB"))
+						// The unit is looked for in the value of this key.
+						if (valueArea[0].Contains("MB"))
 						{
 							unit = "MB";
 
@@ -446,7 +455,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 
 							multiplier = (1024 * 1024);
 						}
-						else if (mRaw.Contains("kB"))
+						else if (valueArea[0].Contains("kB"))
 						{
 							unit = "kB";
 
@@ -465,7 +474,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 
 							multiplier = 1024;
 						}
-						else if (mRaw.Contains("bytes"))
+						else if (valueArea[0].Contains("bytes"))
 						{
 							unit = "bytes";
 
@@ -484,7 +493,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 
 							multiplier = 1;
 						}
-						else if (mRaw.Contains("GB"))
+						else if (valueArea[0].Contains("GB"))
 						{
 							unit = "GB";
 
@@ -503,7 +512,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 
 							multiplier = (1024 * 1024 * 1024);
 						}
-						else if (mRaw.Contains("TB"))
+						else if (valueArea[0].Contains("TB"))
 						{
 							unit = "TB";
 
@@ -512,8 +521,8 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 							{
 								if (min != -1)
 								{
-									// TB input is stored as GB with the GB multiplier.
-									mVal = new MeasurementValues(min * 1024 * 1024 * 1024, MeasurementUnit.GB);
+									// TB input is stored under the GB unit.
+									mVal = new MeasurementValues(min * 1024 * 1024 * 1024 * 1024, MeasurementUnit.GB);
 								}
 								else
 								{
@@ -521,7 +530,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 								}
 							}
 
-							multiplier = (1024 * 1024 * 1024);
+							multiplier = (1024d * 1024 * 1024 * 1024);
 						}
 						else
 						{
@@ -545,8 +554,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 						double val = 0;
 						if (unit != string.Empty)
 						{
-							// Throws if the value lacks the unit text, which stops all remaining
-							// keys; the values already set are kept.
+							// The number is the part of the value before the unit text.
 							string val2 = valueArea[0].Substring(0, valueArea[0].IndexOf(unit));
 							//Check if the number ends with a comma (sometimes happens)
 							if (val2.EndsWith(","))
@@ -554,7 +562,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 								val2 = val2.Substring(0, val2.Length - 1);
 							}
 
-							double.TryParse(val2, out val);
+							double.TryParse(val2, NumberStyles.Float, commaDecimalFormat, out val);
 						}
 						else
 						{
@@ -568,7 +576,7 @@ namespace QuaneVex.Agents.GenericNagiosAgent
 							//Take regex to extract real numbers
 							val2 = ExecuteRegEx(val2);
 
-							double.TryParse(val2, out val);
+							double.TryParse(val2, NumberStyles.Float, commaDecimalFormat, out val);
 						}
 
 						// Example: "used=2,5MB" gives 2.5 × 1048576 = 2621440 where commas parse

@@ -76,7 +76,7 @@ namespace SSH.Tests
             return received;
         }
 
-        private static int freePort()
+        internal static int freePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -85,7 +85,7 @@ namespace SSH.Tests
             return port;
         }
 
-        private static void waitForPort(int port)
+        internal static void waitForPort(int port)
         {
             for (int i = 0; i < 100; i++)
             {
@@ -101,7 +101,7 @@ namespace SSH.Tests
             throw new TimeoutException("sshd did not start on port " + port);
         }
 
-        private static void run(string file, string args)
+        internal static void run(string file, string args)
         {
             using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
             {
