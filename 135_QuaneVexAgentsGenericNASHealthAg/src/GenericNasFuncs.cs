@@ -1308,21 +1308,21 @@ namespace QuaneVex.Agents.GenericNASHealthAgent
                     hddInfo.addValue("name", id);
                     oldMessage.AppendLine("HDD: " + id);
                     // A drive whose summary is not "Good" is only an error when it is not a spare
-                    // (spare flag 0). The report line reads "OK" either way, while hddState
-                    // carries the real verdict.
+                    // (spare flag 0). The report line and hddState both carry the verdict.
                     if (status != "Good" && spareStatus == 0)
                     {
                         result.State = ResultState.Critical;
                         hddInfo.addValue("hddState", ResultState.Critical);
                         result.State = ResultState.Critical;
+                        oldMessage.AppendLine("--ERROR: State is " + status);
                         error = true;
 
                     }
                     else
                     {
                         hddInfo.addValue("hddState", ResultState.OK);
+                        oldMessage.AppendLine("--OK: State is " + status);
                     }
-                    oldMessage.AppendLine("--OK: State is " + status);
                     hddInfo.addValue("hddStateStr", status);
 
                     if (spareStatus == 1)
@@ -1747,8 +1747,8 @@ namespace QuaneVex.Agents.GenericNASHealthAgent
                     result.addValue("hddInfo", hddOVVal);
                 }
 
-                // Unlike the other HDD checks, a missing mandatory drive here adds a vanishedDrive
-                // entry but neither writes a report line nor changes the overall state.
+                // As in the other HDD checks, a missing mandatory drive adds a vanishedDrive
+                // entry, writes a report line and makes the overall state critical.
                 if (mandatoryDrivesList.Count > 0)
                 {
                     foreach (String driveStr in mandatoryDrivesList)
@@ -1756,7 +1756,9 @@ namespace QuaneVex.Agents.GenericNASHealthAgent
                         if (!driveStr.ToLower().Equals("none") && !foundMap.ContainsKey(driveStr))
                         {
                             foundMap.Add(driveStr, false);
+                            oldMessage.AppendLine("--ERROR: Drive " + driveStr + " is missing");
                             ResultValue missingDrive = new ResultValue(ResultState.Critical);
+                            result.State = ResultState.Critical;
                             missingDrive.addValue("misDesc", driveStr);
                             result.addValue("vanishedDrive", missingDrive);
                         }
@@ -2333,7 +2335,8 @@ namespace QuaneVex.Agents.GenericNASHealthAgent
                 Version special2 = Version.Parse("4.5.2");
                 Version special3 = Version.Parse("5.0.0");
 
-                if (fwVersion.CompareTo(special) == 0 || fwVersion.CompareTo(special2) == 0 || fwVersion.CompareTo(special3) == 0)
+                if ((fwVersion.Major == special.Major && fwVersion.Minor == special.Minor && fwVersion.Build == special.Build) ||
+                    fwVersion.CompareTo(special2) >= 0 || fwVersion.CompareTo(special3) == 0)
                 {
                     specialMIB = true;
                 }
