@@ -320,7 +320,7 @@ LogManager.GetLogger(typeof(GenericNASHealthAgent));
                     // without space data.
                     try
                     {
-                        free = qnapSNMP.snmp.getSNMPValue(qnapSNMP.Ip, VOL_TABLE_FREE_QTS + volumeObject.Id, qnapSNMP.Community);
+                        free = result[i, VOL_TABLE_FREE_QTS - 1].Data.ToString();
                     }
                     catch (Exception)
                     {
@@ -331,7 +331,7 @@ LogManager.GetLogger(typeof(GenericNASHealthAgent));
 
                         double freeSpace = QNAPTools.convertSNMPSpaceValToDouble(free, false);
 
-                        string totalStr = qnapSNMP.snmp.getSNMPValue(qnapSNMP.Ip, VOL_TABLE_CAP_QTS + volumeObject.Id, qnapSNMP.Community);
+                        string totalStr = result[i, VOL_TABLE_CAP_QTS - 1].Data.ToString();
                         string freeStr = free;
 
                         log4.Debug("Space: " + freeStr + " of " + totalStr);
@@ -345,7 +345,9 @@ LogManager.GetLogger(typeof(GenericNASHealthAgent));
                         percent = Math.Round(percent, 3);
                         //Round to 3 decimal places
 
+                        volumeObject.FreeSpaceRaw = freeStr;
                         volumeObject.FreeSpace = percent.ToString();
+                        volumeObject.FreeSpacePerc = percent;
                         volumeObject.CapacityRaw = totalStr;
                     }
 
