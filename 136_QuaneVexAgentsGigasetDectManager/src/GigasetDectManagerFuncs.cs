@@ -343,8 +343,8 @@ namespace QuaneVex.Agents.GigasetDectManagerAgent
                             bs.DateTo = response[BASE_STATION_TODATE - 1, i].Data.ToString();
                         }
 
-                        // Any non-integer counter throws here. The outer catch then returns the bs
-                        // built so far, with the remaining fields still at -1, instead of null.
+                        // Any non-integer counter throws here. The outer catch then discards the bs
+                        // built so far and null is returned.
                         bs.Rpn = int.Parse(response[BASE_STATION_RPN - 1, i].Data.ToString());
                         bs.SyncLevel = int.Parse(response[BASE_STATION_SYNCLVL - 1, i].Data.ToString());
                         bs.Connections = int.Parse(response[BASE_STATION_CONNCOUNTER - 1, i].Data.ToString());
@@ -362,6 +362,7 @@ namespace QuaneVex.Agents.GigasetDectManagerAgent
             catch (Exception e)
             {
                 log4.Debug("Gigaset Basestation parsing",e);
+                bs = null;
             }
 
 
