@@ -87,6 +87,8 @@ namespace telviRel
 					}
 					vIP = array[1];
 					Base @base = new TCPIP(vIP, nPort, nTimeout, series);
+					try
+					{
 					// The connection state is checked before the run mode, so an unreachable
 					// controller reports 2 rather than 4.
 					if (@base.Get_ConnectionState() != ConnectionState.Open)
@@ -154,10 +156,14 @@ namespace telviRel
 								// bytes are not whitespace for Trim and stay in the text.
 								result.vUserText = result.vUserText.Trim();
 							}
-							@base.Close();
 						}
 					}
 					return result;
+					}
+					finally
+					{
+						@base.Close();
+					}
 				}
 			}
 			catch (Exception ex)
@@ -224,6 +230,8 @@ namespace telviRel
 					}
 					vIP = array[1];
 					Base @base = new TCPIP(vIP, nPort, nTimeout, series);
+					try
+					{
 					if (@base.Get_ConnectionState() != ConnectionState.Open)
 					{
 						result.vCode = 2;
@@ -306,9 +314,13 @@ namespace telviRel
 							result.vInventoryText = result.vInventoryText + "OB" + Conversions.ToString(blockList[num18].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[num18].BlockLanguage) + ")\r\n";
 							num18++;
 						}
-						@base.Close();
 					}
 					return result;
+					}
+					finally
+					{
+						@base.Close();
+					}
 				}
 			}
 			catch (Exception ex)
@@ -395,6 +407,8 @@ namespace telviRel
 					string[] address3 = array[4].Split('.');
 					string[] address4 = array[5].Split('.');
 					Base @base = new TCPIP(vIP, nPort, nTimeout, series);
+					try
+					{
 					if (@base.Get_ConnectionState() != ConnectionState.Open)
 					{
 						result.vCode = 2;
@@ -443,9 +457,13 @@ namespace telviRel
 							Array array5 = (Array)obj4;
 							result.vValue4 = Conversions.ToDouble(NewLateBinding.LateIndexGet(obj4, new object[1] { 0 }, null));
 						}
-						@base.Close();
 					}
 					return result;
+					}
+					finally
+					{
+						@base.Close();
+					}
 				}
 			}
 			catch (Exception ex)
@@ -530,6 +548,8 @@ namespace telviRel
 					string[] address3 = array[4].Split('.');
 					string[] address4 = array[5].Split('.');
 					Base @base = new TCPIP(vIP, nPort, nTimeout, series);
+					try
+					{
 					if (@base.Get_ConnectionState() != ConnectionState.Open)
 					{
 						result.vCode = 2;
@@ -578,9 +598,13 @@ namespace telviRel
 							Array array5 = (Array)obj4;
 							result.vValue4 = Conversions.ToInteger(NewLateBinding.LateIndexGet(obj4, new object[1] { 0 }, null));
 						}
-						@base.Close();
 					}
 					return result;
+					}
+					finally
+					{
+						@base.Close();
+					}
 				}
 			}
 			catch (Exception ex)
