@@ -222,8 +222,7 @@ namespace QuaneVex.Agents.GPUTemperatureAgent
         {
             try
             {
-                // This returns true only on the call that performs initialization. Once the
-                // monitor is already initialized, it always returns false.
+                // When the monitor is not yet initialized, this call performs initialization first.
                 if (!monitor.IsInitalized)
                 {
                     monitor.initHardwareSensors();
@@ -237,6 +236,10 @@ namespace QuaneVex.Agents.GPUTemperatureAgent
                             return true;
                         }
                     }
+                }
+                else
+                {
+                    return monitor.getGPUTemperatures().Count > 0;
                 }
             }
             catch (Exception ex)
