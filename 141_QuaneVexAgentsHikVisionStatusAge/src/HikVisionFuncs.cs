@@ -847,6 +847,7 @@ namespace QuaneVex.Agents.HikVisionStatusAgent
             catch (Exception ex)
             {
                 log4.Debug("Error receiving storage information", ex);
+                throw;
             }
 
             return wrData;
