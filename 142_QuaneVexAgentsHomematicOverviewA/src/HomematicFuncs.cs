@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Net;
 using System.Text;
+using System.Globalization;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.IO;
@@ -334,14 +335,13 @@ namespace QuaneVex.Agents.HomematicOverviewAgent
                             try
                             {
                                 string valString = item.Value.ToString();
-                                // The dot becomes a comma so that double.Parse reads the decimal
-                                // under a comma-decimal culture. fillHashtable has already done
-                                // the same.
+                                // The decimal separator is read as a dot under the invariant
+                                // culture, whether fillHashtable left a dot or a comma.
                                 if (valString.Contains("."))
                                 {
                                     valString = valString.Replace(".", ",");
                                 }
-                                value = double.Parse(valString);
+                                value = double.Parse(valString.Replace(",", "."), CultureInfo.InvariantCulture);
                             }
                             catch (Exception)
                             {
@@ -366,7 +366,7 @@ namespace QuaneVex.Agents.HomematicOverviewAgent
                                     {
                                         valString = valString.Replace(".", ",");
                                     }
-                                    min = double.Parse(valString);
+                                    min = double.Parse(valString.Replace(",", "."), CultureInfo.InvariantCulture);
                                     log4.Debug("MinValue: " + min.ToString());
 
                                     valString = maxValues[key].ToString();
@@ -374,7 +374,7 @@ namespace QuaneVex.Agents.HomematicOverviewAgent
                                     {
                                         valString = valString.Replace(".", ",");
                                     }
-                                    max = double.Parse(valString);
+                                    max = double.Parse(valString.Replace(",", "."), CultureInfo.InvariantCulture);
 
                                 }
                                 catch (Exception)
@@ -693,7 +693,7 @@ namespace QuaneVex.Agents.HomematicOverviewAgent
                         value = value.Replace("\"", "");
                     }
 
-                    // Decimal dots become commas for the comma-decimal parse used by the caller.
+                    // Decimal dots become commas; the caller turns them back before its parse.
                     if (value.Contains("."))
                     {
                         value = value.Replace(".", ",");
