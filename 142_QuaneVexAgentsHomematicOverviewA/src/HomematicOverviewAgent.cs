@@ -4,6 +4,7 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace QuaneVex.Agents.HomematicOverviewAgent
 {
@@ -51,26 +52,26 @@ namespace QuaneVex.Agents.HomematicOverviewAgent
                 if (!isParameterEmpty("max"))
                 {
                     string raw = Parameter["max"];
-                    // Dots are turned into commas so the parse reads decimals under a
-                    // comma-decimal culture.
-                    if (raw.Contains("."))
+                    // Commas are turned into dots so the invariant parse reads decimals under
+                    // any culture.
+                    if (raw.Contains(","))
                     {
-                        raw = raw.Replace(".", ",");
+                        raw = raw.Replace(",", ".");
                     }
                     // A failed TryParse writes 0 to the output, so an unparsable value becomes 0,
                     // not -1.
-                    double.TryParse(raw, out maxTreshh);
+                    double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out maxTreshh);
                 }
 
                 if (!isParameterEmpty("min"))
                 {
                     string raw = Parameter["min"];
 
-                    if (raw.Contains("."))
+                    if (raw.Contains(","))
                     {
-                        raw = raw.Replace(".", ",");
+                        raw = raw.Replace(",", ".");
                     }
-                    double.TryParse(raw, out minTreshh);
+                    double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out minTreshh);
                 }
 
 
@@ -155,6 +156,7 @@ namespace QuaneVex.Agents.HomematicOverviewAgent
                     if (availSensors.Count == 0)
                     {
                         rd.setError("No sensors found!");
+                        rd.finished();
                         return rd;
                     }
                     foreach (string item in availSensors)
