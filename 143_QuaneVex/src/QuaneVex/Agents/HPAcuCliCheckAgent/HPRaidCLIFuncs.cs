@@ -831,7 +831,7 @@ namespace QuaneVex.Agents.HPAcuCliCheckAgent
                                     array.InterfaceType = parts[1].Trim();
                                 }
 
-                                if (itemLine.Contains("Status"))
+                                if (itemLine.Contains("Status") && !itemLine.Contains("MultiDomain"))
                                 {
                                     array.ArrayState = parts[1].Trim();
                                 }
