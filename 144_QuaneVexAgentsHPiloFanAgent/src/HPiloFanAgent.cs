@@ -223,6 +223,7 @@ namespace QuaneVex.Agents.HPiloFanAgent
                     // The request file must exist before the tool runs, because the tool reads it
                     // through /f.
                     getInputFile(link);
+                    File.Delete(OUTPUT_PATH);
                     string output = startUtility(utilityPathUsed);
                     log4.Debug("output: " + output);
 
@@ -543,6 +544,11 @@ namespace QuaneVex.Agents.HPiloFanAgent
         public bool versionCheck()
         {
             string output1 = string.Empty;
+
+            if (!File.Exists(OUTPUT_PATH))
+            {
+                return false;
+            }
 
             using (StreamReader reader = new StreamReader(File.Open(OUTPUT_PATH, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
