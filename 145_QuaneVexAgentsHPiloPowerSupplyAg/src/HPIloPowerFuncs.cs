@@ -266,6 +266,12 @@ namespace QuaneVex.Agents.HPiloPowerSupplyAgent
                 }
             }
             catch (Exception) {}
+
+			// Output from an earlier run must not be read as the result of this run.
+			if (File.Exists(OUTPUT_PATH))
+			{
+				File.Delete(OUTPUT_PATH);
+			}
             
 			try
 			{
@@ -391,6 +397,10 @@ namespace QuaneVex.Agents.HPiloPowerSupplyAgent
 		public bool versionCheck()
 		{
 			string filecontent = string.Empty;
+			if (!File.Exists(OUTPUT_PATH))
+			{
+				return false;
+			}
 			using (StreamReader fsc = new StreamReader(File.Open(OUTPUT_PATH, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
 			{
 				filecontent = fsc.ReadToEnd();
