@@ -52,8 +52,8 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
         private const int CTRL_STAT_IDE = 2;
         private const int CTRL_MODEL_IDE = 3;
         /// <summary>
-        /// Not read anywhere in this class. The IDE controller check reads CTRL_STAT_IDE twice,
-        /// once as CommonStatus and once as SimpleStatus.
+        /// Read by the IDE controller check as the SimpleStatus host status. CTRL_STAT_IDE is
+        /// read as the overall CommonStatus.
         /// </summary>
         private const int CTRL_STATE_IDE = 6; //status common cnd
         private const int CTRL_COND_IDE = 7; //status ida_board cnd
@@ -135,8 +135,8 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
         private const int PHYS_ATA_INDEX = 2;
         private const int PHYS_ATA_SERIAL = 5; //status phys cnd
         /// <summary>
-        /// Not read by the ATA loop. Both its CommonStatus and its ATAPhysicalDriveStatus are
-        /// parsed from PHYS_ATA_CON.
+        /// Read by the ATA loop as the ATAPhysicalDriveStatus. The CommonStatus is parsed from
+        /// PHYS_ATA_CON.
         /// </summary>
         private const int PHYS_ATA_STAT = 6; //status common cnd
         private const int PHYS_ATA_CON = 7; //status
@@ -309,9 +309,9 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
                 try
                 {
 
-                    // Detection runs once per instance. A type found on an earlier call is reused
+                    // Detection runs until a type is found. A type found on an earlier call is reused
                     // even if the target or credentials change.
-                    if (this.detectedStor == DetectedStorage.NotDetected)
+                    if (this.detectedStor == DetectedStorage.NotDetected || this.detectedStor == DetectedStorage.UNKNOWN)
                     {
                         // Detection builds its own SNMP session from the encryption string. It
                         // does not use this.snmp or its 25 s timeout.
@@ -380,8 +380,8 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
         private Result getStorageStatusSCSI(bool isV3, String snmpUser, String authentication, String authPhrase, String privPhrase, bool ignoreOther, Result result)
         {
             // The SCSI reader checks controllers, then physical disks, then logical drives. Any
-            // failure stops the remaining sections, adds unknownErr and leaves result.State as it
-            // is.
+            // failure stops the remaining sections, adds unknownErr and sets result.State to
+            // Critical.
             try
             {
                 Variable[,] res = null;
@@ -466,8 +466,16 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
                 oldMessage.AppendLine("Physical Disk Overview (SCSI)");
                 oldMessage.AppendLine("--------------------------------------------------");
                 //do physical drives (all 3 same oid offset)
-                res = snmp.getSnmpTableViaWalk(address, PHSYSICAl_DRIVE_SCSI_TABLE,
-                    community, 3, 39);
+                if (isV3)
+                {
+                    res = snmp.getSNMPTableViaWalkVersion3(address, PHSYSICAl_DRIVE_SCSI_TABLE,
+                        community, 3, 39, snmpUser, "AUTHPRIV", authentication, authPhrase, privPhrase);
+                }
+                else
+                {
+                    res = snmp.getSnmpTableViaWalk(address, PHSYSICAl_DRIVE_SCSI_TABLE,
+                        community, 3, 39);
+                }
                 rowCount = res.GetLength(0);
                 List<ResultValue> phyList = new List<ResultValue>();
                 int phySucc = 0;
@@ -564,8 +572,16 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
                 oldMessage.AppendLine("Logical Drive Overview (SCSI)");
                 oldMessage.AppendLine("--------------------------------------------------");
                 //do logical drives (all 3 same oid offset)
-                res = snmp.getSnmpTableViaWalk(address, LOGICAL_SCSI_DRIVE_TABLE,
-                   community, 2, 11);
+                if (isV3)
+                {
+                    res = snmp.getSNMPTableViaWalkVersion3(address, LOGICAL_SCSI_DRIVE_TABLE,
+                       community, 2, 11, snmpUser, "AUTHPRIV", authentication, authPhrase, privPhrase);
+                }
+                else
+                {
+                    res = snmp.getSnmpTableViaWalk(address, LOGICAL_SCSI_DRIVE_TABLE,
+                       community, 2, 11);
+                }
                 rowCount = res.GetLength(0);
                 List<ResultValue> logList = new List<ResultValue>();
                 int count = 0;
@@ -659,6 +675,7 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
             catch (Exception e)
             {
                 log4.Error("HP HDD Health, funcs, SCSI", e);
+                result.State = ResultState.Critical;
                 oldMessage.
                     AppendLine("An unknown error occured during the execution of our HP HDD Health check");
                 result.addValue("unknownErr", new ResultValue(ResultState.Critical));
@@ -716,11 +733,10 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
                             continue;
                         }
 
-                        // con and host are both parsed from CTRL_STAT_IDE. The same raw number is
-                        // read through two different enums.
+                        // con is parsed from CTRL_STAT_IDE and host from CTRL_STATE_IDE.
                         var con = (CommonStatus)Int32.Parse(res[i, CTRL_STAT_IDE - 1].Data.ToString());
                         SimpleStatus host =
-                            (SimpleStatus)Int32.Parse(res[i, CTRL_STAT_IDE - 1].Data.ToString());
+                            (SimpleStatus)Int32.Parse(res[i, CTRL_STATE_IDE - 1].Data.ToString());
 
                         CommonStatus cond =
                             (CommonStatus)Int32.Parse(res[i, CTRL_COND_IDE - 1].Data.ToString());
@@ -817,7 +833,7 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
                 //do physical drives (all 3 same oid offset)
                 if (isV3)
                 {
-                    // The ATA table walk uses v3 when requested, unlike the SCSI disk walk.
+                    // The ATA table walk uses v3 when requested.
                     res = snmp.getSNMPTableViaWalkVersion3(address, ATA_DISK_TABLE,
                     community, PHYS_ATA_INDEX, PHYS_ATA_LIFE + 1, snmpUser, "AUTHPRIV", authentication, authPhrase, privPhrase);
                 }
@@ -841,12 +857,11 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
                     // it; a failed parse leaves 0, not the marker.
                     double life = 4294967.295;
                     Double.TryParse(res[i, PHYS_ATA_LIFE - 1].Data.ToString(), out life);
-                    // con and stat are both parsed from PHYS_ATA_CON, so one cell drives both
-                    // checks.
+                    // con is parsed from PHYS_ATA_CON and stat from PHYS_ATA_STAT.
                     CommonStatus con =
                         (CommonStatus)Int32.Parse(res[i, PHYS_ATA_CON - 1].Data.ToString());
                     ATAPhysicalDriveStatus stat =
-                        (ATAPhysicalDriveStatus)Int32.Parse(res[i, PHYS_ATA_CON - 1].Data.ToString());
+                        (ATAPhysicalDriveStatus)Int32.Parse(res[i, PHYS_ATA_STAT - 1].Data.ToString());
                     oldMessage.AppendLine("--Check on Disk " + serial);
                     ResultValue diskValue = new ResultValue();
                     diskValue.addValue("serial", serial);
@@ -1474,6 +1489,7 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
             catch (Exception e)
             {
                 log4.Error("HP HDD Health, funcs, IDA", e);
+                result.State = ResultState.Critical;
                 oldMessage.
                     AppendLine("An unknown error occured during the execution of our HP HDD Health check");
                 result.addValue("unknownErr", new ResultValue(ResultState.Critical));
