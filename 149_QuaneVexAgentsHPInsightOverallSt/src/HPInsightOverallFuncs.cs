@@ -804,12 +804,19 @@ namespace QuaneVex.Agents.HPInsightOverallStatusAgent
             List<String[]> values = getStatusInformationFromSNMPResult(data.ToHexString());
             overallStateStatus = Convert.ToInt32(values[0][1]);
             // A first-group status of 78 is not treated as a status. Instead, the plain
-            // overall-state value is read and used. That follow-up read goes through getSNMPValue
-            // whatever the isV3 setting.
+            // overall-state value is read and used. That follow-up read uses the SNMP version
+            // chosen by the isV3 setting.
             if (overallStateStatus == 78)
             {
                 log4.Debug("Result Code 78 found, using fallback.");
-                overallStateStatus = Convert.ToInt32(mySNMP.getSNMPValue(address, OVERALL_STATE, community));
+                if (isV3)
+                {
+                    overallStateStatus = Convert.ToInt32(mySNMP.getSNMPValueVersion3(address, OVERALL_STATE, community, snmpUser, "AUTHPRIV", authentication, authPhrase, privPhrase));
+                }
+                else
+                {
+                    overallStateStatus = Convert.ToInt32(mySNMP.getSNMPValue(address, OVERALL_STATE, community));
+                }
 
             }
 
