@@ -42,7 +42,10 @@ namespace QuaneVex.Agents.HPInsightOverallStatusAgent
                     try
                     {
                         if (!isParameterEmpty("isV3"))
-                            useSNMPv3 = true;
+                        {
+                            bool v3Flag;
+                            useSNMPv3 = !Boolean.TryParse(base.Parameter["isV3"], out v3Flag) || v3Flag;
+                        }
                     }
                     catch (Exception) { }
 
