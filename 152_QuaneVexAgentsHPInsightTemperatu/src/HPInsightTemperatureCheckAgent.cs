@@ -61,6 +61,7 @@ namespace QuaneVex.Agents.HPInsightTemperatureCheckAgent
                 // This replaces any message the check had already built.
                 result.Message = "An unknown error occured during the initialisation of our HP Insight Temp check";
                 result.addValue("unknownInitErr", new ResultValue(ResultState.Critical));
+                result.State = ResultState.Critical;
             }
 
             // Appended on every path, including after an exception, so the summary always mirrors
