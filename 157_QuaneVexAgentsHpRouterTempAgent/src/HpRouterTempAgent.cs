@@ -340,10 +340,9 @@ namespace QuaneVex.Agents.HpRouterTempAgent
                             EntityOperState operState = (EntityOperState)int.Parse(tmpTable[i, HP_TEMP_STATUS - 1].Data.ToString());
 
 
-                            // This keeps every non-Celsius row and every Celsius row whose oper
-                            // state is OK. Non-Celsius rows such as volts or rpm are still
-                            // compared against the temperature limit and reported in Celsius.
-                            if (sensorType != EntityType.Celsius || operState == EntityOperState.OK)
+                            // This keeps only Celsius rows whose oper state is OK. Non-Celsius
+                            // rows such as volts or rpm are skipped.
+                            if (sensorType == EntityType.Celsius && operState == EntityOperState.OK)
                             {
                                 sens = true;
                                 //select correct name
@@ -523,18 +522,18 @@ namespace QuaneVex.Agents.HpRouterTempAgent
     /// </summary>
     public enum EntityType
     {
-        Other = 0,
-        Unknown = 1,
-        VoltsAC = 2,
-        VoltsDC = 3,
-        Amperes = 4,
-        Watts = 5,
-        Hertz = 6,
-        Celsius = 7,
-        PercentRH = 8,
-        Rpm = 9,
-        Cmm = 10,
-        Truthvalue = 11
+        Other = 1,
+        Unknown = 2,
+        VoltsAC = 3,
+        VoltsDC = 4,
+        Amperes = 5,
+        Watts = 6,
+        Hertz = 7,
+        Celsius = 8,
+        PercentRH = 9,
+        Rpm = 10,
+        Cmm = 11,
+        Truthvalue = 12
     }
     public enum EntityOperState
     {
