@@ -145,9 +145,12 @@ namespace QuaneVex.Agents.HTTPStatusAgent
             {
                 result.MeasurementValues = new MeasurementValues(MeasurementUnit.TimeDelta);
                 //userAuth
-                if (!proxy.Equals(String.Empty) && !proxyport.Equals(String.Empty) && !username.Equals(String.Empty) && !password.Equals(String.Empty) && !domain.Equals(String.Empty))
+                if (!proxy.Equals(String.Empty) && proxyport > 0)
                 {
                     useProxy = true;
+                }
+                if (useProxy && !username.Equals(String.Empty) && !password.Equals(String.Empty) && !domain.Equals(String.Empty))
+                {
                     try
                     {
                         if (!SecurityTools.validateCredentials(domain, username, password))
@@ -283,7 +286,10 @@ namespace QuaneVex.Agents.HTTPStatusAgent
                     }
                     proxy = proxy + ":" + port.ToString() + "/";
                     System.Net.WebProxy prox = new System.Net.WebProxy(proxy, false);
-                    prox.Credentials = new System.Net.NetworkCredential(username, password, domain);
+                    if (!String.IsNullOrEmpty(username))
+                    {
+                        prox.Credentials = new System.Net.NetworkCredential(username, password, domain);
+                    }
                     webreq.Proxy = prox;
                 }
                 webreq.Timeout = timeout;
@@ -298,7 +304,8 @@ namespace QuaneVex.Agents.HTTPStatusAgent
             {
                 try
                 {
-                    webResult.Status = ((HttpWebResponse)ex.Response).StatusCode;
+                    response = (HttpWebResponse)ex.Response;
+                    webResult.Status = response.StatusCode;
                     webResult.NoCode = false;
                     log4.Debug("Status Code " + webResult.Status.ToString());
                     if (useProxy)
