@@ -199,6 +199,7 @@ namespace QuaneVex.Agents.HyperVClusterStatusAgent
                 {
                     var agent = new QuaneVex.Agent.AgentConfiguration(this.AgentType, "Hyper V Cluster Status", 5);
                     agent.addSetting("maxUsage", "90");
+                    configurations.Add(agent);
                 }
             }
             catch (Exception ex)
