@@ -90,7 +90,7 @@ namespace QuaneVex.Agents.hypervhypervisorcpuagent
 
                     // The overall limit is exceeded only when strictly greater, whereas a core
                     // already fails when equal to the limit.
-                    if (ownCPULoad > maxCPUUsage)
+                    if (ownCPULoad > maxCPUUsage || double.IsNaN(ownCPULoad))
                     {
                         message.AppendLine("--ERROR: Avg. CPU usage: " + ownCPULoad + "%");
                         result.State = ResultState.Error;
