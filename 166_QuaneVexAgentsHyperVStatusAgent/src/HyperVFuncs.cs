@@ -154,9 +154,9 @@ namespace QuaneVex.Agents.HyperVStatusAgent
                     if (counter.CounterName.Equals("Health Critical"))
                     {
                         ResultValue healthState = null;
-                        // Counts 1 as critical; any other value is reported as OK. A critical
+                        // Any value of 1 or more counts as critical; 0 is reported as OK. A critical
                         // summary sets Error, which also skips the detailed checks further down.
-                        if (counter.NextValue() == 1)
+                        if (counter.NextValue() >= 1)
                         {
                             result.State = ResultState.Error;
                             healthState = new ResultValue(ResultState.Error);
@@ -374,6 +374,8 @@ namespace QuaneVex.Agents.HyperVStatusAgent
                                         //all other vms
                                         //read effective state information
                                         VM_Element element = new VM_Element();
+                                        // Stays at 100 (not supported) unless the summary provides a value.
+                                        element.freeMemory = 100;
                                         try
                                         {
                                             element.statusDesc = null;
@@ -633,10 +635,9 @@ namespace QuaneVex.Agents.HyperVStatusAgent
                                         // freeMemory holds the "MemoryAvailable" summary value and
                                         // is treated as a percentage. For example, 30 gives a
                                         // usage of 70, which is an error when ramUsage is 60 and
-                                        // OK when it is 80. A value of 100 or more, including the
-                                        // default 0 when nothing was read, is... only values below
-                                        // 100 are evaluated; 100 or more is reported as
-                                        // unsupported ("ramNotSupp" = "-1").
+                                        // OK when it is 80. Only values below 100 are evaluated; 100
+                                        // or more, including the default 100 when nothing was read,
+                                        // is reported as unsupported ("ramNotSupp" = "-1").
                                         if (element.freeMemory < 100)
                                         {
                                             // The comparison is strict, so a usage exactly equal
