@@ -235,6 +235,7 @@ namespace QuaneVex.Agents.HyperVStatusAgent
                 AgentConfiguration configuration = new AgentConfiguration(AgentType, "Hyper-V Status", 5);
                 configuration.addSetting("ramUsage", "90");
                 configuration.addSetting("host", ".");
+                result.Add(configuration);
 
             }
             catch (Exception ex)
