@@ -58,7 +58,8 @@ namespace QuaneVex.Agents.IMAPAgent
             ResultValue loginVal = null;
             try
             {
-                ImapClient client = new ImapClient();
+                using (ImapClient client = new ImapClient())
+                {
                 if (!useSSL)
                 {
                     client.Connect(imapServer, port, SecureSocketOptions.None);
@@ -88,6 +89,7 @@ namespace QuaneVex.Agents.IMAPAgent
                     loginVal = new ResultValue(DataTypes.Agents.ResultState.Critical);
                     result.MeasurementValues.setValue("Login", 0);
                     message.AppendLine("--ERROR: Login failed to the given IMAP server!");
+                }
                 }
             }
             catch (Exception ex)
