@@ -591,6 +591,7 @@ namespace QuaneVex.Agents.InactiveUsersAgent
                     // Any mode other than "user" was turned into "computer" above, so only these
                     // two object categories are ever searched.
                     ds.Filter = "(objectCategory=" + mode + ")";
+                    ds.PageSize = 1000;
                     foreach (SearchResult res in ds.FindAll())
                     {
                         ADObjectListEntry entry = new ADObjectListEntry();
@@ -631,13 +632,19 @@ namespace QuaneVex.Agents.InactiveUsersAgent
                             //Just do nothing...
                         }
 
-                        int activceBit = Int32.Parse(res.GetDirectoryEntry().Properties["userAccountControl"].Value.ToString());
+                        int activceBit = 0;
+                        try
+                        {
+                            activceBit = Int32.Parse(res.GetDirectoryEntry().Properties["userAccountControl"].Value.ToString());
+                        } catch(Exception)
+                        {
+                            continue;
+                        }
 
                         bool active = false;
 
-                        // Int32.Parse throws when userAccountControl is missing; the outer catch
-                        // then ends the whole search and returns only the entries already
-                        // collected.
+                        // Objects without a readable userAccountControl are skipped above, so the
+                        // search continues with the remaining entries.
                         int[] bitArray = Convert.ToString(activceBit, 2).PadLeft(8, '0').Select(c => int.Parse(c.ToString())).ToArray();
 
                         // The binary string is read from the right, so the second-to-last digit is
