@@ -517,7 +517,8 @@ namespace QuaneVex.Agents.InformixDBHealthAgent
                                     // size 1200 gives 100 - 25 = 75.0. Only the first row is read.
                                     // If no row comes back, the value stays 0 and fails any
                                     // positive minimum.
-                                    percLogFree =  Math.Round(100 - (double.Parse(usedSpaceStr) / double.Parse(logSizeStr) * 100),1);
+                                    double usedSpace = string.IsNullOrEmpty(usedSpaceStr) ? 0 : double.Parse(usedSpaceStr);
+                                    percLogFree =  Math.Round(100 - (usedSpace / double.Parse(logSizeStr) * 100),1);
                                     break;
                                 }
                                 reader.Close();
@@ -827,10 +828,14 @@ namespace QuaneVex.Agents.InformixDBHealthAgent
                 string finalSDKPath = this.detectSDKPath(sdkPath);
                 if (!string.IsNullOrEmpty(finalSDKPath))
                 {                   
-                        // This replaces PATH with the SDK folder alone instead of appending to it
-                        // as the health check does. PATH is process-wide, so every later native
-                        // library lookup in this process sees only that folder.
-                        Environment.SetEnvironmentVariable("PATH", finalSDKPath);
+                        // The SDK folder is appended to PATH, as the health check does, unless it
+                        // is already present. PATH is process-wide, so the change lasts for the
+                        // whole process.
+                        string currentPath = Environment.GetEnvironmentVariable("PATH");
+                        if (!currentPath.Contains(finalSDKPath))
+                        {
+                            Environment.SetEnvironmentVariable("PATH", currentPath + ";" + finalSDKPath);
+                        }
                 }
                 var con = new IfxConnection(String.Format("Host={0};server={1};database={2};Service={3};UID={4};password={5};Protocol=onsoctcp;", host, server, dbName, service, userID, password));
                 con.Open();
