@@ -183,8 +183,8 @@ namespace QuaneVex.Agents.InfratecHumSensorAgent
                     sensorHumOid += "." + sensor.ToString();
                     sensorDescOid += "." + sensor.ToString();
                     // get humidity from infratec device
-                    double actualHum = Double.Parse(snmp.getSNMPValue(dest_ip, sensorHumOid));
-                    string sensorDescr = snmp.getSNMPValue(dest_ip, sensorDescOid);
+                    double actualHum = Double.Parse(snmp.getSNMPValue(dest_ip, sensorHumOid, community));
+                    string sensorDescr = snmp.getSNMPValue(dest_ip, sensorDescOid, community);
                     // A value above 100 cannot be a relative humidity in percent, so it is taken
                     // to mean no humidity sensor is on that port.
                     if (actualHum > 100d)
