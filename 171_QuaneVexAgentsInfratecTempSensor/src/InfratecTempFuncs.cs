@@ -156,8 +156,9 @@ namespace QuaneVex.Agents.InfratecTempSensorAgent
                         sensorDescrOID += "." + sensor.ToString();
 
                         //Request both values
-                        Double actualTemp = Double.Parse(mySNMP.getSNMPValue(ipAdress, sensorTempOID));
-                        String sensorDescr = mySNMP.getSNMPValue(ipAdress, sensorDescrOID);
+                        Double actualTemp = Double.Parse(mySNMP.getSNMPValue(ipAdress, sensorTempOID, community));
+                        String sensorDescr = mySNMP.getSNMPValue(ipAdress, sensorDescrOID, community);
+                        int dividingFactor = 1;
 
                         //The Value is divided by 100 if it is too high (> 200); a value under -200 means there is no sensor.
                         if (actualTemp > 200.0)
@@ -287,11 +288,6 @@ namespace QuaneVex.Agents.InfratecTempSensorAgent
 
             return version;
         }
-
-        /// <summary>
-        /// Used for scaling the temp value returned by the device into a correct temperature.
-        /// </summary>
-        private int dividingFactor = 1;
 
         // Create the logger
         private static readonly ILog log4 = LogManager.GetLogger(typeof(InfratecTempFuncs));
