@@ -9,6 +9,8 @@ using System.Text;
 using System.IO;
 using System.Net;
 using System.Diagnostics;
+using System.Globalization;
+using System.Threading.Tasks;
 using QuaneVex.DataTypes.Enums;
 using log4net;
 
@@ -94,7 +96,7 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                         {
                             // A process is killed if its path contains the first fragment.
                             // Otherwise it is killed only if its path contains the second fragment
-                            // and it started within the last ten minutes. All other ipmiutil
+                            // and it started more than ten minutes ago. All other ipmiutil
                             // processes are left alone.
                             if (!pr.MainModule.FileName.Contains("QuaneVex"))
                             {
@@ -104,7 +106,7 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                                 }
                                 else
                                 {
-                                    if (!(pr.StartTime > DateTime.Now.AddMinutes(-10)))
+                                    if (pr.StartTime > DateTime.Now.AddMinutes(-10))
                                     {
                                         continue;
                                     }
@@ -700,11 +702,13 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                 proc.StartInfo = startInfo;
                 proc.Start();
 
-                // The wait is capped at 30 seconds. ReadToEnd still waits for the output stream to
-                // close.
-                proc.WaitForExit(30000);
-
-                response = proc.StandardOutput.ReadToEnd();
+                // Output is read while waiting, so a full pipe cannot stall the tool. The wait is
+                // capped at 30 seconds, and a tool still running after it gives an empty response.
+                Task<string> outputTask = proc.StandardOutput.ReadToEndAsync();
+                if (proc.WaitForExit(30000))
+                {
+                    response = outputTask.Result;
+                }
 
                 log4.Debug("IPMI Sensor result:" + response);
 
@@ -714,8 +718,8 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                     // The process is killed only if it is still running after the wait.
                     if (!proc.HasExited)
                     {
-                        proc.Close();
                         proc.Kill();
+                        proc.Close();
                         proc = null;
                     }
                 }
@@ -892,7 +896,7 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                                             //extract values
                                             log4.Debug("measurementRAW: " + measurementRAW);
 
-                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("degrees C")).Trim().Replace(".", ","));
+                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("degrees C")).Trim(), CultureInfo.InvariantCulture);
 
                                             sensor.MeasurementData = new KeyValuePair<double, MeasurementUnit>(measurement_val, MeasurementUnit.Celsius);
 
@@ -908,7 +912,7 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                                             //extract values
                                             log4.Debug("measurementRAW: " + measurementRAW);
 
-                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("C")).Trim().Replace(".", ","));
+                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("C")).Trim(), CultureInfo.InvariantCulture);
 
                                             sensor.MeasurementData = new KeyValuePair<double, MeasurementUnit>(measurement_val, MeasurementUnit.Celsius);
 
@@ -924,7 +928,7 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                                             //extract values
                                             log4.Debug("measurementRAW: " + measurementRAW);
 
-                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("Volts")).Trim().Replace(".", ","));
+                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("Volts")).Trim(), CultureInfo.InvariantCulture);
 
                                             sensor.MeasurementData = new KeyValuePair<double, MeasurementUnit>(measurement_val, MeasurementUnit.RotationalVelocity);
 
@@ -940,7 +944,7 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                                             //extract values
                                             log4.Debug("measurementRAW: " + measurementRAW);
 
-                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("V")).Trim().Replace(".", ","));
+                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("V")).Trim(), CultureInfo.InvariantCulture);
 
                                             sensor.MeasurementData = new KeyValuePair<double, MeasurementUnit>(measurement_val, MeasurementUnit.RotationalVelocity);
 
@@ -956,7 +960,7 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                                             //extract values
                                             log4.Debug("measurementRAW: " + measurementRAW);
 
-                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("RPM")).Trim().Replace(".", ","));
+                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("RPM")).Trim(), CultureInfo.InvariantCulture);
 
                                             sensor.MeasurementData = new KeyValuePair<double, MeasurementUnit>(measurement_val, MeasurementUnit.RotationalVelocity);
 
@@ -976,7 +980,7 @@ namespace QuaneVex.Agents.IpmiQueryAgent
                                             // returnStringForMeasurement adds the percent sign.
                                             sensor.Type = "%";
 
-                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("%")).Trim().Replace(".", ","));
+                                            double measurement_val = System.Double.Parse(measurementRAW.Substring(0, measurementRAW.IndexOf("%")).Trim(), CultureInfo.InvariantCulture);
 
                                             sensor.MeasurementData = new KeyValuePair<double, MeasurementUnit>(measurement_val, MeasurementUnit.RotationalVelocity);
 
