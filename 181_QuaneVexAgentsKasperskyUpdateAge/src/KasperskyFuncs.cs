@@ -415,7 +415,7 @@ namespace QuaneVex.Agents.KasperskyUpdateAgent
                         // query; a non-numeric value throws and aborts the whole update overview
                         // section.
                         kClient.VirusCount = int.Parse(row["VirusCount"].ToString());
-                        if (row["tmExpirationTime"] != null)
+                        if (row["tmExpirationTime"] != null && row["tmExpirationTime"] != DBNull.Value)
                         {
                             try
                             {
