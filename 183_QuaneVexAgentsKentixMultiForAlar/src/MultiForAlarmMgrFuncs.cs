@@ -128,12 +128,18 @@ namespace QuaneVex.Agents.KentixMultiForAlarmMgrAgent
 
             }
             // Reads the standard sysObjectID. Only its last character is inspected. A final digit
-            // of 5 selects the table-based OIDs. This parse sits outside any try, so a non-digit
-            // ending throws out of this method to the caller.
-            string newOID = snmp.getSNMPValue(ipaddress, STARTING_MULTISENS_OIDS);
-            if (int.Parse(newOID[newOID.Length-1].ToString()) == 5)
+            // of 5 selects the table-based OIDs. A failed read or parse keeps the old layout.
+            try
             {
-                isNewOid = true;
+                string newOID = snmp.getSNMPValue(ipaddress, STARTING_MULTISENS_OIDS, community);
+                if (int.Parse(newOID[newOID.Length-1].ToString()) == 5)
+                {
+                    isNewOid = true;
+                }
+            }
+            catch (Exception e)
+            {
+                log4.Debug("Kentix Multi Alarm Manager, version probe failed", e);
             }
             // Sensor reads happen only when the reachability check left the state at Ok.
             if (result.State == ResultState.Ok)
@@ -438,7 +444,8 @@ namespace QuaneVex.Agents.KentixMultiForAlarmMgrAgent
                                 if (sabotage == -1)
                                 {
                                     alarmResult.addValue("sabState", "N/A");
-                                    result.State = ResultState.None;
+                                    if (result.State != ResultState.Error)
+                                        result.State = ResultState.None;
                                     sb.AppendLine("--Information: sabotage alarm not found!");
                                 }
                                 else if (isArmed(sabotage))
