@@ -125,14 +125,17 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
 
             IPAddress ipAddress = null;
 
-            // This default never survives parsing: bool.TryParse writes false into the out
-            // variable when the text is null, empty or not "true"/"false". On the older firmware
-            // path a false value reports every sensor as not armed.
+            // bool.TryParse writes false into the out variable when the text is null, empty or
+            // not "true"/"false", so this default is restored after a failed parse. On the older
+            // firmware path a false value reports every sensor as not armed.
             bool onlyArmedSensors = true;
 
             try
             {
-                bool.TryParse(onlyArmedSensorsRaw, out onlyArmedSensors);
+                if (!bool.TryParse(onlyArmedSensorsRaw, out onlyArmedSensors))
+                {
+                    onlyArmedSensors = true;
+                }
 
                 // Resolves a host name to an address; the address is then used for all later
                 // reads, while isPossible below still receives the raw host text.
@@ -213,9 +216,9 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
             {
                 try
                 {
-                    // Only versions 2 and 3 can reach the per-value OID path here, because
-                    // detectVersion never returns 4. Versions 1 and 5 both use the table path.
-                    if (kentixDeviceVersion > 1 && kentixDeviceVersion < 5)
+                    // Versions 1, 2 and 3 reach the per-value OID path here, because
+                    // detectVersion never returns 4. Version 5 uses the table path.
+                    if (kentixDeviceVersion >= 1 && kentixDeviceVersion < 5)
                     {
                         result = this.getKentixOldMultiLans(
                                         snmp,
@@ -858,7 +861,7 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
         }
 
         /// <summary>
-        /// Per-value read path for firmware 2 and 3. The version number is placed into each OID
+        /// Per-value read path for firmware 1, 2 and 3. The version number is placed into each OID
         /// template, and each value needs a separate SNMP request. A sensor is only judged when
         /// onlyArmedSensors is true and the device reports it as armed (1); otherwise it is listed
         /// as not armed without an error.
