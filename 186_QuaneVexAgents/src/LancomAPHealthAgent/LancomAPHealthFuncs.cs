@@ -967,8 +967,8 @@ namespace QuaneVex.Agents.LancomAPHealthAgent
 
         /// <summary>
         /// Turns an SNMP octet-string flag field into the int that getSlasInfo casts to
-        /// SLA_WarningEntry / SLA_CritEntry. The text is parsed in base 8: for example "11" gives
-        /// 1*8+1 = 9.
+        /// SLA_WarningEntry / SLA_CritEntry. The text is parsed in base 16: for example "11" gives
+        /// 1*16+1 = 17.
         /// </summary>
         private int convertOctBitToInt(OctetString strOctet)
         {
@@ -987,10 +987,10 @@ namespace QuaneVex.Agents.LancomAPHealthAgent
                 normalString = normalString.Remove(0,2).Replace(" ","");
             }
             log4.Debug("normalString " + normalString);
-            // The hex text from ToHexString is parsed here in base 8, so any hex digit 8-F makes
-            // Convert.ToInt32 throw FormatException. That exception is caught in getSlasInfo and
+            // The hex text from ToHexString is parsed here in base 16. A FormatException from
+            // Convert.ToInt32 is caught in getSlasInfo and
             // turns the whole SLA block into noWlanSlaInfo = Error.
-            int ret = Convert.ToInt32(normalString, 8);
+            int ret = Convert.ToInt32(normalString, 16);
 
             return ret;
         }
