@@ -519,7 +519,7 @@ namespace QuaneVex.Agents.LancomHealthAgent
                         }
                         catch (Exception) { }
 
-                        if (ifcState.ToLower() != "connection" && ifcState.ToLower() != "ready" & ignoreReadyState)
+                        if (ifcState.ToLower() != "connection" && (ifcState.ToLower() != "ready" || !ignoreReadyState))
                         {
                             conVal = new ResultValue(QuaneVex.DataTypes.Agents.ResultState.Error);
                             result.State = QuaneVex.DataTypes.Agents.ResultState.Error;
