@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Globalization;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent;
@@ -608,19 +609,19 @@ namespace QuaneVex.Agents.LancomThroughputAgent
                 String ip = Parameter["ip"];
                 String choicedInterface = Parameter["interface"];
                 String throughputRXStr = Parameter["throughputRX"];
-                // Dots are turned into commas before parsing, so "1.5" parses as 1.5 only under a
-                // culture with a comma decimal separator; the parse follows the current culture.
+                // Dots are turned into commas first; the parse then reads the comma as the
+                // decimal separator, whatever the current culture.
                 if (throughputRXStr.Contains("."))
                 {
                     throughputRXStr = throughputRXStr.Replace(".", ",");
                 }
-                double throughputRX = Double.Parse(throughputRXStr);
+                double throughputRX = Double.Parse(throughputRXStr.Replace(",", "."), CultureInfo.InvariantCulture);
                 String throughputTXStr = Parameter["throughputTX"];
                 if (throughputTXStr.Contains("."))
                 {
                     throughputTXStr = throughputTXStr.Replace(".", ",");
                 }
-                double throughputTX = Double.Parse(throughputTXStr);
+                double throughputTX = Double.Parse(throughputTXStr.Replace(",", "."), CultureInfo.InvariantCulture);
                 double minThroughputRX = 0;
                 double minThroughputTX = 0;
                 string com = "public";
@@ -636,7 +637,7 @@ namespace QuaneVex.Agents.LancomThroughputAgent
                         {
                             minThroughputRXStr = minThroughputRXStr.Replace(".", ",");
                         }
-                        minThroughputRX = Double.Parse(minThroughputRXStr);
+                        minThroughputRX = Double.Parse(minThroughputRXStr.Replace(",", "."), CultureInfo.InvariantCulture);
                     }
 
                     if (!this.isParameterEmpty("minThroughputTX"))
@@ -646,7 +647,7 @@ namespace QuaneVex.Agents.LancomThroughputAgent
                         {
                             minThroughputTXStr = minThroughputTXStr.Replace(".", ",");
                         }
-                        minThroughputTX = Double.Parse(minThroughputTXStr);
+                        minThroughputTX = Double.Parse(minThroughputTXStr.Replace(",", "."), CultureInfo.InvariantCulture);
                     }
 
                     if (!isParameterEmpty("community"))
