@@ -417,6 +417,7 @@ namespace QuaneVex.Agents.LenovoFlexHealthAgent
                         else
                         {
                             fanOOVal = new ResultValue(ResultState.CRITICAL);
+                            result.State = ResultState.CRITICAL;
                         }
                         fanOOVal.addValue("succCnt", fansSuccCnt);
                         fans.ForEach(items => fanOOVal.addValue("items", items));
