@@ -90,7 +90,7 @@ namespace QuaneVex.Agents.LogDirectoryKeywordAgent
 			{
 				// The start date is stored once per instance, and getLogs compares it on the first
 				// run to choose where reading begins in each file.
-				saveInDB(START_DATE, DateTime.Now.Date.ToString() + ","+
+				saveInDB(START_DATE, DateTime.Now.Day.ToString() + ","+
 				DateTime.Now.Month.ToString() + "," + DateTime.Now.Year.ToString());
 				log4.Debug(" SAVE IN DB AGENT " + Guid.ToString());
 			}
@@ -215,6 +215,10 @@ namespace QuaneVex.Agents.LogDirectoryKeywordAgent
 				// The index of a file in this enumeration is its index in hashCode1 and
 				// lastPosition. Both runs must list the files in the same order for the indexes to
 				// refer to the same file.
+				if (firstStart)
+				{
+					lastPosition.Clear();
+				}
 				foreach (FileInfo fi in di.GetFiles("*.*", opt))
 				{
 					string ss = String.Empty;
