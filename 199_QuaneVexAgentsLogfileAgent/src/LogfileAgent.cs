@@ -132,7 +132,7 @@ namespace QuaneVex.Agents.LogfileAgent
 
             try
             {
-                if (File.Exists(filepath))
+                if (File.Exists(filepath) || QuaneVex.Agent.Common.UNCAccess.UNCAccess.isUNCPath(filepath))
                 {
                     //Check if we need UNC connection
                     try
@@ -181,6 +181,11 @@ namespace QuaneVex.Agents.LogfileAgent
                     catch (Exception)
                     {
                         
+                    }
+                    if (result.IsError == false && !File.Exists(filepath))
+                    {
+                        result.Message.AppendLine("Logfile could not be found");
+                        result.IsError = true;
                     }
                     // The file is read only when the UNC step recorded no error. Exceptions thrown
                     // during login are logged and swallowed above, so they do not stop the read.
