@@ -263,8 +263,8 @@ namespace QuaneVex.Agents.LogfileDirectoryAgent
                 streamReader  = new StreamReader(filestream,enc);
                 // The byte offset is set on the underlying stream before the first read, so
                 // decoding starts at the stored position and only text appended since the last
-                // save is searched.
-                streamReader.BaseStream.Position = lastPosition;
+                // save is searched; a file now shorter than that offset is read from the start.
+                streamReader.BaseStream.Position = lastPosition > streamReader.BaseStream.Length ? 0 : lastPosition;
                 if (!streamReader.ReadToEnd().Contains(keyword))
                 {
                     // Sets the shared flag that checkFiles reads after the loop to choose a failed
