@@ -166,10 +166,9 @@ namespace QuaneVex.Agents.LoggonUsersAgent
 
                                             try
                                             {
-                                                // Each non-matching session resets "Logged on" to 0,
-                                                // so the final value depends on session order: a
-                                                // match followed by another user ends at 0.
-                                                result.MeasurementValues.setValue("Logged on", 0);
+                                                // A non-matching session sets "Logged on" to 0 only
+                                                // while no matching session has been seen.
+                                                result.MeasurementValues.setValue("Logged on", foundValidUser ? 1 : 0);
                                             }
                                             catch (Exception)
                                             {
