@@ -368,16 +368,13 @@ namespace QuaneVex.Agents.LSIRaidStatusAgent
                                 {
                                     vals.addValue("offSt", ResultState.OK);
                                 }
-                                // fail1 is raised for a predicted failure, for a failure, and for
-                                // a clean adapter. A clean adapter adds 1, one with only a
-                                // predicted failure adds 1, and one with both predicted and failed
-                                // counts adds 2. The equality test below compares this sum to the
+                                // fail1 is raised only for a clean adapter, which adds 1. The
+                                // equality test below compares this sum to the
                                 // adapter count; for example, with two clean adapters, fail1 = 2
                                 // equals items.Count = 2, so the result is OK.
                                 if (pred_failed > 0)
                                 {
                                     adfail = true;
-                                    fail1++;
                                     vals.addValue("preFailSt", ResultState.UNKNOWN);
                                 }
                                 else
@@ -389,7 +386,6 @@ namespace QuaneVex.Agents.LSIRaidStatusAgent
                                 {
                                     adfail = true;
                                     vals.addValue("failSt", ResultState.UNKNOWN);
-                                    fail1++;
                                 }
                                 else
                                 {
