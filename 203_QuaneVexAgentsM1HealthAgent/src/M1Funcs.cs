@@ -10,6 +10,7 @@ using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace QuaneVex.Agents.M1HealthAgent
 {
@@ -490,14 +491,22 @@ namespace QuaneVex.Agents.M1HealthAgent
 
                 pr.Start();
 
-                string output = pr.StandardOutput.ReadToEnd();
+                Task<string> outputTask = pr.StandardOutput.ReadToEndAsync();
 
-                // Waits up to 25 seconds. If the process is still running, ExitCode throws, the
-                // catch keeps ReturnCode at -1, and Msg stays empty.
-                pr.WaitForExit(25000);
+                // Waits up to 25 seconds. If the process is still running, it is killed,
+                // ReturnCode stays -1, and Msg stays empty.
+                if (!pr.WaitForExit(25000))
+                {
+                    pr.Kill();
+                    pr.Close();
+                    return ret;
+                }
+
+                string output = outputTask.Result;
                 
                 ret.ReturnCode = pr.ExitCode;
                 ret.Msg = output;
+                pr.Close();
             }
             catch (Exception e)
             {
