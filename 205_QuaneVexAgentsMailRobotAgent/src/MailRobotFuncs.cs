@@ -678,6 +678,10 @@ namespace QuaneVex.Agents.MailRobotAgent
                 }
             }
 
+            catch (MailRobotException)
+            {
+                throw;
+            }
             catch (Exception ex2)
             {
                 //imap err //credentials, connect?
@@ -1262,7 +1266,10 @@ namespace QuaneVex.Agents.MailRobotAgent
                     //account lockout scenario: account was already locked, this is the first try to connect since the lock
                     //first try will result in an exception and the second will be ignored...many retry logics do not trigger an exception prior to the lockout
                     Thread.Sleep(15000);
-                    popClient.Connect(config.MailServer, port, config.UseSSL);
+                    if (!popClient.IsConnected)
+                    {
+                        popClient.Connect(config.MailServer, port, config.UseSSL);
+                    }
                     popClient.Authenticate(config.MailLoginUser, config.MailLoginPass);
                 }
 
@@ -1279,7 +1286,7 @@ namespace QuaneVex.Agents.MailRobotAgent
                         // A message without a From mailbox throws here and is skipped by the
                         // per-message catch.
                         String addressFrom = msg.From.Mailboxes.FirstOrDefault().Address;
-                        if (mailAddressesFilter.Count > 0 && !containsFilterContent(mailAddressesFilter, addressFrom) && !containsFilterContent(mailAddressesFilter, msg.From.Mailboxes.ToList()))
+                        if (mailAddressesFilter.Count > 0 && !containsFilterContent(mailAddressesFilter, addressFrom) && !containsFilterContent(mailAddressesFilter, msg.To.Mailboxes.ToList()))
                         {
                             continue;
                         }
