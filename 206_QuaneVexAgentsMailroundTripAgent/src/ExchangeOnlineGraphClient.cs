@@ -82,17 +82,17 @@ namespace QuaneVex.Agents.MailroundTripAgent
         }
 
         /// <summary>
-        /// Tries ISO-style invariant parsing as UTC first, then German dotted local formats such as
-        /// "05.03.2024 14:07:09", then the machine culture; the last two are treated as local time
-        /// and converted to UTC.
+        /// Tries German dotted local formats such as "05.03.2024 14:07:09" first, then ISO-style
+        /// invariant parsing as UTC, then the machine culture; the German and machine culture values
+        /// are treated as local time and converted to UTC.
         /// </summary>
         public DateTime ParseGraphDateTime(string dateTimeValue)
         {
-            if (DateTime.TryParse(dateTimeValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var result))
-                return result;
-
-            if (DateTime.TryParseExact(dateTimeValue, new[] { "dd.MM.yyyy HH:mm:ss", "d.M.yyyy H:mm:ss", "dd.MM.yyyy H:mm:ss", "d.M.yyyy HH:mm:ss" }, CultureInfo.GetCultureInfo("de-DE"), DateTimeStyles.AssumeLocal, out result))
+            if (DateTime.TryParseExact(dateTimeValue, new[] { "dd.MM.yyyy HH:mm:ss", "d.M.yyyy H:mm:ss", "dd.MM.yyyy H:mm:ss", "d.M.yyyy HH:mm:ss" }, CultureInfo.GetCultureInfo("de-DE"), DateTimeStyles.AssumeLocal, out var result))
                 return result.ToUniversalTime();
+
+            if (DateTime.TryParse(dateTimeValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out result))
+                return result;
 
             if (DateTime.TryParse(dateTimeValue, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out result))
                 return result.ToUniversalTime();
@@ -169,6 +169,10 @@ namespace QuaneVex.Agents.MailroundTripAgent
             catch (WebException webEx)
             {
                 throw CreateGraphMailException(method, relativeUrl, webEx);
+            }
+            catch (MailRoundTripException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
