@@ -197,8 +197,8 @@ namespace QuaneVex.Agents.MailroundTripAgent
                 {
                     if (!isParameterEmpty("disableHopCheck"))
                     {
-                        // The value is taken as given, so "true" keeps the hop check enabled.
-                        enableHopCheck = Boolean.Parse(Parameter["disableHopCheck"]);
+                        // The value is inverted, so "true" disables the hop check.
+                        enableHopCheck = !Boolean.Parse(Parameter["disableHopCheck"]);
                     }
                 }
                 catch (Exception)
