@@ -114,11 +114,11 @@ namespace QuaneVex.Agents.MailStoreHealthAgent
 
       try
       {
-        // Any non-empty "isSPE" value selects the SPE branch, even "false". If the lookup throws,
+        // Any non-empty "isSPE" value other than "false" selects the SPE branch. If the lookup throws,
         // the flag stays false and the standard branch runs.
         if (!isParameterEmpty("isSPE"))
         {
-          isSPE = true;
+          isSPE = !String.Equals(Parameter["isSPE"].Trim(), "false", StringComparison.OrdinalIgnoreCase);
         }
       }
       catch (Exception e)
