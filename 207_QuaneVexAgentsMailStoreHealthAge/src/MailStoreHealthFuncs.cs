@@ -177,8 +177,8 @@ namespace QuaneVex.Agents.MailStoreHealthAgent
                 List<MailStoreInstance> instanceList = mailstoreHelper.getMailStoreSPEInstances();
                 MailStoreInstance targetInstance = null;
                 // instanceID is matched by exact, case-sensitive string equality. If no instance
-                // matches, targetInstance stays null, and it is dereferenced below for every
-                // instanceHost entry unless ignoreSPEInstanceAndMail is set.
+                // matches, targetInstance stays null, and the selected instance is then treated
+                // as not running below.
                 foreach (MailStoreInstance ins in instanceList)
                 {
                     if (ins.instanceID == instanceID)
@@ -239,7 +239,7 @@ namespace QuaneVex.Agents.MailStoreHealthAgent
                             // The selected instance counts as healthy only when its status is the
                             // exact string "running"; any other status sets instanceStopped, which
                             // skips the archive, store and internal job checks further down.
-                            if (targetInstance.status == "running") //selected instance running!
+                            if (targetInstance?.status == "running") //selected instance running!
                             {
                                 nestVal.addValue("instRun", 1);
                                 nestVal.addValue("instRunState", ResultState.OK);
@@ -252,14 +252,14 @@ namespace QuaneVex.Agents.MailStoreHealthAgent
                                 overAllIssue = true;
                                 nestVal.addValue("instRunState", ResultState.ERROR);
                                 result.State = ResultState.ERROR;
-                                oldMessage.AppendLine("--ERROR: Selected Instance is " + targetInstance.status);
+                                oldMessage.AppendLine("--ERROR: Selected Instance is " + (targetInstance?.status ?? "not found"));
                             }
                         }
 
                         // The same selected instance's status and the overall version are attached
                         // to every instanceHost entry, so several hosts all carry identical
                         // instState values.
-                        nestVal.addValue("instState", targetInstance.status);
+                        nestVal.addValue("instState", targetInstance?.status ?? string.Empty);
                         nestVal.addValue("version", status.Version);
 
                         instanceList_rv.Add(nestVal);
