@@ -72,6 +72,7 @@ namespace QuaneVex.Agents.XenHostNetworkAgent
                 if (hosts.Count == 0)
                 {
                     FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "No hosts could be found"));
+                    destroySession(session);
                     return;
                 }
 
@@ -92,12 +93,14 @@ namespace QuaneVex.Agents.XenHostNetworkAgent
             {
                 log4.Error("XenHostNetwork getting hosts", ex);
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, ex.Message));
+                destroySession(session);
                 return;
             }
 
             if (server == null)
             {
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "Chosen host could not be found"));
+                destroySession(session);
                 return;
             }
 
@@ -109,6 +112,7 @@ namespace QuaneVex.Agents.XenHostNetworkAgent
                 {
                     FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "Host " + server.name_label + " is not live"));
 
+                    destroySession(session);
                     return;
                 }
             }
@@ -116,6 +120,7 @@ namespace QuaneVex.Agents.XenHostNetworkAgent
             {
                 log4.Error("XenHostNetwork info", ex);
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "Failed to read live status"));
+                destroySession(session);
                 return;
             }
 
@@ -231,10 +236,11 @@ namespace QuaneVex.Agents.XenHostNetworkAgent
             {
                 log4.Error("XenHostNetwork metrics", ex);
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, ex.Message));
+                destroySession(session);
                 return;
             }
 
-            // The session is closed only on this path. Every earlier return leaves it open.
+            // The session is closed here and on every earlier return after createSession.
             destroySession(session);
 
             // Any single interface over its limit marks the whole run as failed. The full message
