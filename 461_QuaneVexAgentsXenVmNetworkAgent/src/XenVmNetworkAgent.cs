@@ -78,6 +78,7 @@ namespace QuaneVex.Agents.XenVmNetworkAgent
                     if (vms.Count == 0)
                     {
                         FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "No vm could be found"));
+                        destroySession(session);
                         return;
                     }
 
@@ -94,6 +95,7 @@ namespace QuaneVex.Agents.XenVmNetworkAgent
                             if (vm.power_state != vm_power_state.Running)
                             {
                                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "VM " + vm.name_label + " state is : " + vm.power_state.ToString()));
+                                destroySession(session);
                                 return;
                             }
                             chosenVM = vm;
@@ -120,6 +122,7 @@ namespace QuaneVex.Agents.XenVmNetworkAgent
             {
                 log4.Error("XenVmNetwork vm get", ex);
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "Failed to read virtual machine information"));
+                destroySession(session);
                 return;
             }
             // Use the VM record to get the metrics
@@ -252,6 +255,7 @@ namespace QuaneVex.Agents.XenVmNetworkAgent
             {
                 log4.Error("XenHostNetwork metrics", ex);
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, ex.Message));
+                destroySession(session);
                 return;
             }
 
@@ -261,6 +265,7 @@ namespace QuaneVex.Agents.XenVmNetworkAgent
             if (sb.ToString().Equals(string.Empty))
             {
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "To view network data for this vm, XenTools must be installed and the time synchronized"));
+                destroySession(session);
                 return;
             }
 
