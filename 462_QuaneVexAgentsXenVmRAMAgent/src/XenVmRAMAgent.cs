@@ -74,6 +74,7 @@ namespace QuaneVex.Agents.XenVmRAMAgent
                     if (allVMs.Count == 0)
                     {
                         FireExecuteFailedEvent(this, new ExecuteEventArgs(0, this.Guid, "No vm could be found"));
+                        destroySession(session);
                         return;
                     }
 
@@ -92,6 +93,7 @@ namespace QuaneVex.Agents.XenVmRAMAgent
                             if (vmrecord.power_state != vm_power_state.Running)
                             {
                                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, this.Guid, "VM " + vmrecord.name_label + " state is : " +   vmrecord.power_state));
+                                destroySession(session);
                                 return;
                             }
 
@@ -104,6 +106,7 @@ namespace QuaneVex.Agents.XenVmRAMAgent
                     if (chosenVM == null)
                     {
                         FireExecuteFailedEvent(this, new ExecuteEventArgs(0, this.Guid, "No vm could be found"));
+                        destroySession(session);
                         return;
                     }
  
@@ -120,6 +123,7 @@ namespace QuaneVex.Agents.XenVmRAMAgent
                 log4.Error("XenVmRAM vm get", ex);
 
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, this.Guid, "Failed to read virtual machine information"));
+                destroySession(session);
                 return;
             }
 
@@ -206,6 +210,7 @@ namespace QuaneVex.Agents.XenVmRAMAgent
                 log4.Error("XenVmCPU metrics", ex);
 
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, this.Guid, ex.Message));
+                destroySession(session);
                 return;
             }
 
@@ -214,12 +219,12 @@ namespace QuaneVex.Agents.XenVmRAMAgent
             if (validation.ToString().Equals(String.Empty))
             {
                 FireExecuteFailedEvent(this, new ExecuteEventArgs(0, this.Guid, "To view memory data for this vm, XenTools must be installed and the time synchronized" ));
+                destroySession(session);
                 return;
 
             }
 
-            // The session is destroyed only on this path. The earlier returns exit without calling
-            // destroySession.
+            // The session is destroyed here and on every earlier return after createSession.
             destroySession(session);
 
 
