@@ -785,6 +785,8 @@ namespace QuaneVex.Agents.BintecHealthAgent
             SNMP snmp = new QuaneVex.Agent.Common.SnmpWrapper.SNMP(1);
             // Uses a shorter timeout than the health check.
             snmp.Timeout = 10000;
+            // The address is resolved, so ip may be a hostname or a literal address.
+            IPAddress addr = SNMP.getIPFromHostName(ip);
             Dictionary<string, string> retVal = new Dictionary<string, string>();
             if (typeChosen == 131)
             {
@@ -792,7 +794,7 @@ namespace QuaneVex.Agents.BintecHealthAgent
                 {
                     Dictionary<int, string> tunnelIndections = new Dictionary<int, string>();
                     Dictionary<int, string> tunnelState = new Dictionary<int, string>();
-                    Variable[,] result_table = snmp.getSnmpTableViaWalk(IPAddress.Parse(ip), IPSEC_PEER, community, 2, 86);
+                    Variable[,] result_table = snmp.getSnmpTableViaWalk(addr, IPSEC_PEER, community, 2, 86);
                     int rows = result_table.GetLength(0);
                     int colms = result_table.GetLength(1);
 
@@ -816,7 +818,7 @@ namespace QuaneVex.Agents.BintecHealthAgent
                         }
                     }
 
-                    result_table = snmp.getSnmpTableViaWalk(IPAddress.Parse(ip), IPSEC_PEER_STAT, community, 2, 47);
+                    result_table = snmp.getSnmpTableViaWalk(addr, IPSEC_PEER_STAT, community, 2, 47);
                     rows = result_table.GetLength(0);
                     colms = result_table.GetLength(1);
 
@@ -870,7 +872,7 @@ namespace QuaneVex.Agents.BintecHealthAgent
                 {
                     // Unlike the health check, there is no walk fallback here, so a failed table
                     // read fails the whole call.
-                    Variable[,] result_table = snmp.getSNMPTable(IPAddress.Parse(ip), IF_TABLE, community);
+                    Variable[,] result_table = snmp.getSNMPTable(addr, IF_TABLE, community);
                     int lines = result_table.GetLength(0);
                     for (int i = 0; i < lines; i++)
                     {
