@@ -55,7 +55,7 @@ namespace Solrovio.BSTOL.DataTransfer
         }
 
         /// <summary>
-        /// Files is get-only, so this is the only place it is assigned; the full constructor chains
+        /// Files is assigned here and otherwise only by deserialization; the full constructor chains
         /// here to get the list.
         /// </summary>
         public MswInstallationInformation()
@@ -75,7 +75,7 @@ namespace Solrovio.BSTOL.DataTransfer
         [DataMember]
         public string Description { get; private set; }
         [DataMember]
-        public List<FileEntry> Files { get; }
+        public List<FileEntry> Files { get; private set; }
         [DataMember]
         public List<KeyValuePair<string, string>> CustomVariables { get; set; }
         [DataMember]
@@ -129,13 +129,13 @@ namespace Solrovio.BSTOL.DataTransfer
             }
 
             [DataMember]
-            public string RelativeTargetName { get; }
+            public string RelativeTargetName { get; private set; }
             
             [DataMember]
-            public string DownloadUrl { get; }
+            public string DownloadUrl { get; private set; }
 
             [DataMember]
-            public string Checksum { get; }
+            public string Checksum { get; private set; }
 
             public override string ToString()
             {
