@@ -33,6 +33,7 @@ namespace QuaneVex.Agents.UPSoverCS121Agent
 
         private const string ALARMS_PRESENT = ".1.3.6.1.2.1.33.1.6.1.0";
         private const string ALARM_TABLE = ".1.3.6.1.2.1.33.1.6.2";
+        private const string SYS_UPTIME = ".1.3.6.1.2.1.1.3.0";
         //row is alarm entry
         private const int ALARM_DESC = 2;
         private const int ALARM_TIME = 3;
@@ -276,10 +277,11 @@ namespace QuaneVex.Agents.UPSoverCS121Agent
                             //extract time
                             try
                             {
-                                // TimeTicks give the uptime at which the alarm was raised, rounded
-                                // to one decimal minute; e.g. 9000 ticks at 1/100 s gives 1.5. A
-                                // zero result is left out.
-                                double minutesActive = Math.Round(((Lextm.SharpSnmpLib.TimeTicks)alarms[i, ALARM_TIME - 1].Data).ToTimeSpan().TotalMinutes, 1);
+                                // TimeTicks give the uptime at which the alarm was raised, so the
+                                // time active is the current sysUpTime minus it, rounded to one
+                                // decimal minute. A zero result is left out.
+                                TimeSpan upTime = ((Lextm.SharpSnmpLib.TimeTicks)snmp.getSNMPValueRAW(ip2, SYS_UPTIME, community)).ToTimeSpan();
+                                double minutesActive = Math.Round((upTime - ((Lextm.SharpSnmpLib.TimeTicks)alarms[i, ALARM_TIME - 1].Data).ToTimeSpan()).TotalMinutes, 1);
                                 if (minutesActive != 0)
                                 {
                                     rvA.addValue("minutesActive", minutesActive);
