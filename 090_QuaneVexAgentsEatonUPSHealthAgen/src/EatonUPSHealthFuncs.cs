@@ -94,6 +94,7 @@ namespace QuaneVex.Agents.EatonUPSHealthAgent
         /// </summary>
         public const string PRESENT_ALARMS = ".1.3.6.1.2.1.33.1.6.1.0";
         public const string ALARM_TABLE = ".1.3.6.1.2.1.33.1.6.2";
+        private const string SYS_UPTIME = ".1.3.6.1.2.1.1.3.0";
         public const int ALARM_DESC = 2;
         private const int ALARM_TIME = 3;
 
@@ -447,9 +448,11 @@ namespace QuaneVex.Agents.EatonUPSHealthAgent
 
                             try
                             {
-                                // TimeTicks count hundredths of a second; for example, 9000 ticks
-                                // is 1.5 minutes. A value of 0 is not shown.
-                                double minutes = Math.Round(((TimeTicks)alarmtable[i, 2].Data).ToTimeSpan().TotalMinutes, 1);
+                                // The time column holds the sysUpTime at which the alarm was
+                                // raised, so the time active is the current sysUpTime minus it.
+                                // A value of 0 is not shown.
+                                TimeSpan upTime = ((TimeTicks)snmp.getSNMPValueRAW(IPADDR, SYS_UPTIME, community)).ToTimeSpan();
+                                double minutes = Math.Round((upTime - ((TimeTicks)alarmtable[i, 2].Data).ToTimeSpan()).TotalMinutes, 1);
                                 if (minutes != 0)
                                 {
                                     resulVal.addValue("minutesActive", minutes);
