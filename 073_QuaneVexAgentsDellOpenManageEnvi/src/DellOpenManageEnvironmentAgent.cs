@@ -35,9 +35,9 @@ namespace QuaneVex.Agents.DellOpenManageEnvironmentAgent
             {
                 bool ignoreRedundancyFailures = false;
                 String community = "public";
-                // The parameter is read only when isParameterEmpty returns true. A value that does
-                // not parse leaves the flag false.
-                if (isParameterEmpty("ignoreRedundancyFailures"))
+                // The parameter is read only when it is supplied. A value that does not parse
+                // leaves the flag false.
+                if (!isParameterEmpty("ignoreRedundancyFailures"))
                 {
                     Boolean.TryParse(base.Parameter["ignoreRedundancyFailures"], out ignoreRedundancyFailures);
                 }
@@ -45,7 +45,7 @@ namespace QuaneVex.Agents.DellOpenManageEnvironmentAgent
                 // back to "public".
                 try
                 {
-                    if (isParameterEmpty("community"))
+                    if (!isParameterEmpty("community"))
                     {
                         community = (String)Parameter["community"];
                     }
