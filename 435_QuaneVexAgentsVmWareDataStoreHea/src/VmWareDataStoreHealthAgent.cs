@@ -56,9 +56,12 @@ namespace QuaneVex.Agents.VmWareDataStoreHealthAgent
                 catch (Exception) { }
                 string dsName = Parameter["dsName"];
 
-                // maxUsage is required by no_args, but text that is not a number leaves 0, so any
-                // usage above 0 becomes an error.
-                int.TryParse(Parameter["maxUsage"], out maxUsage);
+                // maxUsage is required by no_args; text that is not a number keeps the default
+                // of 90.
+                if (!int.TryParse(Parameter["maxUsage"], out maxUsage))
+                {
+                    maxUsage = 90;
+                }
 
                 bool checkState = false;
                 try
