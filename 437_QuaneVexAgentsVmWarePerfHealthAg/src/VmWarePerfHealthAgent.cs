@@ -59,10 +59,11 @@ namespace QuaneVex.Agents.VmWarePerfHealthAgent
                 string machine = Parameter["machine"];
 
                 int maxUsagePercent = 90;
-                // int.TryParse sets maxUsagePercent to 0 when parsing fails, so the default of 90
-                // only applies to an unparsable value if reassigned; a non-numeric maxUsage
-                // becomes a limit of 0.
-                int.TryParse(Parameter["maxUsage"], out maxUsagePercent);
+                // A non-numeric maxUsage keeps the default of 90.
+                if (!int.TryParse(Parameter["maxUsage"], out maxUsagePercent))
+                {
+                    maxUsagePercent = 90;
+                }
 
                 // The returned result replaces the local one, so the summary added below reflects
                 // the state set by getPerfHealth.
