@@ -34,13 +34,15 @@ namespace QuaneVex.Agents.CitrixFarmStatusAgent
 
             try
             {
-                // Default threshold of 500. A non-numeric maxUsage makes TryParse set the value to
-                // 0, so every farm with a positive load then fails.
+                // Default threshold of 500, also kept for a non-numeric maxUsage.
                 int maxUsage = 500;
 
                 if (!isParameterEmpty("maxUsage"))
                 {
-                    Int32.TryParse(Parameter["maxUsage"], out maxUsage);
+                    if (!Int32.TryParse(Parameter["maxUsage"], out maxUsage))
+                    {
+                        maxUsage = 500;
+                    }
                 }
 
                 string ignoredFarms = string.Empty;
