@@ -412,6 +412,7 @@ namespace QuaneVex.Agents.ExchangeMailboxInfoAgent
                         // This is the only place a successful, non-empty reply resets the retry
                         // counter. Without it, one earlier failure would keep later runs on the
                         // retry path.
+                        int previousCount = problemCount;
                         problemCount = 0;
 
                         //do some error handling
@@ -436,13 +437,14 @@ namespace QuaneVex.Agents.ExchangeMailboxInfoAgent
                                     if (json == null)
                                     {
                                         // An Ok state with no parsed JSON is retried like an empty
-                                        // reply while problemCount is at most 2. After that, the
+                                        // reply while the count from before the reset above is at
+                                        // most 2. After that, the
                                         // block below reports it and runs the requirement test for
                                         // a cause.
-                                        if (problemCount <= 2)
+                                        if (previousCount <= 2)
                                         {
                                             //if someone has nothing to offer try it again
-                                            problemCount++;
+                                            problemCount = previousCount + 1;
                                             //go to restarter
                                             result.State = ResultState.Pending;
                                             return result;
