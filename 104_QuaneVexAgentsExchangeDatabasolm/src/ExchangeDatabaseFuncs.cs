@@ -1721,7 +1721,7 @@ namespace QuaneVex.Agents.ExchangeDatabasolmeDor
                         if (server != string.Empty)
                         {
                             // server has been set manually (we want to compare with the servername for the info)
-                            if (resultEntry.Properties["name"].Value.ToString().ToLower().Equals(server.ToLower()))
+                            if (resultEntry.Properties["name"].Value.ToString().ToLower().Equals(server.Split('.')[0].ToLower()))
                             {
                                 versionString = resultEntry.Properties["serialNumber"].Value.ToString();
                                 log4.Debug("versionString bitch: " + versionString);
