@@ -1513,13 +1513,13 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                             foreach (var msg in msgs)
                             {
                                 DirectoryEntry deArray = ((SearchResult)msg).GetDirectoryEntry();
-                                // When a server name is configured, only the directory entry with
-                                // that name (compared case-insensitively) is used. Otherwise the
-                                // entry matching the local host name is used. If nothing matches,
+                                // When a server name is configured, only the directory entry named
+                                // like its host part (compared case-insensitively) is used. Otherwise
+                                // the entry matching the local host name is used. If nothing matches,
                                 // versionString stays empty.
                                 if (this.server != String.Empty)
                                 {
-                                    if (!deArray.Properties["name"].Value.ToString().ToLower().Equals(this.server.ToLower()))
+                                    if (!deArray.Properties["name"].Value.ToString().ToLower().Equals(this.server.Split('.')[0].ToLower()))
                                     {
                                         continue;
                                     }
