@@ -1402,7 +1402,7 @@ namespace QuaneVex.Agents.ExchangeMailboxInfoAgent
                         System.DirectoryServices.DirectoryEntry dirExServer = resExServer.GetDirectoryEntry();
                         if (server != string.Empty)
                         {
-                            if (dirExServer.Properties["name"].Value.ToString().ToLower().Equals(server.ToLower()))
+                            if (dirExServer.Properties["name"].Value.ToString().ToLower().Equals(server.Split('.')[0].ToLower()))
                             {
                                 versionString = dirExServer.Properties["serialNumber"].Value.ToString();
                                 log4.Debug("versionString bitch: " + versionString);
