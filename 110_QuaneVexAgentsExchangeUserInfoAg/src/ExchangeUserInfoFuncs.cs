@@ -743,12 +743,12 @@ namespace QuaneVex.Agents.ExchangeUserInfoAgent
                     {
                         DirectoryEntry tmpDt = tmpResult.GetDirectoryEntry();
 
-                        // The match is a case-insensitive compare against the configured server
-                        // name, or against the local host name when none is set. The first match
-                        // wins.
+                        // The match is a case-insensitive compare against the host part of the
+                        // configured server name, or against the local host name when none is set.
+                        // The first match wins.
                         if (server != String.Empty)
                         {
-                            if (!tmpDt.Properties["name"].Value.ToString().ToLower().Equals(server.ToLower()))
+                            if (!tmpDt.Properties["name"].Value.ToString().ToLower().Equals(server.Split('.')[0].ToLower()))
                             {
                                 continue;
                             }
