@@ -1157,6 +1157,7 @@ namespace QuaneVex.Agents.HikVisionStatusAgent
         private HikStorage getStorageStatus(string ip, string user, string pass)
         {
             var storage = new HikStorage();
+            bool storageRead = false;
 
             try
             {
@@ -1174,6 +1175,7 @@ namespace QuaneVex.Agents.HikVisionStatusAgent
                         }
                     }
                 }
+                storageRead = true;
 
                 foreach (KeyValuePair<int, HikStorageItem> kv in storage.Storages)
                 {
@@ -1196,6 +1198,12 @@ namespace QuaneVex.Agents.HikVisionStatusAgent
             catch (Exception ex)
             {
                 log4.Debug("Error receiving storage information", ex);
+                // A failed storage request is passed on to the caller; a failed SMART request
+                // returns the storages read so far.
+                if (!storageRead)
+                {
+                    throw;
+                }
             }
             return storage;
         }
