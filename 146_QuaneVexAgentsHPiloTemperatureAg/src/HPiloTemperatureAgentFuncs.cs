@@ -349,10 +349,11 @@ namespace QuaneVex.Agents.HPiloTemperatureAgent
                     
 
 
+                    File.Delete(OUTPUT_PATH);
                     startUtility(path);
 
-                    // Reads the output file directly; it is not guarded by the validity check, but
-                    // the surrounding catch turns a missing file into toolErr.
+                    // Reads the output file directly; a missing file counts as no old version, so
+                    // the validity check below still gets its retry.
                     if (versionCheck())
                     {
                         ResultValue verVal = new ResultValue(ResultState.WARNING);
@@ -458,6 +459,10 @@ namespace QuaneVex.Agents.HPiloTemperatureAgent
         public Boolean versionCheck()
         {
             String contents = string.Empty;
+            if (!File.Exists(OUTPUT_PATH))
+            {
+                return false;
+            }
             using (StreamReader stream = new StreamReader(File.Open(OUTPUT_PATH, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 contents = stream.ReadToEnd();
