@@ -63,9 +63,9 @@ namespace QuaneVex.Agents.FujitsuSiemensRAIDHealthAgent
                 try { if (!isParameterEmpty("ignoredBBUOnController")) ignoredBBUOnController = Parameter["ignoredBBUOnController"]; } catch (Exception e) { }
                 try { if (!isParameterEmpty("ignoredHardDrives")) ignoredHardDrives = Parameter["ignoredHardDrives"]; } catch (Exception e) { }
                 try { if (!isParameterEmpty("ip")) ip = Parameter["ip"]; } catch (Exception e) { }
-                // Any non-empty value switches to SNMPv3, including "false"; the content is never
-                // parsed.
-                try { if (!isParameterEmpty("isV3")) isV3 = true; } catch (Exception e) { }
+                // Any non-empty value switches to SNMPv3, except a value that parses as "false".
+                bool parsedV3;
+                try { if (!isParameterEmpty("isV3")) isV3 = !(Boolean.TryParse(Parameter["isV3"], out parsedV3) && !parsedV3); } catch (Exception e) { }
 
                 //read snmpv3 parameters, only set if isV3 is set
                 if (isV3)
@@ -142,7 +142,8 @@ namespace QuaneVex.Agents.FujitsuSiemensRAIDHealthAgent
             ip = Parameter["ip"];
             // Missing SNMPv3 settings are not checked here; whatever Parameter holds is passed
             // straight to the query.
-            if (!isParameterEmpty("isV3")) isV3 = true;
+            bool parsedV3;
+            if (!isParameterEmpty("isV3")) isV3 = !(Boolean.TryParse(Parameter["isV3"], out parsedV3) && !parsedV3);
             if (isV3)
             {
                 snmpUser = Parameter["snmpUser"];
