@@ -61,7 +61,7 @@ namespace QuaneVex.Agents.GenericNASHealthAgent
         }
 		   
 		//Network Actual Special check for some QNAPs
-		//4.3.6, 4.5.2, 5.0.0
+		//4.3.6, and 4.5.2 or later
 		public static bool isSpecialMIB(string firmware)
 		{
 			bool isSpecial = false;
@@ -71,7 +71,7 @@ namespace QuaneVex.Agents.GenericNASHealthAgent
 				Version v2 = Version.Parse("4.3.6");
 				Version v3 = Version.Parse("4.5.2");
                 Version v4 = Version.Parse("5.0.0");
-                if (v1.CompareTo(v2) == 0 || v1.CompareTo(v3) == 0 || v1.CompareTo(v4) == 0)
+                if ((v1.Major == v2.Major && v1.Minor == v2.Minor && v1.Build == v2.Build) || v1.CompareTo(v3) >= 0 || v1.CompareTo(v4) == 0)
                 {
 					isSpecial = true;
 				}
