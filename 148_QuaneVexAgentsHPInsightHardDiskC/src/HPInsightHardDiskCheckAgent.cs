@@ -44,11 +44,12 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
 
                 try
                 {
-                    // Any non-empty "isV3" value switches to v3, even "false"; only an absent or
+                    // Any non-empty "isV3" value switches to v3 except "false"; an absent or
                     // empty value keeps v2.
                     if (!base.isParameterEmpty("isV3"))
                     {
-                        isV3 = true;
+                        bool v3Flag;
+                        isV3 = !Boolean.TryParse(base.Parameter["isV3"], out v3Flag) || v3Flag;
                     }
                 }
                 catch (Exception)
