@@ -114,8 +114,8 @@ namespace QuaneVex.Agents.IpmiStatusAgent
                         foreach (var process in processes)
                         {
                             // The second path check also requires the process to have started
-                            // within the last 10 minutes.
-                            if (process.MainModule.FileName.Contains("QuaneVex") || (process.MainModule.FileName.Contains("Teltanex IT Solutions GmbH") && process.StartTime > DateTime.Now.AddMinutes(-10)))
+                            // more than 10 minutes ago.
+                            if (process.MainModule.FileName.Contains("QuaneVex") || (process.MainModule.FileName.Contains("Teltanex IT Solutions GmbH") && process.StartTime <= DateTime.Now.AddMinutes(-10)))
                             {
                                 killedIpmi = true;
                                 process.Kill();
@@ -944,11 +944,14 @@ namespace QuaneVex.Agents.IpmiStatusAgent
 
                 p.Start();
 
-                // Waits at most 30 seconds. Only stdout is redirected, and it is read after the
-                // wait, so ReadToEnd can still block until the tool closes the stream.
-                p.WaitForExit(30000);
-
-                ipmiOutput = p.StandardOutput.ReadToEnd();
+                // Waits at most 30 seconds. Only stdout is redirected, and it is read while
+                // waiting, so a full pipe cannot stall the tool; a tool still running after the
+                // wait gives no output.
+                var outputTask = p.StandardOutput.ReadToEndAsync();
+                if (p.WaitForExit(30000))
+                {
+                    ipmiOutput = outputTask.Result;
+                }
 
                 // kill process after WaitForExit timed out.. wtf
                 if (!cmd.Contains("sel -e")) log4.Debug("IPMI Sensor result:" + ipmiOutput);
@@ -959,8 +962,8 @@ namespace QuaneVex.Agents.IpmiStatusAgent
                 {
                     if (!p.HasExited)
                     {
-                        p.Close();
                         p.Kill();
+                        p.Close();
 
                         p = null;
                     }
