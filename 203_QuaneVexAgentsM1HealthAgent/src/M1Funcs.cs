@@ -544,14 +544,22 @@ namespace QuaneVex.Agents.M1HealthAgent
 
                 pr.Start();
 
-                string output = pr.StandardOutput.ReadToEnd();
+                Task<string> outputTask = pr.StandardOutput.ReadToEndAsync();
 
-                // As with the CG tool, a timeout makes ExitCode throw and leaves ReturnCode -1
-                // with an empty Msg.
-                pr.WaitForExit(25000);
+                // As with the CG tool, a process still running after 25 seconds is killed and
+                // ReturnCode stays -1 with an empty Msg.
+                if (!pr.WaitForExit(25000))
+                {
+                    pr.Kill();
+                    pr.Close();
+                    return ret;
+                }
+
+                string output = outputTask.Result;
                 log4.Debug("m1 result " + output);
                 ret.ReturnCode = pr.ExitCode;
                 ret.Msg = output;
+                pr.Close();
             }
             catch (Exception e)
             {
