@@ -85,6 +85,13 @@ namespace QuaneVex.Agents.MailRobotAgent
         {
             DateTime parsed;
 
+            // German dotted text such as "05.03.2024 14:07:09" is read day-first as local time and
+            // then converted.
+            if (DateTime.TryParseExact(dateTimeValue, new[] { "dd.MM.yyyy HH:mm:ss", "d.M.yyyy H:mm:ss", "dd.MM.yyyy H:mm:ss", "d.M.yyyy HH:mm:ss" }, CultureInfo.GetCultureInfo("de-DE"), DateTimeStyles.AssumeLocal, out parsed))
+            {
+                return parsed.ToUniversalTime();
+            }
+
             // A value without an offset is taken as UTC, and one with an offset is converted to
             // UTC.
             if (DateTime.TryParse(dateTimeValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out parsed))
