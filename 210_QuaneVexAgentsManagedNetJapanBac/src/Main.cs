@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
@@ -404,16 +405,16 @@ namespace QuaneVex.Agents.ManagedNetJapanBackupAgent
                 if (!this.isParameterEmpty("maxDaysWithoutABackup"))
                 {
                     string maxDaysStr = this.Parameter["maxDaysWithoutABackup"];
-                    // The dot is swapped for a comma so the parse succeeds under a culture that
-                    // uses a comma as the decimal separator. There "1.5" becomes "1,5" and parses
-                    // to 1.5. If TryParse fails it sets the value to 0, which replaces the default
-                    // of 8 and marks every job older than 0 days as an error.
-                    if (maxDaysStr.Contains("."))
+                    // A comma is swapped for a dot and the value is parsed with the invariant
+                    // culture, so "1.5" and "1,5" both parse to 1.5 on any machine. If TryParse
+                    // fails it sets the value to 0, which replaces the default of 8 and marks
+                    // every job older than 0 days as an error.
+                    if (maxDaysStr.Contains(","))
                     {
-                        maxDaysStr = maxDaysStr.Replace(".", ",");
+                        maxDaysStr = maxDaysStr.Replace(",", ".");
                     }
 
-                    double.TryParse(maxDaysStr, out maxDaysWithoutABackup);
+                    double.TryParse(maxDaysStr, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
                 }
 
                 int minDaysLicenseDaysLeft = 30;
@@ -422,7 +423,7 @@ namespace QuaneVex.Agents.ManagedNetJapanBackupAgent
                     if (!this.isParameterEmpty("minDaysLicenseDaysLeft"))
                     {
                         string minDaysStr = this.Parameter["minDaysLicenseDaysLeft"];
-                        // Same swap as above. For an int, "7.0" becomes "7,0", which does not
+                        // A dot becomes a comma. For an int, "7.0" becomes "7,0", which does not
                         // parse, so the threshold becomes 0 and the license never counts as
                         // expiring soon.
                         if (minDaysStr.Contains("."))
