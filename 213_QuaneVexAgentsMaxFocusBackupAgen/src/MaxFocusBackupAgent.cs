@@ -3,6 +3,7 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace QuaneVex.Agents.MaxFocusBackupAgent
 {
@@ -28,16 +29,15 @@ namespace QuaneVex.Agents.MaxFocusBackupAgent
                 if (!this.isParameterEmpty("maxDaysWithoutABackup"))
                 {
                     var paraVal = Parameter["maxDaysWithoutABackup"];
-                    // Dots are turned into commas so that "8.5" parses under a comma-decimal
-                    // culture; under a dot-decimal culture this makes parsing fail and the value
-                    // becomes 0.
-                    if (paraVal.Contains("."))
+                    // Commas are turned into dots and the value is parsed with the invariant
+                    // culture, so "8.5" and "8,5" both parse as 8.5 under any culture.
+                    if (paraVal.Contains(","))
                     {
-                        paraVal = paraVal.Replace(".", ",");
+                        paraVal = paraVal.Replace(",", ".");
                     }
                     // The return value is ignored, so an unparseable value leaves
                     // maxDaysWithoutABackup at 0, which then searches zero hours.
-                    double.TryParse(paraVal, out maxDaysWithoutABackup);
+                    double.TryParse(paraVal, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
                 } else
                 {
                     maxDaysWithoutABackup = 8.0;
