@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using log4net;
 
@@ -40,12 +41,12 @@ namespace QuaneVex.Agents.MozyBackupAgent
                 if (!isParameterEmpty("maxDaysWithoutABackup"))
                 {
                     string maxdays = Parameter["maxDaysWithoutABackup"];
-                    // Dots become commas before parsing with the current culture. If parsing
+                    // Commas become dots before parsing with the invariant culture. If parsing
                     // fails, TryParse sets the limit to zero, so any successful backup not from
                     // this moment counts as too old.
-                    if (maxdays.Contains("."))
-                        maxdays = maxdays.Replace(".", ",");
-                    double.TryParse(maxdays, out maxDaysWithBackup);
+                    if (maxdays.Contains(","))
+                        maxdays = maxdays.Replace(",", ".");
+                    double.TryParse(maxdays, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithBackup);
                 }
                 cResult = funcs.getMozyBackup(maxDaysWithBackup);
                 // Keep the bytes-unit default when the result carries no values, so both events
