@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using log4net;
 
 using System.ServiceProcess;
@@ -114,15 +115,15 @@ namespace QuaneVex.Agents.MsSqlHealthAgent
                     {
                         string maxLimitStr = Parameter["maxDaysWithoutAJob"];
 
-                        // A dot is turned into a comma before parsing, so "1.5" is parsed as "1,5"
-                        // under the current culture. If TryParse fails, maxDaysWithoutAJob becomes
+                        // A comma is turned into a dot before parsing, so "1,5" is parsed as "1.5"
+                        // under the invariant culture. If TryParse fails, maxDaysWithoutAJob becomes
                         // 0 rather than keeping the default of 8.
-                        if (maxLimitStr.Contains("."))
+                        if (maxLimitStr.Contains(","))
                         {
-                            maxLimitStr = maxLimitStr.Replace(".", ",");
+                            maxLimitStr = maxLimitStr.Replace(",", ".");
                         }
 
-                        double.TryParse(maxLimitStr, out maxDaysWithoutAJob);
+                        double.TryParse(maxLimitStr, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutAJob);
                     }
 
                     if (!isParameterEmpty("maxDaysWithoutABackup"))
@@ -138,16 +139,16 @@ namespace QuaneVex.Agents.MsSqlHealthAgent
                     double minFreeSpace = -1;
                     if (!isParameterEmpty("minFreeSpace"))
                     {
-                        //Convert Point to comma, if the language settings of Windows are not english.
+                        //Convert comma to point and parse with the invariant culture, whatever the language settings of Windows.
                         string minFreeS = Parameter["minFreeSpace"];
-                        if (minFreeS.Contains("."))
+                        if (minFreeS.Contains(","))
                         {
-                            minFreeS = minFreeS.Replace(".", ",");
+                            minFreeS = minFreeS.Replace(",", ".");
                         }
 
                         // On a failed parse minFreeSpace becomes 0, not -1, so an unparsable value
                         // is passed on as 0.
-                        double.TryParse(minFreeS, out minFreeSpace);
+                        double.TryParse(minFreeS, NumberStyles.Float, CultureInfo.InvariantCulture, out minFreeSpace);
                     }
 
                     bool checkAlwaysOnState = false;
