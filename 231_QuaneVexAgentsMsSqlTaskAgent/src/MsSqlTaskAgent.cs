@@ -1,6 +1,7 @@
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using System;
+using System.Globalization;
 using log4net;
 
 namespace QuaneVex.Agents.MsSqlTaskAgent
@@ -71,14 +72,14 @@ namespace QuaneVex.Agents.MsSqlTaskAgent
                 {
                     var tmpDouble = Parameter["maxDaysWithoutAJob"];
 
-                    // The dot is swapped for a comma before parsing with the current culture. If
+                    // A comma is swapped for a dot before parsing with the invariant culture. If
                     // TryParse fails, maxDaysWithoutAJob becomes 0, so any job that last ran more
                     // than 0.0 days ago is reported.
-                    if (tmpDouble.Contains("."))
+                    if (tmpDouble.Contains(","))
                     {
-                        tmpDouble = tmpDouble.Replace(".", ",");
+                        tmpDouble = tmpDouble.Replace(",", ".");
                     }
-                    double.TryParse(tmpDouble, out maxDaysWithoutAJob);
+                    double.TryParse(tmpDouble, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutAJob);
                 }
 
                 result = funcs.getMsSqlTaskInfo(dbServer, username, password, winAuth, maxDaysWithoutAJob, selectedJobsRaw,
