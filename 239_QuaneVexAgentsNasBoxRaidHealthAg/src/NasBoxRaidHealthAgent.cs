@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
@@ -213,8 +214,8 @@ namespace QuaneVex.Agents.NasBoxRaidHealthAgent
                                                 double maxSpace = 1;
                                                 try
                                                 {
-                                                    usage = double.Parse(rawData[0].Replace("GB", "").Replace(".", ","));
-                                                    maxSpace = double.Parse(rawData[1].Replace("GB", "").Replace(".", ","));
+                                                    usage = double.Parse(rawData[0].Replace("GB", "").Replace(",", "."), CultureInfo.InvariantCulture);
+                                                    maxSpace = double.Parse(rawData[1].Replace("GB", "").Replace(",", "."), CultureInfo.InvariantCulture);
                                                 }
                                                 catch
                                                 {
