@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Security;
@@ -406,7 +407,7 @@ namespace QuaneVex.Agents.MobotixHealthAgent
                                     if (!line.Contains("Offset"))
                                     {
                                         string[] splitted = line.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
-                                        double temp = Double.Parse(splitted[0].Replace(".", ","));
+                                        double temp = Double.Parse(splitted[0].Replace(",", "."), CultureInfo.InvariantCulture);
 
                                         returnMaterial.MValues = new MeasurementValues(QuaneVex.DataTypes.Enums.MeasurementUnit.Percentage);
                                         returnMaterial.MValues.setValue("Temperature", temp);
