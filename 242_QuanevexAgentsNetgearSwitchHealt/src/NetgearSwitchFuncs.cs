@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using QuaneVex.DataTypes.Agents;
@@ -185,11 +186,11 @@ namespace Quanevex.Agents.NetgearSwitchHealthAgent
                     try
                     {
                         var sysuptime = snmp.getSNMPValue(deviceIp, SYS_UPTIME, community);
-                        // Takes the text before the first colon and turns dots into commas before
-                        // Double.Parse. The result therefore depends on the current culture
-                        // reading a comma as the decimal separator. Any parse failure is caught
-                        // and the uptime becomes "/".
-                        var sysuptimesplt = Math.Round(Double.Parse(sysuptime.Split(':')[0].Replace(".", ",")));
+                        // Takes the text before the first colon and turns commas into dots before
+                        // Double.Parse, which reads the dot as the decimal separator under the
+                        // invariant culture. Any parse failure is caught and the uptime becomes
+                        // "/".
+                        var sysuptimesplt = Math.Round(Double.Parse(sysuptime.Split(':')[0].Replace(",", "."), CultureInfo.InvariantCulture));
                         systemOOVal.addValue("uptime", sysuptimesplt);
                     }
                     catch (Exception)
