@@ -4,6 +4,7 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 namespace QuaneVex.Agents.NetJapanHealthAgent
 {
     public enum BackupState
@@ -38,11 +39,10 @@ namespace QuaneVex.Agents.NetJapanHealthAgent
                 if (!isParameterEmpty("maxDaysWithoutABackup"))
                 {
                     string param = Parameter["maxDaysWithoutABackup"];
-                    // Dots become commas before parsing with the current culture, so "8.5" is read
-                    // as "8,5". Whether that yields 8.5 depends on the machine's decimal
-                    // separator.
-                    if (param.Contains(".")) { param = param.Replace(".", ","); }
-                    double.TryParse(param, out hoursSinceLastBackup);
+                    // Commas become dots before parsing with the invariant culture, so "8,5" is
+                    // read as "8.5", which yields 8.5 whatever the machine's decimal separator.
+                    if (param.Contains(",")) { param = param.Replace(",", "."); }
+                    double.TryParse(param, NumberStyles.Float, CultureInfo.InvariantCulture, out hoursSinceLastBackup);
                 }
 
                 // This default of 10 stays only when the parameter is empty. int.TryParse sets it
