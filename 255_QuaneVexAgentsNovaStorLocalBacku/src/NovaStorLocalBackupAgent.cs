@@ -7,6 +7,7 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.Utilities;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.ServiceProcess;
@@ -812,18 +813,18 @@ namespace QuaneVex.Agents.NovaStorLocalBackupAgent
             {
                 res.OnlyMainStateRelevant = true;
                 double maxDaysWithoutABackup = 8;
-                // A '.' is turned into ',' before parsing, so "1.5" becomes "1,5". How that parses
-                // depends on the current culture's decimal separator.
+                // A ',' is turned into '.' before parsing with the invariant culture, so "1,5"
+                // and "1.5" both parse as 1.5 whatever the current culture's decimal separator.
                 if (!isParameterEmpty("maxDaysWithoutABackup"))
                 {
                     string param = Parameter["maxDaysWithoutABackup"];
-                    if (param.Contains("."))
+                    if (param.Contains(","))
                     {
-                        param = param.Replace(".", ",");
+                        param = param.Replace(",", ".");
                     }
                     // A failed TryParse sets the value to 0, not back to the default of 8. With 0,
                     // any backup older than now fails.
-                    double.TryParse(param, out maxDaysWithoutABackup);
+                    double.TryParse(param, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
                 }
                 bool ignoreWarnings = false;
                 if (!isParameterEmpty("ignoreWarnings"))
