@@ -5,6 +5,7 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace QuaneVex.Agents.QnapHDDStatusAgent {
@@ -79,16 +80,16 @@ namespace QuaneVex.Agents.QnapHDDStatusAgent {
             oldMessage.AppendLine("----------------------------------------------");
 
             try {
-                // Parsing "0,12" yields 120 only where the comma is a group separator, i.e. a
-                // dot-decimal culture. Anywhere else a dot in the threshold is swapped for a comma
-                // so the current culture's double parser accepts it.
+                // Parsing "0,12" gives 12 or 0.12, never 120, so a comma in the threshold is
+                // always swapped for a dot, and the value is then parsed with the invariant
+                // culture whatever the current culture is.
                 if (double.Parse("0,12") != 120){ // check for custom locale decimal separator settings
-                    if (minFreeSpaceVolumeInPercentRaw.Contains("."))
-                        minFreeSpaceVolumeInPercentRaw = minFreeSpaceVolumeInPercentRaw.Replace(".", ",");
+                    if (minFreeSpaceVolumeInPercentRaw.Contains(","))
+                        minFreeSpaceVolumeInPercentRaw = minFreeSpaceVolumeInPercentRaw.Replace(",", ".");
                 }
                 // When TryParse fails it sets the out value to 0, not back to 20, so an unparsable
                 // threshold disables the free-space check instead of falling back to the default.
-                double.TryParse(minFreeSpaceVolumeInPercentRaw, out minFreeSpaceVolumeInPercent);
+                double.TryParse(minFreeSpaceVolumeInPercentRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out minFreeSpaceVolumeInPercent);
                 // Any threshold at or above 100 would mark every volume as low, so it is reset to
                 // 20 and flagged; the flag later adds a "volThrInf" note to the output.
                 if (minFreeSpaceVolumeInPercent >= 100) {
@@ -464,32 +465,32 @@ namespace QuaneVex.Agents.QnapHDDStatusAgent {
         }
 
         /// <summary>
-        /// Only "GB" and "TB" suffixes are recognised; any other unit returns -1. Dots are swapped
-        /// for commas before parsing, so the result depends on the current culture. In GB mode "1.5
+        /// Only "GB" and "TB" suffixes are recognised; any other unit returns -1. Commas are swapped
+        /// for dots before parsing with the invariant culture. In GB mode "1.5
         /// TB" gives 1536, and in byte mode "2 GB" gives 2147483648.
         /// </summary>
         private double convertSNMPSpaceValToDouble(String spaceStr, Boolean fromGB) {
             double retVal = -1;
             if (spaceStr.Contains("GB")) {
                 spaceStr = spaceStr.Substring(0, spaceStr.IndexOf("GB")).Trim();
-                if (spaceStr.Contains("."))
-                    spaceStr = spaceStr.Replace(".", ",");
+                if (spaceStr.Contains(","))
+                    spaceStr = spaceStr.Replace(",", ".");
                 if (fromGB)
-                    retVal = double.Parse(spaceStr);
+                    retVal = double.Parse(spaceStr, CultureInfo.InvariantCulture);
                 else
-                    retVal = double.Parse(spaceStr) * 1024 * 1024 * 1024;
+                    retVal = double.Parse(spaceStr, CultureInfo.InvariantCulture) * 1024 * 1024 * 1024;
             }
 
             // The GB branch above has already cut the string at "GB", so this branch runs only for
             // "TB" text.
             if (spaceStr.Contains("TB")) {
                 spaceStr = spaceStr.Substring(0, spaceStr.IndexOf("TB")).Trim();
-                if (spaceStr.Contains("."))
-                    spaceStr = spaceStr.Replace(".", ",");
+                if (spaceStr.Contains(","))
+                    spaceStr = spaceStr.Replace(",", ".");
                 if (fromGB)
-                    retVal = double.Parse(spaceStr) * 1024;
+                    retVal = double.Parse(spaceStr, CultureInfo.InvariantCulture) * 1024;
                 else
-                    retVal = double.Parse(spaceStr) * 1024 * 1024 * 1024 * 1024;
+                    retVal = double.Parse(spaceStr, CultureInfo.InvariantCulture) * 1024 * 1024 * 1024 * 1024;
             }
             return retVal;
         }
