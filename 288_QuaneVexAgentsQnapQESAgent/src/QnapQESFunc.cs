@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Security;
@@ -146,10 +147,10 @@ namespace QuaneVex.Agents.QnapQESAgent
                 bool hasErr = false;
                 ResultValue perfVal = new ResultValue(ResultState.Info);
                                                 
-                // The value text is cut at the first space and its dot turned into a comma before
-                // double.Parse, so the parsed number depends on the current culture's decimal
-                // separator. For example, "12.5 %" becomes "12,5".
-                double cpuUsage = double.Parse(snmp.getSNMPValue(ipAddr, CPU_USAGE).Split(' ')[0].Replace('.', ','));
+                // The value text is cut at the first space and its comma turned into a dot before
+                // double.Parse with the invariant culture, so the parsed number does not depend on
+                // the current culture. For example, "12.5 %" gives 12.5.
+                double cpuUsage = double.Parse(snmp.getSNMPValue(ipAddr, CPU_USAGE).Split(' ')[0].Replace(',', '.'), CultureInfo.InvariantCulture);
                 if (cpuUsage > maxCPU)
                 {
                     hasErr = true;
@@ -784,16 +785,16 @@ namespace QuaneVex.Agents.QnapQESAgent
             {
                 spaceStr = spaceStr.Substring(0, spaceStr.IndexOf("GB")).Trim();
                 
-                if (spaceStr.Contains("."))
+                if (spaceStr.Contains(","))
                 {
-                    spaceStr = spaceStr.Replace(".", ",");
+                    spaceStr = spaceStr.Replace(",", ".");
                 }
                 if (fromGB)
                 {
-                    returnVal = double.Parse(spaceStr);
+                    returnVal = double.Parse(spaceStr, CultureInfo.InvariantCulture);
                 } else
                 {
-                    returnVal = double.Parse(spaceStr) * 1024 * 1024  * 1024 ;
+                    returnVal = double.Parse(spaceStr, CultureInfo.InvariantCulture) * 1024 * 1024  * 1024 ;
                 }
                
             }
@@ -804,18 +805,18 @@ namespace QuaneVex.Agents.QnapQESAgent
             {
                 spaceStr = spaceStr.Substring(0, spaceStr.IndexOf("TB")).Trim();
 
-                if (spaceStr.Contains("."))
+                if (spaceStr.Contains(","))
                 {
-                    spaceStr = spaceStr.Replace(".", ",");
+                    spaceStr = spaceStr.Replace(",", ".");
                 }
 
                 if (fromGB)
                 {
-                    returnVal = double.Parse(spaceStr) * 1024;
+                    returnVal = double.Parse(spaceStr, CultureInfo.InvariantCulture) * 1024;
                 }
                 else
                 {
-                    returnVal = double.Parse(spaceStr) * 1024 * 1024 * 1024 * 1024;
+                    returnVal = double.Parse(spaceStr, CultureInfo.InvariantCulture) * 1024 * 1024 * 1024 * 1024;
                 }
             
             }
