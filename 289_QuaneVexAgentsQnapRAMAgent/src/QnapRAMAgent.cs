@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using QuaneVex.Agent.Common.SnmpWrapper;
@@ -69,29 +70,28 @@ namespace QuaneVex.Agents.QnapRAMAgent
                 {
                     currentRamUsage = currentRamUsage.Substring(0, currentRamUsage.IndexOf("MB")).Trim();
                 }
-                // The dot is swapped for a comma so double.Parse accepts it, which works only
-                // under a culture that uses a comma as the decimal separator. Under one that uses
-                // a dot, "512.5" becomes "512,5" and is read as 5125 or fails.
-                if (currentRamUsage.Contains("."))
+                // A comma is swapped for a dot and double.Parse reads the value with the invariant
+                // culture, so "512.5" and "512,5" both give 512.5 under any culture.
+                if (currentRamUsage.Contains(","))
                 {
-                    currentRamUsage = currentRamUsage.Replace(".", ",");
+                    currentRamUsage = currentRamUsage.Replace(",", ".");
                 }
                 log4.Debug("freeMemoryRAW:" + currentRamUsage);
                 // A value that is empty or not numeric throws here, and the catch below logs the
                 // raw text of whichever value was being read.
-                double freeMemory = double.Parse(currentRamUsage);
+                double freeMemory = double.Parse(currentRamUsage, CultureInfo.InvariantCulture);
                 log4.Debug("freeMemory:" + freeMemory.ToString());
                 currentRamUsage = snmp.getSNMPValue(queryip, RAM_TOTAL);
                 if (currentRamUsage.Contains("MB"))
                 {
                     currentRamUsage = currentRamUsage.Substring(0, currentRamUsage.IndexOf("MB")).Trim();
                 }
-                if (currentRamUsage.Contains("."))
+                if (currentRamUsage.Contains(","))
                 {
-                    currentRamUsage = currentRamUsage.Replace(".", ",");
+                    currentRamUsage = currentRamUsage.Replace(",", ".");
                 }
                 log4.Debug("totalMemoryRAW:" + currentRamUsage);
-                double totalMemory = double.Parse(currentRamUsage);
+                double totalMemory = double.Parse(currentRamUsage, CultureInfo.InvariantCulture);
                 log4.Debug("totalMemory:" + totalMemory.ToString());
                 // With 256 free and 1024 total this gives 25.0. A total of zero yields infinity or
                 // NaN rather than an exception, and neither is below the threshold.
