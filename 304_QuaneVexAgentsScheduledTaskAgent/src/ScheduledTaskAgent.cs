@@ -2,6 +2,7 @@ using Microsoft.Win32.TaskScheduler;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -41,12 +42,12 @@ namespace QuaneVex.Agents.ScheduledTaskAgent
                 string successCodes = string.Empty;
                 double maxDaysWithoutARun = -1;
                 string pMaxRunTime = Parameter["maxRunTime"];
-                // Dots are turned into commas before parsing, so "1.5" is read as "1,5"; the
-                // parsed value then depends on the current culture's decimal separator.
-                if (pMaxRunTime.Contains(".")) { pMaxRunTime = pMaxRunTime.Replace(".", ","); }
+                // Commas are turned into dots before parsing, so "1,5" is read as "1.5"; the
+                // invariant culture then parses it as 1.5 whatever the current culture.
+                if (pMaxRunTime.Contains(",")) { pMaxRunTime = pMaxRunTime.Replace(",", "."); }
                 // If parsing fails, TryParse sets maxRunTime to 0 rather than leaving -1, so a
                 // running task is then compared against a limit of zero hours.
-                double.TryParse(pMaxRunTime, out maxRunTime);
+                double.TryParse(pMaxRunTime, NumberStyles.Float, CultureInfo.InvariantCulture, out maxRunTime);
                 if (!isParameterEmpty("successCodes"))
                 {
                     successCodes = Parameter["successCodes"];
@@ -54,10 +55,10 @@ namespace QuaneVex.Agents.ScheduledTaskAgent
                 if (!isParameterEmpty("maxDaysWithoutARun"))
                 {
                     pMaxRunTime = Parameter["maxDaysWithoutARun"];
-                    if (pMaxRunTime.Contains(".")) { pMaxRunTime = pMaxRunTime.Replace(".", ","); }
+                    if (pMaxRunTime.Contains(",")) { pMaxRunTime = pMaxRunTime.Replace(",", "."); }
                     // As above, an unparsable value yields 0 days, not -1, so any last run before
                     // now counts as too old.
-                    double.TryParse(pMaxRunTime, out maxDaysWithoutARun);
+                    double.TryParse(pMaxRunTime, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutARun);
                 }
 
                 // run function to get an answer
