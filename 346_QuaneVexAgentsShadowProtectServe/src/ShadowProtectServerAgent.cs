@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
@@ -37,11 +38,10 @@ namespace QuaneVex.Agents.ShadowProtectServerAgent
                 if (!isParameterEmpty("maxDaysWithoutABackup"))
                 {
                     string inpParam = Parameter["maxDaysWithoutABackup"];
-                    // Dots become commas before parsing with the current culture. For example
-                    // "7.5" becomes "7,5", which reads as 7.5 only under a culture whose decimal
-                    // separator is a comma.
-                    if (inpParam.Contains(".")) { inpParam = inpParam.Replace(".", ","); }
-                    double.TryParse(inpParam, out maxDaysWithoutABackup);
+                    // Commas become dots before parsing with the invariant culture. For example
+                    // "7,5" becomes "7.5", which reads as 7.5 whatever the current culture.
+                    if (inpParam.Contains(",")) { inpParam = inpParam.Replace(",", "."); }
+                    double.TryParse(inpParam, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
                 }
 
                 result = funcs.getShadowProtectServerInfo(maxDaysWithoutABackup, result);
