@@ -5,6 +5,7 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -35,13 +36,13 @@ namespace QuaneVex.Agents.ShadowProtectSPXAgent
         double maxDaysWithoutABackup = 8;
         if (!isParameterEmpty("maxDaysWithoutABackup")) {
           string parsePref = base.Parameter["maxDaysWithoutABackup"];
-          // Dots are turned into commas before parsing, so "1.5" is read as 1.5 only under a
-          // culture with a comma decimal separator. If parsing fails, TryParse sets the value to 0
+          // Commas are turned into dots before parsing with the invariant culture, so "1,5" and
+          // "1.5" are read as 1.5 under any culture. If parsing fails, TryParse sets the value to 0
           // instead of keeping the default of 8.
-          if (parsePref.Contains(".")) {
-            parsePref = parsePref.Replace(".", ",");
+          if (parsePref.Contains(",")) {
+            parsePref = parsePref.Replace(",", ".");
           }
-          double.TryParse(parsePref, out maxDaysWithoutABackup);
+          double.TryParse(parsePref, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
         }
         bool pauseIsError = false;
         if (!isParameterEmpty("pauseIsError")) {
