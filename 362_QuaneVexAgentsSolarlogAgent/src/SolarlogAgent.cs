@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.IO;
 using FluentFTP;
@@ -49,13 +50,13 @@ namespace QuaneVex.Agents.SolarlogAgent
                 }
                 if (!isParameterEmpty("maxDays")) {
                     var temp = Parameter["maxDays"];
-                    // The dot is swapped for a comma before parsing, which relies on the thread
-                    // culture using a comma as its decimal separator. If parsing fails, TryParse
+                    // A comma is swapped for a dot before parsing with the invariant culture,
+                    // whatever the thread culture. If parsing fails, TryParse
                     // leaves maxDays at 0, not 3.
-                    if (temp.Contains(".")) {
-                        temp = temp.Replace(".", ",");
+                    if (temp.Contains(",")) {
+                        temp = temp.Replace(",", ".");
                     }
-                    double.TryParse(temp, out maxDays);
+                    double.TryParse(temp, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDays);
                 }
             }
             catch (Exception)
