@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Management;
@@ -56,14 +57,13 @@ namespace QuaneVex.Agents.SymantecBackupExecAgent
                 if (!this.isParameterEmpty("maxDaysWithoutABackup"))
                 {
                     String maxrawSetting = Parameter["maxDaysWithoutABackup"];
-                    // Dots are turned into commas so a value such as "1.5" parses as 1.5 under a
-                    // culture that uses the comma as its decimal separator; under a dot culture
-                    // the same value would not parse.
-                    if (maxrawSetting.Contains("."))
-                        maxrawSetting = maxrawSetting.Replace(".", ",");
-                    // TryParse uses the current culture and leaves 0 in the target when parsing
+                    // Commas are turned into dots so a value such as "1,5" or "1.5" parses as 1.5
+                    // under any culture.
+                    if (maxrawSetting.Contains(","))
+                        maxrawSetting = maxrawSetting.Replace(",", ".");
+                    // TryParse uses the invariant culture and leaves 0 in the target when parsing
                     // fails, so an unreadable value becomes 0 rather than staying at -1.
-                    Double.TryParse(maxrawSetting, out maxDaysWithoutABackup);
+                    Double.TryParse(maxrawSetting, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
                 }
                 else
                     maxDaysWithoutABackup = -1;
