@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using QuaneVex.Agent;
 using System.Linq;
 using QuaneVex.DataTypes.Agents;
@@ -30,15 +31,15 @@ namespace QuaneVex.Agents.SymantecSystemRecoveryAgent
                 if (!isParameterEmpty("maxDaysWithoutBackup"))
                 {
                     string maxDaysAsString = Parameter["maxDaysWithoutBackup"];
-                    // Dots become commas before parsing, so "1.5" reads as one and a half days
-                    // only where the current culture uses a comma decimal separator.
-                    if (maxDaysAsString.Contains("."))
+                    // Commas become dots before parsing with the invariant culture, so "1,5" and
+                    // "1.5" read as one and a half days whatever the current culture.
+                    if (maxDaysAsString.Contains(","))
                     {
-                        maxDaysAsString = maxDaysAsString.Replace(".", ",");
+                        maxDaysAsString = maxDaysAsString.Replace(",", ".");
                     }
                     // TryParse leaves the value at 0 on failure, so an unparsable entry becomes 0
                     // days rather than staying -1 (disabled).
-                    double.TryParse(maxDaysAsString, out maxDaysWithoutARecovery);
+                    double.TryParse(maxDaysAsString, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutARecovery);
 
                 }
                 // The passed result must still be Ok, because the event and service checks run
