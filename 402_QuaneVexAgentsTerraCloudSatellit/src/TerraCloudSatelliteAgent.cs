@@ -5,6 +5,7 @@ using QuaneVex.Agents.Helpers.Sensor;
 using QuaneVex.DataTypes.Agents;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace QuaneVex.Agents.TerraCloudSatelliteAgent {
@@ -162,13 +163,13 @@ namespace QuaneVex.Agents.TerraCloudSatelliteAgent {
                 db = new SensorDB(this.GetType().Name, Guid);
 
                 string maxDaysSinceLastReplicationTMP = Parameter["maxDaysSinceLastReplication"];
-                // The comparison uses a comma separator, so "1.5" is rewritten to "1,5" before
-                // parsing; parsing follows the current culture. If parsing fails, TryParse sets
+                // A comma is rewritten to a dot, so "1,5" becomes "1.5" before parsing; parsing
+                // follows the invariant culture. If parsing fails, TryParse sets
                 // the value to 0 and the default of 8 is lost.
-                if (maxDaysSinceLastReplicationTMP.Contains(".")) {
-                    maxDaysSinceLastReplicationTMP = maxDaysSinceLastReplicationTMP.Replace(".", ",");
+                if (maxDaysSinceLastReplicationTMP.Contains(",")) {
+                    maxDaysSinceLastReplicationTMP = maxDaysSinceLastReplicationTMP.Replace(",", ".");
                 }
-                double.TryParse(maxDaysSinceLastReplicationTMP, out maxDaysSinceLastReplication);
+                double.TryParse(maxDaysSinceLastReplicationTMP, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysSinceLastReplication);
 
                 // Unlike the optional thresholds below, this parse has no local catch, so a
                 // non-numeric value falls through to the outer handler and reports E_BAD_INIT.
