@@ -295,11 +295,11 @@ namespace QuaneVex.Agents.VmWareSnapshotOverviewAgent
                                             {                                                    
                                                 string info = ((JValue)snap["sizeInMB"]).Value.ToString();
                                                 //mitigate localization issues
-                                                if (info.Contains("."))
+                                                if (info.Contains(","))
                                                 {
-                                                    info = info.Replace(".", ",");
+                                                    info = info.Replace(",", ".");
                                                 }
-                                                sizeInMB = double.Parse(info);
+                                                sizeInMB = double.Parse(info, CultureInfo.InvariantCulture);
                                                 sizeInMB = Math.Round(sizeInMB, 2);
 
                                             }
