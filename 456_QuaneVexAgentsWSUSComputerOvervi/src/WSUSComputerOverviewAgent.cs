@@ -4,6 +4,7 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace QuaneVex.Agents.WSUSComputerOverviewAgent
@@ -36,15 +37,13 @@ namespace QuaneVex.Agents.WSUSComputerOverviewAgent
                 if (!isParameterEmpty("maxDaysWithoutLastReportSrv"))
                 {
                     string text = this.Parameter["maxDaysWithoutLastReportSrv"];
-                    // The dot is turned into a comma before parsing, so the result depends on the
-                    // current culture: under a culture whose decimal separator is the comma, "1.5"
-                    // parses as 1.5; under one that uses the dot, the comma may be read as a group
-                    // separator instead.
-                    if (text.Contains("."))
-                        text = text.Replace(".", ",");
+                    // A comma is turned into a dot before parsing with the invariant culture, so
+                    // "1.5" and "1,5" both parse as 1.5 whatever the current culture.
+                    if (text.Contains(","))
+                        text = text.Replace(",", ".");
                     // TryParse writes 0 to the out variable when parsing fails, so an unparsable
                     // value leaves a threshold of 0 rather than the default of 2.
-                    Double.TryParse(text, out maxDaysWithoutLastReportShort);
+                    Double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutLastReportShort);
                 }
 
                 double maxDaysWithoutLastReportUp = 4;
@@ -52,9 +51,9 @@ namespace QuaneVex.Agents.WSUSComputerOverviewAgent
                 if (!isParameterEmpty("maxDaysWithoutLastReportCl"))
                 {
                     string text = this.Parameter["maxDaysWithoutLastReportCl"];
-                    if (text.Contains("."))
-                        text = text.Replace(".", ",");
-                    Double.TryParse(text, out maxDaysWithoutLastReportUp);
+                    if (text.Contains(","))
+                        text = text.Replace(",", ".");
+                    Double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutLastReportUp);
                 }
 
                 int maxWsusFailedClients = 25;
@@ -71,9 +70,9 @@ namespace QuaneVex.Agents.WSUSComputerOverviewAgent
                     if (!isParameterEmpty("maxDaysWithoutLastReportSpecial"))
                     {
                         string text = this.Parameter["maxDaysWithoutLastReportSpecial"];
-                        if (text.Contains("."))
-                            text = text.Replace(".", ",");
-                        Double.TryParse(text, out maxDaysWithoutLastReportSpecial);
+                        if (text.Contains(","))
+                            text = text.Replace(",", ".");
+                        Double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutLastReportSpecial);
                     }
                 }
                 catch (Exception)
