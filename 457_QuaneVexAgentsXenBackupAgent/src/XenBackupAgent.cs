@@ -4,6 +4,7 @@ using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace QuaneVex.Agents.XenBackupAgent
@@ -35,16 +36,16 @@ namespace QuaneVex.Agents.XenBackupAgent
                 if (!isParameterEmpty("maxDaysWithoutABackup"))
                 {
                     string thr = Parameter["maxDaysWithoutABackup"];
-                    // A dot becomes a comma before parsing because TryParse here uses the current
-                    // culture. The default setting "8.0" is read correctly only where the comma is
-                    // the decimal separator.
-                    if (thr.Contains("."))
+                    // A comma becomes a dot before parsing because TryParse here uses the invariant
+                    // culture. The default setting "8.0" is read as 8 whatever the current
+                    // culture.
+                    if (thr.Contains(","))
                     {
-                        thr = thr.Replace(".", ",");
+                        thr = thr.Replace(",", ".");
                     }
                     // If parsing fails, TryParse sets the out value to 0 and the 8-day default is
                     // lost. A zero limit turns every job whose age rounds above 0.0 days Critical.
-                    double.TryParse(thr, out maxDaysWithoutABackup);
+                    double.TryParse(thr, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
                 }
 
                 result = funcs.getXenBackupInfo(maxDaysWithoutABackup, result);
