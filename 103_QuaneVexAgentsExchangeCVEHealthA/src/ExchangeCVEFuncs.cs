@@ -520,7 +520,7 @@ namespace QuaneVex.Agents.ExchangeCVEHealthAgent {
                             foreach (SearchResult AllServersFoundInAD in serverSearchResults) {
                                 DirectoryEntry serverList = AllServersFoundInAD.GetDirectoryEntry();
                                 if (server != string.Empty) {
-                                    if (serverList.Properties["name"].Value.ToString().ToLower().Equals(server.ToLower())) {
+                                    if (serverList.Properties["name"].Value.ToString().ToLower().Equals(server.Split('.')[0].ToLower())) {
                                         msExchVersion = serverList.Properties["serialNumber"].Value.ToString();
                                         log4.Debug("versionString bitch: " + msExchVersion);
                                         break;
