@@ -2159,11 +2159,10 @@ namespace QuaneVex.Agents.ExchangeHealthAgent
                                 DirectoryEntry computerADEntry = entry.GetDirectoryEntry();
                                 // With a configured server, the AD entry must match its name
                                 // exactly, ignoring case. A name with a domain suffix such as
-                                // "ex01.corp.local" never matches the short AD name "ex01", and
-                                // the fallback is used instead.
+                                // "ex01.corp.local" is compared by its host part "ex01".
                                 if (server != string.Empty)
                                 {
-                                    if (!computerADEntry.Properties["name"].Value.ToString().ToLower().Equals(server.ToLower()))
+                                    if (!computerADEntry.Properties["name"].Value.ToString().ToLower().Equals(server.Split('.')[0].ToLower()))
                                         continue;
 
                                     adVersion = computerADEntry.Properties["serialNumber"].Value.ToString();
