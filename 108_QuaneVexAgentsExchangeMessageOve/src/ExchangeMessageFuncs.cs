@@ -911,7 +911,7 @@ namespace QuaneVex.Agents.ExchangeMessageOverviewAgent
                         if (server != String.Empty)
                         {
                             string name = exEntry.Properties["name"].Value.ToString();
-                            if (name.ToLower().Equals(server.ToLower()))
+                            if (name.ToLower().Equals(server.Split('.')[0].ToLower()))
                             {
                                 versionString = exEntry.Properties["serialNumber"].Value.ToString();
                                 log4.Debug("versionString bitch: " + versionString);
