@@ -477,7 +477,7 @@ namespace QuaneVex.Agents.Helpers.Windows.PowerShell
                         // compared case-insensitively with this host's DNS name instead.
                         if (!server.Equals(string.Empty))
                         {
-                            if (props.Properties["name"].Value.ToString().ToLower().Equals(server.ToLower()))
+                            if (props.Properties["name"].Value.ToString().ToLower().Equals(server.Split('.')[0].ToLower()))
                             {
                                 versionInfo = props.Properties["serialNumber"].Value.ToString();
                                 break;
