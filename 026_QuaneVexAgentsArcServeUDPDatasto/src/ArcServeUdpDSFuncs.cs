@@ -106,17 +106,7 @@ namespace QuaneVex.Agents.ArcServeUDPDatastoreAgent
 
                         string dataStateInfo = string.Empty;
 
-                        string dsName = String.Empty;
-                        // Names with spaces or quotes are wrapped in quotes with inner quotes
-                        // escaped, e.g. my "ds" becomes "my \"ds\"".
-                        if (item.Name.Contains(" ") || item.Name.Contains("\""))
-                        {
-                            dsName = "\"" + item.Name.Replace("\"", "\\\"") + "\"";
-                        }
-                        else
-                        {
-                            dsName = item.Name;
-                        }
+                        string dsName = quoteDataStoreName(item.Name);
                         log4.Debug("dsName: " + dsName);
                         // The ignore check uses the unquoted name; ignored datastores are neither
                         // counted nor reported.
@@ -526,6 +516,19 @@ namespace QuaneVex.Agents.ArcServeUDPDatastoreAgent
         }
 
         /// <summary>
+        /// Names with spaces or quotes are wrapped in quotes with inner quotes escaped, e.g. my "ds"
+        /// becomes "my \"ds\"".
+        /// </summary>
+        private static string quoteDataStoreName(string name)
+        {
+            if (name.Contains(" ") || name.Contains("\""))
+            {
+                return "\"" + name.Replace("\"", "\\\"") + "\"";
+            }
+            return name;
+        }
+
+        /// <summary>
         /// returns the Name of the datastore and wheter or not its configured to be deduplicated
         /// </summary>
         public Dictionary<string, bool> getDataStores()
@@ -550,8 +553,7 @@ namespace QuaneVex.Agents.ArcServeUDPDatastoreAgent
             List<DataStoreInfo> parsedInfo = this.parseDataStoreListData(dataStoreList);
             foreach (DataStoreInfo item in parsedInfo)
             {
-                string dsName = (item.Name.Contains(" ") || item.Name.Contains("\"")) ? "\"" + item.Name.Replace("\"", "\\\"") + "\"" : item.Name;
-                item.parseExtendedDataStoreInfo(this.startUtility(cmdPath, (cmdPath.EndsWith("ca_dsmgr.exe") ? "/DSSta " : "/DSStat ") + dsName));
+                item.parseExtendedDataStoreInfo(this.startUtility(cmdPath, (cmdPath.EndsWith("ca_dsmgr.exe") ? "/DSSta " : "/DSStat ") + quoteDataStoreName(item.Name)));
                 dataStores.Add(item.Name, item.DeduplicationEnabled);
             }
 

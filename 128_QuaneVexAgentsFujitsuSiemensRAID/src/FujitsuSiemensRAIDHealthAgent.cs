@@ -65,7 +65,7 @@ namespace QuaneVex.Agents.FujitsuSiemensRAIDHealthAgent
                 try { if (!isParameterEmpty("ip")) ip = Parameter["ip"]; } catch (Exception e) { }
                 // Any non-empty value switches to SNMPv3, except a value that parses as "false".
                 bool parsedV3;
-                try { if (!isParameterEmpty("isV3")) isV3 = !(Boolean.TryParse(Parameter["isV3"], out parsedV3) && !parsedV3); } catch (Exception e) { }
+                try { if (!isParameterEmpty("isV3")) isV3 = !Boolean.TryParse(Parameter["isV3"], out parsedV3) || parsedV3; } catch (Exception e) { }
 
                 //read snmpv3 parameters, only set if isV3 is set
                 if (isV3)
@@ -143,7 +143,7 @@ namespace QuaneVex.Agents.FujitsuSiemensRAIDHealthAgent
             // Missing SNMPv3 settings are not checked here; whatever Parameter holds is passed
             // straight to the query.
             bool parsedV3;
-            if (!isParameterEmpty("isV3")) isV3 = !(Boolean.TryParse(Parameter["isV3"], out parsedV3) && !parsedV3);
+            if (!isParameterEmpty("isV3")) isV3 = !Boolean.TryParse(Parameter["isV3"], out parsedV3) || parsedV3;
             if (isV3)
             {
                 snmpUser = Parameter["snmpUser"];

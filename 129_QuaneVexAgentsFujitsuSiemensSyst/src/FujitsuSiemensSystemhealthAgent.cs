@@ -48,7 +48,7 @@ namespace QuaneVex.Agents.FujitsuSiemensSystemhealthAgent
                     // Any non-empty value turns on SNMPv3, except a value that parses as "false".
                     bool parsedV3;
                     if (!isParameterEmpty("isV3"))
-                        isV3 = !(Boolean.TryParse(Parameter["isV3"], out parsedV3) && !parsedV3);
+                        isV3 = !Boolean.TryParse(Parameter["isV3"], out parsedV3) || parsedV3;
                 }
                 catch (Exception) { }
 

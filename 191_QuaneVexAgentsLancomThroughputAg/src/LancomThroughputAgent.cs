@@ -609,18 +609,10 @@ namespace QuaneVex.Agents.LancomThroughputAgent
                 String ip = Parameter["ip"];
                 String choicedInterface = Parameter["interface"];
                 String throughputRXStr = Parameter["throughputRX"];
-                // Dots are turned into commas first; the parse then reads the comma as the
-                // decimal separator, whatever the current culture.
-                if (throughputRXStr.Contains("."))
-                {
-                    throughputRXStr = throughputRXStr.Replace(".", ",");
-                }
+                // Commas are turned into dots and the value is parsed with the invariant
+                // culture, so "1.5" and "1,5" read the same whatever the current culture.
                 double throughputRX = Double.Parse(throughputRXStr.Replace(",", "."), CultureInfo.InvariantCulture);
                 String throughputTXStr = Parameter["throughputTX"];
-                if (throughputTXStr.Contains("."))
-                {
-                    throughputTXStr = throughputTXStr.Replace(".", ",");
-                }
                 double throughputTX = Double.Parse(throughputTXStr.Replace(",", "."), CultureInfo.InvariantCulture);
                 double minThroughputRX = 0;
                 double minThroughputTX = 0;
@@ -633,20 +625,12 @@ namespace QuaneVex.Agents.LancomThroughputAgent
                     if (!this.isParameterEmpty("minThroughputRX"))
                     {
                         string minThroughputRXStr = Parameter["minThroughputRX"];
-                        if (minThroughputRXStr.Contains("."))
-                        {
-                            minThroughputRXStr = minThroughputRXStr.Replace(".", ",");
-                        }
                         minThroughputRX = Double.Parse(minThroughputRXStr.Replace(",", "."), CultureInfo.InvariantCulture);
                     }
 
                     if (!this.isParameterEmpty("minThroughputTX"))
                     {
                         string minThroughputTXStr = Parameter["minThroughputTX"];
-                        if (minThroughputTXStr.Contains("."))
-                        {
-                            minThroughputTXStr = minThroughputTXStr.Replace(".", ",");
-                        }
                         minThroughputTX = Double.Parse(minThroughputTXStr.Replace(",", "."), CultureInfo.InvariantCulture);
                     }
 
