@@ -18,7 +18,7 @@ namespace Agent.Tests
     /// <summary>Each agent is set up the way GenericContainer.createAgent does it.</summary>
     public class AgentRunTests
     {
-        private static T setUp<T>(T agent, TestLink link, Dictionary<string, string> settings) where T : GenericAgent
+        internal static T setUp<T>(T agent, TestLink link, Dictionary<string, string> settings) where T : GenericAgent
         {
             agent.Guid = Guid.NewGuid().ToString();
             agent.ContainerId = "C-test";

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using QuaneVex.Agents.AgfeoHealthAgent;
 using SharpSnmpLib.Tests;
@@ -13,15 +12,11 @@ namespace Agent.Tests
         [Fact]
         public void AgfeoHealthAgent_reports_used_memory_against_maxRamUsage()
         {
-            var agent = new AgfeoHealthAgent
+            var agent = AgentRunTests.setUp(new AgfeoHealthAgent(), new TestLink(), new Dictionary<string, string>
             {
-                Guid = Guid.NewGuid().ToString(),
-                Parameter = new Dictionary<string, string>
-                {
-                    ["ip"] = "127.0.0.1", ["community"] = "public", ["port"] = SnmpdFixture.Agent.Port.ToString(),
-                    ["maxRamUsage"] = "50", ["cpuLoad"] = "1000",
-                },
-            };
+                ["ip"] = "127.0.0.1", ["community"] = "public", ["port"] = SnmpdFixture.Agent.Port.ToString(),
+                ["maxRamUsage"] = "50", ["cpuLoad"] = "1000",
+            });
 
             var result = agent.execute();
 

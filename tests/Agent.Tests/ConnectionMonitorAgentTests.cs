@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using QuaneVex.Agents.ConnectionMonitorAgent;
 using QuaneVex.DataTypes.Agents;
@@ -12,9 +11,7 @@ namespace Agent.Tests
         public void The_offered_configuration_runs_the_check()
         {
             var agent = new ConnectionMonitorAgent();
-            var settings = agent.getConfigurations(new List<object>())[0].Settings;
-            agent.Guid = Guid.NewGuid().ToString();
-            agent.Parameter = new Dictionary<string, string>(settings);
+            AgentRunTests.setUp(agent, new TestLink(), new Dictionary<string, string>(agent.getConfigurations(new List<object>())[0].Settings));
 
             var result = agent.execute();
 

@@ -32,12 +32,8 @@ namespace Agent.Tests
                     writer.Flush();
                 }
             });
-            var agent = new DomainExpirationAgent
-            {
-                Guid = Guid.NewGuid().ToString(),
-                Parameter = new Dictionary<string, string>
-                    { ["domain"] = "localhost", ["whoisserver"] = address.ToString(), ["customerthreshold"] = "30" }
-            };
+            var agent = AgentRunTests.setUp(new DomainExpirationAgent(), new TestLink(), new Dictionary<string, string>
+                { ["domain"] = "localhost", ["whoisserver"] = address.ToString(), ["customerthreshold"] = "30" });
 
             var result = agent.execute();
             server.Wait(5000);

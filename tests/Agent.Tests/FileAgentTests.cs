@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using QuaneVex.Agents.FileAgent;
@@ -13,13 +12,7 @@ namespace Agent.Tests
         public void FileAgent_with_only_a_file_expects_it_to_exist()
         {
             var file = Path.GetTempFileName();
-            var agent = new FileAgent
-            {
-                Guid = Guid.NewGuid().ToString(),
-                ContainerId = "C-test",
-                ContainerLink = new TestLink(),
-                Parameter = new Dictionary<string, string> { ["file"] = file }
-            };
+            var agent = AgentRunTests.setUp(new FileAgent(), new TestLink(), new Dictionary<string, string> { ["file"] = file });
 
             var result = agent.execute();
             File.Delete(file);

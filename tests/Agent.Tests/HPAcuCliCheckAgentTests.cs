@@ -23,12 +23,8 @@ namespace Agent.Tests
                 + "   Array: A\n      Interface Type: SAS\n      Status: Failed Drive\n      MultiDomain Status: OK\n      Array Type: Data\n\n"
                 + "END\n");
             Process.Start("chmod", "+x " + cli).WaitForExit();
-            var agent = new QuaneVex.Agents.HPAcuCliCheckAgent.HPAcuCliCheckAgent
-            {
-                Guid = Guid.NewGuid().ToString(),
-                ContainerLink = new TestLink(),
-                Parameter = new Dictionary<string, string> { ["utilityPath"] = cli }
-            };
+            var agent = AgentRunTests.setUp(new QuaneVex.Agents.HPAcuCliCheckAgent.HPAcuCliCheckAgent(), new TestLink(),
+                new Dictionary<string, string> { ["utilityPath"] = cli });
 
             var result = agent.execute();
             var array = result.toJson()["data"]["arrInfo"][0]["items"][0];

@@ -47,22 +47,16 @@ namespace Agent.Tests
             var proxy = startProxy();
             try
             {
-                var agent = new HTTPStatusAgent
+                var agent = AgentRunTests.setUp(new HTTPStatusAgent(), new TestLink(), new Dictionary<string, string>
                 {
-                    Guid = Guid.NewGuid().ToString(),
-                    ContainerId = "C-test",
-                    ContainerLink = new TestLink(),
-                    Parameter = new Dictionary<string, string>
-                    {
-                        // A documentation address that nothing answers directly; requests to
-                        // loopback would bypass any proxy.
-                        ["website"] = "http://192.0.2.1/",
-                        ["status"] = "200",
-                        ["Proxy"] = "127.0.0.1",
-                        ["ProxyPort"] = ((IPEndPoint)proxy.LocalEndpoint).Port.ToString(),
-                        ["timeout"] = "3000",
-                    },
-                };
+                    // A documentation address that nothing answers directly; requests to
+                    // loopback would bypass any proxy.
+                    ["website"] = "http://192.0.2.1/",
+                    ["status"] = "200",
+                    ["Proxy"] = "127.0.0.1",
+                    ["ProxyPort"] = ((IPEndPoint)proxy.LocalEndpoint).Port.ToString(),
+                    ["timeout"] = "3000",
+                });
 
                 var result = agent.execute();
 

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using QuaneVex.Agents.MailStoreHealthAgent;
 using QuaneVex.DataTypes.Agents;
@@ -12,13 +11,8 @@ namespace Agent.Tests
         [Fact]
         public void MailStoreHealthAgent_isSPE_false_runs_the_standard_check()
         {
-            var agent = new MailStoreHealthAgent
-            {
-                Guid = Guid.NewGuid().ToString(),
-                ContainerId = "C-test",
-                ContainerLink = new TestLink(),
-                Parameter = new Dictionary<string, string> { ["username"] = "admin", ["password"] = "secret", ["isSPE"] = "false" },
-            };
+            var agent = AgentRunTests.setUp(new MailStoreHealthAgent(), new TestLink(),
+                new Dictionary<string, string> { ["username"] = "admin", ["password"] = "secret", ["isSPE"] = "false" });
 
             var result = agent.execute();
 
