@@ -51,6 +51,17 @@ public class WishlistTests
     }
 
     [Fact]
+    public async Task ResolveVersions_latest_takes_the_package_with_that_id_not_one_whose_id_contains_it()
+    {
+        WinGetStandInState.Current = Support.State([Support.Package("Vendor.EditorPro", "9.0"), Support.Package("Vendor.Editor", "1.4")]);
+        var (winget, _, _) = Build();
+
+        var workload = await winget.ResolveVersions(new PackageWishlistDTO { Packages = [Wish("vendor.editor", PackageAction.installed, "latest")] });
+
+        Assert.Equal("1.4", Assert.Single(workload).Version);
+    }
+
+    [Fact]
     public async Task HandleWishlist_updates_installs_removes_and_skips_patches_of_missing_packages()
     {
         var state = Support.State(
@@ -105,7 +116,22 @@ public class WishlistTests
             statuses.Add((report.Status, report.Attempts));
         }
 
-        Assert.Equal([(StatusCode.InternalError, 1), (StatusCode.InternalError, 2), (StatusCode.MaxAttemptsExceeded, 2)], statuses);
+        Assert.Equal([(StatusCode.WingetError, 1), (StatusCode.WingetError, 2), (StatusCode.MaxAttemptsExceeded, 2)], statuses);
+    }
+
+    [Fact]
+    public async Task A_wishlist_handled_before_any_scan_still_sees_the_installed_packages()
+    {
+        // As after a start whose initial scan failed: the first wishlist comes before any scan.
+        var state = Support.State([Support.Package("Vendor.Browser", "1.0", "2.0")], ("Vendor.Browser", "1.0"));
+        WinGetStandInState.Current = state;
+        var (_, handler, _) = Build();
+
+        var response = await handler.HandleWishlist(new PackageWishlistDTO { Packages = [Wish("Vendor.Browser", PackageAction.Patch, "latest")] });
+
+        var report = Assert.Single(response.Reports);
+        Assert.Equal((StatusCode.Success, LocalAction.update, "2.0"), (report.Status, report.Action, report.InstalledVersion));
+        Assert.Equal(["Vendor.Browser 2.0"], state.Installed.Select(i => i.Id + " " + i.Version).ToArray());
     }
 
     [Fact]

@@ -55,9 +55,9 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
             // that registration goes through it.
             _factory = new WindowsPackageManagerFactory(new ActivationFactoryInstanceInitializer());
             _wrapperFactory = wrapperFactory;
-            // Starts as an empty list, not null. A non-forced ScanInstalledPackages call made
-            // before any forced scan therefore returns an empty list instead of scanning.
-            _lastMatches = new List<IMatchResultWrapper>();
+            // Starts as null. A non-forced ScanInstalledPackages call made before any forced
+            // scan therefore performs a full scan.
+            _lastMatches = null!;
 
             var opts = options?.Value ?? throw new ArgumentNullException(nameof(options));
             _options = opts;
@@ -178,7 +178,7 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
                     LocalAction.install,
                     options.PackageVersionId?.Version,
                     null,
-                    StatusCode.InternalError,
+                    StatusCode.WingetError,
                     timestampBegin,
                     DateTime.Now,
                     [new PackageWishlistResponseReportMessageDTO("ManagedDeploy", $"HResult: {ex.ReturnCode}. {ex.Message}", MessageSeverity.Error)],
@@ -223,7 +223,7 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
             // The interval is in milliseconds. For example, 30 minutes gives 1,800,000 ms.
             // System.Timers.Timer rejects an interval of zero or less, so WingetOpTimeoutInMins
             // must be positive or the constructor throws here.
-            var timeoutTimer = new System.Timers.Timer(TimeSpan.FromMinutes(_options.WingetOpTimeoutInMins).TotalMilliseconds);
+            using var timeoutTimer = new System.Timers.Timer(TimeSpan.FromMinutes(_options.WingetOpTimeoutInMins).TotalMilliseconds);
 
             // The Elapsed handler runs on a thread-pool thread. Cancelling the token makes the
             // awaited task below throw OperationCanceledException.
@@ -246,8 +246,8 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
                 // thread pool.
                 var result = await packageManager.InstallPackageAsync(package, options).AsTask(cts.Token, new Progress<InstallProgress>(progress) );
 
-                // The timer is stopped and disposed only on the success path. If the call throws,
-                // the timer is left for the using-scoped token source, which is disposed anyway.
+                // The timer is stopped and disposed here on success, and by its using declaration
+                // when the call throws.
                 timeoutTimer.Stop();
                 timeoutTimer.Dispose();
 
@@ -410,7 +410,7 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
             using var cts = new CancellationTokenSource();
             // Same timeout scheme as for install. For example, 15 minutes gives 900,000 ms,
             // counted from the first Installing progress report.
-            var timeoutTimer = new System.Timers.Timer(TimeSpan.FromMinutes(_options.WingetOpTimeoutInMins).TotalMilliseconds);
+            using var timeoutTimer = new System.Timers.Timer(TimeSpan.FromMinutes(_options.WingetOpTimeoutInMins).TotalMilliseconds);
 
             timeoutTimer.Elapsed += (sender, e) =>
             {
@@ -562,7 +562,7 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
 
             // Unlike install and update, the timer is started just before the call, so the limit
             // covers the whole uninstall.
-            var timeoutTimer = new System.Timers.Timer(TimeSpan.FromMinutes(_options.WingetOpTimeoutInMins).TotalMilliseconds);
+            using var timeoutTimer = new System.Timers.Timer(TimeSpan.FromMinutes(_options.WingetOpTimeoutInMins).TotalMilliseconds);
             timeoutTimer.Elapsed += (sender, e) =>
             {
                 SELogger.LogWarning($"Uninstall timeout reached for package {package.Name} after {_options.WingetOpTimeoutInMins} minutes");
@@ -815,10 +815,9 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
             var filter = _factory.CreatePackageMatchFilter();
 
             filter.Field = PackageMatchField.Id;
-            // This is a substring match without case sensitivity, and only the first match is
-            // taken. An ID that is contained in a longer ID can therefore return that other
-            // package.
-            filter.Option = PackageFieldMatchOption.ContainsCaseInsensitive;
+            // This is an exact match without case sensitivity, and only the first match is
+            // taken.
+            filter.Option = PackageFieldMatchOption.EqualsCaseInsensitive;
             filter.Value = packageId;
             options.Filters.Add(filter);
 
