@@ -20,6 +20,6 @@ public enum WingetPinType
     /// <summary>
     /// A gated version can only get installed when targeted. A update request automatically get blocked.
     /// </summary>
-    [EnumMember(Value = "investigating")]
+    [EnumMember(Value = "gating")]
     gating
 }
