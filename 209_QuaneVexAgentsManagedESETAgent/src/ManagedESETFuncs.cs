@@ -1236,9 +1236,15 @@ namespace QuaneVex.Agents.ManagedESETAgent
             {
 
                 TimeSpan span = TimeSpan.FromMinutes(gu.getAsMinutes());
-                // Any earlier timer is replaced without being stopped, so an older pause can still
-                // fire and re-enable protection before the new end time.
+                // Any earlier timer is stopped and replaced, so only the newest pause re-enables
+                // protection.
+                if (realTimeTimer != null)
+                {
+                    realTimeTimer.Stop();
+                    realTimeTimer.Dispose();
+                }
                 realTimeTimer = new System.Timers.Timer(span.TotalMilliseconds);
+                realTimeTimer.AutoReset = false;
                 realTimeTimer.Elapsed += new ElapsedEventHandler(RealTimeTimer_Elapsed);
 
                 // Start timer
@@ -1303,10 +1309,9 @@ namespace QuaneVex.Agents.ManagedESETAgent
                             //Set real time timer to enable it
                             TimeSpan diff = deactivatedTill - DateTime.Now;
                             double interval = diff.TotalMilliseconds;
-                            // This timer has AutoReset left at its default of true, so after the
-                            // first elapse it keeps firing at the same interval and re-enables
-                            // protection each time.
+                            // This timer fires once and re-enables protection when the pause ends.
                             realTimeTimer = new System.Timers.Timer(interval);
+                            realTimeTimer.AutoReset = false;
                             realTimeTimer.Elapsed += new ElapsedEventHandler(RealTimeTimer_Elapsed);
                             realTimeTimer.Start();
                         }
