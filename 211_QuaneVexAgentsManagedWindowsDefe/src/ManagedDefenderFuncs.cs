@@ -76,7 +76,7 @@ namespace QuaneVex.Agents.ManagedWindowsDefenderAgent
                 List<String> protectedRansomFoldersList = OCCRemoteListParser.parseRemoteList(protectedRansomFoldersRAW);
                 List<String> ignoreBlockedAppRansList = OCCRemoteListParser.parseRemoteList(ignoreListBlockedAppsRAW);
 
-                if(isReadOnly)
+                if(!isReadOnly)
                 {
                     //Since Defender 4.18 the Defender engines itself need to be whitelisted
                     addQuaneVexProcsToRansomExceptionList(whitelistedRansomAppsList);
@@ -208,6 +208,7 @@ namespace QuaneVex.Agents.ManagedWindowsDefenderAgent
                                 {
                                     groupPolChanged = true;
                                 }
+                                doUpdate = true;
                             }
                             // The path rules and the process rules share one try. If the path
                             // update throws, the process rules are not applied on this run.
