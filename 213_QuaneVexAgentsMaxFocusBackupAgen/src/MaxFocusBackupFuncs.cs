@@ -77,7 +77,7 @@ namespace QuaneVex.Agents.MaxFocusBackupAgent
 
                     // When nothing ran recently, the window widens to the full allowed period;
                     // only if that is still empty is it Critical. Jobs found in the wider window
-                    // are not listed or counted.
+                    // are listed and counted as well.
                     if (excCount.Count <= 0)
                     {
                         excCount = this.getEventInformation(TimeSpan.FromDays(maxDaysWithoutABackup));
@@ -92,7 +92,7 @@ namespace QuaneVex.Agents.MaxFocusBackupAgent
                             result.addValue("lastBackupErr", lastBackupErrVal);
                         }
                     }
-                    else
+                    if (excCount.Count > 0)
                     {
                         oldMessage.AppendLine("Job Overview (detailed)");
                         oldMessage.AppendLine("----------------------------------------------------");
@@ -132,7 +132,7 @@ namespace QuaneVex.Agents.MaxFocusBackupAgent
                             }
                         }
                     }
-                    // Both counters stay 0 when jobs were only found in the widened window.
+                    // Both counters stay 0 when no jobs were found in either window.
                     result.MeasurementValues.setValue("Successfull Jobs", (double)countersuc);
                     result.MeasurementValues.setValue("Failed Jobs", (double)counterwarn);
                     ResultValue globlaOverview = null;
