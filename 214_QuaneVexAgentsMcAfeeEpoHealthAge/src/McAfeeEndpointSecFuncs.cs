@@ -183,8 +183,8 @@ namespace QuaneVex.Agents.McAfeeEpoHealthAgent
             //check if On-Access-Protection is on
 
             aporigDoc = new XmlDocument();
-            // Errors in this block are only logged, so a broken ap.xml leaves no accessProtection
-            // value and does not change the state.
+            // Errors in this block are logged and reported as an Error accessProtection value, so a
+            // broken ap.xml sets the state to Error.
             if (checkOnAccessProtection)
             {
                 //load ap.xml
@@ -315,6 +315,9 @@ namespace QuaneVex.Agents.McAfeeEpoHealthAgent
                 catch (Exception e)
                 {
                     log4.Debug("Error during analyzing ap.xml", e);
+                    oldMessage.AppendLine("--Error: Access Protection Status could not be read");
+                    result.State = ResultState.Error;
+                    result.addValue("accessProtection", new ResultValue(ResultState.Error));
                 }
             }
 
