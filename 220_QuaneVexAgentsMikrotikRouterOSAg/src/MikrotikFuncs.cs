@@ -71,21 +71,21 @@ namespace QuaneVex.Agents.MikrotikRouterOSAgent
                 if(conn.IsOpened) {
                     try {
                         foreach (var resource in conn.CreateCommand("/system/routerboard/print").ExecuteList()) {
-                            // The raw upgrade-firmware text is kept, because the version check on
-                            // the resource record may need it later.
-                            availUpgrade = resource.GetResponseField("upgrade-firmware");
-                            // double.Parse follows the current culture, so a version such as
-                            // "6.48" is read with whichever decimal separator that culture uses. A
+                            // double.Parse uses the invariant culture, so a version such as
+                            // "6.48" is read with a dot as decimal separator. A
                             // version with more than one dot, such as "6.48.1", throws and ends
                             // this block.
-                            double current = double.Parse(resource.GetResponseField("current-firmware"));
-                            double upgrade = double.Parse(resource.GetResponseField("upgrade-firmware"));
+                            double current = double.Parse(resource.GetResponseField("current-firmware"), CultureInfo.InvariantCulture);
+                            double upgrade = double.Parse(resource.GetResponseField("upgrade-firmware"), CultureInfo.InvariantCulture);
+                            // The raw upgrade-firmware text is kept once both versions were read,
+                            // because the version check on the resource record may need it later.
+                            availUpgrade = resource.GetResponseField("upgrade-firmware");
                             double factory = 0;
                             // factory-firmware may be missing or not numeric; in that case it
                             // stays 0, so current differs from it and the comparison below always
                             // runs.
                             try {
-                                factory = double.Parse(resource.GetResponseField("factory-firmware"));
+                                factory = double.Parse(resource.GetResponseField("factory-firmware"), CultureInfo.InvariantCulture);
                             }
                             catch { }
 
@@ -128,32 +128,36 @@ namespace QuaneVex.Agents.MikrotikRouterOSAgent
 
                             // Fallback version check. It compares the RouterOS version with the
                             // routerboard's upgrade-firmware. If the routerboard block failed or
-                            // returned nothing, availUpgrade is still empty, double.Parse throws,
-                            // and this whole block is lost, including CPU and RAM.
-                            if (!mikrotikUpdateAvailable) {
+                            // returned nothing, availUpgrade is still empty and this check is
+                            // skipped.
+                            if (!mikrotikUpdateAvailable && !string.IsNullOrEmpty(availUpgrade)) {
                                 string currVersion = resource.GetResponseField("version");
                                 // Cuts a suffix in brackets, so "6.48 (stable)" becomes "6.48".
                                 if (currVersion.Contains("(")) {
                                     currVersion = currVersion.Substring(0, currVersion.IndexOf("(")).Trim();
                                 }
-                                double current = double.Parse(currVersion);
-                                double upgrade = double.Parse(availUpgrade);
-                                ResultValue firmResVal = null;
+                                double current;
+                                double upgrade;
+                                // A version that does not read as one number, such as "6.48.6", skips this check.
+                                if (double.TryParse(currVersion, NumberStyles.Float, CultureInfo.InvariantCulture, out current)
+                                    && double.TryParse(availUpgrade, NumberStyles.Float, CultureInfo.InvariantCulture, out upgrade)) {
+                                    ResultValue firmResVal = null;
 
-                                if (upgrade > current) {
-                                    result.State = ResultState.Error;
-                                    firmResVal = new ResultValue(ResultState.Error);
-                                    message.AppendLine("--ERROR: Routerboard, New Firmware available, Current is " + current + " , available: " + upgrade);
+                                    if (upgrade > current) {
+                                        result.State = ResultState.Error;
+                                        firmResVal = new ResultValue(ResultState.Error);
+                                        message.AppendLine("--ERROR: Routerboard, New Firmware available, Current is " + current + " , available: " + upgrade);
+                                    }
+                                    else {
+                                        firmResVal = new ResultValue(ResultState.Ok);
+                                        message.AppendLine("--OK:Routerboard: firmware up to date");
+                                    }
+
+                                    firmResVal.addValue("curr", current);
+                                    firmResVal.addValue("avail", upgrade);
+
+                                    result.addValue("firmInfo", firmResVal);
                                 }
-                                else {
-                                    firmResVal = new ResultValue(ResultState.Ok);
-                                    message.AppendLine("--OK:Routerboard: firmware up to date");
-                                }
-
-                                firmResVal.addValue("curr", current);
-                                firmResVal.addValue("avail", upgrade);
-
-                                result.addValue("firmInfo", firmResVal);
                             }
 
                             ResultValue perfInfoResVal = new ResultValue(ResultState.Unknown);
@@ -361,13 +365,13 @@ namespace QuaneVex.Agents.MikrotikRouterOSAgent
                 if (conn.IsOpened) {
                     try {
                         foreach (var resource in conn.CreateCommand("/system/routerboard/print").ExecuteList()) {
+                            double current = double.Parse(resource.GetResponseField("current-firmware"), CultureInfo.InvariantCulture);
+                            double upgrade = double.Parse(resource.GetResponseField("upgrade-firmware"), CultureInfo.InvariantCulture);
                             availUpgrade = resource.GetResponseField("upgrade-firmware");
-                            double current = double.Parse(resource.GetResponseField("current-firmware"));
-                            double upgrade = double.Parse(resource.GetResponseField("upgrade-firmware"));
                             double factory = 0;
                             try
                             {
-                                factory = double.Parse(resource.GetResponseField("factory-firmware"));
+                                factory = double.Parse(resource.GetResponseField("factory-firmware"), CultureInfo.InvariantCulture);
                             }
                             catch { }
 
@@ -416,20 +420,24 @@ namespace QuaneVex.Agents.MikrotikRouterOSAgent
                             double totalRam = double.Parse(resource.GetResponseField("total-memory"));
                             long cpuLoad = long.Parse(resource.GetResponseField("cpu-load"));
 
-                            if (!mikrotikUpdateAvailable) {
+                            if (!mikrotikUpdateAvailable && !string.IsNullOrEmpty(availUpgrade)) {
                                 string currVersion = resource.GetResponseField("version");
                                 if(currVersion.Contains("(")) {
                                     currVersion = currVersion.Substring(0, currVersion.IndexOf("(")).Trim();
                                 }
-                                double current = double.Parse(currVersion);
-                                double upgrade = double.Parse(availUpgrade);
+                                double current;
+                                double upgrade;
+                                // A version that does not read as one number, such as "6.48.6", skips this check.
+                                if (double.TryParse(currVersion, NumberStyles.Float, CultureInfo.InvariantCulture, out current)
+                                    && double.TryParse(availUpgrade, NumberStyles.Float, CultureInfo.InvariantCulture, out upgrade)) {
 
-                                if (upgrade > current) {
-                                    aresult.IsError = true;
-                                    aresult.Message.AppendLine("Routerboard: New Firmware available, Current is " + current + " , available: " + upgrade);
-                                }
-                                else {
-                                    aresult.Message.AppendLine("Routerboard: firmware up to date");
+                                    if (upgrade > current) {
+                                        aresult.IsError = true;
+                                        aresult.Message.AppendLine("Routerboard: New Firmware available, Current is " + current + " , available: " + upgrade);
+                                    }
+                                    else {
+                                        aresult.Message.AppendLine("Routerboard: firmware up to date");
+                                    }
                                 }
                             }
 
