@@ -98,6 +98,7 @@ namespace QuaneVex.Agents.MobotixHealthAgent
                 operation = splitted[4];
 
                 //get message
+                message = string.Empty;
                 for (int i = 5; i < splitted.Length; i++)
                 {
                     message += splitted[i] + " ";
