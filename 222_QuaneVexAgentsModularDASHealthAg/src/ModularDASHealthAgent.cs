@@ -55,8 +55,8 @@ namespace QuaneVex.Agents.ModularDASHealthAgent
 
 
         /// <summary>
-        /// Fires exactly one success or failure event per run, except that a failing reachability
-        /// or SNMP check can fire a failure before the health read fires its own.
+        /// Fires exactly one success or failure event per run, except that an error thrown in the
+        /// reachability checks can fire a failure before the health read fires its own.
         /// </summary>
         public override void action()
         {
@@ -82,11 +82,12 @@ namespace QuaneVex.Agents.ModularDASHealthAgent
                     FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "Device seems to be offline"));
                     return;
                 }
-                // This failure does not return, so the health read still runs and can fire a
-                // second event.
+                // This failure returns, so the health read does not run and fires no second
+                // event.
                 if (!snmp.isPossible(Parameter["ip"]))
                 {
                     FireExecuteFailedEvent(this, new ExecuteEventArgs(0, Guid, "Device SNMP seems to be not accesable"));
+                    return;
                 }
                 
             }
