@@ -92,10 +92,12 @@ namespace QuaneVex.Agents.MotherboardTempAgent
             {
                 // A default configuration is offered only when this machine reports at least one
                 // temperature.
-                if (funcs.getTemperatures().Count > 0)
+                Dictionary<String, double> temps = funcs.getTemperatures();
+                if (temps.Count > 0)
                 {
                     AgentConfiguration config = new AgentConfiguration(AgentType, "MotherboardTemp", 5);
                     config.addSetting("maxTemp", "59");
+                    config.addSetting("TempSensor", new List<String>(temps.Keys)[0]);
                     list.Add(config);
                 }
             }
