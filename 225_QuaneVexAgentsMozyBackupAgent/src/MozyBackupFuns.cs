@@ -127,7 +127,8 @@ namespace QuaneVex.Agents.MozyBackupAgent
                                 dbConnection.Open();
                                 SQLiteCommand sqlite_cmd = dbConnection.CreateCommand();
                                 sqlite_cmd.CommandText = string.Format(GET_LATEST_BACKUP);
-                                SQLiteDataReader sqlite_datareader = sqlite_cmd.ExecuteReader();
+                                using (sqlite_cmd)
+                                using (SQLiteDataReader sqlite_datareader = sqlite_cmd.ExecuteReader())
                                 while (sqlite_datareader.Read())
                                 {
                                     // A NULL maximum leaves lastBackup at MinValue, which then
@@ -152,6 +153,18 @@ namespace QuaneVex.Agents.MozyBackupAgent
                             log4.Error("MozyBackup read latest backup", ex);
                             cResult.IsError = true;
                             cResult.Message.AppendLine("No information was available.");
+                        }
+                        finally
+                        {
+                            try
+                            {
+                                if (dbConnection != null)
+                                {
+                                    dbConnection.Close();
+                                    dbConnection = null;
+                                }
+                            }
+                            catch (Exception) { }
                         }
                     }
                 }
