@@ -1070,8 +1070,12 @@ namespace QuaneVex.Agents.MsSqlHealthAgent
 								                sb.AppendLine("--Error: Database " + dbName + " has a bad status: " + status);
 							                }
 
-							                // szConstr is never set in this method, so free space
-							                // never makes a database Critical here.
+							                // Free space below minFreeSpace percent makes a database
+							                // Critical here.
+							                if (dbPerc != -1 && minFreeSpace != -1 && dbPerc < minFreeSpace)
+							                {
+								                szConstr = true;
+							                }
 							                if (szDbErr || szConstr || szLogErr || dbWrong)
 
 							                {
@@ -1379,7 +1383,7 @@ namespace QuaneVex.Agents.MsSqlHealthAgent
 	        string       usr;
 	        LoginCollection logins = serverObj.Logins;
 
-            if (serverConnection.LoginSecure)
+            if (serverConnection.LoginSecure && !serverConnection.ConnectAsUser)
             {
                 var currentLogin = System.Security.Principal.WindowsIdentity.GetCurrent();
 
@@ -1420,7 +1424,7 @@ namespace QuaneVex.Agents.MsSqlHealthAgent
             }
             else
             {
-                usr = serverConnection.Login;
+                usr = serverConnection.ConnectAsUser ? serverConnection.TrueLogin : serverConnection.Login;
                 try
                 {
                     // SQL logins are looked up by name. A missing login throws, which is logged
@@ -1717,7 +1721,7 @@ namespace QuaneVex.Agents.MsSqlHealthAgent
 				            {
 					            // Mirror databases, matched by English or German message text, are
 					            // left out of the list.
-					            if (ex.Message.Contains ("Sie dient als Spiegeldatenbank") || ex.Message.Contains ("It is acting as a mirror database"))
+					            if ((ex.InnerException ?? ex).Message.Contains ("Sie dient als Spiegeldatenbank") || (ex.InnerException ?? ex).Message.Contains ("It is acting as a mirror database"))
 					            {
 						            continue;
 					            }

@@ -37,6 +37,12 @@ namespace Microsoft.SqlServer.Management.Common
         public string ConnectAsUserName { get; set; }
         public string ConnectAsUserPassword { get; set; }
 
+        // The login of the open connection as the server names it.
+        public string TrueLogin
+        {
+            get { return (string)ExecuteScalar("SELECT SUSER_SNAME()"); }
+        }
+
         public bool IsOpen
         {
             get { return connection != null && connection.State == ConnectionState.Open; }
