@@ -557,7 +557,7 @@ namespace QuaneVex.Agents.MsSqlReplicationStateAgent
                 // The status value is not checked; reaching this line without an exception is
                 // enough to count the server as having replication.
                 var state = ReplicationMonitor.GetType().GetProperty("Status").GetValue(ReplicationMonitor, null).ToString();
-                serverClass.GetType().GetMethod("ForceDisconnected").Invoke(srvConn, null);
+                srvConn.GetType().GetMethod("Disconnect", Type.EmptyTypes).Invoke(srvConn, null);
                 ReplicationMonitor = null;
 
             }
@@ -647,6 +647,13 @@ namespace QuaneVex.Agents.MsSqlReplicationStateAgent
             {
                 try
                 {
+                    Assembly.Load("Microsoft.SqlServer.Rmo, Version=13.0.0.0, PublicKeyToken=89845dcd8080cc91, Culture=Neutral");
+                    detectedVersion = "13.0.0.0";
+                }
+                catch (Exception e13)
+                {
+                try
+                {
                     Assembly.Load("Microsoft.SqlServer.Rmo, Version=12.0.0.0, PublicKeyToken=89845dcd8080cc91, Culture=Neutral");
                     detectedVersion = "12.0.0.0";
                 }
@@ -672,6 +679,7 @@ namespace QuaneVex.Agents.MsSqlReplicationStateAgent
 
                         }
                     }
+                }
                 }
             }
             log4.Debug("Detected RMO version: " + detectedVersion);
