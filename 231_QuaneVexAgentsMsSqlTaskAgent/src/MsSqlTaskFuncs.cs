@@ -149,8 +149,8 @@ namespace QuaneVex.Agents.MsSqlTaskAgent
                             try
                             {
                                 // Reading JobServer fails on editions without the job agent. Any
-                                // other exception here is swallowed and leaves jobs null, which
-                                // means no job is checked and the run adds nothing.
+                                // other exception here sets Error and leaves jobs null, which
+                                // means no job is checked.
                                 jobs = svr.GetType().GetProperty("JobServer").GetValue(svr, null);
                             }
                             catch (Exception ex)
@@ -160,6 +160,13 @@ namespace QuaneVex.Agents.MsSqlTaskAgent
                                     result.State = ResultState.Error;
                                     ResultLog.AppendLine("--ERROR: SQL Jobs are not supported in this server version! ( Are you using just an SQL Express server? )");
                                     result.addValue("sqlNotSupp", new ResultValue(ResultState.Error));
+                                }
+                                else
+                                {
+                                    log4.Debug("MSSqlTask, error while reading job server", ex);
+                                    result.State = ResultState.Error;
+                                    ResultLog.AppendLine("Could not read job status information");
+                                    result.addValue("jobStatErr", new ResultValue(ResultState.Error));
                                 }
                             }
                             if (jobs != null)
@@ -308,9 +315,9 @@ namespace QuaneVex.Agents.MsSqlTaskAgent
                                     StringBuilder ignoredJobsSB = new StringBuilder();
 
                                     // The aggregated value is Error as soon as one checked job
-                                    // failed. The missing and ignored listings are only produced
-                                    // in that case.
-                                    if (succCnt == jobResults.Count)
+                                    // failed or, in positive mode, a selected job is missing. The
+                                    // missing and ignored listings are only produced in that case.
+                                    if (succCnt == jobResults.Count && !(jobMode == "positive" && selectedJobs.Count > 0 && jobResults.Count != selectedJobs.Count))
                                     {
                                         jobOOValue = new ResultValue(ResultState.Ok);
                                     }
@@ -426,6 +433,18 @@ namespace QuaneVex.Agents.MsSqlTaskAgent
                 result.Message = "An unknown error occured during the execution of our MS SQL Task Check!";
                 result.addValue("unknownErr", new ResultValue(ResultState.Error));
                 result.State = ResultState.Error;
+            }
+
+            if (csn != null)
+            {
+                try
+                {
+                    csn.GetType().GetMethod("Disconnect", Type.EmptyTypes).Invoke(csn, null);
+                }
+                catch (Exception ex)
+                {
+                    log4.Debug("MSSqlTask disconnect", ex);
+                }
             }
 
             // The collected log always overwrites Message, including the message set by the outer
