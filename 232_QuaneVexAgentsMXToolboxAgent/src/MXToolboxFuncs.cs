@@ -314,7 +314,7 @@ namespace QuaneVex.Agents.MXToolboxAgent
             {
                 // Lookup failures are only logged, so the caller sees an empty list and reports
                 // that no records were found.
-                log4.Debug("MX Toolbox, resolve error: " + dnsMessage.ReturnCode.ToString());
+                log4.Debug("MX Toolbox, resolve error: " + (dnsMessage == null ? "no response" : dnsMessage.ReturnCode.ToString()));
             }
             return ret;
         }
