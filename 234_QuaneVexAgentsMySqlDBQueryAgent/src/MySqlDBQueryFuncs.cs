@@ -99,10 +99,12 @@ namespace QuaneVex.Agents.MySqlDBQueryAgent
                                                 {
                                                     if (showQueryDetails)
                                                     {
-                                                        // Only Int32 and String first columns are sampled;
-                                                        // any other type fails the check and stops reading
-                                                        // at the first row, leaving rowCount at 1.
-                                                        if (reader.GetFieldType(0) == typeof(Int32) || reader.GetFieldType(0) == typeof(String))
+                                                        // Only integer, decimal, date and String first columns
+                                                        // are sampled; any other type fails the check and stops
+                                                        // reading at the first row, leaving rowCount at 1.
+                                                        if (reader.GetFieldType(0) == typeof(Int32) || reader.GetFieldType(0) == typeof(String)
+                                                            || reader.GetFieldType(0) == typeof(Int64) || reader.GetFieldType(0) == typeof(UInt64)
+                                                            || reader.GetFieldType(0) == typeof(Decimal) || reader.GetFieldType(0) == typeof(DateTime))
                                                         {
                                                             ResultValue queryVal = new ResultValue();
                                                             string readVal = string.Empty;
