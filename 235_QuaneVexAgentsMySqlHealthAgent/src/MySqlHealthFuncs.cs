@@ -46,6 +46,7 @@ namespace QuaneVex.Agents.MySqlHealthAgent
             messageBuilder.AppendLine("------------------------------------");
 
             DatabaseManager dbMan = null;
+            DateTime connectTimer = DateTime.Now;
 
             try         
             {
@@ -53,6 +54,7 @@ namespace QuaneVex.Agents.MySqlHealthAgent
                 // unreachable server both end in the catch below.
                 dbMan = new DatabaseManager(new MySQL(dbName, host, port, username, password));
 
+                connectTimer = DateTime.Now;
                 dbMan.dbConnect();
             }
             catch (Exception e)
@@ -105,8 +107,7 @@ namespace QuaneVex.Agents.MySqlHealthAgent
                     // It ends up in the sqlPerfVal summary, separate from result.State.
                     Boolean sumCheck = true;
 
-                    // The timer starts after dbConnect has already returned above.
-                    DateTime connectTimer = DateTime.Now;
+                    // The timer was started right before dbConnect above.
 
                     result.MeasurementValues = new MeasurementValues(MeasurementUnit.count);
                    
