@@ -9,6 +9,7 @@ namespace QuaneVex.Agents.MySqlQueryDurationAgent
     using System.Diagnostics;
     using Agent.Generics;
     using System.Text;
+    using System.Text.RegularExpressions;
 
     [Agent("MySqlQueryDurationAgent", "0C44721E-BF57-4c39-AE00-8A8744A3DBAF", true
         , Author = "Jane Developer", Version = "1.0", CreateDate = "21.08.2008", Category = "Database")]
@@ -150,7 +151,7 @@ namespace QuaneVex.Agents.MySqlQueryDurationAgent
                     result.MeasurementValues = new MeasurementValues(maxQueryDuration, MeasurementUnit.MilliSeconds);
                     //set an error if someone tried to enter an insert, update, delete command
                     //Because this is a potential sql injection
-                    if (sqlQuery.ToUpper().Contains("INSERT") || sqlQuery.ToUpper().Contains("UPDATE") || sqlQuery.ToUpper().Contains("DELETE"))
+                    if (Regex.IsMatch(sqlQuery, @"\b(INSERT|UPDATE|DELETE)\b", RegexOptions.IgnoreCase))
                     {
                         overview.AppendLine("--Error: Only SELECT Commands are allowed");
                         result.State = ResultState.Error;
