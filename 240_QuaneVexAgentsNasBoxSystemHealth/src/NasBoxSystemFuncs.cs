@@ -1004,6 +1004,7 @@ namespace QuaneVex.Agents.NasBoxSystemHealthAgent
         public void CpuUsageElapsed(string ip, string password)
         {
             HttpWebRequest request = null;
+            doLoginV2(this.ip, this.password, new Result("", 0, ""));
             HttpWebResponse logResponse = null;
            
 
@@ -1065,6 +1066,20 @@ namespace QuaneVex.Agents.NasBoxSystemHealthAgent
                     {
                         log4.Error("NasboxSystem json parse error", e);
                         log4.Error("Could not parse this RAW: " + jsonString);
+                    }
+
+                    if (knownMethod.Method == NasboxMethod.New)
+                    {
+                        foreach (JToken tok in ((JContainer)data).Descendants())
+                        {
+                            if (tok.Type == JTokenType.Object && tok["key"] != null && tok["key"].ToString() == "cpu_loading")
+                            {
+                                var valS = tok["value"].ToString().Replace("%", "").Trim();
+                                avgUsage += double.Parse(valS.Replace(",", "."), CultureInfo.InvariantCulture);
+                                cpuChecks++;
+                                break;
+                            }
+                        }
                     }
 
                     foreach (JToken item in data.Children())
