@@ -13,6 +13,7 @@ using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace QuaneVex.Agents.NetJapanHealthAgent
 {
@@ -1493,7 +1494,7 @@ namespace QuaneVex.Agents.NetJapanHealthAgent
                         {
 
                             // last_run is a Unix timestamp in seconds.
-                            bkResult.LastRunTime = DateTools.UnixTimeStampToDateTime(long.Parse(lastRun)).ToUniversalTime();
+                            bkResult.LastRunTime = DateTools.UnixTimeStampToDateTime(long.Parse(lastRun)).ToLocalTime();
                         }
                         // Only the exact string "1" counts as enabled; every other value leaves
                         // IsEnabled false.
@@ -2265,21 +2266,22 @@ namespace QuaneVex.Agents.NetJapanHealthAgent
 
         /// <summary>
         /// Replaces error codes found anywhere in the event text with readable text. Each check is
-        /// a plain substring match on the whole message.
+        /// a substring match on the whole message; -1, -2 and -99 match only where no digit
+        /// follows.
         /// </summary>
         private string formatErrorMsg(string msg)
         {
             if (msg.Contains("-1"))
             {
-                msg = msg.Replace("-1", "Operation cancelled by user");
+                msg = Regex.Replace(msg, @"-1(?!\d)", "Operation cancelled by user");
             }
             if (msg.Contains("-2"))
             {
-                msg = msg.Replace("-2", "partial success");
+                msg = Regex.Replace(msg, @"-2(?!\d)", "partial success");
             }
             if (msg.Contains("-99"))
             {
-                msg = msg.Replace("-99", "Invalid command to service");
+                msg = Regex.Replace(msg, @"-99(?!\d)", "Invalid command to service");
             }
             if (msg.Contains("-101"))
             {
