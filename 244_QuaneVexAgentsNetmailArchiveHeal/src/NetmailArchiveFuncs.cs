@@ -98,8 +98,8 @@ namespace QuaneVex.Agents.NetmailArchiveHealthAgent
         private const int LIC_FEATURE_STATUS = 6;
 
         // Worker Nodes
-        private const string WORKER_VERSION = "1.3.6.1.27912.1.1.1.27.1";
-        private const string WORKER_TABLE = "1.3.6.1.27912.1.1.1.28.1";
+        private const string WORKER_VERSION = ".1.3.6.1.4.1.27912.1.1.1.27.1";
+        private const string WORKER_TABLE = ".1.3.6.1.4.1.27912.1.1.1.28.1";
         private const int WORKER_URL = 2;
         private const int WORKER_STATUS = 3;
         private const int WORKER_PRIO = 4;
@@ -366,9 +366,9 @@ namespace QuaneVex.Agents.NetmailArchiveHealthAgent
                     else {
                         for (int row = 0; row< countWorkers; row++) {
                             string url = data[row, 1].Data.ToString();
-                            int status = int.Parse(data[row, 3].Data.ToString());
+                            int status = int.Parse(data[row, 2].Data.ToString());
                             string prio = data[row, 3].Data.ToString();
-                            int threads = int.Parse( data[row, 5].Data.ToString());
+                            int threads = int.Parse( data[row, 4].Data.ToString());
 
 
                             ar.Message.AppendLine("--Check on worker "+url);
