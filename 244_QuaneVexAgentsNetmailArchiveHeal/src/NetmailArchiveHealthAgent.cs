@@ -39,9 +39,11 @@ namespace QuaneVex.Agents.NetmailArchiveHealthAgent
 			catch (System.Exception exc)
 			{
 				NetmailArchiveHealthAgent.log4.Error("NetmailArchiveHealth action", exc);
+				base.FireExecuteFailedEvent(this, new ExecuteEventArgs(0, base.Guid, "" + exc.Message));
+				return;
 			}
-			// If the lookup threw, agentResult is still the freshly constructed instance, so the
-			// reported outcome depends on its default IsError and Message.
+			// If the lookup threw, the failed event has already been fired above, so here
+			// agentResult always holds the lookup's own outcome.
 			if (agentResult.IsError)
 			{
 				base.FireExecuteFailedEvent(this, new ExecuteEventArgs(0, base.Guid, "" + agentResult.Message.ToString()));
