@@ -119,7 +119,7 @@ namespace QuaneVex.Agents.NetmailCSNAgent
                 errorMsg = errorMsg.Replace("\"", "");
                 criticalMsg = criticalMsg.Replace("\"", "");
 
-                double clusterUsage = Math.Round(((double)gbAvail / (double)gbSize), 1);
+                double clusterUsage = Math.Round(((double)(gbSize - gbAvail) / (double)gbSize) * 100, 1);
 
                 output.AppendLine("--Usage: " + clusterUsage.ToString() + " % ( " + gbAvail.ToString() + "  of " + gbSize.ToString() + " GB available )");
                 // Blank messages are left out of both the text and rV, so "errMsg" and "critMsg"
