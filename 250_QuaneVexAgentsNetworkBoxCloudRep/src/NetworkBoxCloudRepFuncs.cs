@@ -133,8 +133,7 @@ namespace QuaneVex.Agents.NetworkBoxCloudReputationAgent {
 
         /// <summary>
         /// Returns only type 4 tickets that are not CLOSED and whose subject lacks "[Recovered]".
-        /// Any request or parse error is logged at debug level and yields the tickets collected so
-        /// far, possibly none, so a failed call looks like an empty list.
+        /// Any request or parse error is logged at debug level and rethrown to the caller.
         /// </summary>
         public List<BoxAlert> getBoxAlerts(string username, string password) {
             List<BoxAlert> result = new List<BoxAlert>();
@@ -191,6 +190,7 @@ namespace QuaneVex.Agents.NetworkBoxCloudReputationAgent {
 
             } catch (Exception e) {
                 log4.Debug("NB cloud reputation, error parsing/ getting alerts", e);
+                throw;
             }
             return result;
         }
