@@ -351,7 +351,7 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
                                     // token of the split remains.
                                     healthMetric.Disk_space_gb.Split().ForEach(part => healthMetric.Disk_space_gb = part);
                                     
-                                    healthMetric.Disk_space_usage_gb = Math.Round(double.Parse(healthMetric.Disk_space_gb) - dskpData, 2).ToString();
+                                    healthMetric.Disk_space_usage_gb = Math.Round(double.Parse(healthMetric.Disk_space_gb.Replace(",", "."), CultureInfo.InvariantCulture) - dskpData, 2).ToString();
 
                                     break;
                             case "MEMORY":
@@ -710,6 +710,9 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
                     // One retry follows after 30 seconds. A second failure is logged and rethrown
                     // to the caller.
                     Thread.Sleep(30 * 1000);
+                    cookieRequest = (HttpWebRequest)HttpWebRequest.Create(loginAPI_URL);
+                    cookieRequest.Method = "GET";
+                    cookieRequest.CookieContainer = cookieJar;
                     try
                     {
                         using (response = (HttpWebResponse)cookieRequest.GetResponse())
@@ -774,6 +777,19 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
                 log4.Debug("getAPIResultText - Try webRequest again after 30 sec because of exception", e);
                 //Retry
                 Thread.Sleep(30 * 1000);
+                req = (HttpWebRequest)HttpWebRequest.Create(dataUrl);
+                req.Method = "GET";
+                if (versionAPI == 2)
+                {
+                    if (auth_Token == string.Empty)
+                    {
+                        req.CookieContainer = cookieJar;
+                    }
+                    else
+                    {
+                        req.Headers["Authorization"] = "Bearer " + auth_Token;
+                    }
+                }
                 try
                 {
                     using (response = (HttpWebResponse)req.GetResponse())
