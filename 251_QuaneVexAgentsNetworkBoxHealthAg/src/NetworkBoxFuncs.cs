@@ -95,7 +95,7 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent {
                     }
                     result.addValue("httpErr", httpErrSub);
                     oldMessage.AppendLine("HTTPStatus Error. Please check your connection");
-                } else if (nb.lastError.Contains("UnknownErr")) {
+                } else if (nb.lastError.Contains("UnknownErr") || nb.lastError.Contains("InitErr")) {
                     result.State = DataTypes.Agents.ResultState.Error;
                     lastCheckStatus = DataTypes.Agents.ResultState.Error;
 
