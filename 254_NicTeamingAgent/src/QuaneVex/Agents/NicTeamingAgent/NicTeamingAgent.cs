@@ -83,9 +83,9 @@ namespace QuaneVex.Agents.NicTeamingAgent
 			RemoteData remoteData = new RemoteData();
 			try
 			{
-				// Defaults to true here but to false in execute, so an empty isVirtual lists
-				// virtual switches while the check itself inspects LBFO teams.
-				bool result = true;
+				// Defaults to false as in execute, so an empty isVirtual lists the LBFO teams
+				// that the check itself inspects.
+				bool result = false;
 				if (!isParameterEmpty("isVirtual"))
 				{
 					result = bool.Parse(base.Parameter["isVirtual"]);
