@@ -104,8 +104,11 @@ namespace QuaneVex.Agents.NovaStorLocalBackupAgent
                         svcOVVal.addValue("svcState", sc.Status.ToString());
                         svcOVVal.addValue("dispName", sc.DisplayName);
                     }
-                    svcOVVal.addValue("svcName", SERVICE_NAME);
-                    svcItems.Add(svcOVVal);
+                    if (svcOVVal != null)
+                    {
+                        svcOVVal.addValue("svcName", SERVICE_NAME);
+                        svcItems.Add(svcOVVal);
+                    }
 
                     // test service cmc                        
                     try
