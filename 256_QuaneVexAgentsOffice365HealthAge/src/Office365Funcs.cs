@@ -216,10 +216,11 @@ namespace QuaneVex.Agents.Office365HealthAgent
                 evtResult = link.EnqueuePowerShell(guid, script, pScriptArgumentList, initArgs, type, evtResult);
 
                 // A queue that is down gives UNKNOWN with no message text, and no retry follows
-                // because problemCount is unchanged.
+                // because problemCount is reset.
                 if (evtResult.CurrentState == QueueStatus.DOWN)
                 {
                     result.State = ResultState.UNKNOWN;
+                    problemCount = 0;
                     return result;
                 }
 
@@ -254,8 +255,8 @@ namespace QuaneVex.Agents.Office365HealthAgent
                     {
                         var psResult = evtResult.Result;
                         log4.Debug("FULL Result: " + psResult);
-                        // An empty result with emptyCount at 0 returns UNKNOWN at once and leaves
-                        // problemCount as it is. emptyCount is only raised in the else branch,
+                        // An empty result with emptyCount at 0 returns UNKNOWN at once and resets
+                        // problemCount. emptyCount is only raised in the else branch,
                         // which it never reaches while it is 0. So every empty result returns
                         // UNKNOWN.
                         if (String.IsNullOrEmpty(psResult))
@@ -263,6 +264,7 @@ namespace QuaneVex.Agents.Office365HealthAgent
                             if (emptyCount == 0)
                             {
                                 result.State = ResultState.UNKNOWN;
+                                problemCount = 0;
                                 return result;
                             }
                             else
@@ -355,8 +357,7 @@ namespace QuaneVex.Agents.Office365HealthAgent
                                         double warnQuota = -1;
                                         // A threshold of -1 bytes means no size limit was set (see
                                         // getOffice365Health). The compare value then stays -1,
-                                        // and any mailbox with a parsed size of 0 or more counts
-                                        // as over.
+                                        // and no mailbox counts as over.
                                         if (maxUsed.getAsByte() != -1)
                                         {
                                             mbCurrentMaxsize = maxUsed.getAsByte();
@@ -368,7 +369,7 @@ namespace QuaneVex.Agents.Office365HealthAgent
                                         // With the quota option on, each mailbox's own
                                         // IssueWarningQuota replaces the fixed limit. An
                                         // "unlimited" quota parses to -1, so that mailbox is
-                                        // always counted as over.
+                                        // never counted as over.
                                         if (useMailBoxQuota)
                                         {
                                             String warnQuotaString = ((JValue)oneMB["IssueWarningQuota"]).Value.ToString();
@@ -377,7 +378,7 @@ namespace QuaneVex.Agents.Office365HealthAgent
                                             mbCurrentMaxsize = warnQuota;
                                         }
 
-                                        if (TotalItemSize > mbCurrentMaxsize)
+                                        if (mbCurrentMaxsize != -1 && TotalItemSize > mbCurrentMaxsize)
                                         {
                                             overSizeCnt++;
                                             mbVal = new ResultValue(ResultState.ERROR);
