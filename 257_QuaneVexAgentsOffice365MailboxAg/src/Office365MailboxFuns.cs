@@ -237,7 +237,7 @@ namespace QuaneVex.Agents.Office365MailboxAgent
                                 }
 
                                 ResultValue rv = null;
-                                if (mailbox.TotalItemSizeBytes > compareSize)
+                                if (compareSize != -1 && mailbox.TotalItemSizeBytes > compareSize)
                                 {
                                     ++failMailboxes;
                                     rv = new ResultValue(ResultState.Critical);
