@@ -164,12 +164,13 @@ namespace QuaneVex.Agents.OracleDBConnectionAgent
                         log4.Error("Oracle Health Connect failed,normal exception", oEx);
                         statusbuild.AppendLine("No connection to the Oracle DB possible! Reason: " + Environment.NewLine + oEx.Message);
                         // This branch matches a localized message text and, unlike the other
-                        // failure paths, adds "versErr" without changing result.State.
+                        // failure paths, adds "versErr" instead of "connErr".
                         if (oEx.Message.ToLower().Contains("erfordert version 8.1.7"))
                         {
                             ResultValue error = new ResultValue(ResultState.UnknownError);
                             statusbuild.AppendLine("Please make sure all the needed Oracle Libs are either installed via the Oracle Server or are added to the QuaneVex directory");
                             result.addValue("versErr", error);
+                            result.State = ResultState.UnknownError;
                         }
                         else
                         {
