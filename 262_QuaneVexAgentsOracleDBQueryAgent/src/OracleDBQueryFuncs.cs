@@ -219,6 +219,8 @@ namespace QuaneVex.Agents.OracleDBQueryAgent
 
                                         ResultValue TabErrRV = new ResultValue(ResultState.ERROR);
                                         result.addValue("tabErr", TabErrRV);
+
+                                        result.State = ResultState.ERROR;
                                     }
                                     else
                                     {
