@@ -853,10 +853,13 @@ namespace QuaneVex.Agents.OracleHealthAgent
                                     ResultValue item = new ResultValue(ResultState.OK);
 
                                     // AVGTIME arrives as text because of the DECODE above. A 'No
-                                    // phyrds' row makes Int32.Parse throw, and the catch below
-                                    // then marks the whole read-time check Critical and drops the
-                                    // items collected so far.
-                                    tmpTimeRead = Int32.Parse(reader.GetString(reader.GetOrdinal("AVGTIME")));
+                                    // phyrds' row has no read time and is skipped.
+                                    int parsedTimeRead;
+                                    if (!Int32.TryParse(reader.GetString(reader.GetOrdinal("AVGTIME")), out parsedTimeRead))
+                                    {
+                                        continue;
+                                    }
+                                    tmpTimeRead = parsedTimeRead;
                                     string tmpName = reader.GetString(reader.GetOrdinal("name"));
                                     if (tmpTimeRead > maxReadTime)
                                     {
