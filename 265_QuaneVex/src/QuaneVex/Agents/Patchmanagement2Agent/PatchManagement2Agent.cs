@@ -216,19 +216,26 @@ namespace QuaneVex.Agents.Patchmanagement2Agent
                 catch (Exception exr)
                 {
                     log4.Error("Could not trigger reboot , in patchmanagement2 agent, do normal reboot", exr);
-                    if (language == "de")
+                    try
                     {
-                        OSTools.Shutdown(true, true,
-                                         "Der Rechner wird heruntergefahren um Updates zu installieren.",
-                                         ShutdownReason.SHTDN_REASON_MAJOR_SOFTWARE | ShutdownReason.SHTDN_REASON_MINOR_INSTALLATION,
-                                         60);
+                        if (language == "de")
+                        {
+                            OSTools.Shutdown(true, true,
+                                             "Der Rechner wird heruntergefahren um Updates zu installieren.",
+                                             ShutdownReason.SHTDN_REASON_MAJOR_SOFTWARE | ShutdownReason.SHTDN_REASON_MINOR_INSTALLATION,
+                                             60);
+                        }
+                        else
+                        {
+                            OSTools.Shutdown(true, true,
+                                             "The system will be shutdown to install updates.",
+                                             ShutdownReason.SHTDN_REASON_MAJOR_SOFTWARE | ShutdownReason.SHTDN_REASON_MINOR_INSTALLATION,
+                                             60);
+                        }
                     }
-                    else
+                    catch (Exception exr2)
                     {
-                        OSTools.Shutdown(true, true,
-                                         "The system will be shutdown to install updates.",
-                                         ShutdownReason.SHTDN_REASON_MAJOR_SOFTWARE | ShutdownReason.SHTDN_REASON_MINOR_INSTALLATION,
-                                         60);
+                        log4.Error("Could not trigger reboot in patchmanagement2 agent", exr2);
                     }
                 }
             }
@@ -899,7 +906,8 @@ namespace QuaneVex.Agents.Patchmanagement2Agent
         }
 
         /// <summary>
-        /// A missing key or value throws, ends the check and returns whatever was collected so far.
+        /// A missing deferral key or value counts as 0. Any other missing key or value throws, ends
+        /// the check and returns whatever was collected so far.
         /// </summary>
         private List<string> detectedGPOConflicts(bool enableUpdates)
         {
@@ -911,11 +919,11 @@ namespace QuaneVex.Agents.Patchmanagement2Agent
                 string path = "SOFTWARE\\Microsoft\\WindowsUpdate\\UX\\Settings";
                 using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(path))
                 {
-                    if (enableUpdates && (int.Parse(regKey.GetValue("DeferQualityUpdatesPeriodInDays").ToString()) != 0))
+                    if (enableUpdates && (readDwordOrZero(regKey, "DeferQualityUpdatesPeriodInDays") != 0))
                     {
                         policies.Add("DeferQualityUpdatesPeriodInDays");
                     }
-                    if (int.Parse(regKey.GetValue("DeferFeatureUpdatesPeriodInDays").ToString()) != 0)
+                    if (readDwordOrZero(regKey, "DeferFeatureUpdatesPeriodInDays") != 0)
                     {
                         policies.Add("DeferFeatureUpdatesPeriodInDays");
                     }
@@ -927,21 +935,21 @@ namespace QuaneVex.Agents.Patchmanagement2Agent
                 {
                     if (enableUpdates)
                     {
-                        if (int.Parse(regKey.GetValue("DeferQualityUpdates").ToString()) != 0)
+                        if (readDwordOrZero(regKey, "DeferQualityUpdates") != 0)
                         {
                             policies.Add("DeferQualityUpdates");
 
                         }
-                        if (int.Parse(regKey.GetValue("DeferQualityUpdatesPeriodInDays").ToString()) != 0)
+                        if (readDwordOrZero(regKey, "DeferQualityUpdatesPeriodInDays") != 0)
                         {
                             policies.Add("DeferQualityUpdatesPeriodInDays");
                         }
                     }
-                    if (int.Parse(regKey.GetValue("DeferFeatureUpdates").ToString()) != 0)
+                    if (readDwordOrZero(regKey, "DeferFeatureUpdates") != 0)
                     {
                         policies.Add("DeferFeatureUpdates");
                     }
-                    if (int.Parse(regKey.GetValue("DeferFeatureUpdatesPeriodInDays").ToString()) != 0)
+                    if (readDwordOrZero(regKey, "DeferFeatureUpdatesPeriodInDays") != 0)
                     {
                         policies.Add("DeferFeatureUpdatesPeriodInDays");
                     }
@@ -987,6 +995,12 @@ namespace QuaneVex.Agents.Patchmanagement2Agent
             return policies;
         }
 
+
+        private static int readDwordOrZero(RegistryKey key, string name)
+        {
+            object value = key == null ? null : key.GetValue(name);
+            return value == null ? 0 : int.Parse(value.ToString());
+        }
 
         private void updateConfigUrl(string url)
         {
