@@ -35,10 +35,10 @@ namespace QuaneVex.Agents.Patchmanagement2Agent
                     {
 
                         //category===> 3689bdc8-b205-4af4-8d4a-a63924c5e9d5  for upgrades (do not install updates here)
-                        //             ebfc1fc5-71a4-4f7b-9aca-3b9a503104a0    Update Rollups	
+                        //             ebfc1fc5-71a4-4f7b-9aca-3b9a503104a0    Drivers
                         //             77835c8d-62a7-41f5-82ad-f28d1af1e3b1 = Optional updates
                         if (  category.CategoryID == "3689bdc8-b205-4af4-8d4a-a63924c5e9d5"   //upgrades
-                            || category.CategoryID == "ebfc1fc5-71a4-4f7b-9aca-3b9a503104a0" //Update Rollups	
+                            || category.CategoryID == "ebfc1fc5-71a4-4f7b-9aca-3b9a503104a0" //Drivers
                             || category.CategoryID == "77835c8d-62a7-41f5-82ad-f28d1af1e3b1" //Optional updates
                             )
                         {
