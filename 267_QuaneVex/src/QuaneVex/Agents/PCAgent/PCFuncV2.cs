@@ -1504,9 +1504,8 @@ namespace QuaneVex.Agents.PCAgent
                 oldCheckMessage.AppendLine("-Drive Health, " + points.ToString() + " Points");
                 oldCheckMessage.AppendLine("------------------------------------------------------");
                 oldCheckMessage.AppendLine(builder.ToString());
-                // This writes the same measurement key as the drive space check, so it replaces
-                // the drive space value.
-                result.MeasurementValues.setValue("Drivespace Health", points);
+                // This writes its own measurement key, separate from the drive space check.
+                result.MeasurementValues.setValue("Drive Health", points);
                 oldCheckMessage.AppendLine("");
                 totalPCPoints += points;
 
@@ -1757,8 +1756,8 @@ namespace QuaneVex.Agents.PCAgent
                 Dictionary<string, SingleResult> pointsDriveSmart = new Dictionary<string, SingleResult>();
                 try
                 {
-                    // In a virtual machine there is no SMART data, so the check is skipped. This
-                    // check never changes checksDone.
+                    // In a virtual machine there is no SMART data, so the check is skipped and not
+                    // counted in checksDone.
                     if (isVMTest())
                     {
                         // test disabled
@@ -1772,6 +1771,7 @@ namespace QuaneVex.Agents.PCAgent
                     }
                     else
                     {
+                        checksDone += 1;
                         List<SmartHealthResult> currentResultObjects = null;
 
                         CrystalDiskInfo info = new CrystalDiskInfo();
@@ -2437,6 +2437,7 @@ namespace QuaneVex.Agents.PCAgent
 
                 result.addValue("battOverview", pcPointsTable);
                 totalPCPoints += points;
+                checksDone += 1;
                 pcPointsTable.addValue("checkName", "Battery");
                 result.addValue("pcPointsTable", pcPointsTable);
             }
@@ -2550,6 +2551,8 @@ namespace QuaneVex.Agents.PCAgent
                 oldCheckMessage.AppendLine("");
                 result.MeasurementValues.setValue("Bluescreen Health", points);
                 pcPointsTable.addValue("resultOfCheck", points);
+                totalPCPoints += points;
+                checksDone += 1;
 
                 result.addValue("blueOverview", pcPointsTable);
                 pcPointsTable.addValue("checkName", "Bluescreen");
@@ -2738,7 +2741,8 @@ namespace QuaneVex.Agents.PCAgent
                         ulong pageSize = ulong.Parse(perfInfoData.PageSize.ToString());
                         // CommitLimit, CommitTotal and CommitPeak are counted in pages, so they
                         // are multiplied by PageSize to get bytes.
-                        ulong total = diff - (ulong.Parse(perfInfoData.CommitLimit.ToString()) * pageSize - ulong.Parse(perfInfoData.CommitTotal.ToString()) * pageSize);
+                        ulong freeCommit = ulong.Parse(perfInfoData.CommitLimit.ToString()) * pageSize - ulong.Parse(perfInfoData.CommitTotal.ToString()) * pageSize;
+                        ulong total = diff > freeCommit ? diff - freeCommit : 0;
                         ulong totalP = ulong.Parse(perfInfoData.CommitPeak.ToString()) * pageSize - ulong.Parse(perfInfoData.CommitTotal.ToString()) * pageSize;
                         double totalMb = Math.Round((total / 1024d / 1024d), 0);
                         double totalMbP = Math.Round((totalP / 1024d / 1024d), 0);
@@ -3208,6 +3212,7 @@ namespace QuaneVex.Agents.PCAgent
         #endregion helper
 
         private System.Timers.Timer networkTimer;
+        private Dictionary<string, long[]> lastNetworkBytes = new Dictionary<string, long[]>();
 
         /// <summary>
         /// Runs once a minute and adds the bytes sent and received since the last tick on every
@@ -3231,11 +3236,24 @@ namespace QuaneVex.Agents.PCAgent
                             if (q.Address.ToString() != "0.0.0.0")
                             {
                                 log4.Debug("in network traffic check");
-                                // The first reading only stores the counters as a baseline.
+                                long[] lastBytes;
+                                if (lastNetworkBytes.TryGetValue(n.Id, out lastBytes))
+                                {
+                                    bytesReceived = lastBytes[0];
+                                    bytesSend = lastBytes[1];
+                                }
+                                else
+                                {
+                                    bytesReceived = 0;
+                                    bytesSend = 0;
+                                }
+                                // The first reading of each interface only stores its counters as
+                                // a baseline.
                                 if (bytesReceived == 0 || bytesSend == 0)
                                 {
                                     bytesReceived = n.GetIPv4Statistics().BytesReceived;
                                     bytesSend = n.GetIPv4Statistics().BytesSent;
+                                    lastNetworkBytes[n.Id] = new long[] { bytesReceived, bytesSend };
                                 }
                                 else
                                 {
@@ -3277,11 +3295,11 @@ namespace QuaneVex.Agents.PCAgent
                                         log4.Debug("current usage " + usageMBReceived.ToString() + "," + usageMBSend.ToString());
                                     }
 
-                                    // bytesReceived and bytesSend are shared by all interfaces, so
-                                    // with more than one matching interface each difference is
-                                    // taken against the previous interface's counters.
+                                    // The counters are kept per interface, so each difference is
+                                    // taken against the same interface's previous reading.
                                     bytesReceived = nRec;
                                     bytesSend = nSent;
+                                    lastNetworkBytes[n.Id] = new long[] { nRec, nSent };
                                 }
                             }
                         }
