@@ -29,6 +29,7 @@ namespace QuaneVex.Agents.PerformanceCounterAgent
         int countChecks;
         System.Timers.Timer timerTask;
         bool doResults;
+        readonly object sampleLock = new object();
 
         /**
          * Saves all permanent Counter data and initiates the start of the performance counter information acquisition.
@@ -143,7 +144,13 @@ namespace QuaneVex.Agents.PerformanceCounterAgent
 
                                 timerTask.Elapsed += (object sender, ElapsedEventArgs e) =>
                                 {
-                                    getPerformanceCheckOkay = this.getPerformanceResults();
+                                    lock (sampleLock)
+                                    {
+                                        if (timerTask.Enabled)
+                                        {
+                                            getPerformanceCheckOkay = this.getPerformanceResults();
+                                        }
+                                    }
                                 };
 
                                 try
@@ -166,7 +173,10 @@ namespace QuaneVex.Agents.PerformanceCounterAgent
                             {
                                 // The timer is stopped before the sums are read, so no tick adds
                                 // to them while they are being divided.
-                                timerTask.Stop();
+                                lock (sampleLock)
+                                {
+                                    timerTask.Stop();
+                                }
                                 doResults = true;
                             }
                         }
