@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using TinyExe;
 using log4net;
 
@@ -38,8 +39,8 @@ namespace QuaneVex.Agents.PerformanceCounterAgent
         private object rpnParser(string condition)
         {
             // The replacements run in order, and a later one sees the output of the earlier ones.
-            // Matching is plain substring replacement, so "and" or "or" inside a longer word are
-            // rewritten as well.
+            // "and" and "or" are matched only where no letter joins them; the other replacements are plain
+            // substring replacements.
             if (condition.Contains("=="))
             {
                 condition = condition.Replace("==", "=");
@@ -69,11 +70,11 @@ namespace QuaneVex.Agents.PerformanceCounterAgent
             }
             if (condition.Contains("and"))
             {
-                condition = condition.Replace("and", "&&");
+                condition = Regex.Replace(condition, @"(?<![A-Za-z])and(?![A-Za-z])", "&&");
             }
             if (condition.Contains("or"))
             {
-                condition = condition.Replace("or", "||");
+                condition = Regex.Replace(condition, @"(?<![A-Za-z])or(?![A-Za-z])", "||");
             }
 
             // Single backslashes and colons are removed; text that contains a double backslash
