@@ -117,14 +117,15 @@ namespace QuaneVex.Agents.PingLatenzAgent
             health.AppendLine("Ping latency Overview");
             health.AppendLine("-----------------------------");
 
-            // A different host invalidates any failures already collected. lastHostIP is only set
-            // at the end of getHopList, so this stays true until a route trace has completed.
+            // A different host invalidates any failures already collected. lastHostIP is set here
+            // and again at the end of getHopList.
             if (!lastHostIP.Equals(host))
             {
                 lock (pingErrorLock)
                 {
                     errors.Clear();
                 }
+                lastHostIP = host;
             }
 
 
@@ -664,10 +665,8 @@ namespace QuaneVex.Agents.PingLatenzAgent
                     string readLine_Parsett2 = string.Empty;
                     bool startreading = false;
                     bool stopreading = false;
-                    // The loop condition stays true after end of input until a terminator line has
-                    // been seen. A null readLine then throws inside the try and is swallowed by
-                    // continue, so output without "trace complete" never leaves the loop.
-                    while ((readLine = reader.ReadLine()) != null || !stopreading)
+                    // The loop ends at end of input or once a terminator line has been seen.
+                    while ((readLine = reader.ReadLine()) != null && !stopreading)
                     {
                         readLine = readLine.ToLower().Trim();
                         try
@@ -804,7 +803,7 @@ namespace QuaneVex.Agents.PingLatenzAgent
 
                     //Ping target doesn't match the address of the last hop, e.g. because a host name was configured
 
-                    if (!this.host.Contains(returnList[returnList.Count - 1].ip))
+                    if (returnList.Count > 0 && !this.host.Contains(returnList[returnList.Count - 1].ip))
                     {
                         targetDiffersVal = true;
                     }
