@@ -482,12 +482,12 @@ namespace QuaneVex.Agents.PostgreSQLHealthAgent
 
                         foreach (DataRow row in table.Rows)
                         {
-                            svActive = int.Parse(row["sv_active"].ToString());
-                            svIdle = int.Parse(row["sv_idle"].ToString());
-                            svUsed = int.Parse(row["sv_used"].ToString());
+                            svActive = Math.Max(svActive, int.Parse(row["sv_active"].ToString()));
+                            svIdle = Math.Max(svIdle, int.Parse(row["sv_idle"].ToString()));
+                            svUsed = Math.Max(svUsed, int.Parse(row["sv_used"].ToString()));
                         }
-                        // A count of -1 means the SHOW POOLS output had no rows. Otherwise the
-                        // values come from the last pool row only.
+                        // A count of -1 means the SHOW POOLS output had no rows. Otherwise each
+                        // value is the highest found across all pool rows.
                         if (svActive == -1 || svIdle == -1 || svUsed == -1)
                         {
                             result.State = ResultState.UNKNOWN;
