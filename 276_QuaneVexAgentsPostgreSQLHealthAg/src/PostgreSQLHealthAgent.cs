@@ -46,9 +46,10 @@ namespace QuaneVex.Agents.PostgreSQLHealthAgent
                 int maxTransLen = 15000;
                 string server       = Parameter["dbServer"];
                 string database     = Parameter["db"];
-                // bool.Parse throws on empty or invalid text. The outer catch then reports
-                // unknownInitErr.
-                bool useWindowsAuth = bool.Parse(Parameter["useWindowsAuth"]);
+                // Empty or invalid text means false, as in no_arguments.
+                bool useWindowsAuth = false;
+                if (!isParameterEmpty("useWindowsAuth"))
+                    bool.TryParse(Parameter["useWindowsAuth"], out useWindowsAuth);
 
                 if (!isParameterEmpty("port"))
                     int.TryParse(Parameter["port"], out port);
