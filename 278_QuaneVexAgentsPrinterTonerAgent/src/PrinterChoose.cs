@@ -202,18 +202,18 @@ namespace QuaneVex.Agents.PrinterTonerAgent
 
             if (stdTonerNames.Count > 0)
             {
-                // The index counts only the names that were kept. Names skipped for "Toner
-                // Collection Unit" or an empty value in getStandardTonerNames, or skipped as drum
-                // units here, shift later supplies onto lower row numbers than the one they were
-                // read from.
+                // The index also moves past names skipped here, so each supply is read at its own
+                // row. Rows with an empty value are left out in getStandardTonerNames and still
+                // shift later supplies onto lower row numbers.
                 int _currentIndex = 1;
 
                 foreach (string _currentTonerNames in stdTonerNames)
                 {
                     try
                     {
-                        if (ignoreDrum && ignoreDrumUnit(_currentTonerNames))
+                        if ((ignoreDrum && ignoreDrumUnit(_currentTonerNames)) || _currentTonerNames.Contains("Toner Collection Unit"))
                         {
+                            _currentIndex++;
                             continue;
                         }
                     }
@@ -257,9 +257,9 @@ namespace QuaneVex.Agents.PrinterTonerAgent
                     return returnValue;
                 }
 
-                // Waste toner collection units are left out, so they are never compared against
-                // the low-toner threshold.
-                if (!value.Contains("Toner Collection Unit") && value != string.Empty)
+                // Waste toner collection units are kept so later rows keep their numbers. The
+                // callers skip them, so they are never compared against the low-toner threshold.
+                if (value != string.Empty)
                 {
                     returnValue.Add(value);
                 }
@@ -1461,8 +1461,9 @@ namespace QuaneVex.Agents.PrinterTonerAgent
                 {
                     try
                     {
-                        if (ignoreDrum && ignoreDrumUnit(_currentTonerNames))
+                        if ((ignoreDrum && ignoreDrumUnit(_currentTonerNames)) || _currentTonerNames.Contains("Toner Collection Unit"))
                         {
+                            _currentIndex++;
                             continue;
                         }
                     }
