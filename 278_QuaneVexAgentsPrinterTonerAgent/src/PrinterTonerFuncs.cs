@@ -84,6 +84,8 @@ namespace QuaneVex.Agents.PrinterTonerAgent
 
         DateTime lastCheck = DateTime.MinValue;
         DataTypes.Agents.Result lastRes = null;
+        string lastMessage = String.Empty;
+        DataTypes.Agents.Result lastInfRes = null;
         string lastKnownIP = String.Empty;
 
         #endregion
@@ -709,6 +711,7 @@ namespace QuaneVex.Agents.PrinterTonerAgent
                         // The message is stored with the cached result, so a later fallback can
                         // start from this text.
                         this.lastRes.Message = oldMessage.ToString();
+                        this.lastMessage = this.lastRes.Message;
                     }
                 }
                 catch (Exception ex)
@@ -727,12 +730,16 @@ namespace QuaneVex.Agents.PrinterTonerAgent
                     result = this.lastRes;
                     // The fallback message starts from the cached text, then gets the "out dated"
                     // line appended.
-                    this.oldMessage = new StringBuilder(result.Message);
+                    this.oldMessage = new StringBuilder(this.lastMessage);
                     this.oldMessage.AppendLine("--INFO: This information is out dated and from the last successfull check from " + this.lastCheck.ToString());
 
-                    DataTypes.Agents.ResultValue lastInf = new DataTypes.Agents.ResultValue(DataTypes.Agents.ResultState.InfoAgent);
-                    lastInf.addValue("date", this.lastCheck.ToString());
-                    result.addValue("lastInf", lastInf);
+                    if (!object.ReferenceEquals(this.lastInfRes, result))
+                    {
+                        DataTypes.Agents.ResultValue lastInf = new DataTypes.Agents.ResultValue(DataTypes.Agents.ResultState.InfoAgent);
+                        lastInf.addValue("date", this.lastCheck.ToString());
+                        result.addValue("lastInf", lastInf);
+                        this.lastInfRes = result;
+                    }
                 }
             }
 
