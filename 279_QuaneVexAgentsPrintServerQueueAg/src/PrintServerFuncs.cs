@@ -283,9 +283,8 @@ namespace QuaneVex.Agents.PrintServerQueueAgent
                         }	
                         printerResult.addValue("queueCnt", items.Count);
                         var failedCount = 0;
-                        // failedCount counts every job looked at, not only the failed ones, so
-                        // only the first three jobs in WMI order are ever reported as too old or
-                        // in a bad state.
+                        // failedCount counts only the failed jobs, so only the first three failed
+                        // jobs in WMI order are reported as too old or in a bad state.
                         foreach (PrintJob job in items)
                         {
                             // A job whose TimeSubmitted could not be read has DateTime.MinValue
@@ -319,7 +318,8 @@ namespace QuaneVex.Agents.PrintServerQueueAgent
                                 result.addValue("badJobs", failedJobVal);
                             }
                             
-                            failedCount++;
+                            if ((maxMinutes != -1 && timeDiff.TotalMinutes > maxMinutes) || (checkForPrintErrors && job.State != "OK" && job.State != "UNKNOWN"))
+                                failedCount++;
                         }
 
                         // Uses the non-short-circuit |. Every printer is listed when error
