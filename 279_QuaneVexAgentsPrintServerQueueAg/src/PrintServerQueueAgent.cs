@@ -192,7 +192,7 @@ namespace QuaneVex.Agents.PrintServerQueueAgent
                     if (print == Dns.GetHostName())
                     {
                         AgentConfiguration config = new AgentConfiguration(AgentType, "Print Queue ALL", 5);
-                        config.addSetting("numberOfJobs", "15");
+                        config.addSetting("NumberOfJobs", "15");
                         config.addSetting("printQueue", "ALL");
                         configurations.Add(config);
                     }
