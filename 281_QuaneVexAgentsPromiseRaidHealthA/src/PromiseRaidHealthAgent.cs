@@ -226,8 +226,11 @@ namespace QuaneVex.Agents.PromiseRaidHealthAgent
                             // A row whose field count differs from the header cannot be mapped to
                             // columns, for example when a value contains spaces. Such a row is
                             // judged only by whether its raw text contains both "OK" and "Active".
-                            // An empty line also ends up here with no fields, so values[0] throws
-                            // and the outer catch reports the section as unreadable.
+                            // An empty line has no fields and is skipped.
+                            if (values.Length == 0)
+                            {
+                                continue;
+                            }
                             if (values.Length != names.Length)
                             {
                                 if (!(l.Contains("OK") && l.Contains("Active")))
@@ -267,8 +270,8 @@ namespace QuaneVex.Agents.PromiseRaidHealthAgent
                                 count++;
                             }
                             // Contains is ordinal and case-sensitive, so the readiness text must
-                            // contain "active" exactly as written here.
-                            if (!(op.Contains("OK") && ready.Contains("active")))
+                            // contain "Active" exactly as written here.
+                            if (!(op.Contains("OK") && ready.Contains("Active")))
                             {
                                 result.error = true;
                                 result.message.AppendLine("Controller with Id " + id + "(" + alias + ") has a bad state: " + op + "Readyness:" + ready);
@@ -361,7 +364,7 @@ namespace QuaneVex.Agents.PromiseRaidHealthAgent
                             // only by whether its text contains "OK".
                             if (values.Length != names.Length)
                             {
-                                if (!l.Contains("OK"))
+                                if (!l.Contains("OK") && values.Length > 0)
                                 {
                                     string model = values[0];
                                     result.error = true;
@@ -429,7 +432,7 @@ namespace QuaneVex.Agents.PromiseRaidHealthAgent
 
             try
             {
-                phyStatus = startProcess(path, " -C \"phydrv - a list\"");
+                phyStatus = startProcess(path, " -C \"phydrv -a list\"");
                 if (phyStatus.Equals(string.Empty))
                 {
                     result.error = true;
@@ -470,7 +473,7 @@ namespace QuaneVex.Agents.PromiseRaidHealthAgent
                             values = l.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                             // Any non-separator row without "OK" anywhere in it is a fault. The
                             // whole row is appended so that the report shows which drive it was.
-                            if (!l.Contains("OK"))
+                            if (!l.Contains("OK") && values.Length > 0)
                             {
                                 string id = values[0];
                                 result.error = true;
@@ -509,7 +512,7 @@ namespace QuaneVex.Agents.PromiseRaidHealthAgent
 
             try
             {
-                logStatus = startProcess(path, " -C \"logdrv - a list\"");
+                logStatus = startProcess(path, " -C \"logdrv -a list\"");
                 if (logStatus.Equals(string.Empty))
                 {
                     result.error = true;
@@ -553,7 +556,7 @@ namespace QuaneVex.Agents.PromiseRaidHealthAgent
                             // instead of continue. Both paths still handle each row exactly once.
                             if (values.Length != names.Length)
                             {
-                                if (!l.Contains("OK"))
+                                if (!l.Contains("OK") && values.Length > 0)
                                 {
                                     string model = values[0];
                                     result.error = true;
@@ -667,7 +670,7 @@ namespace QuaneVex.Agents.PromiseRaidHealthAgent
                             values = l.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                             if (values.Length != names.Length)
                             {
-                                if (!l.Contains("OK"))
+                                if (!l.Contains("OK") && values.Length > 0)
                                 {
                                     string model = values[0];
                                     result.error = true;
@@ -781,7 +784,7 @@ namespace QuaneVex.Agents.PromiseRaidHealthAgent
                             values = l.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                             // A row containing "N/A" is accepted even without "OK", so a status
                             // the tool does not report does not count as a fault.
-                            if (!l.Contains("N/A") && !l.Contains("OK"))
+                            if (!l.Contains("N/A") && !l.Contains("OK") && values.Length > 0)
                             {
                                 string id = values[0];
                                 result.error = true;
