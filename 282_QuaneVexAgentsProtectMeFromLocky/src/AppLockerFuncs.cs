@@ -254,9 +254,10 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                                 {
                                     app = new BlockedALApp();
                                     string path = val.Split(new string[] { "||" }, StringSplitOptions.None)[0];
-                                    // If the file is missing, the app keeps an empty hash. It is
+                                    // If the file is missing or was changed after the entry was
+                                    // configured, the app keeps an empty hash. It is
                                     // reported as an incomplete rule below and is not stored.
-                                    if (File.Exists(path))
+                                    if (File.Exists(path) && (path + "||" + new FileInfo(path).LastWriteTime.ToFileTime().ToString()) == val)
                                     {
                                         FileInfo fileInfo = new FileInfo(path);
                                         app.Path = path;
@@ -280,10 +281,9 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
 
                                 if (!(string.IsNullOrEmpty(app.Sha256Hash)))
                                 {
-                                    // The extension match is case-sensitive. ".EXE" or any other
-                                    // type falls into default, so no rule is written and no error
-                                    // is reported.
-                                    switch (System.IO.Path.GetExtension(app.Path))
+                                    // The extension match ignores case. Any other type falls into
+                                    // default, so no rule is written and an error is reported.
+                                    switch (System.IO.Path.GetExtension(app.Path).ToLower())
                                     {
                                         case ".exe":
                                             createFileHashRule(key: keyExe, name: "File hash " + System.IO.Path.GetFileName(app.Path), desc: "Allow access (via hash) for file " + System.IO.Path.GetFileName(app.Path),
@@ -301,6 +301,8 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                                                allow: true, sid: RuleUserGroup.Anyone, app: app);
                                             break;
                                         default:
+                                            result.State = ResultState.error;
+                                            info.AppendLine("--ERROR: No hash rule created for " + val + ", the file type is not supported");
                                             break;
                                     }
                                 }
@@ -922,7 +924,7 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                         filePath = filePath + @"\*";
                     }
 
-                    xmlValue = string.Format(xmlValue, subKeyName, name, desc, userGroup, action, filePath);
+                    xmlValue = string.Format(xmlValue, subKeyName, System.Security.SecurityElement.Escape(name), System.Security.SecurityElement.Escape(desc), userGroup, action, System.Security.SecurityElement.Escape(filePath));
 
                     subKey.SetValue("Value", xmlValue);
                 }
@@ -1112,7 +1114,7 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
 
                     // SourceFileLength is written as the decimal FileSize. doesFileHashRuleExist
                     // compares it as text against FileSize.ToString().
-                    xmlValue = string.Format(xmlValue, subKeyName, name, desc, userGroup, action, app.Sha256Hash, fileNameExt, app.FileSize);
+                    xmlValue = string.Format(xmlValue, subKeyName, System.Security.SecurityElement.Escape(name), System.Security.SecurityElement.Escape(desc), userGroup, action, app.Sha256Hash, System.Security.SecurityElement.Escape(fileNameExt), app.FileSize);
 
                     subKey.SetValue("Value", xmlValue);
                 }
@@ -1458,6 +1460,7 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                     // match the name, hash and size is a candidate for deletion. Non-hash rules
                     // are kept.
                     bool deleteRule = true;
+                    string ruleFileName = string.Empty;
                     using (RegistryKey subKey = key.OpenSubKey(subKeyName))
                     {
                         if (subKey != null)
@@ -1471,6 +1474,7 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                                 string fileNameExt = System.IO.Path.GetFileName(filePath);
 
                                 string sFileName = xDoc.FirstChild["Conditions"]["FileHashCondition"]["FileHash"].Attributes["SourceFileName"].InnerText;
+                                ruleFileName = sFileName;
                                 string shash = xDoc.FirstChild["Conditions"]["FileHashCondition"]["FileHash"].Attributes["Data"].InnerText;
                                 string sfileSize = xDoc.FirstChild["Conditions"]["FileHashCondition"]["FileHash"].Attributes["SourceFileLength"].InnerText;
 
@@ -1499,9 +1503,9 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                         {
                             try
                             {
-                                // The deletion is skipped when filePath itself is an entry in
-                                // fileRules. Entries in fileRules have the form "path||filetime".
-                                if (!fileRules.Contains(filePath))
+                                // The deletion is skipped when the rule's source file name belongs to
+                                // an entry in fileRules. Entries in fileRules have the form "path||filetime".
+                                if (!fileRules.Any(r => System.IO.Path.GetFileName(r.Split(new string[] { "||" }, StringSplitOptions.None)[0]) == ruleFileName))
                                 {
                                     key.DeleteSubKeyTree(subKeyName, false);
                                     log4.Debug("Delete successfull!" + subKeyName);
