@@ -304,10 +304,12 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                         else
                         {
                             fileApp = new BlockedALApp();
-                            // Only the path part before "||" is used to read the file, so a file
-                            // changed since approval is hashed in its current state.
-                            var path = fileRule.Split(new string[] {"||"}, StringSplitOptions.None)[0];
-                            if (File.Exists(path))
+                            // The file is hashed only if its current write time still matches the
+                            // filetime part of the key.
+                            var ruleParts = fileRule.Split(new string[] {"||"}, StringSplitOptions.None);
+                            var path = ruleParts[0];
+                            if (File.Exists(path) && (ruleParts.Length < 2 ||
+                                new FileInfo(path).LastWriteTime.ToFileTime().ToString() == ruleParts[1]))
                             {
                                 var info = new FileInfo(path);
 
@@ -335,7 +337,7 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                         // then marked as an error so the rule can be re-added.
                         if (!string.IsNullOrEmpty(fileApp.Sha256Hash))
                         {
-                            switch (Path.GetExtension(fileApp.Path))
+                            switch (Path.GetExtension(fileApp.Path).ToLower())
                             {
                                 case ".exe":
                                     // Contains hash already, not problem
@@ -1635,10 +1637,12 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                     {
                         try
                         {
-                            // The key checked here is the file path, while fileRules holds
-                            // "path||filetime" keys, so this test decides whether a non-matching
-                            // hash rule is removed.
-                            if (!fileRules.Contains(filePath))
+                            // A non-matching hash rule is kept if its hash belongs to another
+                            // approved file.
+                            var ruleHash = entry.Elements("Conditions").FirstOrDefault().Element("FileHashCondition")
+                                .Element("FileHash").Attribute("Data").Value.ToLower();
+                            if (!currentBlockedApps.Values.Concat(tsAppsWithHash.Values).Any(a =>
+                                    !string.IsNullOrEmpty(a.Sha256Hash) && a.Sha256Hash.ToLower() == ruleHash))
                             {
                                 entry.Remove();
 
