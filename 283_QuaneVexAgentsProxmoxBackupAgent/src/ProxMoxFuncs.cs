@@ -86,6 +86,7 @@ namespace QuaneVex.Agents.ProxmoxBackupAgent
                 // otherwise.
                 if (result.State != ResultState.OK)
                 {
+                    result.Message = messageBuilder.ToString();
                     return result;
                 }
                 // Collects every node seen, selected or not, to report missing and ignored jobs
