@@ -171,9 +171,8 @@ namespace QuaneVex.Agents.ProxmoxNodeHealthAgent
 
                         // measurement values
                         result.MeasurementValues.setValue("cpu usage %", node.CpuUsage);
-                        // The "5m load %" measurement is filled with the CPU usage, not with
-                        // node.LoadAVG.
-                        result.MeasurementValues.setValue("5m load %", node.CpuUsage);
+                        // The "5m load %" measurement is filled with node.LoadAVG.
+                        result.MeasurementValues.setValue("5m load %", node.LoadAVG);
                         result.MeasurementValues.setValue("ram usage %", node.RamUsage);
                         result.MeasurementValues.setValue("HD usage %", node.HDUsage);
 
