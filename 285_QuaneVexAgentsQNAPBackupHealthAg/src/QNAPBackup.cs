@@ -110,7 +110,7 @@ namespace QuaneVex.Agents.QNAPBackupHealthAgent
             }
             else
             {
-                this.LastBackup = DateTools.UnixTimeStampToDateTime((long)long.Parse(sTime));
+                this.LastBackup = DateTools.UnixTimeStampToDateTime((long)double.Parse(sTime));
             }
         }
     }
