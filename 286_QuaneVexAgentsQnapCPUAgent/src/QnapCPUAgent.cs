@@ -34,7 +34,8 @@ namespace QuaneVex.Agents.QnapCPUAgent
                 return;
             
             double threshold = 80;
-            Double.TryParse (Parameter ["cpuUsage"], out threshold);
+            if (!Double.TryParse (Parameter ["cpuUsage"], out threshold))
+                threshold = 80;
             IPAddress ipadress = null;
             SNMP snmp;
             MeasurementValues val;
