@@ -221,10 +221,10 @@ namespace QuaneVex.Agents.RamProcessAgent
                     foreach (Process proc in Process.GetProcessesByName(processName))
                     {
                         ResultValue rv = null;
-                        GenericUnit procRAM = new GenericUnit(proc.WorkingSet64, MeasurementUnit.Megabyte);
+                        GenericUnit procRAM = new GenericUnit(proc.WorkingSet64, MeasurementUnit.Byte);
                         // The running total is added up in bytes across all instances seen in this
                         // loop.
-                        RAMusage = new GenericUnit(RAMusage.getAsByte() + procRAM.getAsByte(), MeasurementUnit.Megabyte);
+                        RAMusage = new GenericUnit(RAMusage.getAsByte() + procRAM.getAsByte(), MeasurementUnit.Byte);
 
                         log4.Debug("-------ProcBUFFERsize: " + procRAM);
 
