@@ -195,13 +195,16 @@ namespace QuaneVex.Agents.RebootDetectAgent {
                     // Matching is a case-insensitive substring test, and Dictionary enumeration
                     // order decides which keyword wins when several match one path, so "g
                     // data\\avkproxy" and "g data" may both match but only one is reported.
-                    if (registryEntryPath.ToLower().Contains(item.Key.ToLower()) && !productsFound.Contains(item.Value)) {
+                    if (registryEntryPath.ToLower().Contains(item.Key.ToLower())) {
+                        if (productsFound.Contains(item.Value)) {
+                            break;
+                        }
                         log4.Debug(">> Found product: " + item.Value + " (Keyword: " + item.Key.ToLower() + ")");
                         ProductFound = true;
                         // A product is reported once even if many paths point to it; a path whose
-                        // only matches are already reported products is also logged as not found.
+                        // first match is an already reported product is also logged as not found.
                         productsFound.Add(item.Value);
-                        // Stops at the first new match so each path contributes at most one
+                        // Stops at the first match so each path contributes at most one
                         // product.
                         break;
                     }
