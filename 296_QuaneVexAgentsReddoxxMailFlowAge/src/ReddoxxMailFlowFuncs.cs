@@ -125,6 +125,7 @@ namespace QuaneVex.Agents.ReddoxxMailFlowAgent
                         Thread.Sleep(10000);
                         try
                         {
+                            httprequest = WebRequest.Create("http://" + reddoxxName + "/rws/diagnosemanager/diagnose/roundtrip/");
                             response = (HttpWebResponse)httprequest.GetResponse();
                         }
                         catch (WebException webEx)
@@ -200,9 +201,9 @@ namespace QuaneVex.Agents.ReddoxxMailFlowAgent
                                     msgInfo = new ResultValue(ResultState.Critical);
                                     sb.AppendLine("---ERROR : Last round trip was not completed within the configured interval!");
                                     sb.AppendLine("-----INFO: Last used message ID was " + this.lastMessageID);
-                                    // A missing completion is reported as interval + 1, one above
-                                    // the interval, as a marker value.
-                                    result.MeasurementValues.setValue("Roundtrip time in seconds", interval + 1);
+                                    // A missing completion is reported as interval * 60 + 1, one
+                                    // second above the window, as a marker value.
+                                    result.MeasurementValues.setValue("Roundtrip time in seconds", interval * 60 + 1);
                                 }
                                 sb.AppendLine("-----INFO: Last used message ID was " + this.lastMessageID);
                                 msgInfo.addValue("lastID", this.lastMessageID);
@@ -412,11 +413,12 @@ namespace QuaneVex.Agents.ReddoxxMailFlowAgent
             catch (WebException webEx)
             {
                 // A WebException without an HTTP response, such as a timeout or refused
-                // connection, falls through with response still null.
+                // connection, is rethrown to the caller.
                 if (webEx.Response is HttpWebResponse)
                 {
                     return ((HttpWebResponse)webEx.Response).StatusCode;
                 }
+                throw;
             }
             finally
             {
