@@ -155,10 +155,10 @@ namespace QuaneVex.Agents.ReddoxxMessageOverviewAgent
                     if (readReceivedIn != -1)
                     {
                         int valueIn = 0;
-                        // The change is the previous reading minus the current one. For example, a
-                        // previous value of 100 and a current value of 90 gives 10, which is then
+                        // The change is the current reading minus the previous one. For example, a
+                        // previous value of 90 and a current value of 100 gives 10, which is then
                         // checked against maxSent.
-                        valueIn = lastSentIn - readReceivedIn;
+                        valueIn = readReceivedIn - lastSentIn;
                         values.setValue("Messages Sent IN", valueIn);
                         if (valueIn > maxSent)
                         {
@@ -174,7 +174,7 @@ namespace QuaneVex.Agents.ReddoxxMessageOverviewAgent
                     if (readReceivedOut != -1)
                     {
                         int valueOut = 0;
-                        valueOut = lastSentOut - readReceivedOut;
+                        valueOut = readReceivedOut - lastSentOut;
                         values.setValue("Messages Sent OUT", valueOut);
                         if (valueOut > maxSent)
                         {
@@ -239,10 +239,10 @@ namespace QuaneVex.Agents.ReddoxxMessageOverviewAgent
                     if (sentValueIn != -1)
                     {
                         int valueIn = 0;
-                        // The same rule applies here: previous minus current. A previous value of
-                        // 50 and a current value of 75 gives -25, which is never above a positive
+                        // The same rule applies here: current minus previous. A previous value of
+                        // 50 and a current value of 75 gives 25, which is then checked against
                         // maxReceived.
-                        valueIn = lastReceivedIn - sentValueIn;
+                        valueIn = sentValueIn - lastReceivedIn;
                         values.setValue("Messages Received IN", valueIn);
                         if (valueIn > maxReceived)
                         {
@@ -258,7 +258,7 @@ namespace QuaneVex.Agents.ReddoxxMessageOverviewAgent
                     if (sentValueOut != -1)
                     {
                         int valueOut = 0;
-                        valueOut = lastReceivedOut - sentValueOut;
+                        valueOut = sentValueOut - lastReceivedOut;
                         values.setValue("Messages Received OUT", valueOut);
                         if (valueOut > maxReceived)
                         {
