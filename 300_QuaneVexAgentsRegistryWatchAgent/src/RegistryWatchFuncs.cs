@@ -106,7 +106,7 @@ namespace QuaneVex.Agents.RegistryWatchAgent
 
                 // This check matches the branch above, so a reference is never saved or loaded for
                 // a key with more than 50 values.
-                if (getCurrentRegCounter(currentRegistryList) <= 50)
+                if (currentRegistryList.Count > 0 && getCurrentRegCounter(currentRegistryList) <= 50)
                 {
                     // The reference is created only once. Later runs only read it, and
                     // getRemoteData replaces it.
