@@ -222,7 +222,7 @@ namespace QuaneVex.Agents.RittalHealthAgent
                     //    </items>
                     //    <succCnt>17</succCnt>
                     //</resultValue>
-                    for (int i = 0; i < deviceCnt; i++)
+                    for (int i = 0; i < deviceCnt && i < intenalDevCount; i++)
                     {
                         ResultValue devRveMsg = null;
 
@@ -546,11 +546,15 @@ namespace QuaneVex.Agents.RittalHealthAgent
             for (int i = 0; i < len; i++)
             {
                 String name = "N/A";
-                name = tableResult[i, 2].Data.ToString();
+                try
+                {
+                    name = tableResult[i, 2].Data.ToString();
+                }
+                catch (Exception e) { }
                 string valStr = tableResult[i, VAR_VAL_STR - 1].Data.ToString();
-                // This parse is not guarded; a non-numeric cell throws, and the caller's catch
-                // turns that into Critical. The parsed value is not used.
-                int valInt = int.Parse(tableResult[i, VAR_VAL_INT - 1].Data.ToString());
+                // A non-numeric cell leaves 0. The parsed value is not used.
+                int valInt = 0;
+                int.TryParse(tableResult[i, VAR_VAL_INT - 1].Data.ToString(), out valInt);
 
                 if (name.Contains("Air flow.Desc"))
                 {
