@@ -87,21 +87,25 @@ namespace QuaneVex.Agents.SecurePointAVHealthAgent
                     {
                         Thread thread = new Thread(delegate ()
                         {
-                            if (IsRegistryApiAvailable())
-                            {
-                                data = getAVDataFromRegistry();
-                            }
-                            else
-                            {
-                                data = getAVDataFromWrapper();
-                            }
-                            mre.Set();
-
                             try
                             {
-                                Thread.CurrentThread.Join();
+                                if (IsRegistryApiAvailable())
+                                {
+                                    data = getAVDataFromRegistry();
+                                }
+                                else
+                                {
+                                    data = getAVDataFromWrapper();
+                                }
                             }
-                            catch (ThreadAbortException) { }
+                            catch (Exception ex)
+                            {
+                                log4.Debug("SecurePoint AV data collection failed", ex);
+                            }
+                            finally
+                            {
+                                mre.Set();
+                            }
                             return;
                         });
                         thread.SetApartmentState(ApartmentState.STA);
