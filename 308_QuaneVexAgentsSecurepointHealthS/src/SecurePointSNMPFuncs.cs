@@ -469,13 +469,13 @@ namespace QuaneVex.Agents.SecurepointHealthSNMPAgent
             if (sett.SnmpVersion == 3)
             {
                 // The v3 calls in this method pass an empty community string, while other sections
-                // pass sett.Community. The value is parsed with double.Parse under the current
-                // culture, so a decimal point in the agent's string depends on that culture.
-                currCpuLoad = double.Parse(snmp.getSNMPValueVersion3(sett.Address, this.LINUX_CPU_LOAD_5M, String.Empty, sett.SnmpUser, "AUTHNOPRIV", "SHA", sett.SnmpPassword));
+                // pass sett.Community. The value is parsed with double.Parse under the invariant
+                // culture, so a decimal point in the agent's string is read the same everywhere.
+                currCpuLoad = double.Parse(snmp.getSNMPValueVersion3(sett.Address, this.LINUX_CPU_LOAD_5M, String.Empty, sett.SnmpUser, "AUTHNOPRIV", "SHA", sett.SnmpPassword), CultureInfo.InvariantCulture);
             }
             else
             {
-                currCpuLoad = double.Parse(snmp.getSNMPValue(sett.Address, this.LINUX_CPU_LOAD_5M, sett.Community));
+                currCpuLoad = double.Parse(snmp.getSNMPValue(sett.Address, this.LINUX_CPU_LOAD_5M, sett.Community), CultureInfo.InvariantCulture);
             }
             
             // maxCPUUsage is compared directly with the 5-minute load average string, even though
