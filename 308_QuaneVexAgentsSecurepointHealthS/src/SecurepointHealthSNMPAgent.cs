@@ -21,6 +21,8 @@ namespace QuaneVex.Agents.SecurepointHealthSNMPAgent
 
         private SecurePointSNMPFuncs funcs = new SecurePointSNMPFuncs();
 
+        private static readonly object remoteDataLock = new object();
+
         /// <summary>
         /// This function overrides base function and is executed on a regular basis on the client. When the service
         /// runs, the agent will be triggered.
@@ -267,11 +269,12 @@ namespace QuaneVex.Agents.SecurepointHealthSNMPAgent
                 // useSNMP stays false when required parameters are missing; the error is already
                 // set and no SNMP request is sent.
                 if (useSNMP)
+                lock (remoteDataLock)
                 {
                     ipAddress = Parameter["ip"];
 
                     // Process-wide singleton: every call overwrites its address and credentials,
-                    // so a concurrent call for another firewall can change the values read below.
+                    // so remote-data calls hold remoteDataLock while they set and read it.
                     SecurePointSettings settings = SecurePointSettings.GetInstance();
                     IPAddress address = QuaneVex.Agent.Common.SnmpWrapper.SNMP.getIPFromHostName(ipAddress);
                     settings.SetParameters(address, snmpVersion, snmpCommunity, snmpUser, snmpAuthPassword);
