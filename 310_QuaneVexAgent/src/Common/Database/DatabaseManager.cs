@@ -322,17 +322,19 @@ namespace QuaneVex.Agent.Common.Database
             try
             {
                 // The keyword check is always on for row counting.
-                DbDataReader dataReader = sendSqlCommand(sqlQuery, true);
-                int rowCount = 0;
-                // An empty result is treated as a failure rather than a count of zero.
-                if (dataReader.HasRows)
-                    while (dataReader.Read())
-                        rowCount++;
-                else
+                using (DbDataReader dataReader = sendSqlCommand(sqlQuery, true))
                 {
-                    throw new Exception("Query failed");
+                    int rowCount = 0;
+                    // An empty result is treated as a failure rather than a count of zero.
+                    if (dataReader.HasRows)
+                        while (dataReader.Read())
+                            rowCount++;
+                    else
+                    {
+                        throw new Exception("Query failed");
+                    }
+                    return rowCount;
                 }
-                return rowCount;
             }
             catch (Exception e)
             {
@@ -350,11 +352,13 @@ namespace QuaneVex.Agent.Common.Database
             try
             {
                 RPNParser rparser = new RPNParser();
-                DbDataReader dataReader = sendSqlCommand(sqlQuery, true);
-                // Unlike the single-argument overload, zero rows is a valid count here and goes
-                // into the expression.
-                while (dataReader.Read())
-                    rowCount++;
+                using (DbDataReader dataReader = sendSqlCommand(sqlQuery, true))
+                {
+                    // Unlike the single-argument overload, zero rows is a valid count here and goes
+                    // into the expression.
+                    while (dataReader.Read())
+                        rowCount++;
+                }
                 string sresult = rparser.formatNumeric(rowCount.ToString());
                 expression = expression.Replace("[v]", sresult);
                 ArrayList al = rparser.GetPostFixNotation(expression, Type.GetType("System.Int64"), false);
@@ -382,10 +386,11 @@ namespace QuaneVex.Agent.Common.Database
             try
             {
                 time1 = DateTime.Now;
-                this.sendSqlCommand(sqlQuery, true);
+                DbDataReader dataReader = this.sendSqlCommand(sqlQuery, true);
                 // Measures only the time until the reader is returned, not the time to read all
-                // rows; the reader is never read or closed.
+                // rows; the reader is closed without being read.
                 subtime = DateTime.Now - time1;
+                dataReader.Close();
                 if (subtime.TotalMilliseconds > commandTime)
                 {
                     throw new SQLExpressionException("Query took too long : " + subtime.TotalMilliseconds.ToString(), subtime.TotalMilliseconds);
