@@ -309,7 +309,7 @@ namespace QuaneVex.Agents.AVGAdminCheckAgent
                             break;
                         case "MSSQL":
                         case "MSDE":
-                            dbm = new DatabaseManager(new MsSql(conInfo, "localhost", 3306, username, password, true));
+                            dbm = new DatabaseManager(new MsSql(conInfo, "localhost", 0, username, password, true));
                             break;
                         default:
                             result.State = ResultState.CRITICAL;

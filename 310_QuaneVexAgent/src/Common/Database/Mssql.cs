@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 namespace QuaneVex.Agent.Common.Database
 {
     /// <summary>
-    /// SQL Server connection factory; port is stored, but it is never written into the connection
+    /// SQL Server connection factory; a port above 0 other than 1433 is written into the connection
     /// string.
     /// </summary>
     public class MsSql : Database
@@ -49,6 +49,8 @@ namespace QuaneVex.Agent.Common.Database
         private SqlConnection setupConnection(string dbName, string dbServer, string username, string password, bool integratedSecurity, bool multipleResultSetsAllowed)
         {
             string connectionString;
+            if (port > 0 && port != MS_SQL_DEFAULT_PORT)
+                dbServer = dbServer + "," + port;
             if (integratedSecurity == false)
             {
                 if (multipleActiveResultSets)
