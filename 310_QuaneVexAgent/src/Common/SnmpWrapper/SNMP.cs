@@ -854,7 +854,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                 }
                 catch (Exception ex)
                 {
-                    if (i == RetryCount)
+                    if (i == RetryCount - 1)
                         throw ex;
                     else
                     {
@@ -1267,7 +1267,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                 }
                 catch (Exception ex)
                 {
-                    if (i == RetryCount)
+                    if (i == RetryCount - 1)
                     {
                         log4.ErrorFormat("SNMP v3 request error. target: {0} - community: {1} - oid: {2}",
                             targetIp.ToString(), "***", variable);
@@ -1693,6 +1693,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                     {
                         Lextm.SharpSnmpLib.Messaging.Messenger.BulkWalk(VersionCode.V2, new IPEndPoint(targetIP, 161), 
                             new OctetString(community), new ObjectIdentifier(oid), result_list, 50000, DEFAULT_MAX_REPITION, WalkMode.WithinSubtree, null, null);
+                        break;
 
                     }
                     catch (Exception ex)
@@ -1722,7 +1723,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
 
         /// <summary>
         /// v3 subtree walk returning the flat variable list. It always uses port 161 and a 50
-        /// second timeout. The user argument is not passed to the walk.
+        /// second timeout. The user name is passed where the community goes.
         /// </summary>
         public List<Variable> getSNMPWalkDataV3(IPAddress targetIP, string oid, string community, 
             string user, string secLevel, string authentication, string authPhrase, string privPhrase)
@@ -1833,7 +1834,8 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                                 break;
                         }
                         var report = Lextm.SharpSnmpLib.Messaging.Messenger.GetNextDiscovery(Lextm.SharpSnmpLib.SnmpType.GetRequestPdu).GetResponse(timeout, target);
-                        Lextm.SharpSnmpLib.Messaging.Messenger.BulkWalk(VersionCode.V3, new IPEndPoint(targetIP, 161), new OctetString(community), new OctetString("serverye"), new ObjectIdentifier(oid), result_list, 50000, DEFAULT_MAX_REPITION, WalkMode.WithinSubtree, p, report);
+                        Lextm.SharpSnmpLib.Messaging.Messenger.BulkWalk(VersionCode.V3, new IPEndPoint(targetIP, 161), new OctetString(user), new ObjectIdentifier(oid), result_list, 50000, DEFAULT_MAX_REPITION, WalkMode.WithinSubtree, p, report);
+                        break;
 
                     }
                     catch (Exception ex)
