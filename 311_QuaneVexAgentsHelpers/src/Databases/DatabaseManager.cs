@@ -77,8 +77,8 @@ namespace QuaneVex.Agents.Helpers.Databases
 		}
 
 		/// <summary>
-		/// Throws unless the text contains "select". Only the text after the first "select" is then
-		/// scanned, so a second "select" is rejected. Matching is by substring, so a column such as
+		/// Throws unless the text contains "select". The first "select" is removed and the rest of the
+		/// text is scanned, so a second "select" is rejected. Matching is by substring, so a column such as
 		/// created or tablename is rejected because it contains create or table.
 		/// </summary>
 		public static void checkForSQLInjection(string sInput)
@@ -88,7 +88,7 @@ namespace QuaneVex.Agents.Helpers.Databases
 				throw new Exception("SQL Injection detected on " + sInput + ", no data was selected");
 			}
 			string lowerInput = sInput.ToLower();
-			sInput = lowerInput.Substring(lowerInput.IndexOf("select") + 6);
+			sInput = lowerInput.Remove(lowerInput.IndexOf("select"), 6);
 			string[] sqlKeywords = { ";", "--", "xp_", "#", "%", "/", @"\", ":", ";", "[", "]", "?", "`", ";--", "@@", "@", "char", "nchar",
 						"varchar", "nvarchar", "alter", "begin", "cast", "create", "cursor", "declare", "delete", "drop", "end", "exec", "execute",
 						"fetch", "insert", "kill", "open", "select", "sys", "sysobjects", "syscolumns", "table", "update" };
@@ -322,9 +322,11 @@ namespace QuaneVex.Agents.Helpers.Databases
 				}
 				else
 				{
+					reader.Close();
 					throw new Exception("Query failed");
 				}
 
+				reader.Close();
 				return rows;
 
 			}
@@ -350,6 +352,7 @@ namespace QuaneVex.Agents.Helpers.Databases
 				{
 					rows++;
 				}
+				reader.Close();
 
 				//Change expression [v] for actual variable rows
 				RpnParser.RpnParser prpn = new RpnParser.RpnParser(expression.Replace("[v]", rows.ToString()));
@@ -375,8 +378,9 @@ namespace QuaneVex.Agents.Helpers.Databases
 				// Measures wall-clock time only until ExecuteReader returns, without reading rows;
 				// commandTime is in milliseconds.
 				DateTime dtStart = DateTime.Now;
-				sendSqlCommand(sqlQuery, true);
+				DbDataReader reader = sendSqlCommand(sqlQuery, true);
 				TimeSpan timeDiff = (DateTime.Now) - dtStart;
+				reader.Close();
 				if (timeDiff.TotalMilliseconds > commandTime)
 				{
 					throw new SQLExpressionException("Query took too long : " + timeDiff.TotalMilliseconds, timeDiff.TotalMilliseconds);
