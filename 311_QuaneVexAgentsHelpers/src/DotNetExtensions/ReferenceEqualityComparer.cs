@@ -15,7 +15,7 @@ namespace QuaneVex.Agents.Helpers.DotNetExtensions {
 			if (obj == null) { return 0; }
 
 			//  Right now we're using the object's default hashing.
-			return obj.GetHashCode();
+			return RuntimeHelpers.GetHashCode(obj);
 		}
 	}
 }
