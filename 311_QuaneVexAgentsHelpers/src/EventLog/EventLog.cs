@@ -112,7 +112,7 @@ namespace QuaneVex.Agents.Helpers.EventLog
                 foreach (ManagementObject obj in managementOBJcoll)
                 {
                     DateTime time = ManagementDateTimeConverter.ToDateTime(obj["TimeGenerated"].ToString());
-                    string Msg = obj["Message"].ToString();
+                    string Msg = Convert.ToString(obj["Message"]);
 
                     // The SELECT list does not include SourceName, so this lookup only works if
                     // WMI still supplies the property. The value is used only locally and is never
@@ -310,7 +310,7 @@ namespace QuaneVex.Agents.Helpers.EventLog
                 foreach (ManagementObject obj in managementOBJcoll)
                 {
                     DateTime time = ManagementDateTimeConverter.ToDateTime(obj["TimeGenerated"].ToString());
-                    string msg = obj["Message"].ToString();
+                    string msg = Convert.ToString(obj["Message"]);
                     int iType = int.Parse(obj["EventType"].ToString());
                     int EventCode = int.Parse(obj["EventCode"].ToString());
                     EventLevel eType;
