@@ -30,9 +30,9 @@ namespace QuaneVex.Agents.Helpers.Network.Lancom
             sysOBjID = sysOBjID.Replace(OID_LANCOM_BASE, "") + ".";
 
             try {
-                // The probe is sent without the community string, unlike the sysObjectID read
+                // The probe is sent with the same community string as the sysObjectID read
                 // above.
-                if (string.IsNullOrEmpty(snmp.getSNMPValue(address, string.Format(TEST_OID, sysOBjID)))) {
+                if (string.IsNullOrEmpty(snmp.getSNMPValue(address, string.Format(TEST_OID, sysOBjID), community))) {
                     throw new Exception();
                 }
             } catch (Exception) {
