@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using TinyExe;
 
 namespace QuaneVex.Agents.Helpers.RpnParser
@@ -59,14 +60,14 @@ namespace QuaneVex.Agents.Helpers.RpnParser
 
             if (condition.Contains("and"))
             {
-                // The replacement is a plain substring one, so words that contain "and" or "or"
-                // are also rewritten. "order" becomes "||der".
-                condition = condition.Replace("and", "&&");
+                // Only "and" and "or" not joined to other letters are rewritten, so "order" stays as
+                // written and "5>3and2<4" still reads as two conditions.
+                condition = Regex.Replace(condition, @"(?<![A-Za-z])and(?![A-Za-z])", "&&");
             }
 
             if (condition.Contains("or"))
             {
-                condition = condition.Replace("or", "||");
+                condition = Regex.Replace(condition, @"(?<![A-Za-z])or(?![A-Za-z])", "||");
             }
 
             if (!condition.Contains("\\\\") && condition.Contains("\\"))
