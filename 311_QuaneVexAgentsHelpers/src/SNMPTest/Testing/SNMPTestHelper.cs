@@ -165,7 +165,7 @@ namespace QuaneVex.Agents.Helpers.SNMPTest.Testing
                                         snmpValue = snmpValue.Trim(new[] { '(', ')' });
                                     }
 
-                                    snmpVar = new Variable(new ObjectIdentifier(oid), new Integer32(int.Parse(snmpValue)));
+                                    snmpVar = new Variable(new ObjectIdentifier(oid), new Gauge32(uint.Parse(snmpValue)));
                                     break;
 
                                 default:
