@@ -159,7 +159,7 @@ namespace QuaneVex.Agents.Helpers.Sensor
 
         /// <summary>
         /// Compares the short DC name, with the domain suffix removed, to the local host name,
-        /// case-sensitively. Returns false when the machine has no domain or the lookup fails.
+        /// case-insensitively. Returns false when the machine has no domain or the lookup fails.
         /// </summary>
         public static bool isDomainController()
         {
@@ -176,7 +176,7 @@ namespace QuaneVex.Agents.Helpers.Sensor
                 {
                     // For example, "dc1.corp.local" in domain "corp.local" becomes "dc1".
                     string dcName = domainController.Name.Replace("." + domainController.Domain.Name, "");
-                    if (dcName == hostName)
+                    if (string.Equals(dcName, hostName, StringComparison.OrdinalIgnoreCase))
                     {
                         retVal = true;
                         break;
