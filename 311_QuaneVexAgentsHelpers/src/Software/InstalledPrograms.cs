@@ -118,8 +118,8 @@ namespace QuaneVex.Agents.Helpers.Software
                 StringBuilder installLocation = new StringBuilder(installLocationSize);
                 MsiGetProductInfo(productCode, "InstallLocation", installLocation, ref installLocationSize);
 
-                var sbProductVersion = new StringBuilder();
                 int productVersionSize = 64;
+                var sbProductVersion = new StringBuilder(productVersionSize);
                 MsiGetProductInfo(productCode, "VersionString", sbProductVersion, ref productVersionSize);
 
                 // Products that share a display name keep only the first one enumerated.
