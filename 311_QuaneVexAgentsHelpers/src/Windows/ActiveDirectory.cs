@@ -256,7 +256,8 @@ namespace QuaneVex.Agents.Helpers.Windows
                         search.PropertiesToLoad.Add("operatingsystem");
                         search.PropertiesToLoad.Add("operatingsystemversion");
 
-                        foreach (SearchResult result in search.FindAll())
+                        using (SearchResultCollection results = search.FindAll())
+                        foreach (SearchResult result in results)
                         {
                             string clientCN = result.GetDirectoryEntry().Name;
                             clientCN = clientCN.Replace("CN=", "");
