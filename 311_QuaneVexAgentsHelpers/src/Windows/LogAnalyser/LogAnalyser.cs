@@ -29,6 +29,10 @@ namespace QuaneVex.Agents.Helpers.Windows.LogAnalyser
             if (filePath.Contains("*") || filePath.Contains("?"))
             {
                 String folder = Path.GetDirectoryName(filePath);
+                if (String.IsNullOrEmpty(folder))
+                {
+                    folder = ".";
+                }
                 // The mask is the last path segment and the folder everything before it, so
                 // wildcards are only honoured in the file name part.
                 String mask = Path.GetFileName(filePath);
@@ -53,6 +57,10 @@ namespace QuaneVex.Agents.Helpers.Windows.LogAnalyser
             if (filePath.Contains("*") || filePath.Contains("?"))
             {
                 String folder = Path.GetDirectoryName(filePath);
+                if (String.IsNullOrEmpty(folder))
+                {
+                    folder = ".";
+                }
                 String mask = Path.GetFileName(filePath);
                 SearchOption sO = SearchOption.AllDirectories;
                 if (!recursive)
