@@ -106,10 +106,11 @@ namespace QuaneVex.Agents.Helpers.Windows.PowerShell
             }
             catch (Exception e)
             {
-                // Exceptions are only logged at debug level, so the caller gets the result as it
-                // stood when the exception was thrown, with Fullfilled still true if no flag was
-                // set before.
+                // Exceptions are logged at debug level and the result is marked as an unknown
+                // error with Fullfilled false.
                 log4.Debug("PSRequirements, exchange, failed", e);
+                result.UnknownError = true;
+                result.Fullfilled = false;
             }
             return result;
         }
@@ -173,6 +174,8 @@ namespace QuaneVex.Agents.Helpers.Windows.PowerShell
             catch (Exception e)
             {
                 log4.Debug("PSRequirements, vmware, failed", e);
+                result.UnknownError = true;
+                result.Fullfilled = false;
             }
             return result;
         }
@@ -239,6 +242,8 @@ namespace QuaneVex.Agents.Helpers.Windows.PowerShell
             catch (Exception e)
             {
                 log4.Debug("PSRequirements, hyper-v, failed", e);
+                result.UnknownError = true;
+                result.Fullfilled = false;
             }
             return result;
         }
@@ -289,6 +294,8 @@ namespace QuaneVex.Agents.Helpers.Windows.PowerShell
             catch (Exception e)
             {
                 log4.Debug("PSRequirements, sharepoint, failed", e);
+                result.UnknownError = true;
+                result.Fullfilled = false;
             }
             return result;
         }
