@@ -71,16 +71,25 @@ namespace QuaneVex.Agents.Helpers.Windows.PowerShell
         }
 
         /// <summary>
-        /// Not under lockObj, so calling it while a command runs can race with executeCommand.
+        /// Stops a running command first, outside lockObj, so executeCommand returns; the shell is
+        /// then disposed under lockObj.
         /// </summary>
         public void Destroy()
         {
-            if (this.shell != null)
+            System.Management.Automation.PowerShell running = this.shell;
+            if (running != null)
             {
-                this.shell.Stop();
-                this.shell.Dispose();
-                this.shell = null;
-                this.state = PowerShellState.Destroyed;
+                running.Stop();
+            }
+            lock (lockObj)
+            {
+                if (this.shell != null)
+                {
+                    this.shell.Stop();
+                    this.shell.Dispose();
+                    this.shell = null;
+                    this.state = PowerShellState.Destroyed;
+                }
             }
         }
 
