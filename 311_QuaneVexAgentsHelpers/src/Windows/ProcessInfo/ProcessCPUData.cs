@@ -97,16 +97,20 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
                         Int64 systemKernelDiff = 0;
                         UInt32 timeDiff = 0;
 
-                        Int64 systemKernel = File2SysTime(fKernel) - File2SysTime(OldKernelTime);
+                        Int64 systemKernel = FileTimeToMs(fKernel) - FileTimeToMs(OldKernelTime);
                         systemKernelDiff = systemKernel;
 
                         
-                        Int64 systemUser = File2SysTime(fUser) - File2SysTime(OldUserTime);
+                        Int64 systemUser = FileTimeToMs(fUser) - FileTimeToMs(OldUserTime);
 
                         systemKernelDiff += systemUser;
 
                         TimeSpan systemTime = DateTime.Now - ftOldTime;
                         timeDiff = (UInt32)systemTime.TotalMilliseconds;
+                        if (timeDiff == 0)
+                        {
+                            return;
+                        }
 
                         // Same formula as ProcessPerfData: CPU ms times 100 over wall ms, divided
                         // by the processor count.
@@ -145,6 +149,12 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
             {
                 return -1;
             }
+        }
+
+        private static long FileTimeToMs(System.Runtime.InteropServices.ComTypes.FILETIME fileTime)
+        {
+            long value = ((long)(uint)fileTime.dwHighDateTime << 32) | (uint)fileTime.dwLowDateTime;
+            return value / 10000;
         }
     }
 }
