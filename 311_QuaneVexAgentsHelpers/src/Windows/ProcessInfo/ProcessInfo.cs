@@ -30,7 +30,10 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
             // leaves it again.
             Process.EnterDebugMode();
             // Restarting discards all samples, so each reporting period starts fresh.
-            usageList.Clear();
+            lock (this.usageList)
+            {
+                usageList.Clear();
+            }
             if(cpuTimer == null)
             {
                 // The timer is created once and reused; the interval is fixed at first start, so
