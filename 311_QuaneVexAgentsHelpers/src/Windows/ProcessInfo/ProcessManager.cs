@@ -49,6 +49,10 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
                 this.perfTimer.Elapsed += new ElapsedEventHandler(this.Update);
                 this.perfTimer.Start();
             }
+            else
+            {
+                this.perfTimer.Start();
+            }
 
         }
 
@@ -95,7 +99,7 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
 
             lock (_lock)
             {
-                // Copies under the lock so the sorting below runs without blocking the timer.
+                // Copies under the lock so the list building below runs without blocking the timer.
                 usageListtemp = new Dictionary<int, ProcessPerfData>(usageList);
             }
 
@@ -106,6 +110,8 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
                 processList.Add(temp);
             }
 
+            lock (_lock)
+            {
             switch (sortAfter) {
                 case ProcessSort.CPU:
                         // Sorts by y versus x, giving descending order, heaviest first.
@@ -116,6 +122,7 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
                         break;
                 case ProcessSort.None:
                         break;
+            }
             }
 
             return processList;
