@@ -157,9 +157,9 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
                             Int64 systemKernelDiff = 0;
                             UInt32 timeDiff = 0;
 
-                            // File2SysTime keeps only seconds and milliseconds, so each difference
-                            // covers under a minute and can go negative when the seconds field
-                            // wraps.
+                            // File2SysTime keeps only hours, minutes, seconds and milliseconds, so
+                            // each difference covers under a day and can go negative when the hours
+                            // field wraps.
                             Int64 systemKernel = File2SysTime(fKernel) - File2SysTime(OldKernelTime);
                             systemKernelDiff = systemKernel;
 
@@ -228,8 +228,8 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
         }
 
         /// <summary>
-        /// Returns only seconds times 1000 plus milliseconds of the converted time, or -1 when
-        /// conversion fails; e.g. 12 s 345 ms gives 12345.
+        /// Returns the hours, minutes, seconds and milliseconds of the converted time in
+        /// milliseconds, or -1 when conversion fails; e.g. 12 s 345 ms gives 12345.
         /// </summary>
         internal int File2SysTime(System.Runtime.InteropServices.ComTypes.FILETIME fileTime)
         {
@@ -237,7 +237,7 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
 
             if (NativeMethods.FileTimeToSystemTime(ref fileTime, out systemTime))
             {
-                return ((systemTime.wSecond * 1000) + systemTime.wMilliseconds);
+                return ((systemTime.wHour * 3600000) + (systemTime.wMinute * 60000) + (systemTime.wSecond * 1000) + systemTime.wMilliseconds);
             }
             else
             {
