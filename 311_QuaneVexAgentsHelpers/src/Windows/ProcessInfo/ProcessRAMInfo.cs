@@ -26,7 +26,10 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
         {
             Process.EnterDebugMode();
             // Clearing makes every start begin a new collection window.
-            usageList.Clear();
+            lock (usageList)
+            {
+                usageList.Clear();
+            }
 
             if (this.ramTimer == null)
             {
@@ -52,6 +55,7 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
             try
             {
                 // Get process-id´s
+                lock (usageList)
                 foreach (SimpleProcess process in ProcessHelper.getProcesses())
                 {
                     if (!(usageList.ContainsKey(process.ID)))
