@@ -106,11 +106,11 @@ namespace QuaneVex.Agents.Helpers.Windows.Server
         osVersionInfo.dwOSVersionInfoSize = (uint)Marshal.SizeOf(osVersionInfo);
 
         GetVersionEx(ref osVersionInfo);
-        // Terminal services present but not in the restricted small-business mode counts as a
+        // Terminal services present but not in single-user terminal services mode counts as a
         // terminal server. The return value of GetVersionEx is ignored, so a failed call leaves
         // the mask zero and gives false.
         if (((osVersionInfo.wSuiteMask & SuiteMask.VER_SUITE_TERMINAL) != 0) &&
-            ((osVersionInfo.wSuiteMask & SuiteMask.VER_SUITE_SMALLBUSINESS_RESTRICTED) == 0))
+            ((osVersionInfo.wSuiteMask & SuiteMask.VER_SUITE_SINGLEUSERTS) == 0))
         {
           return true;
         }
