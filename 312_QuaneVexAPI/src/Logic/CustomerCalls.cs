@@ -46,9 +46,8 @@ namespace QuaneVex.API.Logic
         public List<User> getCustomerUser(string customerId)
         {
             var request = new RestRequest();
-            request.Resource = "/{version}/user";
-            // The path has no {id} placeholder, so this URL-segment parameter has nothing to
-            // replace in the resource.
+            request.Resource = "/{version}/customer/{id}/user";
+            // This URL-segment parameter fills the {id} placeholder in the resource.
             request.AddParameter("id", customerId, ParameterType.UrlSegment);
             request.Method = Method.GET;
 
