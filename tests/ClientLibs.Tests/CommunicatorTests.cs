@@ -71,6 +71,24 @@ namespace ClientLibs.Tests {
             }
         }
 
+        private sealed class Urls : QuaneVex.Interfaces.ICloudUrls {
+            public Urls(string url) { Config = Queue = Push = url; }
+            public string Config { get; }
+            public string Queue { get; }
+            public string Push { get; }
+        }
+
+        [Fact]
+        public void AgentSettingsLongerThanOneReadKeepTheirUmlauts() {
+            string settings = "{\"name\":\"" + new string('\u00e4', 1000) + "\"}";
+            using (var server = new FakeServer(r => Tuple.Create(200, settings)))
+            using (var occ = new OccCommunicator(new Urls(server.Url), props(), new RestDispatcher(new ContainerSignatureInterceptor(props())))) {
+                Assert.Equal(settings, occ.readAgentSettings("A-1"));
+                var request = server.next(r => r.Path == "/masterServerController.action");
+                Assert.Contains("method=readAgentSettings", request.Query);
+            }
+        }
+
         [Fact]
         public void ARestPathGoesToTheServerAndAnotherHostIsRejected() {
             RestConfig path = RemoteRestCallPreparator.prepare("/2/agents/C-0001", "https://occ.quanevex.de/", "https://occ.quanevex.de/");

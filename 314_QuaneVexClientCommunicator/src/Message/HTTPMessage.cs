@@ -39,6 +39,7 @@ namespace QuaneVex.Client.Communicator.Message
                 req.KeepAlive = false;
                 req.Proxy = NetworkTools.SelectedProxy;
                 req.Timeout = 10000;
+                req.ContentType = "text/plain";
 
                 if (content != null)
                 {
@@ -55,22 +56,21 @@ namespace QuaneVex.Client.Communicator.Message
                     req.Method = "GET";
                 }
 
-                // Set after the request body is written.
-                req.ContentType = "text/plain";
                 resp = req.GetResponse();
                 stream = resp.GetResponseStream();
-                // Each 1 KB chunk is decoded on its own, so a multi-byte UTF-8 character split
-                // across two reads decodes incorrectly.
+                // The body is read in 1 KB chunks and decoded as UTF-8 once fully read.
                 buf = new byte[1024];
+                MemoryStream body = new MemoryStream();
                 int size = 0;
                 do
                 {
                     size = stream.Read(buf, 0, buf.Length);
                     if (size != 0)
                     {
-                        serverResult += System.Text.Encoding.UTF8.GetString(buf, 0, size);
+                        body.Write(buf, 0, size);
                     }
                 } while (size > 0);
+                serverResult = System.Text.Encoding.UTF8.GetString(body.ToArray());
 
                 try
                 {
