@@ -42,6 +42,10 @@ namespace QuaneVex.Client.Communicator.Push
         private const int WAIT_AFTER_ERRORS = 30000;
 
 		private Thread pushThread;
+        /// <summary>
+        /// Counts the connects; a poll thread started by an earlier connect has been replaced.
+        /// </summary>
+        private volatile int pushGeneration;
 		private PushConnectionInfo pcn;
         private bool isPushEnabled;
         private bool isConnected;
@@ -68,6 +72,7 @@ namespace QuaneVex.Client.Communicator.Push
 
 			// A second connect stops the running poll thread and signs off before starting a new
 			// one.
+			int generation = ++pushGeneration;
 			if (pushThread != null) {
 				disconnect();
 			}
@@ -78,15 +83,15 @@ namespace QuaneVex.Client.Communicator.Push
 			heartbeat(pcn.ContainerId);
 
 			/* start push thread */
-			pushThread = new Thread(doStartPush);
+			pushThread = new Thread(() => doStartPush(generation));
             pushThread.Start();
         }
 
         /// <summary>
         /// Thread entry point; any exception escaping the poll loop ends the thread, raises an
-        /// error event and marks the push as not connected.
+        /// error event and marks the push as not connected, unless a newer thread has replaced it.
         /// </summary>
-        private void doStartPush()
+        private void doStartPush(int generation)
         {
             try
             {
@@ -94,6 +99,10 @@ namespace QuaneVex.Client.Communicator.Push
             }
             catch (Exception e)
             {
+                if (generation != pushGeneration)
+                {
+                    return;
+                }
                 log4.Info("push connection stopped, waiting for reconnect");
                 log4.InfoFormat("Source :{0} ",e.Source);
                 log4.InfoFormat("Message :{0} ",e.Message);
@@ -224,7 +233,8 @@ namespace QuaneVex.Client.Communicator.Push
             {
                 log4.Info("Abort pushThread from HTTPPush");
                 // Thread.Abort raises ThreadAbortException inside the poll thread, which
-                // doStartPush catches and reports as an error event.
+                // doStartPush catches and reports as an error event unless a newer thread has
+                // replaced it.
                 pushThread.Abort();
                 pushThread = null;
             }
