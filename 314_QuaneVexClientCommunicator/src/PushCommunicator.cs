@@ -150,10 +150,15 @@ namespace QuaneVex.Client.Communicator
                 isPushConnecting = true;
             }
 
-            push.connect(connectionInfo, dispatcher);
-            // The flag is reset outside the lock once push.connect returns. If connect throws, the
-            // flag is not reset.
-            isPushConnecting = false;
+            try
+            {
+                push.connect(connectionInfo, dispatcher);
+            }
+            finally
+            {
+                // The flag is reset outside the lock once push.connect returns or throws.
+                isPushConnecting = false;
+            }
         }
 
         #endregion
@@ -368,8 +373,9 @@ namespace QuaneVex.Client.Communicator
 
         /// <summary>
         /// For logging. It replaces the text from the first case-insensitive match of property up
-        /// to the next `",` with asterisks. If there is no match, the match is at index 0, or
-        /// anything throws, the text is returned unchanged.
+        /// to the next `",`, or to the end of the text when none follows, with asterisks. If there
+        /// is no match, the match is at index 0, or anything throws, the text is returned
+        /// unchanged.
         /// </summary>
         private string withoutProperty(string text, string property)
         {
@@ -377,6 +383,7 @@ namespace QuaneVex.Client.Communicator
             {
                 int index = text.ToLower().IndexOf(property);
                 int nextIndex = text.IndexOf("\",", index);
+                if (nextIndex < 0) nextIndex = text.Length;
                 int lenToMask = nextIndex - index;
                 if (index > 0)
                 {
