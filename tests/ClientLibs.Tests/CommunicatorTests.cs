@@ -90,6 +90,20 @@ namespace ClientLibs.Tests {
         }
 
         [Fact]
+        public void APostToAServerThatRefusesTheConnectionReturnsAnError() {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port + "/";
+            listener.Stop();
+
+            var dispatcher = new RestDispatcher(new ContainerSignatureInterceptor(props()));
+            var withDictionary = dispatcher.post(url, "/3/notify/C-0001", new System.Collections.Generic.Dictionary<string, object> { { "a", 1 } });
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, withDictionary.HttpStatus);
+            var withObject = dispatcher.put(url, "/3/notify/C-0001", new { a = 1 });
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, withObject.HttpStatus);
+        }
+
+        [Fact]
         public void ARestPathGoesToTheServerAndAnotherHostIsRejected() {
             RestConfig path = RemoteRestCallPreparator.prepare("/2/agents/C-0001", "https://occ.quanevex.de/", "https://occ.quanevex.de/");
             Assert.Equal("https://occ.quanevex.de/", path.url);

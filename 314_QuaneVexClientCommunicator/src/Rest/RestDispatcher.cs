@@ -202,11 +202,19 @@ namespace QuaneVex.Client.Communicator.Rest
                 });
             }
 
-            using (var sw = new StreamWriter(req.GetRequestStream()))
+            try
             {
-                sw.Write(merged.ToString(Formatting.None));
-                sw.Flush();
-                sw.Close();
+                using (var sw = new StreamWriter(req.GetRequestStream()))
+                {
+                    sw.Write(merged.ToString(Formatting.None));
+                    sw.Flush();
+                    sw.Close();
+                }
+            }
+            catch (WebException ex)
+            {
+                log.ErrorFormat("request stream WebException: {0} {1}", ex.Status, ex.Message);
+                return new RestResult(HttpStatusCode.InternalServerError);
             }
 
             // send request and return result
@@ -333,7 +341,9 @@ namespace QuaneVex.Client.Communicator.Rest
                 {
                     // responses other than 200 OK are returned without body
                     //Server kann uns auch Exceptions zum Teil übel verstecken
-                    return  result = new RestResult(rsp.StatusCode);
+                    result = new RestResult(rsp.StatusCode);
+                    rsp.Close();
+                    return result;
                 }
             }
             finally
@@ -377,13 +387,21 @@ namespace QuaneVex.Client.Communicator.Rest
             request.Timeout = DEFAULT_TIMEOUT;
 
             // add data to request body
-            using (var sw = new StreamWriter(request.GetRequestStream()))
+            try
             {
-                string json = JsonTools.dictionaryToJson(data).ToString();
-                log.DebugFormat("request body length: {0}", json.Length);
-                sw.Write(json);
-                sw.Flush();
-                sw.Close();
+                using (var sw = new StreamWriter(request.GetRequestStream()))
+                {
+                    string json = JsonTools.dictionaryToJson(data).ToString();
+                    log.DebugFormat("request body length: {0}", json.Length);
+                    sw.Write(json);
+                    sw.Flush();
+                    sw.Close();
+                }
+            }
+            catch (WebException ex)
+            {
+                log.ErrorFormat("request stream WebException: {0} {1}", ex.Status, ex.Message);
+                return new RestResult(HttpStatusCode.InternalServerError);
             }
 
             // send request and return result
