@@ -54,6 +54,7 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.Managed_Deploy
 
         private TokenCredentialInterceptor CredentialInterceptor { get; set; }
         private bool isWaitingForShutdown;
+        private bool isMDProcessLaunched;
         /// <summary>
         /// Counts connection attempts since the last successful init. It is reset to zero only
         /// after init data has been sent; start() gives up once it reaches five.
@@ -162,12 +163,11 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.Managed_Deploy
             try
             {
                 var shutdownRequest = new ShutdownRequest { Reason = "Shutdown by client" };
+                // This flag is set before the shutdown request is sent, so a "Shutdown" message
+                // that arrives before the call returns is treated by HandleShutdown as requested.
+                isWaitingForShutdown = true;
                 await connection.InvokeAsync("Shutdown", shutdownRequest);
 
-                // This flag is set after the shutdown request has been awaited. A "Shutdown"
-                // message that arrives before this point goes to HandleShutdown while the flag is
-                // still false, so the module is restarted.
-                isWaitingForShutdown = true;
                 // The deadline is ten seconds from now, although the warning below mentions one
                 // minute.
                 DateTime dt = DateTime.Now + TimeSpan.FromSeconds(10);
@@ -293,7 +293,14 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.Managed_Deploy
         {
             if (File.Exists(Path.Combine(PathTools.getServicePath(PROCESS_NAME_OLD), "quanevex.SmartDeploy.exe")))
             {
-                Directory.Delete(PathTools.getServicePath(PROCESS_NAME_OLD), true);
+                try
+                {
+                    Directory.Delete(PathTools.getServicePath(PROCESS_NAME_OLD), true);
+                }
+                catch (Exception e)
+                {
+                    log.Warn($"Could not delete old Smart Deploy data {e}");
+                }
             }
         }
 
@@ -313,6 +320,7 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.Managed_Deploy
         private void StartMDProcess()
         {
             log.Info($"starting Managed Deploy module");
+            isMDProcessLaunched = true;
             // The first callback runs when the process starts; the second runs when it exits, with
             // or without an error.
             processExecutor.start(() =>
@@ -323,6 +331,7 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.Managed_Deploy
                 return true;
             }, (error) =>
             {
+                isMDProcessLaunched = false;
                 if (error != null)
                 {
                     log.Error($"Managed Deploy module exited with error. {error}");
@@ -378,8 +387,13 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.Managed_Deploy
                 {
                     // Killing the helper fires its exit callback when it was launched by
                     // StartMDProcess. That callback rebuilds the connection and calls start()
-                    // again.
+                    // again; otherwise start() is called here.
+                    bool launched = isMDProcessLaunched;
                     ProcessTools.killAllProcesses(GetActualProcessName());
+                    if (!launched)
+                    {
+                        Task.Run(() => start());
+                    }
                 }
             }
             catch (Exception e)
@@ -429,11 +443,18 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.Managed_Deploy
 
         /// <summary>
         /// This is async void on a timer thread. If RefreshToken throws, for example because the
-        /// hub is not connected, the exception goes unobserved and can end the process.
+        /// hub is not connected, the exception is caught and logged here.
         /// </summary>
         private async void OnTimedEvent(Object sender, ElapsedEventArgs e)
         {
-            await RefreshToken();
+            try
+            {
+                await RefreshToken();
+            }
+            catch (Exception ex)
+            {
+                log.Error($"Failed to send new token to Managed Deploy module {ex}");
+            }
         }
 
         private async Task SendInitData()
