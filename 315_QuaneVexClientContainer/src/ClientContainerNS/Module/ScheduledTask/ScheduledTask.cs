@@ -132,6 +132,7 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
                 // read fall into the next window, so some events may appear in two uploads but
                 // none are missed.
                 DateTime newUploadDate = DateTime.UtcNow;
+                bool eventlogReadComplete = false;
                 try
                 {
                     // The round-trip "o" format of a UTC time gives a value ending in "Z", which
@@ -155,6 +156,7 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
                             eventlogTaskEvents.Add(te);
                         }
                     }
+                    eventlogReadComplete = true;
                 }
                 catch (Exception e)
                 {
@@ -187,11 +189,14 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
                 log.Debug("UploadDate Miliseconds: " + DateTools.getMilliseconds(newUploadDate, true));
                 IRestResult result = ContainerLink.restPost(PostHistoryUrl, payload);
 
-                // The window only advances after a successful post. A failed upload is retried
-                // from the old date next time.
+                // The window only advances after a successful post of a complete read. A failed
+                // upload or read is retried from the old date next time.
                 if (result.IsOK)
                 {
-                    LastSuccessfullHistoryUpload = newUploadDate;
+                    if (eventlogReadComplete)
+                    {
+                        LastSuccessfullHistoryUpload = newUploadDate;
+                    }
                     log.DebugFormat("uploaded {0} task history entries", eventlogTaskEvents.Count);
                 }
                 else
