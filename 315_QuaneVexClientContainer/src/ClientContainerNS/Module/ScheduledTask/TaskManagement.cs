@@ -98,6 +98,7 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
         {
             Dictionary<string, RemoteTask> remote = new Dictionary<string, RemoteTask>();
             Dictionary<string, Microsoft.Win32.TaskScheduler.Task> local = new Dictionary<string, Microsoft.Win32.TaskScheduler.Task>();
+            HashSet<string> skipped = new HashSet<string>();
             log.DebugFormat("will process {0} remote tasks", remoteTasks.Count);
 
             // Refresh PowerShellInfo of this device because PowerShell detection is not periodic in Tasks. We have PowerShell detection only based on QuaneVex updates
@@ -121,6 +122,8 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
                 catch (Exception e)
                 {
                     log.Error(rt.Id + ": failed to replace XML placeholders for task.", e);
+                    skipped.Add(rt.Id);
+                    rt.Action = UpdateAction.NOTHING;
                     continue;
                 }
 
@@ -190,7 +193,7 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
                 {
                     // A task with matching files but no registered scheduler entry would otherwise
                     // keep its previous action; this forces it to be registered again.
-                    if (!local.ContainsKey(rt.Id))
+                    if (!local.ContainsKey(rt.Id) && !skipped.Contains(rt.Id))
                         rt.Action = UpdateAction.CREATE;
                 }
 
@@ -251,13 +254,16 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
 
                     String xmlPath = Path.Combine(TASK_FILE_FOLDER, String.Format("{0}.xml", r.Id));
                     String ps1Path = Path.Combine(TASK_FILE_FOLDER, String.Format("{0}.ps1", r.Id));
+                    String stagedPath = Path.Combine(TASK_FILE_FOLDER, String.Format("{0}.new.ps1", r.Id));
+                    bool scriptChanged = false;
                     try
                     {
                         // This comparison uses the raw script content without stripping a BOM,
                         // unlike the change check in validateLocalTasks, so a script that has a
                         // leading BOM is rewritten here even when that check saw no change.
-                        if (!File.Exists(ps1Path) || !File.ReadAllText(ps1Path).Equals(r.ScriptContent))
-                            FileTools.WritePowerShellScript(ps1Path, Encoding.UTF8.GetBytes(r.ScriptContent), false);
+                        scriptChanged = !File.Exists(ps1Path) || !File.ReadAllText(ps1Path).Equals(r.ScriptContent);
+                        if (scriptChanged)
+                            FileTools.WritePowerShellScript(containerLink.executeSignedOnly() ? stagedPath : ps1Path, Encoding.UTF8.GetBytes(r.ScriptContent), false);
                         if ((!File.Exists(xmlPath) || !File.ReadAllText(xmlPath).Equals(r.XmlContent)))
                             File.WriteAllText(xmlPath, r.XmlContent);
                     }
@@ -269,12 +275,28 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Module.ScheduledTask
                     }
 
                     // The signature check runs after the script has been written, so the file on
-                    // disk is the one that gets checked; an unsigned script stays on disk but its
-                    // task is neither created nor updated.
-                    if (containerLink.executeSignedOnly() && !containerLink.isSignedAndValidFile(ps1Path))
+                    // disk is the one that gets checked; in signed-only mode a changed script is
+                    // written to a staging file first and only copied over the task's script once
+                    // it is signed, otherwise its task is neither created nor updated.
+                    if (containerLink.executeSignedOnly() && !containerLink.isSignedAndValidFile(scriptChanged ? stagedPath : ps1Path))
                     {
                         log.WarnFormat("{0}: script file of task is not signed, but sensorhub allows only signed file execution. Will not create task.", r.Id);
                         continue; /* create task with next item in remote task; continue foreach loop */
+                    }
+
+                    if (containerLink.executeSignedOnly() && scriptChanged)
+                    {
+                        try
+                        {
+                            File.Copy(stagedPath, ps1Path, true);
+                            File.Delete(stagedPath);
+                        }
+                        catch (Exception e)
+                        {
+                            log.ErrorFormat("{0}: have not been able to finish writing local files for task due to an error:", r.Id);
+                            log.Error(e);
+                            continue; /* create task with next item in remote task; continue foreach loop */
+                        }
                     }
 
                     // Action is set only by validateLocalTasks, so that method has to run on the
