@@ -105,12 +105,14 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Task
                     process.Start();
                     // Reading stdout starts before waiting for exit, so a child that fills the
                     // pipe buffer cannot block while this side waits for it to exit. Stderr is
-                    // redirected but never read.
+                    // drained the same way.
                     var outputTask = process.StandardOutput.ReadToEndAsync();
+                    var errorTask = process.StandardError.ReadToEndAsync();
                     // WaitForExit blocks, so it runs on a pool thread to keep this async method
                     // from blocking its caller.
                     await Task.Run(() => process.WaitForExit()); // Wait for process exit in background
                     output = await outputTask;
+                    await errorTask;
                 }
 
 
@@ -155,9 +157,8 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Task
                 {
                     case ToolkitTaskCommandType.TOOLKIT_GET_LOGS:
                         // The report is written to the user's temp folder, whose path is inserted
-                        // unquoted; a temp path containing spaces would split into several
-                        // arguments.
-                        args += $" -c report -p {Path.GetTempPath()} -u";
+                        // quoted and escaped so it stays a single argument.
+                        args += $" -c report -p \"{escapeArgument(Path.GetTempPath())}\" -u";
 
                         break;
 
@@ -182,7 +183,7 @@ namespace QuaneVex.Client.Container.ClientContainerNS.Task
 
                     case ToolkitTaskCommandType.TOOLKIT_CREATE_TICKET:
                         var valid = true;
-                        args += $" -c report -p {Path.GetTempPath()} -u -t ";
+                        args += $" -c report -p \"{escapeArgument(Path.GetTempPath())}\" -u -t ";
 
                         if (parameters.ContainsKey(ToolkitTaskParameters.TicketUserMail))
                             args += "\"" + escapeArgument(parameters[ToolkitTaskParameters.TicketUserMail]) + "\",";
