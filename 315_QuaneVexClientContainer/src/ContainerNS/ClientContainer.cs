@@ -635,7 +635,7 @@ namespace QuaneVex.Client.Container.ContainerNS
             try
             {
                 log4.Debug("communication to occ connector failed. Retrying...");
-                ResetHourlyRetriesIfNeeded();
+                lock (methodRetryTracker) ResetHourlyRetriesIfNeeded();
 
                 // Find the retry method and its parameter types
                 var methodMapping = new Dictionary<string, MethodInfo>
@@ -652,6 +652,8 @@ namespace QuaneVex.Client.Container.ContainerNS
                     Thread.Sleep(100);
 
                     // Track retries for this specific method and package
+                    lock (methodRetryTracker)
+                    {
                     if (!methodRetryTracker.ContainsKey(originMethod))
                     {
                         methodRetryTracker[originMethod] = new List<MethodRetryInfo>();
@@ -687,6 +689,7 @@ namespace QuaneVex.Client.Container.ContainerNS
 
                     totalHourlyRetries++;
                     retryInfos.Add(new MethodRetryInfo(dependencyPackage));
+                    }
 
                     log4.Debug(retryMethod != null ? "Found retryMethod: " + retryMethod.Name : "retryMethod is null.");
 
