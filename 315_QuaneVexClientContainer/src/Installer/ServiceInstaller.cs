@@ -62,6 +62,21 @@ namespace QuaneVex.Client.Container.Installer
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern int ControlService(IntPtr SVHANDLE, int dwControl);
 
+        [StructLayout(LayoutKind.Sequential)]
+        private struct SERVICE_STATUS
+        {
+            public int dwServiceType;
+            public int dwCurrentState;
+            public int dwControlsAccepted;
+            public int dwWin32ExitCode;
+            public int dwServiceSpecificExitCode;
+            public int dwCheckPoint;
+            public int dwWaitHint;
+        }
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern int ControlService(IntPtr SVHANDLE, int dwControl, ref SERVICE_STATUS lpServiceStatus);
+
         [DllImport("advapi32.dll")]
         public static extern int StartService(IntPtr SVHANDLE, int dwNumServiceArgs, string lpServiceArgVectors);
 
@@ -288,7 +303,8 @@ namespace QuaneVex.Client.Container.Installer
                     IntPtr sv_hndl = OpenService(sc_hndl, svcName, SERVICE_ALL_ACCESS);
                     if (sv_hndl.ToInt64() != 0)
                     {
-                        var controlRes = ControlService(sv_hndl, SERVICE_STOP);
+                        SERVICE_STATUS status = new SERVICE_STATUS();
+                        var controlRes = ControlService(sv_hndl, SERVICE_STOP, ref status);
                         // If the value is zero, then there was an error in stopping the Service.
                         if (controlRes == 0)
                         {
