@@ -181,6 +181,35 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public void APushMessageReachesTheNewPollWhenTheClientPollsAgain()
+        {
+            const string id = "CC-repoll";
+            ClientPushManager.Instance.register(id);
+            try
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    var first = ClientPushManager.Instance.pull(id);
+                    Thread.Sleep(300);
+                    // a second poll of the same container ends the first one
+                    var second = ClientPushManager.Instance.pull(id);
+                    Assert.True(first.Wait(TimeSpan.FromSeconds(5)));
+                    Assert.Null(first.Result);
+                    Thread.Sleep(300);
+
+                    Assert.True(ClientPushManager.Instance.enqueue(id,
+                        new ClientPushMessage("m-" + i, "REFRESH_CONTAINER_SETTINGS", "x", "sender-8", id)));
+                    Assert.True(second.Wait(TimeSpan.FromSeconds(5)), "the message did not reach the new poll");
+                    Assert.Equal("m-" + i, second.Result.MessageId);
+                }
+            }
+            finally
+            {
+                ClientPushManager.Instance.unregister(id);
+            }
+        }
+
+        [Fact]
         public void UnsignedRequestsAreRefusedInEnforceModeExceptOnThePublicPaths()
         {
             using (var http = new HttpClient())

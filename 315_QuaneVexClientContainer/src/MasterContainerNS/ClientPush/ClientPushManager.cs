@@ -30,6 +30,8 @@ namespace QuaneVex.Client.Container.MasterContainerNS.ClientPush
         //container:queue
         private Dictionary<String, Queue<IClientPushMessage>> messageQueues = new Dictionary<string, Queue<IClientPushMessage>>();
 
+        private readonly object sync = new object();
+
         public static readonly ClientPushManager Instance = new ClientPushManager();
 
         private readonly System.Random rnd = new System.Random();
@@ -43,130 +45,163 @@ namespace QuaneVex.Client.Container.MasterContainerNS.ClientPush
         {
             // Re-registering wipes the queued messages and wakes any pending poll, which then
             // returns null.
-            unregister(containerId);
-            // None of the dictionaries are locked, yet pull reads and writes them from pool
-            // threads.
-            registry.Add(containerId, DateTime.UtcNow);
-            messageQueues.Add(containerId, new Queue<IClientPushMessage>());
-            return true;
+            lock (sync)
+            {
+                unregister(containerId);
+                // All dictionaries are guarded by sync, since pull reads and writes them from
+                // pool threads.
+                registry.Add(containerId, DateTime.UtcNow);
+                messageQueues.Add(containerId, new Queue<IClientPushMessage>());
+                return true;
+            }
         }
 
         public bool unregister(string containerId)
         {
-            if (registry.ContainsKey(containerId))
-                registry.Remove(containerId);
+            lock (sync)
+            {
+                if (registry.ContainsKey(containerId))
+                    registry.Remove(containerId);
 
-            if (messageQueues.ContainsKey(containerId))
-                messageQueues.Remove(containerId);
+                if (messageQueues.ContainsKey(containerId))
+                    messageQueues.Remove(containerId);
 
-            if (waiters.ContainsKey(containerId))
-                waiters[containerId].Set();
+                if (waiters.ContainsKey(containerId))
+                    waiters[containerId].Set();
 
-            return true;
+                return true;
+            }
         }
 
         public bool isRegistered(String containerId)
         {
-            if (!registry.ContainsKey(containerId))
-                return false;
+            lock (sync)
+            {
+                if (!registry.ContainsKey(containerId))
+                    return false;
 
-            DateTime lastHeartBeat = registry[containerId];
-            // Exactly 5.0 minutes still counts as registered.
-            return DateTime.UtcNow.Subtract(lastHeartBeat).TotalMinutes <= MAX_IDLE_MINUTES;
+                DateTime lastHeartBeat = registry[containerId];
+                // Exactly 5.0 minutes still counts as registered.
+                return DateTime.UtcNow.Subtract(lastHeartBeat).TotalMinutes <= MAX_IDLE_MINUTES;
+            }
         }
 
         public Task<IClientPushMessage> pull(string containerId)
         {
-            if (!registry.ContainsKey(containerId))
+            lock (sync)
             {
-                log4.WarnFormat("container {0} is unknown to this connector, can not pull", containerId);
-                throw new Exception("container unknown, register first");
+                if (!registry.ContainsKey(containerId))
+                {
+                    log4.WarnFormat("container {0} is unknown to this connector, can not pull", containerId);
+                    throw new Exception("container unknown, register first");
+                }
             }
             log4.InfoFormat("{0}: request push", containerId);
             return Task.Run(() =>
             {
                 log4.InfoFormat("{0}: started task", containerId);
 
-                //remove pending wait states for the container before
-                if (waiters.ContainsKey(containerId))
-                    waiters[containerId].Set();
+                AutoResetEvent waitControl;
+                lock (sync)
+                {
+                    //remove pending wait states for the container before
+                    if (waiters.ContainsKey(containerId))
+                        waiters[containerId].Set();
 
-                // Replaces any previous waiter. The older poll, woken just above, removes the
-                // entry by key and can also remove this new waiter.
-                AutoResetEvent waitControl = waiters[containerId] = new AutoResetEvent(false);
+                    // Replaces any previous waiter. The older poll, woken just above, removes the
+                    // entry only while it is still its own.
+                    waitControl = waiters[containerId] = new AutoResetEvent(false);
+                }
 
                 do
                 {
                 } while (!waitControl.WaitOne(10000) && isRegistered(containerId));
 
-                waiters.Remove(containerId);
-
-                //if must be removed
-                if (!isRegistered(containerId))
-                    return null;
-
-                //retrieve message, if have
-                Queue<IClientPushMessage> queue = messageQueues[containerId];
-                log4.InfoFormat("{0}: finished", containerId);
-                if (queue.Count > 0)
+                lock (sync)
                 {
-                    return queue.Dequeue();
-                }
+                    if (waiters.ContainsKey(containerId) && waiters[containerId] == waitControl)
+                        waiters.Remove(containerId);
 
-                return null;
+                    //if must be removed
+                    if (!isRegistered(containerId))
+                        return null;
+
+                    //retrieve message, if have
+                    Queue<IClientPushMessage> queue = messageQueues[containerId];
+                    log4.InfoFormat("{0}: finished", containerId);
+                    if (queue.Count > 0)
+                    {
+                        return queue.Dequeue();
+                    }
+
+                    return null;
+                }
             });
         }
 
         public bool enqueue(string containerId, ClientPushMessage message)
         {
-            if (!registry.ContainsKey(containerId))
+            lock (sync)
             {
-                log4.WarnFormat("container {0} is unknown to this connector, can not enqueue", containerId);
-                return false;
+                if (!registry.ContainsKey(containerId))
+                {
+                    log4.WarnFormat("container {0} is unknown to this connector, can not enqueue", containerId);
+                    return false;
+                }
+
+                DateTime lastHeartBeat = registry[containerId];
+                TimeSpan timeSpan = DateTime.UtcNow.Subtract(lastHeartBeat);
+                // A stale container is dropped here, so its queued messages are lost.
+                if (timeSpan.TotalMinutes > MAX_IDLE_MINUTES)
+                {
+                    log4.WarnFormat("container {0} is outdated. last contact {1} minutes ago.", containerId, timeSpan.TotalMinutes);
+                    unregister(containerId);
+                    return false;
+                }
+
+                messageQueues[containerId].Enqueue(message);
+
+                //waiting thread?
+                if (waiters.ContainsKey(containerId))
+                    waiters[containerId].Set();
+
+                return true;
             }
-
-            DateTime lastHeartBeat = registry[containerId];
-            TimeSpan timeSpan = DateTime.UtcNow.Subtract(lastHeartBeat);
-            // A stale container is dropped here, so its queued messages are lost.
-            if (timeSpan.TotalMinutes > MAX_IDLE_MINUTES)
-            {
-                log4.WarnFormat("container {0} is outdated. last contact {1} minutes ago.", containerId, timeSpan.TotalMinutes);
-                unregister(containerId);
-                return false;
-            }
-
-            messageQueues[containerId].Enqueue(message);
-
-            //waiting thread?
-            if (waiters.ContainsKey(containerId))
-                waiters[containerId].Set();
-
-            return true;
         }
 
         public void heartbeat(string containerId)
         {
-            if (registry.ContainsKey(containerId))
-                registry[containerId] = DateTime.UtcNow;
+            lock (sync)
+            {
+                if (registry.ContainsKey(containerId))
+                    registry[containerId] = DateTime.UtcNow;
+            }
         }
 
         public List<string> getRegisteredIds()
         {
             List<string> result = new List<string>();
-            foreach (var key in registry.Keys)
+            lock (sync)
             {
-                if (isRegistered(key))
-                    result.Add(key);
+                foreach (var key in registry.Keys)
+                {
+                    if (isRegistered(key))
+                        result.Add(key);
+                }
             }
             return result;
         }
 
         public IApplicationStateSection[] getState()
         {
-            // Lists every registry entry with its last heartbeat, including stale ones.
-            StateSection section = new StateSection(string.Format("Sensorhubs ({0})", registry.Count));
-            foreach (var item in registry.Keys)
-                section.addEntry(item, registry[item]);
+            StateSection section;
+            lock (sync)
+            {
+                // Lists every registry entry with its last heartbeat, including stale ones.
+                section = new StateSection(string.Format("Sensorhubs ({0})", registry.Count));
+                foreach (var item in registry.Keys)
+                    section.addEntry(item, registry[item]);
+            }
 
             return new List<IApplicationStateSection> { section }.ToArray();
         }
