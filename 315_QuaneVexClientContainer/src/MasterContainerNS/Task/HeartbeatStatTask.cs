@@ -118,6 +118,7 @@ namespace QuaneVex.Client.Container.MasterContainerNS.Task
             }
             catch (Exception e)
             {
+                stopwatch.Stop();
                 log.ErrorFormat("can not reach heartbeat destination: {0}", dest);
                 log.Error(e);
                 // The tracert runs synchronously on this pool thread, for up to 30 hops with a
@@ -145,11 +146,14 @@ namespace QuaneVex.Client.Container.MasterContainerNS.Task
 
                 var entries = Tracert.tracert(hostName, 30, 1500);
                 // A trace without interesting errors does not replace one that is still waiting to
-                // be sent. Unlike the other uses, this access is not done under the sync lock.
-                if (!doesTracertHaveInterestingErrors(entries) && tracerts.ContainsKey(destination))
-                    return;
+                // be sent. Like the other uses, this access is done under the sync lock.
+                lock (sync)
+                {
+                    if (!doesTracertHaveInterestingErrors(entries) && tracerts.ContainsKey(destination))
+                        return;
 
-                tracerts[destination] = entries;
+                    tracerts[destination] = entries;
+                }
             }
             catch (Exception e)
             {
