@@ -65,10 +65,10 @@ public class OSInformation
         // The return value is ignored; if the call fails, the suite mask stays zero and the result
         // is false.
         GetVersionEx(ref osVersionInfo);
-        // Terminal Services must be present, and the small-business restricted suite must be
+        // Terminal Services must be present, and the single-user terminal services suite must be
         // absent.
         if (((osVersionInfo.wSuiteMask & SuiteMask.VER_SUITE_TERMINAL) != 0) &&
-            ((osVersionInfo.wSuiteMask & SuiteMask.VER_SUITE_SMALLBUSINESS_RESTRICTED) == 0))
+            ((osVersionInfo.wSuiteMask & SuiteMask.VER_SUITE_SINGLEUSERTS) == 0))
         {
             // terminal server mode -> true
             return true;
