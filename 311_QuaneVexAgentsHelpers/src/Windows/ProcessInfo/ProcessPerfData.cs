@@ -171,6 +171,10 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
                             // time gained over the same span.
                             TimeSpan systemTime = DateTime.Now - ftOldTime;
                             timeDiff = (UInt32)systemTime.TotalMilliseconds;
+                            if (timeDiff == 0)
+                            {
+                                return;
+                            }
                                 
                             // CPU milliseconds as a share of elapsed time across all cores; e.g.
                             // 500 ms of CPU over 5000 ms on 4 cores gives 10 / 4 = 2.5.
