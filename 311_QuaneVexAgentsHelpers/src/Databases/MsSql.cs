@@ -56,6 +56,10 @@ namespace QuaneVex.Agents.Helpers.Databases
 		private SqlConnection setupConnection(string dbName, string dbServer, string username, string password, bool integratedSecurity, Boolean multipleResultSetsAllowed)
 		{
 			string connectionString;
+			if (port > 0 && port != MS_SQL_DEFAULT_PORT)
+			{
+				dbServer = dbServer + "," + port;
+			}
 			if (!integratedSecurity)
 			{
 				if (multipleActiveResultSets)
