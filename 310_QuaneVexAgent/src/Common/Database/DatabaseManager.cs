@@ -107,9 +107,9 @@ namespace QuaneVex.Agent.Common.Database
                 throw new Exception("SQL Injection detected on " + sInput + ", no data was selected");
             }
             string lowerInput = sInput.ToLower();
-            // Only the text after the first select is scanned, so that leading keyword does not
-            // trip the list below; a second select anywhere later does.
-            sInput = lowerInput.Substring(lowerInput.IndexOf("select") + 6);
+            // The first select is removed and the rest of the text is scanned, so that leading
+            // keyword does not trip the list below; a second select anywhere does.
+            sInput = lowerInput.Remove(lowerInput.IndexOf("select"), 6);
             // Matching is by substring, so column or table names that merely contain a listed word
             // (for example "table" in "timetable") also fail.
             string[] keywords = new[] { ";", "--", "xp_", "#", "%", "/", "\\", ":", ";", "[", "]", "?", "`", ";--", "@@", "@",
