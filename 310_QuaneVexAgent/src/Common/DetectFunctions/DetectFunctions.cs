@@ -194,9 +194,9 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					// Controller names are fully qualified. Removing ".<domain>" leaves the short
 					// name, e.g. "dc1.corp.local" with domain "corp.local" gives "dc1". This is
-					// compared exactly, including case, with Dns.GetHostName. A machine outside a
+					// compared case-insensitively with Dns.GetHostName. A machine outside a
 					// domain throws inside GetComputerDomain and ends up false.
-					bool flag = domainController.Name.Replace("." + domainController.Domain.Name, "") == hostName;
+					bool flag = string.Equals(domainController.Name.Replace("." + domainController.Domain.Name, ""), hostName, StringComparison.OrdinalIgnoreCase);
 					if (flag)
 					{
 						result = true;
