@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 using log4net;
 
@@ -51,15 +52,15 @@ namespace QuaneVex.Agents.SNMPAgent
             {
                 condition = condition.Replace("|", "||");
             }
-            // Plain substring replacement, so "and"/"or" inside other words or quoted values are
-            // rewritten too, e.g. "error" becomes "err||".
+            // Only "and" and "or" not joined to other letters are rewritten, so "error" stays as
+            // written.
             if (condition.Contains("and"))
             {
-                condition = condition.Replace("and", "&&");
+                condition = Regex.Replace(condition, @"(?<![A-Za-z])and(?![A-Za-z])", "&&");
             }
             if (condition.Contains("or"))
             {
-                condition = condition.Replace("or", "||");
+                condition = Regex.Replace(condition, @"(?<![A-Za-z])or(?![A-Za-z])", "||");
             }
             // Backslashes are dropped only when no double backslash is present anywhere in the
             // string.
