@@ -378,7 +378,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
                                 result.State = ResultState.Error;
 
                                 sbBadJObs.AppendLine("   -ERROR: Bad Image found (a file failed to verify)");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "a file failed to verify");
 
@@ -390,7 +390,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
                                 badJobs++;
 
                                 sbBadJObs.AppendLine("   -ERROR: Bad Image found (missing a file necessary to form a complete chain)");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "missing a file necessary to form a complete chain");
 
@@ -402,7 +402,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
                                 badJobs++;
 
                                 sbBadJObs.AppendLine("   -ERROR: Bad Image found (failed collapse!)");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "failed collapse");
 
@@ -415,7 +415,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
 
                                 sbBadJObs.AppendLine("   -ERROR: Bad Image found (error preparing for collapse!)");
                                 sbBadJObs.AppendLine("             --Instructions: verify operations such as trying to sync files with database!");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "error preparing for collapse");
                                 resVal.addValue("instr", "verify operations such as trying to sync files with database");
@@ -428,7 +428,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
                                 badJobs++;
 
                                 sbBadJObs.AppendLine("   -ERROR: Bad Image found (failed replication will retry next time a file is verified)");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "failed replication will retry next time a file is verified");
 
@@ -441,7 +441,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
 
                                 sbBadJObs.AppendLine("   -ERROR: Bad Image found (unrecoverable error)");
                                 sbBadJObs.AppendLine("             --Instructions: the service must be restarted!");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "unrecoverable error");
                                 resVal.addValue("instr", "service must be restarted");
@@ -454,7 +454,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
                                 badJobs++;
 
                                 sbBadJObs.AppendLine("   -ERROR: Bad Image found (HSR problems)");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "HSR problems");
 
@@ -466,7 +466,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
                                 badJobs++;
 
                                 sbBadJObs.AppendLine("   -ERROR: Bad Image found (exception, will retry later)");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "exception, will retry later");
 
@@ -478,7 +478,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
                                 badJobs++;
 
                                 sbBadJObs.AppendLine("   -ERROR: Not enough space!!");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "not enough space");
 
@@ -491,7 +491,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
 
                                 sbBadJObs.AppendLine("   -ERROR: Undocumented image status found. Please contact quanevex support!");
                                 sbBadJObs.AppendLine("             --Instructions: Provide us the specific event id and the message");
-                                sbBadJObs.AppendLine("             --Message: " + baseObject["Message"].ToString());
+                                sbBadJObs.AppendLine("             --Message: " + Convert.ToString(baseObject["Message"]));
                                 resVal = new ResultValue(ResultState.Error);
                                 resVal.addValue("statusStr", "unknown error");
 
@@ -503,7 +503,7 @@ namespace QuaneVex.Agents.ShadowProtectImageAgent
                         // events never create a failedJobs entry.
                         if (resVal != null)
                         {
-                            resVal.addValue("msg", baseObject["Message"].ToString());
+                            resVal.addValue("msg", Convert.ToString(baseObject["Message"]));
                             // TimeGenerated is a DMTF string, so it is converted back to a
                             // DateTime. The fallback path stores the date as a string instead.
                             resVal.addValue("date", ManagementDateTimeConverter.ToDateTime(baseObject["TimeGenerated"].ToString()));
