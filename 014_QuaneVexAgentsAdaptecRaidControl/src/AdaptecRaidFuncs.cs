@@ -1320,7 +1320,7 @@ namespace QuaneVex.Agents.AdaptecRaidControllerAgent
                 foreach (ManagementObject eventLog in result.Get())
                 {
                     DateTime timestamp = ManagementDateTimeConverter.ToDateTime(eventLog["TimeGenerated"].ToString());
-                    String msg = eventLog["Message"].ToString();
+                    String msg = Convert.ToString(eventLog["Message"]);
                     if (!msg.ToLower().Contains("write cache is restored to original status dynamically on"))
                     {
                         int eventLogEventType = int.Parse(eventLog["EventType"].ToString());
@@ -1371,7 +1371,7 @@ namespace QuaneVex.Agents.AdaptecRaidControllerAgent
                 foreach (ManagementObject eventLog in result.Get())
                 {
                     DateTime timestamp = ManagementDateTimeConverter.ToDateTime(eventLog["TimeGenerated"].ToString());
-                    String msg = eventLog["Message"].ToString();
+                    String msg = Convert.ToString(eventLog["Message"]);
 
                     int eventLogEventType = int.Parse(eventLog["EventType"].ToString());
 
