@@ -387,7 +387,7 @@ namespace QuaneVex.Agents.ArcServeHealthAgent
 
                     DateTime timeCreated = ManagementDateTimeConverter.ToDateTime(item["TimeGenerated"].ToString());
 
-                    string eventMessage = item["Message"].ToString();
+                    string eventMessage = Convert.ToString(item["Message"]);
                     // This value is compared with "2", "3" and "4" when the status is worked out.
                     // EventType 1 (error), 2 (warning) and 3 (information) map to levels 2, 3 and 4.
                     string eventLevel = (Convert.ToInt32(item["EventType"]) + 1).ToString();
