@@ -1501,7 +1501,7 @@ namespace QuaneVex.Agents.MailStoreHealthAgent
                         // Only the first 12 characters, down to the minute, of the DMTF time are
                         // parsed. A parse failure leaves MinValue.
                         DateTime.TryParseExact(obj["TimeGenerated"].ToString().Substring(0, 12), "yyyyMMddHHmm", null, DateTimeStyles.None, out DateTime parsedDate);
-                        ev.Text = obj["Message"].ToString();
+                        ev.Text = Convert.ToString(obj["Message"]);
                         ev.Occured = parsedDate.ToString();
                         int eventType = int.Parse(obj["EventType"].ToString());
                         string evStx = "Unknown";
