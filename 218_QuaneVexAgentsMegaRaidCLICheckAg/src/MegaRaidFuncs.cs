@@ -2443,7 +2443,7 @@ namespace QuaneVex.Agents.MegaRaidCLICheckAgent
                 foreach (ManagementObject mObject in searcher.Get())
                 {
                     DateTime written = ManagementDateTimeConverter.ToDateTime(mObject["TimeGenerated"].ToString());
-                    string msg = mObject["Message"].ToString(); //load full message here
+                    string msg = Convert.ToString(mObject["Message"]); //load full message here
 
                     int eventId = int.Parse(mObject["EventCode"].ToString());
                     int severity = int.Parse(mObject["EventType"].ToString());
