@@ -541,11 +541,12 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
 
                 psResult = link.EnqueuePowerShell(guid, streamArray, para, args, type, psResult);
 
-                // A rejected queue entry returns Timeout at once, without touching problemCount,
-                // so no restart is triggered.
+                // A rejected queue entry returns Timeout at once and resets problemCount, so no
+                // restart is triggered.
                 if (psResult.CurrentState == QueueStatus.Rejected)
                 {
                     result.State = ResultState.Timeout;
+                    problemCount = 0;
                     return result;
                 }
                 if (psResult.CurrentState == QueueStatus.Entered)
