@@ -451,11 +451,12 @@ namespace QuaneVex.Agents.ExchangeHealthAgent
 
                 log4.Debug("Ex Health: Queue Status: " + psResult.CurrentState.ToString() + ", cycle: " + executionCycle);
 
-                // A full queue is reported as ERROR without raising problemCount, so no restart is
+                // A full queue is reported as ERROR and resets problemCount, so no restart is
                 // triggered for it.
                 if (QueueStatus.QUEUE_FULL == psResult.CurrentState)
                 {
                     result.State = DataTypes.Agents.ResultState.ERROR;
+                    problemCount = 0;
                     return result;
                 }
                 else if (QueueStatus.OK == psResult.CurrentState)
