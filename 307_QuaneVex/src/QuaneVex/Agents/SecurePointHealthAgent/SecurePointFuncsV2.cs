@@ -3759,7 +3759,7 @@ namespace QuaneVex.Agents.SecurePointHealthAgent
             {
                 // The 5-minute load value is taken as returned by SNMP and parsed as a double. The
                 // CPU threshold compares against this number directly.
-                double cpuVal = double.Parse(snmp.getSNMPValue(ip, CPU_LOAD_5MINUTE));
+                double cpuVal = double.Parse(snmp.getSNMPValue(ip, CPU_LOAD_5MINUTE), CultureInfo.InvariantCulture);
                 perf[0] = cpuVal;
             }
             catch (Exception ex)
