@@ -87,9 +87,9 @@ namespace QuaneVex.Agents.QnapHDDStatusAgent {
                     if (minFreeSpaceVolumeInPercentRaw.Contains(","))
                         minFreeSpaceVolumeInPercentRaw = minFreeSpaceVolumeInPercentRaw.Replace(",", ".");
                 }
-                // When TryParse fails it sets the out value to 0, not back to 20, so an unparsable
-                // threshold disables the free-space check instead of falling back to the default.
-                double.TryParse(minFreeSpaceVolumeInPercentRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out minFreeSpaceVolumeInPercent);
+                // An unparsable threshold falls back to the default of 20.
+                if (!double.TryParse(minFreeSpaceVolumeInPercentRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out minFreeSpaceVolumeInPercent))
+                    minFreeSpaceVolumeInPercent = 20;
                 // Any threshold at or above 100 would mark every volume as low, so it is reset to
                 // 20 and flagged; the flag later adds a "volThrInf" note to the output.
                 if (minFreeSpaceVolumeInPercent >= 100) {
@@ -311,6 +311,8 @@ namespace QuaneVex.Agents.QnapHDDStatusAgent {
                     }
                 } catch (Exception exp) {
                     log4.Error("QnapHDDStatus HDD enumeration", exp);
+                    oldMessage.AppendLine("--ERROR: Could not read hard disk information");
+                    result.State = ResultState.CRITICAL;
                 }
                 #endregion
 
@@ -429,6 +431,8 @@ namespace QuaneVex.Agents.QnapHDDStatusAgent {
                         }
                     } catch(Exception exp) {
                         log4.Error("QnapHDDStatus Volume Number", exp);
+                        oldMessage.AppendLine("--ERROR: Could not read volume information");
+                        result.State = ResultState.CRITICAL;
                     }
                 }
                 if (areVolumesPercentageTooHigh) {
