@@ -491,6 +491,8 @@ namespace QuaneVex.Agents.QnapQESAgent
                 catch (Exception e)
                 {
                     log4.Error("Qnap QES HDD enumeration", e);
+                    content.AppendLine("--ERROR: Could not read hard disks!");
+                    result.State = ResultState.Error;
                 }
 
                 // pools
@@ -521,6 +523,7 @@ namespace QuaneVex.Agents.QnapQESAgent
                         // Both sizes are in GB units after conversion. For example, 250 free of
                         // 1000 capacity gives 25.0 percent free and 750 used.
                         double poolFreeSpacePerc = Math.Round(poolFreeSpaceDouble / poolCapacity * 100.0, 2);
+                        double poolUsagePerc = 100.0 - poolFreeSpacePerc;
                         bool foundErr = false;
 
                         // The sizes are parsed before this filter, so a parse failure on an
@@ -530,7 +533,7 @@ namespace QuaneVex.Agents.QnapQESAgent
                             continue;
                         }
 
-                        result.MeasurementValues.setValue("Pool " + poolID, poolUsage, maxSpacePoolUsageInPercent);
+                        result.MeasurementValues.setValue("Pool " + poolID, poolUsagePerc, maxSpacePoolUsageInPercent);
 
                         ResultValue poolVal = new ResultValue(ResultState.Info);
 
@@ -538,7 +541,7 @@ namespace QuaneVex.Agents.QnapQESAgent
                         // as Info.
                         if (maxSpacePoolUsageInPercent != -1)
                         {
-                            if (poolUsage > maxSpacePoolUsageInPercent)
+                            if (poolUsagePerc > maxSpacePoolUsageInPercent)
                             {
                                 content.AppendLine("--ERROR: Pool" + poolID + " free space is to low");
                                 foundErr = true;
@@ -623,14 +626,15 @@ namespace QuaneVex.Agents.QnapQESAgent
                 if (poolValList.Count > 0)
                 {
                     ResultValue poolOOVal = null;
-                    // Unlike the disk summary, a pool failure only marks this summary as Error.
-                    // result.State is changed here only through the missing-pool path above.
+                    // Like the disk summary, a pool failure marks this summary and the whole
+                    // result as Error.
                     if (poolValList.Count == hddSuccCnt)
                     {
                         poolOOVal = new ResultValue(ResultState.OK);
                     } else
                     {
                         poolOOVal = new ResultValue(ResultState.Error);
+                        result.State = ResultState.Error;
                     }
                    
                     poolValList.ForEach(items => poolOOVal.addValue("items", items));
