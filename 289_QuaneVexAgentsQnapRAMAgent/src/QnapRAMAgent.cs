@@ -25,9 +25,9 @@ namespace QuaneVex.Agents.QnapRAMAgent
                 return;
             }
             double ramUsage = 20;
-            // If the parameter does not parse, TryParse sets ramUsage to 0, not 20, so no warning
-            // is raised unless the percentage is negative.
-            double.TryParse(this.Parameter["ramUsage"], out ramUsage);
+            // If the parameter does not parse, ramUsage keeps its default of 20.
+            if (!double.TryParse(this.Parameter["ramUsage"], out ramUsage))
+                ramUsage = 20;
             IPAddress queryip = null;
             SNMP snmp;
             DataTypes.Agents.MeasurementValues mv;
