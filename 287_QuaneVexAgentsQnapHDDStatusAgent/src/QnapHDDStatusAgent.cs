@@ -34,9 +34,9 @@ namespace QuaneVex.Agents.QnapHDDStatusAgent {
                 Boolean ignoreSmart = false;
                 String community = "public";
 
-                // If freeSpaceHDD is not numeric, TryParse sets it to 0 instead of 0.5, which
-                // turns off the disk capacity check.
-                double.TryParse(Parameter["freeSpaceHDD"], out minFreeSpaceHDD);
+                // If freeSpaceHDD is not numeric, the default of 0.5 is kept.
+                if (!double.TryParse(Parameter["freeSpaceHDD"], out minFreeSpaceHDD))
+                    minFreeSpaceHDD = 0.5;
                 minFreeSpaceVolume = Parameter["freeSpaceVolume"];
 
                 // The optional parameters are each read in their own try block, so an absent key
