@@ -50,10 +50,11 @@ namespace QuaneVex.Agents.QnapTemperatureAgent
                 int maxHDDTemp = 52;
                 string community = "public";
 
-                // The defaults above are only kept if a parameter is missing. A numeric parameter
-                // overrides them.
-                int.TryParse(Parameter["hardwareTemp"], out maxTemp);
-                int.TryParse(Parameter["maxHDDTemp"], out maxHDDTemp);
+                // A numeric parameter overrides the defaults above; any other value keeps them.
+                if (!int.TryParse(Parameter["hardwareTemp"], out maxTemp))
+                    maxTemp = 40;
+                if (!int.TryParse(Parameter["maxHDDTemp"], out maxHDDTemp))
+                    maxHDDTemp = 52;
                 try
                 {
                     // The community parameter is optional. If it is absent or cannot be read,
