@@ -4,6 +4,7 @@ using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace QuaneVex.Agents.MsSqlQueryDurationAgent
 {
@@ -46,7 +47,7 @@ namespace QuaneVex.Agents.MsSqlQueryDurationAgent
             {
                 log4.Debug("Query: " + query);
                 //check for sql injections
-                if (query.ToUpper().Contains("INSERT") || query.ToUpper().Contains("UPDATE") || query.ToUpper().Contains("DELETE"))
+                if (Regex.IsMatch(query, @"\b(INSERT|UPDATE|DELETE)\b", RegexOptions.IgnoreCase))
                 {
                     sb.AppendLine("--ERROR: The query can only conatin select statements, no update,insert or delete!");
                     result.addValue("selectOnly", new ResultValue(ResultState.Critical));
