@@ -7,6 +7,7 @@ using QuaneVex.DataTypes.Enums;
 using QuaneVex.Agent.Common.Database;
 using System.Collections.Generic;
 using System.Collections;
+using System.Text.RegularExpressions;
 using QuaneVex.Agent.Common.SpecialFunctions;
 
 using log4net;
@@ -60,9 +61,9 @@ namespace QuaneVex.Agents.MySqlDBQueryAgent
                     if (result.State == ResultState.Successful)
                     {
                         #region check command type
-                        // A plain substring test, so a SELECT naming a column like "UPDATED_AT" is
-                        // also rejected.
-                        if (sqlQuery.ToUpper().Contains("INSERT") || sqlQuery.ToUpper().Contains("UPDATE") || sqlQuery.ToUpper().Contains("DELETE"))
+                        // Only whole words count, so a SELECT naming a column like "UPDATED_AT"
+                        // passes.
+                        if (Regex.IsMatch(sqlQuery, @"\b(INSERT|UPDATE|DELETE)\b", RegexOptions.IgnoreCase))
                         {
                             resMessage.AppendLine("--Error: Only SELECT Commands are allowed");
                             result.State = ResultState.Failure;
