@@ -454,10 +454,9 @@ namespace QuaneVex.Agents.MsSqlReplicationStateAgent
                 }
                 try
                 {
-                    // ForceDisconnected is looked up on the Server type but invoked on the
-                    // connection object. Any exception from this call is ignored, so cleanup never
-                    // changes the result.
-                    serverClass.GetType().GetMethod("ForceDisconnected").Invoke(srvConn, null);
+                    // The connection is closed here. Any exception from this call is ignored, so
+                    // cleanup never changes the result.
+                    srvConn.GetType().GetMethod("Disconnect", Type.EmptyTypes).Invoke(srvConn, null);
                     ReplicationMonitor = null;
                     serverClass = null;
                 }
