@@ -227,6 +227,7 @@ namespace QuaneVex.Agents.NasBoxRaidHealthAgent
                                                     catch (Exception e)
                                                     {
                                                         log4.Debug("Could not parse capacities", e);
+                                                        usage = maxSpace;
                                                         int c = 0;
                                                         foreach (String r in rawData)
                                                         {
