@@ -169,6 +169,7 @@ namespace QuaneVex.Agents.NetJapanHealthAgent
                 {
                     AgentConfiguration agentConfiguration = new AgentConfiguration(AgentType, "NetJapan vStandby Check", 120);
                     agentConfiguration.addSetting("maxDaysWithoutABackup", "8.0");
+                    agentConfiguration.addSetting("isvStandby", "true");
                     configurations.Add(agentConfiguration);
                 }
 
@@ -176,6 +177,7 @@ namespace QuaneVex.Agents.NetJapanHealthAgent
                 {
                     AgentConfiguration agentConfiguration = new AgentConfiguration(AgentType, "NetJapan ImageCenter LE Check", 120);
                     agentConfiguration.addSetting("maxDaysWithoutABackup", "8.0");
+                    agentConfiguration.addSetting("isImageCenterLE", "true");
                     configurations.Add(agentConfiguration);
                 }
             }
