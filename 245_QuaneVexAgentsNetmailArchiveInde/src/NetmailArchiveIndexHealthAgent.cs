@@ -30,11 +30,12 @@ namespace QuaneVex.Agents.NetmailArchiveIndexHealthAgent
                 try{
                     string ip = Parameter[@"ip"];
 
-                    // An exception here leaves the empty default result, so IsError stays false
-                    // and the success event is raised with an empty message.
+                    // An exception here raises the failure event with its message.
                     result = funcs.getNetmailArchiveIndexHealth(ip);
                 }catch(Exception exce){
                     NetmailArchiveIndexHealthAgent.log4.Error("NetmailArchiveHealth action", exce);
+                    FireExecuteFailedEvent(this, new DataTypes.Events.ExecuteEventArgs(0, Guid, exce.Message));
+                    return;
                 }
                 
             }
