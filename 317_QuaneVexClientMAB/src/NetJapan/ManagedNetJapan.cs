@@ -190,7 +190,7 @@ namespace QuaneVex.Client.MAB.NetJapan
 					string lastRunString = ((JValue)schedule["last_run"]).Value.ToString();
 					if (lastRunString != "0")
 					{
-						job.LastRunTime = DateTools.UnixTimeStampToDateTime(long.Parse(lastRunString)).ToUniversalTime();
+						job.LastRunTime = DateTools.UnixTimeStampToDateTime(long.Parse(lastRunString)).ToLocalTime();
 					}
 
 					if (((JValue)schedule["enabled"]).Value.ToString() == "1")
