@@ -6,7 +6,9 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace QuaneVex.Agent.Common.Database
 {
@@ -110,8 +112,9 @@ namespace QuaneVex.Agent.Common.Database
             // The first select is removed and the rest of the text is scanned, so that leading
             // keyword does not trip the list below; a second select anywhere does.
             sInput = lowerInput.Remove(lowerInput.IndexOf("select"), 6);
-            // Matching is by substring, so column or table names that merely contain a listed word
-            // (for example "table" in "timetable") also fail.
+            // A listed word counts only where no letter or underscore joins it, so column or table
+            // names that merely contain one (for example "table" in "timetable") pass; the other
+            // entries match anywhere.
             string[] keywords = new[] { ";", "--", "xp_", "#", "%", "/", "\\", ":", ";", "[", "]", "?", "`", ";--", "@@", "@",
                                           "char", "nchar", "varchar", "nvarchar",
                                           "alter", "begin", "cast", "create", "cursor", "declare",
@@ -121,7 +124,7 @@ namespace QuaneVex.Agent.Common.Database
                                         };
             for (int i = 0; i < keywords.Length; i++)
             {
-                if (sInput.IndexOf(keywords[i], StringComparison.OrdinalIgnoreCase) >= 0)
+                if (Regex.IsMatch(sInput, keywords[i].All(char.IsLetter) ? "(?<![a-z_])" + keywords[i] + "(?![a-z0-9_])" : Regex.Escape(keywords[i])))
                 {
                     throw new Exception("SQL Injection detected on " + sInput);
                 }
