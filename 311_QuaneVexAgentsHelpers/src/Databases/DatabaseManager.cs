@@ -4,7 +4,9 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace QuaneVex.Agents.Helpers.Databases
 {
@@ -78,8 +80,9 @@ namespace QuaneVex.Agents.Helpers.Databases
 
 		/// <summary>
 		/// Throws unless the text contains "select". The first "select" is removed and the rest of the
-		/// text is scanned, so a second "select" is rejected. Matching is by substring, so a column such as
-		/// created or tablename is rejected because it contains create or table.
+		/// text is scanned, so a second "select" is rejected. A listed word counts only where no letter or
+		/// underscore joins it, so a column such as created or tablename passes; the other entries match
+		/// anywhere.
 		/// </summary>
 		public static void checkForSQLInjection(string sInput)
 		{
@@ -94,7 +97,7 @@ namespace QuaneVex.Agents.Helpers.Databases
 						"fetch", "insert", "kill", "open", "select", "sys", "sysobjects", "syscolumns", "table", "update" };
 			for (int i = 0; i < sqlKeywords.Length; i++)
 			{
-				if (sInput.IndexOf(sqlKeywords[i], StringComparison.OrdinalIgnoreCase) >= 0)
+				if (Regex.IsMatch(sInput, sqlKeywords[i].All(char.IsLetter) ? "(?<![a-z_])" + sqlKeywords[i] + "(?![a-z0-9_])" : Regex.Escape(sqlKeywords[i])))
 				{
 					throw new Exception("SQL Injection detected on " + sInput);
 				}
