@@ -4,6 +4,7 @@ using QuaneVex.DataTypes.Enums;
 using System;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace QuaneVex.Agents.MsSqlDBQueryAgent {
     class MSSQLQueryFuncs {
@@ -47,7 +48,7 @@ namespace QuaneVex.Agents.MsSqlDBQueryAgent {
                     result.State = ResultState.Critical;
                 }
 
-                else if (query.ToUpper().Contains("INSERT") || query.ToUpper().Contains("UPDATE") || query.ToUpper().Contains("DELETE")) {
+                else if (Regex.IsMatch(query, @"\b(INSERT|UPDATE|DELETE)\b", RegexOptions.IgnoreCase)) {
                     messageResult.AppendLine("--ERROR: The query can only contain select statements, no update,insert or delete!");
                     result.addValue("selectOnly", new ResultValue(ResultState.Critical));
                     result.State = ResultState.Critical;
