@@ -1,6 +1,7 @@
 using log4net;
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using System.Data;
 using QuaneVex.DataTypes.Agents;
@@ -44,7 +45,7 @@ namespace QuaneVex.Agents.OracleDBQueryAgent
                 string connectionString=GenerateConnectionString(server,port,serviceName,username,password);
 
                 //check for insert and other illegal commands
-                if (sqlQuery.ToUpper().Contains("INSERT") || sqlQuery.ToUpper().Contains("UPDATE") || sqlQuery.ToUpper().Contains("DELETE"))
+                if (Regex.IsMatch(sqlQuery, @"\b(INSERT|UPDATE|DELETE)\b", RegexOptions.IgnoreCase))
                 {
                     message.AppendLine("--Error: Only SELECT Commands are allowed");
                     result.State = ResultState.ERROR;
