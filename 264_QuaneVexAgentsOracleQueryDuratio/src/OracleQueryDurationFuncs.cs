@@ -8,6 +8,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace QuaneVex.Agents.OracleQueryDurationAgent
 {
@@ -102,10 +103,9 @@ namespace QuaneVex.Agents.OracleQueryDurationAgent
 
                         if (result.State == ResultState.OK)
                         {
-                            // The check is a plain substring match on the upper-cased text, so any
-                            // query merely containing these words, for example a column named
-                            // UPDATED_AT, is rejected too.
-                            if (sqlQuery.ToUpper().Contains("INSERT") || sqlQuery.ToUpper().Contains("UPDATE") || sqlQuery.ToUpper().Contains("DELETE"))
+                            // The words count only where they stand alone, so a column named
+                            // UPDATED_AT passes.
+                            if (Regex.IsMatch(sqlQuery, @"\b(INSERT|UPDATE|DELETE)\b", RegexOptions.IgnoreCase))
                             {
                                 messageBuilder.AppendLine("--Error: Only SELECT Commands are allowed");
                                 result.State = ResultState.ERROR;
