@@ -637,7 +637,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
 
                 catch (Exception ex)
                 {
-                    if (i == RetryCount)
+                    if (i == RetryCount - 1)
                     {
                         log4.ErrorFormat("SNMP request error. target: {0} - community: {1} - oid: {2}", targetIp.ToString(), "***", variable);
                         log4.Error(ex);
@@ -1610,7 +1610,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                     }
                     catch (Exception ex)
                     {
-                        if (i == RetryCount)
+                        if (i == RetryCount - 1)
                         {
                             log4.Error("SNMP Function in Agents.Common, getNewWalkMethod 1", ex);
                             throw new Exception("No SNMP results could be obtained from target");
@@ -1638,11 +1638,12 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                             }
                             else
                                 ResizeArray(ref result, tableElements, existingIndexes.Count);
+                            break;
                         }
                     }
                     catch (Exception ex)
                     {
-                        if (i == RetryCount)
+                        if (i == RetryCount - 1)
                         {
                             log4.Error("SNMP Function in Agents.Common, getNewWalkMethod 2", ex);
                             throw new Exception("No SNMP results could be obtained from target");
@@ -1698,7 +1699,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                     }
                     catch (Exception ex)
                     {
-                        if (i == RetryCount)
+                        if (i == RetryCount - 1)
                         {
                             log4.Error("SNMP Function in Agents.Common, getNewWalkMethod 2", ex);
                             throw new Exception("No SNMP results could be obtained from target");
@@ -1840,7 +1841,7 @@ namespace QuaneVex.Agent.Common.SnmpWrapper
                     }
                     catch (Exception ex)
                     {
-                        if (i == RetryCount)
+                        if (i == RetryCount - 1)
                         {
                             log4.Error("SNMP Function in Agents.Common, getNewWalkMethod 2", ex);
                             throw new Exception("No SNMP results could be obtained from target");
