@@ -162,6 +162,7 @@ namespace QuaneVex.Agents.ExchangeCVEHealthAgent {
 
                         if (psQueueResult.CurrentState == QueueStatus.PERMANENT_FAILURE) {
                             result.State = DataTypes.Agents.ResultState.Unknown;
+                            problemCount = 0;
                             return result;
                         }
                         if (psQueueResult.CurrentState == QueueStatus.QUEUED) {
