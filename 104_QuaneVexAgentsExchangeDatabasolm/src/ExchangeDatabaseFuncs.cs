@@ -513,11 +513,12 @@ namespace QuaneVex.Agents.ExchangeDatabasolmeDor
                 psResult = link.EnqueuePowerShell(guid, scriptToLoad, payload_args, args, type, psResult);
 
 
-                // A rejected queue entry is reported as "protection" without counting a problem,
+                // A rejected queue entry is reported as "protection" and resets the problem count,
                 // so it does not trigger a retry.
                 if (psResult.CurrentState == QueueStatus.rejected)
                 {
                     result.State = ResultState.protection;
+                    problemCount = 0;
                     return result;
                 }
 
