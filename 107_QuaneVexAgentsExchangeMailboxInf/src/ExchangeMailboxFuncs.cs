@@ -344,11 +344,12 @@ namespace QuaneVex.Agents.ExchangeMailboxInfoAgent
 
                 queueObject = link.EnqueuePowerShell(guid, script, psArgs, initArgs, type, queueObject);
 
-                // A cancelled queue entry returns Pending at once without counting a problem, so
+                // A cancelled queue entry returns Pending at once and resets the problem count, so
                 // restartHelper does not retry it.
                 if (queueObject.CurrentState == QueueStatus.Cancelled)
                 {
                     result.State = ResultState.Pending;
+                    problemCount = 0;
                     return result;
                 }
 
