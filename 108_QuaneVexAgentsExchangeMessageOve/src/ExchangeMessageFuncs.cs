@@ -283,11 +283,12 @@ namespace QuaneVex.Agents.ExchangeMessageOverviewAgent
                 psResult.WaitEvent = new ManualResetEvent(false);
                 psResult.TimeoutInMinutes = 6;
                 psResult = link.EnqueuePowerShell(this.agentGuid, script, scriptArgs, pSInitArgs, type, psResult);
-                // A queue error returns Unknown at once. The counter does not change and no
-                // message is added, so restartHelper does not retry this case.
+                // A queue error returns Unknown at once. The counter is reset and no message is
+                // added, so restartHelper does not retry this case.
                 if (psResult.CurrentState == QueueStatus.Error)
                 {
                     result.State = ResultState.Unknown;
+                    problemCount = 0;
                     return result;
                 }
                 else if (psResult.CurrentState == QueueStatus.Waiting)
