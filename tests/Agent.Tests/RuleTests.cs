@@ -11,6 +11,11 @@ using Xunit;
 
 namespace Agent.Tests
 {
+    /// <summary>Tests that measure real time run on their own, after the classes that run side by side.</summary>
+    [CollectionDefinition("timing", DisableParallelization = true)]
+    public sealed class TimingCollection { }
+
+    [Collection("timing")]
     public class RuleTests
     {
         /// <summary>A legacy agent: only action(), reporting with the Fire*Event methods.</summary>
