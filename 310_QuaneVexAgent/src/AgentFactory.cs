@@ -425,7 +425,7 @@ namespace QuaneVex.Agent
 
         private const uint WTD_UI_NONE = 2;
         private const uint WTD_REVOKE_NONE = 0;
-        private const uint WTD_REVOKE_WHOLECHAIN = 1;
+        public const uint WTD_REVOKE_WHOLECHAIN = 1;
         private const uint WTD_CHOICE_FILE = 1;
         private const uint WTD_STATEACTION_VERIFY = 1;
         private const uint WTD_STATEACTION_CLOSE = 2;
@@ -438,6 +438,24 @@ namespace QuaneVex.Agent
             IntPtr pWVTData);
 
         private bool VerifyAuthenticodeSignature(string filePath)
+        {
+            try
+            {
+                return VerifyFileTrust(filePath, WTD_REVOKE_NONE) == 0; // ERROR_SUCCESS
+            }
+            catch (Exception ex)
+            {
+                log4.WarnFormat("WinVerifyTrust failed for '{0}': {1}", filePath, ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Runs the generic verify action of WinVerifyTrust on the file's Authenticode signature with
+        /// the given revocation checks and returns its result, 0 for a valid, trusted signature.
+        /// Throws where wintrust.dll can't be called.
+        /// </summary>
+        public static uint VerifyFileTrust(string filePath, uint revocationChecks)
         {
             var actionId = new Guid("{00AAC56B-CD44-11d0-8CC2-00C04FC295EE}");
 
@@ -469,7 +487,7 @@ namespace QuaneVex.Agent
                     pPolicyCallbackData = IntPtr.Zero,
                     pSIPClientData = IntPtr.Zero,
                     dwUIChoice = WTD_UI_NONE,
-                    fdwRevocationChecks = WTD_REVOKE_NONE,
+                    fdwRevocationChecks = revocationChecks,
                     dwUnionChoice = WTD_CHOICE_FILE,
                     pFile = pInfo,
                     dwStateAction = WTD_STATEACTION_VERIFY,
@@ -487,12 +505,7 @@ namespace QuaneVex.Agent
                 // Set only after WinVerifyTrust returns, so the close call happens only when the
                 // verify action was actually made.
                 needsClose = true;
-                return result == 0; // ERROR_SUCCESS
-            }
-            catch (Exception ex)
-            {
-                log4.WarnFormat("WinVerifyTrust failed for '{0}': {1}", filePath, ex.Message);
-                return false;
+                return result;
             }
             finally
             {

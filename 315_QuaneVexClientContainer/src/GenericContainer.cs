@@ -560,60 +560,15 @@ namespace QuaneVex.Client.Container
             return OS.win;
         }
 
-        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
         private const int CERT_E_REVOCATION_FAILURE = unchecked((int)0x800B010E);
         private const int CRYPT_E_REVOCATION_OFFLINE = unchecked((int)0x80092013);
         private const int CERT_E_UNTRUSTEDROOT = unchecked((int)0x800B0109);
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct WinTrustFileInfo
-        {
-            public uint cbStruct;
-            public string pcwszFilePath;
-            public IntPtr hFile;
-            public IntPtr pgKnownSubject;
-        }
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct WinTrustData
-        {
-            public uint cbStruct;
-            public IntPtr pPolicyCallbackData;
-            public IntPtr pSIPClientData;
-            public uint dwUIChoice;
-            public uint fdwRevocationChecks;
-            public uint dwUnionChoice;
-            public IntPtr pFile;
-            public uint dwStateAction;
-            public IntPtr hWVTStateData;
-            public IntPtr pwszURLReference;
-            public uint dwProvFlags;
-            public uint dwUIContext;
-            public IntPtr pSignatureSettings;
-        }
-
-        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
-        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
-
         private static bool verifyFileTrust(string filepath)
         {
-            IntPtr pFile = IntPtr.Zero;
             try
             {
-                var fileInfo = new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = filepath };
-                pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
-                Marshal.StructureToPtr(fileInfo, pFile, false);
-                var data = new WinTrustData
-                {
-                    cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustData)),
-                    dwUIChoice = 2,
-                    fdwRevocationChecks = 1,
-                    dwUnionChoice = 1,
-                    pFile = pFile,
-                    dwStateAction = 0,
-                    dwProvFlags = 0x80
-                };
-                int result = WinVerifyTrust(new IntPtr(-1), WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data);
+                int result = unchecked((int)AgentFactory.VerifyFileTrust(filepath, AgentFactory.WTD_REVOKE_WHOLECHAIN));
                 // A revocation list that can't be reached (e.g. no internet) does not count as
                 // revoked, and a self-signed certificate is trusted through its thumbprint; a
                 // revoked, expired or broken signature still fails.
@@ -621,14 +576,6 @@ namespace QuaneVex.Client.Container
                     || result == CERT_E_UNTRUSTEDROOT;
             }
             catch (Exception) { return false; }
-            finally
-            {
-                if (pFile != IntPtr.Zero)
-                {
-                    Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
-                    Marshal.FreeHGlobal(pFile);
-                }
-            }
         }
 
         private X509Certificate loadFromFile(string filepath)
