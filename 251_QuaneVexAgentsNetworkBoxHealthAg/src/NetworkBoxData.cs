@@ -660,6 +660,30 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
         }
 
         /// <summary>
+        /// A GET request for dataUrl with the box's authentication.
+        /// </summary>
+        private HttpWebRequest createDataRequest(string dataUrl)
+        {
+            HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(dataUrl);
+
+            req.Method = "GET";
+            if (versionAPI == 2)
+            {
+                // Version 2 authenticates either by the login cookies or by the bearer token,
+                // never both. Version 1 sends neither.
+                if (auth_Token == string.Empty)
+                {
+                    req.CookieContainer = cookieJar;
+                }
+                else
+                {
+                    req.Headers["Authorization"] = "Bearer " + auth_Token;
+                }
+            }
+            return req;
+        }
+
+        /// <summary>
         /// Returns the raw response body for the URL. For version 2 it performs the cookie login
         /// first when needed, retries each request once after 30 seconds, and rethrows if the retry
         /// also fails.
@@ -741,22 +765,7 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
 
             log4.Debug("getAPIResultText WEBREQ");
 
-            HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(dataUrl);
-
-            req.Method = "GET";
-            if (versionAPI == 2)
-            {
-                // Version 2 authenticates either by the login cookies or by the bearer token,
-                // never both. Version 1 sends neither.
-                if (auth_Token == string.Empty)
-                {
-                    req.CookieContainer = cookieJar;
-                }
-                else
-                {
-                    req.Headers["Authorization"] = "Bearer " + auth_Token;
-                }
-            }
+            HttpWebRequest req = createDataRequest(dataUrl);
 
             try
             {
@@ -777,19 +786,7 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
                 log4.Debug("getAPIResultText - Try webRequest again after 30 sec because of exception", e);
                 //Retry
                 Thread.Sleep(30 * 1000);
-                req = (HttpWebRequest)HttpWebRequest.Create(dataUrl);
-                req.Method = "GET";
-                if (versionAPI == 2)
-                {
-                    if (auth_Token == string.Empty)
-                    {
-                        req.CookieContainer = cookieJar;
-                    }
-                    else
-                    {
-                        req.Headers["Authorization"] = "Bearer " + auth_Token;
-                    }
-                }
+                req = createDataRequest(dataUrl);
                 try
                 {
                     using (response = (HttpWebResponse)req.GetResponse())
