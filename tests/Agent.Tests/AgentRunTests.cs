@@ -93,6 +93,17 @@ namespace Agent.Tests
             File.Delete(log);
         }
 
+        /// <summary>Writes a shell script under the tool's file name into a new temporary folder.</summary>
+        internal static string fakeTool(string fileName, string script)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            var tool = Path.Combine(dir, fileName);
+            File.WriteAllText(tool, script);
+            Process.Start("chmod", "+x " + tool).WaitForExit();
+            return tool;
+        }
+
         [Theory]
         [InlineData("Normal", ResultState.OK)]
         [InlineData("Degraded", ResultState.Critical)]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using QuaneVex.Agents.HPAcuCliCheckAgent;
 using QuaneVex.DataTypes.Agents;
@@ -14,15 +13,11 @@ namespace Agent.Tests
         [Fact]
         public void Failed_array_stays_critical_when_its_MultiDomain_status_is_OK()
         {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            var cli = Path.Combine(dir, "ssacli.exe");
-            File.WriteAllText(cli, "#!/bin/sh\ncat <<'END'\n\n"
+            var cli = AgentRunTests.fakeTool("ssacli.exe", "#!/bin/sh\ncat <<'END'\n\n"
                 + "Smart Array P420i in Slot 0 (Embedded)\n   Bus Interface: PCI\n   Slot: 0\n   Serial Number: 5001438\n"
                 + "   Controller Status: OK\n   Cache Status: OK\n   Battery/Capacitor Status: OK\n   SATA NCQ Supported: True\n\n"
                 + "   Array: A\n      Interface Type: SAS\n      Status: Failed Drive\n      MultiDomain Status: OK\n      Array Type: Data\n\n"
                 + "END\n");
-            Process.Start("chmod", "+x " + cli).WaitForExit();
             var agent = AgentRunTests.setUp(new QuaneVex.Agents.HPAcuCliCheckAgent.HPAcuCliCheckAgent(), new TestLink(),
                 new Dictionary<string, string> { ["utilityPath"] = cli });
 
@@ -32,7 +27,7 @@ namespace Agent.Tests
             Assert.Equal(ResultState.Critical, result.State);
             Assert.Equal("Failed Drive", (string)array["arrStateStr"]);
             Assert.Equal((int)ResultState.Critical, (int)array["arrState"]);
-            Directory.Delete(dir, true);
+            Directory.Delete(Path.GetDirectoryName(cli), true);
         }
     }
 }

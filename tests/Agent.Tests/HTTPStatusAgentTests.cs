@@ -14,8 +14,11 @@ namespace Agent.Tests
     /// <summary>The HTTP status check against small HTTP servers on 127.0.0.1.</summary>
     public class HTTPStatusAgentTests
     {
-        /// <summary>Answers every request with 200, the way a forward proxy relays a good page.</summary>
-        private static TcpListener startProxy()
+        /// <summary>
+        /// A plain HTTP server on 127.0.0.1 that answers every request with 200 and the body that
+        /// answer gives for the request line.
+        /// </summary>
+        internal static TcpListener startHttp(Func<string, string> answer, string contentType = "text/plain")
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -29,16 +32,25 @@ namespace Agent.Tests
                         using (var stream = client.GetStream())
                         {
                             var reader = new StreamReader(stream, Encoding.ASCII);
+                            string first = reader.ReadLine();
                             string line;
                             while (!string.IsNullOrEmpty(line = reader.ReadLine())) { }
-                            var answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
-                            stream.Write(answer, 0, answer.Length);
+                            var body = Encoding.UTF8.GetBytes(answer(first));
+                            var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: " + contentType + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                            stream.Write(head, 0, head.Length);
+                            stream.Write(body, 0, body.Length);
                         }
                     }
                 }
                 catch (Exception) { }
             }) { IsBackground = true }.Start();
             return listener;
+        }
+
+        /// <summary>Answers every request with 200, the way a forward proxy relays a good page.</summary>
+        private static TcpListener startProxy()
+        {
+            return startHttp(request => "ok");
         }
 
         [Fact]

@@ -13,37 +13,18 @@ namespace Agent.Tests
     /// <summary>MikrotikRouterOSAgent against a RouterOS API on 127.0.0.1:8728.</summary>
     public class MikrotikRouterOSAgentTests
     {
-        [Fact]
-        public void MikrotikRouterOSAgent_router_without_routerboard_still_reports_cpu_and_ram()
+        [Theory]
+        // A virtual router (CHR) answers /system/routerboard/print with routerboard=false and no
+        // firmware fields.
+        [InlineData(new[] { "!re", "=routerboard=false" }, "7.12.1 (stable)")]
+        // Firmware still at the factory 6.48 while RouterOS runs 6.48.6.
+        [InlineData(new[] { "!re", "=routerboard=true", "=current-firmware=6.48", "=factory-firmware=6.48", "=upgrade-firmware=6.48" }, "6.48.6 (long-term)")]
+        public void MikrotikRouterOSAgent_still_reports_cpu_and_ram_when_the_firmware_check_cannot_run(string[] routerboard, string version)
         {
-            // A virtual router (CHR) answers /system/routerboard/print with routerboard=false and
-            // no firmware fields.
             var replies = new Dictionary<string, string[][]>
             {
-                ["/system/routerboard/print"] = new[] { new[] { "!re", "=routerboard=false" } },
-                ["/system/resource/print"] = new[] { new[] { "!re", "=free-memory=805306368", "=total-memory=1073741824", "=cpu-load=12", "=version=7.12.1 (stable)" } }
-            };
-            using (var router = new RouterOsApi(replies))
-            {
-                var agent = AgentRunTests.setUp(new MikrotikRouterOSAgent(), new TestLink(),
-                    new Dictionary<string, string> { ["ip"] = "127.0.0.1", ["username"] = "admin", ["pwd"] = "secret" });
-
-                var result = agent.execute();
-
-                Assert.NotNull(result.toJson()["data"]["perfInfo"]);
-                Assert.Contains("--OK: CPU usage is OK, 12 %", result.Message);
-                Assert.Contains("--OK: RAM usage is OK, 25 %", result.Message);
-            }
-        }
-
-        [Fact]
-        public void MikrotikRouterOSAgent_routeros_version_with_three_parts_still_reports_cpu_and_ram()
-        {
-            // Firmware still at the factory 6.48 while RouterOS runs 6.48.6.
-            var replies = new Dictionary<string, string[][]>
-            {
-                ["/system/routerboard/print"] = new[] { new[] { "!re", "=routerboard=true", "=current-firmware=6.48", "=factory-firmware=6.48", "=upgrade-firmware=6.48" } },
-                ["/system/resource/print"] = new[] { new[] { "!re", "=free-memory=805306368", "=total-memory=1073741824", "=cpu-load=12", "=version=6.48.6 (long-term)" } }
+                ["/system/routerboard/print"] = new[] { routerboard },
+                ["/system/resource/print"] = new[] { new[] { "!re", "=free-memory=805306368", "=total-memory=1073741824", "=cpu-load=12", "=version=" + version } }
             };
             using (var router = new RouterOsApi(replies))
             {

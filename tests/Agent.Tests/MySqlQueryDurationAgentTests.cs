@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace Agent.Tests
@@ -14,10 +12,7 @@ namespace Agent.Tests
         public void A_query_is_refused_only_for_a_forbidden_command(string query, bool refused)
         {
             // No server listens on the port, so a query that passes the rules reaches the connect.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = QNAPBackupHealthAgentTests.freePort();
             var agent = AgentRunTests.setUp(new QuaneVex.Agents.MySqlQueryDurationAgent.MySqlQueryDurationAgent(), new TestLink(),
                 new Dictionary<string, string>
                 {

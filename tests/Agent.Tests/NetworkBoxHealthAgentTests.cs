@@ -1,9 +1,7 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using QuaneVex.Agents.NetworkBoxHealthAgent;
 using Xunit;
@@ -24,31 +22,7 @@ namespace Agent.Tests
             string detail = "{\"dataset\":{\"vpn\":{\"B1\":[]},\"reachability\":{\"B1\":{}}," +
                 "\"health\":{\"contract_servicetype\":\"full\",\"complete\":\"2030-01-01\"}," +
                 "\"health_metric\":{\"B1\":[{\"gms_service_nice\":\"DISKSPACE\",\"health_service_message\":\"" + diskMessage.Replace("\n", "\\n") + "\",\"health_service_status\":\"0\"}]}}}";
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        using (var client = listener.AcceptTcpClient())
-                        using (var stream = client.GetStream())
-                        {
-                            var reader = new StreamReader(stream, Encoding.ASCII);
-                            string first = reader.ReadLine();
-                            string line;
-                            while (!string.IsNullOrEmpty(line = reader.ReadLine())) { }
-                            var body = Encoding.UTF8.GetBytes(first.Contains("/asset") ? asset : detail);
-                            var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-                            stream.Write(head, 0, head.Length);
-                            stream.Write(body, 0, body.Length);
-                        }
-                    }
-                }
-                catch (Exception) { }
-            }) { IsBackground = true }.Start();
-            return listener;
+            return HTTPStatusAgentTests.startHttp(request => request.Contains("/asset") ? asset : detail, "application/json");
         }
 
         [Theory]

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace Agent.Tests
@@ -13,10 +11,7 @@ namespace Agent.Tests
         public void Empty_useWindowsAuth_with_credentials_runs_the_check()
         {
             // No server listens on the port, so the check reaches the connect and reports that.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = QNAPBackupHealthAgentTests.freePort();
             var agent = AgentRunTests.setUp(new QuaneVex.Agents.PostgreSQLHealthAgent.PostgreSQLHealthAgent(), new TestLink(),
                 new Dictionary<string, string>
                 {

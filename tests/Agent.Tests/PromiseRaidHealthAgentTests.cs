@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using QuaneVex.DataTypes.Events;
 using Xunit;
@@ -13,12 +12,9 @@ namespace Agent.Tests
         [Fact]
         public void Healthy_controller_reports_every_section_OK()
         {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            var cli = Path.Combine(dir, "cliib.exe");
             // Each table ends with a blank line, as the tool prints it. A command it does not
             // know gets an error on standard error and no output.
-            File.WriteAllText(cli, "#!/bin/sh\ncase \"$2\" in\n"
+            var cli = AgentRunTests.fakeTool("cliib.exe", "#!/bin/sh\ncase \"$2\" in\n"
                 + "'ctrl -a list') printf 'CId  Alias   OpStatus  ReadinessStatus\\n=====================================\\n0    Ctrl0   OK        Active\\n\\n' ;;\n"
                 + "'array -a list') printf 'DaId  Alias  OpStatus  CfgCapacity  FreeCapacity\\n=====================================\\n0     DA0    OK        499GB        0GB\\n\\n' ;;\n"
                 + "'battery -a list') printf 'BId  Status  EstimatedHoldTime\\n=====================================\\n0    OK      72\\n\\n' ;;\n"
@@ -26,7 +22,6 @@ namespace Agent.Tests
                 + "'logdrv -a list') printf 'LdId  Alias  OpStatus  Capacity  RAID\\n=====================================\\n0     LD0    OK        499GB     RAID1\\n\\n' ;;\n"
                 + "'enclosure -a list') printf 'EncId  EnclosureType  Status\\n=====================================\\n1      J630s          OK\\n\\n' ;;\n"
                 + "*) echo \"Error (0x4006): Invalid setting parameters\" >&2; exit 1 ;;\nesac\n");
-            Process.Start("chmod", "+x " + cli).WaitForExit();
             var agent = AgentRunTests.setUp(new QuaneVex.Agents.PromiseRaidHealthAgent.PromiseRaidHealthAgent(), new TestLink(),
                 new Dictionary<string, string> { ["path"] = cli });
             ExecuteEventArgs succeeded = null, failed = null;
@@ -34,7 +29,7 @@ namespace Agent.Tests
             agent.ExecuteFailedFinishEvent += (s, e) => failed = e;
 
             agent.action();
-            Directory.Delete(dir, true);
+            Directory.Delete(Path.GetDirectoryName(cli), true);
 
             Assert.True(failed == null, failed?.Message);
             Assert.NotNull(succeeded);

@@ -50,7 +50,7 @@ namespace Agent.Tests
             return listener;
         }
 
-        private static int freePort()
+        internal static int freePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
