@@ -97,7 +97,7 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
                 if (!string.IsNullOrEmpty(wingetPath))
                 {
                     var onlineRes = await getOnlineWingetVersionAsync();
-                    onlineVersion = onlineRes.Item2;
+                    onlineVersion = onlineRes?.Item2;
                     var curVer = getCLIResult(wingetPath, "--version");
                     if (string.IsNullOrEmpty(curVer))
                     {
@@ -111,8 +111,11 @@ namespace QuaneVex.Client.Container.Module.ManagedDeploy
                     {
                         //write version into registry for sensor
                         log.Info("Write WinGet version into registry for sensor.");
-                        writeIntoRegistry("wingetVersion", onlineVersion.ToString(), RegistryValueKind.String);
-                        if (onlineRes.Item1 != 0)
+                        if (onlineVersion != null)
+                        {
+                            writeIntoRegistry("wingetVersion", onlineVersion.ToString(), RegistryValueKind.String);
+                        }
+                        if (onlineRes != null && onlineRes.Item1 != 0)
                         {
                             log.Info("Write date of the last WinGet version call into registry for sensor.");
                             writeIntoRegistry("wingetDate", onlineRes.Item1.ToString(), RegistryValueKind.String);
