@@ -12,12 +12,12 @@ namespace QuaneVex.Client.Container.Networking.Firewall
         log4net.ILog log4 = log4net.LogManager.GetLogger(typeof(Advanced));
 
         /// <summary>
-        /// Construction fails when the HNetCfg.FwMgr ProgID is not registered; the created instance
+        /// Construction fails when the HNetCfg.FwPolicy2 ProgID is not registered; the created instance
         /// is discarded, so this only checks availability.
         /// </summary>
         public Advanced()
         {
-            Type t = Type.GetTypeFromProgID("HNetCfg.FwMgr", false);
+            Type t = Type.GetTypeFromProgID("HNetCfg.FwPolicy2", false);
             if(t != null)
             {
                 Activator.CreateInstance(t);
@@ -113,9 +113,9 @@ namespace QuaneVex.Client.Container.Networking.Firewall
                     //check if profiles is domain private public
                     if(profiles == 7)
                     {
-                        bool mDomain = (profiles & 1) != 0;
-                        bool mPrivate = (profiles & 2) != 0;
-                        bool mPublic = (profiles & 4) != 0;
+                        bool mDomain = mPolicy[NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_DOMAIN];
+                        bool mPrivate = mPolicy[NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE];
+                        bool mPublic = mPolicy[NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC];
                         return (mDomain || mPrivate || mPublic);
                     }
 
