@@ -82,6 +82,18 @@ namespace Client.Tests {
         }
 
         [Fact]
+        public void StoppingADeamonReportsEveryWaitingItem() {
+            var deamon = new DeamonInfo(ShellType.Normal, new PSInitArgs());
+            var items = Enumerable.Range(0, 3).Select(i => new PSQueueItem { Id = "A-" + i, Result = new PSResult() }).ToList();
+            foreach (var item in items) deamon.addToQueue(item);
+
+            deamon.Stop(true);
+
+            Assert.All(items, i => Assert.True(i.Result.WaitEvent.WaitOne(0), i.Id));
+            Assert.All(items, i => Assert.Equal(QueueStatus.ERROR, i.Result.CurrentState));
+        }
+
+        [Fact]
         public void AgentSettingsAreDecryptedAndAgentsWithoutSettingsRejected() {
             Directory.CreateDirectory(PathTools.getDataFolder());
             var enigma2 = new Enigma2(new Enigma("12345678", "s3cret"));
@@ -141,5 +153,6 @@ namespace Client.Tests {
 
             Assert.Single(db.findUnsent(groups).Where(m => m.AgentId == agent));
         }
+
     }
 }

@@ -366,6 +366,7 @@ namespace QuaneVex.Client.Container.PowerShell
                     log4.Debug("DeamonInfo, error file exception", ex);
                 }
 
+                bool itemFound;
                 do
                 {
                     log4.Debug("DEAMON " + this.deamonName + ": Dequeue called from reportAllItems");
@@ -381,6 +382,7 @@ namespace QuaneVex.Client.Container.PowerShell
                         currentItem = null;
                     }
 
+                    itemFound = currentItem != null;
                     if (currentItem != null)
                     {
                         lock (currentItem)
@@ -395,7 +397,7 @@ namespace QuaneVex.Client.Container.PowerShell
                             this.finishUPItem();
                         }
                     }
-                } while (currentItem != null);
+                } while (itemFound);
 
                 log4.Debug("DEAMON " + this.deamonName + ": Finished reporting all items");
             }
