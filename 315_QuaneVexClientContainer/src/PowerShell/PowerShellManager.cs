@@ -368,8 +368,9 @@ namespace QuaneVex.Client.Container.PowerShell
 
                 log4.Debug("DIRECT EXECUTE: Script Start Time: " + DateTime.Now.ToString());
                 proc.Start();
-                var strOutput = proc.StandardOutput.ReadToEnd();
+                var readTask = proc.StandardOutput.ReadToEndAsync();
                 proc.WaitForExit(120000);
+                var strOutput = proc.HasExited ? readTask.Result : String.Empty;
                 log4.Debug("DIRECT EXECUTE: PowerShell output: " + strOutput);
                 log4.Debug("DIRECT EXECUTE: Script End Time: " + DateTime.Now.ToString());
 
