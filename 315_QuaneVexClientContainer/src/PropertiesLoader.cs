@@ -162,9 +162,12 @@ namespace QuaneVex.Client.Container
             log4ga.DebugFormat("proxy tmp type: {0}", proxyTypeString);
             int proxyPort = 8080;
             string proxyUrl = this.reader.readProperty("proxyUrl");
-            // TryParse sets proxyPort to 0 when it fails, so the 8080 set just before does not
-            // survive.
-            int.TryParse(this.reader.readProperty("proxyPort"), out proxyPort);
+            // TryParse sets proxyPort to 0 when it fails, so the default 8080 is set again in that
+            // case.
+            if (!int.TryParse(this.reader.readProperty("proxyPort"), out proxyPort))
+            {
+                proxyPort = 8080;
+            }
             string proxyDomain = this.reader.readProperty("proxyDomain");
             string proxyUser = this.reader.readProperty("proxyUser");
             string proxyPw = this.reader.readProperty("proxyPassword");
