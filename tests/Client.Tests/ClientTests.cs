@@ -93,6 +93,28 @@ namespace Client.Tests {
             Assert.All(items, i => Assert.Equal(QueueStatus.ERROR, i.Result.CurrentState));
         }
 
+        private sealed class WaitingRun : QuaneVex.Interfaces.RemoteExecution.GenericExecutionInformation {
+            public override bool IsService => false;
+            public override bool AdministratorRequired => false;
+            public override bool ValidCredentialsRequired => false;
+            public override bool WaitForFinish => true;
+            public override bool fullfillRequirements() => true;
+            public override bool initResult() {
+                Result = new QuaneVex.Client.Container.RemoteExecution.Result(true, "done");
+                return true;
+            }
+        }
+
+        [Fact]
+        public void AWaitingRunReportsItsStart() {
+            var started = new ManualResetEvent(false);
+            var executer = new QuaneVex.Client.Container.RemoteExecution.ProcessExecuter(new WaitingRun { Path = "/bin", Name = "sleep", Args = "1" });
+
+            Assert.True(executer.start(() => started.Set(), e => true));
+
+            Assert.True(started.WaitOne(10000));
+        }
+
         [Fact]
         public void AgentSettingsAreDecryptedAndAgentsWithoutSettingsRejected() {
             Directory.CreateDirectory(PathTools.getDataFolder());

@@ -158,6 +158,9 @@ namespace QuaneVex.Client.Container.RemoteExecution
                     // if you do not need to wait just start it
                     if (this.info.WaitForFinish)
                     {
+                        // Reported before the wait, as the Exited handler clears onStarted when
+                        // the process ends.
+                        this.IsStarted = true;
                         try
                         {
                             // Reading all of stdout before WaitForExit prevents the deadlock where
@@ -189,8 +192,8 @@ namespace QuaneVex.Client.Container.RemoteExecution
                         setResult();
                     }
                     
-                    // IsStarted is set only after the wait ends, so for waiting runs "started"
-                    // means the process has already finished.
+                    // A waiting run has already reported its start before the wait; a run that
+                    // does not wait reports it once its result is built.
                     this.IsStarted = true;
                 }
                 );
