@@ -117,7 +117,7 @@ namespace QuaneVex.Client.Container.Update
 		/// </summary>
 		private void killRunningUpdater()
 		{
-			Process[] processes = Process.GetProcessesByName(Constants.EXECUTABLE_UPDATER_NAME);
+			Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Constants.EXECUTABLE_UPDATER_NAME));
 			if (processes.Length < 1)
 			{
 				log4.InfoFormat("no process {0} found", Constants.EXECUTABLE_UPDATER_NAME);
@@ -252,7 +252,7 @@ namespace QuaneVex.Client.Container.Update
 				File.Copy(from, to);
 			}
 
-			if (File.GetCreationTimeUtc(from) > File.GetCreationTimeUtc(to))
+			if (File.GetLastWriteTimeUtc(from) > File.GetLastWriteTimeUtc(to))
 			{
 				log4.InfoFormat("copy {0} to {1} because destination is older", from, to);
 				File.Copy(from, to, true);
