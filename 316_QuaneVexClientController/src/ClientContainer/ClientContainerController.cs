@@ -95,7 +95,7 @@ namespace QuaneVex.Client.Controller.ClientContainer {
 
         /// <summary>
         /// With a running container the restart is delegated to it and discovery is left alone;
-        /// without one only discovery is disposed.
+        /// without one discovery is disposed and started again.
         /// </summary>
         public bool restart() {
             if (container != null) {
@@ -104,6 +104,9 @@ namespace QuaneVex.Client.Controller.ClientContainer {
             
             if (connectorFinder != null) {
                 connectorFinder.Dispose();
+                connectorFinder = new MainFinder(containerProperties,
+                    startupContainer);
+                connectorFinder.find();
             }
             
             return true;
