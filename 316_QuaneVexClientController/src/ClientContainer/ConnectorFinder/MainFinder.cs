@@ -128,14 +128,9 @@ namespace QuaneVex.Client.Controller.ClientContainer.ConnectorFinder {
 
                 PropertyReader r = new PropertyReader(CONF_NAME);
                 
-                // The first server seen fixes the parent id and saves it, so later servers with
-                // another id are refused.
-                if (string.IsNullOrEmpty(props.ParentId)) {
-                    props.ParentId = server.ContainerId;
-                    r.writeProperty("parentGuid", props.ParentId);
-                }
-                
-                if (props.ParentId != server.ContainerId) {
+                // The first server that passes the secret key check fixes the parent id and saves
+                // it, so later servers with another id are refused.
+                if (!string.IsNullOrEmpty(props.ParentId) && props.ParentId != server.ContainerId) {
                     log4.Info("will not communicate with this connector, it is not the desired master.");
                     log4.InfoFormat("desired: {0}; this is: {1}", props.ParentId, server.ContainerId);
                     return false;
@@ -151,6 +146,11 @@ namespace QuaneVex.Client.Controller.ClientContainer.ConnectorFinder {
                 } catch(Exception e) {
                     log4.Error("checking for secret key failed with exception. will dismiss REST communicator.", e);
                     return false;
+                }
+
+                if (string.IsNullOrEmpty(props.ParentId)) {
+                    props.ParentId = server.ContainerId;
+                    r.writeProperty("parentGuid", props.ParentId);
                 }
 
                 try {
