@@ -107,8 +107,10 @@ namespace QuaneVex.Client.Controller.ClientContainer.ConnectorFinder {
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;
             Process p;
+            string stdOut;
             try { 
                 p = Process.Start(startInfo);
+                stdOut = p.StandardOutput.ReadToEnd();
                 // Waits for the process with no timeout, so a hung discovery blocks this timer
                 // thread.
                 p.WaitForExit();
@@ -123,7 +125,6 @@ namespace QuaneVex.Client.Controller.ClientContainer.ConnectorFinder {
             JArray result;
 
             try {
-                string stdOut = p.StandardOutput.ReadToEnd();
                 result = parseDiscoveryResult(stdOut);
                 if (result == null) {
                     throw new Exception("parse result is null");
