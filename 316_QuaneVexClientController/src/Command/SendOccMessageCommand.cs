@@ -28,7 +28,7 @@ namespace QuaneVex.Client.Controller.Command
                 object curVal = null;
                 if (curJ["value"].Type == JTokenType.Object)
                 {
-                    curVal = (JProperty)curJ["value"];
+                    curVal = (JObject)curJ["value"];
                 }
                 else if (curJ["value"].Type == JTokenType.String)
                 {
