@@ -60,7 +60,14 @@ namespace QuaneVex.Client.Controller.MasterContainerNS.HttpServer.Route
 				model.MessageId = parameters["messageId"];
 				ThreadPool.QueueUserWorkItem(delegate
 				{
-					MasterContainerHttpServer.Container.sendRemoteActionResult(model.MessageId, parameters["containerId"], model.SenderId, model.Success, model.Message, global::Newtonsoft.Json.Linq.JArray.Parse(model.Data));
+					try
+					{
+						MasterContainerHttpServer.Container.sendRemoteActionResult(model.MessageId, parameters["containerId"], model.SenderId, model.Success, model.Message, global::Newtonsoft.Json.Linq.JArray.Parse(model.Data));
+					}
+					catch (Exception ex)
+					{
+						PushRoutes.log.Error("sendRemoteActionResult failed", ex);
+					}
 				});
 				return base.Response.AsJson<SuccessResponseModel<bool>>(new SuccessResponseModel<bool>(true), HttpStatusCode.OK);
 			};
