@@ -292,7 +292,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
       } catch (Exception ex) {
         log4.Error("haven't been able to send measurement", ex);
       }
-      return true;
+      return false;
     }
 
 
@@ -354,7 +354,7 @@ namespace QuaneVex.Client.Controller.MasterContainerNS {
     public bool sendHeartbeat() {
       if (isOccConnector) {
         IRestResult res = dispatcher.post(urls.Config, string.Format("/2/container/{0}/heartbeat", props.ContainerId), null);
-        bool success = (bool)res.Json["success"];
+        bool success = (bool?)res.Json["success"] ?? false;
         return success;
       } else {
         this.occCommunicator.sendHeartbeat(props.ContainerId);
