@@ -153,6 +153,7 @@ namespace QuaneVex.Client.MAB.NetJapan
 			{
 				var control = new ServiceController("AipControl");
 				control.Stop();
+				control.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
 				control.Start();
 			}
 			catch (Exception)
