@@ -75,5 +75,22 @@ namespace ClientModules.Tests
             Assert.Equal(1234567L, daily.BackupSizeBytesCompressed);
             Assert.Equal("unknown", info.Jobs.Find(j => j.Name == "Weekly").Status);
         }
+
+        [Fact]
+        public void A_status_file_being_written_leaves_the_other_jobs_readable()
+        {
+            job("Daily", @"<JobStatus xmlns:agentdata=""urn:x"">
+  <agentdata:result>Completed</agentdata:result>
+  <agentdata:errors>1</agentdata:errors>
+</JobStatus>", null);
+            job("Weekly", @"<JobStatus xmlns:agentdata=""urn:x"">
+  <agentdata:result>Comp", null);
+
+            var info = new ManagedTerraCloud().getProductInfo();
+
+            Assert.Equal(2, info.Jobs.Count);
+            Assert.Equal(1, info.Jobs.Find(j => j.Name == "Daily").ErrorCount);
+            Assert.Equal("unknown", info.Jobs.Find(j => j.Name == "Weekly").Status);
+        }
     }
 }

@@ -25,7 +25,7 @@ namespace QuaneVex.Client.MAB.TerraCloud
 
         public int install(String webCC, String username, String password, List<string> plugins, String encryptionPassword, bool update)
         { 
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             var dataPath = PathTools.getDataFolder();
             string managedTerraDataDir = Path.Combine(dataPath, "TerraCloud");
             int returnCode = 0;
@@ -81,6 +81,10 @@ namespace QuaneVex.Client.MAB.TerraCloud
                 if (!File.Exists(localDownloadPath))
                 {
                     log4.Debug("skipped due to file exists");
+                }
+                if (!hashMatched)
+                {
+                    returnCode = -1;
                 }
                 //USE /s switch for silent /v parameter for Setup command line /q silent and disable notification windows /qn Silent Installation of setup
                 if (hashMatched)
@@ -192,7 +196,7 @@ namespace QuaneVex.Client.MAB.TerraCloud
             var isRunning = false;
             try
             {
-                isRunning = Process.GetProcessesByName(fileName).Length > 0;
+                isRunning = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(fileName)).Length > 0;
                 return isRunning;
             }
             catch (Exception ex)
@@ -322,7 +326,16 @@ namespace QuaneVex.Client.MAB.TerraCloud
                     string text = string.Empty;
                     using (StreamReader reader = new StreamReader(File.Open(backupStatusPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                         text = reader.ReadToEnd();
-                    doc.LoadXml(text);
+                    try
+                    {
+                        doc.LoadXml(text);
+                    }
+                    catch (XmlException ex)
+                    {
+                        log4.Debug("Managed Terra Cloud, reading backup status failed", ex);
+                        backupJob.Status = "unknown";
+                        continue;
+                    }
                     var nameSpace = doc.GetElementsByTagName("JobStatus");
                     foreach (XmlNode node in nameSpace)
                     {
@@ -332,15 +345,21 @@ namespace QuaneVex.Client.MAB.TerraCloud
                             { backupJob.Status = child.InnerText; }
                             else if (child.Name == "agentdata:dateTime")
                             {
-                                backupJob.LastRun = DateTime.Parse(child.InnerText);
+                                DateTime lastRun;
+                                if (DateTime.TryParse(child.InnerText, out lastRun))
+                                    backupJob.LastRun = lastRun;
                             }
                             else if (child.Name == "agentdata:errors")
                             {
-                                backupJob.ErrorCount = int.Parse(child.InnerText);
+                                int errorCount;
+                                if (int.TryParse(child.InnerText, out errorCount))
+                                    backupJob.ErrorCount = errorCount;
                             }
                             else if (child.Name == "agentdata:warnings")
                             {
-                                backupJob.WarningCount = int.Parse(child.InnerText);
+                                int warningCount;
+                                if (int.TryParse(child.InnerText, out warningCount))
+                                    backupJob.WarningCount = warningCount;
                             }
                             else if (child.Name == "agentdata:logFile")
                             {
