@@ -106,6 +106,7 @@ namespace QuaneVex.Client.MAV.Sophos
                     if (!File.Exists(localDownloadPath))
                     {
                         log4.Debug("skipped due to file exists");
+                        result = -1;
                     }
                     else
                     {
