@@ -267,7 +267,7 @@ namespace QuaneVex.Client.Update
                     },
                     (ex) => { log.Fatal("Download failed.", ex); }, () =>
                     {
-                        count++;
+                        System.Threading.Interlocked.Increment(ref count);
                     }, fileDepotUrl);
             }
 
