@@ -95,6 +95,7 @@ namespace QuaneVex.Database.AgentStateLog
                     } catch(Exception ex) {
                         log4.Error("can not open db connection to sequence", ex);
                         this.closeConnection(sqlite_conn, null);
+                        this.sqlite_conn = null;
                     }
                 }
                 return this.sqlite_conn;
