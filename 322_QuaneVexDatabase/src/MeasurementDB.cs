@@ -275,23 +275,23 @@ namespace QuaneVex.Database
             {
                 sqlite_conn = connect();
                 sqlite_cmd = sqlite_conn.CreateCommand();
-                // Numbers are written with InvariantCulture "F" so a comma decimal separator
-                // cannot break the SQL. Note that "F" rounds to two decimals, so 1.2345 is stored
-                // as 1.23. Booleans become 'True'/'False'.
+                // Numbers are written with InvariantCulture "R" so a comma decimal separator
+                // cannot break the SQL. "R" keeps the full precision of the value, so 1.2345 is
+                // stored as 1.2345. Booleans become 'True'/'False'.
                 string sql = "INSERT INTO {0} (unit, grouped, measurementName, measurementValue, measurementDate, errors, errorValue, maxPossibleValue, groupValue, agent_id, minMeasurementValue, maxMeasurementValue, sent) " +
                     "VALUES({1}, '{2}', @measurementName, {3}, '{4}', {5}, {6}, {7}, '{8}', @agentId, {9}, {10}, '{11}');";
                 sql = string.Format(sql, 
                     getTableName(m.GroupedBy),
                     (int)m.Unit,
                     m.Grouped,
-                    m.MeasurementValue.ToString("F", CultureInfo.InvariantCulture),
+                    m.MeasurementValue.ToString("R", CultureInfo.InvariantCulture),
                     DateTools.getAsString(m.MeasurementDate),
                     m.Errors,
-                    m.ErrorValue.ToString("F", CultureInfo.InvariantCulture),
-                    m.MaxPossibleValue.ToString("F", CultureInfo.InvariantCulture),
+                    m.ErrorValue.ToString("R", CultureInfo.InvariantCulture),
+                    m.MaxPossibleValue.ToString("R", CultureInfo.InvariantCulture),
                     DateTools.getAsString(m.GroupValue),
-                    m.MinMeasurementValue.ToString("F", CultureInfo.InvariantCulture),
-                    m.MaxMeasurementValue.ToString("F", CultureInfo.InvariantCulture),
+                    m.MinMeasurementValue.ToString("R", CultureInfo.InvariantCulture),
+                    m.MaxMeasurementValue.ToString("R", CultureInfo.InvariantCulture),
                     m.Sent
                     );
                 sqlite_cmd.CommandText = sql;
