@@ -325,8 +325,8 @@ namespace QuaneVex.Database.Sequence
 		// create a sequence
 		private const string CREATE_SEQ = @"INSERT INTO sequence ('id', 'type', 'completed', 'last_result') VALUES (@id, @type, @completed, @lastResult);";
 		/// <summary>
-		/// The sequence row and its steps are not written in one transaction, and the result of
-		/// saving the steps is ignored, so true can be returned even when a step failed.
+		/// The sequence row and its steps are not written in one transaction, so false can be
+		/// returned after the sequence row was stored when a step failed.
 		/// </summary>
 		public bool create(Sequence seq) {
 			System.Data.SQLite.SQLiteConnection conn = this.getConnection();
@@ -346,7 +346,8 @@ namespace QuaneVex.Database.Sequence
 				command.Parameters.AddWithValue("@lastResult", seq.LastResult ?? string.Empty);
 				command.ExecuteNonQuery ();
 
-				this.addOrUpdateSteps (seq);
+				if (!this.addOrUpdateSteps (seq))
+					return false;
 			} catch (Exception ex) {
 				log4.Error ("con not create sequence, query error", ex);
 				return false;
@@ -406,7 +407,7 @@ namespace QuaneVex.Database.Sequence
 		// update a sequence
 		private const string UPDATE_SEQ = @"UPDATE sequence SET type = @type, completed = @completed, last_result = @lastResult WHERE id = @id;";
 		/// <summary>
-		/// As with create, a failure while saving steps is not reflected in the return value.
+		/// As with create, a failure while saving steps returns false after the sequence row was written.
 		/// </summary>
 		public bool update(Sequence seq) {
 			System.Data.SQLite.SQLiteConnection conn = this.getConnection();
@@ -426,7 +427,8 @@ namespace QuaneVex.Database.Sequence
 				command.Parameters.AddWithValue("@lastResult", seq.LastResult ?? string.Empty);
 				command.ExecuteNonQuery ();
 
-				this.addOrUpdateSteps (seq);
+				if (!this.addOrUpdateSteps (seq))
+					return false;
 			} catch (Exception ex) {
 				log4.Error ("con not update sequence, query error", ex);
 				return false;
