@@ -36,9 +36,9 @@ namespace QuaneVex.DataTypes.Enums{
         SHTDN_REASON_MINOR_DISK = 0x00000007,
         SHTDN_REASON_MINOR_PROCESSOR = 0x00000008,
         /// <summary>
-        /// This is zero here, so it cannot be told apart from MINOR_OTHER when tested bitwise.
+        /// This is 9, not zero, so it is not the same as MINOR_OTHER.
         /// </summary>
-        SHTDN_REASON_MINOR_NETWORKCARD = 0x00000000,
+        SHTDN_REASON_MINOR_NETWORKCARD = 0x00000009,
         SHTDN_REASON_MINOR_POWER_SUPPLY = 0x0000000a,
         SHTDN_REASON_MINOR_CORDUNPLUGGED = 0x0000000b,
         SHTDN_REASON_MINOR_ENVIRONMENT = 0x0000000c,
