@@ -35,8 +35,8 @@ namespace QuaneVex.DataTypes.Events
             this.message = message;
             this.time = time;
             this.measurementValue = measurementValue;
-            // result is stored only here; nothing in this class reads it back or lets it be
-            // replaced.
+            // result is stored only here; it is read back through Result, and nothing in this
+            // class lets it be replaced.
             this.result = result;
         }
 
@@ -225,6 +225,14 @@ namespace QuaneVex.DataTypes.Events
             // sender set.
             get { return errorCode; }
             set { errorCode = value; }
+        }
+
+        /// <summary>
+        /// The measurement result, or null when an overload without a result was used.
+        /// </summary>
+        public Result Result
+        {
+            get { return result; }
         }
 
         private string agentId;
