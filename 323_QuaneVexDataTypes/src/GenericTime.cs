@@ -430,7 +430,9 @@ namespace QuaneVex.DataTypes
         /// <returns></returns>
         public static Boolean operator ==(GenericTime g1, GenericTime g2)
         {
-            // Either operand being null, or both being null, throws NullReferenceException.
+            // Two nulls are equal, and a single null is not equal to any value.
+            if (ReferenceEquals(g1, g2)) return true;
+            if (ReferenceEquals(g1, null) || ReferenceEquals(g2, null)) return false;
             return g1.getAsMilliseconds() == g2.getAsMilliseconds();
         }
 
@@ -442,7 +444,7 @@ namespace QuaneVex.DataTypes
         /// <returns></returns>
         public static Boolean operator !=(GenericTime g1, GenericTime g2)
         {
-            return !(g1.getAsMilliseconds() == g2.getAsMilliseconds());
+            return !(g1 == g2);
         }
 
         /// <summary>
@@ -470,12 +472,12 @@ namespace QuaneVex.DataTypes
 
         #region "Object override"
         /// <summary>
-        /// The hash depends on the instance while Equals compares values. Two equal durations can
-        /// therefore land as separate keys in a Hashtable or Dictionary.
+        /// The hash depends on the millisecond value, as Equals does, so equal durations share
+        /// one key in a Hashtable or Dictionary.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.milSecondsValue.GetHashCode();
         }
 
         public override Boolean Equals(Object obj)
