@@ -266,8 +266,8 @@ namespace QuaneVex.DataTypes
         }
 
         /// <summary>
-        /// Throws DivideByZeroException when g2 truncates to 0 in g1's unit. Example: 1 MB / 512
-        /// KB.
+        /// Throws DivideByZeroException when g2 is zero. With different units the ratio is taken
+        /// in bytes.
         /// </summary>
         public static GenericUnit operator /(GenericUnit g1, GenericUnit g2)
         {
@@ -275,7 +275,7 @@ namespace QuaneVex.DataTypes
             if (sameUnit(g1, g2))
                 addedValue = g1.getAsUnit() / g2.getAsUnit();
             else
-                addedValue = g1.getAsUnit() / g2.getAsCustom(g1.Unit);
+                addedValue = g1.getAsByte() / g2.getAsByte();
 
             return new GenericUnit(addedValue, g1.Unit);
         }
@@ -424,12 +424,11 @@ namespace QuaneVex.DataTypes
 
         #region "Object override"
         /// <summary>
-        /// The hash is per instance while Equals compares bytes. Equal quantities can therefore be
-        /// separate keys in hash-based collections.
+        /// The hash is taken from the byte value, so it agrees with Equals, which compares bytes.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.byteValue.GetHashCode();
         }
 
         public override Boolean Equals(Object obj)
