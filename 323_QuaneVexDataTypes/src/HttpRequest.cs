@@ -205,8 +205,11 @@ namespace QuaneVex.DataTypes
 
                 streamResponse = response.GetResponseStream();
 
-                // Reads in 1024-byte chunks and decodes each chunk separately before appending.
+                // Reads in 1024-byte chunks and decodes them with one decoder that carries partial
+                // characters across chunk boundaries.
                 buff = new byte[1024];
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buff.Length)];
 
                 int bytesRead = 0;
 
@@ -216,7 +219,8 @@ namespace QuaneVex.DataTypes
 
                     if (bytesRead != 0)
                     {
-                        resp += Encoding.UTF8.GetString(buff, 0, bytesRead);
+                        int charCount = decoder.GetChars(buff, 0, bytesRead, chars, 0);
+                        resp += new string(chars, 0, charCount);
                     }
                 } while (bytesRead > 0);
 
