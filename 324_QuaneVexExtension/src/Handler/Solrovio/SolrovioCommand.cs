@@ -205,10 +205,10 @@ namespace QuaneVex.Extension.Handler.Solrovio
                     foreach (string p in style)
                     {
                         curpath = p;
-                        // Only directories that hold no files are deleted. Directory.Delete
-                        // without recursion throws if a subdirectory remains, and that aborts the
-                        // rest of the cleanup.
-                        if ((Directory.GetFiles(curpath).Length == 0) && Directory.Exists(curpath))
+                        // Only directories that hold no files and no subdirectories are deleted,
+                        // because Directory.Delete without recursion throws if a subdirectory
+                        // remains.
+                        if (Directory.Exists(curpath) && (Directory.GetFiles(curpath).Length == 0) && (Directory.GetDirectories(curpath).Length == 0))
                         {
                             logger.Debug($"jId:{Job.JobId} delete {curpath}");
                             Directory.Delete(curpath);
@@ -395,10 +395,9 @@ namespace QuaneVex.Extension.Handler.Solrovio
                 return;
             }
             logger.Info($"Downloading scanprep.bin {(force ? "force" : "")}");
-            // The force flag does not change the cache time span here; a cached copy may be
-            // returned.
+            // A zero cache time span with force set makes the container fetch a fresh copy.
             PatchManagementConfig.Instance.ContainerLink.download(PatchManagementConfig.Instance.ScanPrepUrl,
-                                                      PatchManagementConfig.Instance.WelratoScanPrepCacheTimeSpan,
+                                                      force ? TimeSpan.FromHours(0) : PatchManagementConfig.Instance.WelratoScanPrepCacheTimeSpan,
                                                       fileName =>
                                                       {
                                                           logger.Info("ScanPrep file downloaded successful");
