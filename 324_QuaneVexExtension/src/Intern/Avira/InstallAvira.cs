@@ -22,6 +22,8 @@ namespace QuaneVex.Extension.Intern.Avira
 
         private readonly object download = new object();
 
+        private bool downloadDone;
+
 
         string AviraSetupPath;
         string DefaultConfigPath;
@@ -72,13 +74,19 @@ namespace QuaneVex.Extension.Intern.Avira
 
             logger.Info(string.Format("Local Install Path (Connect): {0}", LocalAviraSetupPath));
 
+            if (IsSetupRunning())
+            {
+                logger.Error("Avira setup already running, abort installation");
+                if (Notification != null)
+                {
+                    Notification(this, new TextNotification("Error: Avira setup already running, abort installation"));
+                    Notification(this, new InstallationError(InstallationState.InstallationFailed, -1));
+                }
+                return false;
+            }
+
             try
             {
-
-                if (IsSetupRunning())
-                {
-                    throw new Exception("Avira setup already running, abort installation");
-                }
 
                 var license = new UpdateLicense(Cfg, true);
 
@@ -195,6 +203,10 @@ namespace QuaneVex.Extension.Intern.Avira
         private void DownloadAvwinIni()
         {
             var url = AntiVirusManagementConfig.Instance.VirusUpdateUrl + "/se_install/avwin.ini";
+            lock (download)
+            {
+                downloadDone = false;
+            }
             AntiVirusManagementConfig.Instance.ContainerLink.download(url, AntiVirusManagementConfig.Instance.VirusSetupCacheTimeSpan, (fileName) =>
             {
                 try
@@ -239,6 +251,7 @@ namespace QuaneVex.Extension.Intern.Avira
 
                     lock (download)
                     {
+                        downloadDone = true;
                         System.Threading.Monitor.Pulse(download);
                     }
                 }
@@ -253,13 +266,17 @@ namespace QuaneVex.Extension.Intern.Avira
 
                 lock (download)
                 {
+                    downloadDone = true;
                     System.Threading.Monitor.Pulse(download);
                 }
             });
 
             lock (download)
             {
-                System.Threading.Monitor.Wait(download, AntiVirusManagementConfig.Instance.VirusSetupDownloadTimeout);
+                if (!downloadDone)
+                {
+                    System.Threading.Monitor.Wait(download, AntiVirusManagementConfig.Instance.VirusSetupDownloadTimeout);
+                }
             }
         }
 
@@ -322,6 +339,11 @@ namespace QuaneVex.Extension.Intern.Avira
 
             logger.Debug(string.Format("download setup from {0}", downloadpage));
 
+            lock (download)
+            {
+                downloadDone = false;
+            }
+
             AntiVirusManagementConfig.Instance.ContainerLink.download(downloadpage, AntiVirusManagementConfig.Instance.VirusSetupCacheTimeSpan, (fileName) =>
             {
                 try
@@ -378,6 +400,7 @@ namespace QuaneVex.Extension.Intern.Avira
 
                     lock (download)
                     {
+                        downloadDone = true;
                         System.Threading.Monitor.Pulse(download);
                     }
                 }
@@ -391,13 +414,17 @@ namespace QuaneVex.Extension.Intern.Avira
 
                 lock (download)
                 {
+                    downloadDone = true;
                     System.Threading.Monitor.Pulse(download);
                 }
             });
 
             lock (download)
             {
-                System.Threading.Monitor.Wait(download, AntiVirusManagementConfig.Instance.VirusSetupDownloadTimeout);
+                if (!downloadDone)
+                {
+                    System.Threading.Monitor.Wait(download, AntiVirusManagementConfig.Instance.VirusSetupDownloadTimeout);
+                }
             }
         }
 
