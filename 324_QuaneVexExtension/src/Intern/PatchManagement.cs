@@ -489,7 +489,11 @@ namespace QuaneVex.Extension.Intern {
 
                 // The timer is one-shot (period -1), so it is re-armed after every run. Without
                 // this call no further scans happen.
-                autoScanTimer.Change((long)timeDiffToNextScheduledScan.TotalMilliseconds, -1);
+                try {
+                    autoScanTimer.Change((long)timeDiffToNextScheduledScan.TotalMilliseconds, -1);
+                } catch (ObjectDisposedException) {
+                    logger.Debug("autoscan timer already disposed, no further autoscan scheduled");
+                }
             } else {
                 logger.Debug(string.Format("suppress autoscan interval: {0}", config.AutoScanOffset));
             }
