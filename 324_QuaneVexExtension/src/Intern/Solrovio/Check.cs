@@ -62,6 +62,8 @@ namespace QuaneVex.Extension.Intern.Solrovio
             timerCounter = 1;
             checkTimer = new System.Threading.Timer((Object s) =>
             {
+                try
+                {
                 if (IsWelratoRunning())
                 {
                     // Logs only every tenth poll, roughly every ten minutes.
@@ -83,6 +85,12 @@ namespace QuaneVex.Extension.Intern.Solrovio
                         logger.Debug(string.Format("jId: {0} other welraTo finished, pulse lock", Job.JobId));
                         System.Threading.Monitor.Pulse(welraToCheck);
                     }
+                }
+                }
+                catch (Exception e)
+                {
+                    logger.Error(string.Format("error on check for running welrato: {0}", e.Message));
+                    checkTimer.Change(60000, Timeout.Infinite);
                 }
             }, null, 60000, Timeout.Infinite);
             logger.Debug(string.Format("jId: {0} enter welraTo wait", Job.JobId));
