@@ -2,8 +2,10 @@ using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using QuaneVex.ManagedDeploy.WingetManagementService;
+using QuaneVex.ManagedDeploy.WingetManagementService.Helper;
 using QuaneVex.ManagedDeploy.WingetManagementService.Interfaces;
 using QuaneVex.SmartDeploy.Intercom;
 using WindowsPackageManager.Interop;
@@ -75,6 +77,20 @@ public class HubTests
             await app.StopAsync();
             await app.DisposeAsync();
         }
+    }
+
+    [Fact]
+    public void A_settings_file_without_the_ManagedDeployOptions_section_keeps_its_other_sections_and_loads()
+    {
+        var path = Support.TempFile("ManagedDeployConfig.json");
+        File.WriteAllText(path, "{\"SELogger\":{\"FileName\":\"own.log\"}}");
+
+        ManagedDeployLocalConfigHelper.CreateOrUpdateLocalConfig(path);
+        var builder = new ConfigurationBuilder();
+        builder.AddJsonFileWithFilteredDefaults(path);
+        var config = builder.Build();
+
+        Assert.Equal("own.log", config["SELogger:FileName"]);
     }
 }
 

@@ -55,7 +55,7 @@ public static class ManagedDeployLocalConfigHelper
                 mergedConfig[ManagedDeployOptionsKey] = defaultConfig[ManagedDeployOptionsKey]!.DeepClone();
 
                 var mergedManagedDeploy = mergedConfig[ManagedDeployOptionsKey]!.AsObject();
-                var existingDeploy = existingConfig[ManagedDeployOptionsKey]!.AsObject();
+                var existingDeploy = existingConfig[ManagedDeployOptionsKey]?.AsObject() ?? new JsonObject();
 
                 // Only keys present in the defaults are copied back, e.g. existing {A:1,Old:2}
                 // with defaults {A:0,B:5} becomes {A:1,B:5}.
@@ -91,9 +91,9 @@ public static class ManagedDeployLocalConfigHelper
     public static void AddJsonFileWithFilteredDefaults(this IConfigurationBuilder configuration, string path)
     {
         using var originalStream = File.OpenRead(path);
-        // The stream is disposed when this method returns, so AddJsonStream must read it
-        // immediately rather than on Build.
-        using var filteredStream = FilterJsonDefaults(originalStream);
+        // The filtered stream is left open because AddJsonStream reads it on Build, not
+        // immediately.
+        var filteredStream = FilterJsonDefaults(originalStream);
         configuration.AddJsonStream(filteredStream);
     }
 
