@@ -231,9 +231,10 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement
                         SELogger.LogTrace($"Update '{update.Title}' matched category '{category.Name}' (ID: {category.CategoryID})");
                         // Each match gets its own one-update collection, so every update is
                         // downloaded and installed on its own and one failure does not sink the
-                        // others. An update is added once for each of its categories that is in
-                        // the wishlist.
+                        // others. An update is added once, at its first category that is in the
+                        // wishlist.
                         collections.Add(new WUApiLib.UpdateCollection { update });
+                        break;
                     }
                 }
             }
