@@ -199,11 +199,10 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement
                 PackageWishlistDTO? wishlist = await _com.GetPackageWishlist();
                 
                 SELogger.LogTrace($"Received wishlist with {wishlist.Packages?.Count ?? 0} packages");
-                // Stored results are cleared before handling the new wishlist, so only results
-                // from this run can be pending afterwards; whatever HandleWishlist leaves in the
-                // store is resent by SendWishlistResultsIfExist after a restart if sending fails
-                // below.
-                _statusDBContext.FlushWishlistResults();
+                // Stored results left from an earlier run are sent (and cleared on success) before
+                // handling the new wishlist; whatever HandleWishlist leaves in the store is resent
+                // by SendWishlistResultsIfExist after a restart if sending fails below.
+                await SendWishlistResultsIfExist();
 
                 PackageWishlistResponseDTO result = await _wishlistHandler.HandleWishlist(wishlist);
                 result.ContainerId = _com.ContainerId;
