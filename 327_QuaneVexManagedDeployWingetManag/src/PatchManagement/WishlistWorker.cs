@@ -289,6 +289,9 @@ public class WishlistWorker : IWishlistWorker
             // always ends up not running after cleanup.
             _workerProcess?.Dispose();
             _workerProcess = null;
+            var stopError = new InvalidOperationException("Worker stopped before reporting results");
+            _scanResultTcs?.TrySetException(stopError);
+            _workResultTcs?.TrySetException(stopError);
             _workerConnectionId = null;
         }
     }
