@@ -209,7 +209,11 @@ namespace QuaneVex.Notifier
                             log4.Debug("Installation finished with " + result.ResultCode.ToString() + "(" + result.HResult + ")");
                           
                             
-                            if (result.RebootRequired)
+                            if (result.ResultCode != WUApiLib.OperationResultCode.orcSucceeded && result.ResultCode != WUApiLib.OperationResultCode.orcSucceededWithErrors)
+                            {
+                                log4.Debug("...installation failed");
+                            }
+                            else if (result.RebootRequired)
                             {
                                 log4.Debug("Reboot is required!! Initiating post update process...");
                                 try
