@@ -158,9 +158,10 @@ namespace QuaneVex.PatchManagement
             {
                 log4.Info("Killing notifier process");
                 killProcess("QuaneVex.Notifier");
-                // Reset here so that showRestartNotification does not skip the next notice.
-                notificationVisible = false;
             }
+            // Reset on every tick, also when the notifier already exited, so that
+            // showRestartNotification does not skip the next notice.
+            notificationVisible = false;
 
 
             //frch = "ForceRestartConfigurationHelper"
@@ -220,6 +221,7 @@ namespace QuaneVex.PatchManagement
                     log4.Info("System was on standby. Delaying restart by 15 minutes.");
                     date_plannedRestart = DateTime.Now + new TimeSpan(0, 15, 0);
                     timeSpan_untilRestart = date_plannedRestart - DateTime.Now;
+                    showRestartNotification(false, false);
                     timer.Interval = timeSpan_untilRestart.TotalMilliseconds;
                     timer.Start();
                     return;
@@ -259,8 +261,8 @@ namespace QuaneVex.PatchManagement
         /// <param name="allowDelay">If true then user can delay the restart</param>
         public void showRestartNotification(bool allowDelay, bool allowClose)
         {
-            // Only cleared in Timer_Elapsed, and only when a notifier process was found and
-            // killed.
+            // Cleared in Timer_Elapsed on every tick, whether or not a notifier process was
+            // found and killed.
             if (notificationVisible) //dont show it twice
             {
                 return;
