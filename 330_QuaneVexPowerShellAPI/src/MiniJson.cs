@@ -37,7 +37,8 @@ namespace QuaneVex.PowerShell.API.Json
             if (_value is bool b) return b ? "true" : "false";
             // Invariant culture keeps the decimal point a '.', so 1.5 is written "1.5" even under
             // a culture that uses ','.
-            if (_value is double d) return d.ToString(CultureInfo.InvariantCulture);
+            // NaN and infinities have no JSON form and are written as null.
+            if (_value is double d) return double.IsNaN(d) || double.IsInfinity(d) ? "null" : d.ToString(CultureInfo.InvariantCulture);
             if (_value is string s) return "\"" + EscapeString(s) + "\"";
             // Values of other types are written with their ToString, unquoted and unescaped.
             return _value.ToString();
