@@ -116,5 +116,21 @@ namespace ClientModules.Tests
             Assert.Contains(commands, c => c.cmd == TerminalCommands.END);
             Assert.DoesNotContain(commands, c => c.cmd == TerminalCommands.START);
         }
+
+        [Fact]
+        public void Enter_in_one_session_does_not_answer_the_masked_prompt_of_another()
+        {
+            var other = new RemotePowershell("USER", null, null, t => { }, (c, d) => { });
+            var asking = System.Threading.Tasks.Task.Run(() => other.Host.UI.ReadLineAsSecureString());
+            while (other.ParserManager.CurrentParserType != ParserType.SECURE_PROMPT) System.Threading.Thread.Sleep(10);
+
+            shell.ParserManager.CurrentParserType = ParserType.SECURE_PROMPT;
+            shell.receiveInput("\r");
+            Assert.False(asking.Wait(500));
+
+            foreach (var key in new[] { "p", "w", "\r" }) other.receiveInput(key);
+            Assert.True(asking.Wait(5000));
+            Assert.Equal(2, asking.Result.Length);
+        }
     }
 }

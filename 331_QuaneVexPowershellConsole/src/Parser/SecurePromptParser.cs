@@ -11,10 +11,9 @@ namespace QuaneVex.Powershell.Console.Parser
     internal class SecurePromptParser : BaseParserModule
     {
         /// <summary>
-        /// Static, so it is shared by every instance; Enter in any of them wakes the waiting
-        /// caller.
+        /// Per instance, so Enter in this parser wakes only the caller waiting on this parser.
         /// </summary>
-        static private AutoResetEvent autoEvent = new AutoResetEvent(false);
+        private AutoResetEvent autoEvent = new AutoResetEvent(false);
         public SecurePromptParser(ICommunicatonChannel channel, IPowershellExecutor executor) : base(channel, executor)
         {
         }
