@@ -206,12 +206,26 @@ namespace QuaneVex.RemoteInstall.Installer
         }
 
         /// <summary>
-        /// Release 378675 or higher in the local registry means version 4.5.1 or later. The check
-        /// reads this machine's registry, not the target's.
+        /// Release 378675 or higher in the target's registry means version 4.5.1 or later. The check
+        /// reads the target's registry remotely; if it cannot be read, the framework is taken as
+        /// installed.
         /// </summary>
         internal bool isNetFrameworkInstalled()
         {
-            return Get45PlusFromRegistry() >= 378675;
+            try
+            {
+                using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, this.host))
+                using (Microsoft.Win32.RegistryKey ndpKey = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\\"))
+                {
+                    object release = ndpKey != null ? ndpKey.GetValue("Release") : null;
+                    return release != null && (int)release >= 378675;
+                }
+            }
+            catch (Exception e)
+            {
+                log.Warn("Could not read .Net Framework version from host " + host, e);
+                return true;
+            }
         }
 
         internal void doCopyFile(string source, string destination)
