@@ -85,7 +85,7 @@ namespace QuaneVex.RemoteInstall.Installer
                       log.Debug($"[DEBUG] Path.IsPathRooted: {System.IO.Path.IsPathRooted(localPath)}");
                       log.Debug("[DEBUG] Environment.CurrentDirectory: " + Environment.CurrentDirectory);
                       log.Debug("[DEBUG] AppDomain.BaseDirectory: " + AppDomain.CurrentDomain.BaseDirectory);
-                      log.Debug("[DEBUG] resolved path: " + System.IO.Path.GetFullPath(localPath));
+                      log.Debug("[DEBUG] resolved path: " + (localPath != null ? System.IO.Path.GetFullPath(localPath) : "(none)"));
                       log.Debug("[DEBUG] resolved remoteIntallerPackage path: " + QuaneVex.Utilities.PathTools.getRemoteInstallSetupPath());
                       log.Debug("[DEBUG] resolved getService path: " + QuaneVex.Utilities.PathTools.getServicePath());
                       if (!installer.copyFile(options.LocalPath))
@@ -167,8 +167,14 @@ namespace QuaneVex.RemoteInstall.Installer
                       }
                   }
 
-                  answer.send(Messages.EXIT_OK);
-                  exitCode = ExitCodes.OK;
+                  if (exitCode == ExitCodes.OK)
+                  {
+                      answer.send(Messages.EXIT_OK);
+                  }
+                  else
+                  {
+                      answer.send(Messages.EXIT_FAIL);
+                  }
               })
               .WithNotParsed(x => {
                   // Builds the parse-error text without the automatic help and version entries,
