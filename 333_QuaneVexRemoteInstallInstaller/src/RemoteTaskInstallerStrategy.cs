@@ -27,7 +27,7 @@ namespace QuaneVex.RemoteInstall.Installer
 
             runTask(actions);
 
-            return Result.True;
+            return lastRunSucceeded() ? Result.True : Result.False;
         }
 
         public override Result installCore()
@@ -38,7 +38,7 @@ namespace QuaneVex.RemoteInstall.Installer
 
             runTask(actions);
 
-            return Result.True;
+            return lastRunSucceeded() ? Result.True : Result.False;
         }
 
         public override Result uninstall()
@@ -86,6 +86,16 @@ namespace QuaneVex.RemoteInstall.Installer
                 ts.RootFolder.DeleteTask("QuaneVex Installer", false);
             }
             return Result.True;
+        }
+
+        private bool lastRunSucceeded()
+        {
+            using (TaskService ts = new TaskService(installer.host, null, null, (string)null, false))
+            {
+                Task task = ts.GetTask("QuaneVex Installer");
+                // msiexec returns 1641 and 3010 when the install succeeded and a restart is due.
+                return task != null && (task.LastTaskResult == 0 || task.LastTaskResult == 1641 || task.LastTaskResult == 3010);
+            }
         }
 
         /// <summary>
