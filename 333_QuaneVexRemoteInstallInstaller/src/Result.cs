@@ -73,7 +73,7 @@ namespace QuaneVex.RemoteInstall.Installer
 
         public static bool operator false(Result r)
         {
-            return r.Success;
+            return r.Error;
         }
 
         /// <summary>
