@@ -81,9 +81,15 @@ namespace QuaneVex.RemoteInstall.Installer
         {
             string returnVal = string.Empty;
 
-            Console.WriteLine(doUninstall("Vendor.QuaneVex"));
-            Console.WriteLine(doUninstall("QuaneVex"));
+            string vendorVal = doUninstall("Vendor.QuaneVex");
+            Console.WriteLine(vendorVal);
+            returnVal = doUninstall("QuaneVex");
+            Console.WriteLine(returnVal);
 
+            if (proccessInstallerResult(vendorVal).State == ResultState.ERROR || proccessInstallerResult(returnVal).State == ResultState.ERROR)
+            {
+                return Result.False;
+            }
             return Result.True;
         }
 
