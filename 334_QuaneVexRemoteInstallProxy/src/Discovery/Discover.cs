@@ -148,9 +148,10 @@ namespace QuaneVex.RemoteInstall.Proxy.Discovery
                         ds.PropertiesToLoad.Add("distinguishedName");
                         ds.PropertiesToLoad.Add("userAccountControl");
                         ds.PropertiesToLoad.Add("lastLogonTimestamp");
-                        var results = ds.FindAll(); //search AD
+                        using (var results = ds.FindAll()) //search AD
+                        {
                         log4.Info($"[AD] Found {results.Count} computer object(s) in Active Directory.");
-                        foreach (SearchResult resEnt in ds.FindAll())
+                        foreach (SearchResult resEnt in results)
                         {
                             RemoteHost host = new RemoteHost();
                             try
@@ -209,6 +210,7 @@ namespace QuaneVex.RemoteInstall.Proxy.Discovery
                                 log4.ErrorFormat("Could not read data for {0}", host.ToString());
                                 log4.Error("Could not read computer in AD", e);
                             }
+                        }
                         }
                     }
                 }
