@@ -146,12 +146,14 @@ namespace QuaneVex.RemoteInstall.Proxy
                         log4.Error($"AccessViolationException while starting installer for JobId: {jobId}: {ex.Message}");
                         logDB.addLog(jobId, Messages.ACCESS_DENIED.addExtra(ex.Message).asJson().ToString(Formatting.None));
                         State = ProxyState.ERROR;
+                        releasePipe();
                     }
                     catch (System.ComponentModel.Win32Exception ex)
                     {
                         log4.Error($"Win32Exception while starting installer for JobId: {jobId}: {ex.Message} (ErrorCode: {ex.NativeErrorCode})", ex);
                         logDB.addLog(jobId, Messages.ACCESS_DENIED.addExtra(ex.Message).asJson().ToString(Formatting.None));
                         State = ProxyState.ERROR;
+                        releasePipe();
                         return;
                     }
                     catch (Exception e)
@@ -159,6 +161,7 @@ namespace QuaneVex.RemoteInstall.Proxy
                         log4.Error($"Exception while starting installer for JobId: {jobId}: {e.Message}", e);
                         logDB.addLog(jobId, Messages.FAIL_START_INSTALLER.addExtra(e.Message).asJson().ToString(Formatting.None));
                         State = ProxyState.ERROR;
+                        releasePipe();
                         return;
                     }
                 }
@@ -166,6 +169,21 @@ namespace QuaneVex.RemoteInstall.Proxy
                 {
                     log4.Debug($"startRemoteInstall called but thread already exists for JobId: {jobId}");
                 }
+            }
+        }
+
+        private void releasePipe()
+        {
+            try
+            {
+                using (NamedPipeClientStream client = new NamedPipeClientStream(".", "se_remoteInstall_" + jobId, PipeDirection.Out))
+                {
+                    client.Connect(0);
+                }
+            }
+            catch (Exception ex)
+            {
+                log4.Debug($"Could not release waiting pipe for JobId: {jobId}: {ex.Message}");
             }
         }
 
