@@ -37,9 +37,9 @@ namespace QuaneVex.RemoteInstall.Service {
                 Arguments = @"/qn /norestart /i ""c:\" + jobId + @"_Vendor.msi"""
             });
             log(@"  install running");
-            // WaitForExit waits at most 100000 ms (100 s); on timeout the log still says finished
-            // and the next install starts.
-            proc.WaitForExit(100000);
+            // WaitForExit waits until the install exits, so the next install starts only after
+            // it has finished.
+            proc.WaitForExit();
             log(@"  install finished");
 
             log(@"Installing QuaneVex");
@@ -48,7 +48,7 @@ namespace QuaneVex.RemoteInstall.Service {
                 Arguments = @"/qn /norestart /i ""c:\" + jobId + @"_QuaneVex.msi"""
             });
             log(@"  install running");
-            proc2.WaitForExit(100000);
+            proc2.WaitForExit();
             log(@"  install finished");
 
             // Stopping from the worker thread runs OnStop, which writes the done marker.
