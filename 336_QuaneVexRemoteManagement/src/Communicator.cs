@@ -130,7 +130,7 @@ namespace QuaneVex.RemoteManagement
                 log.Debug($"received data command {msg.Data.CommandType}");
                 LocalCredentials localCredentials = null;
                 EntraIdCredentials entraIdCredentials = null;
-                JToken credentialsAsToken = msg.Data.Credentials as JToken ?? JToken.FromObject(msg.Data.Credentials);
+                JToken credentialsAsToken = msg.Data.Credentials == null ? null : (msg.Data.Credentials as JToken ?? JToken.FromObject(msg.Data.Credentials));
                 if (credentialsAsToken != null && credentialsAsToken.Type == JTokenType.Object)
                 {
                     JObject credentialsObject = (JObject)credentialsAsToken;
