@@ -23,7 +23,7 @@ namespace QuaneVex.RemoteManagement
         public string SessionId { get; }
         public LocalCredentials LocalCredentials { get; }
         public EntraIdCredentials EntraIdCredentials { get; }
-        [JsonConverter(typeof(StringEnumConverter))]
+        [Newtonsoft.Json.JsonConverter(typeof(StringEnumConverter))]
         public CommandType Command { get; }
         public JObject RawRequestPayload { get; set; }
         public IRequestPayload RequestPayload { get; set; }
