@@ -282,13 +282,14 @@ namespace QuaneVex.RemoteManagement.DataProvider.disk
             {
                 try
                 {
-                    // Elapsed ticks divided by the base and by the counter delta, then scaled by
-                    // 10000. Example: 2000 ticks, base 10, delta 20 gives 2000/10/20*10000 =
-                    // 100000.
-                    result = Timestamp_Perftime - Timestamp_Perftime_Old;
-                    result /= (double)AvgDiskSecPerTransfer_Base;
-                    result /= AvgDisksecPerTransfer - AvgDisksecPerTransfer_Old;
-                    result *= (double)10000;
+                    // Counter delta divided by the frequency gives seconds, divided by the base
+                    // delta gives the average per transfer, then scaled by 1000 to milliseconds.
+                    // A disk with no transfers between the samples reports 0.
+                    double baseDelta = AvgDiskSecPerTransfer_Base - AvgDiskSecPerTransfer_Base_Old;
+                    result = AvgDisksecPerTransfer - AvgDisksecPerTransfer_Old;
+                    result /= (double)Frequency_PerfTime;
+                    result = baseDelta == 0 ? 0 : result / baseDelta;
+                    result *= (double)1000;
                     result = Math.Round(result, 1);
                 }
                 catch (Exception ex)
