@@ -303,7 +303,7 @@ namespace QuaneVex.RemoteManagement.DataProvider.eventlog
 
                     // A From of 1 or more is treated as 1-based and converted to a skip count, but
                     // 0 and 1 both mean starting at the first event.
-                    if (from > 1)
+                    if (from >= 1)
                         from--;
 
                     List<EventRecord> lastNEvents = null;
