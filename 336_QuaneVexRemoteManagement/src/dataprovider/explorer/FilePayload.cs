@@ -16,7 +16,7 @@ namespace QuaneVex.RemoteManagement.DataProvider.explorer
         public String Path { get; set; }
         public String Parent { get; set; }
         public String Extension { get; set; }
-        [System.Text.Json.Serialization.JsonConverter(typeof(StringEnumConverter))]
+        [Newtonsoft.Json.JsonConverter(typeof(StringEnumConverter))]
         public FileType Type { get; set; }
         public ulong UsedSizeInBytes { get; set; }
         public ulong SizeInBytes { get; set; }
