@@ -16,7 +16,11 @@ namespace QuaneVex.RemoteManagement.DataProvider.explorer
             log.Debug("{hash}: start download of {from} to {to}", hash, from.Path, to.Path);
 
             FileDownload fileDownload = new FileDownload(from.Path, to.Path);
-            active.GetOrAdd(hash, fileDownload);
+            if (active.TryRemove(hash, out IRemoteTransfer previous))
+            {
+                previous.Dispose();
+            }
+            active[hash] = fileDownload;
             return getProgress(from, to);
         }
 
@@ -26,7 +30,11 @@ namespace QuaneVex.RemoteManagement.DataProvider.explorer
             log.Debug("{hash}: start upload of {from} to {to}", hash, from.Path, to.Path);
 
             FileUpload fileUpload = new FileUpload(from.Path, to.Path);
-            active.GetOrAdd(hash, fileUpload);
+            if (active.TryRemove(hash, out IRemoteTransfer previous))
+            {
+                previous.Dispose();
+            }
+            active[hash] = fileUpload;
             return getProgress(from, to);
         }
 
