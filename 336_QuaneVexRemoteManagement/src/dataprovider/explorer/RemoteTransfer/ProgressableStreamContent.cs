@@ -81,10 +81,10 @@ namespace QuaneVex.RemoteManagement.DataProvider.explorer.RemoteTransfer
 
         protected override bool TryComputeLength(out long length)
         {
-            // Always reports a known length, so a missing Content-Length is announced as 0 rather
-            // than letting the request fall back to chunked transfer.
+            // Reports a known length only when the wrapped Content-Length is present, so a missing
+            // one lets the request fall back to chunked transfer.
             length = content.Headers.ContentLength.GetValueOrDefault();
-            return true;
+            return content.Headers.ContentLength.HasValue;
         }
 
         /// <summary>
