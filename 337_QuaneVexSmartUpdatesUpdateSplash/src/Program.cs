@@ -171,7 +171,7 @@ namespace QuaneVex.SmartUpdates.UpdateSplash
                         {
                             string type = installationType.ToString();
                             log4.DebugFormat("InstallationType: {0}", type);
-                            return type.Equals("Server", StringComparison.OrdinalIgnoreCase);
+                            return type.IndexOf("Server", StringComparison.OrdinalIgnoreCase) >= 0;
                         }
                     }
                 }
