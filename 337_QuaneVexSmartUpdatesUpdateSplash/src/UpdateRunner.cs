@@ -107,9 +107,8 @@ namespace QuaneVex.SmartUpdates.UpdateSplash
         }
         // if done, stop
         // Creating a timer with a 2 second interval.
-        var updateStatusTimer = new System.Timers.Timer(2000) { AutoReset = true };
-        // Hook up the Elapsed event for the timer.
-        updateStatusTimer.Elapsed += delegate (object sender, ElapsedEventArgs e)
+        var updateStatusTimer = new System.Timers.Timer(2000) { AutoReset = false };
+        ElapsedEventHandler poll = delegate (object sender, ElapsedEventArgs e)
         {
           // Runs every 2000 ms until the done event is set.
           string foundJobContent;
@@ -208,7 +207,7 @@ namespace QuaneVex.SmartUpdates.UpdateSplash
                 done.Set();
               // Exception: check if welrato is running, since patching may be restarted manually using this tool!
             }
-            else if (!File.Exists(signalReceived) && signalCounter == 0)
+            else if (!stopPending && !File.Exists(signalReceived) && signalCounter == 0)
             {
               // The command is re-sent at most once, when the service has not confirmed receipt by
               // the first poll that finds it missing.
@@ -217,6 +216,13 @@ namespace QuaneVex.SmartUpdates.UpdateSplash
               signalCounter++;
             }
           }
+        };
+        // Hook up the Elapsed event for the timer. One poll runs at a time: the timer is started
+        // again once the poll has returned, also after it threw, until the done event is set.
+        updateStatusTimer.Elapsed += (sender, e) =>
+        {
+          try { poll(sender, e); }
+          finally { if (!done.WaitOne(0)) updateStatusTimer.Start(); }
         };
         updateStatusTimer.Start();
         // wait for done signal
