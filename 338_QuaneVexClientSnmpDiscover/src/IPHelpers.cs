@@ -6,7 +6,7 @@ using System.Net;
 namespace QuaneVex.Client.SnmpDiscover
 {
     /// <summary>
-    /// Computes the first and last address of a fixed /25 network, returned as a two-element array
+    /// Computes the first and last address of the /25 network of the given address, returned as a two-element array
     /// with the network address first and the broadcast address second.
     /// </summary>
     public class IPHelpers
@@ -18,7 +18,7 @@ namespace QuaneVex.Client.SnmpDiscover
             System.Net.IPAddress rangeend;
             System.Net.IPAddress[] range = new System.Net.IPAddress[2];
 
-            IPAddress ipAddress = new IPAddress(new byte[] { 192, 168, 0, 1 });
+            IPAddress ipAddress = address;
             int prefixLength = 25;
             int mask = ~(int)(uint.MaxValue >> prefixLength);
             byte[] ipAdressBytes = ipAddress.GetAddressBytes();
