@@ -169,12 +169,9 @@ namespace QuaneVex.Client.SnmpDiscover
                             isC = true;
                         }
                         tool.setNetworkPrefix(tool.getNetworkMaskByMask(networkMask));
-                        // A network is also treated as small when the host count from the mask is
-                        // 254 or fewer, even if the class check did not match.
-                        if (tool.getMaxNetworkHosts() <= 254)
-                        {
-                            isC = true;
-                        }
+                        // A network is treated as small only when the host count from the mask is
+                        // 254 or fewer, whatever the class check found.
+                        isC = tool.getMaxNetworkHosts() <= 254;
                     }
                     catch (Exception ex) { }
 
