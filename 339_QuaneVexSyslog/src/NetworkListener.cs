@@ -31,6 +31,7 @@ namespace QuaneVex.Syslog
 
 
         private List<SyslogMessage> totalListOfSyslogs = new List<SyslogMessage>();
+        private readonly object listLock = new object();
         private int port;
 
         public NetworkListener(int port)
@@ -38,17 +39,24 @@ namespace QuaneVex.Syslog
             this.port = port;
         }
 
+        /// <summary>
+        /// Lock that guards the list; readers hold it while they enumerate or clear the list.
+        /// </summary>
+        internal object ListLock
+        {
+            get { return listLock; }
+        }
+
         internal List<SyslogMessage> TotalListOfSyslogs { 
             get
             {
-                // A new object on every call gives each caller its own lock, so these locks never
-                // exclude one another.
-                lock(new object())
+                // All access to the list shares one lock object.
+                lock(listLock)
                     return totalListOfSyslogs;
             }
             set 
             {
-                lock(new object())
+                lock(listLock)
                     totalListOfSyslogs = value;
             }
         }
@@ -150,10 +158,8 @@ namespace QuaneVex.Syslog
 	                }
                 }
                 
-                // A fixed 15 characters are cut, which matches the "Mmm dd HH:mm:ss" header only.
-                // For longer timestamps the cut falls inside the date, and the rest is removed by
-                // the source handling below.
-                messageRaw = syslogMessageCleared.Remove(0, maxCharOfHeadBeforeMessage - 1);        //Leerzeichen Prio-Date-Header entfernen
+                // The recognised date header is cut, whatever its length.
+                messageRaw = syslogMessageCleared.Remove(0, HeaderAndTime.Length);        //Leerzeichen Prio-Date-Header entfernen
                 messageRaw = messageRaw.TrimStart((char[])null);                                    //Charlsten Löschen um Rest zu behalten
 
                 //Wann ist dann die Identification und wann ist das die Message?
@@ -185,7 +191,9 @@ namespace QuaneVex.Syslog
                 }
                 // int.Parse throws when no priority was matched, which sends the datagram to the
                 // fallback parser.
-                totalListOfSyslogs.Add(new SyslogMessage(messageRaw, int.Parse(tmpPriority), tmpDateTime, groupEP.ToString(), tmpSource, rawSyslog));
+                SyslogMessage parsedMessage = new SyslogMessage(messageRaw, int.Parse(tmpPriority), tmpDateTime, groupEP.ToString(), tmpSource, rawSyslog);
+                lock (listLock)
+                    totalListOfSyslogs.Add(parsedMessage);
 
             }
             catch (Exception e)
@@ -194,7 +202,9 @@ namespace QuaneVex.Syslog
                 log4.Debug("Faulty line is:" + rawSyslog + "|||||||||");
                 try
                 {
-                    totalListOfSyslogs.Add(new SyslogMessage(data, groupEP.ToString()));
+                    SyslogMessage fallbackMessage = new SyslogMessage(data, groupEP.ToString());
+                    lock (listLock)
+                        totalListOfSyslogs.Add(fallbackMessage);
                 }
                 catch (Exception fallbackEx)
                 {

@@ -406,6 +406,7 @@ namespace QuaneVex.Syslog
         {
             List<SyslogMessage> list = messageList;
             lock (this.threadLock)
+            lock (this.nwl.ListLock)
             {
                 // dbSize is the size limit handed to the handler on each write, 250000000 unless
                 // set before start.
