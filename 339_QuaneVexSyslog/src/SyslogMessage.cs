@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using System.Text;
 using System.Net;
 using System.Net.Sockets;
+using System.Globalization;
 
 namespace QuaneVex.Syslog
 {
@@ -90,9 +91,9 @@ namespace QuaneVex.Syslog
                     int sep = hdr.LastIndexOf(' ');
                     try
                     {
-                        // A null provider means the current culture, so month names only parse
-                        // where that culture uses the English abbreviations.
-                        this.date = DateTime.ParseExact(hdr.Substring(0, sep), "MMM dd HH:mm:ss", null);
+                        // The invariant culture is used, so the English month abbreviations
+                        // parse regardless of the current culture.
+                        this.date = DateTime.ParseExact(hdr.Substring(0, sep), "MMM dd HH:mm:ss", CultureInfo.InvariantCulture);
                         this.source = hdr.Substring(sep + 1);
                     }
                     catch
