@@ -167,6 +167,7 @@ namespace QuaneVex.Syslog
                 {
                     log4.Debug("Error in listenToNetwork", e);
                     this.errReason = ErrorReason.COULD_NOT_CONNECT;
+                    this.isRunning = false;
                     throw new SyslogException(this.errReason, "The initialisation of the syslog server has failed!", e);
                 }
             }
