@@ -195,8 +195,8 @@ namespace ErrorReportV2.Logic
                                 {
                                     ConversationOverview view2 = view as ConversationOverview;
                                     // SelectedTicketEntry may be null when the overview shows no
-                                    // ticket, which throws here and is caught below.
-                                    if (entry.id == view2.SelectedTicketEntry.id)
+                                    // ticket.
+                                    if (view2.SelectedTicketEntry != null && entry.id == view2.SelectedTicketEntry.id)
                                         view2.setStatus(entry.statusString, entry.status);
                                 }
                             }
@@ -285,7 +285,7 @@ namespace ErrorReportV2.Logic
                         {
                             if (updatedEntries[0].conversations.Count > 0)
                             {
-                                if (updatedEntries[0].id == view2.SelectedTicketEntry.id)//Can also be done if there is more than one update entry
+                                if (view2.SelectedTicketEntry != null && updatedEntries[0].id == view2.SelectedTicketEntry.id)//Can also be done if there is more than one update entry
                                 {
                                     log.Debug("Updated Ticket is the selected Ticket");//If you are in a detailview of a ticket it is already notifed when you are in a subsite
                                     this.main.addNotifications(-1);
@@ -321,7 +321,7 @@ namespace ErrorReportV2.Logic
                             // updatedEntries inside the loop.
                             foreach (UpdateEntry entry in updatedEntries.ToList())
                             {
-                                if (entry.id == view2.SelectedTicketEntry.id)
+                                if (view2.SelectedTicketEntry != null && entry.id == view2.SelectedTicketEntry.id)
                                 {
                                     this.main.addNotifications(-1);
                                     view2.updateCurrentTicket(entry.conversations);
