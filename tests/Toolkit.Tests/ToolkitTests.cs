@@ -177,4 +177,32 @@ namespace Toolkit.Tests
             Assert.False(File.Exists(resultFile));
         }
     }
+
+    public class WelratoPathTests : IDisposable
+    {
+        // The same folder GeneralHelper looks in: the service folder under Program Files (x86).
+        private readonly string serviceDir = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "QuaneVex", "service"));
+        private readonly bool existed;
+
+        public WelratoPathTests()
+        {
+            existed = Directory.Exists(Path.GetDirectoryName(serviceDir));
+        }
+
+        public void Dispose()
+        {
+            foreach (string version in new[] { "9.0", "10.0" })
+                Directory.Delete(Path.Combine(serviceDir, version), true);
+            if (!existed) Directory.Delete(Path.GetDirectoryName(serviceDir), true);
+        }
+
+        [Fact]
+        public void TheWelratoFolderOfTheHighestVersionIsReturned()
+        {
+            Directory.CreateDirectory(Path.Combine(serviceDir, "9.0", "welrato"));
+            Directory.CreateDirectory(Path.Combine(serviceDir, "10.0", "welrato"));
+
+            Assert.Equal(Path.Combine(serviceDir, "10.0", "welrato"), Path.GetFullPath(ErrorReportV2.Logic.GeneralHelper.getSEWelratoPath()));
+        }
+    }
 }

@@ -23,7 +23,7 @@ namespace ErrorReportV2.Logic {
         private static readonly string QUANEVEX_DOWNLOAD_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QuaneVex3", "downloads");
 
         /// <summary>
-        /// Returns the "welrato" folder inside the version folder whose name sorts last, or an empty
+        /// Returns the "welrato" folder inside the version folder with the highest version, or an empty
         /// string if any level is missing.
         /// </summary>
         public static string getSEWelratoPath()
@@ -35,9 +35,8 @@ namespace ErrorReportV2.Logic {
             }
 
             DirectoryInfo rootDir = new DirectoryInfo(QUANEVEX_SERVICE_PATH);
-            // Names are ordered as plain strings, not as version numbers, so "10.0" sorts before
-            // "9.0" and the "9.0" folder would be picked.
-            var versionDirs = rootDir.GetDirectories().OrderByDescending(x => x.Name).ToList();
+            // Names are ordered as version numbers, so "10.0" sorts ahead of "9.0".
+            var versionDirs = rootDir.GetDirectories().OrderByDescending(x => parseVersionName(x.Name)).ThenByDescending(x => x.Name).ToList();
 
             if (versionDirs == null || versionDirs.Count == 0)
             {
@@ -54,6 +53,14 @@ namespace ErrorReportV2.Logic {
 
             log.Error($"No welrato directory found in {bRCTpath}");
             return string.Empty;
+        }
+
+        private static Version parseVersionName(string name)
+        {
+            Version v;
+            if (Version.TryParse(name, out v) || Version.TryParse(name + ".0", out v))
+                return v;
+            return new Version(0, 0);
         }
 
         /// <summary>
