@@ -152,6 +152,7 @@ namespace ErrorReportV2.Logic
                                 skip = true;
                                 break;
                             case "div":
+                            case "html":
                             case "body":
                             case "main":
                             case "section":
@@ -215,6 +216,14 @@ namespace ErrorReportV2.Logic
                             case "ul":
                                 endElementString = "\r\n";
                                 break;
+                            case "span":
+                            case "strong":
+                            case "b":
+                            case "em":
+                            case "i":
+                            case "td":
+                                isInline = true;
+                                break;
                             case "img": //inline elements
                                 // An image is written as "[alt" then "<src>", and "]" only after
                                 // its children, so both give "[alt<src>]".
@@ -241,8 +250,7 @@ namespace ErrorReportV2.Logic
                                 outText.GetStringBuilder().Clear();
                                 return flowDocument;
                             default:
-                                // Unknown elements, and nav, are skipped with all their children,
-                                // so text inside a span or strong tag is not written.
+                                // Unknown elements, and nav, are skipped with all their children.
                                 skip = true;
                                 isInline = true;
                                 break;
@@ -275,15 +283,15 @@ namespace ErrorReportV2.Logic
             {
                 var table = new Table();
 
-                // Rows are read from the first child only, as in a tbody; a table whose first
-                // child has no tr elements makes SelectNodes return null, which throws and leaves
-                // the table out.
-                var trNodeCount = node.FirstChild.SelectNodes("tr").Count;
+                // Rows are read directly under the table or inside thead, tbody or tfoot; a table
+                // without rows gives an empty table.
+                var trNodes = node.SelectNodes("tr|thead/tr|tbody/tr|tfoot/tr") ?? new HtmlNodeCollection(node);
+                var trNodeCount = trNodes.Count;
                 int tableColumnCount = 0;
                 int rowGroupIndex = 0;
 
                 // Each row goes into its own TableRowGroup, one group per row index.
-                foreach (HtmlNode tableRow in node.FirstChild.SelectNodes("tr"))
+                foreach (HtmlNode tableRow in trNodes)
                 {
                     var contentRow = new TableRow();
                     // The column count is the widest row, so a table with rows of 2 and 3 cells
