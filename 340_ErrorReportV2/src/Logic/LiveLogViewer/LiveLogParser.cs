@@ -36,7 +36,8 @@ namespace ErrorReportV2.Logic.LiveLogViewer
         
         /// <summary>
         /// lastPosition is a byte offset into the file, so each Parse call reads only what was
-        /// added since the last read. If the file shrinks, the offset does not move back.
+        /// added since the last read. If the file shrinks below the offset, reading starts again
+        /// from the beginning.
         /// </summary>
         private long lastFileSize;
         private long lastPosition = 0;
@@ -74,6 +75,10 @@ namespace ErrorReportV2.Logic.LiveLogViewer
                     {
                         // This offset is not adjusted for a line written only in part; reading
                         // resumes after that partial line, which has already been shown.
+                        if (fileStream.Length < this.lastPosition)
+                        {
+                            this.lastPosition = 0;
+                        }
                         fileStream.Position = this.lastPosition;
                         using (StreamReader streamReader = new StreamReader(fileStream))
                         {
@@ -198,7 +203,14 @@ namespace ErrorReportV2.Logic.LiveLogViewer
                 return;
             }
 
-            UpdateFileSizeAndParse();
+            try
+            {
+                UpdateFileSizeAndParse();
+            }
+            catch (IOException)
+            {
+                log.Warn(this.filePath + " was not accessible while checking for changes.");
+            }
 
             // Only retrigger check of there are no open events
             if (watching)
