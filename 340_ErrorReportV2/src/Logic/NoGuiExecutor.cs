@@ -95,12 +95,12 @@ namespace ErrorReportV2.Logic
         /// <param name="hotfixNumberRaw">number of the hotfix</param>
         internal bool installHotfix(string hotfixNumberRaw)
         {
-            stopServices();
             hotfixNumberRaw = hotfixNumberRaw.Trim();
             log.Info("Starting to install hotfix #'" + hotfixNumberRaw + "'");
             DirectoryInfo installationRoot = Directory.GetParent(_processesDictionary[Services.SE3Recovery].ServiceFolder);
             foreach (string hotfix_number in hotfixNumberRaw.Split(',').ToList())
             {
+                stopServices();
                 HotfixHandler hotfix_Downloader = new HotfixHandler(installationRoot.FullName, hotfix_number);
                 string tempDirectory = getTemporaryDirectory();
                 string hotfixTempFolderPath = Path.Combine(tempDirectory, hotfix_number + ".zip");
@@ -133,7 +133,7 @@ namespace ErrorReportV2.Logic
                         log.Error("Could not restart services");
                         throw new Exception();
                     }
-                    return true;
+                    continue;
                 }
                 catch
                 {
@@ -153,7 +153,7 @@ namespace ErrorReportV2.Logic
                             log.Error("Could not restart services");
                             throw new Exception();
                         }
-                        return true;
+                        continue;
                     } catch(Exception e)
                     {
                         log.Error(e);
@@ -434,7 +434,7 @@ namespace ErrorReportV2.Logic
                 if (sc == null)
                 {
                     ProcessStartInfo startInfo = new ProcessStartInfo(GetInstallUtilPath(), string.Format(@"""{0}""", pathService));
-                    startInfo.WorkingDirectory = string.Format(@"""{0}""", Environment.CurrentDirectory);
+                    startInfo.WorkingDirectory = Environment.CurrentDirectory;
 
                     log.Info("Working Directory: " + startInfo.WorkingDirectory);
 
@@ -443,6 +443,7 @@ namespace ErrorReportV2.Logic
 
                     log.Debug("Pathservice: " + pathService);
                     process.Start();
+                    process.WaitForExit();
 
                     Thread.Sleep(1000);
 
@@ -1020,6 +1021,7 @@ namespace ErrorReportV2.Logic
             if (dt2 - dt1 >= ts)
             {
                 log.Error("Creating of summary or creating of logfile.evtx took too long");
+                restartServices();
                 throw new System.ServiceProcess.TimeoutException();
             }
         }
