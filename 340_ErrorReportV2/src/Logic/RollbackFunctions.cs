@@ -117,7 +117,8 @@ namespace ErrorReportV2.Logic
         {
             // Write rollback file
             string filePathRollbackFile = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "Rollback", "HotfixRollback.json");
-            var output = Newtonsoft.Json.JsonConvert.SerializeObject(hotfixRollbacks, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings
+            // Lists in memory are newest first; the file keeps them oldest first.
+            var output = Newtonsoft.Json.JsonConvert.SerializeObject(hotfixRollbacks == null ? null : Enumerable.Reverse(hotfixRollbacks).ToList(), Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore
             });
@@ -149,7 +150,7 @@ namespace ErrorReportV2.Logic
                 {
                     rollbackEntries = JsonConvert.DeserializeObject<List<HotfixRollback>>(System.IO.File.ReadAllText(filePathRollbackFile));
                     // The file holds entries oldest first, so every reader sees them reversed.
-                    // Writing a list back as read stores it newest first.
+                    // Writing a list back as read stores it oldest first again.
                     rollbackEntries.Reverse(); // Reverse list for a descending order
                 }
                 else
@@ -274,8 +275,7 @@ namespace ErrorReportV2.Logic
 
             if(hotfixRollback.isFileDepotHotfix)
             {
-                // result is false when FileDepot could not be stopped, and that same value decides
-                // the restart further down.
+                // result is false when FileDepot could not be stopped or was not running.
                 var result = FileDepotHelper.stopFileDepot();
 
                 if(!result)
@@ -301,11 +301,10 @@ namespace ErrorReportV2.Logic
                     errorMessage = ex.Message;
                 }
 
-                // A restart is attempted only when the stop failed. .Result blocks the calling
+                // The services are restarted whatever the stop returned. .Result blocks the calling
                 // thread until the start task ends.
-                if (!result)
-                    if(!FileDepotHelper.startFileDepot().Result)
-                        log.Error("Couldnt restart fileDepot");
+                if(!FileDepotHelper.startFileDepot().Result)
+                    log.Error("Couldnt restart fileDepot");
             }
             else
             {

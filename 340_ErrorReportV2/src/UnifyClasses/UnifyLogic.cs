@@ -154,14 +154,14 @@ namespace ErrorReportV2.UnifyClasses
                     installDate = System.DateTime.Now
                 };
 
-                allHotfixRollbacks.Add(entry);
+                allHotfixRollbacks.Insert(0, entry);
             }
 
             var rollbackDataExisting = RollbackFunctions.ReadRollbackFile();
 
             if (rollbackDataExisting != null)
             {
-                rollbackDataExisting.AddRange(allHotfixRollbacks);
+                rollbackDataExisting.InsertRange(0, allHotfixRollbacks);
                 RollbackFunctions.WriteRollbackFile(rollbackDataExisting);
                 log.Info("Added to old range");
             }
