@@ -26,6 +26,8 @@ namespace ErrorReportV2.Logic
 
         private UPnPDeviceFinder _DeviceFinder;
 
+        private string _FiledepotOccContainerId = string.Empty;
+
         /// <summary>
         /// Results are returned through fileDepotURL. errorMessage and logMessage start as "not
         /// found" and are only replaced with more specific failures.
@@ -88,6 +90,7 @@ namespace ErrorReportV2.Logic
                     // Task.Run moves the awaits off the caller's context, so Wait does not
                     // deadlock on the UI thread. Exceptions reach the caller wrapped in an
                     // AggregateException.
+                    _FiledepotOccContainerId = filedepotOccContainerId;
                     Task.Run(() => requestFileDepotURL(client, baseURL)).Wait();
                 }
                 else if (devices.Count != 0)
@@ -143,9 +146,8 @@ namespace ErrorReportV2.Logic
                 if (!string.IsNullOrEmpty(webServerUrlInUpnpDevice))
                 {
                     log.Info($"Found webServerURL: {webServerUrlInUpnpDevice}");
-                    // The container id in this path is fixed and does not use the id read from the
-                    // config.
-                    string fileDepotContainerUrl = webServerUrlInUpnpDevice + "/2/container/123/filedepot";
+                    // The container id in this path is the id read from the config.
+                    string fileDepotContainerUrl = webServerUrlInUpnpDevice + "/2/container/" + _FiledepotOccContainerId + "/filedepot";
 
                     log.Info("Reading FiledepotURL from Filedepot Container");
                     response = await client.GetStringAsync(fileDepotContainerUrl);
