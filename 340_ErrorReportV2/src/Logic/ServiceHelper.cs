@@ -119,13 +119,18 @@ namespace ErrorReportV2.Logic
         }
 
         /// <summary>
-        /// A service that is missing or cannot be queried counts as not running; one non-running
-        /// service is enough to return false.
+        /// The MAC service is skipped where se3_mac.conf is absent; any other service that is missing
+        /// or cannot be queried counts as not running; one non-running service is enough to return false.
         /// </summary>
         public bool areServicesRunning()
         {
             foreach(KeyValuePair<Services, ProcessHandler> serviceProcess in processesDictionary)
             {
+                if (serviceProcess.Key == Services.MACService && !isOccConnector())
+                {
+                    continue;
+                }
+
                 try
                 {
                     ServiceController serviceController = new ServiceController(serviceProcess.Value.ServiceName);
@@ -146,8 +151,8 @@ namespace ErrorReportV2.Logic
 
         /// <summary>
         /// Restarts only when no service is still running, in the fixed order SE3Recovery, then
-        /// CCService, then MACService. If a service is still running nothing is restarted, yet
-        /// isServiceRestarted stays true.
+        /// CCService, then MACService. If a service is still running nothing is restarted and
+        /// isServiceRestarted is cleared.
         /// </summary>
         private void restartServicesInThread()
         {
@@ -193,6 +198,10 @@ namespace ErrorReportV2.Logic
                     {
                         log.Error("Info: Could not restart MACService: " + e.Message);
                     }
+                }
+                else
+                {
+                    isServiceRestarted = false;
                 }
             }
             catch (Exception e)
