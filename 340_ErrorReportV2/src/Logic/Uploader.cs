@@ -54,7 +54,10 @@ namespace ErrorReportV2.Logic
 
             if (doc.DocumentNode != null)
             {
-                HtmlNodeCollection spanNodes = doc.DocumentNode.SelectSingleNode("//div[@class='dz-preview-result']").ChildNodes;
+                HtmlNode resultNode = doc.DocumentNode.SelectSingleNode("//div[@class='dz-preview-result']");
+                // An empty or error response has no result, so the upload counts as failed.
+                if (resultNode == null) { throw new Exception("Upload response holds no result"); }
+                HtmlNodeCollection spanNodes = resultNode.ChildNodes;
 
                 foreach (HtmlNode node in spanNodes)
                 {
