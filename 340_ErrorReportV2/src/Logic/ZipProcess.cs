@@ -94,7 +94,12 @@ namespace ErrorReportV2.Logic
                     {
                         foreach (ZipArchiveEntry entry in archive.Entries)
                         {
-                            string completeFileName = Path.Combine(outputPath, entry.FullName);
+                            string completeFileName = Path.GetFullPath(Path.Combine(outputPath, entry.FullName));
+                            string outputRoot = Path.GetFullPath(outputPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                            if (!completeFileName.StartsWith(outputRoot, StringComparison.OrdinalIgnoreCase))
+                            {
+                                throw new IOException("Entry " + entry.FullName + " is outside of the target directory");
+                            }
                             string directory = Path.GetDirectoryName(completeFileName);
 
                             if (!Directory.Exists(directory))
