@@ -142,6 +142,7 @@ namespace ErrorReportV2.UnifyClasses
                         hotfixErrorList.Add(new HotfixError { number = hotfixNumber, error = Resources.hotfixStep2UnhandledException });
                         Directory.Delete(RollbackPathToUse, true);
                         RollbackFunctions.RemoveLatestRollbackEntry();
+                        continue;
                     }
                 }
                 
@@ -970,7 +971,7 @@ namespace ErrorReportV2.UnifyClasses
                             foreach (var file in sourceFiles)
                             {
                                 var fileExtension = Path.GetExtension(file);
-                                if (fileExtension.Equals("txt") || fileExtension.Equals("eventlog") || fileExtension.Equals("conf"))
+                                if (fileExtension.Equals(".txt") || fileExtension.Equals(".eventlog") || fileExtension.Equals(".conf"))
                                 {
                                     internalLog.AppendLine("--copy " + file);
                                     log.Debug("copy " + file);
