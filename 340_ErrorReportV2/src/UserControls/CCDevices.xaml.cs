@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Diagnostics;
@@ -32,7 +33,7 @@ namespace ErrorReportV2.UserControls
             InitializeComponent();
         }
 
-        private void FormItem_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private async void FormItem_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             log.Info("Starting Device Spy");
                       
@@ -55,7 +56,7 @@ namespace ErrorReportV2.UserControls
             catch
             {
                 log.Debug("Retry to download deviceSpy");
-                Thread.Sleep(25000);
+                await Task.Delay(25000);
                 try
                 {
                     downloadFile(url: url, targetPath: targetPath, fileName: fileName);
