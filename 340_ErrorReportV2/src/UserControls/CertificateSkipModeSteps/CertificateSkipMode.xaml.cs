@@ -31,7 +31,7 @@ namespace ErrorReportV2.UserControls.CertificateSkipModeSteps
 
 
         /// <summary>
-        /// Static, so every instance of this control shares one timer. Each constructor adds its
+        /// Static, so every instance of this control shares one timer. Each loaded instance adds its
         /// own Tick handler, and Stop in any instance halts ticks for all of them.
         /// </summary>
         private static DispatcherTimer countdownTimer;
@@ -80,12 +80,14 @@ namespace ErrorReportV2.UserControls.CertificateSkipModeSteps
             flyoutDatePicker.hideInstanly();
 
             countdownTimer = GetOrCreateTimer();
-            countdownTimer.Tick += CountdownTimer_Tick;
+            Unloaded += (s, e) => countdownTimer.Tick -= CountdownTimer_Tick;
         }
 
         // Updates UI elements and loads existing certificate info when the user control is loaded.
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            countdownTimer.Tick -= CountdownTimer_Tick;
+            countdownTimer.Tick += CountdownTimer_Tick;
             UpdateDeactivatedUntilLabel();
             LoadExistingCertificateInfo();
         }
@@ -212,7 +214,6 @@ namespace ErrorReportV2.UserControls.CertificateSkipModeSteps
         {
             if (countdownTarget == null)
             {
-                countdownTimer?.Stop();
                 return;
             }
 
