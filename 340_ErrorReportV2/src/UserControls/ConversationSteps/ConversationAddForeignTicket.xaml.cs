@@ -220,8 +220,10 @@ namespace ErrorReportV2.UserControls.ConversationSteps {
         switch (resultAnswer.verifyEmailAnswerEnum) {
           case (VerifyEmailAnswerEnum.CODE_ALREADY_SEND): {
               MessageBox.Show(Properties.Resources.error_codeAlreadySend, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-              // Switches to code entry without replacing savedIdsDic, so the grids come from
-              // whatever the map already holds.
+              // The entered tickets are grouped into one code grid, as with startOnCodeInput.
+              foreach (var item in ticketIdArray) {
+                savedIdsDic[item] = "FromTicket";
+              }
               switchToCodeInput();
               break;
             }
