@@ -286,7 +286,7 @@ namespace ErrorReportV2.UserControls.ConversationSteps
             if (await Task.Run(() => {return ErtAPIActions.sendConversationReply(email, selectedTicketEntry.id, msg);}))
             {
                 //Copy Atachments to temporary ticketFolder
-                foreach (var element in msg.attachments)
+                foreach (var element in msg.attachments ?? new Attachment[0])
                 {
                     try
                     {
@@ -318,7 +318,7 @@ namespace ErrorReportV2.UserControls.ConversationSteps
                 msg.created_at = DateTime.UtcNow;
                 // Inline bytes and URLs are cleared only when some file went over the size limit,
                 // so the history entry does not keep large data in memory.
-                if (filesTooLarge)
+                if (filesTooLarge && msg.attachments != null)
                 {
                     foreach(Attachment attachment in msg.attachments)
                     {
@@ -1092,17 +1092,19 @@ namespace ErrorReportV2.UserControls.ConversationSteps
             TextSelection selection = richTxtBoxDescription.Selection;
             if (!selection.IsEmpty)
             {
-                // Retrieve the existing decorations
-                var existingDecorations = (TextDecorationCollection)selection.GetPropertyValue(Inline.TextDecorationsProperty);
+                // Retrieve the existing decorations; a mixed selection gives no collection
+                var existingDecorations = selection.GetPropertyValue(Inline.TextDecorationsProperty) as TextDecorationCollection;
 
-                // Clone the existing decorations and add or remove the Underline decoration
-                TextDecorationCollection updatedDecorations = existingDecorations.Clone();
+                // Copy the existing decorations except underline and add the Underline decoration if set
+                TextDecorationCollection updatedDecorations = new TextDecorationCollection();
+                if (existingDecorations != null)
+                    foreach (TextDecoration decoration in existingDecorations)
+                        if (decoration.Location != TextDecorationLocation.Underline)
+                            updatedDecorations.Add(decoration);
                 // Unlike bold and italic, the decoration toggles follow the button flag instead of
                 // reading the text, so text and button cannot get out of step here.
                 if (isUnderlined)
                     updatedDecorations.Add(TextDecorations.Underline[0]);
-                else
-                    updatedDecorations.Remove(TextDecorations.Underline[0]);
 
                 // Apply the updated decorations back to the selection
                 selection.ApplyPropertyValue(Inline.TextDecorationsProperty, updatedDecorations);
@@ -1118,15 +1120,17 @@ namespace ErrorReportV2.UserControls.ConversationSteps
             TextSelection selection = richTxtBoxDescription.Selection;
             if (!selection.IsEmpty)
             {
-                // Retrieve the existing decorations
-                var existingDecorations = (TextDecorationCollection)selection.GetPropertyValue(Inline.TextDecorationsProperty);
+                // Retrieve the existing decorations; a mixed selection gives no collection
+                var existingDecorations = selection.GetPropertyValue(Inline.TextDecorationsProperty) as TextDecorationCollection;
 
-                // Clone the existing decorations and add or remove the Strikethrough decoration
-                TextDecorationCollection updatedDecorations = existingDecorations.Clone();
+                // Copy the existing decorations except strikethrough and add the Strikethrough decoration if set
+                TextDecorationCollection updatedDecorations = new TextDecorationCollection();
+                if (existingDecorations != null)
+                    foreach (TextDecoration decoration in existingDecorations)
+                        if (decoration.Location != TextDecorationLocation.Strikethrough)
+                            updatedDecorations.Add(decoration);
                 if (isStrikeThrough)
                     updatedDecorations.Add(TextDecorations.Strikethrough[0]);
-                else
-                    updatedDecorations.Remove(TextDecorations.Strikethrough[0]);
 
                 // Apply the updated decorations back to the selection
                 selection.ApplyPropertyValue(Inline.TextDecorationsProperty, updatedDecorations);
@@ -1272,9 +1276,8 @@ namespace ErrorReportV2.UserControls.ConversationSteps
 
             if (!selection.IsEmpty)
             {
-                // The cast throws on a mixed-colour selection, where the value is UnsetValue. The
-                // click handler catches this.
-                SolidColorBrush currentColorSelection = (SolidColorBrush)selection.GetPropertyValue(TextElement.ForegroundProperty);
+                // A mixed-colour selection returns UnsetValue, which gives null here.
+                SolidColorBrush currentColorSelection = selection.GetPropertyValue(TextElement.ForegroundProperty) as SolidColorBrush;
 
                 // Choosing the colour the selection already has resets it to black, so a second
                 // click on the same swatch undoes the colour.
