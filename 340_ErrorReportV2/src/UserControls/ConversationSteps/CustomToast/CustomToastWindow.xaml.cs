@@ -153,10 +153,13 @@ namespace ErrorReportV2.UserControls.ConversationSteps.CustomToast
 
                     //msg body 
                     var parsed = getFlowDocFromMessage(message);
-                    txt_Message.Document = parsed.First().Value;
+                    if (parsed != null)
+                    {
+                        txt_Message.Document = parsed.First().Value;
 
-                    // shift window up when picture is displayed
-                    Top = Top - (100 * parsed.First().Key);
+                        // shift window up when picture is displayed
+                        Top = Top - (100 * parsed.First().Key);
+                    }
                 }
             }
             //multiple tickets
@@ -317,7 +320,7 @@ namespace ErrorReportV2.UserControls.ConversationSteps.CustomToast
                 {
                     // Converts the text before the image URL. The character directly before the
                     // URL is left out of this text.
-                    var textFlowBeforeImg = CustomConverters.convertHtmlToRtf(bodyContent.Substring(0, bodyContent.IndexOf(image) - 1));
+                    var textFlowBeforeImg = CustomConverters.convertHtmlToRtf(bodyContent.Substring(0, Math.Max(0, bodyContent.IndexOf(image) - 1)));
 
                     flowDoc.Blocks.AddRange(textFlowBeforeImg.Blocks.ToList());
 
