@@ -193,6 +193,7 @@ namespace ErrorReportV2.UserControls.ConversationSteps.LoginViews
 
                                 conversation.Activate();
                                 conversation.ShowDialog();
+                                await switchToLoading(false);
                             }
                         }
                         else
