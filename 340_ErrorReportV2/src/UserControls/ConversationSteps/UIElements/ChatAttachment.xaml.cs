@@ -119,7 +119,7 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
 
                     setIcon(fi.Name);
 
-                    setFileStats(fi.Name);
+                    setFileStats(fi.FullName);
                 }
             }
         }
