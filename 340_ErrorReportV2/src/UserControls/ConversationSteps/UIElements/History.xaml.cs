@@ -798,22 +798,38 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
         /// </summary>
         private async Task<bool> tryPictureDownload(string downloadUrl, string fileName)
         {
+            string targetPath = null;
+            bool fileCreated = false;
             try
             {
                 var httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(5);
 
-                string targetPath = resolveTicketPath(fileName);
+                targetPath = resolveTicketPath(fileName);
 
                 using (Stream contentStream = await httpClient.GetStreamAsync(downloadUrl),
                                 fileStream = new FileStream(targetPath, FileMode.CreateNew))
+                {
+                    fileCreated = true;
                     await contentStream.CopyToAsync(fileStream);
+                }
 
                 return true;
             }
             catch (Exception e)
             {
-                if (e.Message.Contains("already exists"))
+                if (fileCreated)
+                {
+                    try
+                    {
+                        File.Delete(targetPath);
+                    }
+                    catch (Exception deleteError)
+                    {
+                        log.Error("Could not remove incomplete file", deleteError);
+                    }
+                }
+                else if (e.Message.Contains("already exists"))
                 {
                     return true;
                 }
