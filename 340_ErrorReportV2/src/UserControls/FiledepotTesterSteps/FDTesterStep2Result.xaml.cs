@@ -415,7 +415,7 @@ namespace ErrorReportV2.UserControls.FiledepotTesterSteps
             //Wait until a current animation has finished.
             await semaphoreSlim.WaitAsync();
             try {
-                double currentValue = loadingWave.Value;
+                double currentValue = this.Dispatcher.Invoke(() => loadingWave.Value);
                 double waveFillSpeed = 0.004;
 
                 //if tests are done: speedup the fill animation.
