@@ -115,6 +115,11 @@ namespace ErrorReportV2.UserControls.FiledepotTesterSteps.Templates
                     if (string.IsNullOrEmpty(json) == false)
                     {
                         dynamic resultJson = JObject.Parse(json);
+                        if (errorText.Text == " • Could not read result file")
+                        {
+                            errorText.Text = "";
+                            sp_results.Children.Remove(errorText);
+                        }
                         finishedIterations = resultJson.FinishedIterations;
 
                         // Status is only taken from the file while still InProgress, so a final
