@@ -302,6 +302,22 @@ namespace ErrorReportV2.UserControls.HotfixSteps
                         log.Debug("Info: Could not restart MACService: " + e.Message);
                     }
                 }
+                else
+                {
+                    if (!_processesDictionary[Services.SE3Recovery].isRunning)
+                        _processesDictionary[Services.SE3Recovery].restartService();
+                    if (!_processesDictionary[Services.CCservice].isRunning)
+                        _processesDictionary[Services.CCservice].restartService();
+                    try
+                    {
+                        if (!_processesDictionary[Services.MACService].isRunning)
+                            _processesDictionary[Services.MACService].restartService();
+                    }
+                    catch (Exception e)
+                    {
+                        log.Debug("Info: Could not restart MACService: " + e.Message);
+                    }
+                }
             }
             catch (Exception e)
             {
