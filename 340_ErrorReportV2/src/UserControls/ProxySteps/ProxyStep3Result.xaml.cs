@@ -146,15 +146,15 @@ namespace ErrorReportV2.UserControls.ProxySteps
                     // executable; the path is quoted so that folders with spaces survive as one
                     // argument.
                     ProcessStartInfo psiRegister = new ProcessStartInfo(GetInstallUtilPath(), string.Format("\"{0}\"", pathService));
-                    psiRegister.WorkingDirectory = string.Format("\"{0}\"", System.Environment.CurrentDirectory);
+                    psiRegister.WorkingDirectory = System.Environment.CurrentDirectory;
                     log.Info("Working Directory: " + psiRegister.WorkingDirectory);
                     Process procRegister = new Process();
                     procRegister.StartInfo = psiRegister;
                     log.Debug("Pathservice: " + pathService);
                     procRegister.Start();
-                    // The registration process is not awaited; the one second delay only gives
-                    // installutil time to finish before the controller is created.
-                    await Task.Delay(1000);
+                    // The registration process is awaited on a worker thread, so installutil has
+                    // finished before the controller is created.
+                    await Task.Run(() => procRegister.WaitForExit());
                     serviceToLocalSys = new ServiceController(serviceName);
                 }
                 else
@@ -273,11 +273,14 @@ namespace ErrorReportV2.UserControls.ProxySteps
                 }
 
                 lblWait.Visibility = Visibility.Hidden;
-                // Whatever the outcome, reaching this point enables the button that saves the
-                // configuration and sets proxyTestSuccess.
+                // Reaching this point enables the continue button; only a passed test turns it into
+                // the button that saves the configuration and sets proxyTestSuccess.
                 lblDescription.Visibility = Visibility.Hidden;
-                ((MainWindow)Window.GetWindow(Application.Current.MainWindow)).btnContinue.Content = ErrorReportV2.Properties.Resources.proxyStep3ButtonSave;
-                ((MainWindow)Window.GetWindow(Application.Current.MainWindow)).proxyTestSuccess = true;
+                if (!isFailed && outputList.Count != 0)
+                {
+                    ((MainWindow)Window.GetWindow(Application.Current.MainWindow)).btnContinue.Content = ErrorReportV2.Properties.Resources.proxyStep3ButtonSave;
+                }
+                ((MainWindow)Window.GetWindow(Application.Current.MainWindow)).proxyTestSuccess = !isFailed && outputList.Count != 0;
                 ((MainWindow)Window.GetWindow(Application.Current.MainWindow)).btnContinue.IsEnabled = true;
             }
             catch (DirectoryNotFoundException dirE)
