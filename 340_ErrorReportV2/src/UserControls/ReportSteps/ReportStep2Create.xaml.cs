@@ -367,6 +367,12 @@ namespace ErrorReportV2.UserControls.ReportSteps
                     log.Error("Please restart the QuaneVex services.");
                 }
             }
+            catch (TimeoutException)
+            {
+                log.Info("Starting services");
+                if (!restartServices())
+                    log.Error("Please restart the QuaneVex services.");
+            }
 
             // An empty string marks a cancelled run; startFileCreation checks the token before
             // looking at it.
@@ -547,8 +553,8 @@ namespace ErrorReportV2.UserControls.ReportSteps
                       !File.Exists(_temporaryDirectory + "System.evtx"))) &&
                      current - start < tsTimespanCreateSummaryAndEventlog);
 
-            // A timeout throws out of startProcedure; createLogZip does not catch
-            // TimeoutException, so the services are then not restarted by it.
+            // A timeout throws out of startProcedure; createLogZip catches TimeoutException
+            // and restarts the services.
             if (current - start >= tsTimespanCreateSummaryAndEventlog)
             {
                 log.Error("Creating of summary or creating of logfile.evtx took too long");
@@ -855,19 +861,21 @@ namespace ErrorReportV2.UserControls.ReportSteps
                 foreach (var keyValuePair in _processesDictionary)
                 {
                     // Despite its name, the flag becomes true when any service is still running,
-                    // and then no service is restarted.
+                    // and then only the stopped services are restarted.
                     if (keyValuePair.Value.isRunning) allAreStopped = true;
                 }
 
-                if (!allAreStopped)
+                if (allAreStopped)
+                    log.Debug("Info: Some services are still running, restarting only the stopped ones");
+
                 {
                     // Restart order is SE3Recovery, then CCservice, then MACService; a MACService
                     // failure is only logged and does not mark the restart as failed.
-                    _processesDictionary[Services.SE3Recovery].restartService();
-                    _processesDictionary[Services.CCservice].restartService();
+                    if (!_processesDictionary[Services.SE3Recovery].isRunning) _processesDictionary[Services.SE3Recovery].restartService();
+                    if (!_processesDictionary[Services.CCservice].isRunning) _processesDictionary[Services.CCservice].restartService();
                     try
                     {
-                        _processesDictionary[Services.MACService].restartService();
+                        if (!_processesDictionary[Services.MACService].isRunning) _processesDictionary[Services.MACService].restartService();
                     }
                     catch (Exception e)
                     {
@@ -1122,9 +1130,9 @@ namespace ErrorReportV2.UserControls.ReportSteps
                             foreach (var file in files)
                             {
                                 var extension = Path.GetExtension(file);
-                                // GetExtension includes the leading dot, so comparing against
-                                // "txt" without the dot never matches.
-                                if (extension.Equals("txt") || extension.Equals("eventlog") || extension.Equals("conf"))
+                                // GetExtension includes the leading dot, so the comparison
+                                // values include it too.
+                                if (extension.Equals(".txt") || extension.Equals(".eventlog") || extension.Equals(".conf"))
                                 {
                                     internalLog.AppendLine("--copy " + file);
                                     log.Debug("copy " + file);
