@@ -42,8 +42,8 @@ namespace ErrorReportV2.UserControls.ReportSteps
         {
             try
             {
-                // An invalid address leaves the last valid email in the ticket but disables
-                // Continue. A later edit to the title or description can enable it again, because
+                // An invalid address is stored in the ticket as typed and disables Continue.
+                // A later edit to the title or description keeps it disabled, because
                 // CheckAllInputs then tests the stored address.
                 if (IsValidEmail(this.txtBoxEmail.Text))
                 {
@@ -53,6 +53,8 @@ namespace ErrorReportV2.UserControls.ReportSteps
                 }
                 else
                 {
+                    this.ticket.email = this.txtBoxEmail.Text;
+                    this.sentMain.ticket = ticket;
                     this.sentMain.btnContinue.IsEnabled = false;
                 }
             }
@@ -66,10 +68,10 @@ namespace ErrorReportV2.UserControls.ReportSteps
         {
             try
             {
-                // The text of a FlowDocument ends with a paragraph break, so an empty box still
-                // gives a non-empty string.
+                // The text of a FlowDocument ends with a paragraph break, so trailing line breaks
+                // are trimmed off to let an empty box give an empty string.
                 TextRange textRange = new TextRange(this.richTxtBoxDescription.Document.ContentStart, this.richTxtBoxDescription.Document.ContentEnd);
-                this.ticket.description = textRange.Text;
+                this.ticket.description = textRange.Text.TrimEnd('\r', '\n');
                 this.sentMain.ticket = ticket;
                 CheckAllInputs();
             }
