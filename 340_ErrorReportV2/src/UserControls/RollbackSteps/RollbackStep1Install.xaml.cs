@@ -146,9 +146,8 @@ namespace ErrorReportV2.UserControls.RollbackSteps
 
 
 
-                // This is set to true even on the error path, so the error state comes only from
-                // resultScreen.State and the texts.
-                _step2.rollbackInstalledSuccessfully = true;
+                // This is set to false on the error path, matching resultScreen.State and the texts.
+                _step2.rollbackInstalledSuccessfully = false;
 
                 _step2.restartedServicesSuccessfully = (Window.GetWindow(Application.Current.MainWindow) as MainWindow).restartedServicesSuccessfully;
 
