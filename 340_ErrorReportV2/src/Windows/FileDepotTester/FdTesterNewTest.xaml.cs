@@ -83,13 +83,13 @@ namespace ErrorReportV2.Windows.FileDepotTester
             }
 
             // Only digits and not exactly "0". A value like "00" still passes, and a digit string
-            // too large for Int32 makes Convert.ToInt32 below throw.
-            if (!regex.IsMatch(txtBox_iterations.Text) || String.IsNullOrEmpty(txtBox_iterations.Text) || txtBox_iterations.Text == "0")
+            // too large for Int32 is rejected.
+            if (!regex.IsMatch(txtBox_iterations.Text) || String.IsNullOrEmpty(txtBox_iterations.Text) || txtBox_iterations.Text == "0" || !Int32.TryParse(txtBox_iterations.Text, out int parsedIterations))
             {
                 iterationsCorrect = false;
             }
 
-            if (!regex.IsMatch(txtBox_maxAgeMS.Text) || String.IsNullOrEmpty(txtBox_maxAgeMS.Text))
+            if (!regex.IsMatch(txtBox_maxAgeMS.Text) || String.IsNullOrEmpty(txtBox_maxAgeMS.Text) || !Int64.TryParse(txtBox_maxAgeMS.Text, out long parsedMaxAgeMS))
             {
                 maxAgeMSCorrect = false;
             }
@@ -178,7 +178,7 @@ namespace ErrorReportV2.Windows.FileDepotTester
 
             // Same rule as the save check, so the inline message and the save button accept the
             // same values.
-            if (!regex.IsMatch(txtBox_iterations.Text) || String.IsNullOrEmpty(txtBox_iterations.Text) || txtBox_iterations.Text == "0")
+            if (!regex.IsMatch(txtBox_iterations.Text) || String.IsNullOrEmpty(txtBox_iterations.Text) || txtBox_iterations.Text == "0" || !Int32.TryParse(txtBox_iterations.Text, out int parsedIterations))
             {
                 lbl_error_iterations.Content = ErrorReportV2.Properties.Resources.fdTesterNewTestInvalidIterations ?? "";
             }
@@ -188,7 +188,7 @@ namespace ErrorReportV2.Windows.FileDepotTester
             lbl_error_maxAgeMS.Content = string.Empty;
 
             // Zero is allowed for the maximum age, unlike iterations.
-            if (!regex.IsMatch(txtBox_maxAgeMS.Text) || String.IsNullOrEmpty(txtBox_maxAgeMS.Text))
+            if (!regex.IsMatch(txtBox_maxAgeMS.Text) || String.IsNullOrEmpty(txtBox_maxAgeMS.Text) || !Int64.TryParse(txtBox_maxAgeMS.Text, out long parsedMaxAgeMS))
             {
                 lbl_error_maxAgeMS.Content = ErrorReportV2.Properties.Resources.fdTesterNewTestInvalidMaxAgeMS ?? "";
             }
