@@ -126,12 +126,17 @@ namespace ErrorReportV2.Windows
         {
             // The frame is hidden before copying so its red border and buttons do not appear in
             // the captured pixels.
+            var toDevice = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice;
             Hide();
-            // The bitmap takes the window's WPF size and position as pixels directly, so the
-            // capture matches the frame only at 100 % display scaling.
-            Bitmap memoryImage = new Bitmap(Convert.ToInt32(Width), Convert.ToInt32(Height));
+            // The window's WPF size and position are converted to device pixels so the capture
+            // matches the frame at any display scaling.
+            int pxLeft = Convert.ToInt32(Left * toDevice.M11);
+            int pxTop = Convert.ToInt32(Top * toDevice.M22);
+            int pxWidth = Convert.ToInt32(Width * toDevice.M11);
+            int pxHeight = Convert.ToInt32(Height * toDevice.M22);
+            Bitmap memoryImage = new Bitmap(pxWidth, pxHeight);
             System.Drawing.Graphics memoryGraphics = System.Drawing.Graphics.FromImage(memoryImage);
-            memoryGraphics.CopyFromScreen(Convert.ToInt32(Left), Convert.ToInt32(Top), 0, 0, new System.Drawing.Size(Convert.ToInt32(Width), Convert.ToInt32(Height)), System.Drawing.CopyPixelOperation.SourceCopy);
+            memoryGraphics.CopyFromScreen(pxLeft, pxTop, 0, 0, new System.Drawing.Size(pxWidth, pxHeight), System.Drawing.CopyPixelOperation.SourceCopy);
             var resultWindow = new ScreenshotResultWindow();
             resultWindow.bitmap = memoryImage;
             // The result window is 50 larger on each axis than the image so the image fits with
