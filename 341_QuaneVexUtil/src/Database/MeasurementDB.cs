@@ -52,12 +52,12 @@ namespace QuaneVex.Util.Database
                 System.IO.Directory.CreateDirectory(databaseFolderPath);
 
             }
-            // This flag is passed straight into the New setting of the connection string, so New
-            // is True exactly when the file already exists.
+            // This flag is negated into the New setting of the connection string, so New
+            // is True exactly when the file does not exist yet.
             bool fileExists = System.IO.File.Exists(databaseFilePath);
             try
             {
-                using(SQLiteConnection connection = new SQLiteConnection($@"Data Source={databaseFilePath};New={fileExists};Compress=True"))
+                using(SQLiteConnection connection = new SQLiteConnection($@"Data Source={databaseFilePath};New={!fileExists};Compress=True"))
                 {
                     connection.Open();
                     SQLiteCommand command = connection.CreateCommand();
@@ -130,13 +130,13 @@ namespace QuaneVex.Util.Database
                 {
                     connection.Open();
                     SQLiteCommand command = connection.CreateCommand();
-                    // Doubles use the "F" format with the invariant culture so the decimal point
-                    // is always '.'; "F" keeps two decimals, so 3.14159 is stored as 3.14.
+                    // Doubles use the "R" format with the invariant culture so the decimal point
+                    // is always '.'; "R" keeps full precision, so 3.14159 is stored as 3.14159.
                     command.CommandText = $"INSERT INTO {tableName} (unit, grouped, measurementName, measurementValue, " +
                         $"measurementDate, errors, errorValue, maxPossibleValue, groupValue, agent_id, minMeasurementValue, " +
-                        $"maxMeasurementValue, sent) VALUES({(int)measurement.Unit}, '{measurement.Grouped}', @measurementName, {measurement.MeasurementValue.ToString("F", CultureInfo.InvariantCulture)}, " +
-                        $"'{measurement.MeasurementDate.ToString("yyyy-MM-ddTHH:mm:ss.fff")}', {measurement.Errors}, {measurement.ErrorValue.ToString("F", CultureInfo.InvariantCulture)}, {measurement.MaxPossibleValue.ToString("F", CultureInfo.InvariantCulture)}, " +
-                        $"'{measurement.GroupValue.ToString("yyyy-MM-ddTHH:mm:ss.fff")}', @agentId, {measurement.MinMeasurementValue.ToString("F", CultureInfo.InvariantCulture)}, {measurement.MaxMeasurementValue.ToString("F", CultureInfo.InvariantCulture)}, '{measurement.Sent}');";
+                        $"maxMeasurementValue, sent) VALUES({(int)measurement.Unit}, '{measurement.Grouped}', @measurementName, {measurement.MeasurementValue.ToString("R", CultureInfo.InvariantCulture)}, " +
+                        $"'{measurement.MeasurementDate.ToString("yyyy-MM-ddTHH:mm:ss.fff")}', {measurement.Errors}, {measurement.ErrorValue.ToString("R", CultureInfo.InvariantCulture)}, {measurement.MaxPossibleValue.ToString("R", CultureInfo.InvariantCulture)}, " +
+                        $"'{measurement.GroupValue.ToString("yyyy-MM-ddTHH:mm:ss.fff")}', @agentId, {measurement.MinMeasurementValue.ToString("R", CultureInfo.InvariantCulture)}, {measurement.MaxMeasurementValue.ToString("R", CultureInfo.InvariantCulture)}, '{measurement.Sent}');";
                     // Name and agent id are the only free-text fields and are bound as parameters.
                     command.Parameters.AddWithValue("@measurementName", measurement.MeasurementName);
                     command.Parameters.AddWithValue("@agentId", measurement.AgentId);
