@@ -69,14 +69,17 @@ namespace QuaneVex.Util.Database
                 using (SQLiteConnection connection = new SQLiteConnection($"Data Source={this.databaseFilePath};Compress=True"))
                 {
                     connection.Open();
+                    SQLiteTransaction transaction = connection.BeginTransaction();
                     SQLiteCommand command = connection.CreateCommand();
-                    // The table has no unique key, so OR REPLACE never matches and saving an
-                    // existing key adds another row.
-                    command.CommandText = $"INSERT OR REPLACE INTO {agentType} (guid_Instanz, key, value) VALUES (@guid, @key, @value);";
+                    command.Transaction = transaction;
+                    // The table has no unique key, so existing rows for this key and Guid are
+                    // removed before the new row is added, keeping one row per key.
+                    command.CommandText = $"DELETE FROM {agentType} WHERE key = @key and guid_Instanz = @guid; INSERT OR REPLACE INTO {agentType} (guid_Instanz, key, value) VALUES (@guid, @key, @value);";
                     command.Parameters.AddWithValue("@guid", this.Guid);
                     command.Parameters.AddWithValue("@key", key);
                     command.Parameters.AddWithValue("@value", value);
                     command.ExecuteNonQuery();
+                    transaction.Commit();
                     return true;
                 }
             }catch(Exception ex)
