@@ -23,9 +23,9 @@ public static class Hash
     public static string hashPathContent(string path, HashType hashType = HashType.MD5)
     {
         var files = new List<string>();
-        // Any path that has an extension is hashed as one file. A path without one is treated as a
+        // A path that names an existing file is hashed as one file. Any other path is treated as a
         // directory and walked recursively.
-        if (Path.HasExtension(path))
+        if (File.Exists(path))
         {
             files.Add(path);
         }

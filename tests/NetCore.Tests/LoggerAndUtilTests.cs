@@ -53,4 +53,14 @@ public class LoggerAndUtilTests
         Assert.Equal(new DateTime(2024, 5, 1, 12, 0, 0), MeasurementTimings.calcGroupValue(t, MeasurementGroup.HourlyPer6));
         Assert.Equal(new DateTime(2024, 5, 1, 0, 0, 0), MeasurementTimings.calcGroupValue(t, MeasurementGroup.Daily));
     }
+
+    /// <summary>341: a file without an extension is hashed as that one file.</summary>
+    [Fact]
+    public void Hash_of_a_file_without_extension_is_the_file_hash()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "hash-" + Guid.NewGuid().ToString("N"));
+        File.WriteAllText(file, "content");
+        Assert.Equal(Hash.hashFiles(new List<string> { file }), Hash.hashPathContent(file));
+    }
+
 }
