@@ -64,7 +64,14 @@ public static class IO
         });
         copyTask.Start();
 
-        await copyTask;
+        try
+        {
+            await copyTask;
+        }
+        catch (Exception)
+        {
+            // Exceptions from the copy do not reach the caller.
+        }
     }
 
     public static async void CopyDirAsync(DirectoryInfo sourceDir, string destinationDir, bool recursive = true, bool overwriteFiles = true)
@@ -74,7 +81,14 @@ public static class IO
         });
         copyTask.Start();
 
-        await copyTask;
+        try
+        {
+            await copyTask;
+        }
+        catch (Exception)
+        {
+            // Exceptions from the copy do not reach the caller.
+        }
     }
     
     public static async void CopyDirAsync(DirectoryInfo sourceDir, DirectoryInfo destinationDir, bool recursive = true, bool overwriteFiles = true)
@@ -84,6 +98,13 @@ public static class IO
         });
         copyTask.Start();
 
-        await copyTask;
+        try
+        {
+            await copyTask;
+        }
+        catch (Exception)
+        {
+            // Exceptions from the copy do not reach the caller.
+        }
     }
 }
