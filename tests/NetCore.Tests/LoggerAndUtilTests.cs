@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using QuaneVex.DataTypes.Measurements;
 using QuaneVex.Logger;
 using QuaneVex.Util;
+using QuaneVex.Util.Network;
 using Xunit;
 
 namespace NetCore.Tests;
@@ -63,4 +64,10 @@ public class LoggerAndUtilTests
         Assert.Equal(Hash.hashFiles(new List<string> { file }), Hash.hashPathContent(file));
     }
 
+    /// <summary>341: the parameterless port search returns a real port.</summary>
+    [Fact]
+    public void NetworkTools_finds_a_free_port()
+    {
+        Assert.InRange(NetworkTools.GetAvailablePort(), 1, ushort.MaxValue);
+    }
 }

@@ -17,9 +17,8 @@ namespace QuaneVex.Util.Network
         /// <returns>The available port.</returns>
         public static int GetAvailablePort()
         {
-            // Port 0 is included in the range, so when every port is taken, the 0 from
-            // FirstOrDefault cannot be told apart from a real result.
-            return GetAvailablePort(0, ushort.MaxValue);
+            // Port 0 is left out of the range, so a 0 from FirstOrDefault means no port is free.
+            return GetAvailablePort(1, ushort.MaxValue);
         }
 
         /// <summary>
