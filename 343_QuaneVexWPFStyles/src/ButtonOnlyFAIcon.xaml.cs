@@ -199,14 +199,13 @@ namespace QuaneVex.WPFStyles
             }
             set
             {
-                // The colour is reset to the light-theme icon colour even when dark themed, so
-                // IsDarkThemed must be set after IsActive for the dark colour to show.
+                // The colour is reset to the icon colour that matches the current theme.
                 isActive = value;
                 if (IsActive)
                 {
 
                     icon.IsEnabled = true;
-                    icon.Foreground = (SolidColorBrush)(new BrushConverter().ConvertFromString(iconColor));
+                    icon.Foreground = (SolidColorBrush)(new BrushConverter().ConvertFromString(isDarkThemed ? iconColorDark : iconColor));
                     // Disabling the whole control also stops mouse events, so hover cannot
                     // override the inactive colour.
                     this.IsEnabled = true;
