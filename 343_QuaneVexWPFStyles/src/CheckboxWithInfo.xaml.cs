@@ -94,14 +94,14 @@ namespace QuaneVex.WPFStyles
 		public bool IsChecked
 		{
 			// An indeterminate state raises neither Checked nor Unchecked, so the field keeps its
-			// previous value. Reading this property then pushes that value back into the checkbox.
+			// previous value. Reading this property leaves an indeterminate checkbox untouched.
 			get
 			{
-				if (isChecked)
+				if (isChecked && checkbox.IsChecked.HasValue)
 				{
 					checkbox.IsChecked = true;
 				}
-				else
+				else if (checkbox.IsChecked.HasValue)
 				{
 					checkbox.IsChecked = false;
 				}
