@@ -47,14 +47,15 @@ namespace QuaneVex.WPFStyles
         public bool Stopped
         {
             get { return (Boolean)GetValue(StoppedProperty); }
-            // Setting a new value here starts the animation twice: once from the change handler
-            // and once from the call below. Setting the same value again skips the handler but
-            // still reaches the call below.
+            // Setting a new value here starts the animation from the change handler only. Setting
+            // the same value again skips the handler but still reaches the call below.
             set
             {
+                bool unchanged = Stopped == value;
                 SetValue(StoppedProperty, value);
                 stopped = value;
-                StartAnimation();
+                if (unchanged)
+                    StartAnimation();
 
             }
         }
@@ -82,9 +83,10 @@ namespace QuaneVex.WPFStyles
         /// </summary>
         private void resizeDots()
         {
-            // A fresh storyboard on each pass keeps earlier animations and Completed handlers off
-            // the new cycle.
-            DotsMoveSb = new Storyboard();
+            // A fresh storyboard on each moving pass keeps earlier animations and Completed
+            // handlers off the new cycle; a stopping pass keeps the running one so it can be stopped.
+            if (!stopped)
+                DotsMoveSb = new Storyboard();
             canvas.Width = canvasGrid.Width;
             canvas.Height = canvasGrid.Height;
             // With a 140-wide grid: half is 70, the middle stretch is 140 / 7 = 20, and the end is
