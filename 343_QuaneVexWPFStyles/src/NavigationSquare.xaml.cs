@@ -116,9 +116,9 @@ namespace QuaneVex.WPFStyles
             set
             {
                 iconSize = value;
-                // Only the outline icon is resized; the solid icon shown while selected keeps its
-                // XAML size.
+                // Both the outline icon and the solid icon shown while selected are resized.
                 lblIcon.FontSize = iconSize;
+                lblSolidIcon.FontSize = iconSize;
             }
         }
 
@@ -263,16 +263,14 @@ namespace QuaneVex.WPFStyles
         /// </summary>
         private void refreshColors()
         {
-            // Resets the background even while selected or hovered, so the selected colour is lost
-            // until IsSelected is set again.
-            mainGrid.Background = (SolidColorBrush)new BrushConverter().ConvertFrom(backgroundColor);
+            // Uses the selected colour while selected, otherwise the plain background.
+            mainGrid.Background = (SolidColorBrush)new BrushConverter().ConvertFrom(isSelected ? isSelectedColor : backgroundColor);
 
-            // Uses the active colour regardless of IsActive, so an inactive square regains full
-            // colour after a theme change.
-            lblIcon.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom(iconColor);
+            // Outline icon and title follow IsActive, so an inactive square keeps its inactive colour.
+            lblIcon.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom(isActive ? iconColor : inActiveColor);
             lblSolidIcon.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom(iconColor);
             lblCrossed.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom(iconColor);
-            txtBlockTitle.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom(titleColor);
+            txtBlockTitle.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom(isActive ? titleColor : inActiveColor);
             canvasSelected.Background = (SolidColorBrush)new BrushConverter().ConvertFrom(selectedRectangleColor);
             lblNotificationIcon.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom(notificationColor);
 
@@ -375,8 +373,8 @@ namespace QuaneVex.WPFStyles
             set
             {
                 showHalo = value;
-                // Shows the halo on set even when the square is not selected.
-                if (showHalo) imageHaloGlow.Visibility = Visibility.Visible;
+                // Shows the halo on set only when the square is selected.
+                if (showHalo && isSelected) imageHaloGlow.Visibility = Visibility.Visible;
                 else imageHaloGlow.Visibility = Visibility.Hidden;
             }
         }
@@ -410,8 +408,8 @@ namespace QuaneVex.WPFStyles
             set
             {
                 showSelectionRectangle = value;
-                // Shows the rectangle on set even when not selected.
-                if (showSelectionRectangle) canvasSelected.Visibility = Visibility.Visible;
+                // Shows the rectangle on set only when selected.
+                if (showSelectionRectangle && isSelected) canvasSelected.Visibility = Visibility.Visible;
                 else canvasSelected.Visibility = Visibility.Hidden;
             }
         }
