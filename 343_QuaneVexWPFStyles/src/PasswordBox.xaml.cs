@@ -50,7 +50,8 @@ namespace QuaneVex.WPFStyles
 
         private static void PreviewExecutedHandler(object sender, ExecutedRoutedEventArgs executedRoutedEventArgs)
         {
-            if (executedRoutedEventArgs.Command == ApplicationCommands.Copy || executedRoutedEventArgs.Command == ApplicationCommands.Cut || executedRoutedEventArgs.Command == ApplicationCommands.Paste)
+            if (executedRoutedEventArgs.Command == ApplicationCommands.Copy || executedRoutedEventArgs.Command == ApplicationCommands.Cut || executedRoutedEventArgs.Command == ApplicationCommands.Paste
+                || executedRoutedEventArgs.Command == ApplicationCommands.Undo || executedRoutedEventArgs.Command == ApplicationCommands.Redo)
             {
                 executedRoutedEventArgs.Handled = true;
             }
@@ -126,6 +127,9 @@ namespace QuaneVex.WPFStyles
                 case Key.Return:
                     keyEventArgs.Handled = true;
                     break;
+                case Key.Tab:
+                    // Tab keeps its default focus navigation.
+                    return;
                 // Every other key, such as Home or Enter, is blocked so that it cannot edit the
                 // dots without changing Password.
                 default:
