@@ -70,21 +70,13 @@ namespace QuaneVex.WPFStyles
             }
         }
         /// <summary>
-        /// Returns the value last assigned through this property and reapplies it to the radio
-        /// button each time it is read.
+        /// Returns the current checked state of the radio button.
         /// </summary>
         public bool IsChecked
         {
             get
             {
-                if(isChecked)
-                {
-                    radioButton.IsChecked = true;
-                }
-                else
-                {
-                    radioButton.IsChecked = false;
-                }
+                isChecked = radioButton.IsChecked == true;
                 return isChecked;
             }
             set
