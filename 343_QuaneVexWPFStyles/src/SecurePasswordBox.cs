@@ -80,6 +80,7 @@ namespace QuaneVex.WPFStyles
         public void pasteClipBoard()
         {
             Text = "";
+            this.Password.Clear();
             IDataObject data = null;
             try
             {
@@ -126,13 +127,13 @@ namespace QuaneVex.WPFStyles
             // Ctrl+V is detected by remembering a Ctrl key-down. Any other key clears the flag.
             if (controlPressed)
             {
-                if (key == Key.V)
+                if (key == Key.V && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
                 {
                     try
                     {
+                        string clipboardText = Clipboard.GetText();
                         ((SecurePasswordBox)sender).Password.Clear();
-                        Clipboard.GetText();
-                        ((SecurePasswordBox)sender).Add(Clipboard.GetText());
+                        ((SecurePasswordBox)sender).Add(clipboardText);
                     }
                     catch
                     {
