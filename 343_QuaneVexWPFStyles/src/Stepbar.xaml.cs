@@ -159,6 +159,7 @@ namespace QuaneVex.WPFStyles
             addingWidth = stepbarMaxWidth / steps / cycles;
 
             animationCycles = 0;
+            if (animationTimer != null) animationTimer.Dispose();
             animationTimer = new System.Timers.Timer(3); // after xx ms activate function
             animationTimer.Elapsed += new ElapsedEventHandler(RectangleAnimation);
             animationTimer.AutoReset = true;
@@ -185,6 +186,7 @@ namespace QuaneVex.WPFStyles
             addingWidth = stepbarMaxWidth / steps / cycles;
 
             animationCycles = 0;
+            if (animationTimer != null) animationTimer.Dispose();
             animationTimer = new System.Timers.Timer(3); // after xx ms activate function
             animationTimer.Elapsed += new ElapsedEventHandler(RectangleAnimation);
             animationTimer.AutoReset = true;
