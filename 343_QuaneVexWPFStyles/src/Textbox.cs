@@ -17,10 +17,14 @@ namespace QuaneVex.WPFStyles
         /// </summary>
         protected override void OnInitialized(EventArgs e)
         {
-            VerticalContentAlignment = VerticalAlignment.Center;
-            if (this.TextWrapping == TextWrapping.Wrap)
+            BaseValueSource alignmentSource = DependencyPropertyHelper.GetValueSource(this, VerticalContentAlignmentProperty).BaseValueSource;
+            if (alignmentSource == BaseValueSource.Default || alignmentSource == BaseValueSource.DefaultStyle)
             {
-                VerticalContentAlignment = VerticalAlignment.Top;
+                VerticalContentAlignment = VerticalAlignment.Center;
+                if (this.TextWrapping == TextWrapping.Wrap)
+                {
+                    VerticalContentAlignment = VerticalAlignment.Top;
+                }
             }
             base.OnInitialized(e);
         }
