@@ -92,7 +92,7 @@ namespace QuaneVex.WPFStyles
 
         /// <summary>
         /// Static, so the value is shared by every ToggleButton instance. The content change
-        /// handlers read these fields, not the instance's own property values.
+        /// handlers read the instance's own property values, not these fields.
         /// </summary>
         private static string onContent = "";
         private static string offContent = "";
@@ -168,12 +168,13 @@ namespace QuaneVex.WPFStyles
             DependencyProperty.Register("OnContent", typeof(string), typeof(ToggleButton),
             new UIPropertyMetadata(new PropertyChangedCallback(OnContentPropertyChangedHandler)));
         /// <summary>
-        /// Fires only when the value actually changes, and it writes the text regardless of the
-        /// current on/off state.
+        /// Fires only when the value actually changes, and it writes the text only while the
+        /// switch is on.
         /// </summary>
         public static void OnContentPropertyChangedHandler(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            ((ToggleButton)sender).lblState.Content = onContent;
+            if (((ToggleButton)sender).toggleBtn.IsChecked == true && e.NewValue != null)
+                ((ToggleButton)sender).lblState.Content = (string)e.NewValue;
         }
 
         public string OnContent
@@ -181,8 +182,8 @@ namespace QuaneVex.WPFStyles
             get { return (string)GetValue(OnContentProperty); }
             set
             {
-                // The static field is written before SetValue because SetValue triggers the
-                // handler, which reads that field.
+                // The static field is written before SetValue, which triggers the
+                // handler.
                 onContent = value;
                 this.SetValue(OnContentProperty, value);
             }
@@ -194,15 +195,16 @@ namespace QuaneVex.WPFStyles
         new UIPropertyMetadata(new PropertyChangedCallback(OffContentPropertyChangedHandler)));
         public static void OffContentPropertyChangedHandler(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            ((ToggleButton)sender).lblState.Content = offContent;
+            if (((ToggleButton)sender).toggleBtn.IsChecked == false && e.NewValue != null)
+                ((ToggleButton)sender).lblState.Content = (string)e.NewValue;
         }
         public string OffContent
         {
             get { return (string)GetValue(OffContentProperty); }
             set
             {
-                // Same ordering as OnContent: the handler reads offContent, so the field has to
-                // hold the new value first.
+                // Same ordering as OnContent: the field is written before SetValue
+                // triggers the handler.
                 offContent = value;
                 this.SetValue(OffContentProperty, value);
             }
@@ -400,13 +402,13 @@ namespace QuaneVex.WPFStyles
         }
 
         /// <summary>
-        /// Shows OnContent after loading even when the switch is off, which overwrites the Off
-        /// caption set earlier.
+        /// Shows OnContent after loading when the switch is on; the Off caption set earlier
+        /// stays while it is off.
         /// </summary>
         private void userControl_Loaded(object sender, RoutedEventArgs e)
         {
             // Get Content
-            if ((string)GetValue(OnContentProperty) != null)
+            if (this.toggleBtn.IsChecked == true && (string)GetValue(OnContentProperty) != null)
                 this.lblState.Content = (string)GetValue(OnContentProperty);
         }
 
