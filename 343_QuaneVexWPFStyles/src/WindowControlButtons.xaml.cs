@@ -90,10 +90,9 @@ namespace QuaneVex.WPFStyles
         {
             if (state == WindowState.Maximized)
             {
-                // Application.Current.MainWindow is reset, not the window that hosts this control;
-                // the two may differ.
-                Application.Current.MainWindow.WindowState = WindowState.Normal;
+                // The window that hosts this control is reset to Normal.
                 Window window = Window.GetWindow(this);
+                window.WindowState = WindowState.Normal;
                 this.normalWidth = window.Width;
                 this.normalHeight = window.Height;
                 this.normalLeft = window.Left;
@@ -120,8 +119,8 @@ namespace QuaneVex.WPFStyles
             {
                 try
                 {
-                    Application.Current.MainWindow.WindowState = WindowState.Normal;
                     Window window = Window.GetWindow(this);
+                    window.WindowState = WindowState.Normal;
                     this.normalWidth = window.Width;
                     this.normalHeight = window.Height;
                     this.normalLeft = window.Left;
@@ -138,8 +137,8 @@ namespace QuaneVex.WPFStyles
             {
                 try
                 {
-                    Application.Current.MainWindow.WindowState = WindowState.Normal;
                     Window window = Window.GetWindow(this);
+                    window.WindowState = WindowState.Normal;
                     window.Width = this.normalWidth;
                     window.Height = this.normalHeight;
                     window.Left = this.normalLeft;
