@@ -188,7 +188,7 @@ namespace QuaneVex.WPFStyles
 		public bool IsOwnMessage
 		{
 			get { return isOwnMessage; }
-			set { isOwnMessage = value; Background = new SolidColorBrush(ownMessageColor); }
+			set { isOwnMessage = value; Background = isOwnMessage ? new SolidColorBrush(ownMessageColor) : (SolidColorBrush)new BrushConverter().ConvertFromString(backgroundColor); }
 		}
 
 		private string timeStamp = string.Empty;
