@@ -373,7 +373,7 @@ namespace QuaneVex.Agents.SharePoint365SitesOverviewAgent {
             // This path uses the same cached token as the quota check, so a token obtained there
             // is reused here.
             if (AZTokenRefresher.aquireNewToken(authToken)) {
-                authToken = AZTokenRefresher.refreshToken(API_URL + "/.default", tenantID, appID, clientSecret);
+                authToken = AZTokenRefresher.refreshToken("https://graph.microsoft.com/.default", tenantID, appID, clientSecret);
             }
             if (authToken != null) {
                 List<SiteData> sitesData = getAllSites(false, new List<string>(), "positive");
@@ -391,7 +391,9 @@ namespace QuaneVex.Agents.SharePoint365SitesOverviewAgent {
         private List<SiteData> getAllSites(bool detailedInfos, List<string> selectedSites, string siteMode) {
             List<SiteData> siteData = new List<SiteData>();
             try {
-                HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(API_URL + "/sites/getAllSites");
+                string nextUrl = API_URL + "/sites/getAllSites";
+                while (nextUrl != null) {
+                HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(nextUrl);
                 wr.Method = "GET";
                 wr.PreAuthenticate = true;
                 wr.Headers.Add("Authorization", "Bearer " + authToken.AccessToken);
@@ -400,6 +402,7 @@ namespace QuaneVex.Agents.SharePoint365SitesOverviewAgent {
                 using (HttpWebResponse resp = (HttpWebResponse)wr.GetResponse()) {
                     using (StreamReader sr = new StreamReader(resp.GetResponseStream())) {
                         JObject info = JObject.Parse(sr.ReadToEnd());
+                        nextUrl = (string)info["@odata.nextLink"];
                         foreach (JToken jtok in (JArray)info["value"]) {
                             SiteData sa = new SiteData();
                             sa.SiteName = (string)jtok["name"];
@@ -440,6 +443,7 @@ namespace QuaneVex.Agents.SharePoint365SitesOverviewAgent {
                     }
                 }
 
+                }
             } catch (Exception ex) {
                 log4.Debug("Error while generating site list", ex);
             }
