@@ -253,6 +253,7 @@ namespace QuaneVex.Agents.SharePointHealthAgent
                             {
                                 if (this.emptyCount == 0)
                                 {
+                                    this.emptyCount++;
                                     result.State = ResultState.NeutralWarning;
                                     return result;
                                 }
@@ -303,6 +304,7 @@ namespace QuaneVex.Agents.SharePointHealthAgent
 
                                             //check the status of all servers in sharepoint
                                             JArray serverArr = (JArray)jObj["Servers"];
+                                            List<string> servers = OCCRemoteListParser.parseRemoteList(usedServers);
                                             StringBuilder serverStatistic = new StringBuilder();
                                             var serverResults = new List<ResultValue>();
                                             int serverSuccesses = 0;
@@ -314,7 +316,7 @@ namespace QuaneVex.Agents.SharePointHealthAgent
                                                 string curName = ((JValue)currentSrvObj["DisplayName"]).Value.ToString();
 
                                                 //check for empty or if current server is contained in usedServer list
-                                                if (usedServers == string.Empty || usedServers.Contains(curName))
+                                                if (usedServers == string.Empty || servers.Contains(curName))
                                                 {
                                                     string curServerState = ((JValue)currentSrvObj["Status"]).Value.ToString();
                                                     ResultValue serverVal = null;
