@@ -108,6 +108,7 @@ namespace QuaneVex.Agents.SNMPAgent
                     snmp.Port = port;
                     // Up to four reachability checks with 3.5 s pauses between them, so a dead
                     // device costs at least 10.5 s of sleeping before it is reported offline.
+                    bool deviceOffline = false;
                     if (!snmp.isDeviceOnline(deviceIP))
                     {
                         log4.Debug("First ping failed");
@@ -123,6 +124,7 @@ namespace QuaneVex.Agents.SNMPAgent
                                 if (!snmp.isDeviceOnline(deviceIP))
                                 {
                                     log4.Debug("Fourth and last ping failed");
+                                    deviceOffline = true;
                                     log4.Error("Device seems to be offline");
                                     messages.AppendLine("Device seems to be offline");
                                     result.State = ResultState.CRITICAL;
@@ -131,7 +133,7 @@ namespace QuaneVex.Agents.SNMPAgent
                             }
                         }
                     }
-                    else
+                    if (!deviceOffline)
                     {
                         if (version == 1 || version == 2)
                         {
@@ -562,9 +564,8 @@ namespace QuaneVex.Agents.SNMPAgent
                                         if (labels.Count != 0)
                                         {
                                             // tempOids holds the raw bracket contents in match
-                                            // order, including "=label". tempI advances only for
-                                            // labelled entries, so this pairing assumes labelled
-                                            // OIDs come first and match dictionary order.
+                                            // order, including "=label". The raw entry for this
+                                            // labelled OID is looked up by its OID part.
                                             if (labels.ContainsKey(item.Key))
                                             {
                                                 valueInfo.addValue("name", labels[item.Key]);
@@ -572,7 +573,7 @@ namespace QuaneVex.Agents.SNMPAgent
                                                 // Escape makes the bracket text a literal pattern.
                                                 // Each replacement hits every occurrence of that
                                                 // bracket in the condition.
-                                                Regex replacer = new Regex(Escape("[" + tempOids[tempI] + "]"));
+                                                Regex replacer = new Regex(Escape("[" + tempOids.First(t => t.Contains("=") && t.Substring(0, t.IndexOf("=")).Trim() == item.Key) + "]"));
                                                 condition = replacer.Replace(condition, item.Value);
 
                                                 tempI++;
