@@ -158,6 +158,7 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
                     }
                     else
                     {
+                        setEncryptionV3(snmp, encryption);
                         if (!snmp.isPossible(ip, username, community, securityMode, authentication, phrase, privatephrase))
                         {
                             Thread.Sleep(10000);
@@ -1091,8 +1092,8 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
 
 
         /// <summary>
-        /// Same listing for SNMPv3. The encryption argument is not applied to the SNMP object in
-        /// this method.
+        /// Same listing for SNMPv3. The encryption argument is applied to the SNMP object before
+        /// any request.
         /// </summary>
         public Dictionary<string, string> getInterfaces(string ip, string community, int snmpVersion, bool useModeB,
             string securityMode, string username, string authentication, string phrase, string privatephrase, string encryption)
@@ -1108,6 +1109,11 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
 
             //ret value - interface index and name + operational and admin state
             Dictionary<string, string> ifcInfo = new Dictionary<string, string>();
+
+            if (snmpVersion == 3)
+            {
+                setEncryptionV3(snmp, encryption);
+            }
 
 
             address = SNMP.getIPFromHostName(ip);
@@ -1359,6 +1365,31 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
             }
 
             return found;
+        }
+
+        /// <summary>
+        /// Sets the SNMPv3 privacy protocol by name. Unknown names use the default protocol.
+        /// </summary>
+        private static void setEncryptionV3(SNMP snmp, string encryption)
+        {
+            switch (encryption)
+            {
+                case "DES":
+                    snmp.EncryptionV3 = SNMPV3Encryption.DESPrivProtocol;
+                    break;
+                case "AES":
+                    snmp.EncryptionV3 = SNMPV3Encryption.AESPrivProtocol;
+                    break;
+                case "AES192":
+                    snmp.EncryptionV3 = SNMPV3Encryption.AESPrivProtocol192;
+                    break;
+                case "AES256":
+                    snmp.EncryptionV3 = SNMPV3Encryption.AESPrivProtocol256;
+                    break;
+                default:
+                    snmp.EncryptionV3 = SNMPV3Encryption.DefaultPrivProtocol;
+                    break;
+            }
         }
 
     }
