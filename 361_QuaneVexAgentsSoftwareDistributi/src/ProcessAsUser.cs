@@ -114,6 +114,8 @@ namespace QuaneVex.Agents.SoftwareDistributionAgent
                 {
                     process2.WaitForExit();
                 }
+                CloseHandle(pi.hThread);
+                CloseHandle(pi.hProcess);
                 return result;
             }
         }
@@ -183,6 +185,7 @@ namespace QuaneVex.Agents.SoftwareDistributionAgent
             var userToken = GetPrimaryToken((int)user.Value);
             var envBlock = GetEnvironmentBlock(userToken);
             bool success = LaunchProcessAsUser(application, appCmdLine, user.Key, userToken, envBlock);
+            CloseHandle(userToken);
             if(!success)
             {
                 return false;
