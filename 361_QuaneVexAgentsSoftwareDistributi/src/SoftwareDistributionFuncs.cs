@@ -335,7 +335,7 @@ namespace QuaneVex.Agents.SoftwareDistributionAgent
         {
             var targetPath = @"C:\ProgramData\quanevex3\SD\Repair-Winget.ps1";
             byte[] data = convertStreamToByteArray(Assembly.GetExecutingAssembly().GetManifestResourceStream("QuaneVex.Agents.SoftwareDistributionAgent.RepairWinget.ps1"));
-            using (var fs = new FileStream(targetPath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            using (var fs = new FileStream(targetPath, FileMode.Create, FileAccess.ReadWrite))
             {
                 fs.Write(data, 0, data.Length);
             }
@@ -1139,7 +1139,7 @@ namespace QuaneVex.Agents.SoftwareDistributionAgent
             string jsonfilePath = Path.Combine(targetPath, "CSData.json");
             string wrapperPath = Path.Combine(targetPath, "WinGetPOCWrapper.exe");
             byte[] data = convertStreamToByteArray(Assembly.GetExecutingAssembly().GetManifestResourceStream("QuaneVex.Agents.SoftwareDistributionAgent.WinGetPOCWrapper.exe"));
-            using (var fs = new FileStream(wrapperPath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            using (var fs = new FileStream(wrapperPath, FileMode.Create, FileAccess.ReadWrite))
             {
                 fs.Write(data, 0, data.Length);
             }
