@@ -294,15 +294,14 @@ namespace QuaneVex.Agents.SolarlogAgent
                             builder.AppendLine("------Yield:   " + val.Value.Yield.ToString() + " kWh");
                             if (entry.ValuesBefore.ContainsKey(val.Key)) {
                                 double yieldBefore = entry.ValuesBefore[val.Key].Yield;
-                                // Shares are divided by the sum and then halved, so 4 kWh now
-                                // against 2 the day before gives 2/6/2*100 = 16.7, not a
-                                // percentage of the day before. Two zero days give 0/0, which is
-                                // NaN.
-                                double change = Math.Round((val.Value.Yield - yieldBefore) / (val.Value.Yield + yieldBefore) / 2 * 100, 1);
+                                // The change is a percentage of the day before, so 4 kWh now
+                                // against 2 the day before gives 2/2*100 = 100. A day before
+                                // with zero yield gives 0.
+                                double change = yieldBefore == 0 ? 0 : Math.Round((val.Value.Yield - yieldBefore) / yieldBefore * 100, 1);
                                 double maxBefore = entry.ValuesBefore[val.Key].MaximumValue;
                                 // Uses the same formula as the yield change, so 3000 W against
-                                // 1000 W gives 2000/4000/2*100 = 25. Both maxima at zero give NaN.
-                                double maxChange = Math.Round((val.Value.MaximumValue - maxBefore) / (val.Value.MaximumValue + maxBefore) / 2 * 100, 1);
+                                // 1000 W gives 2000/1000*100 = 200. A zero maximum the day before gives 0.
+                                double maxChange = maxBefore == 0 ? 0 : Math.Round((val.Value.MaximumValue - maxBefore) / maxBefore * 100, 1);
 
                                 builder.AppendLine("---------Yield (day before):   " + yieldBefore.ToString() + " kWh ( " + change.ToString() + "% )");
                                 builder.AppendLine("------Max Val: " + val.Value.MaximumValue.ToString() + " W");
