@@ -214,15 +214,22 @@ namespace QuaneVex.Agents.SonicWallHealthAgent
                         }
 
                         // -1 means the limit is read from the device's own maximum-connections
-                        // value. The v8 OID set has no such value here, so a fixed 5 is used
-                        // instead.
+                        // value. The v8 OID set has no such value here, so the first OID set is
+                        // tried, and if that cannot be read no connection limit is applied.
                         if (maxActiveConnections == -1) {
                             if(!v8)
                             {
                                 maxActiveConnections = int.Parse(snmpWork.getSNMPValue(ip_obj, MAX_CON, community));
                             } else
                             {
-                                maxActiveConnections = 5;
+                                try
+                                {
+                                    maxActiveConnections = int.Parse(snmpWork.getSNMPValue(ip_obj, MAX_CON, community));
+                                }
+                                catch
+                                {
+                                    maxActiveConnections = int.MaxValue;
+                                }
                             }
                         }
 
