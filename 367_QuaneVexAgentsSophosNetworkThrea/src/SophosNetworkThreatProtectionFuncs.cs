@@ -44,9 +44,9 @@ namespace QuaneVex.Agents.SophosNetworkThreatProtectionAgent
 
                     //Get product information from registry
                     Dictionary<string, string> productInfoDict = getInformationFromRegistry("product");
-                    // An empty dictionary means the key or a value was missing, so the product
+                    // An incomplete dictionary means the key or a value was missing, so the product
                     // section is skipped silently rather than failing.
-                    if (productInfoDict.Count != 0)
+                    if (productInfoDict.Count == 4)
                     {
                         ResultValue productInfoValue = new ResultValue(ResultState.NONE);
                         productInfoValue.addValue("platform", productInfoDict["Platform"]);
@@ -78,10 +78,9 @@ namespace QuaneVex.Agents.SophosNetworkThreatProtectionAgent
                             // LastUpdateTime is read as Unix seconds. With maxDays 3, an update
                             // 3.5 days ago fails and one 2.9 days ago passes.
                             DateTime lastUpdateDate = DateTools.UnixTimeStampToDateTime(long.Parse(updateInfoDict["LastUpdateTime"]));
-                            // A missing VolatileFlags key leaves "RebootRequired" out, so this
-                            // lookup throws and the catch reports the whole update section as
-                            // unreadable.
-                            int rebootIsRequired = int.Parse(updateInfoDict["RebootRequired"]);
+                            // A missing VolatileFlags key leaves "RebootRequired" out, which is
+                            // treated as no pending reboot.
+                            int rebootIsRequired = updateInfoDict.ContainsKey("RebootRequired") ? int.Parse(updateInfoDict["RebootRequired"]) : 0;
 
                             // Compared against local time, so DateTools is expected to return
                             // local time as well.
@@ -141,7 +140,11 @@ namespace QuaneVex.Agents.SophosNetworkThreatProtectionAgent
                         ResultValue infectionInfoValue = new ResultValue(ResultState.NONE);
 
                         //Checks the health state of sophos
-                        if (healthStateDict["HealthStatus"] != 1)
+                        if (!healthStateDict.ContainsKey("HealthStatus"))
+                        {
+                            senderMessage.AppendLine("--Health status could not be read.");
+                        }
+                        else if (healthStateDict["HealthStatus"] != 1)
                         {
                             //HealthStatus = 1 --> NO error, NoInfections
                             result.State = ResultState.FAILURE;
@@ -378,8 +381,8 @@ namespace QuaneVex.Agents.SophosNetworkThreatProtectionAgent
                             {
                                 if (autoUpdateStatus != null)
                                 {
-                                    // RebootRequired is added only when VolatileFlags exists, and
-                                    // callers index it without checking.
+                                    // RebootRequired is added only when VolatileFlags exists, so
+                                    // callers check for it before use.
                                     results.Add("LastUpdateTime", autoUpdateStatus.GetValue("LastUpdateTime").ToString());
 
                                     using (RegistryKey volatileFlags = autoUpdateStatus.OpenSubKey("VolatileFlags"))
