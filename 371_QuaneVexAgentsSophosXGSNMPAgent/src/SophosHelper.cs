@@ -365,7 +365,7 @@ namespace QuaneVex.Agents.SophosXGSNMPAgent
                     {
                         // Bytes are written as uppercase hex pairs joined by colons: 0x0A and 0xFF
                         // give "0A:FF". No bytes gives an empty string.
-                        byte[] oct = ifDict[vals, 5].Data.ToBytes();
+                        byte[] oct = ((OctetString)ifDict[vals, 5].Data).GetRaw();
 
                         StringBuilder b = new StringBuilder();
                         for (int i = 0; i < oct.Length; i++)
