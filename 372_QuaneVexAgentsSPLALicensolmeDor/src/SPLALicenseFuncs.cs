@@ -231,6 +231,7 @@ namespace QuaneVex.Agents.SPLALicensolmeDor
                                         // Sorted so parents come right before their children in
                                         // the output, for example "a", "a/b", "a/b/c".
                                         SortedDictionary<string,int> ouData = new SortedDictionary<string, int>();
+                                        HashSet<string> flatNames = new HashSet<string>();
 
                                         foreach (JToken token in rdpOUData)
                                         {
@@ -267,11 +268,19 @@ namespace QuaneVex.Agents.SPLALicensolmeDor
                                             }
 
                                             // Paths with a slash were already added by the loop
-                                            // above; this only catches names without one, and a
+                                            // above; this only catches names without one, adding to
+                                            // any count already summed from child paths, and a
                                             // duplicate flat name keeps its first count.
-                                            if (!ouData.ContainsKey(name))
+                                            if (!name.Contains("/") && flatNames.Add(name))
                                             {
-                                                ouData.Add(name, value);
+                                                if (ouData.ContainsKey(name))
+                                                {
+                                                    ouData[name] += value;
+                                                }
+                                                else
+                                                {
+                                                    ouData.Add(name, value);
+                                                }
                                             }
                                             
 
