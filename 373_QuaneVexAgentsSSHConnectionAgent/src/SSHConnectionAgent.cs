@@ -158,7 +158,7 @@ namespace QuaneVex.Agents.SSHConnectionAgent
             }
             else
             {
-                this.FireExecuteSuccessEvent(this, new ExecuteEventArgs(
+                this.FireExecuteFailedEvent(this, new ExecuteEventArgs(
                     0, this.Guid,
                        "Could not connect to ssh server, Unknown error"));
             }
