@@ -125,6 +125,7 @@ namespace QuaneVex.Agents.SSLCertifcateExpriationAgent
     {
         ManualResetEvent oSignalEvent = new ManualResetEvent(false);
         String subject = string.Empty;
+        private static readonly object requestLock = new object();
         DateTime expirationDate = DateTime.MinValue;
         private static readonly log4net.ILog log4 = log4net.LogManager.GetLogger(typeof(SSLCertifcateExpriationAgent));
 
@@ -143,6 +144,7 @@ namespace QuaneVex.Agents.SSLCertifcateExpriationAgent
             sb.AppendLine("------------------------------------------------");
 
             SSLCertData data = null;
+            bool websiteMismatch = false;
 
             // An empty or unset configuration string is expected to yield an empty list, which
             // turns off algorithm enforcement below.
@@ -173,33 +175,37 @@ namespace QuaneVex.Agents.SSLCertifcateExpriationAgent
                     // request in the process.
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.ServicePointManager.SecurityProtocol | System.Net.SecurityProtocolType.Tls12;
 
-                    try
+                    lock (requestLock)
                     {
-                        // The link variant runs only when this call throws. Because
-                        // getSSHCertificate catches its own failures and returns null, a null
-                        // result here does not trigger the fallback.
-                        data = sslman.getSSHCertificate(website, false);
-                    }
-                    catch (Exception e)
-                    {
-                        log4.Debug("Normal Webrequest failed. Trying with Containerlink. Exception msg: " + e.Message);
                         try
                         {
-                            data = sslman.getSSHCertificateViaLink(website, false, link);
+                            // The link variant runs only when this call throws. Because
+                            // getSSHCertificate catches its own failures and returns null, a null
+                            // result here does not trigger the fallback.
+                            data = sslman.getSSHCertificate(website, false);
                         }
-                        catch (Exception e2)
+                        catch (Exception e)
                         {
-                            // Rethrowing with "throw e2" resets the stack trace. The exception is
-                            // handled by the catch below as a missing certificate.
-                            throw e2;
+                            log4.Debug("Normal Webrequest failed. Trying with Containerlink. Exception msg: " + e.Message);
+                            try
+                            {
+                                data = sslman.getSSHCertificateViaLink(website, false, link);
+                            }
+                            catch (Exception e2)
+                            {
+                                // Rethrowing with "throw e2" resets the stack trace. The exception is
+                                // handled by the catch below as a missing certificate.
+                                throw e2;
+                            }
                         }
+                        websiteMismatch = sslman.WebsiteMismatch;
                     }
 
                     if (data != null)
                     {
-                        // The flag is read from the singleton after the call. It reflects the last
-                        // request made through it.
-                        if (sslman.WebsiteMismatch)
+                        // The flag was read from the singleton right after the call, under the
+                        // same lock, so it belongs to this request.
+                        if (websiteMismatch)
                         {
                             QuaneVex.DataTypes.Agents.ResultValue mismatchValue = null;
                             // The mismatch is reported as Unknown (an error) or Info depending on
