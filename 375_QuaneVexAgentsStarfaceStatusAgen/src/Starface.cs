@@ -572,11 +572,11 @@ namespace QuaneVex.Agents.StarfaceStatusAgent
             try
             {
                 // The first three space-separated tokens are the 1, 5 and 15 minute load averages.
-                // double.Parse follows the current culture's decimal separator.
+                // double.Parse uses the invariant culture's decimal separator.
                 string[] loadAvg = rsp.Split(new string[] { " " }, StringSplitOptions.None);
-                ul.Avg1Minute = double.Parse(loadAvg[0].Trim());
-                ul.Avg5Minute = double.Parse(loadAvg[1].Trim());
-                ul.Avg15Minute = double.Parse(loadAvg[2].Trim());
+                ul.Avg1Minute = double.Parse(loadAvg[0].Trim(), System.Globalization.CultureInfo.InvariantCulture);
+                ul.Avg5Minute = double.Parse(loadAvg[1].Trim(), System.Globalization.CultureInfo.InvariantCulture);
+                ul.Avg15Minute = double.Parse(loadAvg[2].Trim(), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
@@ -677,10 +677,10 @@ namespace QuaneVex.Agents.StarfaceStatusAgent
                             //if the String contains more than 8 values...add them to the one before
                             if (procValues.Length > 8)
                             {
-                                //Start with 9 as the 8 have already been added!
-                                for (int i = 9; i < procValues.Length; i++)
+                                //Start with index 8 as the first 8 have already been handled!
+                                for (int i = 8; i < procValues.Length; i++)
                                 {
-                                    procName += procValues[i].ToString();
+                                    procName += " " + procValues[i].ToString();
                                 }
                             }
 
