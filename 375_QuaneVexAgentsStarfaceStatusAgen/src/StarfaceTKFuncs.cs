@@ -93,7 +93,10 @@ namespace QuaneVex.Agents.StarfaceStatusAgent
 					{
 						rawData = getDataFromStarfaceXMLRPC(host, username, password, instance, clientSecret);
 					}
-					rawData = getDataFromStarface(host, port);
+					else
+					{
+						rawData = getDataFromStarface(host, port);
+					}
 				}
 				if (verbose)
 					log4.Debug("Starface Data: " + rawData);
@@ -312,6 +315,10 @@ namespace QuaneVex.Agents.StarfaceStatusAgent
 							//PBX log keyword
 							case "starface_pbx_log":
 								starfaceMod.pbxLog = starfaceMod.getLogStatus(actualRawData);
+								break;
+							//Update log keyword
+							case "local":
+								starfaceMod.updateLog = starfaceMod.getLogStatus(actualRawData);
 								break;
 							//Fax Queue count
 							case "starface_faxqueue":
