@@ -388,9 +388,8 @@ namespace QuaneVex.Agents.SuperMicroHealthAgent
                     throw new Exception("SuperMicro seems to be offline. (Ping failed)");
                 }
 
-                // This probe is called without the community, unlike the walk below, which uses
-                // it.
-                if (!snmpWrapper.isPossible(ip))
+                // This probe uses the community, like the walk below.
+                if (!snmpWrapper.isPossible(ip, community))
                 {
                     throw new Exception("SNMP seems to be deactivated. (Please make sure the snmp service is running and SuperDoctor2 or 3 is installed");
                 }
