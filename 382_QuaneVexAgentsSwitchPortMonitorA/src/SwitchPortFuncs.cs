@@ -237,12 +237,14 @@ namespace QuaneVex.Agents.SwitchPortMonitorAgent
                                 log4.Debug("skipped, " + curPortName + " ||| " + selectedPort);
                                 continue;
                             }
+                            this.useOldIfIndexValues = !ifxInterfaces.ContainsKey(curPortID) || ifxInterfaces[curPortID].OctectsIN == -1;
 
                             Port curPort = null;
                             // Saved data is keyed "ifIndex||description". Older saved data holds a
                             // single port keyed by the first selected entry, so it is used as the
                             // fallback.
-                            if (!portData.TryGetValue(curPortID + "||" + curPortName, out curPort))
+                            if (!portData.TryGetValue(curPortID + "||" + curPortName, out curPort)
+                                && foundInterfaceEqual(new List<string> { selectedPortList.First() }, curPortName, curPortID))
                             {
                                 portData.TryGetValue(selectedPortList.First(), out curPort);
                             }
@@ -292,8 +294,8 @@ namespace QuaneVex.Agents.SwitchPortMonitorAgent
                                 //try if ifx interfaces possible, use the right speed!
                                 try
                                 {
-                                    // Falls back to Bps = 0 when the IFX walk returned nothing for
-                                    // this index.
+                                    // Falls back to the ifTable speed below when the IFX walk
+                                    // returned nothing for this index.
                                     if (ifxInterfaces.ContainsKey(curPortID) && ifxInterfaces[curPortID].Speed != -1)
                                     {
                                         Bps = ifxInterfaces[curPortID].Speed * IFXSPEED_TO_BYTES;
@@ -301,9 +303,8 @@ namespace QuaneVex.Agents.SwitchPortMonitorAgent
                                         if (ifxInterfaces[curPortID].OctectsIN == -1)
                                         {
                                             log4.Debug("-Used normal IF SPEED values, IFX Table failed");
-                                            // useOldIfIndexValues is an instance field and is
-                                            // never reset. Once set, it switches every later port,
-                                            // and every later call on this instance, to the 32-bit
+                                            // useOldIfIndexValues is reset for each port, so this
+                                            // switches only the current port to the 32-bit
                                             // ifTable counters.
                                             this.useOldIfIndexValues = true;
 
@@ -314,6 +315,11 @@ namespace QuaneVex.Agents.SwitchPortMonitorAgent
                                 {
                                     log4.Debug("-Used normal IF SPEED values, IFX Table failed");
                                     this.useOldIfIndexValues = true;
+                                }
+
+                                if (Bps == 0)
+                                {
+                                    long.TryParse(tableResult[i, IF_SPEED - 1].Data.ToString(), out Bps);
                                 }
                             }
 
@@ -335,10 +341,8 @@ namespace QuaneVex.Agents.SwitchPortMonitorAgent
                                 //check second, if triggered normal in use
                                 if (!this.useOldIfIndexValues)
                                 {
-                                    // Indexer throws KeyNotFoundException when the IFX walk did
-                                    // not return this ifIndex while the 32-bit fallback flag is
-                                    // still off. The outer catch then turns the whole check
-                                    // Critical.
+                                    // The 32-bit fallback flag is set for any ifIndex the IFX
+                                    // walk did not return, so the entry exists here.
                                     curBandIn = ifxInterfaces[curPortID].OctectsIN;
                                 }
 
