@@ -244,24 +244,25 @@ namespace QuaneVex.Agents.SwitchPortMonitorAgent {
 			// A lower current value is treated as exactly one counter wrap.
 			if (currentIN < lastIN) {
 				if (used32BitCounters) {
-					// Assumes the counter wraps at int.MaxValue, not 2^32. Example: last
-					// 2,147,483,000 and current 500 give 2,147,483,647 - 2,147,483,000 + 500 =
-					// 1,147, so the delta below is 1,147 - last. The result is off from the real
-					// traffic unless the lastIN subtraction is read as part of it.
-					currentIN = 2147483647 - lastIN + currentIN;
+					// Assumes the counter wraps at 2^32. Example: last 4,294,967,000 and current
+					// 500 give 4,294,967,296 - 4,294,967,000 + 500 = 796, which is already the
+					// delta, so lastIN is cleared below and not subtracted again.
+					currentIN = 4294967296L - lastIN + currentIN;
 				}
 				else {
 					currentIN = Int64.MaxValue - lastIN + currentIN;
 				}
+				lastIN = 0;
 			}
 
 			if (currentOUT < lastOUT) {
 				if (used32BitCounters) {
-					currentOUT = 2147483647 - lastOUT + currentOUT;
+					currentOUT = 4294967296L - lastOUT + currentOUT;
 				}
 				else {
 					currentOUT = Int64.MaxValue - lastOUT + currentOUT;
 				}
+				lastOUT = 0;
 			}
 
 			double dataSentIN = currentIN - lastIN;
