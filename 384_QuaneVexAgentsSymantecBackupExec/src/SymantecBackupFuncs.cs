@@ -1236,12 +1236,10 @@ namespace QuaneVex.Agents.SymantecBackupExecAgent
                     }
                 }
                 // With at most ten rows from the query, more than three outliers on one side marks
-                // an entry for removal. Here "value" holds the last y of the inner loop, not i, so
-                // the entry added is the last duration in the list rather than the one being
-                // tested.
+                // an entry for removal, and the entry added is the one being tested.
                 if (countAbove > 3)
                 {
-                    fineDurTemp.Add(value);
+                    fineDurTemp.Add(i);
                 }
                 if (countBelow > 3)
                 {
