@@ -114,9 +114,9 @@ namespace QuaneVex.Agents.SymantecSystemRecoveryAgent
                         {
                             log4.Debug("evtdata: " + evtdata.EventLevelState.ToString());
                             // This test must match the one in filterEvents. Informational events
-                            // that filterEvents kept for a failure code still count as successes
-                            // unless their text contains "Fehler" or "Error".
-                            if (evtdata.EventLevelState == Helpers.EventLog.EventLevel.Information && !evtdata.FullMsg.Contains("Fehler") && !evtdata.FullMsg.Contains("Error"))
+                            // that filterEvents kept for a failure code count as failures, as do
+                            // those whose text contains "Fehler" or "Error".
+                            if (evtdata.EventLevelState == Helpers.EventLog.EventLevel.Information && !hasFailureCode(evtdata) && !evtdata.FullMsg.Contains("Fehler") && !evtdata.FullMsg.Contains("Error"))
                             {
                                 successCount++;
                             }
@@ -269,8 +269,8 @@ namespace QuaneVex.Agents.SymantecSystemRecoveryAgent
                         }
                     }
 
-                    // Informational events without a code and without error words are not counted
-                    // as recovery operations at all.
+                    // Informational events without a code and without error words are counted
+                    // as successful recovery operations.
                     if (evtdata.EventLevelState != Helpers.EventLog.EventLevel.Information || evtdata.FullMsg.Contains("Fehler") || evtdata.FullMsg.Contains("Error"))
                     {
                         log4.Debug("event categorized as error and added: " + evtdata.FullMsg);
@@ -278,11 +278,20 @@ namespace QuaneVex.Agents.SymantecSystemRecoveryAgent
                     }
                     else
                     {
-                        log4.Debug("event not categorized: " + evtdata.FullMsg);
+                        log4.Debug("event categorized as success and added: " + evtdata.FullMsg);
+                        filteredLog.Add(evtdata);
                     }
                 }
             }
             return filteredLog;
+        }
+
+        private static bool hasFailureCode(QuaneVex.Agents.Helpers.EventLog.EventData evtdata)
+        {
+            String msg = evtdata.FullMsg.ToUpper();
+            return msg.Contains("6C8F1F7F") || msg.Contains("6C8F1F7E") || msg.Contains("6C8F1F7B") ||
+                msg.Contains("6C8F1F7D") || msg.Contains("6C8F1FF3") || msg.Contains("6C8F1FF2") ||
+                msg.Contains("6C8F043D");
         }
     }
 }
