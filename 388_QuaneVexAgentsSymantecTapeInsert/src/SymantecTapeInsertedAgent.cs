@@ -492,7 +492,7 @@ namespace QuaneVex.Agents.SymantecTapeInsertedAgent
             }catch(Exception exe){
                 // These checks rely on the driver's message text, so other languages or reworded
                 // messages end up as UNKNOWN.
-                if (exe.Message.Contains("Login Failed") ||exe.Message.Contains("Fehler bei der Anmeldung")){
+                if (exe.Message.IndexOf("Login Failed", StringComparison.OrdinalIgnoreCase) >= 0 ||exe.Message.Contains("Fehler bei der Anmeldung")){
                     log4.Error("SymantecBackupExec isConnection Possible, authentication failed. No access!");
                     return ConnectionStatus.USER_PASS_ERR;
                 }else if (exe.Message.Contains("Pipes-Provider, error: 40")){
