@@ -109,6 +109,7 @@ namespace QuaneVex.Agents.SynologyNASHealthAgent
             string version = string.Empty;
 
             bool isVirtualModel = false;
+            isVirtualDSM = false;
 
             //get ingored snmp drive list
             try
@@ -849,15 +850,23 @@ namespace QuaneVex.Agents.SynologyNASHealthAgent
                         int temp = -1;
                         try
                         {
-                            // Any cell missing from the walk (for example a short row) makes the
-                            // disk silently disappear from the report instead of being flagged,
-                            // because of the continue below.
+                            // A missing name or model cell makes the disk disappear from the
+                            // report because of the continue below; a missing status or
+                            // temperature keeps the disk with its default value.
                             name = diskResult[i, DISK_ID - 1].Data.ToString();
                             model = diskResult[i, DISK_MODEL - 1].Data.ToString().Trim();
-                            state = int.Parse(diskResult[i, DISK_STATUS - 1].Data.ToString());
-                            temp = int.Parse(diskResult[i, DISK_TEMP - 1].Data.ToString());
                         }
                         catch (Exception dnex) { continue; }
+                        try
+                        {
+                            state = int.Parse(diskResult[i, DISK_STATUS - 1].Data.ToString());
+                        }
+                        catch { }
+                        try
+                        {
+                            temp = int.Parse(diskResult[i, DISK_TEMP - 1].Data.ToString());
+                        }
+                        catch { }
 
                         String tempText = String.Format("{0}", temp);
 
@@ -879,9 +888,8 @@ namespace QuaneVex.Agents.SynologyNASHealthAgent
                             //fail indicators
                             bool skip = false;
                             bool error = false;
-                            // Only states 1 to 5 create diskVal. Any other state leaves it null,
-                            // and the addValue call below then throws a NullReferenceException,
-                            // which aborts the whole check through the outer catch.
+                            // States 1 to 5 are known; any other state, including a missing
+                            // one, marks the disk as unknown and critical.
                             switch (state)
                             {
                                 case 1:
@@ -920,6 +928,14 @@ namespace QuaneVex.Agents.SynologyNASHealthAgent
                                     diskVal.addValue("diskState", ResultState.Critical);
                                     diskVal.addValue("stateStr", "Crashed, The disk is damaged");
 
+                                    error = true;
+                                    break;
+                                default:
+                                    result.State = ResultState.Critical;
+                                    oldMessage.AppendLine("--Error: DISK " + name + " (" + model + ") status is Unknown!");
+                                    diskVal = new ResultValue(ResultState.Critical);
+                                    diskVal.addValue("diskState", ResultState.Critical);
+                                    diskVal.addValue("stateStr", "Unknown");
                                     error = true;
                                     break;
                             }
@@ -1078,10 +1094,9 @@ namespace QuaneVex.Agents.SynologyNASHealthAgent
                                             break;
                                         case 2:// warning
                                             oldMessage.AppendLine("--ERROR: Health status is Warning");
-                                            // isVirtualDSM is an instance field that is set and
-                                            // never cleared, so after one VirtualDSM check on this
-                                            // object, later checks of other devices also treat
-                                            // these health states as neutral.
+                                            // isVirtualDSM is reset at the start of each check and
+                                            // set only when the model is VirtualDSM; these health
+                                            // states are then treated as neutral.
                                             if (isVirtualDSM)
                                             {
                                                 diskVal.addValue("healtheState", ResultState.Neutral);
