@@ -618,8 +618,8 @@ namespace QuaneVex.Agents.TandbergRDXManagerAgent
                                             try
                                             {
                                                 // Both flags are read, and WriteProtectSwitch is
-                                                // read second, so its value (or false if it is
-                                                // missing) always overrides WriteProtect.
+                                                // read second, so its value, when the element is
+                                                // present, always overrides WriteProtect.
                                                 if (cartNode["WriteProtect"].InnerText == "ON")
                                                 {
                                                     cart.WriteProtectEnabled = true;
@@ -648,8 +648,7 @@ namespace QuaneVex.Agents.TandbergRDXManagerAgent
                                             }
                                             catch(Exception)
                                             {
-                                                log4.Debug("Could not check WriteProtectSwitch. Setting to false. Please deactivate write protect check!");
-                                                cart.WriteProtectEnabled = false;
+                                                log4.Debug("Could not check WriteProtectSwitch. Keeping the WriteProtect value.");
                                             }
 
 
@@ -921,6 +920,17 @@ namespace QuaneVex.Agents.TandbergRDXManagerAgent
                 }
                 if(File.Exists(usedEXE))
                 {
+                    using (Process createXmlProc = new Process())
+                    {
+                        createXmlProc.StartInfo = new ProcessStartInfo(usedEXE, "-s");
+                        createXmlProc.StartInfo.UseShellExecute = false;
+                        createXmlProc.StartInfo.RedirectStandardOutput = true;
+                        createXmlProc.StartInfo.CreateNoWindow = true;
+                        createXmlProc.StartInfo.WorkingDirectory = Path.GetDirectoryName(usedEXE);
+                        createXmlProc.Start();
+                        createXmlProc.WaitForExit(25000);
+                    }
+
                     String xmlPath = string.Empty;
                     // The search order here (quanevex.xml first) is the reverse of the one used in
                     // the status check. When none of the files exist the path stays empty and the
@@ -935,16 +945,6 @@ namespace QuaneVex.Agents.TandbergRDXManagerAgent
                     }else if (File.Exists(Path.Combine(data.InstallLocation, "ManagerV2\\rdx_info.xml")))
                     {
                         xmlPath = Path.Combine(data.InstallLocation, "ManagerV2\\rdx_info.xml");
-                    }
-
-                    using (Process createXmlProc = new Process())
-                    {
-                        createXmlProc.StartInfo = new ProcessStartInfo(usedEXE, "-s");
-                        createXmlProc.StartInfo.UseShellExecute = false;
-                        createXmlProc.StartInfo.RedirectStandardOutput = true;
-                        createXmlProc.StartInfo.CreateNoWindow = true;
-                        createXmlProc.Start();
-                        createXmlProc.WaitForExit(25000);
                     }
                     string content = QuaneVex.Utilities.FileTools.ReadAllText(xmlPath);
                     XmlDocument verifyXml = new XmlDocument();
