@@ -1047,7 +1047,7 @@ namespace QuaneVex.Agents.TanssHealthAgent
 
             try
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 using (HttpWebResponse response = (HttpWebResponse)h2.GetResponse())
                 {
                     using (StreamReader sr = new StreamReader(response.GetResponseStream()))
