@@ -754,7 +754,10 @@ namespace QuaneVex.Agents.TerraCloudBackupAgent
                         {
                             if (job.BackupSizeBytesCompressed != 0)
                             {
-                                result.MeasurementValues = new MeasurementValues(MeasurementUnit.Bytes);
+                                if (result.MeasurementValues == null)
+                                {
+                                    result.MeasurementValues = new MeasurementValues(MeasurementUnit.Bytes);
+                                }
                                 result.MeasurementValues.setValue("Job " + job.Name + "(Bytes compresses)", job.BackupSizeBytesCompressed);
                             }
                         } catch (Exception ex) { }
