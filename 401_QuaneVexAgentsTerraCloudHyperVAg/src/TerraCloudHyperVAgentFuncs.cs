@@ -98,8 +98,7 @@ namespace QuaneVex.Agents.TerraCloudHyperVAgent
 
         /// <summary>
         /// The id is the second dot-separated part of the name, e.g. "x.abc.status.cfg" gives
-        /// "abc". The caller passes the full path, so a dot in a directory name changes which part
-        /// is taken, and a name without a dot throws.
+        /// "abc". The caller passes the file name only, and a name without a dot throws.
         /// </summary>
         public void setIDFromLogFileName(string logName) 
         {
@@ -270,7 +269,7 @@ namespace QuaneVex.Agents.TerraCloudHyperVAgent
                                     DateTime lastBackup = DateTime.Parse(((JValue)hyperVOverview["LastBackupTime"]).Value.ToString());
 
                                     TerraHypervVM tHVM = new TerraHypervVM();
-                                    tHVM.setIDFromLogFileName(statusLog.FullName);
+                                    tHVM.setIDFromLogFileName(statusLog.Name);
                                     tHVM.State = state;
                                     tHVM.VmName = vmName;
                                     tHVM.LastBackup = lastBackup;
