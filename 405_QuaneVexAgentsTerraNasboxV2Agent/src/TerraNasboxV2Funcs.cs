@@ -326,6 +326,7 @@ namespace QuaneVex.Agents.TerraNasboxV2Agent {
                     Variable[,] diskTable = snmp.getSnmpTableViaWalk(address, DISK_Table, community, 1, DISK_SMART_Att197);
 					int diskRows = diskTable.GetLength(0);
 					List<ResultValue> diskList = new List<ResultValue>();
+					HashSet<string> measuredModels = new HashSet<string>();
 
 					int diskSuccCount = 0;
 					for(int x = 0; x < diskRows; x++) {
@@ -414,17 +415,18 @@ namespace QuaneVex.Agents.TerraNasboxV2Agent {
 							diskValue.addValue("smartValState", ResultState.Ok);
 						}
 
-                        // Measurements are keyed by model, so disks of the same model overwrite
-                        // each other's values.
-                        result.MeasurementValues.setValue(diskModel + " ATT5", att5);
+                        // Measurements are keyed by model; further disks of the same model also
+                        // carry their disk id in the key.
+                        string measureKey = measuredModels.Add(diskModel) ? diskModel : diskModel + " " + diskId;
+                        result.MeasurementValues.setValue(measureKey + " ATT5", att5);
 
                         // -1 is left out of the measurements but still passes the error check
                         // above.
                         if (att184 != -1) {
-                            result.MeasurementValues.setValue(diskModel + " ATT184", att184);
+                            result.MeasurementValues.setValue(measureKey + " ATT184", att184);
                         }
 
-                        result.MeasurementValues.setValue(diskModel + " ATT197", att197);
+                        result.MeasurementValues.setValue(measureKey + " ATT197", att197);
 
                         if (isOk) {
 							diskSuccCount++;
