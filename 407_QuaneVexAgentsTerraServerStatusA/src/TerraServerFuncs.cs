@@ -127,9 +127,9 @@ namespace QuaneVex.Agents.TerraServerStatusAgent
                 if (!identified)
                 {
                     ResultValue val = new ResultValue(ResultState.Critical);
-                    // info is only assigned on the serial path, so with an empty serial info can
-                    // be null here. The resulting exception lands in the outer catch.
-                    val.addValue("serial", info.getURL(serial));
+                    // info is only assigned on the serial path, so with an empty serial a fresh
+                    // TerraInfo is used to build the URL.
+                    val.addValue("serial", (info ?? new TerraInfo()).getURL(serial));
                     result.addValue("terraVerErr", val);
 
                     result.State = ResultState.Critical;
