@@ -96,8 +96,8 @@ namespace QuaneVex.Agents.TerraServerStatusAgent
                 if (manDet.Length > 1)
                 {
                     String manufactur = manDet[0];
-                    // Both values come from index 0.
-                    String model = manDet[0];
+                    // Manufacturer comes from index 0, model from index 1.
+                    String model = manDet[1];
                     if (manufactur.ToLower().Contains("wortmann") || model.ToLower().Contains("terra"))
                     {
                         // The configuration is offered only on server operating systems of a
