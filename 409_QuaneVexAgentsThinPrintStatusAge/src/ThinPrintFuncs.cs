@@ -41,6 +41,7 @@ namespace QuaneVex.Agents.ThinPrintStatusAgent {
 
             // Reset per call because the same instance is reused across executions.
             oldMessage = new StringBuilder();
+            useV1Api = true;
             oldMessage.AppendLine("Thin Print Status Overview");
             oldMessage.AppendLine("-----------------------------------");
 
@@ -72,8 +73,8 @@ namespace QuaneVex.Agents.ThinPrintStatusAgent {
 
                         // Supposed to try legacy if v1 fails
                         if (string.IsNullOrEmpty(tokenStr)) {
-                            // Stays false for the rest of this instance's lifetime, so later calls
-                            // also start their status and config queries on legacy.
+                            // Stays false for the rest of this call, so its status and config
+                            // queries use legacy.
                             useV1Api = false;
                             tokenStr = getLoginToken(host, password, vers, false);
                         }
