@@ -61,9 +61,9 @@ namespace QuaneVex.Agents.SymantecBackupExecAgent
                     // under any culture.
                     if (maxrawSetting.Contains(","))
                         maxrawSetting = maxrawSetting.Replace(",", ".");
-                    // TryParse uses the invariant culture and leaves 0 in the target when parsing
-                    // fails, so an unreadable value becomes 0 rather than staying at -1.
-                    Double.TryParse(maxrawSetting, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
+                    // TryParse uses the invariant culture; an unreadable value stays at -1.
+                    if (!Double.TryParse(maxrawSetting, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup))
+                        maxDaysWithoutABackup = -1;
                 }
                 else
                     maxDaysWithoutABackup = -1;
