@@ -1589,7 +1589,7 @@ namespace QuaneVex.Agents.SymantecBackupExecAgent
             {
                 // Login failures are told apart by the English or German message text of the SQL
                 // error, since both server languages are possible.
-                if (e.Message.Contains("Login Failed") || e.Message.Contains("Fehler bei der Anmeldung"))
+                if (e.Message.IndexOf("Login Failed", StringComparison.OrdinalIgnoreCase) >= 0 || e.Message.Contains("Fehler bei der Anmeldung"))
                 {
                     log4.Error("SymantecBackupExec isConnection Possible, authentication failed. No access!");
                     return ConnectionStatus.USER_PASS_ERR;
