@@ -164,12 +164,14 @@ namespace QuaneVex.Agents.TerraCloudSatelliteAgent {
 
                 string maxDaysSinceLastReplicationTMP = Parameter["maxDaysSinceLastReplication"];
                 // A comma is rewritten to a dot, so "1,5" becomes "1.5" before parsing; parsing
-                // follows the invariant culture. If parsing fails, TryParse sets
-                // the value to 0 and the default of 8 is lost.
+                // follows the invariant culture. If parsing fails, the default of 8 stays.
                 if (maxDaysSinceLastReplicationTMP.Contains(",")) {
                     maxDaysSinceLastReplicationTMP = maxDaysSinceLastReplicationTMP.Replace(",", ".");
                 }
-                double.TryParse(maxDaysSinceLastReplicationTMP, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysSinceLastReplication);
+                double parsedMaxDays;
+                if (double.TryParse(maxDaysSinceLastReplicationTMP, NumberStyles.Float, CultureInfo.InvariantCulture, out parsedMaxDays)) {
+                    maxDaysSinceLastReplication = parsedMaxDays;
+                }
 
                 // Unlike the optional thresholds below, this parse has no local catch, so a
                 // non-numeric value falls through to the outer handler and reports E_BAD_INIT.
