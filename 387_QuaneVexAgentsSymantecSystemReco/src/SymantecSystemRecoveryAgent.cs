@@ -37,9 +37,9 @@ namespace QuaneVex.Agents.SymantecSystemRecoveryAgent
                     {
                         maxDaysAsString = maxDaysAsString.Replace(",", ".");
                     }
-                    // TryParse leaves the value at 0 on failure, so an unparsable entry becomes 0
-                    // days rather than staying -1 (disabled).
-                    double.TryParse(maxDaysAsString, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutARecovery);
+                    // An unparsable entry stays -1 (disabled).
+                    if (!double.TryParse(maxDaysAsString, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutARecovery))
+                        maxDaysWithoutARecovery = -1;
 
                 }
                 // The passed result must still be Ok, because the event and service checks run
