@@ -132,5 +132,21 @@ namespace ClientModules.Tests
             Assert.True(asking.Wait(5000));
             Assert.Equal(2, asking.Result.Length);
         }
+
+        [Fact]
+        public void Enter_in_one_session_does_not_answer_the_prompt_of_another()
+        {
+            var other = new RemotePowershell("USER", null, null, t => { }, (c, d) => { });
+            var asking = System.Threading.Tasks.Task.Run(() => other.Host.UI.ReadLine());
+            while (other.ParserManager.CurrentParserType != ParserType.PROMPT) System.Threading.Thread.Sleep(10);
+
+            shell.ParserManager.CurrentParserType = ParserType.PROMPT;
+            shell.receiveInput("\r");
+            Assert.False(asking.Wait(500));
+
+            foreach (var key in new[] { "o", "k", "\r" }) other.receiveInput(key);
+            Assert.True(asking.Wait(5000));
+            Assert.Equal("ok", asking.Result);
+        }
     }
 }

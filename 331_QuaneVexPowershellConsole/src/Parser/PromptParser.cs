@@ -10,7 +10,7 @@ namespace QuaneVex.Powershell.Console.Parser
     /// </summary>
     internal class PromptParser : BaseParserModule
     {
-        static private AutoResetEvent autoEvent = new AutoResetEvent(false);
+        private AutoResetEvent autoEvent = new AutoResetEvent(false);
         public PromptParser(ICommunicatonChannel channel, IPowershellExecutor executor) : base(channel, executor)
         {
         }
