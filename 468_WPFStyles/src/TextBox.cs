@@ -12,18 +12,23 @@ namespace WPFStyles
         }
 
         /// <summary>
-        /// Chosen once at initialization: single-line boxes center text vertically, wrapping boxes
-        /// align to the top. Later changes to TextWrapping do not update it.
+        /// Chosen once at initialization unless markup or a style sets it: single-line boxes center
+        /// text vertically, wrapping boxes align to the top. Later changes to TextWrapping do not
+        /// update it.
         /// </summary>
         protected override void OnInitialized(EventArgs e)
         {
-            if (TextWrapping != TextWrapping.Wrap)
+            BaseValueSource alignmentSource = DependencyPropertyHelper.GetValueSource(this, VerticalContentAlignmentProperty).BaseValueSource;
+            if (alignmentSource == BaseValueSource.Default || alignmentSource == BaseValueSource.DefaultStyle)
             {
-                VerticalContentAlignment = VerticalAlignment.Center;
-            }
-            else
-            {
-                VerticalContentAlignment = VerticalAlignment.Top;
+                if (TextWrapping != TextWrapping.Wrap)
+                {
+                    VerticalContentAlignment = VerticalAlignment.Center;
+                }
+                else
+                {
+                    VerticalContentAlignment = VerticalAlignment.Top;
+                }
             }
             base.OnInitialized(e);
         }
