@@ -16,7 +16,7 @@ namespace QuaneVex.Utilities {
         private OsInformation() {
             OsVersion = Environment.OSVersion.Version.ToString();
             OsName = readCurrentVersion("ProductName") ?? Environment.OSVersion.VersionString;
-            IsServer = "Server".Equals(readCurrentVersion("InstallationType"), StringComparison.OrdinalIgnoreCase);
+            IsServer = (readCurrentVersion("InstallationType") ?? "").IndexOf("Server", StringComparison.OrdinalIgnoreCase) >= 0;
             Architecture = Environment.Is64BitOperatingSystem ? 64 : 32;
             SeVersion = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.Major;
         }
