@@ -143,8 +143,8 @@ namespace ErrorReportV2.UserControls.TicketSteps
         {
             try
             {
-                // Only a valid address is copied into ticket.email, so while the box holds invalid
-                // text the ticket keeps the last valid address, or none.
+                // An invalid address is stored in the ticket as typed, so Continue stays disabled
+                // when the title or description changes.
                 if (IsValidEmail(txtBoxEmail.Text))
                 {
                     ticket.email = txtBoxEmail.Text;
@@ -153,6 +153,8 @@ namespace ErrorReportV2.UserControls.TicketSteps
                 }
                 else
                 {//If Input is not an email, disable the continue button
+                    ticket.email = txtBoxEmail.Text;
+                    sentMain.ticket = ticket;
                     sentMain.btnContinue.IsEnabled = false;
                 }
             }
@@ -167,7 +169,7 @@ namespace ErrorReportV2.UserControls.TicketSteps
             try
             {
                 TextRange textRange = new TextRange(richTxtBoxDescription.Document.ContentStart, richTxtBoxDescription.Document.ContentEnd);
-                ticket.description = textRange.Text;
+                ticket.description = textRange.Text.TrimEnd('\r', '\n');
                 sentMain.ticket = ticket;
                 CheckAllInputs();
             }
@@ -257,9 +259,8 @@ namespace ErrorReportV2.UserControls.TicketSteps
         {
             if (!string.IsNullOrEmpty(sentMain.UserEmail))
             {
-                // Setting Text raises txtBoxEmail_TextChanged, which stores the address in ticket
-                // only if it is valid. The assignment from ticket.email below then writes that
-                // value back into the box.
+                // Setting Text raises txtBoxEmail_TextChanged, which stores the address in ticket.
+                // The assignment from ticket.email below then writes that value back into the box.
                 txtBoxEmail.Text = sentMain.UserEmail;
             }
 
