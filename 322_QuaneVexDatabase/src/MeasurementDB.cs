@@ -108,8 +108,9 @@ namespace QuaneVex.Database
             {
                 if (sqlite_conn == null)
                 {
-                    sqlite_conn = new SQLiteConnection("Data Source=" + this.databaseFilePath + ";Version=3;New=" + create + ";Compress=True;");
-                    sqlite_conn.Open();
+                    SQLiteConnection conn = new SQLiteConnection("Data Source=" + this.databaseFilePath + ";Version=3;New=" + create + ";Compress=True;");
+                    conn.Open();
+                    sqlite_conn = conn;
                 }
 
                 return sqlite_conn;
