@@ -333,7 +333,8 @@ namespace QuaneVex.DataTypes
         }
 
         /// <summary>
-        /// Throws DivideByZeroException when g2 truncates to 0 in g1's unit. Example: 1 h / 30 min.
+        /// Throws DivideByZeroException when g2 is zero. With different units the ratio is taken
+        /// in milliseconds.
         /// </summary>
         public static GenericTime operator /(GenericTime g1, GenericTime g2)
         {
@@ -341,7 +342,7 @@ namespace QuaneVex.DataTypes
             if (sameTime(g1, g2))
                 addedValue = g1.getAsUnit() / g2.getAsUnit();
             else
-                addedValue = g1.getAsUnit() / g2.getAsCustom(g1.Unit);
+                addedValue = g1.getAsMilliseconds() / g2.getAsMilliseconds();
 
             return new GenericTime(addedValue, g1.Unit);
         }
