@@ -24,6 +24,8 @@ namespace QuaneVex.Extension.Intern.Avira
 
         private readonly object download = new object();
 
+        private bool downloadDone;
+
         string AviraConnectSetupPath;
 
         AntiVirusManagementConfig Cfg;
@@ -62,13 +64,19 @@ namespace QuaneVex.Extension.Intern.Avira
 
             logger.Info(string.Format("Local Install Path (Connect): {0}", LocalAviraConnectSetupPath));
 
+            if (IsSetupRunning())
+            {
+                logger.Error("Avira connect setup already running, cancelling installation");
+                if (Notification != null)
+                {
+                    Notification(this, new TextNotification("Error: Avira connect setup already running, cancelling installation"));
+                    Notification(this, new AviraConnectWarning("Error: Avira connect setup already running, cancelling installation"));
+                }
+                return false;
+            }
+
             try
             {
-
-                if (IsSetupRunning())
-                {
-                    throw new Exception("Avira connect setup already running, cancelling installation");
-                }
 
                 // Step 1: Check if avira connect setup is already at place
                 if (File.Exists(LocalAviraConnectSetupPath))
@@ -155,6 +163,11 @@ namespace QuaneVex.Extension.Intern.Avira
             var url = new Uri(new Uri(Cfg.VirusUpdateUrl), "se_install/avira_connect.exe").ToString();
             logger.Debug(string.Format("download avira connect from {0}", url));
 
+            lock (download)
+            {
+                downloadDone = false;
+            }
+
             AntiVirusManagementConfig.Instance.ContainerLink.download(url, AntiVirusManagementConfig.Instance.VirusSetupCacheTimeSpan, (fileName) =>
             {
                 try
@@ -211,6 +224,7 @@ namespace QuaneVex.Extension.Intern.Avira
 
                     lock (download)
                     {
+                        downloadDone = true;
                         System.Threading.Monitor.Pulse(download);
                     }
                 }
@@ -219,13 +233,17 @@ namespace QuaneVex.Extension.Intern.Avira
                 logger.Error("Downloading Avira connect setup failed", ex);
                 lock (download)
                 {
+                    downloadDone = true;
                     System.Threading.Monitor.Pulse(download);
                 }
             });
 
             lock (download)
             {
-                System.Threading.Monitor.Wait(download, AntiVirusManagementConfig.Instance.VirusSetupDownloadTimeout);
+                if (!downloadDone)
+                {
+                    System.Threading.Monitor.Wait(download, AntiVirusManagementConfig.Instance.VirusSetupDownloadTimeout);
+                }
             }
         }
 
