@@ -37,9 +37,9 @@ namespace QuaneVex.Agents.TerraCloudBackupAgent {
                 
                 //hier kommt jetzt werte vom user inerface um days zu selecten
                 if (!base.isParameterEmpty("maxDaysWithoutABackup")) {
-                    // A failed parse leaves 0 in the value, not the default 8, since TryParse
-                    // always writes its out argument.
-                    double.TryParse(base.Parameter["maxDaysWithoutABackup"], out maxDaysWithoutABackupValue);
+                    // A failed parse keeps the default of 8.
+                    if (!double.TryParse(base.Parameter["maxDaysWithoutABackup"], out maxDaysWithoutABackupValue))
+                        maxDaysWithoutABackupValue = 8;
                 }
 
                 try {
