@@ -39,11 +39,11 @@ namespace QuaneVex.Agents.SymantecTapeInsertedAgent
             {
                 try{
                     db = new SensorDB(this.GetType().Name, this.Guid);
-                    // A maxHours value that fails to parse leaves 0 here, not 24, because TryParse
-                    // writes 0 on failure; any loaded tape then counts as overdue.
+                    // A maxHours value that fails to parse keeps the default of 24.
                     int maxHours = 24 ;
                     if (!isParameterEmpty("maxHours")){
-                        Int32.TryParse(Parameter["maxHours"], out maxHours);
+                        if (!Int32.TryParse(Parameter["maxHours"], out maxHours))
+                            maxHours = 24;
                     }
 
                     // A value that does not parse as a boolean turns this to false, so SQL login
