@@ -394,54 +394,11 @@ namespace QuaneVex.Agent
                 (actualStatus & ~allowedStatuses) == 0;
         }
 
-        #region Authenticode verification (native)
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct WINTRUST_FILE_INFO
-        {
-            public uint cbStruct;
-            public IntPtr pcwszFilePath;
-            public IntPtr hFile;
-            public IntPtr pgKnownSubject;
-        }
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct WINTRUST_DATA
-        {
-            public uint cbStruct;
-            public IntPtr pPolicyCallbackData;
-            public IntPtr pSIPClientData;
-            public uint dwUIChoice;
-            public uint fdwRevocationChecks;
-            public uint dwUnionChoice;
-            public IntPtr pFile;
-            public uint dwStateAction;
-            public IntPtr hWVTStateData;
-            public IntPtr pwszURLReference;
-            public uint dwProvFlags;
-            public uint dwUIContext;
-            public IntPtr pSignatureSettings;
-        }
-
-        private const uint WTD_UI_NONE = 2;
-        private const uint WTD_REVOKE_NONE = 0;
-        public const uint WTD_REVOKE_WHOLECHAIN = 1;
-        private const uint WTD_CHOICE_FILE = 1;
-        private const uint WTD_STATEACTION_VERIFY = 1;
-        private const uint WTD_STATEACTION_CLOSE = 2;
-
-        // Generic Verify action ID: {00AAC56B-CD44-11d0-8CC2-00C04FC295EE}
-        [DllImport("wintrust.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
-        private static extern uint WinVerifyTrust(
-            IntPtr hwnd,
-            [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID,
-            IntPtr pWVTData);
-
         private bool VerifyAuthenticodeSignature(string filePath)
         {
             try
             {
-                return VerifyFileTrust(filePath, WTD_REVOKE_NONE) == 0; // ERROR_SUCCESS
+                return QuaneVex.Crypto.ExecutableValidation.VerifyFileTrust(filePath, QuaneVex.Crypto.ExecutableValidation.WTD_REVOKE_NONE) == 0; // ERROR_SUCCESS
             }
             catch (Exception ex)
             {
@@ -449,88 +406,6 @@ namespace QuaneVex.Agent
                 return false;
             }
         }
-
-        /// <summary>
-        /// Runs the generic verify action of WinVerifyTrust on the file's Authenticode signature with
-        /// the given revocation checks and returns its result, 0 for a valid, trusted signature.
-        /// Throws where wintrust.dll can't be called.
-        /// </summary>
-        public static uint VerifyFileTrust(string filePath, uint revocationChecks)
-        {
-            var actionId = new Guid("{00AAC56B-CD44-11d0-8CC2-00C04FC295EE}");
-
-            IntPtr pFilePath = IntPtr.Zero;
-            IntPtr pData = IntPtr.Zero;
-            IntPtr pInfo = IntPtr.Zero;
-            bool needsClose = false;
-
-            try
-            {
-                // The path is copied to unmanaged memory and must outlive the WinVerifyTrust call;
-                // it is freed in finally.
-                pFilePath = Marshal.StringToCoTaskMemUni(filePath);
-
-                var fileInfo = new WINTRUST_FILE_INFO
-                {
-                    cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)),
-                    pcwszFilePath = pFilePath,
-                    hFile = IntPtr.Zero,
-                    pgKnownSubject = IntPtr.Zero
-                };
-
-                pInfo = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>(fileInfo));
-                Marshal.StructureToPtr(fileInfo, pInfo, false);
-
-                var data = new WINTRUST_DATA
-                {
-                    cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)),
-                    pPolicyCallbackData = IntPtr.Zero,
-                    pSIPClientData = IntPtr.Zero,
-                    dwUIChoice = WTD_UI_NONE,
-                    fdwRevocationChecks = revocationChecks,
-                    dwUnionChoice = WTD_CHOICE_FILE,
-                    pFile = pInfo,
-                    dwStateAction = WTD_STATEACTION_VERIFY,
-                    hWVTStateData = IntPtr.Zero,
-                    pwszURLReference = IntPtr.Zero,
-                    dwProvFlags = 0,
-                    dwUIContext = 0,
-                    pSignatureSettings = IntPtr.Zero
-                };
-
-                pData = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_DATA>(data));
-                Marshal.StructureToPtr(data, pData, false);
-
-                uint result = WinVerifyTrust(IntPtr.Zero, actionId, pData);
-                // Set only after WinVerifyTrust returns, so the close call happens only when the
-                // verify action was actually made.
-                needsClose = true;
-                return result;
-            }
-            finally
-            {
-                if (needsClose && pData != IntPtr.Zero)
-                {
-                    try
-                    {
-                        var finalData = new WINTRUST_DATA();
-                        // The state handle that verify wrote back into unmanaged memory is read
-                        // again so the close action frees that same state.
-                        finalData = (WINTRUST_DATA)Marshal.PtrToStructure(pData, typeof(WINTRUST_DATA));
-                        finalData.dwStateAction = WTD_STATEACTION_CLOSE;
-                        Marshal.StructureToPtr(finalData, pData, false);
-                        WinVerifyTrust(IntPtr.Zero, actionId, pData);
-                    }
-                    catch { }
-                }
-                // All three blocks are freed on every path, including when the verify call throws.
-                if (pFilePath != IntPtr.Zero) Marshal.FreeCoTaskMem(pFilePath);
-                if (pInfo != IntPtr.Zero) Marshal.FreeHGlobal(pInfo);
-                if (pData != IntPtr.Zero) Marshal.FreeHGlobal(pData);
-            }
-        }
-
-        #endregion
 
         /// <summary>
         /// Any missing key, empty value, unreadable timestamp or exception results in Denied; the

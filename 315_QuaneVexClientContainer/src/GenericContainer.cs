@@ -568,7 +568,7 @@ namespace QuaneVex.Client.Container
         {
             try
             {
-                int result = unchecked((int)AgentFactory.VerifyFileTrust(filepath, AgentFactory.WTD_REVOKE_WHOLECHAIN));
+                int result = unchecked((int)QuaneVex.Crypto.ExecutableValidation.VerifyFileTrust(filepath, QuaneVex.Crypto.ExecutableValidation.WTD_REVOKE_WHOLECHAIN));
                 // A revocation list that can't be reached (e.g. no internet) does not count as
                 // revoked, and a self-signed certificate is trusted through its thumbprint; a
                 // revoked, expired or broken signature still fails.
