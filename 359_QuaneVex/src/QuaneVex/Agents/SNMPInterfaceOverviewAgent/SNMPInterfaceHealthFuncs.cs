@@ -183,29 +183,7 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
                         result.addValue("missingUsername", new ResultValue(ResultState.Critical));
                     }
 
-                    switch (encryption) {
-                        case "DES": {
-                            snmp.EncryptionV3 = SNMPV3Encryption.DESPrivProtocol;
-                            break;
-                        }
-                        case "AES": {
-                            snmp.EncryptionV3 = SNMPV3Encryption.AESPrivProtocol;
-                            break;
-                        }
-                        case "AES192": {
-                            snmp.EncryptionV3 = SNMPV3Encryption.AESPrivProtocol192;
-                            break;
-                        }
-                        case "AES256": {
-                            snmp.EncryptionV3 = SNMPV3Encryption.AESPrivProtocol256;
-                            break;
-                        }
-                        case "Default":
-                        default: {
-                            snmp.EncryptionV3 = SNMPV3Encryption.DefaultPrivProtocol;
-                            break;
-                        }
-                    }
+                    setEncryptionV3(snmp, encryption);
                 }
 
             }
@@ -1372,23 +1350,28 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
         /// </summary>
         private static void setEncryptionV3(SNMP snmp, string encryption)
         {
-            switch (encryption)
-            {
-                case "DES":
+            switch (encryption) {
+                case "DES": {
                     snmp.EncryptionV3 = SNMPV3Encryption.DESPrivProtocol;
                     break;
-                case "AES":
+                }
+                case "AES": {
                     snmp.EncryptionV3 = SNMPV3Encryption.AESPrivProtocol;
                     break;
-                case "AES192":
+                }
+                case "AES192": {
                     snmp.EncryptionV3 = SNMPV3Encryption.AESPrivProtocol192;
                     break;
-                case "AES256":
+                }
+                case "AES256": {
                     snmp.EncryptionV3 = SNMPV3Encryption.AESPrivProtocol256;
                     break;
-                default:
+                }
+                case "Default":
+                default: {
                     snmp.EncryptionV3 = SNMPV3Encryption.DefaultPrivProtocol;
                     break;
+                }
             }
         }
 
