@@ -168,25 +168,13 @@ namespace Client.Tests {
             var db = MeasurementDB.Instance;
             string agent = Guid.NewGuid().ToString();
             var values = new MeasurementValues(MeasurementUnit.CustomDigits);
-            values.setValue("load", 42);
-            Assert.True(db.saveMeasurementValues(agent, 0, DateTime.UtcNow, values));
-
-            var groups = new List<MeasurementGroup> { MeasurementGroup.Live, MeasurementGroup.Fast, MeasurementGroup.Minutely, MeasurementGroup.FiveMinutely, MeasurementGroup.Twointervall };
-
-            Assert.Single(db.findUnsent(groups).Where(m => m.AgentId == agent));
-        }
-
-        [Fact]
-        public void AMeasurementKeepsItsDecimalsWhenStored() {
-            var db = MeasurementDB.Instance;
-            string agent = Guid.NewGuid().ToString();
-            var values = new MeasurementValues(MeasurementUnit.CustomDigits);
             values.setValue("load", 1.2345);
             Assert.True(db.saveMeasurementValues(agent, 0, DateTime.UtcNow, values));
 
             var groups = new List<MeasurementGroup> { MeasurementGroup.Live, MeasurementGroup.Fast, MeasurementGroup.Minutely, MeasurementGroup.FiveMinutely, MeasurementGroup.Twointervall };
 
-            Assert.Equal(1.2345, db.findUnsent(groups).Single(m => m.AgentId == agent).MeasurementValue);
+            // Read once, with all its decimals.
+            Assert.Equal(1.2345, Assert.Single(db.findUnsent(groups).Where(m => m.AgentId == agent)).MeasurementValue);
         }
     }
 }

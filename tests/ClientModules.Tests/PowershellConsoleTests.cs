@@ -117,30 +117,17 @@ namespace ClientModules.Tests
             Assert.DoesNotContain(commands, c => c.cmd == TerminalCommands.START);
         }
 
-        [Fact]
-        public void Enter_in_one_session_does_not_answer_the_masked_prompt_of_another()
+        [Theory]
+        [InlineData(ParserType.PROMPT)]
+        [InlineData(ParserType.SECURE_PROMPT)]
+        public void Enter_in_one_session_does_not_answer_the_prompt_of_another(ParserType prompt)
         {
             var other = new RemotePowershell("USER", null, null, t => { }, (c, d) => { });
-            var asking = System.Threading.Tasks.Task.Run(() => other.Host.UI.ReadLineAsSecureString());
-            while (other.ParserManager.CurrentParserType != ParserType.SECURE_PROMPT) System.Threading.Thread.Sleep(10);
+            var asking = System.Threading.Tasks.Task.Run(() => prompt == ParserType.PROMPT ? other.Host.UI.ReadLine()
+                : new System.Net.NetworkCredential("", other.Host.UI.ReadLineAsSecureString()).Password);
+            while (other.ParserManager.CurrentParserType != prompt) System.Threading.Thread.Sleep(10);
 
-            shell.ParserManager.CurrentParserType = ParserType.SECURE_PROMPT;
-            shell.receiveInput("\r");
-            Assert.False(asking.Wait(500));
-
-            foreach (var key in new[] { "p", "w", "\r" }) other.receiveInput(key);
-            Assert.True(asking.Wait(5000));
-            Assert.Equal(2, asking.Result.Length);
-        }
-
-        [Fact]
-        public void Enter_in_one_session_does_not_answer_the_prompt_of_another()
-        {
-            var other = new RemotePowershell("USER", null, null, t => { }, (c, d) => { });
-            var asking = System.Threading.Tasks.Task.Run(() => other.Host.UI.ReadLine());
-            while (other.ParserManager.CurrentParserType != ParserType.PROMPT) System.Threading.Thread.Sleep(10);
-
-            shell.ParserManager.CurrentParserType = ParserType.PROMPT;
+            shell.ParserManager.CurrentParserType = prompt;
             shell.receiveInput("\r");
             Assert.False(asking.Wait(500));
 
