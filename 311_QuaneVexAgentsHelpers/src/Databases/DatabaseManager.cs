@@ -4,9 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 
 namespace QuaneVex.Agents.Helpers.Databases
 {
@@ -86,22 +84,7 @@ namespace QuaneVex.Agents.Helpers.Databases
 		/// </summary>
 		public static void checkForSQLInjection(string sInput)
 		{
-			if (!sInput.ToLower().Contains("select"))
-			{
-				throw new Exception("SQL Injection detected on " + sInput + ", no data was selected");
-			}
-			string lowerInput = sInput.ToLower();
-			sInput = lowerInput.Remove(lowerInput.IndexOf("select"), 6);
-			string[] sqlKeywords = { ";", "--", "xp_", "#", "%", "/", @"\", ":", ";", "[", "]", "?", "`", ";--", "@@", "@", "char", "nchar",
-						"varchar", "nvarchar", "alter", "begin", "cast", "create", "cursor", "declare", "delete", "drop", "end", "exec", "execute",
-						"fetch", "insert", "kill", "open", "select", "sys", "sysobjects", "syscolumns", "table", "update" };
-			for (int i = 0; i < sqlKeywords.Length; i++)
-			{
-				if (Regex.IsMatch(sInput, sqlKeywords[i].All(char.IsLetter) ? "(?<![a-z_])" + sqlKeywords[i] + "(?![a-z0-9_])" : Regex.Escape(sqlKeywords[i])))
-				{
-					throw new Exception("SQL Injection detected on " + sInput);
-				}
-			}
+			QuaneVex.Agent.Common.Database.DatabaseManager.checkForSQLInjection(sInput);
 		}
 
 		/// <summary>
