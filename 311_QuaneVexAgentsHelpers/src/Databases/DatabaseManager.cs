@@ -297,24 +297,23 @@ namespace QuaneVex.Agents.Helpers.Databases
 			{
 				// Always runs the injection check. An empty result throws "Query failed", so 0 is
 				// never returned.
-				DbDataReader reader = sendSqlCommand(sqlQuery, true);
-				int rows = 0;
-				if (reader.HasRows)
+				using (DbDataReader reader = sendSqlCommand(sqlQuery, true))
 				{
-					while (reader.Read())
+					int rows = 0;
+					if (reader.HasRows)
 					{
-						rows++;
+						while (reader.Read())
+						{
+							rows++;
+						}
 					}
-				}
-				else
-				{
-					reader.Close();
-					throw new Exception("Query failed");
-				}
+					else
+					{
+						throw new Exception("Query failed");
+					}
 
-				reader.Close();
-				return rows;
-
+					return rows;
+				}
 			}
 			catch (Exception ex)
 			{
