@@ -186,13 +186,14 @@ namespace QuaneVex.RemoteInstall.Installer
         }
 
         /**
-         * local installer (remote caller) itself must be have at least .net framework 4.5.1
+         * Reads the .Net Framework 4.5+ release number from the registry of the target host (this.host)
          * https://docs.microsoft.com/de-de/dotnet/framework/migration-guide/how-to-determine-which-versions-are-installed
          * --> private int Get45PlusFromRegistry()
          */
         private int Get45PlusFromRegistry()
         {
-            using (Microsoft.Win32.RegistryKey ndpKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\\"))
+            using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, this.host))
+            using (Microsoft.Win32.RegistryKey ndpKey = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\\"))
             {
                 if (ndpKey != null && ndpKey.GetValue("Release") != null)
                 {
@@ -214,12 +215,7 @@ namespace QuaneVex.RemoteInstall.Installer
         {
             try
             {
-                using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, this.host))
-                using (Microsoft.Win32.RegistryKey ndpKey = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\\"))
-                {
-                    object release = ndpKey != null ? ndpKey.GetValue("Release") : null;
-                    return release != null && (int)release >= 378675;
-                }
+                return Get45PlusFromRegistry() >= 378675;
             }
             catch (Exception e)
             {
