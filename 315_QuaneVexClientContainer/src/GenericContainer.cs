@@ -582,10 +582,6 @@ namespace QuaneVex.Client.Container
         {
             try
             {
-                if (!verifyFileTrust(filepath))
-                {
-                    return null;
-                }
                 return X509Certificate.CreateFromSignedFile(filepath);
             }
             catch (Exception) { }
@@ -596,10 +592,6 @@ namespace QuaneVex.Client.Container
         {
             try
             {
-                if (!verifyFileTrust(filepath))
-                {
-                    return null;
-                }
                 string[] allLines = File.ReadAllLines(filepath);
                 string startToken = "# SIG # Begin signature block";
                 string endToken = "# SIG # End signature block";
@@ -648,10 +640,14 @@ namespace QuaneVex.Client.Container
 
         public bool hasSignature(string filepath, string[] thumbprints)
         {
-            X509Certificate cert = loadFromFile(filepath);
-            if (cert == null)
+            X509Certificate cert = null;
+            if (verifyFileTrust(filepath))
             {
-                cert = parseFromFile(filepath);
+                cert = loadFromFile(filepath);
+                if (cert == null)
+                {
+                    cert = parseFromFile(filepath);
+                }
             }
             if (cert == null)
             {

@@ -33,6 +33,7 @@ namespace QuaneVex.Crypto
         /// <param name="thumbprints">List of thumbprints/signature/hashes</param>
         /// <returns></returns>
         public static bool hasSignature(string filepath, string[] thumbprints) {           
+            if (!hasValidEmbeddedSignature(filepath)) { return false; }
             X509Certificate cert = loadFromFile(filepath);
             if (cert == null) {
                 cert = parseFromFile(filepath);
@@ -57,7 +58,6 @@ namespace QuaneVex.Crypto
         /// Helper function to read X509Certificate from PE Executable file (e.g. .dll)
         private static X509Certificate? loadFromFile(string filepath) {
             try {
-                if (!hasValidEmbeddedSignature(filepath)) { return null; }
                 return X509Certificate.CreateFromSignedFile(filepath);
 
             } catch (Exception) {
@@ -209,7 +209,6 @@ namespace QuaneVex.Crypto
         /// The signature is appended to the script after the "\n# SIG # Begin signature block\n"
         private static X509Certificate? parseFromFile(string filepath) {
             try {
-                if (!hasValidEmbeddedSignature(filepath)) { return null; }
                 var lines = File.ReadAllLines(filepath);
                 //parse script for the certificate
                 string startSig = "# SIG # Begin signature block";
