@@ -244,15 +244,7 @@ namespace QuaneVex.Agents.SymantecSystemRecoveryAgent
                 {
                     if (evtdata.EventLevelState == Helpers.EventLog.EventLevel.Information)
                     {
-                        // The message is upper-cased so the hex codes match regardless of letter
-                        // case.
-                        if (evtdata.FullMsg.ToUpper().Contains("6C8F1F7F") ||
-                            evtdata.FullMsg.ToUpper().Contains("6C8F1F7E") ||
-                            evtdata.FullMsg.ToUpper().Contains("6C8F1F7B") ||
-                            evtdata.FullMsg.ToUpper().Contains("6C8F1F7D") ||
-                            evtdata.FullMsg.ToUpper().Contains("6C8F1FF3") ||
-                            evtdata.FullMsg.ToUpper().Contains("6C8F1FF2") ||
-                            evtdata.FullMsg.ToUpper().Contains("6C8F043D"))
+                        if (hasFailureCode(evtdata))
                         {
                             // A driver-load code together with the cancel-without-error code is
                             // treated as noise and dropped, even though the first code alone would
@@ -288,6 +280,7 @@ namespace QuaneVex.Agents.SymantecSystemRecoveryAgent
 
         private static bool hasFailureCode(QuaneVex.Agents.Helpers.EventLog.EventData evtdata)
         {
+            // The message is upper-cased so the hex codes match regardless of letter case.
             String msg = evtdata.FullMsg.ToUpper();
             return msg.Contains("6C8F1F7F") || msg.Contains("6C8F1F7E") || msg.Contains("6C8F1F7B") ||
                 msg.Contains("6C8F1F7D") || msg.Contains("6C8F1FF3") || msg.Contains("6C8F1FF2") ||
