@@ -30,10 +30,7 @@ namespace ErrorReportV2.Logic
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     string target = Path.Combine(outputPath, entry.FullName);
-                    if (!Path.GetFullPath(target).StartsWith(Path.GetFullPath(outputPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                    {
-                        throw new IOException("Entry " + entry.FullName + " is outside of the target directory");
-                    }
+                    checkInsideOutput(entry);
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     if (entry.Name == "")
                     {

@@ -95,11 +95,7 @@ namespace ErrorReportV2.Logic
                         foreach (ZipArchiveEntry entry in archive.Entries)
                         {
                             string completeFileName = Path.GetFullPath(Path.Combine(outputPath, entry.FullName));
-                            string outputRoot = Path.GetFullPath(outputPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                            if (!completeFileName.StartsWith(outputRoot, StringComparison.OrdinalIgnoreCase))
-                            {
-                                throw new IOException("Entry " + entry.FullName + " is outside of the target directory");
-                            }
+                            checkInsideOutput(entry);
                             string directory = Path.GetDirectoryName(completeFileName);
 
                             if (!Directory.Exists(directory))
@@ -119,6 +115,17 @@ namespace ErrorReportV2.Logic
             {
                 log.Debug("Extracting " + inputPath + " to " + outputPath + " NOT successful", e);
                 throw e;
+            }
+        }
+
+        // Throws if the entry's path, resolved against the output folder, lies outside that folder.
+        private void checkInsideOutput(ZipArchiveEntry entry)
+        {
+            string fullName = Path.GetFullPath(Path.Combine(outputPath, entry.FullName));
+            string outputRoot = Path.GetFullPath(outputPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (!fullName.StartsWith(outputRoot, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new IOException("Entry " + entry.FullName + " is outside of the target directory");
             }
         }
     }
