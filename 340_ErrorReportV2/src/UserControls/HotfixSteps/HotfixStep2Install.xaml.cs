@@ -277,46 +277,18 @@ namespace ErrorReportV2.UserControls.HotfixSteps
 
         public void restartServicesInThread()
         {
-            bool isServiceAlreadyRunning = false;
-
             try
             {
-                foreach (var processHandler in _processesDictionary)
+                // restartService starts a service only if it is not already running or starting.
+                _processesDictionary[Services.SE3Recovery].restartService();
+                _processesDictionary[Services.CCservice].restartService();
+                try
                 {
-                    if (processHandler.Value.isRunning)
-                    {
-                        isServiceAlreadyRunning = true;
-                    }
+                    _processesDictionary[Services.MACService].restartService();
                 }
-
-                if (!isServiceAlreadyRunning)
+                catch (Exception e)
                 {
-                    _processesDictionary[Services.SE3Recovery].restartService();
-                    _processesDictionary[Services.CCservice].restartService();
-                    try
-                    {
-                        _processesDictionary[Services.MACService].restartService();
-                    }
-                    catch (Exception e)
-                    {
-                        log.Debug("Info: Could not restart MACService: " + e.Message);
-                    }
-                }
-                else
-                {
-                    if (!_processesDictionary[Services.SE3Recovery].isRunning)
-                        _processesDictionary[Services.SE3Recovery].restartService();
-                    if (!_processesDictionary[Services.CCservice].isRunning)
-                        _processesDictionary[Services.CCservice].restartService();
-                    try
-                    {
-                        if (!_processesDictionary[Services.MACService].isRunning)
-                            _processesDictionary[Services.MACService].restartService();
-                    }
-                    catch (Exception e)
-                    {
-                        log.Debug("Info: Could not restart MACService: " + e.Message);
-                    }
+                    log.Debug("Info: Could not restart MACService: " + e.Message);
                 }
             }
             catch (Exception e)
