@@ -217,19 +217,13 @@ namespace QuaneVex.Agents.SonicWallHealthAgent
                         // value. The v8 OID set has no such value here, so the first OID set is
                         // tried, and if that cannot be read no connection limit is applied.
                         if (maxActiveConnections == -1) {
-                            if(!v8)
+                            try
                             {
                                 maxActiveConnections = int.Parse(snmpWork.getSNMPValue(ip_obj, MAX_CON, community));
-                            } else
+                            }
+                            catch (Exception) when (v8)
                             {
-                                try
-                                {
-                                    maxActiveConnections = int.Parse(snmpWork.getSNMPValue(ip_obj, MAX_CON, community));
-                                }
-                                catch
-                                {
-                                    maxActiveConnections = int.MaxValue;
-                                }
+                                maxActiveConnections = int.MaxValue;
                             }
                         }
 
