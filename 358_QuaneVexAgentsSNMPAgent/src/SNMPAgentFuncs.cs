@@ -553,8 +553,6 @@ namespace QuaneVex.Agents.SNMPAgent
                                 {
                                     condition = originCondition;
 
-                                    int tempI = 0;
-
                                     foreach (var item in oids)
                                     {
                                         // Collect information for message later on
@@ -575,9 +573,6 @@ namespace QuaneVex.Agents.SNMPAgent
                                                 // bracket in the condition.
                                                 Regex replacer = new Regex(Escape("[" + tempOids.First(t => t.Contains("=") && t.Substring(0, t.IndexOf("=")).Trim() == item.Key) + "]"));
                                                 condition = replacer.Replace(condition, item.Value);
-
-                                                tempI++;
-
                                             }
                                             else
                                             {
