@@ -868,19 +868,17 @@ namespace ErrorReportV2.UserControls.ReportSteps
                 if (allAreStopped)
                     log.Debug("Info: Some services are still running, restarting only the stopped ones");
 
+                // Restart order is SE3Recovery, then CCservice, then MACService; a MACService
+                // failure is only logged and does not mark the restart as failed.
+                if (!_processesDictionary[Services.SE3Recovery].isRunning) _processesDictionary[Services.SE3Recovery].restartService();
+                if (!_processesDictionary[Services.CCservice].isRunning) _processesDictionary[Services.CCservice].restartService();
+                try
                 {
-                    // Restart order is SE3Recovery, then CCservice, then MACService; a MACService
-                    // failure is only logged and does not mark the restart as failed.
-                    if (!_processesDictionary[Services.SE3Recovery].isRunning) _processesDictionary[Services.SE3Recovery].restartService();
-                    if (!_processesDictionary[Services.CCservice].isRunning) _processesDictionary[Services.CCservice].restartService();
-                    try
-                    {
-                        if (!_processesDictionary[Services.MACService].isRunning) _processesDictionary[Services.MACService].restartService();
-                    }
-                    catch (Exception e)
-                    {
-                        log.Debug("Info: Could not restart MACService: " + e.Message);
-                    }
+                    if (!_processesDictionary[Services.MACService].isRunning) _processesDictionary[Services.MACService].restartService();
+                }
+                catch (Exception e)
+                {
+                    log.Debug("Info: Could not restart MACService: " + e.Message);
                 }
             }
             catch (Exception e)
