@@ -41,20 +41,7 @@ namespace QuaneVex.Agents.InformixDBHealthAgent
 
             try
             {
-                string finalSDKPath = this.detectSDKPath(sdkPath);
-                if (!string.IsNullOrEmpty(finalSDKPath))
-                {
-                    // The provider's native client libraries are found through PATH, so the SDK
-                    // folder must be on it before the connection is created. The Contains test
-                    // matches substrings, so a longer path that contains this one also counts as
-                    // present. The change lasts for the whole process, which is why it is guarded
-                    // against being appended on every run.
-                    string currentPath = Environment.GetEnvironmentVariable("PATH");
-                    if (!currentPath.Contains(finalSDKPath))
-                    {
-                        Environment.SetEnvironmentVariable("PATH",currentPath + ";" + finalSDKPath);
-                    }
-                }
+                this.addSdkToPath(sdkPath);
 
                 // Measurement values are created before connecting so that later setValue calls
                 // have a target even when some sections fail.
@@ -774,6 +761,27 @@ namespace QuaneVex.Agents.InformixDBHealthAgent
 
 
         /// <summary>
+        /// Appends the detected SDK folder to PATH unless it is already present. The provider's
+        /// native client libraries are found through PATH, so the folder must be on it before a
+        /// connection is created. The Contains test matches substrings, so a longer path that
+        /// contains this one also counts as present. The change lasts for the whole process,
+        /// which is why it is guarded against being appended on every run. Nothing is changed
+        /// when no SDK folder is detected.
+        /// </summary>
+        private void addSdkToPath(string sdkPath)
+        {
+            string finalSDKPath = this.detectSDKPath(sdkPath);
+            if (!string.IsNullOrEmpty(finalSDKPath))
+            {
+                string currentPath = Environment.GetEnvironmentVariable("PATH");
+                if (!currentPath.Contains(finalSDKPath))
+                {
+                    Environment.SetEnvironmentVariable("PATH",currentPath + ";" + finalSDKPath);
+                }
+            }
+        }
+
+        /// <summary>
         /// Search order: INFORMIXDIR\bin if it exists, then the default Client-SDK bin folder only
         /// when INFORMIXDIR is unset, then the configured path. When INFORMIXDIR is set but already
         /// ends in \bin, neither of the first two is taken. Returns an empty string when nothing
@@ -825,18 +833,7 @@ namespace QuaneVex.Agents.InformixDBHealthAgent
             Dictionary<string, string> allSpaces = new Dictionary<string, string>();
             try
             {
-                string finalSDKPath = this.detectSDKPath(sdkPath);
-                if (!string.IsNullOrEmpty(finalSDKPath))
-                {                   
-                        // The SDK folder is appended to PATH, as the health check does, unless it
-                        // is already present. PATH is process-wide, so the change lasts for the
-                        // whole process.
-                        string currentPath = Environment.GetEnvironmentVariable("PATH");
-                        if (!currentPath.Contains(finalSDKPath))
-                        {
-                            Environment.SetEnvironmentVariable("PATH", currentPath + ";" + finalSDKPath);
-                        }
-                }
+                this.addSdkToPath(sdkPath);
                 var con = new IfxConnection(String.Format("Host={0};server={1};database={2};Service={3};UID={4};password={5};Protocol=onsoctcp;", host, server, dbName, service, userID, password));
                 con.Open();
                 if (con.State == System.Data.ConnectionState.Open)
