@@ -734,9 +734,9 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
                     // One retry follows after 30 seconds. A second failure is logged and rethrown
                     // to the caller.
                     Thread.Sleep(30 * 1000);
-                    cookieRequest = (HttpWebRequest)HttpWebRequest.Create(loginAPI_URL);
-                    cookieRequest.Method = "GET";
-                    cookieRequest.CookieContainer = cookieJar;
+                    // With version 2 and no bearer token this is the same cookie GET request as
+                    // the first attempt.
+                    cookieRequest = createDataRequest(loginAPI_URL);
                     try
                     {
                         using (response = (HttpWebResponse)cookieRequest.GetResponse())
