@@ -246,10 +246,9 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
                 // thread pool.
                 var result = await packageManager.InstallPackageAsync(package, options).AsTask(cts.Token, new Progress<InstallProgress>(progress) );
 
-                // The timer is stopped and disposed here on success, and by its using declaration
-                // when the call throws.
+                // The timer is stopped here on success. Its using declaration disposes it when
+                // the method returns or throws.
                 timeoutTimer.Stop();
-                timeoutTimer.Dispose();
 
                 // A non-Ok status is thrown from here as an exception and becomes an error report
                 // in InstallPackage.
@@ -429,7 +428,6 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
                 var result = await packageManager.UpgradePackageAsync(package, options).AsTask(cts.Token, new Progress<InstallProgress>(progress));
 
                 timeoutTimer.Stop();
-                timeoutTimer.Dispose();
 
                 return ProcessUpdateResult(package, result);
             }
@@ -585,8 +583,6 @@ namespace QuaneVex.ManagedDeploy.WingetManagementService.PatchManagement.Winget
                 var result = await packageManager.UninstallPackageAsync(package, options).AsTask(cts.Token, new Progress<UninstallProgress>(progress));
 
                 timeoutTimer.Stop();
-
-                timeoutTimer.Dispose();
 
                 return ProcessUninstallResult(package, result);
             }
