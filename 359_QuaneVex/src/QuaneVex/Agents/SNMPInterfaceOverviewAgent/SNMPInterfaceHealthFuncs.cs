@@ -139,6 +139,10 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
                     }
                 }
 
+                // For v3 the privacy protocol is set before the probe and the table walks
+                // below, which both use it. Unknown names fall back to the default protocol.
+                if (snmpVersion == 3) setEncryptionV3(snmp, encryption);
+
                 if (result.State == ResultState.OK)
                 {
                     // v3 needs user and key material for the probe. Other versions only use the
@@ -158,7 +162,6 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
                     }
                     else
                     {
-                        setEncryptionV3(snmp, encryption);
                         if (!snmp.isPossible(ip, username, community, securityMode, authentication, phrase, privatephrase))
                         {
                             Thread.Sleep(10000);
@@ -173,8 +176,7 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
                 }
 
                 // The missing-username check runs after the probe, so an empty v3 user can add
-                // both snmpFail and missingUsername. The encryption must be set before the table
-                // walks below. Unknown names fall back to the default protocol.
+                // both snmpFail and missingUsername.
                 if (snmpVersion == 3) {
                     if (String.IsNullOrEmpty(username)) {
                         log4.Debug("SNMPv3 requires specifying an username");
@@ -182,8 +184,6 @@ namespace QuaneVex.Agents.SNMPInterfaceOverviewAgent
                         result.State = ResultState.Critical;
                         result.addValue("missingUsername", new ResultValue(ResultState.Critical));
                     }
-
-                    setEncryptionV3(snmp, encryption);
                 }
 
             }
