@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Globalization;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Generics;
 using QuaneVex.Agent;
@@ -13,6 +12,7 @@ using Lextm.SharpSnmpLib;
 using QuaneVex.Agents.Helpers.Network.Lancom;
 using QuaneVex.DataTypes.Enums;
 using QuaneVex.Agents.Helpers.SNMPDiscover;
+using QuaneVex.Utilities;
 
 namespace QuaneVex.Agents.LancomThroughputAgent
 {
@@ -608,12 +608,9 @@ namespace QuaneVex.Agents.LancomThroughputAgent
             {
                 String ip = Parameter["ip"];
                 String choicedInterface = Parameter["interface"];
-                String throughputRXStr = Parameter["throughputRX"];
-                // Commas are turned into dots and the value is parsed with the invariant
-                // culture, so "1.5" and "1,5" read the same whatever the current culture.
-                double throughputRX = Double.Parse(throughputRXStr.Replace(",", "."), CultureInfo.InvariantCulture);
-                String throughputTXStr = Parameter["throughputTX"];
-                double throughputTX = Double.Parse(throughputTXStr.Replace(",", "."), CultureInfo.InvariantCulture);
+                // NumberTools.convert reads "1.5" and "1,5" the same whatever the current culture.
+                double throughputRX = NumberTools.convert(Parameter["throughputRX"]);
+                double throughputTX = NumberTools.convert(Parameter["throughputTX"]);
                 double minThroughputRX = 0;
                 double minThroughputTX = 0;
                 string com = "public";
@@ -624,14 +621,12 @@ namespace QuaneVex.Agents.LancomThroughputAgent
                 {
                     if (!this.isParameterEmpty("minThroughputRX"))
                     {
-                        string minThroughputRXStr = Parameter["minThroughputRX"];
-                        minThroughputRX = Double.Parse(minThroughputRXStr.Replace(",", "."), CultureInfo.InvariantCulture);
+                        minThroughputRX = NumberTools.convert(Parameter["minThroughputRX"]);
                     }
 
                     if (!this.isParameterEmpty("minThroughputTX"))
                     {
-                        string minThroughputTXStr = Parameter["minThroughputTX"];
-                        minThroughputTX = Double.Parse(minThroughputTXStr.Replace(",", "."), CultureInfo.InvariantCulture);
+                        minThroughputTX = NumberTools.convert(Parameter["minThroughputTX"]);
                     }
 
                     if (!isParameterEmpty("community"))

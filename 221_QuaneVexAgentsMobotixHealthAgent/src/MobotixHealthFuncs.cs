@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Security;
@@ -12,6 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 
 using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
+using QuaneVex.Utilities;
 using log4net;
 
 namespace QuaneVex.Agents.MobotixHealthAgent
@@ -407,7 +407,7 @@ namespace QuaneVex.Agents.MobotixHealthAgent
                                     if (!line.Contains("Offset"))
                                     {
                                         string[] splitted = line.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
-                                        double temp = Double.Parse(splitted[0].Replace(",", "."), CultureInfo.InvariantCulture);
+                                        double temp = NumberTools.convert(splitted[0]);
 
                                         returnMaterial.MValues = new MeasurementValues(QuaneVex.DataTypes.Enums.MeasurementUnit.Percentage);
                                         returnMaterial.MValues.setValue("Temperature", temp);

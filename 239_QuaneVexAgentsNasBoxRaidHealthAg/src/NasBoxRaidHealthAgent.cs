@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agent.Generics;
 using QuaneVex.DataTypes.Agents;
@@ -9,6 +8,7 @@ using System.Net;
 using System.Text;
 using System.Net.NetworkInformation;
 using QuaneVex.DataTypes.Enums;
+using QuaneVex.Utilities;
 using System.Collections.Generic;
 using log4net;
 using System.Web;
@@ -214,8 +214,8 @@ namespace QuaneVex.Agents.NasBoxRaidHealthAgent
                                                 double maxSpace = 1;
                                                 try
                                                 {
-                                                    usage = double.Parse(rawData[0].Replace("GB", "").Replace(",", "."), CultureInfo.InvariantCulture);
-                                                    maxSpace = double.Parse(rawData[1].Replace("GB", "").Replace(",", "."), CultureInfo.InvariantCulture);
+                                                    usage = NumberTools.convert(rawData[0].Replace("GB", ""));
+                                                    maxSpace = NumberTools.convert(rawData[1].Replace("GB", ""));
                                                 }
                                                 catch
                                                 {

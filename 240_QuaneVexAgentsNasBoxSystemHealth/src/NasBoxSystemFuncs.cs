@@ -12,6 +12,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.DataTypes.Enums;
+using QuaneVex.Utilities;
 
 namespace QuaneVex.Agents.NasBoxSystemHealthAgent
 {
@@ -1074,8 +1075,7 @@ namespace QuaneVex.Agents.NasBoxSystemHealthAgent
                         {
                             if (tok.Type == JTokenType.Object && tok["key"] != null && tok["key"].ToString() == "cpu_loading")
                             {
-                                var valS = tok["value"].ToString().Replace("%", "").Trim();
-                                avgUsage += double.Parse(valS.Replace(",", "."), CultureInfo.InvariantCulture);
+                                avgUsage += NumberTools.convert(tok["value"].ToString().Replace("%", ""));
                                 cpuChecks++;
                                 break;
                             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 using QuaneVex.DataTypes.Agents;
@@ -12,6 +11,7 @@ using Lextm.SharpSnmpLib;
 using QuaneVex.DataTypes.Enums;
 using System.Timers;
 using QuaneVex.Agent.Generics;
+using QuaneVex.Utilities;
 
 namespace Quanevex.Agents.NetgearSwitchHealthAgent
 {
@@ -186,11 +186,10 @@ namespace Quanevex.Agents.NetgearSwitchHealthAgent
                     try
                     {
                         var sysuptime = snmp.getSNMPValue(deviceIp, SYS_UPTIME, community);
-                        // Takes the text before the first colon and turns commas into dots before
-                        // Double.Parse, which reads the dot as the decimal separator under the
-                        // invariant culture. Any parse failure is caught and the uptime becomes
-                        // "/".
-                        var sysuptimesplt = Math.Round(Double.Parse(sysuptime.Split(':')[0].Replace(",", "."), CultureInfo.InvariantCulture));
+                        // Takes the text before the first colon, which NumberTools.convert reads
+                        // with a dot or a comma as the decimal separator under any culture. Any
+                        // parse failure is caught and the uptime becomes "/".
+                        var sysuptimesplt = Math.Round(NumberTools.convert(sysuptime.Split(':')[0]));
                         systemOOVal.addValue("uptime", sysuptimesplt);
                     }
                     catch (Exception)

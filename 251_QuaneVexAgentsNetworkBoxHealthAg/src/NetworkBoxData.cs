@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using QuaneVex.Agents.Helpers.OCC;
+using QuaneVex.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -323,22 +324,21 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
                             case "DISKSPACE":                                    
                                     string dskp = healthServiceMessage.Split(new string[] { "\n" }, StringSplitOptions.None)[1];
                                     // The text before "GB" on lines 1 to 5 of the message,
-                                    // starting at the first space, is summed. The "," to "." swap
-                                    // and the invariant culture let double.Parse read these values
-                                    // correctly under any culture.
-                                    double dskpData = double.Parse(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")).Trim().Replace(",", "."), CultureInfo.InvariantCulture);
+                                    // starting at the first space, is summed. NumberTools.convert
+                                    // reads these values with a dot or a comma under any culture.
+                                    double dskpData = NumberTools.convert(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")));
 
                                     dskp = healthServiceMessage.Split(new string[] { "\n" }, StringSplitOptions.None)[2];
-                                    dskpData += double.Parse(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")).Trim().Replace(",", "."), CultureInfo.InvariantCulture);
+                                    dskpData += NumberTools.convert(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")));
 
                                     dskp = healthServiceMessage.Split(new string[] { "\n" }, StringSplitOptions.None)[3];
-                                    dskpData += double.Parse(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")).Trim().Replace(",", "."), CultureInfo.InvariantCulture);
+                                    dskpData += NumberTools.convert(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")));
 
                                     dskp = healthServiceMessage.Split(new string[] { "\n" }, StringSplitOptions.None)[4];
-                                    dskpData += double.Parse(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")).Trim().Replace(",", "."), CultureInfo.InvariantCulture);
+                                    dskpData += NumberTools.convert(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")));
 
                                     dskp = healthServiceMessage.Split(new string[] { "\n" }, StringSplitOptions.None)[5];
-                                    dskpData += double.Parse(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")).Trim().Replace(",", "."), CultureInfo.InvariantCulture);
+                                    dskpData += NumberTools.convert(dskp.Substring(dskp.IndexOf(" "), dskp.IndexOf("GB") - dskp.IndexOf(" ")));
 
                                     // Line 7 holds the total. It keeps only its last
                                     // whitespace-separated token before "GB". Usage is that total
@@ -351,7 +351,7 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
                                     // token of the split remains.
                                     healthMetric.Disk_space_gb.Split().ForEach(part => healthMetric.Disk_space_gb = part);
                                     
-                                    healthMetric.Disk_space_usage_gb = Math.Round(double.Parse(healthMetric.Disk_space_gb.Replace(",", "."), CultureInfo.InvariantCulture) - dskpData, 2).ToString();
+                                    healthMetric.Disk_space_usage_gb = Math.Round(NumberTools.convert(healthMetric.Disk_space_gb) - dskpData, 2).ToString();
 
                                     break;
                             case "MEMORY":
@@ -371,13 +371,13 @@ namespace QuaneVex.Agents.NetworkBoxHealthAgent
                                 double mem_gb = (Math.Round(double.Parse(healthMetric.Memory_gb) / 1024 / 1024, 2));
 
                                 healthMetric.Memory_gb = mem_gb.ToString();
-                                // Only the percentage gets the "," to "." swap and the invariant
-                                // culture. The kilobyte totals are parsed as they stand.
-                                healthMetric.Memory_usage_gb = Math.Round(mem_gb / 100 * double.Parse(healthMetric.Memory_usage_gb.Replace(",", "."), CultureInfo.InvariantCulture), 2).ToString();                               
+                                // Only the percentages go through NumberTools.convert. The
+                                // kilobyte totals are parsed as they stand.
+                                healthMetric.Memory_usage_gb = Math.Round(mem_gb / 100 * NumberTools.convert(healthMetric.Memory_usage_gb), 2).ToString();                               
 
                                 mem_gb = (Math.Round(double.Parse(healthMetric.Memory_swap_gb) / 1024 / 1024, 2));
                                 healthMetric.Memory_swap_gb = Math.Round(double.Parse(healthMetric.Memory_swap_gb) / 1024 / 1024, 2).ToString();
-                                healthMetric.Memory_swap_usage_gb = Math.Round(mem_gb / 100 * double.Parse(healthMetric.Memory_swap_usage_gb.Replace(",", "."), CultureInfo.InvariantCulture), 2).ToString();
+                                healthMetric.Memory_swap_usage_gb = Math.Round(mem_gb / 100 * NumberTools.convert(healthMetric.Memory_swap_usage_gb), 2).ToString();
 
                                 break;
                             case "SYSINFO":
