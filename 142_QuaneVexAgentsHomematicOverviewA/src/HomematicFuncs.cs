@@ -337,10 +337,6 @@ namespace QuaneVex.Agents.HomematicOverviewAgent
                                 string valString = item.Value.ToString();
                                 // The decimal separator is read as a dot under the invariant
                                 // culture, whether fillHashtable left a dot or a comma.
-                                if (valString.Contains("."))
-                                {
-                                    valString = valString.Replace(".", ",");
-                                }
                                 value = double.Parse(valString.Replace(",", "."), CultureInfo.InvariantCulture);
                             }
                             catch (Exception)
@@ -362,18 +358,10 @@ namespace QuaneVex.Agents.HomematicOverviewAgent
                                 try
                                 {
                                     string valString = minValues[key].ToString();
-                                    if (valString.Contains("."))
-                                    {
-                                        valString = valString.Replace(".", ",");
-                                    }
                                     min = double.Parse(valString.Replace(",", "."), CultureInfo.InvariantCulture);
                                     log4.Debug("MinValue: " + min.ToString());
 
                                     valString = maxValues[key].ToString();
-                                    if (valString.Contains("."))
-                                    {
-                                        valString = valString.Replace(".", ",");
-                                    }
                                     max = double.Parse(valString.Replace(",", "."), CultureInfo.InvariantCulture);
 
                                 }
