@@ -188,38 +188,36 @@ namespace QuaneVex.Agents.ThirdPartyUpdateHealthAgent {
 									if (title != null && version != null) {
 
 										// Now parse the found software with the updates in we are interested in
-										if (title.Contains(MOZILLA_FIREFOX)) {
+										if (title.Contains(MOZILLA_FIREFOX) && !returnSoftwares.ContainsKey(MOZILLA_FIREFOX)) {
 											// If a second registry entry matches the same
-											// constant, Add throws. The empty catch below then
-											// ends the scan and returns the entries collected so
-											// far.
+											// constant, the first one found is kept.
 											returnSoftwares.Add(MOZILLA_FIREFOX, version);
 										}
-										if (title.Contains(OPERA)) {
+										if (title.Contains(OPERA) && !returnSoftwares.ContainsKey(OPERA)) {
 											returnSoftwares.Add(OPERA, version);
 										}
-										if (title.Contains(JAVA)) {
+										if (title.Contains(JAVA) && !returnSoftwares.ContainsKey(JAVA)) {
 											returnSoftwares.Add(JAVA, version);
 										}
-										if (title.Contains(ADOBE_FLASH)) {
+										if (title.Contains(ADOBE_FLASH) && !returnSoftwares.ContainsKey(ADOBE_FLASH)) {
 											returnSoftwares.Add(ADOBE_FLASH, version);
 										}
-										if (title.Contains(ADOBE_READER)) {
+										if (title.Contains(ADOBE_READER) && !returnSoftwares.ContainsKey(ADOBE_READER)) {
 											returnSoftwares.Add(ADOBE_READER, version);
 										}
-										if (title.Contains(ADOBE_SHOCKWAVE)) {
+										if (title.Contains(ADOBE_SHOCKWAVE) && !returnSoftwares.ContainsKey(ADOBE_SHOCKWAVE)) {
 											returnSoftwares.Add(ADOBE_SHOCKWAVE, version);
 										}
-										if (title.Contains(MOZILLA_THUNDERBIRD)) {
+										if (title.Contains(MOZILLA_THUNDERBIRD) && !returnSoftwares.ContainsKey(MOZILLA_THUNDERBIRD)) {
 											returnSoftwares.Add(MOZILLA_THUNDERBIRD, version);
 										}
-										if (title.Contains(GOOGLE_CHROME)) {
+										if (title.Contains(GOOGLE_CHROME) && !returnSoftwares.ContainsKey(GOOGLE_CHROME)) {
 											returnSoftwares.Add(GOOGLE_CHROME, version);
 										}
-										if (title.Contains(QUICKTIME)) {
+										if (title.Contains(QUICKTIME) && !returnSoftwares.ContainsKey(QUICKTIME)) {
 											returnSoftwares.Add(QUICKTIME, version);
 										}
-										if (title.Contains(SAFARI)) {
+										if (title.Contains(SAFARI) && !returnSoftwares.ContainsKey(SAFARI)) {
 											returnSoftwares.Add(SAFARI, version);
 										}
 									}
@@ -229,8 +227,10 @@ namespace QuaneVex.Agents.ThirdPartyUpdateHealthAgent {
 					}
 				}
 			}
-			catch {
+			catch (Exception e) {
 				// Something should not happen, NOW... SOMETHING IS WRONG WITH THE WORLD !!! o.o
+				log4.Error("ThirdPartyUpdateFuncs, read software list from " + p_subKeyName, e);
+				throw;
 			}
 			finally {
 				// Close the connection
@@ -252,7 +252,7 @@ namespace QuaneVex.Agents.ThirdPartyUpdateHealthAgent {
 					// There is nothing to do, since the connection should be closed anyway
 				}
 			}
-			// This never throws. Any registry error yields an empty or partial dictionary instead.
+			// Any registry error is logged and passed on to the caller.
 			return returnSoftwares;
 		}
 
