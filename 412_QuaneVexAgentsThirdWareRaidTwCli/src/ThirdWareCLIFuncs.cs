@@ -111,13 +111,12 @@ namespace QuaneVex.Agents.ThirdWareRaidTwCliAgent
                     //interpret controller information
                     foreach (Controller ctrl in controllers)
                     {
-                        // The label prints usedController rather than ctrl.Name. When
-                        // usedController is empty it is blank for every controller.
-                        oldMessage.AppendLine("--Check on ctrl " + usedController);
+                        // The label prints the controller's own name.
+                        oldMessage.AppendLine("--Check on ctrl " + ctrl.Name);
                         oldMessage.AppendLine("-------Model: " + ctrl.Model);
 
                         var controllerState = new ResultValue(ResultState.Info);
-                        controllerState.addValue("name", usedController);
+                        controllerState.addValue("name", ctrl.Name);
                         controllerState.addValue("model", ctrl.Model);
                         // This flag is true when any unit or port of this controller failed. A
                         // controller with no failures counts toward successCount.
