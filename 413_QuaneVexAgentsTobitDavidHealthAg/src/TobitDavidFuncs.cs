@@ -189,10 +189,10 @@ namespace QuaneVex.Agents.TobitDavidHealthAgent
 					if (File.Exists(userDataPath))
 					{
 						FileInfo finfo = new FileInfo(userDataPath);
-						// The item count is the file length divided by 430 using long division.
-						// Example: 4300 bytes gives 10. A file absent from disk adds no entry to
-						// items and leaves its flag true.
-						double itemCount = (finfo.Length / 430);
+						// The item count is the file length divided by 430; a fractional result
+						// marks the file as corrupt. Example: 4300 bytes gives 10. A file absent
+						// from disk adds no entry to items and leaves its flag true.
+						double itemCount = (finfo.Length / 430.0);
 
 						if (itemCount % 1 != 0)
 						{
@@ -211,7 +211,7 @@ namespace QuaneVex.Agents.TobitDavidHealthAgent
 					if (File.Exists(userIndexPath))
 					{
 						FileInfo finfo = new FileInfo(userIndexPath);
-						double itemCount = (finfo.Length / 430);
+						double itemCount = (finfo.Length / 430.0);
 
 						if (itemCount % 1 != 0)
 						{
@@ -235,7 +235,7 @@ namespace QuaneVex.Agents.TobitDavidHealthAgent
 					if (File.Exists(commonArchiveData))
 					{
 						FileInfo finfo = new FileInfo(commonArchiveData);
-						double itemCount = (finfo.Length / 430);
+						double itemCount = (finfo.Length / 430.0);
 
 						if (itemCount % 1 != 0)
 						{
@@ -254,7 +254,7 @@ namespace QuaneVex.Agents.TobitDavidHealthAgent
 					if (File.Exists(commonArchiveIndex))
 					{
 						FileInfo finfo = new FileInfo(commonArchiveIndex);
-						double itemCount = (finfo.Length / 430);
+						double itemCount = (finfo.Length / 430.0);
 
 						if (itemCount % 1 != 0)
 						{
@@ -464,7 +464,7 @@ namespace QuaneVex.Agents.TobitDavidHealthAgent
 						if (archiveExists)
 						{
 							FileInfo finfo = new FileInfo(pathOfFullfile);
-							double itemCount = (finfo.Length / 430);
+							double itemCount = (finfo.Length / 430.0);
 
 							ResultValue userRetVal = null;
 
@@ -674,10 +674,8 @@ namespace QuaneVex.Agents.TobitDavidHealthAgent
 										cc += itemCount;
 									}
 
-									// workingCount takes the value of the last file enumerated,
-									// not a sum, so it is non-zero only when archive.dat is
-									// enumerated last.
-									workingCount = cc;
+									// workingCount sums the counts of all files enumerated.
+									workingCount += cc;
 								}
 								ResultValue archList = null;
 
@@ -892,11 +890,11 @@ namespace QuaneVex.Agents.TobitDavidHealthAgent
 								}
 							}
 
-							if (currentJobSucc)
+							if (currentJobSucc && !String.IsNullOrEmpty(sJob.Name))
 							{
 								//add job if dont exist in list
 								//delete and add job if file in list is ealier
-								StrongBoxJob existentJobInList = sbJobList.Find(x => x.Name.Contains(sJob.Name));
+								StrongBoxJob existentJobInList = sbJobList.Find(x => x.Name.Trim().Equals(sJob.Name.Trim()));
 
 								if (existentJobInList != null)
 								{
@@ -921,9 +919,9 @@ namespace QuaneVex.Agents.TobitDavidHealthAgent
 						}//streamreader
 					}
 
-					// With no job logs in the time window the section adds nothing and stays OK,
-					// even when jobs are defined.
-					if (sbJobList.Count > 0)
+					// With no job logs in the time window and no jobs defined the section adds
+					// nothing and stays OK.
+					if (sbJobList.Count > 0 || jobNames.Count > 0)
 					{
 						List<ResultValue> jobOkList = new List<ResultValue>();
 						List<ResultValue> jobErrList = new List<ResultValue>();
