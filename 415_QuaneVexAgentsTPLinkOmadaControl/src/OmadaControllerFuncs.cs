@@ -258,54 +258,63 @@ namespace QuaneVex.Agents.TPLinkOmadaControllerAgent
             List<Device> items = new List<Device>();
             try
             {
-                string responseText = this.executeGETRequest(ip, port, omadaID, "sites/" + siteID + "/devices?pageSize=100&page=1");
-                try
+                int page = 1;
+                bool morePages = true;
+                while (morePages)
                 {
-                    log4.Debug("device json" + responseText);
-                    if (responseText.Length < 10)//not only something
+                    morePages = false;
+                    string responseText = this.executeGETRequest(ip, port, omadaID, "sites/" + siteID + "/devices?pageSize=100&page=" + page);
+                    try
                     {
-                        responseText = this.executeGETRequest(ip, port, omadaID, "sites/" + siteID + "/devices?pageSize=100&page=1");
-                    }
-                }
-                catch (Exception)
-                {
-                    responseText = this.executeGETRequest(ip, port, omadaID, "sites/" + siteID + "/devices?pageSize=100&page=1");
-                }
-                JObject loginResponse = JObject.Parse(responseText);
-
-                if (responseText.Contains("Success."))
-                {
-                    foreach (JObject singleDevice in (JArray)loginResponse["result"]["data"])
-                    {
-                        Device device = new Device();
-
-                        device.Mac = ((JValue)singleDevice["mac"]).Value.ToString();
-                        if (!ignoredDevices.Contains(device.Mac))
+                        log4.Debug("device json" + responseText);
+                        if (responseText.Length < 10)//not only something
                         {
-                            device.Name = ((JValue)singleDevice["name"]).Value.ToString();
-                            device.Status = (DeviceConnectionStatus)int.Parse(((JValue)singleDevice["status"]).Value.ToString());
-                            device.Type = ((JValue)singleDevice["type"]).Value.ToString();
-                            if (!skipFirmware)
+                            responseText = this.executeGETRequest(ip, port, omadaID, "sites/" + siteID + "/devices?pageSize=100&page=" + page);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        responseText = this.executeGETRequest(ip, port, omadaID, "sites/" + siteID + "/devices?pageSize=100&page=" + page);
+                    }
+                    JObject loginResponse = JObject.Parse(responseText);
+
+                    if (responseText.Contains("Success."))
+                    {
+                        JArray data = (JArray)loginResponse["result"]["data"];
+                        foreach (JObject singleDevice in data)
+                        {
+                            Device device = new Device();
+
+                            device.Mac = ((JValue)singleDevice["mac"]).Value.ToString();
+                            if (!ignoredDevices.Contains(device.Mac))
                             {
-                                string responseFwText = this.executeGETRequest(ip, port, omadaID, "sites/" + siteID + "/devices/" + device.Mac + "/latest-firmware-info");
-                                try
+                                device.Name = ((JValue)singleDevice["name"]).Value.ToString();
+                                device.Status = (DeviceConnectionStatus)int.Parse(((JValue)singleDevice["status"]).Value.ToString());
+                                device.Type = ((JValue)singleDevice["type"]).Value.ToString();
+                                if (!skipFirmware)
                                 {
-                                    JObject loginFwResponse = JObject.Parse(responseFwText);
-                                    if (responseFwText.Contains("Success."))
+                                    string responseFwText = this.executeGETRequest(ip, port, omadaID, "sites/" + siteID + "/devices/" + device.Mac + "/latest-firmware-info");
+                                    try
                                     {
-                                        DeviceFirmwareInfo fwInfo = new DeviceFirmwareInfo();
-                                        fwInfo.CurVers = ((JValue)loginFwResponse["result"]["curFwVer"]).Value.ToString();
-                                        fwInfo.LastVers = ((JValue)loginFwResponse["result"]["lastFwVer"]).Value.ToString();
-                                        device.FirmwareInfo = fwInfo;
+                                        JObject loginFwResponse = JObject.Parse(responseFwText);
+                                        if (responseFwText.Contains("Success."))
+                                        {
+                                            DeviceFirmwareInfo fwInfo = new DeviceFirmwareInfo();
+                                            fwInfo.CurVers = ((JValue)loginFwResponse["result"]["curFwVer"]).Value.ToString();
+                                            fwInfo.LastVers = ((JValue)loginFwResponse["result"]["lastFwVer"]).Value.ToString();
+                                            device.FirmwareInfo = fwInfo;
+                                        }
+                                    }
+                                    catch (Exception)
+                                    {
+                                        log4.Debug("Firmware status for device " + device.Name + "not available");
                                     }
                                 }
-                                catch (Exception)
-                                {
-                                    log4.Debug("Firmware status for device " + device.Name + "not available");
-                                }
+                                items.Add(device);
                             }
-                            items.Add(device);
                         }
+                        morePages = data.Count == 100;
+                        page++;
                     }
                 }
             }
