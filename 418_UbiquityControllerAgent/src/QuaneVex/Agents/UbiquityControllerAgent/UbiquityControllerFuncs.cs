@@ -1029,7 +1029,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
 
                     if (useAlarmV3)
                     {
-                            JArray systemLogEntries = getAllSystemLogPages(apiUrls.ControllerBaseUrl, "/proxy/network/v2/api/site/default/system-log/all", 100);
+                            JArray systemLogEntries = getAllSystemLogPages(apiUrls.NetworkSiteV2ApiUrl, "/system-log/all", 100);
                             foreach (JToken logEntry in systemLogEntries)
                             {
                                 JObject jObjAlarm = (JObject)logEntry;
@@ -1326,7 +1326,9 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
                 }
                 else
                 {
-                    string targetIp = msg.Substring(msg.IndexOf("["), msg.IndexOf("]") - msg.IndexOf("["));
+                    int openIdx = msg.IndexOf("[");
+                    int closeIdx = msg.IndexOf("]");
+                    string targetIp = (openIdx >= 0 && closeIdx > openIdx) ? msg.Substring(openIdx + 1, closeIdx - openIdx - 1) : string.Empty;
                     if (devicesOnline.ContainsKey(targetIp))
                     {
                         ignoreAlarmIPS = true;
@@ -1407,7 +1409,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
 
 
                 rv.addValue("name", apName);
-                DateTime yesterday = DateTime.Now.AddDays(-1);
+                DateTime yesterday = DateTime.UtcNow.AddDays(-1);
 
                 double datum = double.Parse((jObjAlarm["timestamp"]).ToString());
                 DateTime alarmDate = UnixTimeStampToDateTime(datum);
@@ -1429,15 +1431,17 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
 
                 if (msg.Contains("disconnected"))
                 {
-                    log4.Debug("alarmDate <= DateTime.Now.AddHours(-disconnectedTimeIgnore)");
-                    log4.Debug(alarmDate + " <= " + DateTime.Now.AddHours(-disconnectedTimeIgnore));
-                    if (alarmDate <= DateTime.Now.AddHours(-disconnectedTimeIgnore))
+                    log4.Debug("alarmDate <= DateTime.UtcNow.AddHours(-disconnectedTimeIgnore)");
+                    log4.Debug(alarmDate + " <= " + DateTime.UtcNow.AddHours(-disconnectedTimeIgnore));
+                    if (alarmDate <= DateTime.UtcNow.AddHours(-disconnectedTimeIgnore))
                     {
                         ignoreAlarmIPS = true;
                     }
                     else
                     {
-                        string targetIp = msg.Substring(msg.IndexOf("["), msg.IndexOf("]") - msg.IndexOf("["));
+                        int openIdx = msg.IndexOf("[");
+                        int closeIdx = msg.IndexOf("]");
+                        string targetIp = (openIdx >= 0 && closeIdx > openIdx) ? msg.Substring(openIdx + 1, closeIdx - openIdx - 1) : string.Empty;
 
                         if (devicesOnline.ContainsKey(targetIp))
                         {
@@ -1505,7 +1509,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
                     eventDate = UnixTimeStampToDateTime(eventTimestamp);
                 }
 
-                DateTime yesterday = DateTime.Now.AddDays(-1);
+                DateTime yesterday = DateTime.UtcNow.AddDays(-1);
                 if (eventDate < yesterday)
                 {
                     return alarmObjList;
@@ -1585,7 +1589,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
 
                 if (eventKey.Contains("DISCONNECTED"))
                 {
-                    if (eventDate <= DateTime.Now.AddHours(-ignoreDeviceDisconnectInHours))
+                    if (eventDate <= DateTime.UtcNow.AddHours(-ignoreDeviceDisconnectInHours))
                     {
                         return alarmObjList;
                     }
