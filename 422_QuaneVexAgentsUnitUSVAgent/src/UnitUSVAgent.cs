@@ -265,21 +265,21 @@ namespace QuaneVex.Agents.UnitUSVAgent
 
                         try
                         {
-                            log4.Debug("Parsing " + deviceTime + " to usable timespan");
-                            // Uptime can arrive either as a formatted time span or as a bare
-                            // number. The number is tried second and read as 100-ns TimeSpan
-                            // ticks. If both fail, TimeSpan.MinValue is used, and the self-test
+                            log4.Debug("Parsing "+ deviceTime+" to long");
+                            // Uptime can arrive either as a bare number or as a formatted time
+                            // span. The number is tried first and read as hundredths of a
+                            // second. If both fail, TimeSpan.MinValue is used, and the self-test
                             // age below is then computed from a raw value of 0.
-                            deviceTimeTicks = TimeSpan.Parse(deviceTime);
-                            deviceTimeRAW = deviceTimeTicks.Ticks;
+                            deviceTimeRAW = checked(Int64.Parse(deviceTime) * 100000);
+                            deviceTimeTicks = new TimeSpan(deviceTimeRAW);
                         }
                         catch
                         {
                             try
                             {
-                                log4.Debug("Parsing "+ deviceTime+" to long");
-                                deviceTimeRAW = Int64.Parse(deviceTime);
-                                deviceTimeTicks = new TimeSpan(deviceTimeRAW);
+                                log4.Debug("Parsing " + deviceTime + " to usable timespan");
+                                deviceTimeTicks = TimeSpan.Parse(deviceTime);
+                                deviceTimeRAW = deviceTimeTicks.Ticks;
                             }
                             catch (Exception)
                             {
@@ -520,29 +520,31 @@ namespace QuaneVex.Agents.UnitUSVAgent
 
                                 try
                                 {
-                                    selftestStartTime = TimeSpan.Parse(stRaw);
+                                    // A bare number for the start is read as hundredths of a
+                                    // second, as the uptime is.
+                                    long str2 = Int64.Parse(stRaw);
+                                    selftestStartTime = new TimeSpan(checked(str2 * 100000));
+                                    selfDateTime = DateTime.Now.Subtract(new TimeSpan(checked(deviceTimeRAW - selftestStartTime.Ticks)));
                                     selfTestElapsed = TimeSpan.Parse(elRaw);
-                                    // The device uptime and the self-test start time are both
-                                    // taken as ticks since device start. Their difference is how
-                                    // long ago the test began. For example, an uptime of 10 days
-                                    // and a start at 9 days give 1 day, so the start is shown as
-                                    // now minus one day.
-                                    long spt = deviceTimeRAW - selftestStartTime.Ticks;
-                                    selfDateTime = DateTime.Now.Subtract(new TimeSpan(spt));
                                 }
                                 catch
                                 {
-                                    log4.Debug("Parsing to TimeSpans not possible, using long-parsing");
+                                    log4.Debug("Parsing to long not possible, using TimeSpan-parsing");
                                     try
                                     {
-                                        
-                                        long str2 = Int64.Parse(stRaw);
-                                        selftestStartTime = TimeSpan.Parse((deviceTimeRAW - str2).ToString());
+                                        selftestStartTime = TimeSpan.Parse(stRaw);
                                         selfTestElapsed = TimeSpan.Parse(elRaw);
+                                        // The device uptime and the self-test start time are both
+                                        // taken as ticks since device start. Their difference is how
+                                        // long ago the test began. For example, an uptime of 10 days
+                                        // and a start at 9 days give 1 day, so the start is shown as
+                                        // now minus one day.
+                                        long spt = deviceTimeRAW - selftestStartTime.Ticks;
+                                        selfDateTime = DateTime.Now.Subtract(new TimeSpan(spt));
                                     }
                                     catch
                                     {
-                                        log4.Debug("Parsing to long not possible, abort");
+                                        log4.Debug("Parsing to TimeSpans not possible, abort");
                                     }
                                 }
 
