@@ -337,9 +337,9 @@ namespace QuaneVex.Agents.UPSHealthOverUPSManAgent
                     catch (Exception ex)
                     {
                         log4.Error("Could not read lastSelfTest! RAW: " + testStateRaw + System.Environment.NewLine + ex.Message);
-                        // Rethrowing here aborts every later battery and alarm reading and lands
-                        // in the outer "unknown error" handler, so batInfo is never added.
-                        throw ex;
+                        // An unreadable result is kept as Unknown so the remaining battery and
+                        // alarm readings still run.
+                        lastTestResult = TestResult.Unknown;
                     }
 
                     // Failed or unreadable self tests become Critical unless ignoreSelfTest is
