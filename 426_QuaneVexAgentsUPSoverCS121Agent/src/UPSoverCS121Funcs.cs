@@ -391,11 +391,9 @@ namespace QuaneVex.Agents.UPSoverCS121Agent
                     for (int i = 0; i < tableData.GetLength(0); i++)
                     {
                         int index = int.Parse(tableData[i,0].Data.ToString());
-                        int percLoad = int.Parse(tableData[i, OUTPUT_PERCENT_LOAD - 1].Data.ToString());
                         int p1 = int.Parse(tableData[i, OUTPUT_VOLTAGE - 1].Data.ToString());
-                        // Scales the line voltage by the load percentage and rounds to one
-                        // decimal, e.g. 230 V at 40 % gives 92.0.
-                        double voltage = Math.Round((percLoad / 100.0) * p1, 1);
+                        // Reports the line output voltage as read, e.g. 230 V gives 230.
+                        double voltage = p1;
                         result.MeasurementValues.setValue("Output (Line " + index + ") in V", voltage);
                     }
                 }
