@@ -329,9 +329,9 @@ namespace Agents.USBCheckAgent
 
             foreach (ManagementObject partition in partitionCollection)
             {
-              // A null InterfaceType or MediaType makes ToString throw, and that aborts the whole
-              // listing rather than skipping one disk.
-              if (string.Compare(partition["InterfaceType"].ToString(), "USB", true) == 0 || string.Compare(partition["MediaType"].ToString(), "Removable Media", true) == 0 || string.Compare(partition["MediaType"].ToString(), "External hard disk media", true) == 0)
+              // A null InterfaceType or MediaType is read as an empty string, so that property
+              // simply does not match.
+              if (string.Compare(Convert.ToString(partition["InterfaceType"]), "USB", true) == 0 || string.Compare(Convert.ToString(partition["MediaType"]), "Removable Media", true) == 0 || string.Compare(Convert.ToString(partition["MediaType"]), "External hard disk media", true) == 0)
               {
                 // The DeviceID is inserted into the WQL text without escaping; WQL string literals
                 // treat backslashes as escapes, so IDs containing them can fail to match.
