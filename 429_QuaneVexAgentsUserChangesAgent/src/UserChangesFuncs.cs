@@ -158,7 +158,7 @@ namespace QuaneVex.Agents.UserChangesAgent
 						// comparison is then skipped through reinitUserlist. saveListJSON builds
 						// the list again, so the data saved can differ from the list reported
 						// here.
-						this.saveListJSON(true, "standard", guid);
+						this.saveListJSON(true, userMode, guid);
 						reinitUserlist = true;
 					}
 				}
@@ -660,9 +660,16 @@ namespace QuaneVex.Agents.UserChangesAgent
 					log4.Debug("Error #3: Could not get information with cli, retry...", ex);
 					i += 1;
 					Thread.Sleep(25000);
-					if (!pr.HasExited)
+					try
 					{
-						pr.Kill();
+						if (pr != null && !pr.HasExited)
+						{
+							pr.Kill();
+						}
+					}
+					catch (Exception killEx)
+					{
+						log4.Debug("Could not stop net process", killEx);
 					}
 
 					if (pr != null)
