@@ -138,7 +138,7 @@ namespace QuaneVex.Agents.UVHDSpaceAgent
             {
                 log4.Debug("UVHD getConfigurations", ex);
             }
-            return base.getConfigurations();
+            return configs;
         }
     }
 
