@@ -59,20 +59,20 @@ namespace QuaneVex.Agents.VdsDiskHealthAgent
         }
 
         /// <summary>
-        /// Uses the reference hash, so two equal instances usually hash differently and hash-based
-        /// lookups will not find them as equal.
+        /// Hashes the volume string, so equal instances hash the same.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return volume == null ? 0 : volume.GetHashCode();
         }
 
         /// <summary>
-        /// Either operand being null throws, since volume is read without a null check; obj1 ==
-        /// null on a null variable throws too.
+        /// A null operand is equal only to another null.
         /// </summary>
         public static bool operator ==(VolumeXP obj1, VolumeXP obj2)
         {
+            if (ReferenceEquals(obj1, null) || ReferenceEquals(obj2, null))
+                return ReferenceEquals(obj1, obj2);
             if (obj1.volume.Equals(obj2.volume))
                 return true;
             else
@@ -81,6 +81,8 @@ namespace QuaneVex.Agents.VdsDiskHealthAgent
 
         public static bool operator !=(VolumeXP obj1, VolumeXP obj2)
         {
+            if (ReferenceEquals(obj1, null) || ReferenceEquals(obj2, null))
+                return !ReferenceEquals(obj1, obj2);
             if (obj1.volume.Equals(obj2.volume))
                 return false;
             else
