@@ -464,7 +464,7 @@ namespace QuaneVex.Agents.VeeamBackupApplianceAgent
                             // With RansomwareLevel "Infected", events whose severity equals this
                             // exact string are skipped. Every other severity that
                             // getVeeamMalwareEvents keeps still raises an alert.
-                            if (malwareEvent.Severity == "Suspicous" && config.RansomwareLevel == "Infected")
+                            if (malwareEvent.Severity == "Suspicious" && config.RansomwareLevel == "Infected")
                                 continue;
 
                             alertCnt++;
@@ -737,6 +737,8 @@ namespace QuaneVex.Agents.VeeamBackupApplianceAgent
 
             if (doLogin)
             {
+                token = null;
+
                 try
                 {
 
@@ -776,7 +778,7 @@ namespace QuaneVex.Agents.VeeamBackupApplianceAgent
                         json = jsonRead.ReadToEnd();
                     }
 
-                    // An empty body leaves token unchanged, so a failed first login keeps it null.
+                    // An empty body leaves token null, as does any failed login.
                     if (!string.IsNullOrEmpty(json))
                     {
                         JObject jsonObj = JObject.Parse(json);
