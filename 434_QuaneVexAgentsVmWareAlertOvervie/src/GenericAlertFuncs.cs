@@ -159,9 +159,11 @@ namespace QuaneVex.Agents.VmWareAlertOverviewAgent
             {
                 string[] splittedIgnoredEntity = currentRaw.Split('/');
 
+                // An entry without a '/' has no name/source pair and is skipped.
+                if (splittedIgnoredEntity.Length < 2)
+                    continue;
+
                 Alerts alert = new Alerts();
-                // An entry without a '/' leaves name and source empty, giving the pattern "/",
-                // which matches every name/source string and so ignores all alarms.
                 if (splittedIgnoredEntity.Length > 1)
                 {
                     alert.CurrentName = splittedIgnoredEntity[0];
@@ -198,11 +200,9 @@ namespace QuaneVex.Agents.VmWareAlertOverviewAgent
             //Check each ignored item
             foreach (Alerts checkAlert in ignoredNameSources)
             {
-                // The stored entry is used as a regular expression, not a literal, so characters
-                // such as '.', '*' or '(' in an ignored name or source change the match and an
-                // invalid pattern throws. The match is unanchored, so "Disk/host1" also matches
-                // "Disk/host10".
-                Regex regexNameSource = new Regex(checkAlert.getCheckedString());
+                // The stored entry is escaped and anchored, so it matches the whole name/source
+                // string literally.
+                Regex regexNameSource = new Regex("^" + Regex.Escape(checkAlert.getCheckedString()) + "$");
 
                 //Depending on the selected format use a different matching string
                 if (checkAlert.CurrentState != string.Empty)
@@ -932,8 +932,8 @@ namespace QuaneVex.Agents.VmWareAlertOverviewAgent
             string returnStr = string.Empty;
 
             // The state part is appended only when set, giving "name/source" or
-            // "name/source/state"; this string is used as a regular expression when filtering
-            // alarms.
+            // "name/source/state"; when filtering alarms this string must equal the alarm's
+            // whole string.
             if (currentState == string.Empty)
             {
                 returnStr = currentName + "/" + currentSource;

@@ -30,7 +30,17 @@ namespace Agent.Tests
         public bool KillPowerShell(PSInitArgs initArgs, ShellType type) => throw no();
         public PSResult DirectPowerShell(string a, byte[] s, Dictionary<string, object> args, PSResult r) => throw no();
         public PSResult DirectPowerShell(string a, byte[] s, Dictionary<string, object> args, bool v2, PSResult r) => throw no();
-        public PSResult EnqueuePowerShell(string a, byte[] s, Dictionary<string, object> args, PSInitArgs i, ShellType t, PSResult r) => throw no();
+        /// <summary>What a queued script prints; without it EnqueuePowerShell throws.</summary>
+        public string PowerShellOutput;
+
+        public PSResult EnqueuePowerShell(string a, byte[] s, Dictionary<string, object> args, PSInitArgs i, ShellType t, PSResult r)
+        {
+            if (PowerShellOutput == null) throw no();
+            r.CurrentState = QueueStatus.ADDED_TO_QUEUE;
+            r.Result = PowerShellOutput;
+            r.WaitEvent.Set();
+            return r;
+        }
         public List<ISyslogMessage> syslogQuery(string n, string s, TimeSpan p, List<string> k, bool e, List<int> pr, List<int> f, List<int> sv) => throw no();
         public int getSyslogTotalMessageCount() => throw no();
         public List<ISyslogMessage> getLast5SyslogMessages() => throw no();
