@@ -149,8 +149,8 @@ namespace QuaneVex.Agents.WebserverAgent
                 result.MeasurementValues = new MeasurementValues(MeasurementUnit.Counted);
 
                 // An empty stored value means no fingerprint yet. This run only stores the hash
-                // and reports Ok without comparing. An empty hash from failed fetches is stored
-                // the same way, so the next run initialises again.
+                // and reports Ok without comparing. A fetch that fails on every attempt throws,
+                // so nothing is stored and the next run initialises again.
                 if (webSite.Equals(string.Empty))
                 {
                     string hashValue = getWebsiteHash(website);
@@ -294,6 +294,10 @@ namespace QuaneVex.Agents.WebserverAgent
                     retries++;
                     wasError = true;
                     log4.Debug("Retry " + retries);
+                    if (retries > maxRetry)
+                    {
+                        throw;
+                    }
                 }
             } while (wasError && retries <= maxRetry);
 
