@@ -203,7 +203,7 @@ namespace QuaneVex.Agents.WebsiteKeywordAgent
 
             if (String.IsNullOrEmpty(cnt))
             {
-              if (!statCode.Equals("OK") || !statCode.Equals("200"))
+              if (!statCode.Equals("OK") && !statCode.Equals("200"))
               {
                 if (String.IsNullOrEmpty(statCode))
                 {
@@ -237,8 +237,12 @@ namespace QuaneVex.Agents.WebsiteKeywordAgent
                 result.MeasurementValues.setValue("Found", 0);
                 message.AppendLine("--ERROR: Website responded an errorcode: \"" + statCode + "\": " + statMsg);
               }
+              else
+                cnt = String.Empty;
             }
-            else
+
+            //  an empty page that answered OK goes through the keyword check like any other page
+            if (result.State == ResultState.OK)
             {
               ResultValue kwResult = null;
 
