@@ -314,6 +314,10 @@ namespace QuaneVex.Agents.WindowsComponentServiceAgent
                 fs.Write(bytes, 0, bytes.Length);
             }
 
+            // Remove output of an earlier run so only data written by this run is read below.
+            if (System.IO.File.Exists(tempCSInfoPath))
+                System.IO.File.Delete(tempCSInfoPath);
+
             if (System.IO.File.Exists(csCheckerPath))
             {
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
@@ -322,7 +326,7 @@ namespace QuaneVex.Agents.WindowsComponentServiceAgent
                 process.StartInfo.CreateNoWindow = true;
                 process.Start();
                 // Waits at most 25 seconds; if the helper is still running, the JSON file read
-                // below may be stale or partly written.
+                // below may be missing or partly written.
                 process.WaitForExit(25000);
             }
 
