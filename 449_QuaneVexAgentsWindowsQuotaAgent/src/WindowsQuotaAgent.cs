@@ -63,10 +63,19 @@ namespace QuaneVex.Agents.WindowsQuotaAgent
 		{
 			var erg = new List<AgentConfiguration>();
 
-			// getQuotasList swallows every error and returns an empty list, so a server without
-			// quota access gets no configuration. The threshold passed here has no effect on the
-			// count.
-			if (funcs.getQuotasList(95).Count > 0)
+			// getQuotasList returns an empty list when no quota can be read, so a server without
+			// quota access gets no configuration. It throws only after at least one quota was read,
+			// which counts as quotas found. The threshold passed here has no effect on the count.
+			bool hasQuotas;
+			try
+			{
+				hasQuotas = funcs.getQuotasList(95).Count > 0;
+			}
+			catch (Exception)
+			{
+				hasQuotas = true;
+			}
+			if (hasQuotas)
 			{
 				try
 				{

@@ -34,9 +34,10 @@ namespace QuaneVex.Agents.WindowsQuotaAgent
             result.MeasurementValues = new MeasurementValues(maxPerc, DataTypes.Enums.MeasurementUnit.Percentage_0_100);
             try
             {
-                // Read failures are caught inside getQuotasList, so an unreachable interface
-                // usually arrives here as an empty list and ends in "noQuotaError" rather than
-                // "mgmtError".
+                // A read failure before the first quota is caught inside getQuotasList, so an
+                // unreachable interface usually arrives here as an empty list and ends in
+                // "noQuotaError" rather than "mgmtError". A failure on a later quota is thrown
+                // and handled by the catches below.
                 List<Quota> quotaList = getQuotasList(maxPerc);
                 int success = 0;
                 List<ResultValue> rv = new List<ResultValue>();
@@ -143,7 +144,8 @@ namespace QuaneVex.Agents.WindowsQuotaAgent
 
         /// <summary>
         /// Returns one Quota per FSRM quota. Any error, such as a missing property or an unparsable
-        /// value, stops reading and returns the quotas collected so far, possibly none.
+        /// value, stops reading; if no quota was read yet an empty list is returned, otherwise the
+        /// error is passed on to the caller.
         /// </summary>
         public List<Quota> getQuotasList(int maxPerc)
         {
@@ -172,6 +174,10 @@ namespace QuaneVex.Agents.WindowsQuotaAgent
             catch (Exception exce)
             {
                 log4.Debug("Could not access WMI", exce);
+                if (quotaList.Count > 0)
+                {
+                    throw;
+                }
             }
             return quotaList;
         }
