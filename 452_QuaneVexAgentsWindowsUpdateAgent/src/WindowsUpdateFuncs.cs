@@ -19,7 +19,7 @@ namespace QuaneVex.Agents.WindowsUpdateAgent
         private const string REBOOT_1 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce\DVDRebootSignal";
         private const string REBOOT_2 = @"Software\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending";
         private const string REBOOT_3 = @"Software\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootInProgress";
-        private const string REBOOT_4 = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\ServerManager\CurrentRebootAttempts";
+        private const string REBOOT_4 = @"SOFTWARE\Microsoft\ServerManager\CurrentRebootAttempts";
 
         private string sourceURL = "https://support.microsoft.com/en-en/help/13853/windows-lifecycle-fact-sheet";
 
