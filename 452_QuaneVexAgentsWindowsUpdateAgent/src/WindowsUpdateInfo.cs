@@ -155,7 +155,8 @@ namespace QuaneVex.Agents.WindowsUpdateAgent
             bool skipSearch = false;
             bool aborted = false;
             // A fresh callback with an unsignalled event is created for each DetectUpdates call.
-            // The same event is reused across all categories in the loop below.
+            // The same event is reused across all categories in the loop below and reset before
+            // each search.
             callback = new UpdateSearchCallback
             {
                 wuEvent = new ManualResetEvent(false)
@@ -170,6 +171,7 @@ namespace QuaneVex.Agents.WindowsUpdateAgent
                 ISearchJob job = null;
 
                 log4.Debug("selected catID: " + catId + " |||");
+                callback.wuEvent.Reset();
 
                 try
                 {
