@@ -142,12 +142,14 @@ namespace QuaneVex.Agents.WSUSCheckAgent
 
                         if (string.IsNullOrEmpty(rawResult))
                         {
-                            // An empty script result while emptyCount is zero returns TASK_RUNNING
-                            // at once, before any parsing. A non-empty result resets emptyCount to
+                            // An empty script result while emptyCount is zero raises it and returns
+                            // TASK_RUNNING at once, before any parsing; the next empty result in a
+                            // row is parsed and reported. A non-empty result resets emptyCount to
                             // 0. emptyCount is an instance field, so its value carries over
                             // between calls on the same object.
                             if (emptyCount == 0)
                             {
+                                emptyCount++;
                                 result.State = ResultState.TASK_RUNNING;
                                 return result;
                             }
@@ -838,10 +840,10 @@ namespace QuaneVex.Agents.WSUSCheckAgent
                         }
 
 
-                        // The scope selects updates by ApprovedStates.HasStaleUpdateApprovals and
+                        // The scope selects updates by ApprovedStates.NotApproved and
                         // excludes optional updates. The count below is filtered further in the
                         // loop, so the reported number can be lower than nonApprUpdates.Count.
-                        uScopepat.ApprovedStates = ApprovedStates.HasStaleUpdateApprovals;
+                        uScopepat.ApprovedStates = ApprovedStates.NotApproved;
                         uScopepat.ExcludeOptionalUpdates = true;
                         UpdateCollection nonApprUpdates = server.GetUpdates(uScopepat);
 

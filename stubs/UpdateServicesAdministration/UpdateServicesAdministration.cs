@@ -109,7 +109,7 @@ namespace Microsoft.UpdateServices.Administration
     [Flags]
     public enum UpdateInstallationStates { NotInstalled = 1, InstalledPendingReboot = 2, Failed = 4, All = 7 }
 
-    public enum ApprovedStates { HasStaleUpdateApprovals = 1 }
+    public enum ApprovedStates { NotApproved = 1 }
 
     public enum UpdateState { Installed = 1 }
 
