@@ -162,21 +162,21 @@ namespace QuaneVex.Agents.WSUSComputerOverviewAgent
 
             int onlyNeededUpdates = NotApplicable + Installed;
             int allUpdates = Failed + NotInstalled + UnknownCount;
-            // This check also keeps both divisions below from dividing by zero, since allUpdates
-            // in the first branch is larger than a positive count.
+            // This check also keeps both divisions below from dividing by zero, since each
+            // divides by a total that includes this positive count.
             if (onlyNeededUpdates > 0)
             {
                 // Example: 20 installed or not applicable against 30 failed, missing or unknown
-                // gives 20 / 30 * 100 = 66.7 after rounding.
+                // gives 20 / 50 * 100 = 40.
                 if (allUpdates > (onlyNeededUpdates))
                 {
-                    percentage = ((double)(onlyNeededUpdates) / (double)allUpdates) * 100;
+                    percentage = ((double)(onlyNeededUpdates) / (double)(onlyNeededUpdates + allUpdates)) * 100;
                 }
                 else
                 {
                     // Example: 20 installed or not applicable against 5 failed, missing or unknown
-                    // gives 100 - 25 = 75.
-                    percentage = ((double)(allUpdates) / (double)onlyNeededUpdates) * 100;
+                    // gives 100 - 20 = 80.
+                    percentage = ((double)(allUpdates) / (double)(onlyNeededUpdates + allUpdates)) * 100;
                     percentage = 100 - percentage;
                 }
                 if (percentage == 98)
