@@ -187,9 +187,8 @@ namespace QuaneVex.Agents.XenBackupAgent
 
                             #region analyse and save last backup states
 
-                            // This window is 10 days, although the counter and the summary text
-                            // say 24 hours.
-                            if (lastBackupDate > DateTime.Now.AddDays(-10))
+                            // This window is 24 hours, matching the counter and the summary text.
+                            if (lastBackupDate > DateTime.Now.AddDays(-1))
                             {
                                 jobsIn24Hours++;
 
