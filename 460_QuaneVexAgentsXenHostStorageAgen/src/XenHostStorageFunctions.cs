@@ -74,8 +74,7 @@ namespace QuaneVex.Agents.XenHostStorageAgent
                         XenAPI.PBD pool = XenAPI.PBD.get_record(session, pbd);
                         XenAPI.SR sr = XenAPI.SR.get_record(session, pool.SR);
                         // Only store types containing "lvm" or "nfs" are measured. Other stores
-                        // still add an empty value to values, and since they never increment
-                        // succCnt, any such store makes the summary Error.
+                        // are skipped and add nothing to values.
                         if (sr.type.Contains("lvm") || sr.type.Contains("nfs"))
                         {
                             // Utilisation over size as a percent, e.g. 450 GB used of 500 GB gives
@@ -92,9 +91,8 @@ namespace QuaneVex.Agents.XenHostStorageAgent
                                 xenPBDHost = XenAPI.Host.get_record(session, pool.host);
                             }
                             measure.setValue(sr.name_label, curUsage);
-                            // curUsage is already a percentage, so this stored figure is the
-                            // percent divided by 2^30.
-                            value.addValue("usage", (curUsage / 1024 / 1024 / 1024));
+                            // curUsage is already a percentage and is stored as it is.
+                            value.addValue("usage", curUsage);
 
                             // Strictly greater, so usage exactly at the limit is OK.
                             if (curUsage > maxUsage)
@@ -129,8 +127,8 @@ namespace QuaneVex.Agents.XenHostStorageAgent
                                 value.addValue("name", xenPBDHost.name_label + ", " + sr.name_label);
                             else
                                 value.addValue("name", sr.name_label);
+                            values.Add(value);
                         }
-                        values.Add(value);
                     }
 
                     if (values.Count > 0)
