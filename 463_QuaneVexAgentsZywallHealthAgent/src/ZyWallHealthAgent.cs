@@ -332,14 +332,16 @@ namespace QuaneVex.Agents.ZywallHealthAgent
                                 // Traffic is the difference from the previous run, kept in this
                                 // instance; the first sighting of an interface only stores a
                                 // baseline and reports no value. Example: 1,000 then 1,500 octets
-                                // gives (1500 - 1000) * 8 = 4000 bits for the interval, not
-                                // divided by time. A counter that restarted lower gives a negative
-                                // value.
+                                // gives (1500 - 1000) * 8 = 4000 bits, divided by the seconds
+                                // since the previous run. A counter that restarted lower gives a
+                                // negative value.
                                 if (ifcTraffic.ContainsKey(ifc))
                                 {
                                     TrafficInfo ti = ifcTraffic[ifc];
-                                    double usedIn = (double)((inOct - ti.inOctets) * 8d);
-                                    double usedOut = (double)((outOct - ti.outOctets) * 8d);
+                                    DateTime now = DateTime.UtcNow;
+                                    double secs = (now - ti.lastTime).TotalSeconds;
+                                    double usedIn = (double)((inOct - ti.inOctets) * 8d) / secs;
+                                    double usedOut = (double)((outOct - ti.outOctets) * 8d) / secs;
                                     usedIn = Math.Round(usedIn, 1);
                                     usedOut = Math.Round(usedOut, 1);
                                     result.MeasurementValues.setValue(ifc + " IN", usedIn);
@@ -347,6 +349,7 @@ namespace QuaneVex.Agents.ZywallHealthAgent
 
                                     ti.inOctets = inOct;
                                     ti.outOctets = outOct;
+                                    ti.lastTime = now;
                                     // TrafficInfo is a class, so ti already is the stored entry;
                                     // the reassignment changes nothing.
                                     ifcTraffic[ifc] = ti;
@@ -356,6 +359,7 @@ namespace QuaneVex.Agents.ZywallHealthAgent
                                     TrafficInfo ti = new TrafficInfo();
                                     ti.outOctets = outOct;
                                     ti.inOctets = inOct;
+                                    ti.lastTime = DateTime.UtcNow;
                                     ifcTraffic.Add(ifc, ti);
                                 }
                             }
@@ -633,6 +637,7 @@ namespace QuaneVex.Agents.ZywallHealthAgent
         {
             public long outOctets;
             public long inOctets;
+            public DateTime lastTime;
         }
 
         /// <summary>
