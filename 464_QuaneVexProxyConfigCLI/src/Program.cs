@@ -23,7 +23,7 @@ namespace QuaneVex.ProxyConfig.CLI
         static void Main(string[] args)
         {
             log4net.Config.XmlConfigurator.Configure();
-            log.InfoFormat("start cli.exe with params {0}", String.Join(" ", args));
+            log.InfoFormat("start cli.exe with {0} params", args.Length);
             try
             {
                 Proxy proxy = null;
@@ -67,6 +67,7 @@ namespace QuaneVex.ProxyConfig.CLI
                     case DataTypes.Enums.ProxyType.NO:
                         {
                             log.Info("No proxy needed");
+                            WebRequest.DefaultWebProxy = null;
                             break;
                         }
                     case DataTypes.Enums.ProxyType.CUSTOM:
@@ -96,6 +97,11 @@ namespace QuaneVex.ProxyConfig.CLI
                         }
                     default:
                         {
+                            if (String.IsNullOrEmpty(proxy.Url))
+                            {
+                                WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
+                                break;
+                            }
                             webProxy = new WebProxy(proxy.Url, proxy.Port);
                             WebRequest.DefaultWebProxy = webProxy;
                             break;
