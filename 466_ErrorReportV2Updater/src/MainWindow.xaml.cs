@@ -237,10 +237,16 @@ namespace ErrorReportV2Updater
                 log.Debug($"Currentdir: {dirDest.FullName}");
                 FileInfo updateFile = new FileInfo(Path.Combine(dirSource.FullName, "updatefiles.zip"));
                 log.Debug(updateFile.FullName);
-                UnzipFilesTo(dirSource.FullName, Path.Combine(dirSource.FullName, "updatefiles.zip"));
+                if (!UnzipFilesTo(dirSource.FullName, Path.Combine(dirSource.FullName, "updatefiles.zip")))
+                {
+                    return false;
+                }
                 updateFile = new FileInfo(Path.Combine(dirSource.FullName, updateNumber.ToString() + ".zip"));
                 log.Debug(updateFile.FullName);
-                UnzipFilesTo(dirSource.FullName, Path.Combine(dirSource.FullName, updateNumber.ToString() + ".zip"));
+                if (!UnzipFilesTo(dirSource.FullName, Path.Combine(dirSource.FullName, updateNumber.ToString() + ".zip")))
+                {
+                    return false;
+                }
 
                 log.Debug("Comparing and replacing files");
                 foreach (FileInfo newFile in dirSource.GetFiles())
