@@ -77,6 +77,11 @@ namespace QuaneVex.Utilities
 
         public static double DateTimeToUnixTimestamp(DateTime dateTime)
         {
+            if (dateTime.Kind == DateTimeKind.Utc)
+            {
+                return (dateTime - new DateTime(1970, 1, 1)).TotalSeconds;
+            }
+
             TimeSpan timeDifferenceResult = dateTime - new DateTime(1970, 1, 1).ToLocalTime();
 
             double unixTime = timeDifferenceResult.TotalSeconds;
