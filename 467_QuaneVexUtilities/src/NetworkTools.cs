@@ -224,13 +224,17 @@ namespace QuaneVex.Utilities {
                 var response = request.GetResponse();
                 var st = response.GetResponseStream();
                 buffer = new byte[1024];
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
                 int n = 0;
                 do {
                     n = st.Read(buffer, 0, buffer.Length);
                     if(n != 0) {
-                        output += Encoding.UTF8.GetString(buffer, 0, n);
+                        int c = decoder.GetChars(buffer, 0, n, chars, 0, false);
+                        output += new string(chars, 0, c);
                     }
                 } while (n > 0);
+                output += new string(chars, 0, decoder.GetChars(buffer, 0, 0, chars, 0, true));
                 try {
                     st.Close();
                     response.Close();
