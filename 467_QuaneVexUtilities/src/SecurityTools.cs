@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Collections.Generic;
 using System.DirectoryServices.AccountManagement;
 
 namespace QuaneVex.Utilities {
@@ -8,10 +9,17 @@ namespace QuaneVex.Utilities {
         }
 
         private static bool isMemberOfRootGroup(GroupPrincipal groupPrincipal, GroupPrincipal rootGroupPrincipal) {
+            return isMemberOfRootGroup(groupPrincipal, rootGroupPrincipal, new HashSet<string>());
+        }
+
+        private static bool isMemberOfRootGroup(GroupPrincipal groupPrincipal, GroupPrincipal rootGroupPrincipal, HashSet<string> visited) {
+            if(groupPrincipal.Sid != null && !visited.Add(groupPrincipal.Sid.Value)) {
+                return false;
+            }
             bool isMemberOf = groupPrincipal.IsMemberOf(rootGroupPrincipal);
             bool check = false;
             foreach(GroupPrincipal subGroup in groupPrincipal.GetGroups()) {
-                if(isMemberOfRootGroup(subGroup, rootGroupPrincipal)) {
+                if(isMemberOfRootGroup(subGroup, rootGroupPrincipal, visited)) {
                     check = true;
                 }
             }
