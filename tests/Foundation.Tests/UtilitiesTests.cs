@@ -67,6 +67,21 @@ namespace Foundation.Tests {
             File.Delete(PathTools.getDataFolder("service_test.decision"));
         }
 
+        /// <summary>A stream that hands out at most three bytes per read, as a network stream may.</summary>
+        private class TrickleStream : MemoryStream {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 3));
+        }
+
+        [Fact]
+        public void StreamToolsReturnTheWholeRestOfAStream() {
+            byte[] script = System.Text.Encoding.ASCII.GetBytes("Write-Output 'ok'");
+            Assert.Equal(script, StreamTools.convertStreamToByteArray(new TrickleStream(script)));
+
+            var stream = new MemoryStream(script) { Position = 6 };
+            Assert.Equal("Output 'ok'", System.Text.Encoding.ASCII.GetString(StreamTools.convertStreamToByteArray(stream)));
+        }
+
         [Fact]
         public void StateHashChangesWithARowStateUnlessOnlyTheMainStateCounts() {
             var result = new Result("main", 100, "A-1");
