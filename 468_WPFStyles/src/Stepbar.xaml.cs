@@ -28,8 +28,8 @@ namespace WPFStyles
         private System.Timers.Timer animationTimer;
 
         /// <summary>
-        /// Number of timer ticks the growth or shrink is spread over; addingWidth is one step's
-        /// width divided by this.
+        /// The growth or shrink is spread over cycles+2 timer ticks; addingWidth is one step's
+        /// width less 20 divided by that.
         /// </summary>
         private int cycles = 31;
 
@@ -116,8 +116,8 @@ namespace WPFStyles
                     {
                         rectangleProgressbar.Width = stepbarMaxWidth;
                     }
-                    // Stops only this timer; the instance field points to the most recent one if
-                    // Start ran again.
+                    // Start stops an earlier timer before it makes a new one, so this is the one
+                    // running.
                     animationTimer.Stop();//end time
                 }
             }));
@@ -152,14 +152,16 @@ namespace WPFStyles
                 rectangleProgressbar.Width = rectangleProgressbar.Width + 20;
             }
             rectangleProgressbar.Fill = color;
-            // Integer division throughout, so the result is whole: 100/2 = 50, 50/31 = 1 pixel per
-            // tick. A quotient below cycles gives 0 and the bar does not move.
-            addingWidth = (stepbarMaxWidth / steps)/cycles;
+            rectangleProgressbar.Visibility = Visibility.Visible;
+            // The start lies 20 inside the step, so the cycles+2 ticks cover the step's width less
+            // 20: 100/2 = 50, (50 - 20)/33 is about 0.9 pixels per tick.
+            addingWidth = (double)(stepbarMaxWidth / steps - 20) / (cycles + 2);
             animationCycles = 0;
 
 
-            // A new timer is made on every call; earlier timers are not stopped here and keep
-            // their handlers.
+            // A new timer is made on every call; the earlier one is stopped first.
+            if (animationTimer != null)
+                animationTimer.Stop();
             animationTimer = new System.Timers.Timer();
             // Ticks every 3 ms, so one step's animation lasts roughly a tenth of a second at 31
             // cycles.
@@ -193,10 +195,13 @@ namespace WPFStyles
                 rectangleProgressbar.Width = rectangleProgressbar.Width + 20;
             }
             rectangleProgressbar.Fill = color;
-            addingWidth = (stepbarMaxWidth / steps) / cycles;
+            rectangleProgressbar.Visibility = Visibility.Visible;
+            addingWidth = (double)(stepbarMaxWidth / steps - 20) / (cycles + 2);
             animationCycles = 0;
 
 
+            if (animationTimer != null)
+                animationTimer.Stop();
             animationTimer = new System.Timers.Timer();
             animationTimer.Interval = 3d;
             animationTimer.Elapsed += new ElapsedEventHandler(RectangleAnimation);
