@@ -17,6 +17,7 @@ namespace WPFStyles
         /// </summary>
         private readonly string maximizeIcon = "\uF45C";
         private readonly string restoreIcon = "\uF2D2";
+        private ResizeMode previousResizeMode = ResizeMode.CanResize;
 
         private Boolean isDarkThemed = false;
         private Boolean isCloseButtonEnabled = true;
@@ -88,8 +89,9 @@ namespace WPFStyles
                     // GetWindow returns null when the control is not in a window; the empty catch
                     // swallows the resulting exception.
                     Window window = Window.GetWindow(this);
-                    // Resizing is turned off while maximized and not turned back on when
-                    // restoring.
+                    // Resizing is turned off while maximized; restoring gives the window back
+                    // the resize mode it had before.
+                    previousResizeMode = window.ResizeMode;
                     window.ResizeMode = ResizeMode.NoResize;
                     window.WindowState = WindowState.Maximized;
                     btn_maximize.Content = restoreIcon;
@@ -104,6 +106,7 @@ namespace WPFStyles
                 {
                     Window window = Window.GetWindow(this);
                     window.WindowState = WindowState.Normal;
+                    window.ResizeMode = previousResizeMode;
                     btn_maximize.Content = maximizeIcon;
                 }catch
                 {
