@@ -3040,7 +3040,7 @@ namespace QuaneVex.Agents.PCAgent
                 {
                     // Disks are counted when their interface is USB or their media type is
                     // "Removable Media", compared without regard to case.
-                    if (string.Compare(disk["InterfaceType"].ToString(), "USB", true) == 0 || string.Compare(disk["MediaType"].ToString(), "Removable Media", true) == 0)
+                    if (string.Compare(Convert.ToString(disk["InterfaceType"]), "USB", true) == 0 || string.Compare(Convert.ToString(disk["MediaType"]), "Removable Media", true) == 0)
                     {
                         //add drivelabel of removable and USB devices to list
                         search2 = new ManagementObjectSearcher(string.Format("associators of {{Win32_DiskDrive.DeviceID='{0}'}} where AssocClass = Win32_DiskDriveToDiskPartition", disk["DeviceID"]));
