@@ -727,13 +727,15 @@ namespace QuaneVex.Agents.WSUSComputerOverviewAgent
 
                         string returnvalue = reference.Result;
 
-                        // When emptyCount is zero, an empty or null script output returns early
-                        // with UserNotInGroupForEnv, again without a message. Any non-empty output
-                        // resets the counter to zero.
+                        // When emptyCount is zero, an empty or null script output raises it and
+                        // returns early with UserNotInGroupForEnv, again without a message; the
+                        // next empty output is parsed and reported. Any non-empty output resets
+                        // the counter to zero.
                         if (String.IsNullOrEmpty(returnvalue))
                         {
                             if (emptyCount == 0)
                             {
+                                emptyCount++;
                                 result.State = ResultState.UserNotInGroupForEnv;
                                 return result;
                             }
