@@ -255,14 +255,14 @@ namespace QuaneVex.Agents.Office365HealthAgent
                     {
                         var psResult = evtResult.Result;
                         log4.Debug("FULL Result: " + psResult);
-                        // An empty result with emptyCount at 0 returns UNKNOWN at once and resets
-                        // problemCount. emptyCount is only raised in the else branch,
-                        // which it never reaches while it is 0. So every empty result returns
-                        // UNKNOWN.
+                        // An empty result with emptyCount at 0 raises it, returns UNKNOWN at once
+                        // and resets problemCount. The next empty result in a row goes on to
+                        // getErrorMsg, which reports it.
                         if (String.IsNullOrEmpty(psResult))
                         {
                             if (emptyCount == 0)
                             {
+                                emptyCount++;
                                 result.State = ResultState.UNKNOWN;
                                 problemCount = 0;
                                 return result;
