@@ -43,9 +43,12 @@ namespace QuaneVex.Agents.XenBackupAgent
                     {
                         thr = thr.Replace(",", ".");
                     }
-                    // If parsing fails, TryParse sets the out value to 0 and the 8-day default is
-                    // lost. A zero limit turns every job whose age rounds above 0.0 days Critical.
-                    double.TryParse(thr, NumberStyles.Float, CultureInfo.InvariantCulture, out maxDaysWithoutABackup);
+                    // If parsing fails, the 8-day default is kept.
+                    double parsedDays;
+                    if (double.TryParse(thr, NumberStyles.Float, CultureInfo.InvariantCulture, out parsedDays))
+                    {
+                        maxDaysWithoutABackup = parsedDays;
+                    }
                 }
 
                 result = funcs.getXenBackupInfo(maxDaysWithoutABackup, result);
@@ -82,8 +85,8 @@ namespace QuaneVex.Agents.XenBackupAgent
                 {
                     //create new configuration for the agent
                     AgentConfiguration config = new AgentConfiguration(AgentType, "Xen Backup Status", 60);
-                    // The value uses a dot and is converted to the local decimal format in
-                    // execute.
+                    // The value uses a dot and is read in execute independent of the local
+                    // decimal format.
                     config.addSetting("maxDaysWithoutABackup", "8.0");
                     configurations.Add(config);
                 }
