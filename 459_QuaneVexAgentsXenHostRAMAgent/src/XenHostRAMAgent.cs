@@ -266,11 +266,10 @@ namespace QuaneVex.Agents.XenHostRAMAgent
                     this.FireExecuteFailedEvent(this, new ExecuteEventArgs(0, this.Guid, ex.Message));
                     result.State = ResultState.Error;
                 }
-
-
-                /** destroy session **/
-                destroySession(session);
             }
+
+            /** destroy session **/
+            destroySession(session);
 
             // The summary value always carries the final state of the whole run.
             ResultValue rValue = new ResultValue(result.State);
