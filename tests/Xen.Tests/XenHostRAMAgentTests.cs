@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using QuaneVex.Agents.XenHostRAMAgent;
+using QuaneVex.Agents.XenHostStorageAgent;
 using QuaneVex.DataTypes.Agents;
 using Xunit;
 
@@ -141,6 +142,51 @@ namespace Xen.Tests
 
                 agent.Parameter["password"] = "wrong";
                 Assert.NotEqual(ResultState.OK, agent.tick().State);
+            }
+        }
+
+        [Fact]
+        public void XenHostStorageAgent_reports_only_lvm_and_nfs_stores_with_their_usage_in_percent()
+        {
+            using (var xen = new XenHost { HostUuid = "5b3c1f0e-host" })
+            {
+                xen.Records["OpaqueRef:host-1"] = new Dictionary<string, object>
+                {
+                    ["uuid"] = xen.HostUuid, ["name_label"] = "xen01", ["address"] = "127.0.0.1",
+                    ["metrics"] = "OpaqueRef:hm1", ["PBDs"] = new[] { "OpaqueRef:PBD-1", "OpaqueRef:PBD-2" },
+                };
+                xen.Records["OpaqueRef:hm1"] = true;
+                xen.Records["OpaqueRef:PBD-1"] = new Dictionary<string, object> { ["SR"] = "OpaqueRef:SR-1", ["host"] = "OpaqueRef:host-1" };
+                xen.Records["OpaqueRef:PBD-2"] = new Dictionary<string, object> { ["SR"] = "OpaqueRef:SR-2", ["host"] = "OpaqueRef:host-1" };
+                xen.Records["OpaqueRef:SR-1"] = new Dictionary<string, object>
+                {
+                    ["name_label"] = "Local storage", ["type"] = "lvm",
+                    ["physical_size"] = "536870912000", ["physical_utilisation"] = "322122547200",
+                };
+                xen.Records["OpaqueRef:SR-2"] = new Dictionary<string, object>
+                {
+                    ["name_label"] = "ISO library", ["type"] = "iso",
+                    ["physical_size"] = "10737418240", ["physical_utilisation"] = "5368709120",
+                };
+
+                Result result = new XenHostStorageAgent
+                {
+                    Guid = Guid.NewGuid().ToString(),
+                    Parameter = new Dictionary<string, string>
+                    {
+                        ["hostname"] = "127.0.0.1", ["port"] = xen.Port.ToString(), ["username"] = XenHost.User,
+                        ["password"] = XenHost.Password, ["host"] = "xen01", ["maxStorageUsage"] = "90",
+                    },
+                }.tick();
+
+                // 300 GB used of 500 GB is 60 %, under the limit of 90; the ISO library is not measured.
+                Assert.Equal(ResultState.OK, result.State);
+                var storage = result.toJson()["data"]["xenHost"][0];
+                Assert.Equal((int)ResultState.OK, (int)storage["state"]);
+                Assert.Equal(1, (int)storage["succCnt"]);
+                var item = Assert.Single(storage["items"]);
+                Assert.Equal("xen01, Local storage", (string)item["name"]);
+                Assert.Equal(60.0, (double)item["usage"]);
             }
         }
     }
