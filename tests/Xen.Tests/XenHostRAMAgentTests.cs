@@ -25,6 +25,7 @@ namespace Xen.Tests
             public readonly Dictionary<string, object> Records = new Dictionary<string, object>();
             public readonly List<(long t, double total, double free)> Samples = new List<(long, double, double)>();
             public string HostUuid;
+            public int Logins, Logouts;
             public readonly int Port;
             private readonly HttpListener listener = new HttpListener();
 
@@ -63,6 +64,10 @@ namespace Xen.Tests
             private XElement response(string method, List<string> args)
             {
                 object value;
+                if (method == "session.login_with_password" && args[0] == User && args[1] == Password)
+                    Logins++;
+                else if (method == "session.logout" && args[0] == SessionRef)
+                    Logouts++;
                 if (method == "session.login_with_password")
                     value = args[0] == User && args[1] == Password ? SessionRef : null;
                 else if (args[0] != SessionRef)
@@ -142,6 +147,30 @@ namespace Xen.Tests
 
                 agent.Parameter["password"] = "wrong";
                 Assert.NotEqual(ResultState.OK, agent.tick().State);
+            }
+        }
+
+        [Fact]
+        public void XenHostRAMAgent_logs_out_when_the_chosen_host_is_not_found()
+        {
+            using (var xen = new XenHost { HostUuid = "5b3c1f0e-host" })
+            {
+                xen.Records["OpaqueRef:host-1"] = new Dictionary<string, object>
+                {
+                    ["uuid"] = xen.HostUuid, ["name_label"] = "xen01", ["address"] = "127.0.0.1",
+                    ["metrics"] = "OpaqueRef:hm1", ["PBDs"] = new string[0],
+                };
+                var parameter = new Dictionary<string, string>
+                {
+                    ["hostname"] = "127.0.0.1", ["port"] = xen.Port.ToString(), ["username"] = XenHost.User,
+                    ["password"] = XenHost.Password, ["host"] = "xen02",
+                };
+
+                Result result = new XenHostRAMAgent { Guid = Guid.NewGuid().ToString(), Parameter = parameter }.tick();
+
+                Assert.Equal(ResultState.Error, result.State);
+                Assert.Equal(1, xen.Logins);
+                Assert.Equal(1, xen.Logouts);
             }
         }
 
