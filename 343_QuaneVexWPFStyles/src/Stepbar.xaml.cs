@@ -154,9 +154,10 @@ namespace QuaneVex.WPFStyles
                 rectangleProgressbar.Width = rectangleProgressbar.Width + 20;
             }
             rectangleProgressbar.Fill = color;
-            // This is integer division before the double assignment. 100 / 2 / 31 = 1, so each
-            // tick moves 1 px and a run moves 33 px.
-            addingWidth = stepbarMaxWidth / steps / cycles;
+            rectangleProgressbar.Visibility = Visibility.Visible;
+            // The start lies 20 inside the step, so a run of cycles + 2 ticks covers the step less
+            // 20: 100 / 2 = 50, (50 - 20) / 33 is about 0.9 px per tick.
+            addingWidth = (double)(stepbarMaxWidth / steps - 20) / (cycles + 2);
 
             animationCycles = 0;
             if (animationTimer != null) animationTimer.Dispose();
@@ -183,7 +184,8 @@ namespace QuaneVex.WPFStyles
                 rectangleProgressbar.Width = rectangleProgressbar.Width + 20;
             }
             rectangleProgressbar.Fill = color;
-            addingWidth = stepbarMaxWidth / steps / cycles;
+            rectangleProgressbar.Visibility = Visibility.Visible;
+            addingWidth = (double)(stepbarMaxWidth / steps - 20) / (cycles + 2);
 
             animationCycles = 0;
             if (animationTimer != null) animationTimer.Dispose();
