@@ -1152,8 +1152,11 @@ namespace QuaneVex.Agents.SoftwareDistributionAgent
         {
             if (stream == null)
                 return null;
-            byte[] byteArray = new byte[stream.Length];
-            stream.Read(byteArray, 0, byteArray.Length);
+            byte[] byteArray = new byte[stream.Length - stream.Position];
+            int offset = 0;
+            int read;
+            while (offset < byteArray.Length && (read = stream.Read(byteArray, offset, byteArray.Length - offset)) > 0)
+                offset += read;
             return byteArray;
         }
     }
