@@ -52,6 +52,8 @@ namespace QuaneVex.RemoteManagement.DataProvider.explorer.RemoteTransfer
                                     var operation = client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, tokenSource.Token);
 
                                     byte[] responseBuffer = new byte[500];
+                                    Decoder decoder = Encoding.UTF8.GetDecoder();
+                                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(responseBuffer.Length)];
                                     int read = 0;
 
                                     using (Stream responseStream = await operation.Result.Content.ReadAsStreamAsync())
@@ -59,7 +61,7 @@ namespace QuaneVex.RemoteManagement.DataProvider.explorer.RemoteTransfer
                                         do
                                         {
                                             read = await responseStream.ReadAsync(responseBuffer, 0, responseBuffer.Length);
-                                            Result += Encoding.UTF8.GetString(responseBuffer, 0, read);
+                                            Result += new string(chars, 0, decoder.GetChars(responseBuffer, 0, read, chars, 0, read == 0));
                                         } while (read != 0);
                                     }
 
