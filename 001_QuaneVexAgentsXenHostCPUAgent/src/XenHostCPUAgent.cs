@@ -34,12 +34,12 @@ namespace QuaneVex.Agents.XenHostCPUAgent
             int port = 80;
             int maxDom0Mem = 90;
 
-            // If the text does not parse, TryParse sets port to zero rather than keeping 80; the
-            // same holds for maxLoad below.
+            // If the text does not parse, TryParse sets port to zero rather than keeping 80; a
+            // maxLoad that does not parse keeps the default of 90.
             if (!isParameterEmpty("port"))
                 int.TryParse(Parameter["port"], out port);
             if (!isParameterEmpty("maxLoad"))
-                int.TryParse(Parameter["maxLoad"], out maxDom0Mem);
+                if (!int.TryParse(Parameter["maxLoad"], out maxDom0Mem)) maxDom0Mem = 90;
 
             try
             {
