@@ -30,9 +30,8 @@ namespace QuaneVex.Agents.XenVmCPUAgent
             int maxLoad = 90;
             // If TryParse fails it sets port to 0 rather than keeping the default of 80.
             if (!isParameterEmpty("port")) Int32.TryParse(Parameter["port"], out port);
-            // If TryParse fails it sets maxLoad to 0, so any load above 0 percent is then reported
-            // as too high.
-            if (!isParameterEmpty("maxLoad")) Int32.TryParse(Parameter["maxLoad"], out maxLoad);
+            // If TryParse fails, maxLoad keeps the default of 90.
+            if (!isParameterEmpty("maxLoad") && !Int32.TryParse(Parameter["maxLoad"], out maxLoad)) maxLoad = 90;
             try
             {
                 // The limit is passed on with the measurement values so that receivers of the
