@@ -34,15 +34,15 @@ namespace QuaneVex.Agents.XenHostNetworkAgent
                 Int32.TryParse(Parameter["port"], out port);
 
             // The setting must look like "number|unit", for example "90|MB". Any unit other than
-            // exactly "MB" falls back to kbps. If the number does not parse, TryParse sets the
-            // threshold to 0, so every interface above zero raises an alarm.
+            // exactly "MB" falls back to kbps. If the number does not parse, the threshold keeps
+            // the default of 90.
             if (!isParameterEmpty("maxNetworkUsage") && Parameter["maxNetworkUsage"].Contains("|"))
             {
                 // RemoveEmptyEntries means a value such as "90|" leaves only one element. In that
                 // case splitted[1] throws before the try block, so the run ends without firing a
                 // failure event.
                 string[] splitted = Parameter["maxNetworkUsage"].Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
-                Int32.TryParse(splitted[0], out warningThreshhold);
+                if (!Int32.TryParse(splitted[0], out warningThreshhold)) warningThreshhold = 90;
                 if (splitted[1].Equals("MB"))
                     warningUnit = "mbps";
                 else
