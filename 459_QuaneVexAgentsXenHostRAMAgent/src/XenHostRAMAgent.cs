@@ -61,9 +61,8 @@ namespace QuaneVex.Agents.XenHostRAMAgent
 
             if (!this.isParameterEmpty("maxFreeRamUsage"))
             {
-                // When the text does not parse, TryParse sets the limit to 0. Every usage above 0
-                // % then counts as too high.
-                Int32.TryParse(this.Parameter["maxFreeRamUsage"], out maxFreeRamUsage);
+                // When the text does not parse, the limit keeps the default of 90.
+                if (!Int32.TryParse(this.Parameter["maxFreeRamUsage"], out maxFreeRamUsage)) maxFreeRamUsage = 90;
             }
 
             try
