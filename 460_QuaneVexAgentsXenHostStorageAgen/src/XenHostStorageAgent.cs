@@ -35,8 +35,8 @@ namespace QuaneVex.Agents.XenHostStorageAgent
             }
 
             XenAPI.Session session = null;
-            // Defaults to port 80 and a 90 percent limit. A parameter that fails to parse also
-            // leaves 0 here, because int.TryParse zeroes its out argument on failure.
+            // Defaults to port 80 and a 90 percent limit. A port that fails to parse leaves 0
+            // here, because int.TryParse zeroes its out argument on failure; the limit stays 90.
             int port = 80;
             int maxUsage = 90;
 
@@ -44,7 +44,7 @@ namespace QuaneVex.Agents.XenHostStorageAgent
                 int.TryParse(Parameter["port"], out port);
 
             if (!isParameterEmpty("maxStorageUsage"))
-                int.TryParse(Parameter["maxStorageUsage"], out maxUsage);
+                if (!int.TryParse(Parameter["maxStorageUsage"], out maxUsage)) maxUsage = 90;
 
             string host = string.Empty;
             if (!isParameterEmpty("host"))
