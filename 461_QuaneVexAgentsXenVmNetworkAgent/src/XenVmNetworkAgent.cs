@@ -41,9 +41,8 @@ namespace QuaneVex.Agents.XenVmNetworkAgent
             if (!isParameterEmpty("maxNetworkUsage") && Parameter["maxNetworkUsage"].Contains("|"))
             {
                 string[] pValues = Parameter["maxNetworkUsage"].Split(new string[] { "|" }, StringSplitOptions.RemoveEmptyEntries);
-                // If the number does not parse, TryParse sets maxNetworkUsage to 0, so any traffic
-                // above 0 is reported as too high.
-                int.TryParse(pValues[0], out maxNetworkUsage);
+                // If the number does not parse, maxNetworkUsage keeps the default of 90.
+                if (!int.TryParse(pValues[0], out maxNetworkUsage)) maxNetworkUsage = 90;
                 if (pValues[1].Equals("MB"))
                 {
                     maxNetworkUsageUnit = "mbps";
