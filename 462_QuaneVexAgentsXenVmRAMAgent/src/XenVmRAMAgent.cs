@@ -43,14 +43,14 @@ namespace QuaneVex.Agents.XenVmRAMAgent
             XenAPI.Session session = null;
 
             // These defaults stay in effect when a parameter is missing. A failed TryParse sets
-            // the value to 0 instead.
+            // the port to 0 instead; the limit keeps 90.
             int port = 80, maxFreeRamUsage = 90;
 
             if (!isParameterEmpty("port")) 
                  int.TryParse(Parameter["port"],out port);
 
             if (!isParameterEmpty("maxFreeRamUsage")) 
-                int.TryParse(Parameter["maxFreeRamUsage"], out maxFreeRamUsage);
+                if (!int.TryParse(Parameter["maxFreeRamUsage"], out maxFreeRamUsage)) maxFreeRamUsage = 90;
 
             try
             {
