@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
 using QuaneVex.Agents.UPSoverCS121Agent;
 using Xunit;
 
@@ -16,11 +13,8 @@ namespace Agent.Tests
             // Debian's snmpd plays a CS121 adapter (UPS-MIB) with one output line at 230 V and
             // 40 % load.
             int port = new Random().Next(20000, 30000);
-            var dir = Path.Combine(Path.GetTempPath(), "cs121-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllLines(Path.Combine(dir, "snmpd.conf"), new[]
+            NetmailCSNAgentTests.withSnmpd("127.0.0.1:" + port, new[]
             {
-                "agentAddress udp:127.0.0.1:" + port, "rocommunity public 127.0.0.0/8",
                 "override .1.3.6.1.2.1.33.1.2.1.0 integer 2",
                 "override .1.3.6.1.2.1.33.1.6.1.0 gauge 0",
                 "override .1.3.6.1.2.1.33.1.3.3.1.1.1 integer 1",
@@ -31,28 +25,15 @@ namespace Agent.Tests
                 "override .1.3.6.1.2.1.33.1.4.4.1.3.1 integer 20",
                 "override .1.3.6.1.2.1.33.1.4.4.1.4.1 integer 400",
                 "override .1.3.6.1.2.1.33.1.4.4.1.5.1 integer 40",
-            });
-            var info = new ProcessStartInfo("/usr/sbin/snmpd", $"-f -Lo -C -c \"{Path.Combine(dir, "snmpd.conf")}\" -p \"{Path.Combine(dir, "pid")}\"")
-                { UseShellExecute = false, RedirectStandardOutput = true };
-            info.EnvironmentVariables["SNMP_PERSISTENT_DIR"] = dir;
-            info.EnvironmentVariables["MIBS"] = "";
-            var snmpd = Process.Start(info);
-            try
+            }, () =>
             {
-                Thread.Sleep(1500);
                 var agent = AgentRunTests.setUp(new UPSoverCS121Agent(), new TestLink(),
                     new Dictionary<string, string> { ["ip"] = "127.0.0.1", ["port"] = port.ToString() });
 
                 var result = agent.execute();
 
                 Assert.Equal(230.0, result.MeasurementValues.Values["Output (Line 1) in V"].Value);
-            }
-            finally
-            {
-                snmpd.Kill();
-                snmpd.WaitForExit(5000);
-                Directory.Delete(dir, true);
-            }
+            });
         }
     }
 }

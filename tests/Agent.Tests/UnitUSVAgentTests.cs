@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
 using QuaneVex.Agents.UnitUSVAgent;
 using Xunit;
 
@@ -17,37 +14,21 @@ namespace Agent.Tests
             // (231 days, 11 hours, 33 minutes) and the self-test start (one hour earlier) as plain
             // numbers of hundredths of a second.
             var ip = "127.0.162." + new Random().Next(2, 250);
-            var dir = Path.Combine(Path.GetTempPath(), "unitusv-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllLines(Path.Combine(dir, "snmpd.conf"), new[]
+            NetmailCSNAgentTests.withSnmpd(ip + ":161", new[]
             {
-                "agentAddress udp:" + ip + ":161", "rocommunity public 127.0.0.0/8",
                 "override .1.3.6.1.2.1.1.3.0 integer 2000000000",
                 "override .1.3.6.1.2.1.33.1.7.3.0 integer 1",
                 "override .1.3.6.1.2.1.33.1.7.5.0 integer 1999640000",
                 "override .1.3.6.1.2.1.33.1.7.6.0 integer 3000",
-            });
-            var info = new ProcessStartInfo("/usr/sbin/snmpd", $"-f -Lo -C -c \"{Path.Combine(dir, "snmpd.conf")}\" -p \"{Path.Combine(dir, "pid")}\"")
-                { UseShellExecute = false, RedirectStandardOutput = true };
-            info.EnvironmentVariables["SNMP_PERSISTENT_DIR"] = dir;
-            info.EnvironmentVariables["MIBS"] = "";
-            var snmpd = Process.Start(info);
-            try
+            }, () =>
             {
-                Thread.Sleep(1500);
                 var agent = AgentRunTests.setUp(new UnitUSVAgent(), new TestLink(), new Dictionary<string, string> { ["ip"] = ip });
 
                 var message = agent.execute().Message;
 
                 Assert.Contains("--Uptime: 231 days, 11 hours, 33 minutes", message);
                 Assert.Contains("--Starttime: " + DateTime.Now.AddHours(-1).ToString("ddd, dd.MM.yyy"), message);
-            }
-            finally
-            {
-                snmpd.Kill();
-                snmpd.WaitForExit(5000);
-                Directory.Delete(dir, true);
-            }
+            });
         }
     }
 }
