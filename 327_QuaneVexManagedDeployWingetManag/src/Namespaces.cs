@@ -1,4 +1,4 @@
-// Namespaces that files import without using a type of them (Models in WishlistHandler.2.cs,
+// Namespaces that files import without using a type of them (Models in IWishlistHandler.cs,
 // PatchManagement.Rest and .DataManagement in IOSUpdateHandler.cs/IWishlistWorkerManager.cs/
 // WishlistWorkerManager.cs, PatchManagement.Interfaces in WishlistWorkerManager.cs, QuaneVex.Helpers
 // in WishlistHandler.cs); declaring them here lets those usings resolve. WPMLib (OSUpdateHandler.cs)
