@@ -30,13 +30,13 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
                 {
                     // Limits for temperature, humidity, dew point, CO and motion start at -1, and
                     // the two desired inputs start at 0.
-                    int num = -1;
-                    int num2 = -1;
-                    int num3 = -1;
-                    int num4 = -1;
-                    int num5 = -1;
-                    int num6 = -1;
-                    int num7 = -1;
+                    int minTemp = -1;
+                    int maxTemp = -1;
+                    int minHum = -1;
+                    int maxHum = -1;
+                    int dewPoint = -1;
+                    int co = -1;
+                    int motion = -1;
                     int numIn1 = 0;
                     int numIn2 = 0;
                     string IP = base.Parameter["ip"];
@@ -58,31 +58,31 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
                     
                     if (!base.isParameterEmpty("minTemp"))
                     {
-                        int.TryParse(base.Parameter["minTemp"], out num);
+                        int.TryParse(base.Parameter["minTemp"], out minTemp);
                     }
                     if (!base.isParameterEmpty("maxTemp"))
                     {
-                        int.TryParse(base.Parameter["maxTemp"], out num2);
+                        int.TryParse(base.Parameter["maxTemp"], out maxTemp);
                     }
                     if (!base.isParameterEmpty("minHum"))
                     {
-                        int.TryParse(base.Parameter["minHum"], out num3);
+                        int.TryParse(base.Parameter["minHum"], out minHum);
                     }
                     if (!base.isParameterEmpty("maxHum"))
                     {
-                        int.TryParse(base.Parameter["maxHum"], out num4);
+                        int.TryParse(base.Parameter["maxHum"], out maxHum);
                     }
                     if (!base.isParameterEmpty("dewPoint"))
                     {
-                        int.TryParse(base.Parameter["dewPoint"], out num5);
+                        int.TryParse(base.Parameter["dewPoint"], out dewPoint);
                     }
                     if (!base.isParameterEmpty("CO"))
                     {
-                        int.TryParse(base.Parameter["CO"], out num6);
+                        int.TryParse(base.Parameter["CO"], out co);
                     }
                     if (!base.isParameterEmpty("Motion"))
                     {
-                        int.TryParse(base.Parameter["Motion"], out num7);
+                        int.TryParse(base.Parameter["Motion"], out motion);
                     }
                     try
                     {
@@ -103,7 +103,7 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
                     // Every limit left empty keeps its default: -1 for the seven thresholds and 0
                     // for both inputs. Unparsable text gives 0, since int.TryParse writes 0 to its
                     // out value when it fails.
-                    result = funcs.getKentixHealthInformation(IP,community, onlyAlarmSensors, num, num2, num3, num4, num5, num6, num7, numIn1, numIn2, result);
+                    result = funcs.getKentixHealthInformation(IP,community, onlyAlarmSensors, minTemp, maxTemp, minHum, maxHum, dewPoint, co, motion, numIn1, numIn2, result);
                 }
                 catch (Exception exception)
                 {
