@@ -213,25 +213,25 @@ namespace QuaneVex.Agents.LancomHealthAgent
 
         public override List<AgentConfiguration> getConfigurations()
         {
-            List<AgentConfiguration> list = new List<AgentConfiguration>();
+            List<AgentConfiguration> configurations = new List<AgentConfiguration>();
             try
             {
                 // Suggests one configuration per discovered device whose discovery data contains
                 // "lancom" in any casing.
-                Dictionary<string, DiscoverInfo> list2 = SNMPDiscover.getDiscoverResults();
-                foreach (KeyValuePair<string, DiscoverInfo> item in list2)
+                Dictionary<string, DiscoverInfo> discoverResults = SNMPDiscover.getDiscoverResults();
+                foreach (KeyValuePair<string, DiscoverInfo> item in discoverResults)
                 {
                     if (item.Value.Data.ToLower().Contains("lancom"))
                     {
-                        string text = item.Key;
-                        if (text.Length > 15)
+                        string hostLabel = item.Key;
+                        if (hostLabel.Length > 15)
                         {
-                            text = text.Substring(0, 15);
+                            hostLabel = hostLabel.Substring(0, 15);
                         }
                         // Third argument 30 is passed unchanged to every suggested configuration.
-                        AgentConfiguration agentConfiguration = new AgentConfiguration(base.AgentType, "Lancom Health (" + text + ")", 30);
+                        AgentConfiguration agentConfiguration = new AgentConfiguration(base.AgentType, "Lancom Health (" + hostLabel + ")", 30);
                         agentConfiguration.addSetting("ip", item.Key);
-                        list.Add(agentConfiguration);
+                        configurations.Add(agentConfiguration);
                     }
                 }
             }
@@ -241,7 +241,7 @@ namespace QuaneVex.Agents.LancomHealthAgent
                 // are still returned.
                 log4.Error("SNMP Bandwidth isInstallable", ex);
             }
-            return list;
+            return configurations;
         }
     }
 }
