@@ -24,24 +24,24 @@ namespace QuaneVex.Agents.MailroundTripAgent
                 throw new ArgumentNullException("stream");
             using (MemoryStream buffer = new MemoryStream())
             {
-                int num;
+                int nextByte;
                 char c;
                 do
                 {
-                    num = stream.ReadByte();
+                    nextByte = stream.ReadByte();
                     // If the stream ends after some bytes but with no LF, those bytes are still
                     // returned as the last line.
-                    if (num == -1 && buffer.Length > 0L)
+                    if (nextByte == -1 && buffer.Length > 0L)
                         break;
                     // Null only when the stream ends before any byte is kept. This includes a lone
                     // trailing "\r".
-                    if (num == -1 && buffer.Length == 0L)
-                        return (byte[])null;
-                    c = (char)num;
-                    if ((int)c != 13 && (int)c != 10)
-                        buffer.WriteByte((byte)num);
+                    if (nextByte == -1 && buffer.Length == 0L)
+                        return null;
+                    c = (char)nextByte;
+                    if (c != 13 && c != 10)
+                        buffer.WriteByte((byte)nextByte);
                 }
-                while ((int)c != 10);
+                while (c != 10);
                 return buffer.ToArray();
             }
         }
