@@ -134,23 +134,20 @@ namespace telviRel
 							{
 								Array array3 = (Array)obj2;
 								result.vUserText = "";
-								// The loop runs from 1 to the array length and indexes with num2 -
+								// The loop runs from 1 to the array length and indexes with position -
 								// 1. This covers elements 0 to 63, and each byte becomes one
 								// character through Chr.
-								int num = 1;
 								int upperBound = array3.GetLength(0);
-								int num2 = num;
+								int position = 1;
 								while (true)
 								{
-									int num3 = num2;
-									int num4 = upperBound;
-									if (num3 > num4)
+									if (position > upperBound)
 									{
 										break;
 									}
 									Status_Result status_Result = result;
-									status_Result.vUserText = status_Result.vUserText + Conversions.ToString(Strings.Chr(Conversions.ToInteger(NewLateBinding.LateIndexGet(array3, new object[1] { num2 - 1 }, null))));
-									num2++;
+									status_Result.vUserText = status_Result.vUserText + Conversions.ToString(Strings.Chr(Conversions.ToInteger(NewLateBinding.LateIndexGet(array3, new object[1] { position - 1 }, null))));
+									position++;
 								}
 								// Trim drops padding that is whitespace in the data block. Zero
 								// bytes are not whitespace for Trim and stay in the text.
@@ -253,66 +250,54 @@ namespace telviRel
 						// Each line has the form "DB5  (SCL)\r\n". When a block list is empty, the
 						// upper bound is -1 and the loop adds nothing.
 						Block[] blockList = @base.PG_BlockList(BlockTypes.DB);
-						int num = 0;
-						int num2 = Enumerable.Count(blockList) - 1;
-						int num3 = num;
+						int lastDbIndex = Enumerable.Count(blockList) - 1;
+						int dbIndex = 0;
 						while (true)
 						{
-							int num4 = num3;
-							int num5 = num2;
-							if (num4 > num5)
+							if (dbIndex > lastDbIndex)
 							{
 								break;
 							}
 							// The numeric language id is cast to BlockLanguage. Ids with no case
 							// in IDtoBlockLanguage print as "???".
-							result.vInventoryText = result.vInventoryText + "DB" + Conversions.ToString(blockList[num3].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[num3].BlockLanguage) + ")\r\n";
-							num3++;
+							result.vInventoryText = result.vInventoryText + "DB" + Conversions.ToString(blockList[dbIndex].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[dbIndex].BlockLanguage) + ")\r\n";
+							dbIndex++;
 						}
 						blockList = @base.PG_BlockList(BlockTypes.FB);
-						int num6 = 0;
-						int num7 = Enumerable.Count(blockList) - 1;
-						int num8 = num6;
+						int lastFbIndex = Enumerable.Count(blockList) - 1;
+						int fbIndex = 0;
 						while (true)
 						{
-							int num9 = num8;
-							int num10 = num7;
-							if (num9 > num10)
+							if (fbIndex > lastFbIndex)
 							{
 								break;
 							}
-							result.vInventoryText = result.vInventoryText + "FB" + Conversions.ToString(blockList[num8].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[num8].BlockLanguage) + ")\r\n";
-							num8++;
+							result.vInventoryText = result.vInventoryText + "FB" + Conversions.ToString(blockList[fbIndex].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[fbIndex].BlockLanguage) + ")\r\n";
+							fbIndex++;
 						}
 						blockList = @base.PG_BlockList(BlockTypes.FC);
-						int num11 = 0;
-						int num12 = Enumerable.Count(blockList) - 1;
-						int num13 = num11;
+						int lastFcIndex = Enumerable.Count(blockList) - 1;
+						int fcIndex = 0;
 						while (true)
 						{
-							int num14 = num13;
-							int num15 = num12;
-							if (num14 > num15)
+							if (fcIndex > lastFcIndex)
 							{
 								break;
 							}
-							result.vInventoryText = result.vInventoryText + "FC" + Conversions.ToString(blockList[num13].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[num13].BlockLanguage) + ")\r\n";
-							num13++;
+							result.vInventoryText = result.vInventoryText + "FC" + Conversions.ToString(blockList[fcIndex].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[fcIndex].BlockLanguage) + ")\r\n";
+							fcIndex++;
 						}
 						blockList = @base.PG_BlockList(BlockTypes.OB);
-						int num16 = 0;
-						int num17 = Enumerable.Count(blockList) - 1;
-						int num18 = num16;
+						int lastObIndex = Enumerable.Count(blockList) - 1;
+						int obIndex = 0;
 						while (true)
 						{
-							int num19 = num18;
-							int num20 = num17;
-							if (num19 > num20)
+							if (obIndex > lastObIndex)
 							{
 								break;
 							}
-							result.vInventoryText = result.vInventoryText + "OB" + Conversions.ToString(blockList[num18].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[num18].BlockLanguage) + ")\r\n";
-							num18++;
+							result.vInventoryText = result.vInventoryText + "OB" + Conversions.ToString(blockList[obIndex].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[obIndex].BlockLanguage) + ")\r\n";
+							obIndex++;
 						}
 					}
 					return result;
