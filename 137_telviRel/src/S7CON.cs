@@ -47,22 +47,22 @@ namespace telviRel
 			result.vUserText = "SYSTEM: DLL ERROR";
 			try
 			{
-				string[] array = Strings.Split(conString, ";");
-				if (array.GetLength(0) != 4 || (Operators.CompareString(array[0], "S7300", TextCompare: false) != 0 && Operators.CompareString(array[0], "S7400", TextCompare: false) != 0 && Operators.CompareString(array[0], "S71200", TextCompare: false) != 0 && Operators.CompareString(array[0], "S71500", TextCompare: false) != 0) || Strings.Len(array[1]) < 7 || (Operators.CompareString(Strings.Left(array[2], 2), "DB", TextCompare: false) != 0 | !array[2].Contains(".DBW")) || (Operators.CompareString(Strings.Left(array[3], 2), "DB", TextCompare: false) != 0 | !array[3].Contains(".DBW")))
+				string[] fields = Strings.Split(conString, ";");
+				if (fields.GetLength(0) != 4 || (Operators.CompareString(fields[0], "S7300", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S7400", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S71200", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S71500", TextCompare: false) != 0) || Strings.Len(fields[1]) < 7 || (Operators.CompareString(Strings.Left(fields[2], 2), "DB", TextCompare: false) != 0 | !fields[2].Contains(".DBW")) || (Operators.CompareString(Strings.Left(fields[3], 2), "DB", TextCompare: false) != 0 | !fields[3].Contains(".DBW")))
 				{
 					return result;
 				}
 				// "DBW" must be stripped before "DB". Otherwise "DB10.DBW4" would become "10.W4",
 				// not "10.4", and the later integer conversion of the offset would fail.
-				array[2] = array[2].Replace("DBW", "");
-				array[2] = array[2].Replace("DB", "");
-				array[3] = array[3].Replace("DBW", "");
-				array[3] = array[3].Replace("DB", "");
+				fields[2] = fields[2].Replace("DBW", "");
+				fields[2] = fields[2].Replace("DB", "");
+				fields[3] = fields[3].Replace("DBW", "");
+				fields[3] = fields[3].Replace("DB", "");
 				// After stripping, each address splits into [block number, byte offset]. For
 				// example, "DB10.DBW4" becomes "10.4", which splits into ["10","4"].
-				string[] codeAddress = array[2].Split('.');
-				string[] textAddress = array[3].Split('.');
-				string vValue = array[0];
+				string[] codeAddress = fields[2].Split('.');
+				string[] textAddress = fields[3].Split('.');
+				string vValue = fields[0];
 				// Inside checked, any arithmetic overflow throws, and the catch below turns that
 				// into the "DLL ERROR" result.
 				checked
@@ -85,20 +85,20 @@ namespace telviRel
 					{
 						series = TypeSeries.Series1500;
 					}
-					vIP = array[1];
-					Base @base = new TCPIP(vIP, nPort, nTimeout, series);
+					vIP = fields[1];
+					Base plc = new TCPIP(vIP, nPort, nTimeout, series);
 					try
 					{
 					// The connection state is checked before the run mode, so an unreachable
 					// controller reports 2 rather than 4.
-					if (@base.Get_ConnectionState() != ConnectionState.Open)
+					if (plc.Get_ConnectionState() != ConnectionState.Open)
 					{
 						result.vCode = 2;
 						result.vUserText = "SYSTEM: PLC OFFLINE";
 						result.vUserCode = 0;
 						result.vStatus = true;
 					}
-					else if (!@base.PG_RunMode())
+					else if (!plc.PG_RunMode())
 					{
 						result.vCode = 4;
 						result.vUserText = "SYSTEM: PLC STOP";
@@ -115,13 +115,13 @@ namespace telviRel
 						result.vStatus = false;
 						// Conversions.ToShort throws for a block number above 32767, and that is
 						// reported as "DLL ERROR" through the catch.
-						object obj = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(Conversion.Int(RuntimeHelpers.GetObjectValue(codeAddress[0]))), Conversions.ToInteger(Conversion.Int(RuntimeHelpers.GetObjectValue(codeAddress[1]))), 1, DataTypes.Int, MemmoryTypes.Block));
-						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj)))
+						object userCodeData = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(Conversion.Int(RuntimeHelpers.GetObjectValue(codeAddress[0]))), Conversions.ToInteger(Conversion.Int(RuntimeHelpers.GetObjectValue(codeAddress[1]))), 1, DataTypes.Int, MemmoryTypes.Block));
+						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(userCodeData)))
 						{
-							Array array2 = (Array)obj;
+							Array userCodeArray = (Array)userCodeData;
 							// Element 0 is the single Int requested, read through late binding
 							// from the returned array.
-							result.vUserCode = Conversions.ToInteger(NewLateBinding.LateIndexGet(obj, new object[1] { 0 }, null));
+							result.vUserCode = Conversions.ToInteger(NewLateBinding.LateIndexGet(userCodeData, new object[1] { 0 }, null));
 							if (result.vUserCode != 0)
 							{
 								result.vCode = 16;
@@ -129,15 +129,15 @@ namespace telviRel
 							}
 							// The text is read as 64 raw bytes starting at the second address. It
 							// is read only when the user-code read returned data.
-							object obj2 = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(Conversion.Int(RuntimeHelpers.GetObjectValue(textAddress[0]))), Conversions.ToInteger(Conversion.Int(RuntimeHelpers.GetObjectValue(textAddress[1]))), 64, DataTypes.Byte, MemmoryTypes.Block));
-							if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj2)))
+							object userTextData = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(Conversion.Int(RuntimeHelpers.GetObjectValue(textAddress[0]))), Conversions.ToInteger(Conversion.Int(RuntimeHelpers.GetObjectValue(textAddress[1]))), 64, DataTypes.Byte, MemmoryTypes.Block));
+							if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(userTextData)))
 							{
-								Array array3 = (Array)obj2;
+								Array userTextBytes = (Array)userTextData;
 								result.vUserText = "";
 								// The loop runs from 1 to the array length and indexes with position -
 								// 1. This covers elements 0 to 63, and each byte becomes one
 								// character through Chr.
-								int upperBound = array3.GetLength(0);
+								int upperBound = userTextBytes.GetLength(0);
 								int position = 1;
 								while (true)
 								{
@@ -146,7 +146,7 @@ namespace telviRel
 										break;
 									}
 									Status_Result status_Result = result;
-									status_Result.vUserText = status_Result.vUserText + Conversions.ToString(Strings.Chr(Conversions.ToInteger(NewLateBinding.LateIndexGet(array3, new object[1] { position - 1 }, null))));
+									status_Result.vUserText = status_Result.vUserText + Conversions.ToString(Strings.Chr(Conversions.ToInteger(NewLateBinding.LateIndexGet(userTextBytes, new object[1] { position - 1 }, null))));
 									position++;
 								}
 								// Trim drops padding that is whitespace in the data block. Zero
@@ -159,7 +159,7 @@ namespace telviRel
 					}
 					finally
 					{
-						@base.Close();
+						plc.Close();
 					}
 				}
 			}
@@ -201,12 +201,12 @@ namespace telviRel
 			result.vInventoryText = "SYSTEM: DLL ERROR";
 			try
 			{
-				string[] array = Strings.Split(conString, ";");
-				if (array.GetLength(0) != 2 || (Operators.CompareString(array[0], "S7300", TextCompare: false) != 0 && Operators.CompareString(array[0], "S7400", TextCompare: false) != 0 && Operators.CompareString(array[0], "S71200", TextCompare: false) != 0 && Operators.CompareString(array[0], "S71500", TextCompare: false) != 0) || Strings.Len(array[1]) < 7)
+				string[] fields = Strings.Split(conString, ";");
+				if (fields.GetLength(0) != 2 || (Operators.CompareString(fields[0], "S7300", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S7400", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S71200", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S71500", TextCompare: false) != 0) || Strings.Len(fields[1]) < 7)
 				{
 					return result;
 				}
-				string vValue = array[0];
+				string vValue = fields[0];
 				checked
 				{
 					if (Operators.CompareString(vValue, "S7300", TextCompare: false) == 0)
@@ -225,17 +225,17 @@ namespace telviRel
 					{
 						series = TypeSeries.Series1500;
 					}
-					vIP = array[1];
-					Base @base = new TCPIP(vIP, nPort, nTimeout, series);
+					vIP = fields[1];
+					Base plc = new TCPIP(vIP, nPort, nTimeout, series);
 					try
 					{
-					if (@base.Get_ConnectionState() != ConnectionState.Open)
+					if (plc.Get_ConnectionState() != ConnectionState.Open)
 					{
 						result.vCode = 2;
 						result.vInventoryText = "SYSTEM: PLC OFFLINE";
 						result.vStatus = true;
 					}
-					else if (!@base.PG_RunMode())
+					else if (!plc.PG_RunMode())
 					{
 						result.vCode = 4;
 						result.vInventoryText = "SYSTEM: PLC STOP";
@@ -249,7 +249,7 @@ namespace telviRel
 						result.vInventoryText = "";
 						// Each line has the form "DB5  (SCL)\r\n". When a block list is empty, the
 						// upper bound is -1 and the loop adds nothing.
-						Block[] blockList = @base.PG_BlockList(BlockTypes.DB);
+						Block[] blockList = plc.PG_BlockList(BlockTypes.DB);
 						int lastDbIndex = Enumerable.Count(blockList) - 1;
 						int dbIndex = 0;
 						while (true)
@@ -263,7 +263,7 @@ namespace telviRel
 							result.vInventoryText = result.vInventoryText + "DB" + Conversions.ToString(blockList[dbIndex].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[dbIndex].BlockLanguage) + ")\r\n";
 							dbIndex++;
 						}
-						blockList = @base.PG_BlockList(BlockTypes.FB);
+						blockList = plc.PG_BlockList(BlockTypes.FB);
 						int lastFbIndex = Enumerable.Count(blockList) - 1;
 						int fbIndex = 0;
 						while (true)
@@ -275,7 +275,7 @@ namespace telviRel
 							result.vInventoryText = result.vInventoryText + "FB" + Conversions.ToString(blockList[fbIndex].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[fbIndex].BlockLanguage) + ")\r\n";
 							fbIndex++;
 						}
-						blockList = @base.PG_BlockList(BlockTypes.FC);
+						blockList = plc.PG_BlockList(BlockTypes.FC);
 						int lastFcIndex = Enumerable.Count(blockList) - 1;
 						int fcIndex = 0;
 						while (true)
@@ -287,7 +287,7 @@ namespace telviRel
 							result.vInventoryText = result.vInventoryText + "FC" + Conversions.ToString(blockList[fcIndex].BlockNr) + "  (" + IDtoBlockLanguage((BlockLanguage)blockList[fcIndex].BlockLanguage) + ")\r\n";
 							fcIndex++;
 						}
-						blockList = @base.PG_BlockList(BlockTypes.OB);
+						blockList = plc.PG_BlockList(BlockTypes.OB);
 						int lastObIndex = Enumerable.Count(blockList) - 1;
 						int obIndex = 0;
 						while (true)
@@ -304,7 +304,7 @@ namespace telviRel
 					}
 					finally
 					{
-						@base.Close();
+						plc.Close();
 					}
 				}
 			}
@@ -349,14 +349,14 @@ namespace telviRel
 			result.vValue4 = 0.0;
 			try
 			{
-				string[] array = Strings.Split(conString, ";");
+				string[] fields = Strings.Split(conString, ";");
 				// Any failed check returns vStatus true, vCode 0 and all values 0.0, so a caller
 				// cannot tell it apart from a real 0.0 read except by vStatus.
-				if (array.GetLength(0) != 14 || (Operators.CompareString(array[0], "S7300", TextCompare: false) != 0 && Operators.CompareString(array[0], "S7400", TextCompare: false) != 0 && Operators.CompareString(array[0], "S71200", TextCompare: false) != 0 && Operators.CompareString(array[0], "S71500", TextCompare: false) != 0) || Strings.Len(array[1]) < 7 || (Operators.CompareString(Strings.Left(array[2], 2), "DB", TextCompare: false) != 0 | !array[2].Contains(".DBW")) || (Operators.CompareString(Strings.Left(array[3], 2), "DB", TextCompare: false) != 0 | !array[3].Contains(".DBW")) || (Operators.CompareString(Strings.Left(array[4], 2), "DB", TextCompare: false) != 0 | !array[4].Contains(".DBW")) || (Operators.CompareString(Strings.Left(array[5], 2), "DB", TextCompare: false) != 0 | !array[5].Contains(".DBW")) || !Versioned.IsNumeric(array[6]) || !Versioned.IsNumeric(array[7]) || !Versioned.IsNumeric(array[8]) || !Versioned.IsNumeric(array[9]) || !Versioned.IsNumeric(array[10]) || !Versioned.IsNumeric(array[11]) || !Versioned.IsNumeric(array[12]) || !Versioned.IsNumeric(array[13]))
+				if (fields.GetLength(0) != 14 || (Operators.CompareString(fields[0], "S7300", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S7400", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S71200", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S71500", TextCompare: false) != 0) || Strings.Len(fields[1]) < 7 || (Operators.CompareString(Strings.Left(fields[2], 2), "DB", TextCompare: false) != 0 | !fields[2].Contains(".DBW")) || (Operators.CompareString(Strings.Left(fields[3], 2), "DB", TextCompare: false) != 0 | !fields[3].Contains(".DBW")) || (Operators.CompareString(Strings.Left(fields[4], 2), "DB", TextCompare: false) != 0 | !fields[4].Contains(".DBW")) || (Operators.CompareString(Strings.Left(fields[5], 2), "DB", TextCompare: false) != 0 | !fields[5].Contains(".DBW")) || !Versioned.IsNumeric(fields[6]) || !Versioned.IsNumeric(fields[7]) || !Versioned.IsNumeric(fields[8]) || !Versioned.IsNumeric(fields[9]) || !Versioned.IsNumeric(fields[10]) || !Versioned.IsNumeric(fields[11]) || !Versioned.IsNumeric(fields[12]) || !Versioned.IsNumeric(fields[13]))
 				{
 					return result;
 				}
-				string vValue = array[0];
+				string vValue = fields[0];
 				checked
 				{
 					if (Operators.CompareString(vValue, "S7300", TextCompare: false) == 0)
@@ -375,26 +375,26 @@ namespace telviRel
 					{
 						series = TypeSeries.Series1500;
 					}
-					vIP = array[1];
+					vIP = fields[1];
 					// The order "DBW" before "DB" is needed for the same reason as in getSTATUS.
-					array[2] = array[2].Replace("DBW", "");
-					array[2] = array[2].Replace("DB", "");
-					array[3] = array[3].Replace("DBW", "");
-					array[3] = array[3].Replace("DB", "");
-					array[4] = array[4].Replace("DBW", "");
-					array[4] = array[4].Replace("DB", "");
-					array[5] = array[5].Replace("DBW", "");
-					array[5] = array[5].Replace("DB", "");
+					fields[2] = fields[2].Replace("DBW", "");
+					fields[2] = fields[2].Replace("DB", "");
+					fields[3] = fields[3].Replace("DBW", "");
+					fields[3] = fields[3].Replace("DB", "");
+					fields[4] = fields[4].Replace("DBW", "");
+					fields[4] = fields[4].Replace("DB", "");
+					fields[5] = fields[5].Replace("DBW", "");
+					fields[5] = fields[5].Replace("DB", "");
 					// Each address array must have at least two parts. A field like "DB5x.DBW"
 					// would give an empty offset and throw, which lands in the catch.
-					string[] address1 = array[2].Split('.');
-					string[] address2 = array[3].Split('.');
-					string[] address3 = array[4].Split('.');
-					string[] address4 = array[5].Split('.');
-					Base @base = new TCPIP(vIP, nPort, nTimeout, series);
+					string[] address1 = fields[2].Split('.');
+					string[] address2 = fields[3].Split('.');
+					string[] address3 = fields[4].Split('.');
+					string[] address4 = fields[5].Split('.');
+					Base plc = new TCPIP(vIP, nPort, nTimeout, series);
 					try
 					{
-					if (@base.Get_ConnectionState() != ConnectionState.Open)
+					if (plc.Get_ConnectionState() != ConnectionState.Open)
 					{
 						result.vCode = 2;
 						result.vStatus = true;
@@ -403,7 +403,7 @@ namespace telviRel
 						result.vValue3 = 0.0;
 						result.vValue4 = 0.0;
 					}
-					else if (!@base.PG_RunMode())
+					else if (!plc.PG_RunMode())
 					{
 						result.vCode = 4;
 						result.vStatus = true;
@@ -418,36 +418,36 @@ namespace telviRel
 						result.vStatus = false;
 						// All four reads are issued before any result is inspected. A value whose
 						// read returns null keeps its 0.0 default.
-						object obj = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(address1[0]), Conversions.ToInteger(address1[1]), 1, DataTypes.Real, MemmoryTypes.Block));
-						object obj2 = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(address2[0]), Conversions.ToInteger(address2[1]), 1, DataTypes.Real, MemmoryTypes.Block));
-						object obj3 = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(address3[0]), Conversions.ToInteger(address3[1]), 1, DataTypes.Real, MemmoryTypes.Block));
-						object obj4 = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(address4[0]), Conversions.ToInteger(address4[1]), 1, DataTypes.Real, MemmoryTypes.Block));
-						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj)))
+						object value1Data = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(address1[0]), Conversions.ToInteger(address1[1]), 1, DataTypes.Real, MemmoryTypes.Block));
+						object value2Data = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(address2[0]), Conversions.ToInteger(address2[1]), 1, DataTypes.Real, MemmoryTypes.Block));
+						object value3Data = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(address3[0]), Conversions.ToInteger(address3[1]), 1, DataTypes.Real, MemmoryTypes.Block));
+						object value4Data = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(address4[0]), Conversions.ToInteger(address4[1]), 1, DataTypes.Real, MemmoryTypes.Block));
+						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(value1Data)))
 						{
-							Array array2 = (Array)obj;
-							result.vValue1 = Conversions.ToDouble(NewLateBinding.LateIndexGet(obj, new object[1] { 0 }, null));
+							Array value1Array = (Array)value1Data;
+							result.vValue1 = Conversions.ToDouble(NewLateBinding.LateIndexGet(value1Data, new object[1] { 0 }, null));
 						}
-						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj2)))
+						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(value2Data)))
 						{
-							Array array3 = (Array)obj2;
-							result.vValue2 = Conversions.ToDouble(NewLateBinding.LateIndexGet(obj2, new object[1] { 0 }, null));
+							Array value2Array = (Array)value2Data;
+							result.vValue2 = Conversions.ToDouble(NewLateBinding.LateIndexGet(value2Data, new object[1] { 0 }, null));
 						}
-						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj3)))
+						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(value3Data)))
 						{
-							Array array4 = (Array)obj3;
-							result.vValue3 = Conversions.ToDouble(NewLateBinding.LateIndexGet(obj3, new object[1] { 0 }, null));
+							Array value3Array = (Array)value3Data;
+							result.vValue3 = Conversions.ToDouble(NewLateBinding.LateIndexGet(value3Data, new object[1] { 0 }, null));
 						}
-						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj4)))
+						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(value4Data)))
 						{
-							Array array5 = (Array)obj4;
-							result.vValue4 = Conversions.ToDouble(NewLateBinding.LateIndexGet(obj4, new object[1] { 0 }, null));
+							Array value4Array = (Array)value4Data;
+							result.vValue4 = Conversions.ToDouble(NewLateBinding.LateIndexGet(value4Data, new object[1] { 0 }, null));
 						}
 					}
 					return result;
 					}
 					finally
 					{
-						@base.Close();
+						plc.Close();
 					}
 				}
 			}
@@ -495,12 +495,12 @@ namespace telviRel
 			result.vValue4 = 0;
 			try
 			{
-				string[] array = Strings.Split(conString, ";");
-				if (array.GetLength(0) != 14 || (Operators.CompareString(array[0], "S7300", TextCompare: false) != 0 && Operators.CompareString(array[0], "S7400", TextCompare: false) != 0 && Operators.CompareString(array[0], "S71200", TextCompare: false) != 0 && Operators.CompareString(array[0], "S71500", TextCompare: false) != 0) || Strings.Len(array[1]) < 7 || (Operators.CompareString(Strings.Left(array[2], 2), "DB", TextCompare: false) != 0 | !array[2].Contains(".DBW")) || (Operators.CompareString(Strings.Left(array[3], 2), "DB", TextCompare: false) != 0 | !array[3].Contains(".DBW")) || (Operators.CompareString(Strings.Left(array[4], 2), "DB", TextCompare: false) != 0 | !array[4].Contains(".DBW")) || (Operators.CompareString(Strings.Left(array[5], 2), "DB", TextCompare: false) != 0 | !array[5].Contains(".DBW")) || !Versioned.IsNumeric(array[6]) || !Versioned.IsNumeric(array[7]) || !Versioned.IsNumeric(array[8]) || !Versioned.IsNumeric(array[9]) || !Versioned.IsNumeric(array[10]) || !Versioned.IsNumeric(array[11]) || !Versioned.IsNumeric(array[12]) || !Versioned.IsNumeric(array[13]))
+				string[] fields = Strings.Split(conString, ";");
+				if (fields.GetLength(0) != 14 || (Operators.CompareString(fields[0], "S7300", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S7400", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S71200", TextCompare: false) != 0 && Operators.CompareString(fields[0], "S71500", TextCompare: false) != 0) || Strings.Len(fields[1]) < 7 || (Operators.CompareString(Strings.Left(fields[2], 2), "DB", TextCompare: false) != 0 | !fields[2].Contains(".DBW")) || (Operators.CompareString(Strings.Left(fields[3], 2), "DB", TextCompare: false) != 0 | !fields[3].Contains(".DBW")) || (Operators.CompareString(Strings.Left(fields[4], 2), "DB", TextCompare: false) != 0 | !fields[4].Contains(".DBW")) || (Operators.CompareString(Strings.Left(fields[5], 2), "DB", TextCompare: false) != 0 | !fields[5].Contains(".DBW")) || !Versioned.IsNumeric(fields[6]) || !Versioned.IsNumeric(fields[7]) || !Versioned.IsNumeric(fields[8]) || !Versioned.IsNumeric(fields[9]) || !Versioned.IsNumeric(fields[10]) || !Versioned.IsNumeric(fields[11]) || !Versioned.IsNumeric(fields[12]) || !Versioned.IsNumeric(fields[13]))
 				{
 					return result;
 				}
-				string vValue = array[0];
+				string vValue = fields[0];
 				checked
 				{
 					if (Operators.CompareString(vValue, "S7300", TextCompare: false) == 0)
@@ -519,23 +519,23 @@ namespace telviRel
 					{
 						series = TypeSeries.Series1500;
 					}
-					vIP = array[1];
-					array[2] = array[2].Replace("DBW", "");
-					array[2] = array[2].Replace("DB", "");
-					array[3] = array[3].Replace("DBW", "");
-					array[3] = array[3].Replace("DB", "");
-					array[4] = array[4].Replace("DBW", "");
-					array[4] = array[4].Replace("DB", "");
-					array[5] = array[5].Replace("DBW", "");
-					array[5] = array[5].Replace("DB", "");
-					string[] address1 = array[2].Split('.');
-					string[] address2 = array[3].Split('.');
-					string[] address3 = array[4].Split('.');
-					string[] address4 = array[5].Split('.');
-					Base @base = new TCPIP(vIP, nPort, nTimeout, series);
+					vIP = fields[1];
+					fields[2] = fields[2].Replace("DBW", "");
+					fields[2] = fields[2].Replace("DB", "");
+					fields[3] = fields[3].Replace("DBW", "");
+					fields[3] = fields[3].Replace("DB", "");
+					fields[4] = fields[4].Replace("DBW", "");
+					fields[4] = fields[4].Replace("DB", "");
+					fields[5] = fields[5].Replace("DBW", "");
+					fields[5] = fields[5].Replace("DB", "");
+					string[] address1 = fields[2].Split('.');
+					string[] address2 = fields[3].Split('.');
+					string[] address3 = fields[4].Split('.');
+					string[] address4 = fields[5].Split('.');
+					Base plc = new TCPIP(vIP, nPort, nTimeout, series);
 					try
 					{
-					if (@base.Get_ConnectionState() != ConnectionState.Open)
+					if (plc.Get_ConnectionState() != ConnectionState.Open)
 					{
 						result.vCode = 2;
 						result.vStatus = true;
@@ -544,7 +544,7 @@ namespace telviRel
 						result.vValue3 = 0;
 						result.vValue4 = 0;
 					}
-					else if (!@base.PG_RunMode())
+					else if (!plc.PG_RunMode())
 					{
 						result.vCode = 4;
 						result.vStatus = true;
@@ -559,36 +559,36 @@ namespace telviRel
 						result.vStatus = false;
 						// The Word is read into an int field. Whether the value appears signed or
 						// unsigned depends on what AG_Read returns for DataTypes.Word.
-						object obj = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(address1[0]), Conversions.ToInteger(address1[1]), 1, DataTypes.Word, MemmoryTypes.Block));
-						object obj2 = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(address2[0]), Conversions.ToInteger(address2[1]), 1, DataTypes.Word, MemmoryTypes.Block));
-						object obj3 = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(address3[0]), Conversions.ToInteger(address3[1]), 1, DataTypes.Word, MemmoryTypes.Block));
-						object obj4 = RuntimeHelpers.GetObjectValue(@base.AG_Read(Conversions.ToShort(address4[0]), Conversions.ToInteger(address4[1]), 1, DataTypes.Word, MemmoryTypes.Block));
-						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj)))
+						object value1Data = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(address1[0]), Conversions.ToInteger(address1[1]), 1, DataTypes.Word, MemmoryTypes.Block));
+						object value2Data = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(address2[0]), Conversions.ToInteger(address2[1]), 1, DataTypes.Word, MemmoryTypes.Block));
+						object value3Data = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(address3[0]), Conversions.ToInteger(address3[1]), 1, DataTypes.Word, MemmoryTypes.Block));
+						object value4Data = RuntimeHelpers.GetObjectValue(plc.AG_Read(Conversions.ToShort(address4[0]), Conversions.ToInteger(address4[1]), 1, DataTypes.Word, MemmoryTypes.Block));
+						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(value1Data)))
 						{
-							Array array2 = (Array)obj;
-							result.vValue1 = Conversions.ToInteger(NewLateBinding.LateIndexGet(obj, new object[1] { 0 }, null));
+							Array value1Array = (Array)value1Data;
+							result.vValue1 = Conversions.ToInteger(NewLateBinding.LateIndexGet(value1Data, new object[1] { 0 }, null));
 						}
-						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj2)))
+						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(value2Data)))
 						{
-							Array array3 = (Array)obj2;
-							result.vValue2 = Conversions.ToInteger(NewLateBinding.LateIndexGet(obj2, new object[1] { 0 }, null));
+							Array value2Array = (Array)value2Data;
+							result.vValue2 = Conversions.ToInteger(NewLateBinding.LateIndexGet(value2Data, new object[1] { 0 }, null));
 						}
-						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj3)))
+						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(value3Data)))
 						{
-							Array array4 = (Array)obj3;
-							result.vValue3 = Conversions.ToInteger(NewLateBinding.LateIndexGet(obj3, new object[1] { 0 }, null));
+							Array value3Array = (Array)value3Data;
+							result.vValue3 = Conversions.ToInteger(NewLateBinding.LateIndexGet(value3Data, new object[1] { 0 }, null));
 						}
-						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(obj4)))
+						if (!Information.IsNothing(RuntimeHelpers.GetObjectValue(value4Data)))
 						{
-							Array array5 = (Array)obj4;
-							result.vValue4 = Conversions.ToInteger(NewLateBinding.LateIndexGet(obj4, new object[1] { 0 }, null));
+							Array value4Array = (Array)value4Data;
+							result.vValue4 = Conversions.ToInteger(NewLateBinding.LateIndexGet(value4Data, new object[1] { 0 }, null));
 						}
 					}
 					return result;
 					}
 					finally
 					{
-						@base.Close();
+						plc.Close();
 					}
 				}
 			}
