@@ -550,7 +550,7 @@ namespace QuaneVex.Agents.LancomHealthAgent
                         oldMessage.AppendLine("--ERROR: Connection " + wish + " does not exist");
                         ResultValue errVal = new ResultValue(QuaneVex.DataTypes.Agents.ResultState.Error);
                         errVal.addValue("ifc", wish);
-                        errVal.addValue("isMissing", (int)1);//1 for true
+                        errVal.addValue("isMissing", 1);//1 for true
                         conStateList.Add(errVal);
                     }
                 }
@@ -657,7 +657,7 @@ namespace QuaneVex.Agents.LancomHealthAgent
                     oldMessage.AppendLine("--ERROR: VPN " + wish + " does not exist");
                     ResultValue errVal = new ResultValue(QuaneVex.DataTypes.Agents.ResultState.Error);
                     errVal.addValue("peer", wish);
-                    errVal.addValue("isMissing", (int)1);//1 for true
+                    errVal.addValue("isMissing", 1);//1 for true
                     vpnStateList.Add(errVal);
                 }
             }
