@@ -79,7 +79,7 @@ namespace QuaneVex.Agents.LogDirectoryKeywordAgent
 		{
 			// The identifier is built as the text "2" followed by "013", so UniqueNumber becomes
 			// 2013.
-			String ident = ((int)2).ToString() + "013";
+			String ident = 2.ToString() + "013";
 			UniqueNumber = Int32.Parse(ident);
 			md5 = new MD5CryptoServiceProvider();
 			hashCode1 = new List<string>();
