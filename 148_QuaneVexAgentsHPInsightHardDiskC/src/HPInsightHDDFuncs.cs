@@ -1197,7 +1197,7 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
                             {
                                 // Under ignoreOther, a raw board value of 0 is treated like OTHER
                                 // and counted as OK, not as a warning.
-                                if (ignoreOther && (board == ControllerIDABoardStatus.OTHER || (int)board == 0)) // Error code is "0" for unexpected outcome.
+                                if (ignoreOther && (board == ControllerIDABoardStatus.OTHER || board == ControllerIDABoardStatus.NOT_DEFINED)) // Error code is "0" for unexpected outcome.
                                 {
                                     oldMessage.AppendLine("---OK: Board Status is " + board.ToString());
                                     val.addValue("boardState", ResultState.Ok);
