@@ -27,12 +27,12 @@ namespace QuaneVex.Agents.NicTeamingAgent
 				{
 					OS_VERSION = OsInformation.Instance.OsVersion;
 				}
-				double num = 6.2;
+				double minOsVersion = 6.2;
 				log4.Debug("OS Version: " + OS_VERSION);
 				// Only the first three characters are parsed, so "6.3.9600" gives 6.3 and
 				// "10.0.17763" gives 10. as 10; a comma decimal separator is turned into a point
 				// first.
-				if (double.Parse(OS_VERSION.Substring(0, 3).Replace(",", "."), CultureInfo.InvariantCulture) < num)
+				if (double.Parse(OS_VERSION.Substring(0, 3).Replace(",", "."), CultureInfo.InvariantCulture) < minOsVersion)
 				{
 					// An old OS only marks the result Critical; it also skips the LBFO team report
 					// below, which runs only while the state is Ok.
@@ -43,11 +43,11 @@ namespace QuaneVex.Agents.NicTeamingAgent
 				netAdapter = getNetAdapter();
 				if (!isVirtualSensor)
 				{
-					List<NicTeam> list = new List<NicTeam>();
-					list = getNicTeams();
+					List<NicTeam> nicTeams = new List<NicTeam>();
+					nicTeams = getNicTeams();
 					// Tested only while still Ok, so an already failed run gets no extra
 					// noTeamsFound value.
-					if (list.Count == 0 && result.State == ResultState.Ok)
+					if (nicTeams.Count == 0 && result.State == ResultState.Ok)
 					{
 						result.addValue("noTeamsFound", new ResultValue(ResultState.Critical));
 						stringBuilder.AppendLine("--ERROR: No NIC Teams found on the system!");
@@ -55,9 +55,9 @@ namespace QuaneVex.Agents.NicTeamingAgent
 					}
 					if (result.State == ResultState.Ok)
 					{
-						int num2 = 0;
-						List<ResultValue> list2 = new List<ResultValue>();
-						foreach (NicTeam item in list)
+						int upTeamCount = 0;
+						List<ResultValue> teamValues = new List<ResultValue>();
+						foreach (NicTeam item in nicTeams)
 						{
 							if (ignoredteams.Contains(item.Name))
 							{
@@ -71,7 +71,7 @@ namespace QuaneVex.Agents.NicTeamingAgent
 								stringBuilder.AppendLine("--OK: Teaming state is " + item.Status);
 								// Counts Up teams; compared with the number of reported teams to
 								// decide the overview state.
-								num2++;
+								upTeamCount++;
 							}
 							else
 							{
@@ -88,57 +88,57 @@ namespace QuaneVex.Agents.NicTeamingAgent
 								// Member values carry their verdict in failReasonState and
 								// adapterStatus rather than in their own state; member problems do
 								// not change the team or overall state.
-								ResultValue resultValue2 = new ResultValue(ResultState.Unknown);
-								resultValue2.addValue("name", nicTeamMember.Value.Name);
-								resultValue2.addValue("failReasonStr", nicTeamMember.Value.FailureReason.ToString());
+								ResultValue memberValue = new ResultValue(ResultState.Unknown);
+								memberValue.addValue("name", nicTeamMember.Value.Name);
+								memberValue.addValue("failReasonStr", nicTeamMember.Value.FailureReason.ToString());
 								if (nicTeamMember.Value.FailureReason == FailureReason.NoFailure)
 								{
-									resultValue2.addValue("failReasonState", ResultState.Ok);
+									memberValue.addValue("failReasonState", ResultState.Ok);
 								}
 								else
 								{
-									resultValue2.addValue("failReasonState", ResultState.Critical);
+									memberValue.addValue("failReasonState", ResultState.Critical);
 								}
 								stringBuilder.AppendLine("------Member: " + nicTeamMember.Value.Name + ", failure reason: " + nicTeamMember.Value.FailureReason);
 								// A fresh adapter stands in when no match exists, so the null
 								// branch below never runs and an unmatched member shows the
 								// default Down admin state.
-								NetAdapter value = new NetAdapter();
+								NetAdapter memberAdapter = new NetAdapter();
 								if (netAdapter.ContainsKey(nicTeamMember.Value.InstanceId))
 								{
-									value = netAdapter[nicTeamMember.Value.InstanceId];
+									memberAdapter = netAdapter[nicTeamMember.Value.InstanceId];
 								}
-								if (value != null)
+								if (memberAdapter != null)
 								{
-									if (value.InterfaceAdminStatus == InterfaceAdminStatus.Up)
+									if (memberAdapter.InterfaceAdminStatus == InterfaceAdminStatus.Up)
 									{
-										resultValue2.addValue("adapterStatus", ResultState.Ok);
-										stringBuilder.AppendLine("------OK: Adapter state is " + value.InterfaceAdminStatus);
+										memberValue.addValue("adapterStatus", ResultState.Ok);
+										stringBuilder.AppendLine("------OK: Adapter state is " + memberAdapter.InterfaceAdminStatus);
 									}
 									else
 									{
-										resultValue2.addValue("adapterStatus", ResultState.Critical);
-										stringBuilder.AppendLine("------Error: Adapter state is " + value.InterfaceAdminStatus);
+										memberValue.addValue("adapterStatus", ResultState.Critical);
+										stringBuilder.AppendLine("------Error: Adapter state is " + memberAdapter.InterfaceAdminStatus);
 									}
-									resultValue2.addValue("adapterStatusStr", value.InterfaceAdminStatus.ToString());
+									memberValue.addValue("adapterStatusStr", memberAdapter.InterfaceAdminStatus.ToString());
 								}
 								else
 								{
 									stringBuilder.AppendLine("------ No Adapter found");
-									resultValue2.addValue("adapterStatus", ResultState.Critical);
-									resultValue2.addValue("adapterStatusStr", "N/A");
+									memberValue.addValue("adapterStatus", ResultState.Critical);
+									memberValue.addValue("adapterStatusStr", "N/A");
 								}
 								stringBuilder.AppendLine();
-								resultValue.addValue("members", resultValue2);
+								resultValue.addValue("members", memberValue);
 							}
-							list2.Add(resultValue);
+							teamValues.Add(resultValue);
 						}
 						// Zero reported teams here means every found team was in the ignore list,
 						// which is treated as Critical.
-						if (list2.Count > 0)
+						if (teamValues.Count > 0)
 						{
 							ResultValue teamOVVal = null;
-							if (num2 == list2.Count)
+							if (upTeamCount == teamValues.Count)
 							{
 								teamOVVal = new ResultValue(ResultState.Ok);
 							}
@@ -146,8 +146,8 @@ namespace QuaneVex.Agents.NicTeamingAgent
 							{
 								teamOVVal = new ResultValue(ResultState.Critical);
 							}
-							teamOVVal.addValue("succCnt", num2);
-							list2.ForEach(delegate(ResultValue items)
+							teamOVVal.addValue("succCnt", upTeamCount);
+							teamValues.ForEach(delegate(ResultValue items)
 							{
 								teamOVVal.addValue("items", items);
 							});
@@ -162,136 +162,136 @@ namespace QuaneVex.Agents.NicTeamingAgent
 				}
 				else
 				{
-					int num3 = 0;
-					Dictionary<string, VirtualEthernetSwitchNicTeamingSettingData> dictionary = null;
+					int healthySwitchCount = 0;
+					Dictionary<string, VirtualEthernetSwitchNicTeamingSettingData> teamingSettings = null;
 					Dictionary<string, VirtualEthernetSwitch> virtualEthernetSwitch = getVirtualEthernetSwitch();
-					dictionary = getVirtualEthernetSwitchNicTeaming();
-					Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
-					dictionary2 = getVirtualEthernetNicTeamingMember();
-					List<ResultValue> list3 = new List<ResultValue>();
-					foreach (KeyValuePair<string, VirtualEthernetSwitch> item2 in virtualEthernetSwitch)
+					teamingSettings = getVirtualEthernetSwitchNicTeaming();
+					Dictionary<string, string> teamingMembers = new Dictionary<string, string>();
+					teamingMembers = getVirtualEthernetNicTeamingMember();
+					List<ResultValue> switchValues = new List<ResultValue>();
+					foreach (KeyValuePair<string, VirtualEthernetSwitch> switchEntry in virtualEthernetSwitch)
 					{
-						VirtualEthernetSwitch value2 = item2.Value;
+						VirtualEthernetSwitch vSwitch = switchEntry.Value;
 						// Dynamic and Lacp are shown when no setting data matches the switch.
 						LoadBalancing loadBalancing = LoadBalancing.Dynamic;
 						TeamingMode teamingMode = TeamingMode.Lacp;
-						if (ignoredteams.Contains(value2.InstanceID))
+						if (ignoredteams.Contains(vSwitch.InstanceID))
 						{
 							continue;
 						}
-						foreach (KeyValuePair<string, VirtualEthernetSwitchNicTeamingSettingData> item3 in dictionary)
+						foreach (KeyValuePair<string, VirtualEthernetSwitchNicTeamingSettingData> settingEntry in teamingSettings)
 						{
-							VirtualEthernetSwitchNicTeamingSettingData value3 = item3.Value;
+							VirtualEthernetSwitchNicTeamingSettingData teamingSetting = settingEntry.Value;
 							// Substring match: a switch name that is contained in another switch's
 							// setting InstanceID can pick up the wrong settings; the first match
 							// wins.
-							if (value3.InstanceID.Contains(value2.InstanceID))
+							if (teamingSetting.InstanceID.Contains(vSwitch.InstanceID))
 							{
-								loadBalancing = value3.LoadBalancingAlg;
-								teamingMode = value3.TeamingMode;
+								loadBalancing = teamingSetting.LoadBalancingAlg;
+								teamingMode = teamingSetting.TeamingMode;
 								break;
 							}
 						}
-						ResultValue resultValue3 = null;
-						stringBuilder.AppendLine("Team: " + value2.InstanceID + ", teaming mode: " + teamingMode.ToString() + ", balancing: " + loadBalancing.ToString());
-						resultValue3 = new ResultValue(ResultState.Unknown);
-						resultValue3.addValue("name", value2.InstanceID);
-						resultValue3.addValue("teamingMode", teamingMode.ToString());
-						resultValue3.addValue("balancing", loadBalancing.ToString());
-						ResultValue resultValue4 = new ResultValue(ResultState.Unknown);
-						string text = string.Empty;
+						ResultValue switchValue = null;
+						stringBuilder.AppendLine("Team: " + vSwitch.InstanceID + ", teaming mode: " + teamingMode.ToString() + ", balancing: " + loadBalancing.ToString());
+						switchValue = new ResultValue(ResultState.Unknown);
+						switchValue.addValue("name", vSwitch.InstanceID);
+						switchValue.addValue("teamingMode", teamingMode.ToString());
+						switchValue.addValue("balancing", loadBalancing.ToString());
+						ResultValue memberValue = new ResultValue(ResultState.Unknown);
+						string deviceId = string.Empty;
 						// Stays true only while every matched member adapter is admin Up and
 						// operationally Up; a switch with no matched members still counts as
 						// healthy.
-						bool flag = true;
-						log4.Debug("length of teaming member " + dictionary2.Count);
-						foreach (KeyValuePair<string, string> item4 in dictionary2)
+						bool allMembersUp = true;
+						log4.Debug("length of teaming member " + teamingMembers.Count);
+						foreach (KeyValuePair<string, string> memberEntry in teamingMembers)
 						{
-							string value4 = item4.Value;
-							string key = item4.Key;
+							string antecedent = memberEntry.Value;
+							string key = memberEntry.Key;
 							// A member belongs to this switch when its Antecedent path text
 							// contains the switch name.
-							if (value4.Contains(value2.InstanceID))
+							if (antecedent.Contains(vSwitch.InstanceID))
 							{
 								// Takes the first braced GUID from the Dependent path, for example
 								// "...{AB12-...}..." gives "{AB12-...}", which is then used as the
 								// adapter DeviceId. Without braces IndexOf returns -1 and
 								// Substring throws.
-								int num4 = key.IndexOf("{");
-								int num5 = key.IndexOf("}") + 1;
-								string text2 = key.Substring(num4, num5 - num4);
-								log4.Debug(" actual tmp " + text2);
-								text = text2;
+								int guidStart = key.IndexOf("{");
+								int guidEnd = key.IndexOf("}") + 1;
+								string bracedGuid = key.Substring(guidStart, guidEnd - guidStart);
+								log4.Debug(" actual tmp " + bracedGuid);
+								deviceId = bracedGuid;
 								// As in the LBFO branch, the null check below never fails, so an
 								// unmatched DeviceId shows default Down states and fails the
 								// switch.
-								NetAdapter value5 = new NetAdapter();
-								resultValue4 = new ResultValue(ResultState.Unknown);
+								NetAdapter adapter = new NetAdapter();
+								memberValue = new ResultValue(ResultState.Unknown);
 								log4.Debug("getNetadapter");
-								if (netAdapter.ContainsKey(text))
+								if (netAdapter.ContainsKey(deviceId))
 								{
-									value5 = netAdapter[text];
+									adapter = netAdapter[deviceId];
 								}
-								if (value5 != null)
+								if (adapter != null)
 								{
-									resultValue4.addValue("name", value5.DeviceId);
-									if (value5.InterfaceAdminStatus == InterfaceAdminStatus.Up)
+									memberValue.addValue("name", adapter.DeviceId);
+									if (adapter.InterfaceAdminStatus == InterfaceAdminStatus.Up)
 									{
-										resultValue4.addValue("adapterStatus", ResultState.Ok);
-										stringBuilder.AppendLine("------OK: Adapter state is " + value5.InterfaceAdminStatus);
+										memberValue.addValue("adapterStatus", ResultState.Ok);
+										stringBuilder.AppendLine("------OK: Adapter state is " + adapter.InterfaceAdminStatus);
 									}
 									else
 									{
-										resultValue4.addValue("adapterStatus", ResultState.Critical);
-										stringBuilder.AppendLine("------Error: Adapter state is " + value5.InterfaceAdminStatus);
-										flag = false;
+										memberValue.addValue("adapterStatus", ResultState.Critical);
+										stringBuilder.AppendLine("------Error: Adapter state is " + adapter.InterfaceAdminStatus);
+										allMembersUp = false;
 									}
-									resultValue4.addValue("adapterStatusStr", value5.InterfaceAdminStatus.ToString());
-									if (value5.IntOpState == InterfaceOperationalStatus.Up)
+									memberValue.addValue("adapterStatusStr", adapter.InterfaceAdminStatus.ToString());
+									if (adapter.IntOpState == InterfaceOperationalStatus.Up)
 									{
-										resultValue4.addValue("intOptStatus", ResultState.Ok);
-										stringBuilder.AppendLine("------OK: Interface Operational state is " + value5.IntOpState);
+										memberValue.addValue("intOptStatus", ResultState.Ok);
+										stringBuilder.AppendLine("------OK: Interface Operational state is " + adapter.IntOpState);
 									}
 									else
 									{
-										resultValue4.addValue("intOptStatus", ResultState.Critical);
-										stringBuilder.AppendLine("------Error: Interface Operational state is " + value5.IntOpState);
-										flag = false;
+										memberValue.addValue("intOptStatus", ResultState.Critical);
+										stringBuilder.AppendLine("------Error: Interface Operational state is " + adapter.IntOpState);
+										allMembersUp = false;
 									}
-									resultValue4.addValue("intOptStatusStr", value5.IntOpState.ToString());
+									memberValue.addValue("intOptStatusStr", adapter.IntOpState.ToString());
 								}
 								else
 								{
 									stringBuilder.AppendLine("------ No Adapter found");
-									resultValue4.addValue("adapterStatus", ResultState.Critical);
-									resultValue4.addValue("adapterStatusStr", "N/A");
-									resultValue4.addValue("intOptStatus", ResultState.Critical);
-									resultValue4.addValue("intOptStatusStr", "N/A");
-									flag = false;
+									memberValue.addValue("adapterStatus", ResultState.Critical);
+									memberValue.addValue("adapterStatusStr", "N/A");
+									memberValue.addValue("intOptStatus", ResultState.Critical);
+									memberValue.addValue("intOptStatusStr", "N/A");
+									allMembersUp = false;
 								}
 								// Each matched member is added under the same "members" key, one
 								// value per adapter.
-								resultValue3.addValue("members", resultValue4);
+								switchValue.addValue("members", memberValue);
 							}
 							else
 							{
-								log4.Debug("------ No Adapter found for " + value4);
+								log4.Debug("------ No Adapter found for " + antecedent);
 							}
 						}
-						if (flag)
+						if (allMembersUp)
 						{
-							num3++;
+							healthySwitchCount++;
 						}
 						else
 						{
 							result.State = ResultState.Critical;
 						}
-						list3.Add(resultValue3);
+						switchValues.Add(switchValue);
 					}
-					if (list3.Count > 0)
+					if (switchValues.Count > 0)
 					{
 						ResultValue teamOVVal2 = null;
-						if (num3 == list3.Count)
+						if (healthySwitchCount == switchValues.Count)
 						{
 							teamOVVal2 = new ResultValue(ResultState.Ok);
 						}
@@ -299,8 +299,8 @@ namespace QuaneVex.Agents.NicTeamingAgent
 						{
 							teamOVVal2 = new ResultValue(ResultState.Critical);
 						}
-						teamOVVal2.addValue("succCnt", num3);
-						list3.ForEach(delegate(ResultValue items)
+						teamOVVal2.addValue("succCnt", healthySwitchCount);
+						switchValues.ForEach(delegate(ResultValue items)
 						{
 							teamOVVal2.addValue("items", items);
 						});
@@ -328,7 +328,7 @@ namespace QuaneVex.Agents.NicTeamingAgent
 
 		private List<NicTeam> getNicTeams()
 		{
-			List<NicTeam> list = new List<NicTeam>();
+			List<NicTeam> nicTeams = new List<NicTeam>();
 			string queryString = "SELECT * FROM MSFT_NetLbfoTeam";
 			using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\StandardCimv2", queryString))
 			{
@@ -349,15 +349,15 @@ namespace QuaneVex.Agents.NicTeamingAgent
 					}
 					nicTeam.Name = item.Properties["Name"].Value.ToString();
 					nicTeam.NicTeamMembers = getNicTeamMember(nicTeam.Name);
-					list.Add(nicTeam);
+					nicTeams.Add(nicTeam);
 				}
-				return list;
+				return nicTeams;
 			}
 		}
 
 		private Dictionary<string, NicTeamMember> getNicTeamMember(string teamLeader)
 		{
-			Dictionary<string, NicTeamMember> dictionary = new Dictionary<string, NicTeamMember>();
+			Dictionary<string, NicTeamMember> members = new Dictionary<string, NicTeamMember>();
 			// Backslashes and single quotes are escaped so the team name stays inside the WQL
 			// string literal.
 			string escapedTeam = (teamLeader ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
@@ -370,15 +370,15 @@ namespace QuaneVex.Agents.NicTeamingAgent
 					nicTeamMember.Name = item.Properties["Name"].Value.ToString();
 					nicTeamMember.FailureReason = (FailureReason)int.Parse(item.Properties["FailureReason"].Value.ToString());
 					nicTeamMember.InstanceId = item.Properties["InstanceID"].Value.ToString();
-					dictionary.Add(nicTeamMember.Name, nicTeamMember);
+					members.Add(nicTeamMember.Name, nicTeamMember);
 				}
-				return dictionary;
+				return members;
 			}
 		}
 
 		private Dictionary<string, NetAdapter> getNetAdapter()
 		{
-			Dictionary<string, NetAdapter> dictionary = new Dictionary<string, NetAdapter>();
+			Dictionary<string, NetAdapter> adapters = new Dictionary<string, NetAdapter>();
 			string queryString = "select * from MSFT_NetAdapter";
 			using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\StandardCimv2", queryString))
 			{
@@ -390,37 +390,37 @@ namespace QuaneVex.Agents.NicTeamingAgent
 					netAdapter.IntOpState = (InterfaceOperationalStatus)int.Parse(item.Properties["InterfaceOperationalStatus"].Value.ToString());
 					// DeviceID is the adapter GUID text that member InstanceId and the braced part
 					// of virtual member paths are looked up by.
-					dictionary.Add(netAdapter.DeviceId, netAdapter);
+					adapters.Add(netAdapter.DeviceId, netAdapter);
 				}
-				return dictionary;
+				return adapters;
 			}
 		}
 
 		private Dictionary<string, string> getVirtualEthernetNicTeamingMember()
 		{
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			Dictionary<string, string> antecedentByDependent = new Dictionary<string, string>();
 			string queryString = "select * from Msvm_VirtualEthernetSwitchNicTeamingMember";
 			using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\virtualization\\v2", queryString))
 			{
 				foreach (ManagementObject item in managementObjectSearcher.Get())
 				{
-					string text = item.Properties["Antecedent"].Value.ToString();
+					string antecedent = item.Properties["Antecedent"].Value.ToString();
 					string key = item.Properties["Dependent"].Value.ToString();
-					log4.Debug("key " + text);
+					log4.Debug("key " + antecedent);
 					log4.Debug("dependent " + key);
 					// Keyed by Dependent; a repeated Dependent keeps its first Antecedent.
-					if (!dictionary.ContainsKey(key))
+					if (!antecedentByDependent.ContainsKey(key))
 					{
-						dictionary.Add(key, text);
+						antecedentByDependent.Add(key, antecedent);
 					}
 				}
-				return dictionary;
+				return antecedentByDependent;
 			}
 		}
 
 		private Dictionary<string, VirtualEthernetSwitch> getVirtualEthernetSwitch()
 		{
-			Dictionary<string, VirtualEthernetSwitch> dictionary = new Dictionary<string, VirtualEthernetSwitch>();
+			Dictionary<string, VirtualEthernetSwitch> switches = new Dictionary<string, VirtualEthernetSwitch>();
 			string queryString = "select * from Msvm_VirtualEthernetSwitch";
 			using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\virtualization\\v2", queryString))
 			{
@@ -437,15 +437,15 @@ namespace QuaneVex.Agents.NicTeamingAgent
 						virtualEthernetSwitch.InstanceID = item.ToString();
 					}
 					// A repeated switch name throws on Add and fails the whole call.
-					dictionary.Add(virtualEthernetSwitch.InstanceID, virtualEthernetSwitch);
+					switches.Add(virtualEthernetSwitch.InstanceID, virtualEthernetSwitch);
 				}
-				return dictionary;
+				return switches;
 			}
 		}
 
 		private Dictionary<string, VirtualEthernetSwitchNicTeamingSettingData> getVirtualEthernetSwitchNicTeaming()
 		{
-			Dictionary<string, VirtualEthernetSwitchNicTeamingSettingData> dictionary = new Dictionary<string, VirtualEthernetSwitchNicTeamingSettingData>();
+			Dictionary<string, VirtualEthernetSwitchNicTeamingSettingData> settings = new Dictionary<string, VirtualEthernetSwitchNicTeamingSettingData>();
 			log4.Debug("test");
 			string queryString = "select * from Msvm_VirtualEthernetSwitchNicTeamingSettingData";
 			using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\virtualization\\v2", queryString))
@@ -463,49 +463,49 @@ namespace QuaneVex.Agents.NicTeamingAgent
 					{
 						virtualEthernetSwitchNicTeamingSettingData.InstanceID = item.ToString();
 					}
-					dictionary.Add(virtualEthernetSwitchNicTeamingSettingData.InstanceID, virtualEthernetSwitchNicTeamingSettingData);
+					settings.Add(virtualEthernetSwitchNicTeamingSettingData.InstanceID, virtualEthernetSwitchNicTeamingSettingData);
 				}
-				return dictionary;
+				return settings;
 			}
 		}
 
 		public Dictionary<string, string> getSetTeamNames()
 		{
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			Dictionary<string, VirtualEthernetSwitchNicTeamingSettingData> dictionary2 = null;
+			Dictionary<string, string> teamNames = new Dictionary<string, string>();
+			Dictionary<string, VirtualEthernetSwitchNicTeamingSettingData> teamingSettings = null;
 			Dictionary<string, VirtualEthernetSwitch> virtualEthernetSwitch = getVirtualEthernetSwitch();
-			dictionary2 = getVirtualEthernetSwitchNicTeaming();
+			teamingSettings = getVirtualEthernetSwitchNicTeaming();
 			// Result is discarded; the call only runs the member query.
 			getVirtualEthernetNicTeamingMember();
 			foreach (KeyValuePair<string, VirtualEthernetSwitch> item in virtualEthernetSwitch)
 			{
-				VirtualEthernetSwitch value = item.Value;
+				VirtualEthernetSwitch vSwitch = item.Value;
 				TeamingMode teamingMode = TeamingMode.Lacp;
-				foreach (KeyValuePair<string, VirtualEthernetSwitchNicTeamingSettingData> item2 in dictionary2)
+				foreach (KeyValuePair<string, VirtualEthernetSwitchNicTeamingSettingData> settingEntry in teamingSettings)
 				{
-					VirtualEthernetSwitchNicTeamingSettingData value2 = item2.Value;
-					if (value2.InstanceID.Contains(value.InstanceID))
+					VirtualEthernetSwitchNicTeamingSettingData teamingSetting = settingEntry.Value;
+					if (teamingSetting.InstanceID.Contains(vSwitch.InstanceID))
 					{
-						teamingMode = value2.TeamingMode;
+						teamingMode = teamingSetting.TeamingMode;
 						break;
 					}
 				}
 				// Two switches falling back to the same identifying text make Add throw.
-				dictionary.Add(value.InstanceID, teamingMode.ToString());
+				teamNames.Add(vSwitch.InstanceID, teamingMode.ToString());
 			}
-			return dictionary;
+			return teamNames;
 		}
 
 		public Dictionary<string, string> getNicTeamNames()
 		{
 			List<NicTeam> nicTeams = getNicTeams();
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			Dictionary<string, string> teamNames = new Dictionary<string, string>();
 			foreach (NicTeam item in nicTeams)
 			{
 				// Team names are both key and value; duplicate names throw on Add.
-				dictionary.Add(item.Name, item.Name);
+				teamNames.Add(item.Name, item.Name);
 			}
-			return dictionary;
+			return teamNames;
 		}
 	}
 }
