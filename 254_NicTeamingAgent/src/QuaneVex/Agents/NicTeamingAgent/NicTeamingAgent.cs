@@ -31,14 +31,14 @@ namespace QuaneVex.Agents.NicTeamingAgent
 					// names for virtual sensors.
 					ignoredteams = OCCRemoteListParser.parseRemoteList(base.Parameter["ignoredTeams"]);
 				}
-				bool flag = false;
+				bool isVirtual = false;
 				if (!isParameterEmpty("isVirtual"))
 				{
 					// bool.Parse throws on anything but true or false, which lands in the catch
 					// below and marks the check Critical.
-					flag = bool.Parse(base.Parameter["isVirtual"]);
+					isVirtual = bool.Parse(base.Parameter["isVirtual"]);
 				}
-				result = funcs.getNicTeaming(ignoredteams, flag, result);
+				result = funcs.getNicTeaming(ignoredteams, isVirtual, result);
 			}
 			catch (Exception ex)
 			{
@@ -61,7 +61,7 @@ namespace QuaneVex.Agents.NicTeamingAgent
 
 		public override List<AgentConfiguration> getConfigurations()
 		{
-			List<AgentConfiguration> list = new List<AgentConfiguration>();
+			List<AgentConfiguration> configurations = new List<AgentConfiguration>();
 			try
 			{
 				// The configuration is offered only when the server feature with id 20 is
@@ -69,13 +69,13 @@ namespace QuaneVex.Agents.NicTeamingAgent
 				if (ServerFeatures.HasServerFeatureById(20u))
 				{
 					AgentConfiguration item = new AgentConfiguration(base.AgentType, "Nic Teaming", 10);
-					list.Add(item);
+					configurations.Add(item);
 				}
 			}
 			catch (Exception)
 			{
 			}
-			return list;
+			return configurations;
 		}
 
 		public override RemoteData getRemoteData(string information)
@@ -85,14 +85,14 @@ namespace QuaneVex.Agents.NicTeamingAgent
 			{
 				// Defaults to false as in execute, so an empty isVirtual lists the LBFO teams
 				// that the check itself inspects.
-				bool result = false;
+				bool isVirtual = false;
 				if (!isParameterEmpty("isVirtual"))
 				{
-					result = bool.Parse(base.Parameter["isVirtual"]);
+					isVirtual = bool.Parse(base.Parameter["isVirtual"]);
 				}
-				Dictionary<string, string> dictionary = new Dictionary<string, string>();
-				dictionary = ((!result) ? funcs.getNicTeamNames() : funcs.getSetTeamNames());
-				foreach (KeyValuePair<string, string> item in dictionary)
+				Dictionary<string, string> teamNames = new Dictionary<string, string>();
+				teamNames = ((!isVirtual) ? funcs.getNicTeamNames() : funcs.getSetTeamNames());
+				foreach (KeyValuePair<string, string> item in teamNames)
 				{
 					remoteData.addValue(item.Key, item.Value);
 				}
