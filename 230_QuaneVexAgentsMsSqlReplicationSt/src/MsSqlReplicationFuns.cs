@@ -357,7 +357,7 @@ namespace QuaneVex.Agents.MsSqlReplicationStateAgent
                                         // warnings found" plus a ranking text.
                                         if (ret == (int)Status.Failed || monitorRank != string.Empty)
                                         {
-                                            var warning = (int)int.Parse(row["warning"].ToString());
+                                            var warning = int.Parse(row["warning"].ToString());
                                             var publisherName = row["publisher_db"].ToString();
                                             var publication = row["publication"].ToString();
                                             var subscriber = row["subscriber"].ToString();
@@ -405,10 +405,10 @@ namespace QuaneVex.Agents.MsSqlReplicationStateAgent
 
                                         if (ret == (int) Status.Failed || monitorRank != string.Empty)
                                         {
-                                            var warning = (int) int.Parse(row["warning"].ToString());
-                                            var publisherName = (string) row["publisher_db"].ToString();
-                                            var publication = (string) row["publication"].ToString();
-                                            var subscriber = (string) row["subscriber"].ToString();
+                                            var warning = int.Parse(row["warning"].ToString());
+                                            var publisherName = row["publisher_db"].ToString();
+                                            var publication = row["publication"].ToString();
+                                            var subscriber = row["subscriber"].ToString();
                                             if (monitorRank == string.Empty)
                                             {
                                                 retVal.Message.AppendLine("Subscription " + subscriber + "(" + publication +
