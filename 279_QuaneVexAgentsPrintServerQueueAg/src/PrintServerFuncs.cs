@@ -250,7 +250,7 @@ namespace QuaneVex.Agents.PrintServerQueueAgent
 
                             // Unknown (0) is treated like NoError. States listed in ignoredStates
                             // are matched on the enum name, for example "LowToner".
-                            if (printState != ExtendedErrorState.NoError && (int)printState != 0 && !isExtendedErrorStateIgnored(ignoredStates,printState))
+                            if (printState != ExtendedErrorState.NoError && printState != ExtendedErrorState.Unknown && !isExtendedErrorStateIgnored(ignoredStates,printState))
                             {
                                 isFaliled = true;
                                 itemResultInfo.AppendLine("----ERROR: Extended Printer Status is " + printState.ToString());
