@@ -30,7 +30,7 @@ namespace QuaneVex.Agents.MySQLReplicationHealthAgent
             try
             {
                 // The threshold is recorded first so the measurement exists even when connecting
-                // fails; line 144 later overwrites it with the real lag.
+                // fails; the real lag is set on it further down.
                 result.MeasurementValues = new MeasurementValues(secondsBehind, MeasurementUnit.Seconds);
                 databaseManager = new DatabaseManager(new MySQL(dbName, host, port, username, password));
                 databaseManager.dbConnect();
@@ -169,7 +169,7 @@ namespace QuaneVex.Agents.MySQLReplicationHealthAgent
                 catch (Exception e)
                 {
                     log4.Error("MySqlReplicationHealth logic", e);
-                    // This message is overwritten at line 173 by the collected text; only the
+                    // This message is overwritten at the end by the collected text; only the
                     // state and unknownErr value show the failure.
                     result.Message = "Could not execute Replication Health.";
                     result.State = ResultState.Error;
