@@ -507,7 +507,7 @@ namespace QuaneVex.Agents.MobotixHealthAgent
                 request.Headers[HttpRequestHeader.Authorization] = "Basic " + enc;
                 if (urlStart.Equals("https://"))
                 {
-                    request.ServerCertificateValidationCallback += delegate(object sender2, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                    request.ServerCertificateValidationCallback += delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                     {
 
 
