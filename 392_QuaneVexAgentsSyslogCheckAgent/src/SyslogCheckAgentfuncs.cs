@@ -305,7 +305,7 @@ namespace QuaneVex.Agents.SyslogCheckAgent {
                                 sb.AppendLine("---Total messages in db: " + totalCount);
 
                                 var lastMessages = link.getLast5SyslogMessages();
-                                List<ResultValue> list123 = new List<ResultValue>();
+                                List<ResultValue> lineValues = new List<ResultValue>();
 
                                 sb.AppendLine("---Last 5 messages found: ");
                                 foreach (var x in lastMessages) {
@@ -344,11 +344,11 @@ namespace QuaneVex.Agents.SyslogCheckAgent {
                                     sb.AppendLine();
 
 
-                                    list123.Add(lineValueRes);
+                                    lineValues.Add(lineValueRes);
                                 }
                                 ResultValue sysLogVal = new ResultValue(ResultState.Unknown);
                                 sysLogVal.addValue("totalCnt", totalCount);
-                                list123.ForEach(item => {
+                                lineValues.ForEach(item => {
                                     sysLogVal.addValue("items", item);
                                 });
                                 result.addValue("dbInfo", sysLogVal);
