@@ -197,8 +197,8 @@ namespace QuaneVex.Agents.TerraManagementAgent
                 ManualResetEvent wait = new ManualResetEvent(false);
 
                 string percentage = null;
-                string obj = PathTools.getDataFolder();
-                string fullDownload = Path.Combine(obj, "Terra Management Agent.exe");
+                string dataFolder = PathTools.getDataFolder();
+                string fullDownload = Path.Combine(dataFolder, "Terra Management Agent.exe");
                 if (File.Exists(fullDownload))
                 {
                     File.Delete(fullDownload);
@@ -209,9 +209,9 @@ namespace QuaneVex.Agents.TerraManagementAgent
                     {
                         File.Copy(file, fullDownload, overwrite: true);
                     }
-                    catch (Exception ex9)
+                    catch (Exception ex)
                     {
-                        log4.Debug("TerraMan copy setup", ex9);
+                        log4.Debug("TerraMan copy setup", ex);
                     }
                     wait.Set();
                 }, delegate (Exception ex)
@@ -240,7 +240,7 @@ namespace QuaneVex.Agents.TerraManagementAgent
                         startInfo.UseShellExecute = false;
                         startInfo.CreateNoWindow = true;
                         process.StartInfo = startInfo;
-                        process.StartInfo.WorkingDirectory = obj;
+                        process.StartInfo.WorkingDirectory = dataFolder;
                         process.Start();
                         process.WaitForExit();
                         exitCode = process.ExitCode;
@@ -333,10 +333,10 @@ namespace QuaneVex.Agents.TerraManagementAgent
             {
                 WMI wmi = new WMI("cimv2");
                 System.Management.ManagementObjectCollection collection = wmi.query("select * from Win32_BIOS");
-                foreach (System.Management.ManagementObject obj2 in collection)
+                foreach (System.Management.ManagementObject bios in collection)
                 {
-                    sNum = obj2["SerialNumber"].ToString();
-                    obj2.Dispose();
+                    sNum = bios["SerialNumber"].ToString();
+                    bios.Dispose();
                 }
                 collection.Dispose();
             }
