@@ -109,13 +109,13 @@ namespace WPFStyles
                         {
                             // Worked case: caret 3 in five dots removes index 2 and leaves the
                             // caret at 2.
-                            int num = CaretIndex;
+                            int newCaretIndex = CaretIndex;
                             if (CaretIndex > 0 && CaretIndex < Text.Length)
                             {
-                                num--;
+                                newCaretIndex--;
                             }
                             RemoveFromSecureString(CaretIndex - 1, 1);
-                            CaretIndex = num;
+                            CaretIndex = newCaretIndex;
                         }
                         // Handled even when nothing was removed, so the TextBox never edits Text
                         // on its own.
