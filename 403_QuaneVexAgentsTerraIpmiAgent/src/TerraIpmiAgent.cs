@@ -618,7 +618,7 @@ namespace QuaneVex.Agents.TerraIpmiAgent
                                     {
                                         foreach (JObject dataObj in prop.Value)
                                         {
-                                            rsensor.addValue(prop.Name, (object)dataObj);
+                                            rsensor.addValue(prop.Name, dataObj);
                                         }
                                     }
 
