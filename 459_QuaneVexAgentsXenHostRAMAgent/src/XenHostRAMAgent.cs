@@ -226,8 +226,8 @@ namespace QuaneVex.Agents.XenHostRAMAgent
                                     ramVal = new ResultValue(ResultState.SuccessMaskValue);
                                     sb.AppendLine("RAM Usage is OK : " + freeRamPerc + " %, Used Memory : " + Math.Round(usedMemory / 1024, 0) + " MB");
                                 }
-                                ramVal.addValue("ramUsagePerc", (object)freeRamPerc);
-                                ramVal.addValue("ramUsage", (object)(Math.Round(usedMemory / 1024, 0) + " MB"));
+                                ramVal.addValue("ramUsagePerc", freeRamPerc);
+                                ramVal.addValue("ramUsage", Math.Round(usedMemory / 1024, 0) + " MB");
                                 rams.Add(ramVal);
                             }
                         }
@@ -255,7 +255,7 @@ namespace QuaneVex.Agents.XenHostRAMAgent
                             ramOOVal.addValue("items", items);
                         });
 
-                        ramOOVal.addValue("succCnt", (object)successValCnt);
+                        ramOOVal.addValue("succCnt", successValCnt);
                         result.addValue("ram", ramOOVal);
                     }
                 }
