@@ -285,7 +285,7 @@ namespace QuaneVex.Agents.TanssHealthAgent
                                             processRes.addValue("webRamState", ResultState.OK);
                                             output.AppendLine("------OK: RAM usage is " + totalWebRAM.getAsMByte() + " MB");
                                         }
-                                        processRes.addValue("webRam", (long)totalWebRAM.getAsMByte());
+                                        processRes.addValue("webRam", totalWebRAM.getAsMByte());
                                         processRes.addValue("webRamPerc", webRAMPerc);
                                     }
                                     else
@@ -390,7 +390,7 @@ namespace QuaneVex.Agents.TanssHealthAgent
                                             processRes.addValue("dbRamState", ResultState.OK);
                                             output.AppendLine("------OK: RAM usage is " + totalDBRAM.getAsMByte() + " MB");
                                         }
-                                        processRes.addValue("dbRam", (long)totalDBRAM.getAsMByte());
+                                        processRes.addValue("dbRam", totalDBRAM.getAsMByte());
                                         processRes.addValue("dbRamPerc", dbRAMPerc);
                                     }
                                     else
