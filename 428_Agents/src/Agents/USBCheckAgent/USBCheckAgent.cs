@@ -65,7 +65,7 @@ namespace Agents.USBCheckAgent
                 {
                     // A value other than "true" or "false" makes bool.Parse throw, which lands in
                     // the catch below and reports the run as an init error.
-                    isVirtual = (bool)bool.Parse(Parameter["isVirtual"]);
+                    isVirtual = bool.Parse(Parameter["isVirtual"]);
                 }
 
                 result = func.getUSBInformation
