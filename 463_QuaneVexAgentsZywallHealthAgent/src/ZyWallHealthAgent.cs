@@ -340,8 +340,8 @@ namespace QuaneVex.Agents.ZywallHealthAgent
                                     TrafficInfo ti = ifcTraffic[ifc];
                                     DateTime now = DateTime.UtcNow;
                                     double secs = (now - ti.lastTime).TotalSeconds;
-                                    double usedIn = (double)((inOct - ti.inOctets) * 8d) / secs;
-                                    double usedOut = (double)((outOct - ti.outOctets) * 8d) / secs;
+                                    double usedIn = ((inOct - ti.inOctets) * 8d) / secs;
+                                    double usedOut = ((outOct - ti.outOctets) * 8d) / secs;
                                     usedIn = Math.Round(usedIn, 1);
                                     usedOut = Math.Round(usedOut, 1);
                                     result.MeasurementValues.setValue(ifc + " IN", usedIn);
