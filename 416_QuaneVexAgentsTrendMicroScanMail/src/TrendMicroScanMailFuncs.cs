@@ -1063,7 +1063,7 @@ namespace QuaneVex.Agents.TrendMicroScanMailAgent
 			bool result = true;
 			// Any action not listed here counts as unhandled, including ID_UNKNOWN (used when
 			// filter_action is null) and any unlisted numeric value cast from the database. Only
-			// the listed success results and the raw values 222 and 223 count as handled.
+			// the listed success results, 222 and 223 among them, count as handled.
 			if ( (action == QuaneVex.Agents.TrendMicroScanMailAgent.Action.ID_SCAN_RESULT_CLEAN_SUCCESS) ||
 					(action == QuaneVex.Agents.TrendMicroScanMailAgent.Action.ID_SCAN_RESULT_DELETE_SUCCESS) ||
 					(action == QuaneVex.Agents.TrendMicroScanMailAgent.Action.ID_SCAN_RESULT_QUARANTINE_SUCCESS) ||
@@ -1092,8 +1092,8 @@ namespace QuaneVex.Agents.TrendMicroScanMailAgent
 					(action == QuaneVex.Agents.TrendMicroScanMailAgent.Action.ID_SCAN_RESULT_MESSAGE_QUARANTINE_TO_USER_SPAM_FOLDER_SUCCESS) ||
 					(action == QuaneVex.Agents.TrendMicroScanMailAgent.Action.ID_SCAN_RESULT_MESSAGE_TEMP_QUARANTINE_FOR_DDA_SUCCESS) ||
 					(action == QuaneVex.Agents.TrendMicroScanMailAgent.Action.ID_SCAN_RESULT_MESSAGE_COPY_CONT_FOR_DDA_SUCCESS) ||
-					((int)action == 222) ||
-					((int)action == 223)
+					(action == QuaneVex.Agents.TrendMicroScanMailAgent.Action.ID_SCAN_RESULT_MESSAGE_DISCONNECT_SUCESS) ||
+					(action == QuaneVex.Agents.TrendMicroScanMailAgent.Action.ID_SCAN_RESULT_MESSAGE_PASS_CONNECTION_SUCESS)
 					)
 			{
 				// The result is inverted: false means the detection was handled, true means it
