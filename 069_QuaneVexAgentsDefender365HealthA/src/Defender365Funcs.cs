@@ -325,10 +325,10 @@ namespace QuaneVex.Agents.Defender365HealthAgent
                             result.State = DataTypes.Agents.ResultState.Crit;
                             result.addValue("alerts",
                                 new ResultValue(DataTypes.Agents.ResultState.Crit)
-                                    .addValue("threatFamily", (object)a.ThreatName)
-                                    .addValue("title", (object)a.Title)
-                                    .addValue("computer", (object)a.DnsName)
-                                    .addValue("desc", (object)a.Description)
+                                    .addValue("threatFamily", a.ThreatName)
+                                    .addValue("title", a.Title)
+                                    .addValue("computer", a.DnsName)
+                                    .addValue("desc", a.Description)
                                     .addValue("lastUpdate", a.LastUpdate.ToString()).addValue("sev", a.Severity));
                             sb.AppendLine("--Alert " + a.Title + " found , last updated on " +
                                           a.LastUpdate.ToString());
