@@ -288,7 +288,7 @@ namespace QuaneVex.Agents.DriveSpaceAgent
                         GenericUnit totalSpace = new GenericUnit(drv.TotalSize, MeasurementUnit.Byte);
                         // Free space as a percentage of the total, one decimal. Example: 50 GB
                         // free of 200 GB gives 25.0.
-                        double percent_free = (double)((double)availableSpace.getAsByte() / (double)totalSpace.getAsByte() * 100);
+                        double percent_free = (double)availableSpace.getAsByte() / (double)totalSpace.getAsByte() * 100;
                         percent_free = Math.Round(percent_free, 1);
                         // GBytes is the default display unit. Only an absolute threshold changes
                         // it, to the threshold's own unit.
@@ -592,7 +592,7 @@ namespace QuaneVex.Agents.DriveSpaceAgent
                     {
                         // Serializing a null list produces the text "null", so that value is
                         // skipped like an empty entry.
-                        lastPoints = (List<SpaceMeasurePoint>)Newtonsoft.Json.JsonConvert.DeserializeObject<List<SpaceMeasurePoint>>(dbEntry);
+                        lastPoints = Newtonsoft.Json.JsonConvert.DeserializeObject<List<SpaceMeasurePoint>>(dbEntry);
                     }
                 }
             }
@@ -720,7 +720,7 @@ namespace QuaneVex.Agents.DriveSpaceAgent
             {
                 availableSpace = new GenericUnit(drv.AvailableFreeSpace, MeasurementUnit.Byte);
                 GenericUnit totalSpace = new GenericUnit(drv.TotalSize, MeasurementUnit.Byte);
-                double percent_free = (double)((double)availableSpace.getAsByte() / (double)totalSpace.getAsByte() * 100);
+                double percent_free = (double)availableSpace.getAsByte() / (double)totalSpace.getAsByte() * 100;
                 percent_free = Math.Round(percent_free, 1);
                 // Uses a 0 to 100 percent scale with the minimum free percent as its limit.
                 result.MValues = new MeasurementValues(100, minPercentFree, MeasurementUnit.Percent);
