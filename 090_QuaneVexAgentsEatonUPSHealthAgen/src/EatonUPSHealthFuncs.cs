@@ -287,7 +287,7 @@ namespace QuaneVex.Agents.EatonUPSHealthAgent
 
 
                 //Volt
-                double volt = (double)(Int32.Parse(snmp.getSNMPValue(IPADDR, BAT_VOLTAGE, community)) / 10.0);
+                double volt = Int32.Parse(snmp.getSNMPValue(IPADDR, BAT_VOLTAGE, community)) / 10.0;
                 strBldr.AppendLine("--INFO: Current Voltage: " + volt.ToString() + " V");
 
 
