@@ -386,7 +386,7 @@ namespace QuaneVex.Agents.FSecureHealthAgent
                             // be logged, leaving the entries from the first row.
                             data.Add("DaysTillEnd",int.Parse(queryobj["DaysTillEndDate"].ToString()));
                             data.Add("ExpirationDate",ManagementDateTimeConverter.ToDateTime(queryobj["EndDate"].ToString()));
-                            data.Add("Name",(string)(queryobj["SubscriptionName"].ToString()));
+                            data.Add("Name",queryobj["SubscriptionName"].ToString());
                         }
                     }
                 } catch (Exception) {
