@@ -47,7 +47,7 @@ namespace QuaneVex.Agents.DellOpenManageEnvironmentAgent
                 {
                     if (!isParameterEmpty("community"))
                     {
-                        community = (String)Parameter["community"];
+                        community = Parameter["community"];
                     }
                 }
                 catch
