@@ -30,7 +30,7 @@ namespace QuaneVex.Agents.EverrunHealthAgent
             try
             {
                 //Get the parameters we need [1] = IP ADRESS, 
-                String ipAdress = (String) Parameter["ip"];
+                String ipAdress = Parameter["ip"];
 
                 // The community defaults to "public" and the severity defaults to "minor" when
                 // those parameters are empty.
