@@ -1263,21 +1263,21 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                 CDOEXM.MailboxStoreDBClass mailboxstoredb = new CDOEXM.MailboxStoreDBClass();
                 CDOEXM.PublicStoreDBClass publicstoredb = new CDOEXM.PublicStoreDBClass();
                 string servername = Dns.GetHostName();
-                exchangeserver.DataSource.Open(servername, null, (ADODB.ConnectModeEnum)1, (ADODB.RecordCreateOptionsEnum)33554432, (ADODB.RecordOpenOptionsEnum)8388608, null, null);
+                exchangeserver.DataSource.Open(servername, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
 
 
                 foreach (string name in (IEnumerable)exchangeserver.StorageGroups)
                 {
-                    storagegroup.DataSource.Open(name, null, (ADODB.ConnectModeEnum)1, (ADODB.RecordCreateOptionsEnum)33554432, (ADODB.RecordOpenOptionsEnum)8388608, null, null);
+                    storagegroup.DataSource.Open(name, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
                     foreach (string mbName in (IEnumerable)storagegroup.MailboxStoreDBs)
                     {
-                        mailboxstoredb.DataSource.Open(mbName, null, (ADODB.ConnectModeEnum)1, (ADODB.RecordCreateOptionsEnum)33554432, (ADODB.RecordOpenOptionsEnum)8388608, null, null);
+                        mailboxstoredb.DataSource.Open(mbName, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
                         result.Add(mailboxstoredb.Name, mailboxstoredb.Status.ToString());
                     }
 
                     foreach (string publicname in (IEnumerable)storagegroup.PublicStoreDBs)
                     {
-                        publicstoredb.DataSource.Open(publicname, null, (ADODB.ConnectModeEnum)1, (ADODB.RecordCreateOptionsEnum)33554432, (ADODB.RecordOpenOptionsEnum)8388608, null, null);
+                        publicstoredb.DataSource.Open(publicname, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
                         result.Add(publicstoredb.Name, publicstoredb.Status.ToString());
                     }
 
@@ -1300,18 +1300,18 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                 CDOEXM.MailboxStoreDBClass mailboxstoredb = new CDOEXM.MailboxStoreDBClass();
                 CDOEXM.PublicStoreDBClass publicstoredb = new CDOEXM.PublicStoreDBClass();
                 string servername = Dns.GetHostName();
-                exchangeserver.DataSource.Open(servername, null, (ADODB.ConnectModeEnum)1, (ADODB.RecordCreateOptionsEnum)33554432, (ADODB.RecordOpenOptionsEnum)8388608, null, null);
+                exchangeserver.DataSource.Open(servername, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
 
 
                 foreach (string name in (IEnumerable)exchangeserver.StorageGroups)
                 {
-                    storagegroup.DataSource.Open(name, null, (ADODB.ConnectModeEnum)1, (ADODB.RecordCreateOptionsEnum)33554432, (ADODB.RecordOpenOptionsEnum)8388608, null, null);
+                    storagegroup.DataSource.Open(name, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
                     this.oldMessage.AppendLine("Check on storage group " + storagegroup.Name);
                     ResultValue info1 = new ResultValue(ResultState.Info);
                     info1.addValue("name", storagegroup.Name);
                     foreach (string mbName in (IEnumerable)storagegroup.MailboxStoreDBs)
                     {
-                        mailboxstoredb.DataSource.Open(mbName, null, (ADODB.ConnectModeEnum)1, (ADODB.RecordCreateOptionsEnum)33554432, (ADODB.RecordOpenOptionsEnum)8388608, null, null);
+                        mailboxstoredb.DataSource.Open(mbName, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
                         // This cast runs before the selection test and outside the inner try
                         // blocks. A null backup time here throws and ends the whole 2003 check in
                         // the outer catch.
@@ -1404,7 +1404,7 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                     this.oldMessage.AppendLine(Environment.NewLine);
                     foreach (string publicname in (IEnumerable)storagegroup.PublicStoreDBs)
                     {
-                        publicstoredb.DataSource.Open(publicname, null, (ADODB.ConnectModeEnum)1, (ADODB.RecordCreateOptionsEnum)33554432, (ADODB.RecordOpenOptionsEnum)8388608, null, null);
+                        publicstoredb.DataSource.Open(publicname, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adOpenIfExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
                         var dateFull= ((DateTime)publicstoredb.LastFullBackupTime);
                         ResultValue info = null;
                         if (chosenDBs.Contains("AllDbs") || chosenDBs.Contains(publicstoredb.Name))
