@@ -522,24 +522,24 @@ namespace QuaneVex.Agents.FindalyzeDomainHealthAgent
                                 JObject severity = (JObject)issues["severity"];
                                 if (severity.ContainsKey("informational"))
                                 {
-                                    int num = int.Parse(((JValue)severity["informational"]).Value.ToString());
+                                    int issueCount = int.Parse(((JValue)severity["informational"]).Value.ToString());
                                     // The totals are the sums across domains. For example, domains
                                     // with 2 and 3 critical issues give overview.Critical = 5.
-                                    overview.Informational += num;
-                                    data.Informational = num;
+                                    overview.Informational += issueCount;
+                                    data.Informational = issueCount;
                                 }
 
                                 if (severity.ContainsKey("attention_needed"))
                                 {
-                                    int num = int.Parse(((JValue)severity["attention_needed"]).Value.ToString());
-                                    overview.Warnings += num;
-                                    data.Warnings = num;
+                                    int issueCount = int.Parse(((JValue)severity["attention_needed"]).Value.ToString());
+                                    overview.Warnings += issueCount;
+                                    data.Warnings = issueCount;
                                 }
                                 if (severity.ContainsKey("critical"))
                                 {
-                                    int num = int.Parse(((JValue)severity["critical"]).Value.ToString());
-                                    overview.Critical += num;
-                                    data.Critical = num;
+                                    int issueCount = int.Parse(((JValue)severity["critical"]).Value.ToString());
+                                    overview.Critical += issueCount;
+                                    data.Critical = issueCount;
                                 }
                             }
                         }
@@ -661,22 +661,22 @@ namespace QuaneVex.Agents.FindalyzeDomainHealthAgent
                                 JObject severity = (JObject)issues["severity"];
                                 if (severity.ContainsKey("informational"))
                                 {
-                                    int num = int.Parse(((JValue)severity["informational"]).Value.ToString());
-                                    overview.Informational += num;
-                                    data.Informational = num;
+                                    int issueCount = int.Parse(((JValue)severity["informational"]).Value.ToString());
+                                    overview.Informational += issueCount;
+                                    data.Informational = issueCount;
                                 }
 
                                 if (severity.ContainsKey("attention_needed"))
                                 {
-                                    int num = int.Parse(((JValue)severity["attention_needed"]).Value.ToString());
-                                    overview.Warnings += num;
-                                    data.Warnings = num;
+                                    int issueCount = int.Parse(((JValue)severity["attention_needed"]).Value.ToString());
+                                    overview.Warnings += issueCount;
+                                    data.Warnings = issueCount;
                                 }
                                 if (severity.ContainsKey("critical"))
                                 {
-                                    int num = int.Parse(((JValue)severity["critical"]).Value.ToString());
-                                    overview.Critical += num;
-                                    data.Critical = num;
+                                    int issueCount = int.Parse(((JValue)severity["critical"]).Value.ToString());
+                                    overview.Critical += issueCount;
+                                    data.Critical = issueCount;
                                 }
                             }
                         }
@@ -718,19 +718,19 @@ namespace QuaneVex.Agents.FindalyzeDomainHealthAgent
                     JObject severity = (JObject)issues;
                     if (severity.ContainsKey("informational"))
                     {
-                        int num = int.Parse(((JValue)severity["informational"]).Value.ToString());
-                        overview.Informational += num;
+                        int issueCount = int.Parse(((JValue)severity["informational"]).Value.ToString());
+                        overview.Informational += issueCount;
                     }
 
                     if (severity.ContainsKey("attention_needed"))
                     {
-                        int num = int.Parse(((JValue)severity["attention_needed"]).Value.ToString());
-                        overview.Warnings += num;
+                        int issueCount = int.Parse(((JValue)severity["attention_needed"]).Value.ToString());
+                        overview.Warnings += issueCount;
                     }
                     if (severity.ContainsKey("critical"))
                     {
-                        int num = int.Parse(((JValue)severity["critical"]).Value.ToString());
-                        overview.Critical += num;
+                        int issueCount = int.Parse(((JValue)severity["critical"]).Value.ToString());
+                        overview.Critical += issueCount;
                     }
                 }
 
