@@ -717,9 +717,9 @@ namespace QuaneVex.Agents.EsetClientAgent
                     // The file is read as UTF-16 and may carry data before and after the XML; only
                     // the range from "<?xml" through "</ESET>" is parsed (7 is the length of
                     // "</ESET>").
-                    using (StreamReader str = new StreamReader(dataFolder, Encoding.Unicode))
+                    using (StreamReader reader = new StreamReader(dataFolder, Encoding.Unicode))
                     {
-                        xmlString = str.ReadToEnd();
+                        xmlString = reader.ReadToEnd();
                         xmlString = xmlString.Substring(xmlString.IndexOf("<?xml"));
                         xmlString = xmlString.Remove(xmlString.IndexOf("</ESET>") + 7);
                     }
