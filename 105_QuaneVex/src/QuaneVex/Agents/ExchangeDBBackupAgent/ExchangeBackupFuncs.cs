@@ -421,9 +421,9 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
 
                     foreach (var item in mbs)
                     {
-                        JObject temp2 = (JObject)item;
-                        var dbName = ((JValue)temp2["Name"]).Value.ToString();
-                        var dbAllStatus = ((JValue)temp2["Mounted"]).Value.ToString();
+                        JObject dbEntry = (JObject)item;
+                        var dbName = ((JValue)dbEntry["Name"]).Value.ToString();
+                        var dbAllStatus = ((JValue)dbEntry["Mounted"]).Value.ToString();
                         if (!string.IsNullOrEmpty(dbName))
                         {
                             // Dictionary.Add throws on a duplicate name. A mailbox and a public
@@ -435,9 +435,9 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
 
                     foreach (var item in pbs)
                     {
-                        JObject temp2 = (JObject)item;
-                        var dbName = ((JValue)temp2["Name"]).Value.ToString();
-                        var dbAllStatus = ((JValue)temp2["Mounted"]).Value.ToString();
+                        JObject dbEntry = (JObject)item;
+                        var dbName = ((JValue)dbEntry["Name"]).Value.ToString();
+                        var dbAllStatus = ((JValue)dbEntry["Mounted"]).Value.ToString();
                         if (!string.IsNullOrEmpty(dbName))
                         {
                             result.Add(dbName, dbAllStatus);
@@ -712,8 +712,8 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
 
                                         foreach (var temp in mbs)
                                         {
-                                            var temp2 = (JObject)temp;
-                                            var databaseName = ((JValue)temp2["Name"]).Value.ToString();
+                                            var dbEntry = (JObject)temp;
+                                            var databaseName = ((JValue)dbEntry["Name"]).Value.ToString();
                                             if(!String.IsNullOrEmpty(databaseName))
                                             {
                                                 // Selection is by substring of the chosenDBs string,
@@ -730,7 +730,7 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                                                 DateTime lastFullB = DateTime.MinValue;
                                                 try
                                                 {
-                                                    string lastFullBString = ((JValue)temp2["LastFullBackup"]).Value.ToString();
+                                                    string lastFullBString = ((JValue)dbEntry["LastFullBackup"]).Value.ToString();
                                                     
                                                     // Invariant-culture parsing is tried first. The
                                                     // exact US format is the fallback, and it uses a
@@ -752,7 +752,7 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                                                 {
                                                     try
                                                     {
-                                                        log4.Debug("Datetime Parse error: " + ((JValue)temp2["LastFullBackup"]).Value.ToString(), e);
+                                                        log4.Debug("Datetime Parse error: " + ((JValue)dbEntry["LastFullBackup"]).Value.ToString(), e);
                                                     }
                                                     catch (Exception e2)
                                                     {
@@ -768,7 +768,7 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                                                 DateTime lastIncB = DateTime.MinValue;
                                                 try
                                                 {
-                                                    string lastIncBString = ((JValue)temp2["LastIncrementalBackupTime"]).Value.ToString();
+                                                    string lastIncBString = ((JValue)dbEntry["LastIncrementalBackupTime"]).Value.ToString();
 
                                                     try
                                                     {
@@ -784,7 +784,7 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                                                 {
                                                     try
                                                     {
-                                                        log4.Debug("Datetime Parse error: " + ((JValue)temp2["LastIncrementalBackupTime"]).Value.ToString(), e);
+                                                        log4.Debug("Datetime Parse error: " + ((JValue)dbEntry["LastIncrementalBackupTime"]).Value.ToString(), e);
                                                     }
                                                     catch (Exception e2)
                                                     {
@@ -927,8 +927,8 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
 
                                         foreach (var temp in pbs)
                                         {
-                                            var temp2 = (JObject)temp;
-                                            var databaseName = ((JValue)temp2["Name"]).Value.ToString();
+                                            var dbEntry = (JObject)temp;
+                                            var databaseName = ((JValue)dbEntry["Name"]).Value.ToString();
                                             if (!String.IsNullOrEmpty(databaseName))
                                             {
                                                 if (!(chosenDBs.Contains("AllDbs") || chosenDBs.Contains(databaseName)))
@@ -942,13 +942,13 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                                                     // Public folder times use only the invariant parse,
                                                     // with no exact-format fallback as in the mailbox
                                                     // loop. A time that fails to parse becomes MinValue.
-                                                    lastFullB = DateTime.Parse(((JValue)temp2["LastFullBackup"]).Value.ToString(), CultureInfo.InvariantCulture);
+                                                    lastFullB = DateTime.Parse(((JValue)dbEntry["LastFullBackup"]).Value.ToString(), CultureInfo.InvariantCulture);
                                                 }
                                                 catch (Exception e)
                                                 {
                                                     try
                                                     {
-                                                        log4.Debug("Datetime Parse error: " + ((JValue)temp2["LastFullBackup"]).Value.ToString(), e);
+                                                        log4.Debug("Datetime Parse error: " + ((JValue)dbEntry["LastFullBackup"]).Value.ToString(), e);
                                                     }
                                                     catch (Exception)
                                                     {
@@ -960,13 +960,13 @@ namespace QuaneVex.Agents.ExchangeDBBackupAgent
                                                 DateTime lastIncB = DateTime.MinValue;
                                                 try
                                                 {
-                                                    lastIncB = DateTime.Parse(((JValue)temp2["LastIncrementalBackupTime"]).Value.ToString(), CultureInfo.InvariantCulture);
+                                                    lastIncB = DateTime.Parse(((JValue)dbEntry["LastIncrementalBackupTime"]).Value.ToString(), CultureInfo.InvariantCulture);
                                                 }
                                                 catch (Exception e)
                                                 {
                                                     try
                                                     {
-                                                        log4.Debug("Datetime Parse error: " + ((JValue)temp2["LastIncrementalBackupTime"]).Value.ToString(), e);
+                                                        log4.Debug("Datetime Parse error: " + ((JValue)dbEntry["LastIncrementalBackupTime"]).Value.ToString(), e);
                                                     }
                                                     catch (Exception)
                                                     {
