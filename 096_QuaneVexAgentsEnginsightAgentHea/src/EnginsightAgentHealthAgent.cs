@@ -178,11 +178,11 @@ namespace QuaneVex.Agents.EnginsightAgentHealthAgent
                     {
                     }
 
-                    Dictionary<string, string> test = funcs.getAllHosts(host, port, clientID, clientSecret);
+                    Dictionary<string, string> hosts = funcs.getAllHosts(host, port, clientID, clientSecret);
 
                     // Each key/value pair from getAllHosts is passed on unchanged as one
                     // selectable entry.
-                    foreach (KeyValuePair<string, string> entry in test)
+                    foreach (KeyValuePair<string, string> entry in hosts)
                     {
                         remoteData.addValue(entry.Key, entry.Value);
                     }
