@@ -1176,11 +1176,11 @@ namespace QuaneVex.Agents.SymantecBackupExecAgent
             if (resetTimeDuration != DateTime.MinValue)
             {
                 string resetTime = String.Format("{0:yyyy-MM-dd HH:mm:ss}", resetTimeDuration);
-                SQL_COMMAND = string.Format(JOB_ELAPSED_TIME_WITH_DATE, (object)jobId.ToString(), resetTime); //inserted job id
+                SQL_COMMAND = string.Format(JOB_ELAPSED_TIME_WITH_DATE, jobId.ToString(), resetTime); //inserted job id
             }
             else
             {
-                SQL_COMMAND = string.Format(JOB_ELAPSED_TIME, (object)jobId.ToString()); //inserted job id
+                SQL_COMMAND = string.Format(JOB_ELAPSED_TIME, jobId.ToString()); //inserted job id
             }
 
             DataTable result = db.sendSqlCommandV2(SQL_COMMAND, false);
@@ -1296,7 +1296,7 @@ namespace QuaneVex.Agents.SymantecBackupExecAgent
             List<long> fineSizeTemp = new List<long>();
             long[] retArr = new long[2];
 
-            DataTable result = db.sendSqlCommandV2(string.Format(JOB_TOTAL_BYTES, (object)jobId.ToString()), false);
+            DataTable result = db.sendSqlCommandV2(string.Format(JOB_TOTAL_BYTES, jobId.ToString()), false);
 
             double percent = percentUser / 100.0;
 
@@ -1525,7 +1525,7 @@ namespace QuaneVex.Agents.SymantecBackupExecAgent
                 string retString = string.Empty;
                 db = new DatabaseManager(msSql);
                 db.dbConnect();
-                DataTable result = db.sendSqlCommandV2(string.Format(JOB_ALERT_MSG, (object)GUID), false);
+                DataTable result = db.sendSqlCommandV2(string.Format(JOB_ALERT_MSG, GUID), false);
                 foreach (DataRow row in result.Rows)
                 {
                     string alertMSg = row["AlertMessage"].ToString();
@@ -1711,7 +1711,7 @@ namespace QuaneVex.Agents.SymantecBackupExecAgent
 
                     try
                     {
-                        dbServer = Key.GetValue("Server Database Server Name", (object)string.Empty).ToString();
+                        dbServer = Key.GetValue("Server Database Server Name", string.Empty).ToString();
                     }
                     catch (Exception ex)
                     {
@@ -1725,7 +1725,7 @@ namespace QuaneVex.Agents.SymantecBackupExecAgent
                     {
                         try
                         {
-                            dbInstance = Key.GetValue("Server Database Instance Name", (object)"").ToString();
+                            dbInstance = Key.GetValue("Server Database Instance Name", "").ToString();
                         }
                         catch (Exception ex)
                         {
