@@ -39,7 +39,7 @@ namespace QuaneVex.Agents.SymantecEndpointProtectionAgent
             try
             {
                 // we first get the parameter
-                string pw = (string)base.Parameter["password"];
+                string pw = base.Parameter["password"];
 
                 // the two following values are for the active/inactive-state
                 int daysServer = 2;
@@ -157,7 +157,7 @@ namespace QuaneVex.Agents.SymantecEndpointProtectionAgent
                     try
                     {
                         // we first get the parameter
-                        string pw = (string)base.Parameter["password"];
+                        string pw = base.Parameter["password"];
 
                         // add items to Remote Data object
                         Dictionary<string, OnlineStatus> clients = funcs.getClients(pw);
