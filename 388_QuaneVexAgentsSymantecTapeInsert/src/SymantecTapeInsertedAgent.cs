@@ -284,7 +284,7 @@ namespace QuaneVex.Agents.SymantecTapeInsertedAgent
                                 // When several media rows come back the last label wins; no rows
                                 // leaves the name empty, meaning no tape.
                                 foreach(DataRow dr in mtable.Rows){
-                                    TapeName = (string)dr["MediaLabel"].ToString();
+                                    TapeName = dr["MediaLabel"].ToString();
                                 }
                                 // Only one last tape and one mount date are stored for the whole
                                 // check, so with several drives each drive compares against the
@@ -454,7 +454,7 @@ namespace QuaneVex.Agents.SymantecTapeInsertedAgent
                         DataTable mtable = dbMan.sendSqlCommandV2(String.Format(MOUNTED_MEDIA_INFO,idx.MediaID),false);
                         string TapeName = string.Empty;
                         foreach(DataRow dr in mtable.Rows){
-                            TapeName = (string)dr["MediaLabel"].ToString();
+                            TapeName = dr["MediaLabel"].ToString();
                         }
                         if (TapeName == string.Empty){
                             // Add throws on a duplicate drive name, which ends the whole listing
