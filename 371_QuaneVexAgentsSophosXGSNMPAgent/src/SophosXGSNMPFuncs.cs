@@ -613,7 +613,7 @@ namespace QuaneVex.Agents.SophosXGSNMPAgent
                                 {
                                     // A raw value of 0 is reported as deactive rather than printed
                                     // through the enum.
-                                    if ((int)item.StatusConnect == 0)
+                                    if (item.StatusConnect == IPSecVPNConnStatus.inactive)
                                     {
                                         this.oldMessage.AppendLine("---ERROR: VPN " + item.Name + " connection state is deactive");
                                     }
