@@ -228,8 +228,8 @@ namespace QuaneVex.Agents.BasicConcentratorAgent
                         result.State = ResultState.UnknownError;
                         message.AppendLine("-------ID: " + agent.Key);
                         message.AppendLine("-------Message: " + agent.Value);
-                        rv.addValue("id", (object)agent.Key);
-                        rv.addValue("msg", (object)agent.Value);
+                        rv.addValue("id", agent.Key);
+                        rv.addValue("msg", agent.Value);
                         result.addValue("fAgents", rv);
                         message.AppendLine();
                     }
@@ -252,15 +252,15 @@ namespace QuaneVex.Agents.BasicConcentratorAgent
                     foreach (KeyValuePair<string, ConcentratorAgent> agent in agents)
                     {
                         ResultValue rv = new ResultValue(ResultState.Info);
-                        rv.addValue("id", (object)agent.Key);
-                        rv.addValue("name", (object)agent.Value.Agent.name);
+                        rv.addValue("id", agent.Key);
+                        rv.addValue("name", agent.Value.Agent.name);
                         message.AppendLine("--Agent: " + agent.Key);
                         message.AppendLine("---------Name: " + agent.Value.Agent.name);
                         if (agent.Value.State != null)
                         {
                             if (agent.Value.State.state)
                             {
-                                rv.addValue("isErr", (object)1);
+                                rv.addValue("isErr", 1);
                                 // Every occurrence of the id is replaced and its brackets are left
                                 // in place. For example, "[12] == OK" becomes "["Error"] == "OK"",
                                 // and the brackets are removed afterwards.
@@ -269,14 +269,14 @@ namespace QuaneVex.Agents.BasicConcentratorAgent
                             }
                             else
                             {
-                                rv.addValue("isSucc", (object)1);
+                                rv.addValue("isSucc", 1);
                                 compareString = compareString.Replace(agent.Key, "\"OK\"");
                                 message.AppendLine("---------State: OK");
                             }
                         }
                         else
                         {
-                            rv.addValue("noStat", (object)1);
+                            rv.addValue("noStat", 1);
                             // An agent without any state is put into the condition as
                             // "NotInitalized", so comparisons with "OK" or "Error" do not match
                             // it.
@@ -310,7 +310,7 @@ namespace QuaneVex.Agents.BasicConcentratorAgent
                     {
                         log4.Error("Concentrator, rpn parse", ex);
                         ResultValue rv = new ResultValue(ResultState.UnknownError);
-                        rv.addValue("msg", (object)"unknown");
+                        rv.addValue("msg", "unknown");
                         result.State = ResultState.UnknownError;
                         result.addValue("rpnParsingErr", rv);
                         message.AppendLine("--ERROR: Problems while evaluating the given condition");
@@ -329,7 +329,7 @@ namespace QuaneVex.Agents.BasicConcentratorAgent
                             message.AppendLine("----RAW: " + rpnParser.getErrorMessage());
                             result.State = ResultState.UnknownError;
                             ResultValue rv = new ResultValue(ResultState.UnknownError);
-                            rv.addValue("msg", (object)rpnParser.getErrorMessage());
+                            rv.addValue("msg", rpnParser.getErrorMessage());
                             result.addValue("rpnParsingErr", rv);
                         }
                         else
@@ -342,7 +342,7 @@ namespace QuaneVex.Agents.BasicConcentratorAgent
 
                                 if (!String.IsNullOrEmpty(successMessage))
                                 {
-                                    rv.addValue("message", (object)successMessage);
+                                    rv.addValue("message", successMessage);
                                     message.AppendLine("-----Message: " + successMessage);
                                 }
                             }
@@ -356,14 +356,14 @@ namespace QuaneVex.Agents.BasicConcentratorAgent
 
                                 if (!String.IsNullOrEmpty(errorMessage))
                                 {
-                                    rv.addValue("message", (object)errorMessage);
+                                    rv.addValue("message", errorMessage);
                                     message.AppendLine("-----Message: " + errorMessage);
                                 }
                             }
 
                             // The stored condition is the substituted form, with quoted states in
                             // place of ids.
-                            rv.addValue("cond", (object)compareString);
+                            rv.addValue("cond", compareString);
                             message.AppendLine("-----Condition: " + compareString);
                             result.addValue("condInfo", rv);
                         }
