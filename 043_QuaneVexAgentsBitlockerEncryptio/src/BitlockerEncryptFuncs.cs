@@ -97,7 +97,7 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                     result.State = ResultState.Error;
                     // This ResultValue is built and then dropped, so the detected software name
                     // never reaches the result; only the extEncryptApp key below is reported.
-                    new ResultValue(ResultState.Error).addValue("software", (object)foundEncr);
+                    new ResultValue(ResultState.Error).addValue("software", foundEncr);
                     sbOut.AppendLine("---ERROR: Detected other installed encryption software!");
                     result.addValue("extEncryptApp", new ResultValue(ResultState.Error));
                 }
@@ -318,11 +318,11 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                                     enableAutoUnlock(volume.DriveLetter);
                                 }
                                 ResultValue volumeVale = new ResultValue(ResultState.NotInitialized);
-                                volumeVale.addValue("name", (object)namei.Name);
+                                volumeVale.addValue("name", namei.Name);
                                 // Progress comes from the list read at the top of this block, not
                                 // from the fresh per-volume query used for the done count.
-                                volumeVale.addValue("encPerc", (object)namei.CryptedInPercent);
-                                volumeVale.addValue("encStateStr", (object)namei.ConState.ToString());
+                                volumeVale.addValue("encPerc", namei.CryptedInPercent);
+                                volumeVale.addValue("encStateStr", namei.ConState.ToString());
                                 result.addValue("encProgress", volumeVale);
                                 sbOut.AppendLine("---Check on volume " + namei.Name);
                                 sbOut.AppendLine("------Status: " + namei.ConState.ToString());
@@ -359,52 +359,52 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                                 // are reported only.
                                 bool volDone = true;
                                 ResultValue volumeVale = new ResultValue(ResultState.NotInitialized);
-                                volumeVale.addValue("name", (object)volume.Name);
+                                volumeVale.addValue("name", volume.Name);
                                 sbOut.AppendLine("---Check on volume " + volume.Name);
 
-                                volumeVale.addValue("convStateStr", (object)volume.ConState.ToString());
+                                volumeVale.addValue("convStateStr", volume.ConState.ToString());
                                 if (volume.ConState == ConversionStatus.FULLY_ENCRYPTED)
                                 {
-                                    volumeVale.addValue("convState", (object)ResultState.Ok);
+                                    volumeVale.addValue("convState", ResultState.Ok);
                                     sbOut.AppendLine("----OK: Volume is encrypted");
                                 }
                                 else
                                 {
                                     volDone = false;
-                                    volumeVale.addValue("convState", (object)ResultState.Error);
+                                    volumeVale.addValue("convState", ResultState.Error);
                                     sbOut.AppendLine("----ERROR: Volume is not encrypted");
                                 }
 
-                                volumeVale.addValue("activeStateStr", (object)volume.IsActiveState.ToString());
+                                volumeVale.addValue("activeStateStr", volume.IsActiveState.ToString());
                                 if (volume.IsActiveState != ProtectionStatus.PROTECTED)
                                 {
                                     volDone = false;
-                                    volumeVale.addValue("activeState", (object)ResultState.Error);
+                                    volumeVale.addValue("activeState", ResultState.Error);
                                     sbOut.AppendLine("----ERROR: State is " + volume.IsActiveState.ToString());
                                 }
                                 else
                                 {
-                                    volumeVale.addValue("activeState", (object)ResultState.Ok);
+                                    volumeVale.addValue("activeState", ResultState.Ok);
                                     sbOut.AppendLine("----OK: State is " + volume.IsActiveState.ToString());
                                 }
 
 
-                                volumeVale.addValue("lockState", (object)volume.LockState.ToString());
+                                volumeVale.addValue("lockState", volume.LockState.ToString());
                                 sbOut.AppendLine("----INFO: LockState is " + volume.LockState.ToString());
 
-                                volumeVale.addValue("cryptedMethodStr", (object)volume.CryptingMethod.ToString());
+                                volumeVale.addValue("cryptedMethodStr", volume.CryptingMethod.ToString());
                                 sbOut.AppendLine("----INFO: Encryption is " + volume.CryptingMethod.ToString());
 
                                 if (!hasRelevantKeyProtectors(volume, useTPM))
                                 {
                                     volDone = false;
-                                    volumeVale.addValue("keyProtectState", (object)ResultState.Error);
+                                    volumeVale.addValue("keyProtectState", ResultState.Error);
                                     sbOut.AppendLine("----ERROR: Missing key protectors!");
                                 }
                                 else
                                 {
-                                    volumeVale.addValue("hasKeyProt", (object)1);
-                                    volumeVale.addValue("keyProtectState", (object)ResultState.Ok);
+                                    volumeVale.addValue("hasKeyProt", 1);
+                                    volumeVale.addValue("keyProtectState", ResultState.Ok);
                                     sbOut.AppendLine("----OK: All required key protectors!");
                                 }
 
@@ -429,8 +429,8 @@ namespace QuaneVex.Agents.BitlockerEncryptionAgent
                                 overallVolumeRes = new ResultValue(ResultState.Error);
                                 result.State = ResultState.Error;
                             }
-                            overallVolumeRes.addValue("succCnt", (object)any);
-                            volumes.ForEach(items => overallVolumeRes.addValue("items", (object)items));
+                            overallVolumeRes.addValue("succCnt", any);
+                            volumes.ForEach(items => overallVolumeRes.addValue("items", items));
                             result.addValue("bitLockVol", overallVolumeRes);
                         }
                         else
