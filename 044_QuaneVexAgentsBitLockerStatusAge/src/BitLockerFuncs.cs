@@ -339,7 +339,7 @@ namespace QuaneVex.Agents.BitLockerStatusAgent
                             result.State = ResultState.Critical;
                         }
                         volumeOOVal.addValue("succCnt", successCount);
-                        volumeValues.ForEach(item => volumeOOVal.addValue("items", (object)item));
+                        volumeValues.ForEach(item => volumeOOVal.addValue("items", item));
                         result.addValue("bitLockVol", volumeOOVal);
                     }
                     else
@@ -364,7 +364,7 @@ namespace QuaneVex.Agents.BitLockerStatusAgent
                             ignoredValues.Add(ignoredValue);
                         }
                         ResultValue ignOOVal = new ResultValue(ResultState.Info);
-                        ignoredValues.ForEach(item => ignOOVal.addValue("items", (object)item));
+                        ignoredValues.ForEach(item => ignOOVal.addValue("items", item));
                         result.addValue("ignVol", ignOOVal);
                     }
                 }
