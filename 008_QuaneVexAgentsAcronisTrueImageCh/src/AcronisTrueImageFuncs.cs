@@ -851,14 +851,14 @@ namespace QuaneVex.Agents.AcronisTrueImageCheckAgent
                         {
                             return string.Empty;
                         }
-                        object value4 = key.GetValue(property);
-                        if (value4 == null)
+                        object valueToken = key.GetValue(property);
+                        if (valueToken == null)
                         {
                             return string.Empty;
                         }
-                        string text = value4.ToString();
-                        log4.Debug("FolderPath from registry (" + property + ") in view " + registryView.ToString() + ": " + text);
-                        return text;
+                        string folderPath = valueToken.ToString();
+                        log4.Debug("FolderPath from registry (" + property + ") in view " + registryView.ToString() + ": " + folderPath);
+                        return folderPath;
                     }
                 }
             }
