@@ -268,7 +268,7 @@ namespace QuaneVex.Agents.ArcServeUDPHealthAgent
                                 job.addValue("jobStateStr", soverallStatus.ToString());
                                 // Column index 3 is utcendtime in the select list. If the column
                                 // order in the query changes, this index must change with it.
-                                DateTime endTime = FromUnixTime((long)(Int64.Parse(reader.GetValues()[3])));
+                                DateTime endTime = FromUnixTime(Int64.Parse(reader.GetValues()[3]));
                                 job.addValue("lastFinish", endTime.ToLocalTime().ToString());
                                 sbJobs.AppendLine("------INFO: Last finish time is " + endTime.ToLocalTime().ToString());
                                 // Every job is added under the same key, "jobInf", so result has
@@ -423,7 +423,7 @@ namespace QuaneVex.Agents.ArcServeUDPHealthAgent
                                                 }
                                             }
                                             job.addValue("jobStateStr", soverallStatus.ToString());
-                                            DateTime endTime = FromUnixTime((long)(Int64.Parse(reader.GetValues()[3])));
+                                            DateTime endTime = FromUnixTime(Int64.Parse(reader.GetValues()[3]));
                                             job.addValue("lastFinish", endTime.ToLocalTime().ToString());
                                             sbJobs.AppendLine("------INFO: Last finish time is " + endTime.ToLocalTime().ToString());
                                             result.addValue("jobInf", job);
@@ -510,7 +510,7 @@ namespace QuaneVex.Agents.ArcServeUDPHealthAgent
                                     continue;
                                 }
                                 
-                                DateTime endTime = FromUnixTime((long)(Int64.Parse(reader.GetValues()[3])));
+                                DateTime endTime = FromUnixTime(Int64.Parse(reader.GetValues()[3]));
                                 log4.Debug("Found job within maxDays: " + jName + ",time: " + endTime.ToString());
                                 log4.Debug("maxDays: " + maxDaysWithoutABackup.ToString());
                                 found = true;
@@ -571,7 +571,7 @@ namespace QuaneVex.Agents.ArcServeUDPHealthAgent
                                                 continue;
                                             }
                                             
-                                            DateTime endTime = FromUnixTime((long)(Int64.Parse(reader.GetValues()[3])));
+                                            DateTime endTime = FromUnixTime(Int64.Parse(reader.GetValues()[3]));
                                             log4.Debug("Found rps within maxDays: " + jName + ",time: " + endTime.ToString());
                                             log4.Debug("maxDays: " + maxDaysWithoutABackup.ToString());
                                             foundRep = true;
@@ -852,7 +852,7 @@ namespace QuaneVex.Agents.ArcServeUDPHealthAgent
                 while (readerLog.Read())
                 {
                     // Column 1 is utctime in LOG_JOB's select list, stored in milliseconds.
-                    DateTime time = FromUnixTime((long)(Int64.Parse(readerLog.GetValues()[1])));
+                    DateTime time = FromUnixTime(Int64.Parse(readerLog.GetValues()[1]));
 
                     //Specify the log msg
                     string logmsg = readerLog["logmsg"].ToString();
