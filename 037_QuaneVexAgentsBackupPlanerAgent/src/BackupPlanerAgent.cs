@@ -35,12 +35,12 @@ namespace QuaneVex.Agents.BackupPlanerAgent
 			try
 			{
                  int daysToCheck = 5;
-                 string username = (string)this.Parameter["email"];
-                 string password = (string)this.Parameter["password"];
+                 string username = this.Parameter["email"];
+                 string password = this.Parameter["password"];
                  if (!this.isParameterEmpty("daysToAlert")){
                       // If the value does not parse, TryParse sets daysToCheck to 0 rather than
                       // keeping the default of 5, so a bad "daysToAlert" checks with 0 days.
-                      int.TryParse((string)this.Parameter["daysToAlert"], out daysToCheck);
+                      int.TryParse(this.Parameter["daysToAlert"], out daysToCheck);
                  }                
 
                  result = this.funcs.getBackupPlanerStatus(username, password, daysToCheck, result);                
