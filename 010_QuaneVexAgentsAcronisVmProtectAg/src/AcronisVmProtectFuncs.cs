@@ -243,7 +243,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
 
                         List<ResultValue> items = new List<ResultValue>();
 
-                        JArray mainArray = (JArray)((JArray)JArray.Parse(line)).First["result"];
+                        JArray mainArray = (JArray)JArray.Parse(line).First["result"];
 
                         if (mainArray.Count == 0)
                         {
@@ -388,7 +388,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                     log4.Error("JSON_RESPONSE: " + line);
 
 
-                        JProperty loginObj =(JProperty)( (JObject)JObject.Parse(line)).First;
+                        JProperty loginObj =(JProperty)JObject.Parse(line).First;
                         if (loginObj.Name == "error_id")
                         {
                             string ident = ((JValue)loginObj.Value).Value.ToString();
@@ -472,7 +472,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                         line = reader.ReadToEnd();
                         line = line.Trim();
 
-                        JProperty loginObj = (JProperty)((JObject)JObject.Parse(line)).First;
+                        JProperty loginObj = (JProperty)JObject.Parse(line).First;
                         if (loginObj.Name == "error_id")
                             {
                                 log4.Debug("Log off failed from AcronisVmProtect");
@@ -614,7 +614,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
             {
                
 
-                JArray mainArray = (JArray)((JArray)JArray.Parse(json)).First["result"];
+                JArray mainArray = (JArray)JArray.Parse(json).First["result"];
 
                 if (mainArray.Count != 0)
                 {
@@ -660,7 +660,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
         {
             try
             {
-                JArray mainArray = (JArray)((JArray)JArray.Parse(json)).First["result"];
+                JArray mainArray = (JArray)JArray.Parse(json).First["result"];
                 bool taskCheckDone = false;
 
                 if (mainArray.Count == 0)
