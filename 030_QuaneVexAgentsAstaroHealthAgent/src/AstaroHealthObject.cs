@@ -277,7 +277,7 @@ namespace QuaneVex.Agents.AstaroHealthAgent
                         {
                             foreach (JProperty prop2 in prop.Children())
                             {
-                                JObject obj = (JObject)((JProperty)prop2).Value;
+                                JObject obj = (JObject)prop2.Value;
                                 AstaroWlanInfo2 info = new AstaroWlanInfo2();
                                 foreach (JProperty p in obj.Properties())
                                 {
@@ -323,7 +323,7 @@ namespace QuaneVex.Agents.AstaroHealthAgent
                         {
                             foreach (JProperty prop2 in prop.Children())
                             {
-                                JObject obj = (JObject)((JProperty)prop2).Value;
+                                JObject obj = (JObject)prop2.Value;
                                 AstaroWlanInfo info = new AstaroWlanInfo();
                                 foreach (JProperty p in obj.Properties())
                                 {
@@ -652,7 +652,7 @@ namespace QuaneVex.Agents.AstaroHealthAgent
                         {
                             foreach (JProperty prop2 in prop.Children())
                             {
-                                JObject obj = (JObject)((JProperty)prop2).Value;
+                                JObject obj = (JObject)prop2.Value;
                                 AstaroWlanInfo2 info = new AstaroWlanInfo2();
                                 foreach (JProperty p in obj.Properties())
                                 {
@@ -686,7 +686,7 @@ namespace QuaneVex.Agents.AstaroHealthAgent
                         {
                             foreach (JProperty prop2 in prop.Children())
                             {
-                                JObject obj = (JObject)((JProperty)prop2).Value;
+                                JObject obj = (JObject)prop2.Value;
                                 AstaroWlanInfo info = new AstaroWlanInfo();
                                 foreach (JProperty p in obj.Properties())
                                 {
@@ -944,7 +944,7 @@ namespace QuaneVex.Agents.AstaroHealthAgent
             List<AstaroInterface> list = new List<AstaroInterface>();
             try
             {
-                foreach (JProperty property in ((JObject)((JObject)obj.First)).Children())
+                foreach (JProperty property in ((JObject)obj.First).Children())
                 {
                     JArray virtualArr = (JArray)property.Value;
                     // Each property is a port holding an array of its interfaces, and empty arrays
