@@ -506,7 +506,7 @@ namespace QuaneVex.Agents.BintecHealthAgent
                                                 long valIn = long.Parse(result_table[i, IF_OCTECTS_IN - 1].Data.ToString());
                                                 long valOut = long.Parse(result_table[i, IF_OCTECTS_OUT - 1].Data.ToString());
 
-                                                BandwidthIF bandValIF = (BandwidthIF)lastValuesPerInterface[intName];
+                                                BandwidthIF bandValIF = lastValuesPerInterface[intName];
                                                 // When a counter is lower than the stored value (a
                                                 // wrap or a device reset), this pass reports no
                                                 // usage, but the baseline is still replaced below.
@@ -717,7 +717,7 @@ namespace QuaneVex.Agents.BintecHealthAgent
                                 {
                                     // If a peer row has no status row, this throws and the whole
                                     // tunnel section is reported as unavailable.
-                                    OperState stat = (OperState)tunnelState[val.Key];
+                                    OperState stat = tunnelState[val.Key];
 
                                     ResultValue intInf = null;
                                     // Anything other than UP, including DORMANT, is an error for
