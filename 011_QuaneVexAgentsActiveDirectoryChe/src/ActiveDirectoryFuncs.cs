@@ -939,7 +939,7 @@ namespace QuaneVex.Agents.ActiveDirectoryCheckAgent
             {
                 // With all three credentials set, the tool runs as that user. Element 1 of the
                 // returned array is taken as standard output.
-                message = ((object[])ProgramStarter.startAndGetStandardOut(username, domain, password, cmd_name, arguments, Environment.CurrentDirectory))[1].ToString();
+                message = ProgramStarter.startAndGetStandardOut(username, domain, password, cmd_name, arguments, Environment.CurrentDirectory)[1].ToString();
             }
             else
             {
