@@ -143,12 +143,12 @@ namespace QuaneVex.Client.UPnP.Connector
         /// </summary>
         public string Sync_sendData(string guid, string data)
         {
-            UPnPArgument[] array = new UPnPArgument[2];
-            array[0] = new UPnPArgument("guid", guid);
-            array[1] = new UPnPArgument("data", data);
-            object result = this._S.InvokeSync("sendData", array);
-            guid = (string)array[0].DataValue;
-            data = (string)array[1].DataValue;
+            UPnPArgument[] args = new UPnPArgument[2];
+            args[0] = new UPnPArgument("guid", guid);
+            args[1] = new UPnPArgument("data", data);
+            object result = this._S.InvokeSync("sendData", args);
+            guid = (string)args[0].DataValue;
+            data = (string)args[1].DataValue;
             return (string)result;
         }
         public void sendData(string guid, string data)
@@ -161,10 +161,10 @@ namespace QuaneVex.Client.UPnP.Connector
         /// </summary>
         public void sendData(string guid, string data, object _Tag, CpSensorhubService.Delegate_OnResult_sendData _Callback)
         {
-            UPnPArgument[] array = new UPnPArgument[2];
-            array[0] = new UPnPArgument("guid", guid);
-            array[1] = new UPnPArgument("data", data);
-            this._S.InvokeAsync("sendData", array, new object[]
+            UPnPArgument[] args = new UPnPArgument[2];
+            args[0] = new UPnPArgument("guid", guid);
+            args[1] = new UPnPArgument("data", data);
+            this._S.InvokeAsync("sendData", args, new object[]
             {
                 _Tag,
                 _Callback
@@ -172,25 +172,25 @@ namespace QuaneVex.Client.UPnP.Connector
         }
         private void Sink_sendData(UPnPService sender, string MethodName, UPnPArgument[] Args, object RetVal, object _Tag)
         {
-            object[] array = (object[])_Tag;
+            object[] tagAndCallback = (object[])_Tag;
             // A per-call callback takes precedence; the shared OnResult_sendData event fires only
             // when no callback was given.
-            if (array[1] != null)
+            if (tagAndCallback[1] != null)
             {
-                ((CpSensorhubService.Delegate_OnResult_sendData)array[1])(this, (string)Args[0].DataValue, (string)Args[1].DataValue, (string)RetVal, null, array[0]);
+                ((CpSensorhubService.Delegate_OnResult_sendData)tagAndCallback[1])(this, (string)Args[0].DataValue, (string)Args[1].DataValue, (string)RetVal, null, tagAndCallback[0]);
                 return;
             }
-            this.OnResult_sendData_Event.Fire(this, (string)Args[0].DataValue, (string)Args[1].DataValue, (string)RetVal, null, array[0]);
+            this.OnResult_sendData_Event.Fire(this, (string)Args[0].DataValue, (string)Args[1].DataValue, (string)RetVal, null, tagAndCallback[0]);
         }
         private void Error_Sink_sendData(UPnPService sender, string MethodName, UPnPArgument[] Args, UPnPInvokeException e, object _Tag)
         {
-            object[] array = (object[])_Tag;
-            if (array[1] != null)
+            object[] tagAndCallback = (object[])_Tag;
+            if (tagAndCallback[1] != null)
             {
-                ((CpSensorhubService.Delegate_OnResult_sendData)array[1])(this, (string)Args[0].DataValue, (string)Args[1].DataValue, (string)UPnPService.CreateObjectInstance(typeof(string), null), e, array[0]);
+                ((CpSensorhubService.Delegate_OnResult_sendData)tagAndCallback[1])(this, (string)Args[0].DataValue, (string)Args[1].DataValue, (string)UPnPService.CreateObjectInstance(typeof(string), null), e, tagAndCallback[0]);
                 return;
             }
-            this.OnResult_sendData_Event.Fire(this, (string)Args[0].DataValue, (string)Args[1].DataValue, (string)UPnPService.CreateObjectInstance(typeof(string), null), e, array[0]);
+            this.OnResult_sendData_Event.Fire(this, (string)Args[0].DataValue, (string)Args[1].DataValue, (string)UPnPService.CreateObjectInstance(typeof(string), null), e, tagAndCallback[0]);
         }
         public event CpSensorhubService.Delegate_OnResult_sendData OnResult_sendData
         {
