@@ -41,15 +41,15 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
             {
                 return (obj) =>
                 {
-                    var obj2 = obj as ChatMessage;
-                    if (obj2 == null)
+                    var chatMessage = obj as ChatMessage;
+                    if (chatMessage == null)
                     {
                         return string.Empty;
                     }
 
                     // An empty string is returned for non-ChatMessage items so the control still
                     // gets a value.
-                    return obj2.User_FirstName + " " + obj2.User_Name;
+                    return chatMessage.User_FirstName + " " + chatMessage.User_Name;
                 };
             }
         }
@@ -60,13 +60,13 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
             {
                 return (obj) =>
                 {
-                    var obj2 = obj as ChatMessage;
-                    if (obj2 != null)
+                    var chatMessage = obj as ChatMessage;
+                    if (chatMessage != null)
                     {
                         // Each part adds its first character only when present, so a missing first
                         // name gives a single initial and both missing gives an empty string.
-                        string firstInitial = string.IsNullOrEmpty(obj2.User_FirstName) ? string.Empty : obj2.User_FirstName.Substring(0, 1);
-                        string secondInitial = string.IsNullOrEmpty(obj2.User_Name) ? string.Empty : obj2.User_Name.Substring(0, 1);
+                        string firstInitial = string.IsNullOrEmpty(chatMessage.User_FirstName) ? string.Empty : chatMessage.User_FirstName.Substring(0, 1);
+                        string secondInitial = string.IsNullOrEmpty(chatMessage.User_Name) ? string.Empty : chatMessage.User_Name.Substring(0, 1);
 
                         return firstInitial + secondInitial;
                     }
@@ -83,10 +83,10 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
             {
                 return (obj) =>
                 {
-                    var obj2 = obj as ChatMessage;
-                    if (obj2 != null)
+                    var chatMessage = obj as ChatMessage;
+                    if (chatMessage != null)
                     {
-                        return obj2.readStates;
+                        return chatMessage.readStates;
                     }
 
                     // Items that are not ChatMessages are treated as Sent.
@@ -101,10 +101,10 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
             {
                 return (obj) =>
                 {
-                    var obj2 = obj as ChatMessage;
-                    if (obj2 != null)
+                    var chatMessage = obj as ChatMessage;
+                    if (chatMessage != null)
                     {
-                        return obj2.SendingTime;
+                        return chatMessage.SendingTime;
                     }
 
                     // Items that are not ChatMessages get the current time as their date.
@@ -157,8 +157,8 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
                     try
                     {
                         
-                        var obj2 = obj as ChatMessage;
-                        if (obj2 != null)
+                        var chatMessage = obj as ChatMessage;
+                        if (chatMessage != null)
                         {
 
                             // maxBlockwidth tracks the widest table seen in this message so
@@ -189,7 +189,7 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
                             try
                             {
 
-                                var msg = obj2.Message;
+                                var msg = chatMessage.Message;
 
 
                                 // Everything from the first "---" onward is dropped before
@@ -452,10 +452,10 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
             {
                 return (obj) =>
                 {
-                    var obj2 = obj as ChatMessage;
-                    if (obj2 != null)
+                    var chatMessage = obj as ChatMessage;
+                    if (chatMessage != null)
                     {
-                        return obj2.Icon;
+                        return chatMessage.Icon;
                     }
 
                     return null;
@@ -469,10 +469,10 @@ namespace ErrorReportV2.UserControls.ConversationSteps.UIElements
             {
                 return (obj) =>
                 {
-                    var obj2 = obj as ChatMessage;
+                    var chatMessage = obj as ChatMessage;
                     // User_Id 1 is what addMessage gives to customer messages, so these are drawn
                     // as the user's own bubbles.
-                    return obj2 != null && obj2.User_Id == 1;
+                    return chatMessage != null && chatMessage.User_Id == 1;
                 };
             }
         }
