@@ -257,7 +257,7 @@ namespace QuaneVex.RemoteManagement.DataProvider.disk
                     }
                 }
                 //first try if we got old values saved
-                if (Frequency_PerfTime_Old != (double)0 && AvgDiskSecPerTransfer_Base_Old != (double)0 && Timestamp_Perftime_Old != (double)0 && AvgDisksecPerTransfer_Old != (double)0)
+                if (Frequency_PerfTime_Old != 0 && AvgDiskSecPerTransfer_Base_Old != 0 && Timestamp_Perftime_Old != 0 && AvgDisksecPerTransfer_Old != 0)
                 {
                     //second if we have difference between last result and current result
                     //if both is same, we need to repeat the loop
@@ -287,9 +287,9 @@ namespace QuaneVex.RemoteManagement.DataProvider.disk
                     // A disk with no transfers between the samples reports 0.
                     double baseDelta = AvgDiskSecPerTransfer_Base - AvgDiskSecPerTransfer_Base_Old;
                     result = AvgDisksecPerTransfer - AvgDisksecPerTransfer_Old;
-                    result /= (double)Frequency_PerfTime;
+                    result /= Frequency_PerfTime;
                     result = baseDelta == 0 ? 0 : result / baseDelta;
-                    result *= (double)1000;
+                    result *= 1000;
                     result = Math.Round(result, 1);
                 }
                 catch (Exception ex)
