@@ -91,7 +91,7 @@ namespace QuaneVex.PatchManagement
                                 break;
                             }
                         default:
-                            log4.WarnFormat("unsupported requirement '{0}' for patch job", (string)req["type"].Value<string>());
+                            log4.WarnFormat("unsupported requirement '{0}' for patch job", req["type"].Value<string>());
                             break;
                     }
                 }
