@@ -48,8 +48,7 @@ namespace QuaneVex.DataTypes
 
         public JObject toJson()
         {
-            object obj = toObject();
-            return JObject.FromObject(obj);
+            return JObject.FromObject(toObject());
         }
 
         /// <summary>
