@@ -100,8 +100,7 @@ namespace QuaneVex.DataTypes.Agents{
         /// Control characters are deleted first, and quotes then become spaces; a null key throws.
         /// </summary>
         private string cleanKey(string key) {
-            string val = Regex.Replace(stripControlCharacters(key), KeyRegexPattern, " ");
-            return val;
+            return Regex.Replace(stripControlCharacters(key), KeyRegexPattern, " ");
         }
 
         private string stripControlCharacters(string key){
