@@ -111,9 +111,7 @@ namespace ErrorReportV2.Logic.ConnectionTest
                     return Dns.GetHostAddresses(adress);
                 });
 
-                string s = Dns.GetHostAddresses(adress)[0].ToString();
-
-                return s;
+                return Dns.GetHostAddresses(adress)[0].ToString();
 
             }
             catch (Exception ex)
