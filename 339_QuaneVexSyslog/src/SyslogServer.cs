@@ -405,13 +405,12 @@ namespace QuaneVex.Syslog
         /// </summary>
         private void extractToDatabase(List<SyslogMessage> messageList)
         {
-            List<SyslogMessage> list = messageList;
             lock (this.threadLock)
             lock (this.nwl.ListLock)
             {
                 // dbSize is the size limit handed to the handler on each write, 250000000 unless
                 // set before start.
-                this.dbh.writeDatabase(list, this.dbSize);
+                this.dbh.writeDatabase(messageList, this.dbSize);
                 this.nwl.TotalListOfSyslogs.Clear();
             }
         }
