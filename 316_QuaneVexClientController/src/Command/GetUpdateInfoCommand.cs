@@ -17,10 +17,10 @@ namespace QuaneVex.Client.Controller.Command
             {
 
                 JObject resObj = new JObject();
-                UpdateInfo data2 = container.getUpdateInfo((int)data["version"]);
+                UpdateInfo updateInfo = container.getUpdateInfo((int)data["version"]);
                 resObj.Add("success", true);
-                resObj.Add("required", data2.required);
-                resObj.Add("version", data2.version);
+                resObj.Add("required", updateInfo.required);
+                resObj.Add("version", updateInfo.version);
                 return resObj;
             }
             return null;
