@@ -264,7 +264,7 @@ namespace ErrorReportV2.Logic.ConnectionTest
 
                 HttpResponseMessage response = await client.PostAsync(URI, content);
 
-                string result2 = await response.Content.ReadAsStringAsync();
+                string responseBody = await response.Content.ReadAsStringAsync();
 
                 switch (response.StatusCode)
                 {
