@@ -50,15 +50,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			// The default install folder wins, and the registry is consulted only when arcconf.exe
 			// is missing there. If the key is absent, or TOP_PATH is missing (its ToString throws
 			// and is caught), the result is an empty string, which File.Exists treats as false.
-			bool flag = !File.Exists(Path.Combine(DetectFunctions.DEFAULT_PATH, DetectFunctions.UTILITY));
-			if (flag)
+			if (!File.Exists(Path.Combine(DetectFunctions.DEFAULT_PATH, DetectFunctions.UTILITY)))
 			{
 				RegistryKey registryKey = null;
 				try
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Adaptec\\RAIDController\\AAC\\");
-					bool flag2 = registryKey != null;
-					if (flag2)
+					if (registryKey != null)
 					{
 						text = Path.Combine(registryKey.GetValue("TOP_PATH").ToString(), DetectFunctions.UTILITY);
 					}
@@ -72,8 +70,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					try
 					{
-						bool flag3 = registryKey != null;
-						if (flag3)
+						if (registryKey != null)
 						{
 							registryKey.Close();
 						}
@@ -94,19 +91,16 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			bool result = false;
 			try
 			{
-				bool flag = OSTools.getArchitecture() == 64;
-				if (flag)
+				if (OSTools.getArchitecture() == 64)
 				{
 					// On 64-bit the 32-bit registry view is tried first and the native path
 					// second. Either key counts as installed.
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\CG\\PACS");
-					bool flag2 = registryKey == null;
-					if (flag2)
+					if (registryKey == null)
 					{
 						registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\CG\\PACS");
 					}
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						result = true;
 					}
@@ -114,8 +108,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				else
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\CG\\PACS");
-					bool flag4 = registryKey != null;
-					if (flag4)
+					if (registryKey != null)
 					{
 						result = true;
 					}
@@ -130,8 +123,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag5 = registryKey != null;
-					if (flag5)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 						registryKey = null;
@@ -151,8 +143,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				string name = "SOFTWARE\\Microsoft\\Virtual Machine";
 				registryKey = Registry.LocalMachine.OpenSubKey(name);
-				bool flag = registryKey != null;
-				if (flag)
+				if (registryKey != null)
 				{
 					result = true;
 				}
@@ -171,8 +162,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag2 = registryKey != null;
-					if (flag2)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -196,8 +186,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 					// name, e.g. "dc1.corp.local" with domain "corp.local" gives "dc1". This is
 					// compared case-insensitively with Dns.GetHostName. A machine outside a
 					// domain throws inside GetComputerDomain and ends up false.
-					bool flag = string.Equals(domainController.Name.Replace("." + domainController.Domain.Name, ""), hostName, StringComparison.OrdinalIgnoreCase);
-					if (flag)
+					if (string.Equals(domainController.Name.Replace("." + domainController.Domain.Name, ""), hostName, StringComparison.OrdinalIgnoreCase))
 					{
 						result = true;
 						break;
@@ -235,8 +224,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			RegistryKey registryKey = null;
 			try
 			{
-				bool flag = DetectFunctions.getArchitecture() == 64;
-				if (flag)
+				if (DetectFunctions.getArchitecture() == 64)
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Alt-N Technologies\\MDaemon");
 				}
@@ -244,8 +232,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Alt-N Technologies\\MDaemon");
 				}
-				bool flag2 = registryKey != null;
-				if (flag2)
+				if (registryKey != null)
 				{
 					return true;
 				}
@@ -257,8 +244,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -275,8 +261,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			RegistryKey registryKey = null;
 			try
 			{
-				bool flag = DetectFunctions.getArchitecture() == 64;
-				if (flag)
+				if (DetectFunctions.getArchitecture() == 64)
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\\\AVM\\KEN");
 				}
@@ -284,8 +269,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\AVM\\KEN");
 				}
-				bool flag2 = registryKey != null;
-				if (flag2)
+				if (registryKey != null)
 				{
 					return true;
 				}
@@ -297,8 +281,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -317,8 +300,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			try
 			{
 				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\ESET\\ESET Security\\CurrentVersion\\InstalledVersionInfo");
-				bool flag = registryKey != null;
-				if (flag)
+				if (registryKey != null)
 				{
 					result = true;
 				}
@@ -330,8 +312,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag2 = registryKey != null;
-					if (flag2)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -397,8 +378,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			try
 			{
 				registryKey2 = Registry.LocalMachine;
-				bool flag = DetectFunctions.getArchitecture() == 64;
-				if (flag)
+				if (DetectFunctions.getArchitecture() == 64)
 				{
 					registryKey = registryKey2.OpenSubKey("Software\\Wow6432Node\\LSICorp");
 				}
@@ -406,8 +386,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = registryKey2.OpenSubKey("Software\\LSICorp");
 				}
-				bool flag2 = registryKey != null;
-				if (flag2)
+				if (registryKey != null)
 				{
 					// Three independent probes follow. Any hit sets the result to true, and a
 					// later miss never resets it to false.
@@ -415,15 +394,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 					for (int i = 0; i < subKeyNames.Length; i++)
 					{
 						string text = subKeyNames[i];
-						bool flag3 = text.Contains("MegaRAID");
-						if (flag3)
+						if (text.Contains("MegaRAID"))
 						{
 							result = true;
 						}
 					}
 				}
-				bool flag4 = DetectFunctions.getArchitecture() == 64;
-				if (flag4)
+				if (DetectFunctions.getArchitecture() == 64)
 				{
 					registryKey = registryKey2.OpenSubKey("Software\\Wow6432Node\\LSI Logic Corporation");
 				}
@@ -431,20 +408,17 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = registryKey2.OpenSubKey("Software\\LSI Logic Corporation");
 				}
-				bool flag5 = registryKey != null;
-				if (flag5)
+				if (registryKey != null)
 				{
 					foreach (string text2 in registryKey.GetSubKeyNames())
 					{
-						bool flag6 = text2.Contains("QWERTYUIOP");
-						if (flag6)
+						if (text2.Contains("QWERTYUIOP"))
 						{
 							result = true;
 						}
 					}
 				}
-				bool flag7 = DetectFunctions.getArchitecture() == 64;
-				if (flag7)
+				if (DetectFunctions.getArchitecture() == 64)
 				{
 					registryKey = registryKey2.OpenSubKey("Software\\Wow6432Node\\LSI\\LSA");
 				}
@@ -452,8 +426,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = registryKey2.OpenSubKey("Software\\LSI\\LSA");
 				}
-				bool flag8 = registryKey != null;
-				if (flag8)
+				if (registryKey != null)
 				{
 					result = true;
 				}
@@ -465,13 +438,11 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag9 = registryKey2 != null;
-					if (flag9)
+					if (registryKey2 != null)
 					{
 						registryKey2.Close();
 					}
-					bool flag10 = registryKey != null;
-					if (flag10)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -492,18 +463,15 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				registryKey = Registry.LocalMachine;
 				registryKey2 = registryKey.OpenSubKey("Software\\mozy");
-				bool flag = registryKey2 != null;
-				if (flag)
+				if (registryKey2 != null)
 				{
 					result = true;
 				}
 				// The second path is checked only when the first is absent.
-				bool flag2 = !result;
-				if (flag2)
+				if (!result)
 				{
 					registryKey2 = registryKey.OpenSubKey("Software\\mozypro");
-					bool flag3 = registryKey2 != null;
-					if (flag3)
+					if (registryKey2 != null)
 					{
 						result = true;
 					}
@@ -516,13 +484,11 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag4 = registryKey != null;
-					if (flag4)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
-					bool flag5 = registryKey2 != null;
-					if (flag5)
+					if (registryKey2 != null)
 					{
 						registryKey2.Close();
 					}
@@ -543,15 +509,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				registryKey = Registry.LocalMachine;
 				registryKey2 = registryKey.OpenSubKey("Software\\Adaptec\\Adaptec Storage Manager");
-				bool flag = registryKey2 == null;
-				if (flag)
+				if (registryKey2 == null)
 				{
 					registryKey2 = registryKey.OpenSubKey("Software\\Adaptec\\maxView Storage Manager");
 				}
 				// Either the command-line utility on disk or either storage-manager key is enough
 				// to report Adaptec as present.
-				bool flag2 = File.Exists(DetectFunctions.determineUtilityPath()) || registryKey2 != null;
-				if (flag2)
+				if (File.Exists(DetectFunctions.determineUtilityPath()) || registryKey2 != null)
 				{
 					result = true;
 				}
@@ -563,13 +527,11 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
-					bool flag4 = registryKey2 != null;
-					if (flag4)
+					if (registryKey2 != null)
 					{
 						registryKey2.Close();
 					}
@@ -587,8 +549,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			try
 			{
 				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\VMware, Inc.\\VMware VirtualCenter\\Install");
-				bool flag = registryKey != null;
-				if (flag)
+				if (registryKey != null)
 				{
 					return true;
 				}
@@ -601,8 +562,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag2 = registryKey != null;
-					if (flag2)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -639,12 +599,10 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			try
 			{
 				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Update Services\\Server\\Setup");
-				bool flag = registryKey != null;
-				if (flag)
+				if (registryKey != null)
 				{
 					// The Setup key alone is not enough; a ContentDir value must also exist.
-					bool flag2 = new List<string>(registryKey.GetValueNames()).Contains("ContentDir");
-					if (flag2)
+					if (new List<string>(registryKey.GetValueNames()).Contains("ContentDir"))
 					{
 						return true;
 					}
@@ -659,8 +617,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -698,16 +655,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				// An existing event source returns true straight away, without any registry check.
 				// The registry keys are consulted only when neither source exists.
-				bool flag = !EventLog.SourceExists("IAANTmon") && !EventLog.SourceExists("IAStorDataMgrSvc");
-				if (flag)
+				if (!EventLog.SourceExists("IAANTmon") && !EventLog.SourceExists("IAStorDataMgrSvc"))
 				{
-					bool flag2 = OSTools.getArchitecture() == 64;
-					if (flag2)
+					if (OSTools.getArchitecture() == 64)
 					{
 						registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Intel\\IRST");
 						registryKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Intel\\Intel Matrix Storage Manager");
-						bool flag3 = registryKey != null || registryKey2 != null;
-						if (flag3)
+						if (registryKey != null || registryKey2 != null)
 						{
 							return true;
 						}
@@ -719,8 +673,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 						registryKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Intel\\Intel Matrix Storage Manager");
 						registryKey3 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Intel\\IRST");
 						registryKey4 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Intel\\Intel Matrix Storage Manager");
-						bool flag4 = registryKey != null || registryKey2 != null || registryKey3 != null || registryKey4 != null;
-						if (flag4)
+						if (registryKey != null || registryKey2 != null || registryKey3 != null || registryKey4 != null)
 						{
 							return true;
 						}
@@ -739,23 +692,19 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag5 = registryKey != null;
-					if (flag5)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
-					bool flag6 = registryKey2 != null;
-					if (flag6)
+					if (registryKey2 != null)
 					{
 						registryKey2.Close();
 					}
-					bool flag7 = registryKey3 != null;
-					if (flag7)
+					if (registryKey3 != null)
 					{
 						registryKey3.Close();
 					}
-					bool flag8 = registryKey4 != null;
-					if (flag8)
+					if (registryKey4 != null)
 					{
 						registryKey4.Close();
 					}
@@ -776,8 +725,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\LSI Logic Corporation\\QWERTYUIOP");
 				// The empty default means a missing "Product Name" value gives false instead of a
 				// null ToString.
-				bool flag = registryKey != null && registryKey.GetValue("Product Name", "").ToString().Contains("RAID Web Console 2");
-				if (flag)
+				if (registryKey != null && registryKey.GetValue("Product Name", "").ToString().Contains("RAID Web Console 2"))
 				{
 					result = true;
 				}
@@ -789,8 +737,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag2 = registryKey != null;
-					if (flag2)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -812,8 +759,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				registryKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\3ware");
 				// The 32-bit and native keys and three event sources are checked, and any one of
 				// them is enough.
-				bool flag = registryKey != null || registryKey2 != null || EventLog.SourceExists("3DM2") || EventLog.SourceExists("3wareDrv") || EventLog.SourceExists("3wDrv");
-				if (flag)
+				if (registryKey != null || registryKey2 != null || EventLog.SourceExists("3DM2") || EventLog.SourceExists("3wareDrv") || EventLog.SourceExists("3wDrv"))
 				{
 					return true;
 				}
@@ -826,13 +772,11 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag2 = registryKey != null;
-					if (flag2)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
-					bool flag3 = registryKey2 != null;
-					if (flag3)
+					if (registryKey2 != null)
 					{
 						registryKey2.Close();
 					}
@@ -854,8 +798,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				// The current-user hive is checked too, so the result can depend on the account
 				// the agent runs under.
 				registryKey2 = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Citrix\\XenCenter");
-				bool flag = registryKey != null || registryKey2 != null;
-				if (flag)
+				if (registryKey != null || registryKey2 != null)
 				{
 					return true;
 				}
@@ -868,13 +811,11 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag2 = registryKey != null;
-					if (flag2)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
-					bool flag3 = registryKey2 != null;
-					if (flag3)
+					if (registryKey2 != null)
 					{
 						registryKey2.Close();
 					}
@@ -893,8 +834,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				// This is an exact, case-sensitive match on the service name, not the display
 				// name.
-				bool flag = services[i].ServiceName == "BAS-AS";
-				if (flag)
+				if (services[i].ServiceName == "BAS-AS")
 				{
 					return true;
 				}
@@ -908,8 +848,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				// The service needs both the "Automatic" startup type and "Oracle" in its service
 				// name (case-sensitive). Manual or disabled Oracle services are ignored.
-				bool flag = new ServiceControllerEx(serviceController.ServiceName).isStartupType("Automatic") && serviceController.ServiceName.Contains("Oracle");
-				if (flag)
+				if (new ServiceControllerEx(serviceController.ServiceName).isStartupType("Automatic") && serviceController.ServiceName.Contains("Oracle"))
 				{
 					return true;
 				}
@@ -922,8 +861,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			RegistryKey registryKey = null;
 			try
 			{
-				bool flag = OSTools.getArchitecture() == 64;
-				if (flag)
+				if (OSTools.getArchitecture() == 64)
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Fujitsu\\ServerView Suite");
 				}
@@ -931,8 +869,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Fujitsu\\ServerView Suite");
 				}
-				bool flag2 = registryKey != null;
-				if (flag2)
+				if (registryKey != null)
 				{
 					return true;
 				}
@@ -945,8 +882,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -963,8 +899,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			try
 			{
 				// BIOS data is queried only when the machine is not classed as a workstation.
-				bool flag = !DetectFunctions.isWorkstation();
-				if (flag)
+				if (!DetectFunctions.isWorkstation())
 				{
 					string text = string.Empty;
 					using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS"))
@@ -982,8 +917,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 					}
 					// This is a case-insensitive substring test, so any manufacturer string
 					// containing "intel" matches.
-					bool flag2 = text.ToLower().Contains("intel");
-					if (flag2)
+					if (text.ToLower().Contains("intel"))
 					{
 						return true;
 					}
@@ -1000,8 +934,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			RegistryKey registryKey = null;
 			try
 			{
-				bool flag = OSTools.getArchitecture() == 64;
-				if (flag)
+				if (OSTools.getArchitecture() == 64)
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Fujitsu\\ServerView RAID");
 				}
@@ -1009,8 +942,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Fujitsu\\ServerView RAID");
 				}
-				bool flag2 = registryKey != null;
-				if (flag2)
+				if (registryKey != null)
 				{
 					return true;
 				}
@@ -1023,8 +955,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -1041,8 +972,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			RegistryKey registryKey = null;
 			try
 			{
-				bool flag = OSTools.getArchitecture() == 64;
-				if (flag)
+				if (OSTools.getArchitecture() == 64)
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Compaq Insight Agent");
 				}
@@ -1050,8 +980,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Compaq Insight Agent");
 				}
-				bool flag2 = registryKey != null;
-				if (flag2)
+				if (registryKey != null)
 				{
 					return true;
 				}
@@ -1064,8 +993,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -1083,8 +1011,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			RegistryKey registryKey = null;
 			try
 			{
-				bool flag = OSTools.getArchitecture() == 64;
-				if (flag)
+				if (OSTools.getArchitecture() == 64)
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Hewlett-Packard\\Version Control\\HPRevisionManagement");
 				}
@@ -1092,8 +1019,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Hewlett-Packard\\Version Control\\HPRevisionManagement");
 				}
-				bool flag2 = registryKey != null;
-				if (flag2)
+				if (registryKey != null)
 				{
 					// Returns subkey names as tool identifiers, in registry order. A missing key
 					// gives an empty list.
@@ -1110,8 +1036,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -1133,14 +1058,12 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				string text = "VIM_VCDB";
 				// An empty config means no vCenter database instance was found in the registry, so
 				// no connection is attempted and the list stays empty.
-				bool flag = vcenterDBConfig != string.Empty;
-				if (flag)
+				if (vcenterDBConfig != string.Empty)
 				{
 					// Connects to the local "host\instance" SQL Server using database VIM_VCDB and
 					// the trailing flag passed to MsSql, with no user name or password supplied.
 					databaseManager = new DatabaseManager(new MsSql(text, vcenterDBConfig, 0, "", "", true));
-					bool flag2 = databaseManager.dbConnect();
-					if (flag2)
+					if (databaseManager.dbConnect())
 					{
 						DbDataReader dbDataReader = databaseManager.sendSqlCommand("Select name from [dbo].[VPX_DATASTORE]", false);
 						while (dbDataReader.Read())
@@ -1149,8 +1072,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 							// order. A NULL name makes GetString throw, which is caught, and the
 							// names read so far are returned.
 							string @string = dbDataReader.GetString(dbDataReader.GetOrdinal("name"));
-							bool flag3 = !list.Contains(@string);
-							if (flag3)
+							if (!list.Contains(@string))
 							{
 								list.Add(@string);
 							}
@@ -1166,13 +1088,11 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag4 = databaseManager != null;
-					if (flag4)
+					if (databaseManager != null)
 					{
 						// Disconnects only when a connection was established. Both a failed
 						// connect and a failed query still reach this point.
-						bool isConnected = databaseManager.IsConnected;
-						if (isConnected)
+						if (databaseManager.IsConnected)
 						{
 							databaseManager.dbDisconnect();
 						}
@@ -1194,12 +1114,10 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				string vcenterDBConfig = DetectFunctions.getVCenterDBConfig();
 				string text = "VIM_VCDB";
-				bool flag = vcenterDBConfig != string.Empty;
-				if (flag)
+				if (vcenterDBConfig != string.Empty)
 				{
 					databaseManager = new DatabaseManager(new MsSql(text, vcenterDBConfig, 0, "", "", true));
-					bool flag2 = databaseManager.dbConnect();
-					if (flag2)
+					if (databaseManager.dbConnect())
 					{
 						DbDataReader dbDataReader = databaseManager.sendSqlCommand("Select DNS_NAME from [dbo].[VPX_HOST]", false);
 						while (dbDataReader.Read())
@@ -1207,8 +1125,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 							// Host DNS names are de-duplicated the same way as datastore names. A
 							// NULL value ends the read, and the partial list is returned.
 							string @string = dbDataReader.GetString(dbDataReader.GetOrdinal("DNS_NAME"));
-							bool flag3 = !list.Contains(@string);
-							if (flag3)
+							if (!list.Contains(@string))
 							{
 								list.Add(@string);
 							}
@@ -1224,11 +1141,9 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag4 = databaseManager != null;
-					if (flag4)
+					if (databaseManager != null)
 					{
-						bool isConnected = databaseManager.IsConnected;
-						if (isConnected)
+						if (databaseManager.IsConnected)
 						{
 							databaseManager.dbDisconnect();
 						}
@@ -1249,16 +1164,14 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			try
 			{
 				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\VMware, Inc.\\VMware VirtualCenter");
-				bool flag = registryKey != null;
-				if (flag)
+				if (registryKey != null)
 				{
 					text = registryKey.GetValue("DbInstanceName", "").ToString();
 				}
 				// A bare instance name is turned into a local SQL Server instance reference, e.g.
 				// "INST" on host "SRV1" becomes "SRV1\INST". Empty stays empty and means "no
 				// database".
-				bool flag2 = text != string.Empty;
-				if (flag2)
+				if (text != string.Empty)
 				{
 					text = Dns.GetHostName() + "\\" + text;
 				}
@@ -1270,8 +1183,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
@@ -1292,15 +1204,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				// The 32-bit view path is tried first whatever the architecture, and the native
 				// path second. Either key counts as installed.
-				bool flag = Registry.LocalMachine.OpenSubKey(name) != null;
-				if (flag)
+				if (Registry.LocalMachine.OpenSubKey(name) != null)
 				{
 					result = true;
 				}
 				else
 				{
-					bool flag2 = Registry.LocalMachine.OpenSubKey(name2) != null;
-					if (flag2)
+					if (Registry.LocalMachine.OpenSubKey(name2) != null)
 					{
 						result = true;
 					}
@@ -1317,8 +1227,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			RegistryKey registryKey = null;
 			try
 			{
-				bool flag = OSTools.getArchitecture() == 64;
-				if (flag)
+				if (OSTools.getArchitecture() == 64)
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\SUPERMICRO\\SuperDoctor III");
 				}
@@ -1326,8 +1235,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\SUPERMICRO\\SuperDoctor III");
 				}
-				bool flag2 = registryKey != null;
-				if (flag2)
+				if (registryKey != null)
 				{
 					return true;
 				}
@@ -1340,8 +1248,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					bool flag3 = registryKey != null;
-					if (flag3)
+					if (registryKey != null)
 					{
 						registryKey.Close();
 					}
