@@ -31,9 +31,9 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			// Only the first three characters are compared, ignoring case, so any value not
 			// starting with "x86" counts as 64-bit. For example, "AMD64" gives 64 and "x86" gives
 			// 32. An unset or empty variable also gives 32.
-			bool flag = !string.IsNullOrEmpty(environmentVariable) && string.Compare(environmentVariable, 0, "x86", 0, 3, true) != 0;
+			bool is64Bit = !string.IsNullOrEmpty(environmentVariable) && string.Compare(environmentVariable, 0, "x86", 0, 3, true) != 0;
 			int result;
-			if (flag)
+			if (is64Bit)
 			{
 				result = 64;
 			}
@@ -46,7 +46,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 
 		private static string determineUtilityPath()
 		{
-			string text = string.Empty;
+			string utilityPath = string.Empty;
 			// The default install folder wins, and the registry is consulted only when arcconf.exe
 			// is missing there. If the key is absent, or TOP_PATH is missing (its ToString throws
 			// and is caught), the result is an empty string, which File.Exists treats as false.
@@ -58,13 +58,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 					registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Adaptec\\RAIDController\\AAC\\");
 					if (registryKey != null)
 					{
-						text = Path.Combine(registryKey.GetValue("TOP_PATH").ToString(), DetectFunctions.UTILITY);
+						utilityPath = Path.Combine(registryKey.GetValue("TOP_PATH").ToString(), DetectFunctions.UTILITY);
 					}
-					return text;
+					return utilityPath;
 				}
 				catch (Exception)
 				{
-					return text;
+					return utilityPath;
 				}
 				finally
 				{
@@ -202,7 +202,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 
 		public static List<string> getDomainControllers()
 		{
-			List<string> list = new List<string>();
+			List<string> controllerNames = new List<string>();
 			try
 			{
 				Domain computerDomain = Domain.GetComputerDomain();
@@ -210,13 +210,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					// Same short-name stripping as isDomainController. Any failure returns the
 					// names collected so far, which may be an empty list.
-					list.Add(domainController.Name.Replace("." + domainController.Domain.Name, ""));
+					controllerNames.Add(domainController.Name.Replace("." + domainController.Domain.Name, ""));
 				}
 			}
 			catch (Exception)
 			{
 			}
-			return list;
+			return controllerNames;
 		}
 
 		public static bool isMDeamonInstalled()
@@ -326,7 +326,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 
 		public static List<string> getExchangeServersInDomain()
 		{
-			List<string> list = new List<string>();
+			List<string> serverNames = new List<string>();
 			SearchResultCollection searchResultCollection = null;
 			DirectorySearcher directorySearcher = null;
 			try
@@ -336,9 +336,9 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				string friendlyName = ActiveDirectorySite.GetComputerSite().GetDirectoryEntry().Properties["distinguishedName"].Value.ToString();
 				DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDse");
 				directorySearcher = new DirectorySearcher(new DirectoryEntry("LDAP://" + directoryEntry.Properties["configurationNamingContext"].Value));
-				string text = "objectClass=msExchExchangeServer";
-				string text2 = "msExchServerSite=" + friendlyName;
-				directorySearcher.Filter = string.Format("(&({0})({1}))", text, text2);
+				string classFilter = "objectClass=msExchExchangeServer";
+				string siteFilter = "msExchServerSite=" + friendlyName;
+				directorySearcher.Filter = string.Format("(&({0})({1}))", classFilter, siteFilter);
 				directorySearcher.PropertiesToLoad.Add("name");
 				directorySearcher.PropertiesToLoad.Add("msexchcurrentserverroles");
 				directorySearcher.PropertiesToLoad.Add("networkaddress");
@@ -350,7 +350,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					// Only "name" is collected, although roles and network address are loaded too.
 					// Any failure returns the names gathered up to that point.
-					list.Add(searchResult.Properties["name"][0].ToString());
+					serverNames.Add(searchResult.Properties["name"][0].ToString());
 				}
 			}
 			catch (Exception)
@@ -367,24 +367,24 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 				}
 			}
-			return list;
+			return serverNames;
 		}
 
 		public static bool isMegaRaidInstalled()
 		{
 			bool result = false;
 			RegistryKey registryKey = null;
-			RegistryKey registryKey2 = null;
+			RegistryKey localMachine = null;
 			try
 			{
-				registryKey2 = Registry.LocalMachine;
+				localMachine = Registry.LocalMachine;
 				if (DetectFunctions.getArchitecture() == 64)
 				{
-					registryKey = registryKey2.OpenSubKey("Software\\Wow6432Node\\LSICorp");
+					registryKey = localMachine.OpenSubKey("Software\\Wow6432Node\\LSICorp");
 				}
 				else
 				{
-					registryKey = registryKey2.OpenSubKey("Software\\LSICorp");
+					registryKey = localMachine.OpenSubKey("Software\\LSICorp");
 				}
 				if (registryKey != null)
 				{
@@ -393,8 +393,8 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 					string[] subKeyNames = registryKey.GetSubKeyNames();
 					for (int i = 0; i < subKeyNames.Length; i++)
 					{
-						string text = subKeyNames[i];
-						if (text.Contains("MegaRAID"))
+						string subKeyName = subKeyNames[i];
+						if (subKeyName.Contains("MegaRAID"))
 						{
 							result = true;
 						}
@@ -402,17 +402,17 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				}
 				if (DetectFunctions.getArchitecture() == 64)
 				{
-					registryKey = registryKey2.OpenSubKey("Software\\Wow6432Node\\LSI Logic Corporation");
+					registryKey = localMachine.OpenSubKey("Software\\Wow6432Node\\LSI Logic Corporation");
 				}
 				else
 				{
-					registryKey = registryKey2.OpenSubKey("Software\\LSI Logic Corporation");
+					registryKey = localMachine.OpenSubKey("Software\\LSI Logic Corporation");
 				}
 				if (registryKey != null)
 				{
-					foreach (string text2 in registryKey.GetSubKeyNames())
+					foreach (string subKeyName in registryKey.GetSubKeyNames())
 					{
-						if (text2.Contains("QWERTYUIOP"))
+						if (subKeyName.Contains("QWERTYUIOP"))
 						{
 							result = true;
 						}
@@ -420,11 +420,11 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				}
 				if (DetectFunctions.getArchitecture() == 64)
 				{
-					registryKey = registryKey2.OpenSubKey("Software\\Wow6432Node\\LSI\\LSA");
+					registryKey = localMachine.OpenSubKey("Software\\Wow6432Node\\LSI\\LSA");
 				}
 				else
 				{
-					registryKey = registryKey2.OpenSubKey("Software\\LSI\\LSA");
+					registryKey = localMachine.OpenSubKey("Software\\LSI\\LSA");
 				}
 				if (registryKey != null)
 				{
@@ -438,9 +438,9 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					if (registryKey2 != null)
+					if (localMachine != null)
 					{
-						registryKey2.Close();
+						localMachine.Close();
 					}
 					if (registryKey != null)
 					{
@@ -457,21 +457,21 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 		public static bool isMozyProInstalled()
 		{
 			bool result = false;
-			RegistryKey registryKey = null;
-			RegistryKey registryKey2 = null;
+			RegistryKey localMachine = null;
+			RegistryKey mozyKey = null;
 			try
 			{
-				registryKey = Registry.LocalMachine;
-				registryKey2 = registryKey.OpenSubKey("Software\\mozy");
-				if (registryKey2 != null)
+				localMachine = Registry.LocalMachine;
+				mozyKey = localMachine.OpenSubKey("Software\\mozy");
+				if (mozyKey != null)
 				{
 					result = true;
 				}
 				// The second path is checked only when the first is absent.
 				if (!result)
 				{
-					registryKey2 = registryKey.OpenSubKey("Software\\mozypro");
-					if (registryKey2 != null)
+					mozyKey = localMachine.OpenSubKey("Software\\mozypro");
+					if (mozyKey != null)
 					{
 						result = true;
 					}
@@ -484,13 +484,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					if (registryKey != null)
+					if (localMachine != null)
 					{
-						registryKey.Close();
+						localMachine.Close();
 					}
-					if (registryKey2 != null)
+					if (mozyKey != null)
 					{
-						registryKey2.Close();
+						mozyKey.Close();
 					}
 				}
 				catch (Exception)
@@ -503,19 +503,19 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 		public static bool isAdaptecInstalled()
 		{
 			bool result = false;
-			RegistryKey registryKey = null;
-			RegistryKey registryKey2 = null;
+			RegistryKey localMachine = null;
+			RegistryKey storageManagerKey = null;
 			try
 			{
-				registryKey = Registry.LocalMachine;
-				registryKey2 = registryKey.OpenSubKey("Software\\Adaptec\\Adaptec Storage Manager");
-				if (registryKey2 == null)
+				localMachine = Registry.LocalMachine;
+				storageManagerKey = localMachine.OpenSubKey("Software\\Adaptec\\Adaptec Storage Manager");
+				if (storageManagerKey == null)
 				{
-					registryKey2 = registryKey.OpenSubKey("Software\\Adaptec\\maxView Storage Manager");
+					storageManagerKey = localMachine.OpenSubKey("Software\\Adaptec\\maxView Storage Manager");
 				}
 				// Either the command-line utility on disk or either storage-manager key is enough
 				// to report Adaptec as present.
-				if (File.Exists(DetectFunctions.determineUtilityPath()) || registryKey2 != null)
+				if (File.Exists(DetectFunctions.determineUtilityPath()) || storageManagerKey != null)
 				{
 					result = true;
 				}
@@ -527,13 +527,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					if (registryKey != null)
+					if (localMachine != null)
 					{
-						registryKey.Close();
+						localMachine.Close();
 					}
-					if (registryKey2 != null)
+					if (storageManagerKey != null)
 					{
-						registryKey2.Close();
+						storageManagerKey.Close();
 					}
 				}
 				catch (Exception)
@@ -576,13 +576,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 
 		public static bool isWorkstation()
 		{
-			QuaneVex.Agent.Common.OSInformation.OSInformation osinformation = new QuaneVex.Agent.Common.OSInformation.OSInformation();
-			string oSVersionString = osinformation.getOSVersionString(false);
+			QuaneVex.Agent.Common.OSInformation.OSInformation osInformation = new QuaneVex.Agent.Common.OSInformation.OSInformation();
+			string osVersionString = osInformation.getOSVersionString(false);
 			bool result;
 			// This is an exact string match against a fixed list of client editions. Any other
 			// string, including server editions or an unrecognised version, gives false, and
 			// isIntelServer relies on that to continue.
-			if (!(oSVersionString == "Windows Vista") && !(oSVersionString == "Windows 98") && !(oSVersionString == "Windows Me") && !(oSVersionString == "Windows 7") && !(oSVersionString == "Windows XP") && !(oSVersionString == "Windows XP Professional x64 Edition") && !(oSVersionString == "Windows 8"))
+			if (!(osVersionString == "Windows Vista") && !(osVersionString == "Windows 98") && !(osVersionString == "Windows Me") && !(osVersionString == "Windows 7") && !(osVersionString == "Windows XP") && !(osVersionString == "Windows XP Professional x64 Edition") && !(osVersionString == "Windows 8"))
 			{
 				result = false;
 			}
@@ -647,10 +647,10 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 
 		public static bool hasIntelRaidInstalled()
 		{
-			RegistryKey registryKey = null;
-			RegistryKey registryKey2 = null;
-			RegistryKey registryKey3 = null;
-			RegistryKey registryKey4 = null;
+			RegistryKey irstKey = null;
+			RegistryKey matrixStorageKey = null;
+			RegistryKey wowIrstKey = null;
+			RegistryKey wowMatrixStorageKey = null;
 			try
 			{
 				// An existing event source returns true straight away, without any registry check.
@@ -659,9 +659,9 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					if (OSTools.getArchitecture() == 64)
 					{
-						registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Intel\\IRST");
-						registryKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Intel\\Intel Matrix Storage Manager");
-						if (registryKey != null || registryKey2 != null)
+						irstKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Intel\\IRST");
+						matrixStorageKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\Intel\\Intel Matrix Storage Manager");
+						if (irstKey != null || matrixStorageKey != null)
 						{
 							return true;
 						}
@@ -669,11 +669,11 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 					}
 					else
 					{
-						registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Intel\\IRST");
-						registryKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Intel\\Intel Matrix Storage Manager");
-						registryKey3 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Intel\\IRST");
-						registryKey4 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Intel\\Intel Matrix Storage Manager");
-						if (registryKey != null || registryKey2 != null || registryKey3 != null || registryKey4 != null)
+						irstKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Intel\\IRST");
+						matrixStorageKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Intel\\Intel Matrix Storage Manager");
+						wowIrstKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Intel\\IRST");
+						wowMatrixStorageKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Intel\\Intel Matrix Storage Manager");
+						if (irstKey != null || matrixStorageKey != null || wowIrstKey != null || wowMatrixStorageKey != null)
 						{
 							return true;
 						}
@@ -692,21 +692,21 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					if (registryKey != null)
+					if (irstKey != null)
 					{
-						registryKey.Close();
+						irstKey.Close();
 					}
-					if (registryKey2 != null)
+					if (matrixStorageKey != null)
 					{
-						registryKey2.Close();
+						matrixStorageKey.Close();
 					}
-					if (registryKey3 != null)
+					if (wowIrstKey != null)
 					{
-						registryKey3.Close();
+						wowIrstKey.Close();
 					}
-					if (registryKey4 != null)
+					if (wowMatrixStorageKey != null)
 					{
-						registryKey4.Close();
+						wowMatrixStorageKey.Close();
 					}
 				}
 				catch (Exception)
@@ -751,15 +751,15 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 
 		public static bool hasThirdWareRaidInstalled()
 		{
-			RegistryKey registryKey = null;
-			RegistryKey registryKey2 = null;
+			RegistryKey nativeKey = null;
+			RegistryKey wowKey = null;
 			try
 			{
-				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\3ware");
-				registryKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\3ware");
+				nativeKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\3ware");
+				wowKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\3ware");
 				// The 32-bit and native keys and three event sources are checked, and any one of
 				// them is enough.
-				if (registryKey != null || registryKey2 != null || EventLog.SourceExists("3DM2") || EventLog.SourceExists("3wareDrv") || EventLog.SourceExists("3wDrv"))
+				if (nativeKey != null || wowKey != null || EventLog.SourceExists("3DM2") || EventLog.SourceExists("3wareDrv") || EventLog.SourceExists("3wDrv"))
 				{
 					return true;
 				}
@@ -772,13 +772,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					if (registryKey != null)
+					if (nativeKey != null)
 					{
-						registryKey.Close();
+						nativeKey.Close();
 					}
-					if (registryKey2 != null)
+					if (wowKey != null)
 					{
-						registryKey2.Close();
+						wowKey.Close();
 					}
 				}
 				catch (Exception)
@@ -790,15 +790,15 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 
 		public static bool isXenCenterInstalled()
 		{
-			RegistryKey registryKey = null;
-			RegistryKey registryKey2 = null;
+			RegistryKey machineKey = null;
+			RegistryKey userKey = null;
 			try
 			{
-				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Citrix\\XenCenter");
+				machineKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Citrix\\XenCenter");
 				// The current-user hive is checked too, so the result can depend on the account
 				// the agent runs under.
-				registryKey2 = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Citrix\\XenCenter");
-				if (registryKey != null || registryKey2 != null)
+				userKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Citrix\\XenCenter");
+				if (machineKey != null || userKey != null)
 				{
 					return true;
 				}
@@ -811,13 +811,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 			{
 				try
 				{
-					if (registryKey != null)
+					if (machineKey != null)
 					{
-						registryKey.Close();
+						machineKey.Close();
 					}
-					if (registryKey2 != null)
+					if (userKey != null)
 					{
-						registryKey2.Close();
+						userKey.Close();
 					}
 				}
 				catch (Exception)
@@ -901,7 +901,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				// BIOS data is queried only when the machine is not classed as a workstation.
 				if (!DetectFunctions.isWorkstation())
 				{
-					string text = string.Empty;
+					string manufacturer = string.Empty;
 					using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS"))
 					{
 						using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = managementObjectSearcher.Get().GetEnumerator())
@@ -911,13 +911,13 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 							if (enumerator.MoveNext())
 							{
 								ManagementBaseObject managementBaseObject = enumerator.Current;
-								text = (string)((ManagementObject)managementBaseObject)["Manufacturer"];
+								manufacturer = (string)((ManagementObject)managementBaseObject)["Manufacturer"];
 							}
 						}
 					}
 					// This is a case-insensitive substring test, so any manufacturer string
 					// containing "intel" matches.
-					if (text.ToLower().Contains("intel"))
+					if (manufacturer.ToLower().Contains("intel"))
 					{
 						return true;
 					}
@@ -1007,7 +1007,7 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 
 		public static List<string> getHPToolInstalled()
 		{
-			List<string> list = new List<string>();
+			List<string> toolNames = new List<string>();
 			RegistryKey registryKey = null;
 			try
 			{
@@ -1023,9 +1023,9 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 					// Returns subkey names as tool identifiers, in registry order. A missing key
 					// gives an empty list.
-					foreach (string text in registryKey.GetSubKeyNames())
+					foreach (string toolName in registryKey.GetSubKeyNames())
 					{
-						list.Add(text);
+						toolNames.Add(toolName);
 					}
 				}
 			}
@@ -1045,24 +1045,24 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 				}
 			}
-			return list;
+			return toolNames;
 		}
 
 		public static List<string> getDataStoreFromVCenterDB()
 		{
-			List<string> list = new List<string>();
+			List<string> dataStoreNames = new List<string>();
 			DatabaseManager databaseManager = null;
 			try
 			{
 				string vcenterDBConfig = DetectFunctions.getVCenterDBConfig();
-				string text = "VIM_VCDB";
+				string databaseName = "VIM_VCDB";
 				// An empty config means no vCenter database instance was found in the registry, so
 				// no connection is attempted and the list stays empty.
 				if (vcenterDBConfig != string.Empty)
 				{
 					// Connects to the local "host\instance" SQL Server using database VIM_VCDB and
 					// the trailing flag passed to MsSql, with no user name or password supplied.
-					databaseManager = new DatabaseManager(new MsSql(text, vcenterDBConfig, 0, "", "", true));
+					databaseManager = new DatabaseManager(new MsSql(databaseName, vcenterDBConfig, 0, "", "", true));
 					if (databaseManager.dbConnect())
 					{
 						DbDataReader dbDataReader = databaseManager.sendSqlCommand("Select name from [dbo].[VPX_DATASTORE]", false);
@@ -1071,10 +1071,10 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 							// Duplicate names are dropped, so each name appears once in first-seen
 							// order. A NULL name makes GetString throw, which is caught, and the
 							// names read so far are returned.
-							string @string = dbDataReader.GetString(dbDataReader.GetOrdinal("name"));
-							if (!list.Contains(@string))
+							string dataStoreName = dbDataReader.GetString(dbDataReader.GetOrdinal("name"));
+							if (!dataStoreNames.Contains(dataStoreName))
 							{
-								list.Add(@string);
+								dataStoreNames.Add(dataStoreName);
 							}
 						}
 						dbDataReader.Close();
@@ -1103,20 +1103,20 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 				}
 			}
-			return list;
+			return dataStoreNames;
 		}
 
 		public static List<string> getESXHostsFromVCenterDB()
 		{
-			List<string> list = new List<string>();
+			List<string> hostNames = new List<string>();
 			DatabaseManager databaseManager = null;
 			try
 			{
 				string vcenterDBConfig = DetectFunctions.getVCenterDBConfig();
-				string text = "VIM_VCDB";
+				string databaseName = "VIM_VCDB";
 				if (vcenterDBConfig != string.Empty)
 				{
-					databaseManager = new DatabaseManager(new MsSql(text, vcenterDBConfig, 0, "", "", true));
+					databaseManager = new DatabaseManager(new MsSql(databaseName, vcenterDBConfig, 0, "", "", true));
 					if (databaseManager.dbConnect())
 					{
 						DbDataReader dbDataReader = databaseManager.sendSqlCommand("Select DNS_NAME from [dbo].[VPX_HOST]", false);
@@ -1124,10 +1124,10 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 						{
 							// Host DNS names are de-duplicated the same way as datastore names. A
 							// NULL value ends the read, and the partial list is returned.
-							string @string = dbDataReader.GetString(dbDataReader.GetOrdinal("DNS_NAME"));
-							if (!list.Contains(@string))
+							string hostName = dbDataReader.GetString(dbDataReader.GetOrdinal("DNS_NAME"));
+							if (!hostNames.Contains(hostName))
 							{
-								list.Add(@string);
+								hostNames.Add(hostName);
 							}
 						}
 						dbDataReader.Close();
@@ -1154,26 +1154,26 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 				}
 			}
-			return list;
+			return hostNames;
 		}
 
 		private static string getVCenterDBConfig()
 		{
 			RegistryKey registryKey = null;
-			string text = string.Empty;
+			string instanceName = string.Empty;
 			try
 			{
 				registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\VMware, Inc.\\VMware VirtualCenter");
 				if (registryKey != null)
 				{
-					text = registryKey.GetValue("DbInstanceName", "").ToString();
+					instanceName = registryKey.GetValue("DbInstanceName", "").ToString();
 				}
 				// A bare instance name is turned into a local SQL Server instance reference, e.g.
 				// "INST" on host "SRV1" becomes "SRV1\INST". Empty stays empty and means "no
 				// database".
-				if (text != string.Empty)
+				if (instanceName != string.Empty)
 				{
-					text = Dns.GetHostName() + "\\" + text;
+					instanceName = Dns.GetHostName() + "\\" + instanceName;
 				}
 			}
 			catch (Exception)
@@ -1192,25 +1192,25 @@ namespace QuaneVex.Agent.Common.DetectFunctions
 				{
 				}
 			}
-			return text;
+			return instanceName;
 		}
 
 		public static bool isPowerCLIInstalled()
 		{
 			bool result = false;
-			string name = "SOFTWARE\\Wow6432Node\\VMware, Inc.\\VMware vSphere PowerCLI";
-			string name2 = "SOFTWARE\\VMware, Inc.\\VMware vSphere PowerCLI";
+			string wowKeyPath = "SOFTWARE\\Wow6432Node\\VMware, Inc.\\VMware vSphere PowerCLI";
+			string nativeKeyPath = "SOFTWARE\\VMware, Inc.\\VMware vSphere PowerCLI";
 			try
 			{
 				// The 32-bit view path is tried first whatever the architecture, and the native
 				// path second. Either key counts as installed.
-				if (Registry.LocalMachine.OpenSubKey(name) != null)
+				if (Registry.LocalMachine.OpenSubKey(wowKeyPath) != null)
 				{
 					result = true;
 				}
 				else
 				{
-					if (Registry.LocalMachine.OpenSubKey(name2) != null)
+					if (Registry.LocalMachine.OpenSubKey(nativeKeyPath) != null)
 					{
 						result = true;
 					}
