@@ -71,7 +71,7 @@ namespace QuaneVex.Agents.ProxmoxBackupAgent
             }
             catch (Exception exception)
             {
-                ProxmoxBackupAgent.log4.Error((object)"Could not initialize proxmox backup", exception);
+                ProxmoxBackupAgent.log4.Error("Could not initialize proxmox backup", exception);
                 result.Message = "An unknown error occured during the initialisation of our ProxMox backup check!";
                 result.State = ResultState.Error;
                 result.addValue("unknownInitErr", new ResultValue(result.State));
