@@ -210,17 +210,17 @@ namespace QuaneVex.Agents.Helpers.SNMPTest.Testing
             bool searchedOIDFound = false;
             foreach (Variable var in walkData)
             {
-                if (((object)var.Id).ToString().StartsWith(baseOID + ".", StringComparison.Ordinal) || ((object)var.Id).ToString().StartsWith(numericalSearchedOid + ".", StringComparison.Ordinal))
+                if (var.Id.ToString().StartsWith(baseOID + ".", StringComparison.Ordinal) || var.Id.ToString().StartsWith(numericalSearchedOid + ".", StringComparison.Ordinal))
                 {
                     searchedOIDFound = true;
                 }
 
-                if (((object)var.Id).ToString().StartsWith(tableRowStart, StringComparison.Ordinal) || ((object)var.Id).ToString().Equals(expectedTableColumn, StringComparison.Ordinal))
+                if (var.Id.ToString().StartsWith(tableRowStart, StringComparison.Ordinal) || var.Id.ToString().Equals(expectedTableColumn, StringComparison.Ordinal))
                 {
                     elementsInTable += 1;
                 }
 
-                if (((object)var.Id).ToString().StartsWith(searchString, StringComparison.Ordinal))
+                if (var.Id.ToString().StartsWith(searchString, StringComparison.Ordinal))
                 {
                     // Stops at the first entry under the base prefix if none was marked as found
                     // before it. This relies on walkData being in walk order.
@@ -396,7 +396,7 @@ namespace QuaneVex.Agents.Helpers.SNMPTest.Testing
 
             try
             {
-                snmpValue = walkData.Single(s => ((object)s.Id).ToString() == oid);
+                snmpValue = walkData.Single(s => s.Id.ToString() == oid);
             }
             catch (Exception ex)
             { string.Empty.ToString(); }
@@ -405,7 +405,7 @@ namespace QuaneVex.Agents.Helpers.SNMPTest.Testing
             // or more than one match, so an unknown OID surfaces as an exception.
             if (snmpValue == null)
             {
-                snmpValue = walkData.Single(s => ((object)s.Id).ToString() == oid + ".0");
+                snmpValue = walkData.Single(s => s.Id.ToString() == oid + ".0");
             }
 
             return snmpValue.Data.ToString();
@@ -422,14 +422,14 @@ namespace QuaneVex.Agents.Helpers.SNMPTest.Testing
 
             try
             {
-                snmpValue = walkData.Single(s => ((object)s.Id).ToString() == oid);
+                snmpValue = walkData.Single(s => s.Id.ToString() == oid);
             }
             catch (Exception ex)
             { string.Empty.ToString(); }
 
             if (snmpValue == null)
             {
-                snmpValue = walkData.Single(s => ((object)s.Id).ToString() == oid + ".0");
+                snmpValue = walkData.Single(s => s.Id.ToString() == oid + ".0");
             }
 
             return snmpValue.Data as ISnmpData;
