@@ -133,7 +133,7 @@ namespace QuaneVex.Agents.QNAPBackupHealthAgent
             }
             else
             {
-                this.Date = DateTools.UnixTimeStampToDateTime((long)long.Parse(sTime));
+                this.Date = DateTools.UnixTimeStampToDateTime(long.Parse(sTime));
             }
 
             this.Level = (((JValue)protObj["level"]).Value).ToString();
