@@ -1462,7 +1462,7 @@ namespace QuaneVex.Agents.SecurepointHealthSNMPAgent
                 // A value of 0 means clustering is off, which is reported as info rather than as
                 // an error. A value that is not an integer throws, and the throw is handled below
                 // as "not supported".
-                if((int)clusterStatus == 0)
+                if(clusterStatus == ClusterStatus.disabled)
                 {
                     this.oldMessage.AppendLine("---INFO: cluster status is disabled");
                     result.addValue("noClusterInformation", new ResultValue(ResultState.Info));
