@@ -292,10 +292,10 @@ namespace QuaneVex.Agents.ProxmoxBackupAgent
                         result = AuthResult.Unauthorized;
                     }
                     // The error body is read only for logging and does not change the outcome.
-                    using (StreamReader streamReader2 = new StreamReader(ex.Response.GetResponseStream()))
+                    using (StreamReader errorReader = new StreamReader(ex.Response.GetResponseStream()))
                     {
-                        string value = streamReader2.ReadToEnd();
-                        log4.Debug("Response from login error: " + value);
+                        string errorBody = errorReader.ReadToEnd();
+                        log4.Debug("Response from login error: " + errorBody);
                     }
                 }
             }
