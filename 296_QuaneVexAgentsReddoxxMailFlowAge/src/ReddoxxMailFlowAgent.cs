@@ -70,23 +70,23 @@ namespace QuaneVex.Agents.ReddoxxMailFlowAgent
         /// </summary>
         public override List<AgentConfiguration> getConfigurations()
         {
-            List<AgentConfiguration> list = new List<AgentConfiguration>();
+            List<AgentConfiguration> configurations = new List<AgentConfiguration>();
             try
             {
-                foreach (KeyValuePair<string, DiscoverInfo> current in SNMPDiscover.getDiscoverResults())
+                foreach (KeyValuePair<string, DiscoverInfo> discoverResult in SNMPDiscover.getDiscoverResults())
                 {
-                    if (current.Value.Data.Contains("reddoxx"))
+                    if (discoverResult.Value.Data.Contains("reddoxx"))
                     {
-                        string text = current.Key;
+                        string displayName = discoverResult.Key;
                         // Only the display name is cut to 15 characters; the setting keeps the
                         // full key.
-                        if (text.Length > 15)
+                        if (displayName.Length > 15)
                         {
-                            text = text.Substring(0, 15);
+                            displayName = displayName.Substring(0, 15);
                         }
-                        AgentConfiguration agentConfiguration = new AgentConfiguration(base.AgentType, "Reddoxx Mailflow (" + text + ")", 30);
-                        agentConfiguration.addSetting("reddoxxHost", current.Key);
-                        list.Add(agentConfiguration);
+                        AgentConfiguration agentConfiguration = new AgentConfiguration(base.AgentType, "Reddoxx Mailflow (" + displayName + ")", 30);
+                        agentConfiguration.addSetting("reddoxxHost", discoverResult.Key);
+                        configurations.Add(agentConfiguration);
                     }
                 }
             }
@@ -94,7 +94,7 @@ namespace QuaneVex.Agents.ReddoxxMailFlowAgent
             {
                 ReddoxxMailFlowAgent.log4.Error("Reddoxx Mailflow isInstallable", ex);
             }
-            return list;
+            return configurations;
         }
     }
 }
