@@ -48,7 +48,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                 }
                
 
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                          
 
 
@@ -212,7 +212,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                     Byte[] postBytes = Encoding.UTF8.GetBytes(json);
                     request.ServerCertificateValidationCallback = delegate(object s, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
                     {
-                        return true;
+                        return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                     };
                     request.ContentType = "application/json;";
                    
@@ -362,7 +362,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                 Byte[] postBytes = Encoding.UTF8.GetBytes(json);
                 request.ServerCertificateValidationCallback = delegate(object s, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
                 {
-                    return true;
+                    return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 };
 
                 request.ContentType = "application/json;";
@@ -448,7 +448,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                 Byte[] postBytes = Encoding.UTF8.GetBytes(json);
                 request.ServerCertificateValidationCallback = delegate(object s, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
                 {
-                    return true;
+                    return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 };
 
                 request.ContentType = "application/json;";
@@ -509,7 +509,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                 Byte[] postBytes = Encoding.UTF8.GetBytes(json);
                 request.ServerCertificateValidationCallback = delegate(object s, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
                 {
-                    return true;
+                    return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 };
 
                 request.ContentType = "application/json;";
@@ -570,7 +570,7 @@ namespace QuaneVex.Agents.AcronisVmProtectAgent
                 Byte[] postBytes = Encoding.UTF8.GetBytes(json);
                 request.ServerCertificateValidationCallback = delegate(object s, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
                 {
-                    return true;
+                    return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 };
 
                 request.ContentType = "application/json;";
