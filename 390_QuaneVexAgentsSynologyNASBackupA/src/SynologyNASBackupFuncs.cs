@@ -1207,10 +1207,10 @@ namespace QuaneVex.Agents.SynologyNASBackupAgent
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(String.Format(API_BASE_URL, host) + "/" + apiPath);
                 //allow 100 http continue messages
                 ServicePointManager.Expect100Continue = true;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 request.ServerCertificateValidationCallback = delegate (System.Object sender, X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
                 {
-                    return true;
+                    return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 };
                 request.Method = "POST";
                 request.ContentType = "application/x-www-form-urlencoded";
