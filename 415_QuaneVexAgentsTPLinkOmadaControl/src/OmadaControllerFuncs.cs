@@ -180,7 +180,7 @@ namespace QuaneVex.Agents.TPLinkOmadaControllerAgent
                 var json = JsonConvert.SerializeObject(postData);
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/json";
-                httpWebRequest.ServerCertificateValidationCallback = delegate { return true; };
+                httpWebRequest.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
                 {
                     streamWriter.Write(json);
@@ -356,7 +356,7 @@ namespace QuaneVex.Agents.TPLinkOmadaControllerAgent
 
                 httpWebRequestDevice.ContentType = "application/json";
                 httpWebRequestDevice.Headers.Add("Authorization", "AccessToken=" + token.AccessToken);
-                httpWebRequestDevice.ServerCertificateValidationCallback = delegate { return true; };
+                httpWebRequestDevice.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 using (var httpResponse = (HttpWebResponse)httpWebRequestDevice.GetResponse())
                 {
                     using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
