@@ -1160,7 +1160,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
 
             try
             {
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls | SecurityProtocolType.Tls12;
 
                 string url = controllerBaseUrl + path;
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -1170,7 +1170,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
                 request.KeepAlive = false;
                 request.Method = "POST";
                 request.ContentType = "application/json";
-                request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => true;
+                request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
 
                 string csrfToken = TryExtractCsrfFromTokenCookie();
                 if (!string.IsNullOrEmpty(csrfToken))
@@ -1741,7 +1741,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
             string stream = "";
             try
             {
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls | SecurityProtocolType.Tls12;
                 url += path;
                 log4.Debug("Urls: " + url);
                 HttpWebRequest request = request = (HttpWebRequest)WebRequest.Create(url); ;
@@ -1750,7 +1750,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
                 request.ServicePoint.Expect100Continue = false;
                 request.Timeout = 60000;
                 request.KeepAlive = false;
-                request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => true;
+                request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
 
                 if (path.Contains("cmd/backup"))
                 {
@@ -1915,7 +1915,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
             request.CookieContainer = cookie;
             request.Timeout = 60000;
             request.KeepAlive = false;
-            request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => true;
+            request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
 
             string data = JsonConvert.SerializeObject(new { username = username ?? string.Empty, password = password ?? string.Empty, remember = false, strict = true });
             byte[] buffer = System.Text.Encoding.UTF8.GetBytes(data);
@@ -1948,7 +1948,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
         {
             HttpWebResponse response = null;
 
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls | SecurityProtocolType.Tls12;
 
             string result = string.Empty;
 
@@ -1960,7 +1960,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
                 request.CookieContainer = cookie;
                 request.Timeout = 60000;
                 request.KeepAlive = false;
-                request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => true;
+                request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
 
                 string data = "[]";
                 byte[] buffer = System.Text.Encoding.UTF8.GetBytes(data);
@@ -2080,7 +2080,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
 
             try
             {
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls | SecurityProtocolType.Tls12;
 
                 string requestUri = string.Format(UNIFY_URL, host, port);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUri);
@@ -2089,7 +2089,7 @@ namespace QuaneVex.Agents.UbiquityControllerAgent
                 request.Timeout = 60000;
                 request.KeepAlive = false;
                 request.AllowAutoRedirect = true;
-                request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => true;
+                request.ServerCertificateValidationCallback += (sender2, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
 
                 using (response = (HttpWebResponse)request.GetResponse())
                 {
