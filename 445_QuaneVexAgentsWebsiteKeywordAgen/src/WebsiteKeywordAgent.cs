@@ -348,7 +348,7 @@ namespace QuaneVex.Agents.WebsiteKeywordAgent
         if (ignoreSSL)
         {
           ServicePointManager.SecurityProtocol |=
-            SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls |
+            SecurityProtocolType.Tls |
             SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
           httpWebRequest.ServerCertificateValidationCallback =
@@ -388,7 +388,7 @@ namespace QuaneVex.Agents.WebsiteKeywordAgent
         if (ignoreSSL)
         {
           ServicePointManager.SecurityProtocol |=
-            SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls |
+            SecurityProtocolType.Tls |
             SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
           http.ServerCertificateValidationCallback =
@@ -428,7 +428,7 @@ namespace QuaneVex.Agents.WebsiteKeywordAgent
         if (ignoreSSL)
         {
           ServicePointManager.SecurityProtocol |=
-            SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls |
+            SecurityProtocolType.Tls |
             SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
           http.ServerCertificateValidationCallback =
