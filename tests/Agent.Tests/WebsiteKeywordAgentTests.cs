@@ -6,7 +6,12 @@ using Xunit;
 
 namespace Agent.Tests
 {
+    /// <summary>Tests that set and read ServicePointManager, which holds for the whole process.</summary>
+    [CollectionDefinition("ServicePointManager", DisableParallelization = true)]
+    public class ServicePointManagerCollection { }
+
     /// <summary>The website keyword check against a small HTTP server on 127.0.0.1.</summary>
+    [Collection("ServicePointManager")]
     public class WebsiteKeywordAgentTests
     {
         [Theory]
@@ -33,6 +38,33 @@ namespace Agent.Tests
             }
             finally
             {
+                site.Stop();
+            }
+        }
+
+        [Fact]
+        public void The_ignoreSSL_option_reads_a_self_signed_site_and_leaves_SSL3_off()
+        {
+            var site = new SelfSignedHttps("Welcome");
+            var before = ServicePointManager.SecurityProtocol;
+            try
+            {
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                var agent = AgentRunTests.setUp(new WebsiteKeywordAgent(), new TestLink(), new Dictionary<string, string>
+                {
+                    ["url"] = "https://127.0.0.1:" + site.Port + "/",
+                    ["keyword"] = "Welcome",
+                    ["ignoreSSL"] = "true",
+                });
+
+                var result = agent.execute();
+
+                Assert.True(result.State == ResultState.OK, result.Message);
+                Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
+            }
+            finally
+            {
+                ServicePointManager.SecurityProtocol = before;
                 site.Stop();
             }
         }
