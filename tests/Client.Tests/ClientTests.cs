@@ -82,6 +82,28 @@ namespace Client.Tests {
         }
 
         [Fact]
+        public void TheDeamonGetsAnAccountWithASpaceAsOneArgument() {
+            string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(bin);
+            string seen = Path.Combine(bin, "args");
+            File.WriteAllText(Path.Combine(bin, "Powershell.exe"), "#!/bin/sh\nprintf '%s\\n' \"$@\" > " + seen + ".tmp; mv " + seen + ".tmp " + seen + "\n");
+            Process.Start("chmod", "+x " + Path.Combine(bin, "Powershell.exe")).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            var initArgs = new PSInitArgs { Servername = "srv", Username = "John Smith", Password = "pw", Domain = "CORP" };
+            try {
+                PowerShellManager.Instance.addScriptToQueue("A-space", new byte[0], new Dictionary<string, object>(), initArgs, ShellType.Normal, new PSResult());
+                for (int i = 0; i < 100 && !File.Exists(seen); i++) Thread.Sleep(100);
+
+                var args = File.ReadAllLines(seen).ToList();
+                Assert.Equal("John Smith", args[args.IndexOf("-username") + 1]);
+            } finally {
+                Environment.SetEnvironmentVariable("PATH", path);
+                PowerShellManager.Instance.killDeamon(initArgs, ShellType.Normal);
+            }
+        }
+
+        [Fact]
         public void StoppingADeamonReportsEveryWaitingItem() {
             var deamon = new DeamonInfo(ShellType.Normal, new PSInitArgs());
             var items = Enumerable.Range(0, 3).Select(i => new PSQueueItem { Id = "A-" + i, Result = new PSResult() }).ToList();
