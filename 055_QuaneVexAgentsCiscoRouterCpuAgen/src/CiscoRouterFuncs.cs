@@ -81,15 +81,13 @@ namespace QuaneVex.Agents.CiscoRouterCpuAgent
                             catch
                             {
                                 
-                                // Indexes 1 to 9 are probed, and any that fail are skipped. Each
-                                // success also overwrites cpuLoad, so cpuLoad no longer holds 777
-                                // once any index has answered.
+                                // Indexes 1 to 9 are probed, and any that fail are skipped.
+                                // cpuLoad keeps 777, so the values are reported per processor.
                                 for (int i = 1; i < 10; i++)
                                 {
                                     try
                                     {
-                                        cpuLoad = int.Parse(snmp.getSNMPValue(address, CISCO_SINGLE_OID_1203L + "." + i.ToString(), community));
-                                        multiResults.Add(cpuLoad);
+                                        multiResults.Add(int.Parse(snmp.getSNMPValue(address, CISCO_SINGLE_OID_1203L + "." + i.ToString(), community)));
                                     }
                                     catch
                                     {
@@ -113,8 +111,7 @@ namespace QuaneVex.Agents.CiscoRouterCpuAgent
                                         {
                                             try
                                             {
-                                                cpuLoad = int.Parse(snmp.getSNMPValue(address, CISCO_SINGLE_OID_12035 + "." + i.ToString(), community));
-                                                multiResults.Add(cpuLoad);
+                                                multiResults.Add(int.Parse(snmp.getSNMPValue(address, CISCO_SINGLE_OID_12035 + "." + i.ToString(), community)));
                                             }
                                             catch
                                             {
@@ -144,8 +141,8 @@ namespace QuaneVex.Agents.CiscoRouterCpuAgent
 
                 int cpuOK = 0;
 
-                // Because a table probe also sets cpuLoad, this branch can run while multiResults
-                // still holds values. In that case only the last value read is reported.
+                // Only a single reading sets cpuLoad; table values are reported one per processor
+                // below.
                 if (cpuLoad != 777)
                 {
                     // This MeasurementValues object is created and used here but never stored.
