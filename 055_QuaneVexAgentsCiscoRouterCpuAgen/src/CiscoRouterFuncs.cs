@@ -181,6 +181,7 @@ namespace QuaneVex.Agents.CiscoRouterCpuAgent
                     {
                         if (temp > maxCpu)
                         {
+                            result.State = ResultState.Unknown;
                             cpuOOVal = new ResultValue(ResultState.Unknown);
                             sbResult.AppendLine("CPU " + cnt.ToString() + " was too high : " + temp.ToString());
                         }
