@@ -203,8 +203,8 @@ namespace QuaneVex.Agents.DriveSnapshotHealthAgent
         {
             Result result = new Result("main", 100, Guid);
 
-            // Without the parameter the check returns Unknown before the default below is ever
-            // reached, so the else branch that sets 8 only runs when the parameter is non-empty.
+            // No parameter is required: without maxDaysWithoutABackup the default of 8 days below
+            // is used.
             if (no_arguments())
             {
                 result.State = ResultState.Unknown;
@@ -243,15 +243,14 @@ namespace QuaneVex.Agents.DriveSnapshotHealthAgent
             }
 
 
-            // The summary mirrors the final state, including Unknown when the parameter is
-            // missing.
+            // The summary mirrors the final state.
             result.addValue("summary", new ResultValue(result.State));
             return result;
         }
 
         private bool no_arguments()
         {
-            return isParameterEmpty("maxDaysWithoutABackup");
+            return false;
         }
 
         public override List<AgentConfiguration> getConfigurations()
