@@ -1850,6 +1850,9 @@ namespace QuaneVex.Agents.ExchangeHealthAgent
             catch (Exception e)
             {
                 log4.Error("ExchangeHealh in powerShell funcs", e);
+                // An exception is reported as UNKNOWN and resets problemCount, so restartHelper
+                // does not retry it.
+                problemCount = 0;
                 result.State = DataTypes.Agents.ResultState.UNKNOWN;
                 result.addValue("exPSError", new ResultValue(ResultState.UNKNOWN));
                 oldMessage.AppendLine("--No information via powershell available!!");
