@@ -135,6 +135,7 @@ namespace QuaneVex.Agents.FileChangeAgent
                                         result.State = ResultState.Error;
                                     }
                                     result.addValue("fileChanged", fileChanged);
+                                    result.MeasurementValues = measurement;
                                 }
                                 else
                                 {
