@@ -1125,8 +1125,6 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
                     {
                         res = snmp.getSnmpTableViaWalk(address, CONTROLLER_TABLE_IDA2, community, CTRL_INDEX_IDA, CTRL_BOARD_STATE_IDA + 33);
                     }
-                    // If this IDA2 walk is empty, the last try below refills res, but rowCount is
-                    // not updated. Rows from the IDA2 + ".1" walk are then not processed.
                     rowCount = res.GetLength(0);
                     log4.Debug("table res length " + rowCount + " do new table");
                     if (rowCount == 0)
@@ -1140,6 +1138,7 @@ namespace QuaneVex.Agents.HPInsightHardDiskCheckAgent
                         {
                             res = snmp.getSnmpTableViaWalk(address, CONTROLLER_TABLE_IDA2 + ".1", community, CTRL_INDEX_IDA, CTRL_BOARD_STATE_IDA + 33);
                         }
+                        rowCount = res.GetLength(0);
                     }
                 }
                 
