@@ -923,9 +923,6 @@ namespace QuaneVex.Agents.HPRouterHealthAgent
 					else
 					{
 						fan.Name = "Fan " + i.ToString();
-						// If this row has an index that is already in the dictionary, Add throws.
-						// The rest of the ICF fan table is then skipped.
-						fan.Index = Int32.Parse(hpFanTable[i, 1].Data.ToString());
 						fan.Type = (HPFanType)Int32.Parse(hpFanTable[i, 2].Data.ToString());
 						fan.State = (HPFanState)Int32.Parse(hpFanTable[i, 3].Data.ToString());
 						fan.FailureCnt = Int32.Parse(hpFanTable[i, 5].Data.ToString());
