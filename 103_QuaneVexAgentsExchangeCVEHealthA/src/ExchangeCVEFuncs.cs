@@ -131,6 +131,7 @@ namespace QuaneVex.Agents.ExchangeCVEHealthAgent {
                     //download the latest scan from https://aka.ms/ExchangeHealthChecker and runs it with PowerShell
                     byte[] latestGITCVEScan = downloadLatestGITCVEScan(link);
                     if (latestGITCVEScan == null) {
+                        problemCount = 0;
                         result.State = DataTypes.Agents.ResultState.Error;
                         result.addValue("downloadFailed", new DataTypes.Agents.ResultValue(DataTypes.Agents.ResultState.Error));
                         this.oldMessage.AppendLine("---ERROR: Download of latest CVE script hast failed!");
@@ -296,6 +297,7 @@ namespace QuaneVex.Agents.ExchangeCVEHealthAgent {
 
             } catch (Exception e) {
                 log4.Error("ExchangeCVE in powerShell funcs", e);
+                problemCount = 0;
                 if (lastScan == DateTime.MinValue) {
                     result.State = ResultState.Error;
                     result.addValue("exPSError", new DataTypes.Agents.ResultValue(DataTypes.Agents.ResultState.Error));
