@@ -28,7 +28,7 @@ namespace QuaneVex.Agents.MegaRaidCLICheckAgent
         /// These argument strings are also used as keys in startUtility to choose the line filter.
         /// They are compared with Equals, so any edit must keep the spacing exactly as it is.
         /// </summary>
-        private const string BAT_ARGS = "AdpBbuCmd - aALL ";
+        private const string BAT_ARGS = "-AdpBbuCmd -aALL ";
 
         /// <summary>
         /// The trailing J asks storcli for JSON output. Every storcli parser below expects a
