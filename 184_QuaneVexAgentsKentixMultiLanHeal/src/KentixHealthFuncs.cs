@@ -127,7 +127,7 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
 
             // bool.TryParse writes false into the out variable when the text is null, empty or
             // not "true"/"false", so this default is restored after a failed parse. On the older
-            // firmware path a false value reports every sensor as not armed.
+            // firmware path a false value judges every sensor, armed or not.
             bool onlyArmedSensors = true;
 
             try
@@ -862,8 +862,8 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
 
         /// <summary>
         /// Per-value read path for firmware 1, 2 and 3. The version number is placed into each OID
-        /// template, and each value needs a separate SNMP request. A sensor is only judged when
-        /// onlyArmedSensors is true and the device reports it as armed (1); otherwise it is listed
+        /// template, and each value needs a separate SNMP request. A sensor is judged when
+        /// onlyArmedSensors is false or the device reports it as armed (1); otherwise it is listed
         /// as not armed without an error.
         /// </summary>
         private Result getKentixOldMultiLans(
@@ -913,7 +913,7 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
 
                 // The device limits are read even for unarmed sensors, so an unreadable limit
                 // causes an error before the armed check is reached.
-                if (onlyArmedSensors && armed == 1)
+                if (!onlyArmedSensors || armed == 1)
                 {
                     if (maxTemp != -1)
                     {
@@ -967,7 +967,7 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
                 int alarm = int.Parse(snmp.getSNMPValue(ipAddress, string.Format(HUMIDITY_ALARM, kentixDeviceVersion), community));
                 int armed = int.Parse(snmp.getSNMPValue(ipAddress, string.Format(HUMIDITY_ARMED, kentixDeviceVersion), community));
 
-                if (onlyArmedSensors && armed == 1)
+                if (!onlyArmedSensors || armed == 1)
                 {
                     if (maxHum != -1)
                     {
@@ -1027,7 +1027,7 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
                     max = dewpoint;
                 }
 
-                if (onlyArmedSensors && armed == 1)
+                if (!onlyArmedSensors || armed == 1)
                 {
                     // Not rounded here, unlike the table path, so binary fractions such as
                     // 9.499999 can appear in the message.
@@ -1080,7 +1080,7 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
                 int alarm = int.Parse(snmp.getSNMPValue(ipAddress, string.Format(CO_ALARM, kentixDeviceVersion), community));
                 int armed = int.Parse(snmp.getSNMPValue(ipAddress, string.Format(CO_ARMED, kentixDeviceVersion), community));
 
-                if (onlyArmedSensors && armed == 1)
+                if (!onlyArmedSensors || armed == 1)
                 {
                     if (co != -1)
                     {
@@ -1137,9 +1137,9 @@ namespace QuaneVex.Agents.KentixMultiLanHealthAgent
                     int alarm = int.Parse(snmp.getSNMPValue(ipAddress, string.Format(MOTION_ALARM, kentixDeviceVersion), community));
                     int armed = int.Parse(snmp.getSNMPValue(ipAddress, string.Format(MOTION_ARMED, kentixDeviceVersion), community));
 
-                    // With an unarmed motion sensor nothing is added at all, not even a not-armed
-                    // message.
-                    if (onlyArmedSensors && armed == 1)
+                    // When only armed sensors are checked, an unarmed motion sensor adds nothing at
+                    // all, not even a not-armed message.
+                    if (!onlyArmedSensors || armed == 1)
                     {
                         // When motion checking is enabled, the caller's value always replaces the
                         // device maximum.
