@@ -3,6 +3,7 @@ using log4net.Config;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Threading;
 
 namespace QuaneVex.ERS.UpdaterAction
@@ -106,13 +107,14 @@ namespace QuaneVex.ERS.UpdaterAction
         {
             string file;
             string destinationFile;
+            string expectedHash;
             try
             {
                 log4.InfoFormat("Parsing item {0}", item);
                 JObject confObject = JObject.Parse(File.ReadAllText(item));
                 file = confObject.Value<string>("DownloadedFile");
                 destinationFile = confObject.Value<string>("TargetFile");
-                confObject.Value<string>("ExpectedHash");
+                expectedHash = confObject.Value<string>("ExpectedHash");
             }
             catch (Exception ex)
             {
@@ -138,6 +140,11 @@ namespace QuaneVex.ERS.UpdaterAction
                 try
                 {
                     log4.InfoFormat("copy file {0} to {1}", file, destinationFile);
+                    if (getHash(file) != expectedHash)
+                    {
+                        log4.ErrorFormat("The downloaded file {0} is corrupt. Skipping.", file);
+                        break;
+                    }
                     File.Copy(file, destinationFile, overwrite: true);
                     success = true;
                 }
@@ -159,6 +166,18 @@ namespace QuaneVex.ERS.UpdaterAction
             catch (Exception ex)
             {
                 log4.Error("could not delete updgradeItemFile", ex);
+            }
+        }
+
+        /// <summary>
+        /// SHA-256 of the file's bytes as lower-case hex, the form the update item's hash is written in.
+        /// </summary>
+        private static string getHash(string path)
+        {
+            using (var sha = SHA256.Create())
+            using (var stream = File.OpenRead(path))
+            {
+                return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
             }
         }
     }
