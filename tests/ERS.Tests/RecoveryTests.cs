@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using log4net.Appender;
 using log4net.Config;
+using QuaneVex.Utilities;
 using QuaneVex.Utilities.FileWriter;
 using Xunit;
 
@@ -97,8 +98,9 @@ namespace ERS.Tests {
 
         /// <summary>
         /// The minor update job: update_available names a folder of items; a tick stops the services,
-        /// runs UpdaterAction.exe, which copies each item's file, skips an unparsable item, tries a
-        /// missing source three times, then removes the folder and the marker.
+        /// runs UpdaterAction.exe, which copies each item's file, skips an unparsable item and a file
+        /// that doesn't match its hash, tries a missing source three times, then removes the folder
+        /// and the marker.
         /// </summary>
         [Fact]
         public void UpdateMarkerRunsUpdaterActionWhichCopiesTheItems() {
@@ -115,12 +117,14 @@ namespace ERS.Tests {
                 File.WriteAllText(Path.Combine(items, "a.json"), Item(src, dest));
                 File.WriteAllText(Path.Combine(items, "b.json"), Item(Path.Combine(work, "missing.dll"), Path.Combine(work, "x.dll")));
                 File.WriteAllText(Path.Combine(items, "c.json"), "{ not json");
+                File.WriteAllText(Path.Combine(items, "d.json"), Item(src, Path.Combine(work, "y.dll")).Replace(FileTools.getHash(src), "0"));
                 File.WriteAllText(marker, items);
 
                 Assert.Equal(string.Format(Restart, "UpdaterAction.exe update"), Tick());
 
                 Assert.Equal("version 2", File.ReadAllText(dest));
                 Assert.False(File.Exists(Path.Combine(work, "x.dll")));
+                Assert.False(File.Exists(Path.Combine(work, "y.dll")));
                 Assert.False(Directory.Exists(items) || File.Exists(marker));
                 string log = File.ReadAllText(childLog);
                 Assert.Equal(3, Regex.Matches(log, "Copy failed").Count);
@@ -133,6 +137,6 @@ namespace ERS.Tests {
         }
 
         static string Item(string from, string to) =>
-            new Newtonsoft.Json.Linq.JObject { ["DownloadedFile"] = from, ["TargetFile"] = to, ["ExpectedHash"] = "" }.ToString();
+            new Newtonsoft.Json.Linq.JObject { ["DownloadedFile"] = from, ["TargetFile"] = to, ["ExpectedHash"] = File.Exists(from) ? FileTools.getHash(from) : "" }.ToString();
     }
 }
