@@ -145,8 +145,8 @@ namespace QuaneVex.Agents.CiscoRouterCpuAgent
                 // below.
                 if (cpuLoad != 777)
                 {
-                    // This MeasurementValues object is created and used here but never stored.
-                    new MeasurementValues(maxCpu, MeasurementUnit.percent).setValue("CPU Load ", cpuLoad);
+                    result.MeasurementValues = new MeasurementValues(maxCpu, MeasurementUnit.percent);
+                    result.MeasurementValues.setValue("CPU Load ", cpuLoad);
 
                     ResultValue cpuOOVal = null;
                     // The comparison is strict, so with a limit of 80 a load of exactly 80 counts
@@ -175,6 +175,7 @@ namespace QuaneVex.Agents.CiscoRouterCpuAgent
                     // the ones after it.
                     int cnt = 1;
                     MeasurementValues cpuValues = new MeasurementValues(maxCpu, MeasurementUnit.percent);
+                    result.MeasurementValues = cpuValues;
 
                     ResultValue cpuOOVal = null;
                     foreach (int temp in multiResults)
