@@ -25,6 +25,7 @@ namespace Agent.Tests
                 Assert.Equal(8, result.toJson()["data"]["cpuInfo"][0]["items"].Count());
                 Assert.Contains("CPU 8 was too high : 90", result.Message);
                 Assert.Equal(ResultState.Unknown, result.State);
+                Assert.Equal(90, result.MeasurementValues.Values["CPU 8 Load "].Value);
             });
         }
     }
