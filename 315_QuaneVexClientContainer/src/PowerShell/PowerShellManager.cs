@@ -495,23 +495,23 @@ namespace QuaneVex.Client.Container.PowerShell
             firstDeamonCmdString = firstDeamonCmdString + " -deamonName \"" + deamon.DeamonName + "\"";
             if (!String.IsNullOrEmpty(initArgs.Servername))
             {
-                firstDeamonCmdString = firstDeamonCmdString + " -servername " + quoteArgument(initArgs.Servername);
+                firstDeamonCmdString = firstDeamonCmdString + " -servername \"" + initArgs.Servername + "\"";
             }
             if (!String.IsNullOrEmpty(initArgs.Username))
             {
-                firstDeamonCmdString = firstDeamonCmdString + " -username " + quoteArgument(initArgs.Username);
+                firstDeamonCmdString = firstDeamonCmdString + " -username \"" + initArgs.Username + "\"";
             }
             if (!String.IsNullOrEmpty(initArgs.Password))
             {
-                firstDeamonCmdString = firstDeamonCmdString + " -password " + quoteArgument(initArgs.Password);
+                firstDeamonCmdString = firstDeamonCmdString + " -password \"" + initArgs.Password + "\"";
             }
             if (!String.IsNullOrEmpty(initArgs.Domain))
             {
-                firstDeamonCmdString = firstDeamonCmdString + " -domain " + quoteArgument(initArgs.Domain);
+                firstDeamonCmdString = firstDeamonCmdString + " -domain \"" + initArgs.Domain + "\"";
             }
             if (!String.IsNullOrEmpty(initArgs.AuthenticationMethod))
             {
-                firstDeamonCmdString = firstDeamonCmdString + " -authenticationMethod " + quoteArgument(initArgs.AuthenticationMethod);
+                firstDeamonCmdString = firstDeamonCmdString + " -authenticationMethod \"" + initArgs.AuthenticationMethod + "\"";
             }
 
             log4.Debug("initARGS Type: " + initArgs.GetType()?.ToString());
@@ -538,7 +538,7 @@ namespace QuaneVex.Client.Container.PowerShell
             firstDeamonCmdString = firstDeamonCmdString + " -type " + type;
             firstDeamonCmdString = firstDeamonCmdString + " -queueDirectory \"" + tmpQueueDirectory + "\"";
 
-            log4.Debug("Deamon Argument-String: " + (String.IsNullOrEmpty(initArgs.Password) ? firstDeamonCmdString : firstDeamonCmdString.Replace(" -password " + quoteArgument(initArgs.Password), " -password ***")));
+            log4.Debug("Deamon Argument-String: " + (String.IsNullOrEmpty(initArgs.Password) ? firstDeamonCmdString : firstDeamonCmdString.Replace(" -password \"" + initArgs.Password + "\"", " -password ***")));
 
             ProcessStartInfo pstartinfo = null;
 
@@ -577,26 +577,6 @@ namespace QuaneVex.Client.Container.PowerShell
         {
             Thread.Sleep(5000);
             manualReset.Set();
-        }
-
-        private static String quoteArgument(String value)
-        {
-            System.Text.StringBuilder sb = new System.Text.StringBuilder("\"");
-            int backslashes = 0;
-            foreach (char c in value ?? "")
-            {
-                if (c == '\\')
-                {
-                    backslashes++;
-                    continue;
-                }
-                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
-                backslashes = 0;
-                sb.Append(c);
-            }
-            sb.Append('\\', backslashes * 2);
-            sb.Append('"');
-            return sb.ToString();
         }
 
         #endregion private methods
