@@ -168,9 +168,7 @@ public class SELogger : ILogger
 
     public static void LogTrace(string message, Exception ex, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
     {
-        // The interpolated string is passed through string.Format, so braces in message or
-        // exception text can make Format throw.
-        logger.LogTrace(string.Format($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}"));
+        logger.LogTrace($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}");
     }
 
     public static void LogDebug(string message, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
@@ -185,7 +183,7 @@ public class SELogger : ILogger
 
     public static void LogDebug(string message, Exception ex, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
     {
-        logger.LogDebug(string.Format($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}"));
+        logger.LogDebug($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}");
     }
 
     public static void LogInformation(string message, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
@@ -200,7 +198,7 @@ public class SELogger : ILogger
 
     public static void LogInformation(string message, Exception ex, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
     {
-        logger.LogInformation(string.Format($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}"));
+        logger.LogInformation($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}");
     }
 
     public static void LogWarning(string message, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
@@ -215,7 +213,7 @@ public class SELogger : ILogger
 
     public static void LogWarning(string message, Exception ex, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
     {
-        logger.LogWarning(string.Format($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}"));
+        logger.LogWarning($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}");
     }
 
     public static void LogError(string message, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
@@ -230,7 +228,7 @@ public class SELogger : ILogger
 
     public static void LogError(string message, Exception ex, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
     {
-        logger.LogError(string.Format($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}"));
+        logger.LogError($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}");
     }
 
     public static void LogCritical(string message, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
@@ -245,7 +243,7 @@ public class SELogger : ILogger
 
     public static void LogCritical(string message, Exception ex, [CallerFilePath] string fileName = "", [CallerLineNumber] int lineNumber = -1)
     {
-        logger.LogCritical(string.Format($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}"));
+        logger.LogCritical($"{fileName}|{lineNumber}|{message}{Environment.NewLine}{ex}");
     }
 
     public  void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
