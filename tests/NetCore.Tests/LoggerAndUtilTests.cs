@@ -45,6 +45,29 @@ public class LoggerAndUtilTests
         Assert.DoesNotContain("below the minimum level", text);
     }
 
+    /// <summary>326: braces in the text of a message-plus-exception helper are written as they are.</summary>
+    [Fact]
+    public async Task SELogger_writes_braces_in_message_and_exception()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "selogger-" + Guid.NewGuid().ToString("N"));
+        new SELoggerProvider(new SELoggerOptions { FolderPath = folder, FileName = "b.log", MaxFileSizeKB = 100, MaxRollBackupFiles = 2 }).CreateLogger();
+        SELogger.LogError("body {\"id\":1}", new InvalidOperationException("{0} missing"));
+
+        Assert.Contains("body {\"id\":1}", await ReadLogWhenHolding(Path.Combine(folder, "b.log"), "{0} missing"));
+    }
+
+    private static async Task<string> ReadLogWhenHolding(string file, string part)
+    {
+        string text = "";
+        for (int i = 0; i < 50 && !text.Contains(part); i++)
+        {
+            await Task.Delay(100);
+            if (File.Exists(file))
+                text = File.ReadAllText(file);
+        }
+        return text;
+    }
+
     /// <summary>341: a timestamp falls into the bucket that starts at the floored multiple.</summary>
     [Fact]
     public void MeasurementTimings_floors_to_the_group_period()
