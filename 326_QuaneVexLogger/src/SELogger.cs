@@ -519,15 +519,28 @@ public class SELogger : ILogger
         await foreach (var (targetFilePath, logRecord, logLevel) in _logChannel.Reader.ReadAllAsync())
         {
             // Null-conditional guards records read before logger is set; such records are consumed
-            // and dropped.
-            if (logger?.seLoggerProvider.options.ConsoleLogging ?? false)
+            // and dropped. A write that throws loses only this record on that output; the loop
+            // goes on with the next one.
+            try
             {
-                logger.writeLogToConsole(logLevel, logRecord);
+                if (logger?.seLoggerProvider.options.ConsoleLogging ?? false)
+                {
+                    logger.writeLogToConsole(logLevel, logRecord);
+                }
+            }
+            catch (Exception)
+            {
             }
 
-            if (logger?.seLoggerProvider.options.FileLogging ?? false)
+            try
             {
-                logger.writeLogToFileInternal(targetFilePath, logRecord, 0);
+                if (logger?.seLoggerProvider.options.FileLogging ?? false)
+                {
+                    logger.writeLogToFileInternal(targetFilePath, logRecord, 0);
+                }
+            }
+            catch (Exception)
+            {
             }
         }
     }
