@@ -56,6 +56,21 @@ public class LoggerAndUtilTests
         Assert.Contains("body {\"id\":1}", await ReadLogWhenHolding(Path.Combine(folder, "b.log"), "{0} missing"));
     }
 
+    /// <summary>326: a record whose console write fails still reaches the file, and so do the records after it.</summary>
+    [Fact]
+    public async Task SELogger_goes_on_after_a_failed_console_write()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "selogger-" + Guid.NewGuid().ToString("N"));
+        new SELoggerProvider(new SELoggerOptions { FolderPath = folder, FileName = "c.log", MaxFileSizeKB = 100, MaxRollBackupFiles = 2,
+            ConsoleLogging = true, LogLevels = new() { { LogLevel.Information, ConsoleColor.White } } }).CreateLogger();
+        SELogger.LogWarning("a level without a console colour");
+        SELogger.LogInformation("the record after it");
+
+        var text = await ReadLogWhenHolding(Path.Combine(folder, "c.log"), "the record after it");
+        Assert.Contains("a level without a console colour", text);
+        Assert.Contains("the record after it", text);
+    }
+
     private static async Task<string> ReadLogWhenHolding(string file, string part)
     {
         string text = "";
