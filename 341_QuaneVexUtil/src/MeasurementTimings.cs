@@ -48,9 +48,9 @@ namespace QuaneVex.Util
                     break;
 
                 case MeasurementGroup.Weekly:
-                    // Steps back DayOfWeek + 1 days from midnight. For example, Wednesday (3) goes
-                    // back 4 days to Saturday, and a Saturday (6) goes back 7 days.
-                    datetime = getRoundedDateTime(datetime, 1, TimeUnits.Day).AddDays(-((int)datetime.DayOfWeek + 1));
+                    // Steps back (DayOfWeek + 1) % 7 days from midnight. For example, Wednesday (3)
+                    // goes back 4 days to Saturday, and a Saturday (6) stays on that day.
+                    datetime = getRoundedDateTime(datetime, 1, TimeUnits.Day).AddDays(-(((int)datetime.DayOfWeek + 1) % 7));
                     break;
 
                 case MeasurementGroup.Monthly:
@@ -107,7 +107,7 @@ namespace QuaneVex.Util
                     break;
 
                 case MeasurementGroup.Weekly:
-                    datetime = getRoundedDateTime(datetime, 1, TimeUnits.Day).AddDays(-((int)datetime.DayOfWeek + 1)).AddDays(7);
+                    datetime = getRoundedDateTime(datetime, 1, TimeUnits.Day).AddDays(-(((int)datetime.DayOfWeek + 1) % 7)).AddDays(7);
                     break;
 
                 case MeasurementGroup.Monthly:
