@@ -93,6 +93,15 @@ public class LoggerAndUtilTests
         Assert.Equal(new DateTime(2024, 5, 1, 0, 0, 0), MeasurementTimings.calcGroupValue(t, MeasurementGroup.Daily));
     }
 
+    /// <summary>341: a Saturday lies inside its weekly period, which starts that Saturday at midnight.</summary>
+    [Fact]
+    public void MeasurementTimings_weekly_period_holds_a_saturday()
+    {
+        var saturday = new DateTime(2024, 5, 4, 10, 0, 0);
+        Assert.Equal(new DateTime(2024, 5, 4), MeasurementTimings.calcGroupValue(saturday, MeasurementGroup.Weekly));
+        Assert.Equal(new DateTime(2024, 5, 11), MeasurementTimings.addGroupValue(saturday, MeasurementGroup.Weekly));
+    }
+
     /// <summary>341: a file without an extension is hashed as that one file.</summary>
     [Fact]
     public void Hash_of_a_file_without_extension_is_the_file_hash()
