@@ -230,7 +230,7 @@ namespace WUApiLib
         /// The criteria string is passed through unchanged as a BSTR. A malformed query surfaces as
         /// a COMException from this call.
         /// </summary>
-        [global::System.Runtime.InteropServices.DispId(1610743820)]
+        [global::System.Runtime.InteropServices.DispId(1610743817)]
         [return: global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.Interface)]
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         global::WUApiLib.ISearchResult Search([global::System.Runtime.InteropServices.In][global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.BStr)] string criteria);
