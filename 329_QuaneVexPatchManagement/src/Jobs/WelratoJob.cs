@@ -48,7 +48,7 @@ namespace QuaneVex.PatchManagement.Jobs
 				int? maxExecTime = json?["maxExecTime"]?.Value<int>();
                 if (maxExecTime.HasValue)
                 {
-                    maxWaitForExit = maxExecTime.Value * 6000;
+                    maxWaitForExit = maxExecTime.Value * 60000; // minutes
                 }
                 else
                 {
