@@ -160,6 +160,17 @@ namespace PatchManagement.Tests
         }
 
         [Fact]
+        public void InstallJobWaitsMaxExecTimeMinutesForWelrato()
+        {
+            File.WriteAllText(Path.Combine(welrato, "welrato.exe"), "#!/bin/sh\nsleep 8\n");
+            JObject json = job("j6", "INSTALL", new { cmd = "-c Install -j j6", downloadMethod = "DIRECT_ONLY" });
+            json["maxExecTime"] = 1;
+
+            Assert.True(new JobFactory(manager).createJob(json).execute());
+            Assert.True((bool)progress("j6").Single(t => (string)t["type"] == "INSTALL_FINISH")["success"]);
+        }
+
+        [Fact]
         public void MarkAsDoneWritesTheExecutionMarkerAndClearsTheShutdownSignals()
         {
             // The names the update splash (337's Program/UpdateRunner) and the notifier jobs use.
