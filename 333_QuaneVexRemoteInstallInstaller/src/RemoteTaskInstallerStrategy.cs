@@ -7,8 +7,8 @@ using System.Threading;
 namespace QuaneVex.RemoteInstall.Installer
 {
     /// <summary>
-    /// Runs msiexec and sc on the target through a one-off scheduled task named "QuaneVex Installer"
-    /// that runs as SYSTEM.
+    /// Runs msiexec, wmic and sc on the target through a one-off scheduled task named
+    /// "QuaneVex Installer" that runs as SYSTEM.
     /// </summary>
     class RemoteTaskInstallerStrategy : InstallerStrategy
     {
@@ -44,8 +44,8 @@ namespace QuaneVex.RemoteInstall.Installer
         public override Result uninstall()
         {
             ExecAction[] actions = {
-                new ExecAction("msiexec", "-q -u Vendor.QuaneVex", null),
-                new ExecAction("msiexec", "-q -u QuaneVex", null)
+                new ExecAction("wmic", "product where \"name='Vendor.QuaneVex'\" call uninstall /nointeractive", null),
+                new ExecAction("wmic", "product where \"name='QuaneVex'\" call uninstall /nointeractive", null)
             };
 
             runTask(actions);
