@@ -37,7 +37,7 @@ public class ComService : IComService
 
     /// <summary>
     /// Set while a token refresh is in flight so concurrent 401s send only one RefreshToken
-    /// request; UpdateToken clears it.
+    /// request; UpdateToken clears it, or RequestTokenUpdate after 30 seconds without a token.
     /// </summary>
     private bool _isWaitingForNewToken;
 
@@ -186,7 +186,7 @@ public class ComService : IComService
                 var requestTask = RequestTokenUpdate();
                 var delayTask = Task.Delay(TimeSpan.FromSeconds(30)); // Intentionally not waiting for the delay task to finish after retrieving the new token
                 // Waits at most 30 seconds for the client to deliver a token. If the client never
-                // answers, the request task keeps polling in the background.
+                // answers, the request task stops polling after the same 30 seconds.
                 await Task.WhenAny(requestTask, delayTask);
             }
 
@@ -248,11 +248,12 @@ public class ComService : IComService
 
         SELogger.LogInformation("Token refresh requested from client");
 
-        // Polls once a second until UpdateToken clears the flag. There is no timeout, so this loop
-        // only ends when a token arrives.
-        while (_isWaitingForNewToken)
+        // Polls once a second until UpdateToken clears the flag, for at most the 30 seconds the
+        // caller waits; then the flag is cleared so that a later 401 requests a token again.
+        for (int i = 0; i < 30 && _isWaitingForNewToken; i++)
         {
             await Task.Delay(1000);
         }
+        _isWaitingForNewToken = false;
     }
 }
