@@ -80,6 +80,40 @@ public class HubTests
     }
 
     [Fact]
+    public async Task A_401_after_a_token_refresh_the_client_never_answered_asks_for_a_token_again()
+    {
+        int port = FreePort();
+        var app = Host.Build([$"--Urls=http://127.0.0.1:{port}", $"--ManagedDeployOptions:StatusDatabasePath={Support.TempFile("status.json")}", "--SELogger:ConsoleLogging=false"],
+            services =>
+            {
+                services.AddSingleton<IHttpClientFactory>(new RecordingBackend { Unauthorized = 100 });
+                services.AddSingleton<IShutdownHandler>(new RecordingShutdown());
+            });
+        await app.StartAsync();
+        try
+        {
+            var com = app.Services.GetRequiredService<IComService>();
+            await using var client = new HubConnectionBuilder().WithUrl($"http://127.0.0.1:{port}{Host.HubPath}").Build();
+            int refreshes = 0;
+            client.On("RefreshToken", () => Interlocked.Increment(ref refreshes));
+            await client.StartAsync();
+            await client.InvokeAsync("InitData", new InitData { ContainerId = "C-42", Token = "old" });
+
+            _ = com.GetPackageWishlist();
+            await Task.Delay(TimeSpan.FromSeconds(32));
+            _ = com.GetPackageWishlist();
+            for (int i = 0; i < 50 && refreshes < 2; i++) await Task.Delay(100);
+
+            Assert.Equal(2, refreshes);
+        }
+        finally
+        {
+            await app.StopAsync();
+            await app.DisposeAsync();
+        }
+    }
+
+    [Fact]
     public void A_settings_file_without_the_ManagedDeployOptions_section_keeps_its_other_sections_and_loads()
     {
         var path = Support.TempFile("ManagedDeployConfig.json");

@@ -67,6 +67,8 @@ internal sealed class FreeDisk : IDiskChecker
 internal sealed class RecordingBackend : HttpMessageHandler, IHttpClientFactory
 {
     public string WishlistJson { get; set; } = "{\"packages\":[]}";
+    /// <summary>How many of the next requests are answered 401.</summary>
+    public int Unauthorized { get; set; }
     public List<(HttpMethod Method, string Url, string Token, string Body)> Requests { get; } = new();
 
     public HttpClient CreateClient(string name) => new(this, disposeHandler: false);
@@ -77,6 +79,7 @@ internal sealed class RecordingBackend : HttpMessageHandler, IHttpClientFactory
         lock (Requests)
         {
             Requests.Add((request.Method, request.RequestUri!.ToString(), request.Headers.GetValues("token").Single(), body));
+            if (Unauthorized-- > 0) return new HttpResponseMessage(HttpStatusCode.Unauthorized);
         }
         var answer = request.Method == HttpMethod.Get && request.RequestUri!.AbsolutePath.EndsWith("/wishlist") ? WishlistJson : "{}";
         return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(answer, Encoding.UTF8, "application/json") };
