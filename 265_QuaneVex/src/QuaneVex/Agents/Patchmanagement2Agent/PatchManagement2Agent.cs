@@ -647,10 +647,6 @@ namespace QuaneVex.Agents.Patchmanagement2Agent
             }
 
 
-            // This assignment always sets enableUpdates to false, so the block below never runs
-            // and the GPO check below always receives false.
-            enableUpdates = false;
-
             if (enableUpdates)
             {
                 var tempTime = readDbColumn("lastUpdateCheck");
