@@ -25,7 +25,10 @@ namespace Agent.Tests
 
         private static Exception no() => new NotSupportedException();
         public void ackMessageProcessing(string messageId, string senderId, RemoteData remoteData) { }
-        public string sendOCCMessage(HttpRequest req) => throw no();
+        /// <summary>What the OCC answers and what a REST get returns; without them the calls throw.</summary>
+        public string OccAnswer;
+        public IRestResult RestAnswer;
+        public string sendOCCMessage(HttpRequest req) => OccAnswer ?? throw no();
         public string sendHttpMessage(HttpRequest req) => throw no();
         public bool KillPowerShell(PSInitArgs initArgs, ShellType type) => throw no();
         public PSResult DirectPowerShell(string a, byte[] s, Dictionary<string, object> args, PSResult r) => throw no();
@@ -50,12 +53,12 @@ namespace Agent.Tests
         public void downloadDirect(string url, Action<string> done, Action<Exception> fail, Action next) => throw no();
         public IRestResult restPost(string url, Dictionary<string, object> data) => throw no();
         public IRestResult restPut(string url, Dictionary<string, object> data) => throw no();
-        public IRestResult restGet(string url, Dictionary<string, object> data) => throw no();
+        public IRestResult restGet(string url, Dictionary<string, object> data) => RestAnswer ?? throw no();
         public IRestResult restPost(string url, object data) => throw no();
         public IRestResult restPut(string url, object data) => throw no();
         public IRestResult restGet(string url, object data) => throw no();
         public bool executeSignedOnly() => throw no();
         public bool isSignedAndValidFile(string filepath) => throw no();
-        public void triggerPatchRun() => throw no();
+        public void triggerPatchRun() { }
     }
 }
