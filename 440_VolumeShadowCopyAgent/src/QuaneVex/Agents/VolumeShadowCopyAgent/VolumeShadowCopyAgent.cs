@@ -29,16 +29,15 @@ namespace QuaneVex.Agents.VolumeShadowCopyAgent
                 ignored_volumes = this.Parameter["ignoredVolumes"];
             }
 
-            // Defaults to 3 days; a non-numeric minBackupDays makes int.Parse throw here, outside
-            // the try, so execute itself fails.
+            // Defaults to 3 days; a non-numeric minBackupDays is caught below as an init error.
             int minDays = 3;
-            if (!this.isParameterEmpty("minBackupDays"))
-            {
-                minDays = int.Parse(this.Parameter["minBackupDays"]);
-            }
 
             try
             {
+                if (!this.isParameterEmpty("minBackupDays"))
+                {
+                    minDays = int.Parse(this.Parameter["minBackupDays"]);
+                }
                 result = funcs.getVSSHealth(ignored_volumes, minDays, result);
             }
             catch (Exception ex)
