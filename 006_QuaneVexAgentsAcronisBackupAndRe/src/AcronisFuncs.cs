@@ -634,42 +634,37 @@ namespace QuaneVex.Agents.AcronisBackupAndRecoveryAgent
                             //Output info messages about selected but not found jobs 
                             if (settItemList.Count > 0)
                             {
-                                // This compares counted rated items with selection entries, so the
-                                // missing-job search runs only when the two counts differ.
-                                if (overallPlanItems != settItemList.Count)
+                                bool hasMissItem = false;
+                                StringBuilder missItemList = new StringBuilder();
+                                foreach (AcronisSettingItem item in settItemList)
                                 {
-                                    bool hasMissItem = false;
-                                    StringBuilder missItemList = new StringBuilder();
-                                    foreach (AcronisSettingItem item in settItemList)
+                                    String chosenObj = item.ChosenPlan;
+                                    if (!String.IsNullOrEmpty(item.ChosenTask))
                                     {
-                                        String chosenObj = item.ChosenPlan;
-                                        if (!String.IsNullOrEmpty(item.ChosenTask))
-                                        {
-                                            chosenObj = chosenObj + "||" + item.ChosenTask;
-                                        }
-                                        log4.Debug("chosen Object: " + chosenObj);
-                                        if (chosenObj.Contains("|=|GVS-MODE"))
-                                        {
-                                            chosenObj = chosenObj.Replace("|=|GVS-MODE", "");
-                                        }
-                                        // The suffix is stripped before the lookup because
-                                        // recorded names never carry it.
-                                        if (!completeItemList.Contains(chosenObj))
-                                        {
-                                            result.State = QuaneVex.DataTypes.Agents.ResultState.Critical;
-                                            missItemList.AppendLine("-----------Job: " + chosenObj);
-                                            ResultValue missJobVal = new ResultValue(QuaneVex.DataTypes.Agents.ResultState.Critical);
-                                            missJobVal.addValue("name", chosenObj);
-                                            result.addValue("missJobInfo", missJobVal);
-                                            hasMissItem = true;
-                                        }
+                                        chosenObj = chosenObj + "||" + item.ChosenTask;
                                     }
-                                    if (hasMissItem)
+                                    log4.Debug("chosen Object: " + chosenObj);
+                                    if (chosenObj.Contains("|=|GVS-MODE"))
                                     {
-                                        acroMessage.AppendLine("");
-                                        acroMessage.AppendLine("---Error: Selection of jobs is faulty.. Please recheck your selection. " + Environment.NewLine + " --------Missing jobs found: " + missItemList.ToString());
+                                        chosenObj = chosenObj.Replace("|=|GVS-MODE", "");
+                                    }
+                                    // The suffix is stripped before the lookup because
+                                    // recorded names never carry it.
+                                    if (!completeItemList.Contains(chosenObj))
+                                    {
+                                        result.State = QuaneVex.DataTypes.Agents.ResultState.Critical;
+                                        missItemList.AppendLine("-----------Job: " + chosenObj);
+                                        ResultValue missJobVal = new ResultValue(QuaneVex.DataTypes.Agents.ResultState.Critical);
+                                        missJobVal.addValue("name", chosenObj);
+                                        result.addValue("missJobInfo", missJobVal);
+                                        hasMissItem = true;
+                                    }
+                                }
+                                if (hasMissItem)
+                                {
+                                    acroMessage.AppendLine("");
+                                    acroMessage.AppendLine("---Error: Selection of jobs is faulty.. Please recheck your selection. " + Environment.NewLine + " --------Missing jobs found: " + missItemList.ToString());
 
-                                    }
                                 }
 
                                 // Any seen plan or task not covered by the selection is listed as
