@@ -29,7 +29,7 @@ namespace QuaneVex.Agents.WelteRix {
 
         /// <summary>
         /// Tri-state: -1 means not yet decided, 0 means not a vendor system, 1 means a vendor
-        /// system. Once it is set to 0 or 1 it is never recomputed for this instance.
+        /// system. Once it is set to 1 it is never recomputed for this instance.
         /// </summary>
         private int isMisaVia = -1;
 
@@ -182,11 +182,11 @@ namespace QuaneVex.Agents.WelteRix {
                     //We couldn't retrieve the misavia data; we will retry next time.
                 }
 
-                // Decided only on the first call. Either the local check or a successful vendor
-                // detection marks the machine as a vendor system. If blueData is still null here
-                // and the local check is false, this throws into the outer catch and the value
-                // stays -1.
-                if (this.isMisaVia == -1)
+                // Decided again on each call until the machine counts as a vendor system. Either
+                // the local check or a successful vendor detection marks it as one. If blueData is
+                // still null here and the local check is false, this throws into the outer catch
+                // and the value stays as it was.
+                if (this.isMisaVia != 1)
                     this.isMisaVia = 
                             MisaviaInformation.isMisaViaServer() || 
                             blueData.Detected 
