@@ -57,7 +57,7 @@ namespace QuaneVex.Agents.SelvaZa
 
         const string DB_SERVERNAME = @"SELECT @@SERVERNAME AS FullServerName;";
 
-        const string DB_BACKUP_INFO = @"SELECT [AutomaticBackup],ISNULL([LastSuccessfulBackup],'31.12.9999'),ISNULL([BackupLifetime],0),ISNULL([BackupLifetimeType],0),ISNULL([BackupOutputPath],0),ISNULL([LastBackupExecutionDuration],0), ISNULL([LastBackupExecutionError],'OK') FROM [{0}].[dbo].[ProgramSettings]";
+        const string DB_BACKUP_INFO = @"SELECT [AutomaticBackup],ISNULL([LastSuccessfulBackup],'9999-12-31T00:00:00'),ISNULL([BackupLifetime],0),ISNULL([BackupLifetimeType],0),ISNULL([BackupOutputPath],0),ISNULL([LastBackupExecutionDuration],0), ISNULL([LastBackupExecutionError],'OK') FROM [{0}].[dbo].[ProgramSettings]";
 
         const string DB_SIZE_INFO = @"SELECT CAST(SUM(size)* 8. AS DECIMAL(38)) AS TotalSizeKB FROM sys.master_files mf INNER JOIN sys.databases db ON mf.database_id = db.database_id WHERE db.[name] = '{0}' AND mf.[type] = '{1}';";
 
@@ -802,9 +802,9 @@ namespace QuaneVex.Agents.SelvaZa
                                     // doesn't parse throws and lands in the errorType "3" branch
                                     // for this database.
                                     automaticBackup = Boolean.Parse(dbInfo[0].ToString());
-                                    // NULL comes back as the string '31.12.9999'. The comparison
-                                    // with 9999-12-31 below relies on DateTime.Parse reading it as
-                                    // that date under the current culture.
+                                    // NULL comes back as 9999-12-31, written in the ISO form that
+                                    // SQL Server and DateTime.Parse read the same way under any
+                                    // language or culture; the comparison below relies on it.
                                     lastSuccessfulBackup = DateTime.Parse(dbInfo[1].ToString());
                                     backupLifetime = int.Parse(dbInfo[2].ToString());
                                     backupLifetimeType = int.Parse(dbInfo[3].ToString());
