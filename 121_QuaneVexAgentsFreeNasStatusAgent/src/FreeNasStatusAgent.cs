@@ -677,8 +677,7 @@ namespace QuaneVex.Agents.FreeNasStatusAgent
         {			
             return (isParameterEmpty("ip") == true 
                 || isParameterEmpty("user") == true
-                || isParameterEmpty("password") == true
-                || isParameterEmpty("port") == true);
+                || isParameterEmpty("password") == true);
         }
 
         public override QuaneVex.DataTypes.Agents.RemoteData getRemoteData(string information)
