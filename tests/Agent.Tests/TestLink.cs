@@ -29,7 +29,9 @@ namespace Agent.Tests
         public string OccAnswer;
         public IRestResult RestAnswer;
         public string sendOCCMessage(HttpRequest req) => OccAnswer ?? throw no();
-        public string sendHttpMessage(HttpRequest req) => throw no();
+        /// <summary>What sendHttpMessage answers; without it the call throws.</summary>
+        public Func<HttpRequest, string> Http;
+        public string sendHttpMessage(HttpRequest req) => Http != null ? Http(req) : throw no();
         public bool KillPowerShell(PSInitArgs initArgs, ShellType type) => throw no();
         public PSResult DirectPowerShell(string a, byte[] s, Dictionary<string, object> args, PSResult r) => throw no();
         public PSResult DirectPowerShell(string a, byte[] s, Dictionary<string, object> args, bool v2, PSResult r) => throw no();
