@@ -1269,16 +1269,17 @@ namespace QuaneVex.Agents.HyperVStatusAgent
 
             try
             {
-                if (PerformanceCounterCategory.Exists("Network Interface(*)"))
+                if (PerformanceCounterCategory.Exists("Network Interface"))
                 {
                     // Network interface bandwidth
-                    PerformanceCounterCategory nicCounterCategory = new PerformanceCounterCategory("Network Interface(*)");
+                    PerformanceCounterCategory nicCounterCategory = new PerformanceCounterCategory("Network Interface");
                     if (nicCounterCategory.CounterExists("Current Bandwidth")
                         && nicCounterCategory.CounterExists("Bytes Total/sec"))
                     {
-                        // Estimate bandwidth
-                        netCounter = new PerformanceCounter("Network Interface(*)", "Current Bandwidth");
-                        bytesCtr = new PerformanceCounter("Network Interface(*)", "Bytes Total/sec");
+                        // Estimate bandwidth on the first network interface instance
+                        string nicInstance = nicCounterCategory.GetInstanceNames()[0];
+                        netCounter = new PerformanceCounter("Network Interface", "Current Bandwidth", nicInstance);
+                        bytesCtr = new PerformanceCounter("Network Interface", "Bytes Total/sec", nicInstance);
                         float nicSpeed = netCounter.NextValue();
                         bytesCtr.NextValue();
                         // A rate counter returns 0 on its first NextValue call. Sampling once,
