@@ -1287,11 +1287,11 @@ namespace QuaneVex.Agents.HyperVStatusAgent
                         System.Threading.Thread.Sleep(1000);
                         nicSpeed = netCounter.NextValue();
 
-                        // For example, 1,000,000 bytes/s on a reported bandwidth of 100,000,000
-                        // gives 1,000,000 / 8 * 100 / 100,000,000 = 0.125, which rounds to 0. A
-                        // bandwidth of 0 would divide by zero and produce an infinity or NaN
-                        // rather than an exception.
-                        double nicReal = (bytesCtr.NextValue() / 8f * 100f) / nicSpeed;
+                        // The bandwidth is in bits per second, so the bytes are multiplied by 8:
+                        // 1,000,000 bytes/s on a reported bandwidth of 100,000,000 gives
+                        // 1,000,000 * 8 * 100 / 100,000,000 = 8. A bandwidth of 0 would divide by
+                        // zero and produce an infinity or NaN rather than an exception.
+                        double nicReal = (bytesCtr.NextValue() * 8f * 100f) / nicSpeed;
                         nicReal = Math.Round(nicReal, 0);
 
                         result.MeasurementValues.setValue("Bandwidth used %", nicReal);
