@@ -164,9 +164,8 @@ namespace QuaneVex.Agents.MotherboardTempAgent
         }
 
         /// <summary>
-        /// AgentResult variant of the check. Its empty-read rule differs: only when retrycount is
-        /// exactly 1 is the read marked "skip", so the first empty read is an error and the second
-        /// is skipped.
+        /// AgentResult variant of the check. As in the Result variant, only the first empty read in
+        /// a row is marked "skip"; a second consecutive empty read is an error.
         /// </summary>
         public AgentResult getMotherboardTempHealth(String sensorName, double maxTemp)
         {
@@ -193,7 +192,7 @@ namespace QuaneVex.Agents.MotherboardTempAgent
 
                     if (list.Count == 0)
                     {
-                        if (retrycount == 1)
+                        if (retrycount == 0)
                         {
                             result.Data.Add("skip", "yes");
                         }
