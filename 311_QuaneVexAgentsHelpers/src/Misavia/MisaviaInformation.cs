@@ -97,9 +97,10 @@ namespace QuaneVex.Agents.Helpers.Misavia {
                     if (DateTime.Parse(lastSuccessfullVerification) > DateTime.Now.AddHours(-72)) {
                         string serializedDataFromDB = sensorDB.readFromDB("cachedMisaviaData");
                         if (!String.IsNullOrEmpty(serializedDataFromDB)) {
-                            // A cache hit does not set Detected, so only a fresh parse marks the
-                            // machine as detected.
+                            // A cache hit marks the machine as detected when it holds a warranty
+                            // date, as the parse that stored it did.
                             data = (MisaviaData)JsonConvert.DeserializeObject<MisaviaData>(serializedDataFromDB);
+                            Detected = data.WarrantyDate != DateTime.MinValue;
                             verifyWithSerial = false;
                         }
                     }
