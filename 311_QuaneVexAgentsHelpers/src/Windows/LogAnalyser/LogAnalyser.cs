@@ -194,9 +194,9 @@ namespace QuaneVex.Agents.Helpers.Windows.LogAnalyser
                         }
                         else
                         {
-                            // Without compiled patterns getAllMatches adds nothing, so whole-file
-                            // mode only finds matches when regexes are enabled.
-                            lines = getAllMatches(text, posKeys, badKeys, null);
+                            // Without regexes each term is looked for literally, ignoring case as
+                            // the line-by-line search does.
+                            lines = getAllMatches(text, posKeys, badKeys, posKeys.Concat(badKeys).Distinct().ToDictionary(key => key, key => new Regex(Regex.Escape(key), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)));
                         }
                         if (lines.Count > 0)
                         {
