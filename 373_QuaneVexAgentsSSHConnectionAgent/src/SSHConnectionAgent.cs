@@ -148,6 +148,11 @@ namespace QuaneVex.Agents.SSHConnectionAgent
                         ex.Message));
                 return;
             }
+            finally
+            {
+                // The session is only a test of the connection, so it is closed on every path.
+                ssh.DisconnectAndDispose();
+            }
 
 
             if (success)
