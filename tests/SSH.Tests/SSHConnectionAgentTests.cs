@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using QuaneVex.Agents.SSHConnectionAgent;
@@ -42,6 +43,9 @@ namespace SSH.Tests
                         ["password"] = "", ["keyForAuthentication"] = dir + "/user"
                     });
                     Assert.Equal("Successfully connected to the ssh server", ok.Message);
+                    // The check leaves no session open behind it.
+                    Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(),
+                        c => c.RemoteEndPoint.Port == port && c.State == TcpState.Established);
 
                     ExecuteEventArgs denied = runAgent(new Dictionary<string, string>
                     {
