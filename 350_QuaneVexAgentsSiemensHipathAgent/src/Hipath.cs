@@ -190,7 +190,7 @@ namespace QuaneVex.Agents.SiemensHipathAgent
                         QuaneVex.Agent.AgentConfiguration ac = new QuaneVex.Agent.AgentConfiguration(Guid, "Siemens HiPath (" + val.Key + ")", 30);
                         ac.addSetting("ip", val.Key);
                         ac.addSetting("maxCpuLoad", "85");
-                        ac.addSetting("maxCpuLoad", "85");
+                        ac.addSetting("reportLevel", "2");
                         AgentConfigurations.Add(ac);
                     }
                 }
