@@ -187,7 +187,7 @@ namespace QuaneVex.Agents.SiemensHipathAgent
                     // contains "HiPath" in any casing gets a configuration.
                     if (val.Value.Data.ToLower().Contains("hipath"))
                     {
-                        QuaneVex.Agent.AgentConfiguration ac = new QuaneVex.Agent.AgentConfiguration(Guid, "Siemens HiPath (" + val.Key + ")", 30);
+                        QuaneVex.Agent.AgentConfiguration ac = new QuaneVex.Agent.AgentConfiguration(AgentType, "Siemens HiPath (" + val.Key + ")", 30);
                         ac.addSetting("ip", val.Key);
                         ac.addSetting("maxCpuLoad", "85");
                         ac.addSetting("reportLevel", "2");
