@@ -170,6 +170,7 @@ namespace QuaneVex.Agents.SNMPTrapAgent
             {
                 log4.Debug("trap coming: "+raisedOid);
                 StringBuilder valueDescriptions = new StringBuilder();
+                valueDescriptions.Append(raisedOid + ": " + trap.getByOID(raisedOid));
                 // DROPPING THE SAME MESSAGE WITHIN 30 SECONDS
                 if (lastMessage.Equals(valueDescriptions.ToString()))
                 {
