@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
 using Microsoft.Win32;
-using Newtonsoft.Json.Linq;
 using QuaneVex.Agent.Generics;
-using QuaneVex.Interfaces.Communicator;
+using QuaneVex.Client.Communicator.Rest;
 using Xunit;
 
 namespace Agent.Tests
@@ -27,21 +25,11 @@ namespace Agent.Tests
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies\Microsoft\Windows", false);
         }
 
-        private sealed class State : IRestResult
-        {
-            public HttpStatusCode HttpStatus { get; set; } = HttpStatusCode.OK;
-            public string Body => Json.ToString();
-            public JObject Json { get; } = JObject.Parse("{message:'ok',error:false,rsmData:{data:{category:{list:[{minimalDelayInDays:5}]}}}}");
-            public JArray JsonArray => null;
-            public bool IsOK => true;
-            public string StatusDescription => "OK";
-        }
-
         [Fact]
         public void With_enableUpdates_the_patch_servers_minimal_delay_becomes_the_quality_update_deferral()
         {
             var type = Type.GetType("QuaneVex.Agents.Patchmanagement2Agent.PatchManagement2Agent, QuaneVex.Agents.Patchmanagement2Agent");
-            var link = new TestLink { OccAnswer = "{\"enableSmartUpdates\":true}", RestAnswer = new State() };
+            var link = new TestLink { OccAnswer = "{\"enableSmartUpdates\":true}", RestAnswer = new RestResult("{message:'ok',error:false,rsmData:{data:{category:{list:[{minimalDelayInDays:5}]}}}}") };
             var agent = AgentRunTests.setUp((GenericAgent)Activator.CreateInstance(type, true), link,
                 new Dictionary<string, string> { ["enableUpdates"] = "true", ["configUrl"] = "http://127.0.0.1:9" });
 

@@ -25,13 +25,11 @@ namespace Agent.Tests
 
         private static Exception no() => new NotSupportedException();
         public void ackMessageProcessing(string messageId, string senderId, RemoteData remoteData) { }
-        /// <summary>What the OCC answers and what a REST get returns; without them the calls throw.</summary>
-        public string OccAnswer;
+        /// <summary>What the OCC, an HTTP request and a REST get answer; without them the calls throw.</summary>
+        public string OccAnswer, HttpAnswer;
         public IRestResult RestAnswer;
         public string sendOCCMessage(HttpRequest req) => OccAnswer ?? throw no();
-        /// <summary>What sendHttpMessage answers; without it the call throws.</summary>
-        public Func<HttpRequest, string> Http;
-        public string sendHttpMessage(HttpRequest req) => Http != null ? Http(req) : throw no();
+        public string sendHttpMessage(HttpRequest req) => HttpAnswer ?? throw no();
         public bool KillPowerShell(PSInitArgs initArgs, ShellType type) => throw no();
         public PSResult DirectPowerShell(string a, byte[] s, Dictionary<string, object> args, PSResult r) => throw no();
         public PSResult DirectPowerShell(string a, byte[] s, Dictionary<string, object> args, bool v2, PSResult r) => throw no();

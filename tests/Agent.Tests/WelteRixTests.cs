@@ -17,7 +17,7 @@ namespace Agent.Tests
             var agent = AgentRunTests.setUp(new WelteRix(), link, new Dictionary<string, string> { ["serialNumber"] = "1234567" });
             Assert.NotNull(agent.execute().toJson()["data"]["blueVerErr"]);
 
-            link.Http = req => "Seriennummer|Garantie|Service|Stand\n1234567|2030-12-31|nein|" + DateTime.Now.ToString("yyyy-MM-dd");
+            link.HttpAnswer = "Seriennummer|Garantie|Service|Stand\n1234567|2030-12-31|nein|" + DateTime.Now.ToString("yyyy-MM-dd");
             var data = agent.execute().toJson()["data"];
 
             Assert.Null(data["blueVerErr"]);

@@ -30,14 +30,7 @@ public class LoggerAndUtilTests
         SELogger.LogInformation("hello from the test");
         SELogger.LogTrace("below the minimum level");
 
-        var file = Path.Combine(folder, "test.log");
-        string text = "";
-        for (int i = 0; i < 50 && !text.Contains("hello from the test"); i++)
-        {
-            await Task.Delay(100);
-            if (File.Exists(file))
-                text = File.ReadAllText(file);
-        }
+        var text = await ReadLogWhenHolding(Path.Combine(folder, "test.log"), "hello from the test");
         // ShowNamespace (on by default) puts the caller's namespace before the file name.
         Assert.Contains("[Info    ][NetCore.Tests.LoggerAndUtilTests ", text);
         Assert.Contains(" - hello from the test", text);
