@@ -263,7 +263,6 @@ public class SELogger : ILogger
         }
 
         var fileName = match[0].Groups[1].Value.ToString();
-        // An empty line group, e.g. "a.cs||msg", makes Convert.ToInt32 throw.
         var lineNumber = Convert.ToInt32(match[0].Groups[2].Value);
         var message = match[0]?.Groups[3]?.Value.ToString();
 
@@ -701,9 +700,9 @@ public class SELogger : ILogger
     }
 
     /// <summary>
-    /// Lazy first group stops at the first "|"; group 3 takes everything left, including newlines.
+    /// Lazy first group stops at the first "|" before a line number; group 3 takes everything left, including newlines.
     /// </summary>
-    private static Regex rgx = new Regex(@"^(.*?)\|(\d*?)\|([\S\s]*)");
+    private static Regex rgx = new Regex(@"^(.*?)\|(\d+?)\|([\S\s]*)");
 
     private static TextWriter textWriter = null!;
 
