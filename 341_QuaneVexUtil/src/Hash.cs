@@ -170,14 +170,12 @@ public static class Hash
     {
         MultiHashData data = new MultiHashData();
 
-        // These digests cover the decoded text re-encoded as bytes, not the raw file bytes. They
-        // can therefore differ from hashFile for the same file, for example when a byte order mark
-        // is dropped.
-        var txt = File.ReadAllText(filename);
+        // These digests cover the raw file bytes, as hashFile does.
+        var bytes = File.ReadAllBytes(filename);
         
-        data.Md5FileHash = hashStringAsBytes(txt, HashType.MD5);
-        data.Sha256FileHash = hashStringAsBytes(txt, HashType.SHA256);
-        data.Sha1FileHash = hashStringAsBytes(txt, HashType.SHA1);
+        data.Md5FileHash = GetHashObject(HashType.MD5).ComputeHash(bytes);
+        data.Sha256FileHash = GetHashObject(HashType.SHA256).ComputeHash(bytes);
+        data.Sha1FileHash = GetHashObject(HashType.SHA1).ComputeHash(bytes);
 
         return data;
     }
