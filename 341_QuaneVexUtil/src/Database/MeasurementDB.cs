@@ -256,9 +256,9 @@ namespace QuaneVex.Util.Database
         public List<Measurement> findUnsent(List<MeasurementGroup> groups)
         {
             List<Measurement> measurements = new List<Measurement>();
-            // {0} is the table and {1} the grouped flag, formatted as "False"; this filters on
-            // grouped, not on sent.
-            string stdquery = "SELECT agent_id, measurementName, AVG(measurementValue), MIN(minMeasurementValue), MAX(maxMeasurementValue), AVG(errorValue), AVG(maxPossibleValue), groupValue, unit, SUM(errors), measurementDate FROM {0} WHERE grouped = '{1}' GROUP BY agent_id, groupValue, measurementName;";
+            // {0} is the table and {1} the sent flag, formatted as "False"; the id column lets
+            // updateSent mark the rows read.
+            string stdquery = "SELECT agent_id, measurementName, measurementValue, minMeasurementValue, maxMeasurementValue, errorValue, maxPossibleValue, groupValue, unit, errors, measurementDate, id FROM {0} WHERE sent = '{1}';";
             try
             {
                 foreach(MeasurementGroup group in groups)
