@@ -48,7 +48,7 @@ namespace QuaneVex.DataTypes
         }
 
         /// <summary>
-        /// PERCENT has no name here. ToString on a percent value throws.
+        /// Throws for a unit that is neither a size nor PERCENT.
         /// </summary>
         public string unitAsString(MeasurementUnit unit)
         {
@@ -62,6 +62,8 @@ namespace QuaneVex.DataTypes
                     return "MBytes";
                 case MeasurementUnit.GIGABYTE:
                     return "GBytes";
+                case MeasurementUnit.PERCENT:
+                    return "%";
                 default:
                     throw new Exception("Failure with unit, unit = " + unit.ToString());
             }
@@ -125,8 +127,8 @@ namespace QuaneVex.DataTypes
 
         #region "generic get methods"
         /// <summary>
-        /// Integer division truncates. Example: 1536 bytes read as KB gives 1. PERCENT throws, so
-        /// getAsUnit on a percent value throws as well, and so does every arithmetic operator.
+        /// Integer division truncates. Example: 1536 bytes read as KB gives 1. PERCENT gives the
+        /// stored number unchanged.
         /// </summary>
         public long getAsCustom(MeasurementUnit unit)
         {
@@ -140,6 +142,8 @@ namespace QuaneVex.DataTypes
                     return this.getAsMByte();
                 case MeasurementUnit.GIGABYTE:
                     return this.getAsGByte();
+                case MeasurementUnit.PERCENT:
+                    return this.getAsByte();
                 default:
                     throw new Exception ("Not a supported Measurement Value");
             }
@@ -214,8 +218,8 @@ namespace QuaneVex.DataTypes
                     break;
                 case "%":
                     this.unit = MeasurementUnit.PERCENT;
-                    // Integer division by 100. Example: 50 gives 0 and 250 gives 2.
-                    this.byteValue = Int64.Parse(expData[0]) / 100;
+                    // The percent number is kept as it is, so percents compare with each other.
+                    this.byteValue = Int64.Parse(expData[0]);
                     break;
                 default:
                     throw new Exception("No supported Unit chosen, available are Byte,Kilobyte,Megabyte and Gigabyte");
