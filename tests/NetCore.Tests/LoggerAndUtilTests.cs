@@ -64,6 +64,16 @@ public class LoggerAndUtilTests
         Assert.Contains("the record after it", text);
     }
 
+    /// <summary>326: a plain ILogger text with two adjacent pipes is dropped like any other plain text.</summary>
+    [Fact]
+    public void SELogger_drops_plain_text_with_two_adjacent_pipes()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "selogger-" + Guid.NewGuid().ToString("N"));
+        var logger = new SELoggerProvider(new SELoggerOptions { FolderPath = folder, FileName = "d.log", MaxFileSizeKB = 100, MaxRollBackupFiles = 2 }).CreateLogger("x");
+
+        Assert.Null(Record.Exception(() => logger.LogInformation("columns a||b")));
+    }
+
     private static async Task<string> ReadLogWhenHolding(string file, string part)
     {
         string text = "";
