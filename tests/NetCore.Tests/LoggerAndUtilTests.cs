@@ -114,6 +114,16 @@ public class LoggerAndUtilTests
         Assert.Equal(Hash.hashFiles(new List<string> { file }), Hash.hashPathContent(file));
     }
 
+    /// <summary>341: the multi-hash of a file with a byte order mark covers the file's bytes.</summary>
+    [Fact]
+    public void MultiHashFile_covers_the_bytes_of_a_file_with_a_byte_order_mark()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "hash-" + Guid.NewGuid().ToString("N"));
+        File.WriteAllText(file, "content", new System.Text.UTF8Encoding(true));
+
+        Assert.Equal(Hash.hashFile(file, Hash.HashType.SHA256), Convert.ToHexString(Hash.MultiHashFile(file).Sha256FileHash).ToLowerInvariant());
+    }
+
     /// <summary>341: the parameterless port search returns a real port.</summary>
     [Fact]
     public void NetworkTools_finds_a_free_port()
