@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using QuaneVex.DataTypes.Measurements;
 using QuaneVex.Logger;
 using QuaneVex.Util;
+using QuaneVex.Util.Database;
 using QuaneVex.Util.Network;
 using Xunit;
 
@@ -122,6 +123,25 @@ public class LoggerAndUtilTests
         File.WriteAllText(file, "content", new System.Text.UTF8Encoding(true));
 
         Assert.Equal(Hash.hashFile(file, Hash.HashType.SHA256), Convert.ToHexString(Hash.MultiHashFile(file).Sha256FileHash).ToLowerInvariant());
+    }
+
+    /// <summary>341: unsent measurements come back with their ids, and once marked sent they are not read again.</summary>
+    [Fact]
+    public void MeasurementDB_does_not_return_measurements_marked_sent()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "selogger-" + Guid.NewGuid().ToString("N"));
+        new SELoggerProvider(new SELoggerOptions { FolderPath = folder, FileName = "e.log", MaxFileSizeKB = 100, MaxRollBackupFiles = 2 }).CreateLogger();
+        var db = MeasurementDB.Instance;
+        string agent = Guid.NewGuid().ToString();
+        var values = new MeasurementValues(MeasurementUnit.FLOAT);
+        values.setValue("load", 1.5);
+        Assert.True(db.saveMeasurementValues(agent, 0, DateTime.UtcNow, values));
+
+        var unsent = db.findUnsent(new List<MeasurementGroup> { MeasurementGroup.Minute }).Where(m => m.AgentId == agent).ToList();
+        unsent.ForEach(m => m.Sent = true);
+        Assert.True(db.updateSent(unsent));
+
+        Assert.Empty(db.findUnsent(new List<MeasurementGroup> { MeasurementGroup.Minute }).Where(m => m.AgentId == agent));
     }
 
     /// <summary>341: the parameterless port search returns a real port.</summary>
