@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Newtonsoft.Json.Linq;
+using QuaneVex.DataTypes;
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Utilities;
 using QuaneVex.Utilities.FileWriter;
@@ -80,6 +81,14 @@ namespace Foundation.Tests {
 
             var stream = new MemoryStream(script) { Position = 6 };
             Assert.Equal("Output 'ok'", System.Text.Encoding.ASCII.GetString(StreamTools.convertStreamToByteArray(stream)));
+        }
+
+        [Fact]
+        public void APercentUnitPrintsAndComparesByItsNumber() {
+            var half = new GenericUnit("50|%");
+
+            Assert.Equal("50 %", half.ToString());
+            Assert.True(half > new GenericUnit("30|%"));
         }
 
         [Fact]
