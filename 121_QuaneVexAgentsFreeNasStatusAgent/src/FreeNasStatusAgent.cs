@@ -127,6 +127,7 @@ namespace QuaneVex.Agents.FreeNasStatusAgent
             StringBuilder stringBuilder = new StringBuilder();
             SSH sSHWrapper = null;
             string rsp = string.Empty;
+            List<string> ignoredPools = ignorePools.Split(new string[] { "|,|", "," }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToList();
             try
             {
                 //Check if host can be reached
@@ -191,7 +192,7 @@ namespace QuaneVex.Agents.FreeNasStatusAgent
                                     bool poolInfoOK = true;
                                     stringBuilder.AppendLine("Pool: " + zpoolStatus.PoolName);
 
-                                    if (zpoolStatus.PoolName == ignorePools)
+                                    if (ignoredPools.Contains(zpoolStatus.PoolName))
                                     {
                                         stringBuilder.AppendLine("--" + ResultState.Info.ToString() + ": Pool state is " + zpoolStatus.PoolState);
                                         poolInfo.addValue("poolState", ResultState.Info);
@@ -221,7 +222,7 @@ namespace QuaneVex.Agents.FreeNasStatusAgent
                                     foreach (ZpoolConfig config in zpoolStatus.Configs)
                                     {
                                         ResultValue confInfo = new ResultValue(ResultState.Info);
-                                        if (ignorePools.Contains(zpoolStatus.PoolName))
+                                        if (ignoredPools.Contains(zpoolStatus.PoolName))
                                         {
                                             stringBuilder.AppendLine("Name: " + config.Name + " is online!");
                                             confInfo.addValue("configState", ResultState.Info);
@@ -266,7 +267,7 @@ namespace QuaneVex.Agents.FreeNasStatusAgent
                                         poolInfo.addValue("config", confOOVal);
                                     }
 
-                                    if (!ignorePools.Contains(zpoolStatus.PoolName))
+                                    if (!ignoredPools.Contains(zpoolStatus.PoolName))
                                     {
                                         if (!zpoolStatus.Errors.Contains("No known data errors"))
                                         {
