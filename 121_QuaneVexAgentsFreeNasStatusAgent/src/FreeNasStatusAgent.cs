@@ -128,6 +128,7 @@ namespace QuaneVex.Agents.FreeNasStatusAgent
             SSH sSHWrapper = null;
             string rsp = string.Empty;
             List<string> ignoredPools = ignorePools.Split(new string[] { "|,|", "," }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToList();
+            List<string> ignoredDisks = ignoreDisks.Split(new string[] { "|,|", "," }, StringSplitOptions.RemoveEmptyEntries).Select(d => d.Trim()).ToList();
             try
             {
                 //Check if host can be reached
@@ -330,7 +331,7 @@ namespace QuaneVex.Agents.FreeNasStatusAgent
                             foreach (NasDisk disk in disks)
                             {
                                 ResultValue diskinfo = new ResultValue(ResultState.OK); ;
-                                if (!ignoreDisks.Contains(disk.MountedOn))
+                                if (!ignoredDisks.Contains(disk.MountedOn))
                                 {
                                     if (Convert.ToDouble(disk.PercentUsed) > 90)
                                     {
