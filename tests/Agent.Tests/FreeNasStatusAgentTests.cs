@@ -46,6 +46,21 @@ namespace Agent.Tests
             Assert.True(result.State == ResultState.OK, result.Message);
         }
 
+        [Fact]
+        public void A_full_root_mount_is_reported_when_another_mount_is_ignored()
+        {
+            string zpool = "  pool: tank\n state: ONLINE\nconfig:\n\n\tNAME        STATE     READ WRITE CKSUM\n" +
+                "\ttank        ONLINE       0     0     0\n\n" + "errors: No known data errors\n";
+            string df = "Filesystem Size Used Avail Capacity Mounted on\n" +
+                "freenas-boot/ROOT/default 14G 13.5G 0.5G 96% /\n" +
+                "backup 3.5T 3.4T 0.1T 97% /mnt/backup\n";
+
+            Result result = runOnFreeNas(zpool, df, "/mnt/backup", "");
+
+            Assert.True(result.State == ResultState.Error, result.Message);
+            Assert.Contains("--Error: disk /, Usage is too high: 96%", result.Message);
+        }
+
         /// <summary>
         /// Runs the agent against Debian's sshd on 127.0.0.1, whose shell answers each line typed
         /// with the next output of a FreeNAS session: zpool status, then df -h.
