@@ -1160,7 +1160,7 @@ namespace QuaneVex.Agents.GenericNASHealthAgent
                     {
                         if (useSpecialMIB)
                         {
-                            result = getHDDStatusNew(snmp, targetIp, community, mandatoryDrivesList, ignoreUnknownState, result);
+                            result = getHDDStatusNew(snmp, targetIp, community, mandatoryDrivesList, ignoreUnknownState, ignoreSMART, result);
                         }
                         else
                         {
@@ -1222,7 +1222,7 @@ namespace QuaneVex.Agents.GenericNASHealthAgent
         }
 
         //HDD check with the extended OIDs (4.5.2)
-        private Result getHDDStatusNew(SNMP snmp, IPAddress targetIp, string community, List<string> mandatoryDrivesList, bool ignoreUnknownState, Result result)
+        private Result getHDDStatusNew(SNMP snmp, IPAddress targetIp, string community, List<string> mandatoryDrivesList, bool ignoreUnknownState, bool ignoreSMART, Result result)
 
         {
             oldMessage.AppendLine("");
@@ -1332,9 +1332,15 @@ namespace QuaneVex.Agents.GenericNASHealthAgent
 
                     // SMART codes: 0 is good, 1 warning, 2 abnormal, -1 error. Every other value
                     // counts as unknown, and ignoreUnknownState decides whether unknown is
-                    // critical.
+                    // critical. With ignoreSMART every code but good is only reported.
                     switch (smart)
                     {
+                        case int code when ignoreSMART && code != 0:
+                            string smartText = code == 2 ? "Abnormal" : code == 1 ? "Warning" : code == -1 ? "Error" : "Unknown";
+                            oldMessage.AppendLine("--INFO: SMART state is " + smartText);
+                            hddInfo.addValue("smartState", ResultState.Unknown);
+                            hddInfo.addValue("smartStateStr", smartText);
+                            break;
                         case 2://abnormal
                             oldMessage.AppendLine("--ERROR: SMART state is Abnormal");
                             hddInfo.addValue("smartState", ResultState.Critical);
