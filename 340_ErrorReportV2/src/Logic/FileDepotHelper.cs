@@ -40,11 +40,9 @@ namespace ErrorReportV2.Logic
                         log.Debug("Stop process: " + process.ProcessName);
                         process.Kill();
                     }
-                    // Returns true only if at least one file-depot process was found and killed.
-                    // With no running process, the method returns false even though the services
-                    // stopped.
-                    return true;
                 }
+                // The services stopped; any file-depot process still running has been killed.
+                return true;
             }
             catch (Exception e)
             {

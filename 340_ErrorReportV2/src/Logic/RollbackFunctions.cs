@@ -275,11 +275,11 @@ namespace ErrorReportV2.Logic
 
             if(hotfixRollback.isFileDepotHotfix)
             {
-                // result is false when FileDepot could not be stopped or was not running.
+                // result is false when FileDepot could not be stopped.
                 var result = FileDepotHelper.stopFileDepot();
 
                 if(!result)
-                    log.Error($"FileDepot could not be stopped or wasnt running ");
+                    log.Error($"FileDepot could not be stopped ");
 
                 try
                 {
