@@ -219,8 +219,9 @@ namespace ErrorReportV2.Logic
         {
             try {
 
-                // Services are handled one after another in dictionary order; any exception stops
-                // the loop, so later services are not restarted.
+                // Services are handled one after another in dictionary order; any exception, also
+                // a service that does not reach its state within 30 seconds, stops the loop, so
+                // later services are not restarted.
                 foreach (KeyValuePair<Services, ProcessHandler> serviceProcess in processesDictionary)
                 {
                     ServiceController serviceController = new ServiceController(serviceProcess.Value.ServiceName);
@@ -240,14 +241,14 @@ namespace ErrorReportV2.Logic
                         await Task.Run(() =>
                         {
                             serviceController.Stop();
-                            serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+                            serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                         });
 
                         // Start the service
                         await Task.Run(() =>
                         {
                             serviceController.Start();
-                            serviceController.WaitForStatus(ServiceControllerStatus.Running);
+                            serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                         });
 
                     } else if (serviceController.Status == ServiceControllerStatus.Stopped)
@@ -256,7 +257,7 @@ namespace ErrorReportV2.Logic
                         await Task.Run(() =>
                         {
                             serviceController.Start();
-                            serviceController.WaitForStatus(ServiceControllerStatus.Running);
+                            serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                         });
                     }
                 }
