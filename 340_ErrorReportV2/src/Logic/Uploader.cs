@@ -68,6 +68,8 @@ namespace ErrorReportV2.Logic
                 }
             }
 
+            // Without the success span the share holds no file, so the upload counts as failed.
+            if (string.IsNullOrEmpty(hash)) { throw new Exception("Upload response holds no file hash"); }
             return string.Format("{0}download/{1}", baseURl, hash);
         }
     }
