@@ -90,9 +90,6 @@ namespace QuaneVex.Agents.Helpers.Windows.ProcessInfo
                 Console.WriteLine("SeDebugPrivilege is now available");
             }
             NativeMethods.CloseHandle(tokenHandle);
-
-            // Blocks until a line is read from the console.
-            Console.ReadLine();
         }
 
         /// <summary>
