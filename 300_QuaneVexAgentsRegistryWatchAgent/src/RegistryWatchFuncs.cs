@@ -385,9 +385,9 @@ namespace QuaneVex.Agents.RegistryWatchAgent
             {
                 var value = key.GetValue(valueName);
 
-                // GetValue returns the stored object. Binary and multi-string values turn into
-                // their type name via ToString, so changes inside them are not seen.
-                reg.Value.Add(valueName, value.ToString());
+                // GetValue returns the stored object. Binary values are kept as hex bytes and
+                // multi-string values as their lines, so changes inside them are seen.
+                reg.Value.Add(valueName, value is byte[] bytes ? BitConverter.ToString(bytes) : value is string[] lines ? string.Join(", ", lines) : value.ToString());
                 reg.Path = key.Name;
             }
 
