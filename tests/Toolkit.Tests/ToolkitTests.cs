@@ -205,4 +205,51 @@ namespace Toolkit.Tests
             Assert.Equal(Path.Combine(serviceDir, "10.0", "welrato"), Path.GetFullPath(ErrorReportV2.Logic.GeneralHelper.getSEWelratoPath()));
         }
     }
+
+    public class UploaderTests
+    {
+        [Fact]
+        public void AnAnswerWithoutTheSuccessSpanFailsTheUpload()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "report");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var share = new Thread(() =>
+            {
+                try
+                {
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    using (NetworkStream stream = client.GetStream())
+                    {
+                        var reader = new StreamReader(stream, Encoding.ASCII);
+                        int length = 0;
+                        string line;
+                        while (!string.IsNullOrEmpty(line = reader.ReadLine()))
+                            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line.Substring(15).Trim());
+                        reader.ReadBlock(new char[length], 0, length);
+                        // The share's page when it refuses the file: a result without the success span.
+                        string page = "<html><body><div class=\"dz-preview-result\"><span class=\"text-danger\">File type not allowed</span></div></body></html>";
+                        byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: " + page.Length + "\r\nConnection: close\r\n\r\n" + page);
+                        stream.Write(answer, 0, answer.Length);
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true };
+            share.Start();
+
+            var uploader = new ErrorReportV2.Logic.Uploader();
+            typeof(ErrorReportV2.Logic.Uploader).GetField("baseURl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(uploader, new Uri("http://127.0.0.1:" + port + "/"));
+            try
+            {
+                Assert.Throws<Exception>(() => uploader.upload(file));
+            }
+            finally
+            {
+                listener.Stop();
+                File.Delete(file);
+            }
+        }
+    }
 }
