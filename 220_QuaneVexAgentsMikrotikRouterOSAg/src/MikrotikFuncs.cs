@@ -215,6 +215,8 @@ namespace QuaneVex.Agents.MikrotikRouterOSAgent
                     }
                     catch (Exception ex) {
                         log4.Error("Mikrotik, cpi funcs", ex);
+                        result.State = ResultState.Error;
+                        message.AppendLine("--ERROR: Could not read CPU and RAM usage, Reason: " + ex.Message);
                     }
                     
                     try {
@@ -468,6 +470,7 @@ namespace QuaneVex.Agents.MikrotikRouterOSAgent
                     }
                     catch (Exception ex) {
                         log4.Error("Mikrotik, cpi funcs", ex);
+                        aresult.IsError = true;
                         aresult.Message.AppendLine("Could not handle performance information, Reason: " + ex.Message.ToString());
                     }
 
