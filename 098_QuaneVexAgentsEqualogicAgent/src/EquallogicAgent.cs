@@ -296,9 +296,9 @@ namespace QuaneVex.Agents.EqualogicAgent
                                         diskSucc++;
                                         break;
                                     default:
-                                        // A failed disk marks only the disk summary as failed;
-                                        // result.State is left unchanged by the disk check.
+                                        // A failed disk fails the disk summary and the result.
                                         diskRes.addValue("diskState", ResultState.Failed);
+                                        result.State = ResultState.Failed;
                                         diskInfoTxt.AppendLine("-----ERROR: Disk is " + diskStat.ToString());
                                         break;
                                 }
