@@ -39,6 +39,27 @@ namespace Agent.Tests
             }
         }
 
+        [Fact]
+        public void MikrotikRouterOSAgent_fails_when_cpu_and_ram_cannot_be_read()
+        {
+            // The user may log in but not read /system/resource.
+            var replies = new Dictionary<string, string[][]>
+            {
+                ["/system/routerboard/print"] = new[] { new[] { "!re", "=routerboard=false" } },
+                ["/system/resource/print"] = new[] { new[] { "!trap", "=message=not enough permissions (9)" } }
+            };
+            using (var router = new RouterOsApi(replies))
+            {
+                var agent = AgentRunTests.setUp(new MikrotikRouterOSAgent(), new TestLink(),
+                    new Dictionary<string, string> { ["ip"] = "127.0.0.1", ["username"] = "admin", ["pwd"] = "secret" });
+
+                var result = agent.execute();
+
+                Assert.Equal(ResultState.Error, result.State);
+                Assert.Contains("not enough permissions (9)", result.Message);
+            }
+        }
+
         /// <summary>Answers each command sentence with its listed replies and a closing !done.</summary>
         private sealed class RouterOsApi : System.IDisposable
         {
