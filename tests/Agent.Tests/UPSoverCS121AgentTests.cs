@@ -35,5 +35,29 @@ namespace Agent.Tests
                 Assert.Equal(230.0, result.MeasurementValues.Values["Output (Line 1) in V"].Value);
             });
         }
+
+        [Fact]
+        public void Alarm_minutes_active_count_from_when_it_was_raised()
+        {
+            // The adapter has been up 15 minutes; its on-battery alarm was raised at minute 10.
+            int port = new Random().Next(20000, 30000);
+            NetmailCSNAgentTests.withSnmpd("127.0.0.1:" + port, new[]
+            {
+                "override .1.3.6.1.2.1.1.3.0 timeticks 90000",
+                "override .1.3.6.1.2.1.33.1.2.1.0 integer 2",
+                "override .1.3.6.1.2.1.33.1.6.1.0 uinteger 1",
+                "override .1.3.6.1.2.1.33.1.6.2.1.1.1 integer 1",
+                "override .1.3.6.1.2.1.33.1.6.2.1.2.1 object_id .1.3.6.1.2.1.33.1.6.3.2",
+                "override .1.3.6.1.2.1.33.1.6.2.1.3.1 timeticks 60000",
+            }, () =>
+            {
+                var agent = AgentRunTests.setUp(new UPSoverCS121Agent(), new TestLink(),
+                    new Dictionary<string, string> { ["ip"] = "127.0.0.1", ["port"] = port.ToString() });
+
+                var result = agent.execute();
+
+                Assert.Contains("------Minutes active: 5" + Environment.NewLine, result.Message);
+            });
+        }
     }
 }
