@@ -270,8 +270,9 @@ namespace QuaneVex.Agents.UPSoverCS121Agent
                             ResultValue rvA = new ResultValue(ResultState.Error);
                             result.State = ResultState.Error;
                             // The description column holds an alarm type OID, compared as text
-                            // against the constants in translateAlarmOIDToName.
-                            string description = alarms[i, ALARM_DESC - 1].Data.ToString();
+                            // against the constants in translateAlarmOIDToName, which start with
+                            // a dot that the OID's text lacks.
+                            string description = "." + alarms[i, ALARM_DESC - 1].Data.ToString();
                             message.AppendLine("--Description: " + translateAlarmOIDToName(description));
                             #region time
                             //extract time
