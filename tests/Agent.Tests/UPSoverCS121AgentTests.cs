@@ -37,7 +37,7 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void Alarm_minutes_active_count_from_when_it_was_raised()
+        public void Alarm_is_named_by_its_type_and_active_since_it_was_raised()
         {
             // The adapter has been up 15 minutes; its on-battery alarm was raised at minute 10.
             int port = new Random().Next(20000, 30000);
@@ -56,6 +56,7 @@ namespace Agent.Tests
 
                 var result = agent.execute();
 
+                Assert.Contains("--Description: Alarm on battery" + Environment.NewLine, result.Message);
                 Assert.Contains("------Minutes active: 5" + Environment.NewLine, result.Message);
             });
         }
