@@ -372,7 +372,7 @@ namespace QuaneVex.Agents.ExchangeCVEHealthAgent {
                     Directory.CreateDirectory(folder);
                 }
                 string html = link.sendHttpMessage(new DataTypes.HttpRequest(EXCHANGE_CVE_SCRIPT));
-                retVal = Encoding.Unicode.GetBytes(html);
+                retVal = Encoding.UTF8.GetBytes(html);
                 return retVal;
             } catch (Exception e) {
                 log4.Debug("Download of CVE scan failed via OCC conn, now try direct", e);
