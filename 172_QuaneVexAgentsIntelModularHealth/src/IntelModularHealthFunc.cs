@@ -128,13 +128,14 @@ namespace QuaneVex.Agents.IntelModularHealthAgent
                         result = checkHealth(snmp, targetIp, result);
 
                         // A Critical first pass gets one more full pass after 15 s. The message
-                        // buffer is emptied first, so the text reported comes from the second pass
-                        // only. The same result object is passed in again, so the state and values
-                        // set in the first pass are still on it.
+                        // buffer, the values and the state are emptied first, so what is reported
+                        // comes from the second pass only.
                         if (result.State == ResultState.Critical)
                         {
                             System.Threading.Thread.Sleep(15000);
                             oldMessage = new StringBuilder();
+                            result.Clear();
+                            result.State = ResultState.Ok;
                             result = checkHealth(snmp, targetIp, result);
                         }
                     }
