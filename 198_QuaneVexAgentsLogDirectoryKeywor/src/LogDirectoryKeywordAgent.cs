@@ -144,8 +144,8 @@ namespace QuaneVex.Agents.LogDirectoryKeywordAgent
 				{
 					fileEncoding = Parameter["Encoding"];
 				}
-				// A value without commas yields a single keyword. An empty keyword matches every
-				// line, because Contains("") is always true.
+				// A value without commas yields a single keyword. An empty allowed keyword matches
+				// every line, because Contains("") is always true.
 				if (!Parameter["keywordAllow"].ToString().Contains(","))
 				{
 					keywordPositive = new string[1];
@@ -376,11 +376,11 @@ namespace QuaneVex.Agents.LogDirectoryKeywordAgent
 					Boolean negativeFound = false;
 					Boolean positiveNotFound = true;
 					// Matching ignores case. A line that matches several ignore keywords is
-					// appended once for each of them.
+					// appended once for each of them. An empty ignore keyword matches no line.
 					foreach (string checkString in keywordNegative)
 					{
 						//negative keywords are not OK
-						if (str.ToLower().Contains(checkString.ToLower()))
+						if (checkString.Length > 0 && str.ToLower().Contains(checkString.ToLower()))
 						{
 							negativeFound = true;
 							fillMsg = true;
