@@ -372,7 +372,7 @@ namespace QuaneVex.Agents.ReddoxxMailFlowAgent
                             agentResult.IsError = true;
                             // This replaces the whole message, so earlier lines are dropped.
                             agentResult.Message = new StringBuilder("REDDOXX MailFlow Health is ERROR" + System.Environment.NewLine + "Last roundtrip mail was not received in this " + interval.ToString() + " minutes");
-                            agentResult.MValues.setValue("Roundtrip time in seconds", interval + 1);
+                            agentResult.MValues.setValue("Roundtrip time in seconds", interval * 60 + 1);
                         }
                     }
                     else
