@@ -522,8 +522,7 @@ namespace QuaneVex.Agents.DFSRBacklogAgent
                                 double totalMins = (nowTime - savedDate).TotalMinutes;
 
                                 // Failures are tolerated for up to 120 minutes, with the stored
-                                // data shown as OK. After that lastInf turns Critical, while the
-                                // reused result's own State is left as it was.
+                                // data shown as OK. After that lastInf and the result turn Critical.
                                 if (totalMins < 120)
                                 {
                                     rv = new ResultValue(ResultState.OK);
@@ -532,6 +531,7 @@ namespace QuaneVex.Agents.DFSRBacklogAgent
                                 else
                                 {
                                     rv = new ResultValue(ResultState.Critical);
+                                    result.State = ResultState.Critical;
                                     result.addValue("DFRSInitErr", new ResultValue(ResultState.Critical));
                                     sb.AppendLine("--ERROR: Some connection errors occured. ");
                                     log4.Debug("No connection could be established");
