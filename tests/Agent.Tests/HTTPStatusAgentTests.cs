@@ -15,12 +15,12 @@ namespace Agent.Tests
     public class HTTPStatusAgentTests
     {
         /// <summary>
-        /// A plain HTTP server on 127.0.0.1 that answers every request with 200 and the body that
-        /// answer gives for the request line.
+        /// A plain HTTP server on 127.0.0.1 (or the given address) that answers every request with
+        /// 200 and the body that answer gives for the request line.
         /// </summary>
-        internal static TcpListener startHttp(Func<string, string> answer, string contentType = "text/plain")
+        internal static TcpListener startHttp(Func<string, string> answer, string contentType = "text/plain", IPEndPoint at = null)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
+            var listener = new TcpListener(at ?? new IPEndPoint(IPAddress.Loopback, 0));
             listener.Start();
             new Thread(() =>
             {
