@@ -54,6 +54,7 @@ namespace QuaneVex.Agents.IntelModularHealthAgent
         public Result getIntelHealth(IPAddress targetIp, List<string> ignoredSpaces, Result result)
         {
             ignoredSpares = ignoredSpaces ?? new List<string>();
+            oldMessage = new StringBuilder();
             // SNMP v2 with 3 retries and a 20 s timeout per request. With the 5 s re-read delays,
             // one unresponsive device can hold a call for several minutes.
             SNMP snmp = new SNMP(2);
