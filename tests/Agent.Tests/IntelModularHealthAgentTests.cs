@@ -9,29 +9,21 @@ namespace Agent.Tests
 {
     public class IntelModularHealthAgentTests
     {
-        [Fact]
-        public void A_storage_fault_gone_by_the_second_pass_leaves_the_check_OK()
+        /// <summary>
+        /// Debian's snmpd config for a chassis with one CMM, one storage pool whose state the given
+        /// line serves, one shared drive that is not applicable, one virtual disk, one spare and no
+        /// SCM, switch, fan or power supply.
+        /// </summary>
+        private static string[] chassis(string poolStateLine)
         {
-            // Debian's snmpd plays a chassis with one CMM, one storage pool, one shared drive that
-            // is not applicable, one virtual disk, one spare and no SCM, switch, fan or power
-            // supply. The pool reads Degraded for the first 8 s after it is first asked, then OK.
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            var pool = AgentRunTests.fakeTool("pool.sh", "#!/bin/sh\n"
-                + "oid=.1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3.1\n"
-                + "[ -f " + dir + "/first ] || date +%s > " + dir + "/first\n"
-                + "state=OK; [ $(( $(date +%s) - $(cat " + dir + "/first) )) -lt 8 ] && state=Degraded\n"
-                + "if [ \"$1\" = -g ] && [ \"$2\" = $oid ] || [ \"$1\" = -n ] && [ \"$2\" = .1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3 ]; then\n"
-                + "  printf '%s\\nstring\\n%s\\n' $oid $state\nfi\n");
-            var ip = "127.0.161." + new Random().Next(2, 250);
-            NetmailCSNAgentTests.withSnmpd(ip + ":161", new[]
+            return new[]
             {
+                poolStateLine,
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.201.2.1.1.1 integer 1",
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.201.2.1.5.1 octet_str CMM1",
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.201.2.1.13.1 integer 2",
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.201.2.1.14.1 integer 0",
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.2.1 octet_str Pool1",
-                "pass .1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3 " + pool,
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.205.2.1.1.1 integer 1",
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.205.2.1.8.1 octet_str \"Not Applicable\"",
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.205.2.1.9.1 octet_str \"Not Applicable\"",
@@ -49,7 +41,23 @@ namespace Agent.Tests
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.206.1.1.2.1 integer 0",
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.206.1.1.5.1 octet_str Fan",
                 "override .1.3.6.1.4.1.343.2.19.1.2.10.27.0 integer 0",
-            }, () =>
+            };
+        }
+
+        [Fact]
+        public void A_storage_fault_gone_by_the_second_pass_leaves_the_check_OK()
+        {
+            // The pool reads Degraded for the first 8 s after it is first asked, then OK.
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            var pool = AgentRunTests.fakeTool("pool.sh", "#!/bin/sh\n"
+                + "oid=.1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3.1\n"
+                + "[ -f " + dir + "/first ] || date +%s > " + dir + "/first\n"
+                + "state=OK; [ $(( $(date +%s) - $(cat " + dir + "/first) )) -lt 8 ] && state=Degraded\n"
+                + "if [ \"$1\" = -g ] && [ \"$2\" = $oid ] || [ \"$1\" = -n ] && [ \"$2\" = .1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3 ]; then\n"
+                + "  printf '%s\\nstring\\n%s\\n' $oid $state\nfi\n");
+            var ip = "127.0.161." + new Random().Next(2, 250);
+            NetmailCSNAgentTests.withSnmpd(ip + ":161", chassis("pass .1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3 " + pool), () =>
             {
                 var agent = AgentRunTests.setUp(new IntelModularHealthAgent(), new TestLink(), new Dictionary<string, string> { ["ip"] = ip });
 
@@ -60,6 +68,21 @@ namespace Agent.Tests
             });
             Directory.Delete(dir, true);
             Directory.Delete(Path.GetDirectoryName(pool), true);
+        }
+
+        [Fact]
+        public void A_second_run_reports_only_its_own_text()
+        {
+            var ip = "127.0.161." + new Random().Next(2, 250);
+            NetmailCSNAgentTests.withSnmpd(ip + ":161", chassis("override .1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3.1 octet_str OK"), () =>
+            {
+                var agent = AgentRunTests.setUp(new IntelModularHealthAgent(), new TestLink(), new Dictionary<string, string> { ["ip"] = ip });
+
+                agent.execute();
+                var result = agent.execute();
+
+                Assert.Equal(result.Message.IndexOf("*******CMM*******"), result.Message.LastIndexOf("*******CMM*******"));
+            });
         }
     }
 }
