@@ -354,8 +354,8 @@ namespace QuaneVex.Agents.MegaRaidCLICheckAgent
         /// <summary>
         /// Removes battery warnings that fall inside the most recent relearn window of the BBU. The
         /// window starts at the newest MR_Monitor event 151 and ends at the older of the newest 153
-        /// and 154 events. Returns a new list, so a shorter result tells the caller that something
-        /// was filtered.
+        /// and 154 events that follow it. Returns a new list, so a shorter result tells the caller
+        /// that something was filtered.
         /// </summary>
         private List<EventData> checkForRelearn(List<EventData> events, bool oldOs)
         {
@@ -384,9 +384,10 @@ namespace QuaneVex.Agents.MegaRaidCLICheckAgent
             {
                 log4.Debug("entered seceond relearn finished with " + relearnOk2.EventWritten.ToString());
 
-                // When both finish events exist, the earlier one closes the window, which keeps
-                // the filter as narrow as possible.
-                if (relearnOk2.EventWritten < finished)
+                // When both finish events follow the start, the earlier one closes the window,
+                // which keeps the filter as narrow as possible. A finish event older than the
+                // start belongs to an earlier relearn and gives way to one that follows it.
+                if (relearnOk2.EventWritten >= start && (relearnOk2.EventWritten < finished || finished < start))
                 {
                     log4.Debug("overwritten ");
                     finished = relearnOk2.EventWritten;
