@@ -767,10 +767,10 @@ namespace QuaneVex.Agents.MegaRaidCLICheckAgent
                                         Battery bat = new Battery();
                                         try
                                         {
-                                            // Any missing section or property in this block drops
-                                            // the whole battery silently, so a partly parsed
-                                            // battery is never added.
-                                            foreach (JObject batRestObj in (JArray)batResult["BBU_Info"])
+                                            // A missing section is skipped, and its fields keep
+                                            // their defaults. A missing property in a section still
+                                            // drops the whole battery silently.
+                                            foreach (JObject batRestObj in (JArray)batResult["BBU_Info"] ?? new JArray())
                                             {
                                                 string prop = ((JValue)batRestObj["Property"]).Value.ToString();
                                                 switch (prop)
@@ -790,7 +790,7 @@ namespace QuaneVex.Agents.MegaRaidCLICheckAgent
                                                 }
                                             }
 
-                                            foreach (JObject batRestObj in (JArray)batResult["BBU_Firmware_Status"])
+                                            foreach (JObject batRestObj in (JArray)batResult["BBU_Firmware_Status"] ?? new JArray())
                                             {
                                                 string prop = ((JValue)batRestObj["Property"]).Value.ToString();
                                                 switch (prop)
@@ -816,7 +816,7 @@ namespace QuaneVex.Agents.MegaRaidCLICheckAgent
 
                                             //only in 11s and higher
 
-                                            foreach (JObject batRestObj in (JArray)batResult["GasGaugeStatus"])
+                                            foreach (JObject batRestObj in (JArray)batResult["GasGaugeStatus"] ?? new JArray())
                                             {
                                                 switch (((JValue)batRestObj["Property"]).Value.ToString())
                                                 {
