@@ -1785,6 +1785,7 @@ namespace QuaneVex.Agents.MegaRaidCLICheckAgent
                             if (physdrv.Temperature > maxHDDTemp)
                             {
                                 result.State = DataTypes.Agents.ResultState.UNKNOWN;
+                                adapterok = true;
                                 physValue.addValue("tempState", DataTypes.Agents.ResultState.UNKNOWN);
                             }
                             else
