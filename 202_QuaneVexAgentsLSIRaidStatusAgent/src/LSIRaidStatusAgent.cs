@@ -735,11 +735,7 @@ namespace QuaneVex.Agents.LSIRaidStatusAgent
                                     phyState = (PhysicalDiskState)Int32.Parse(state);
                                 }
                                 catch (Exception ex) { }
-                                // Unlike every other column read, OTH_ERR is used here without "-
-                                // 1", so this reads the column after the one the constant names.
-                                // Any change to the constant or to this index shifts which column
-                                // feeds the other-error count.
-                                state  = physNames[i, OTH_ERR].Data.ToString();
+                                state  = physNames[i, OTH_ERR - 1].Data.ToString();
                                 // A non-numeric other-error value throws. The catch below turns
                                 // this into a section-wide failure, so one bad row drops the whole
                                 // physical disk section.
