@@ -28,5 +28,27 @@ namespace Agent.Tests
             Assert.Contains("Check on battery on adapter 0", result.Message);
             Directory.Delete(Path.GetDirectoryName(cli), true);
         }
+
+        [Fact]
+        public void Drive_over_the_temperature_limit_keeps_the_check_failed_when_batteries_are_ignored()
+        {
+            var cli = AgentRunTests.fakeTool("MegaCli.exe", "#!/bin/sh\ncase \"$*\" in\n"
+                + "'-AdpAllInfo -aAll') printf 'Adapter #0\\nProduct Name    : PERC H710\\nDegraded        : 0\\nOffline         : 0\\n"
+                + "Critical Disks  : 0\\nFailed Disks    : 0\\nMemory Correctable Errors   : 0\\nMemory Uncorrectable Errors : 0\\nExit Code: 0x00\\n' ;;\n"
+                + "'-LDInfo -LALL -aAll') echo 'Exit Code: 0x00' ;;\n"
+                + "'-PDList -aAll') printf 'Adapter #0\\n\\nEnclosure Device ID: 32\\nSlot Number: 0\\nDevice Id: 4\\nMedia Error Count: 0\\n"
+                + "Other Error Count: 0\\nFirmware state: Online, Spun Up\\nDrive Temperature :55C (131.00 F)\\n\\nExit Code: 0x00\\n' ;;\n"
+                + "'-AdpBbuCmd -aALL') printf 'BBU status for Adapter: 0\\nTemperature: 30 C\\n  Temperature : OK\\n  Learn Cycle Status : OK\\n"
+                + "  Battery Pack Missing : No\\n  Battery Replacement required : No\\nRelative State of Charge: 30 %%\\nExit Code: 0x00\\n' ;;\n"
+                + "*) echo \"Invalid input at or near token $1\"; echo 'Exit Code: 0x01'; exit 1 ;;\nesac\n");
+            var agent = AgentRunTests.setUp(new MegaRaidCLICheckAgent(), new TestLink(), new Dictionary<string, string>
+                { ["utilityPath"] = cli, ["ignoreMissingBattery"] = "true", ["maxHDDTemp"] = "40" });
+
+            var result = agent.execute();
+
+            Assert.Equal(ResultState.UNKNOWN, result.State);
+            Assert.Equal(0, (int)result.toJson()["data"]["adaptInfo"][0]["succCnt"]);
+            Directory.Delete(Path.GetDirectoryName(cli), true);
+        }
     }
 }
