@@ -50,5 +50,29 @@ namespace Agent.Tests
             Assert.Equal(0, (int)result.toJson()["data"]["adaptInfo"][0]["succCnt"]);
             Directory.Delete(Path.GetDirectoryName(cli), true);
         }
+
+        [Fact]
+        public void Storcli_battery_without_gas_gauge_block_is_still_judged()
+        {
+            // Every query but the battery one answers with the controller, which has no drives,
+            // no virtual disks and no energy pack.
+            var ctrl = "{\"Controllers\":[{\"Command Status\":{\"Controller\":0,\"Status\":\"Success\"},\"Response Data\":{"
+                + "\"Basics\":{\"Controller\":0,\"Model\":\"PERC H730\"},\"Status\":{\"Controller Status\":\"Optimal\","
+                + "\"Memory Correctable Errors\":0,\"Memory Uncorrectable Errors\":0},\"HwCfg\":{\"BBU\":\"Present\"}}}]}";
+            var bbu = "{\"Controllers\":[{\"Command Status\":{\"Controller\":0,\"Status\":\"Success\"},\"Response Data\":{"
+                + "\"BBU_Info\":[{\"Property\":\"Battery State\",\"Value\":\"Failed\"},{\"Property\":\"Temperature\",\"Value\":\"30C\"}],"
+                + "\"BBU_Firmware_Status\":[{\"Property\":\"Temperature\",\"Value\":\"OK\"},{\"Property\":\"Learn Cycle Status\",\"Value\":\"OK\"}]}}]}";
+            var cli = AgentRunTests.fakeTool("storcli.exe", "#!/bin/sh\ncase \"$*\" in\n"
+                + "'/call/bbu show all J') echo '" + bbu + "' ;;\n"
+                + "*) echo '" + ctrl + "' ;;\nesac\n");
+            var agent = AgentRunTests.setUp(new MegaRaidCLICheckAgent(), new TestLink(),
+                new Dictionary<string, string> { ["utilityPath"] = cli });
+
+            var result = agent.execute();
+
+            Assert.Equal(ResultState.UNKNOWN, result.State);
+            Assert.Contains("Battery State error: Failed", result.Message);
+            Directory.Delete(Path.GetDirectoryName(cli), true);
+        }
     }
 }
