@@ -13,7 +13,7 @@ namespace Agent.Tests
         {
             // Debian's snmpd on a loopback address of its own plays an array member in normal
             // state with one failed disk and one available volume.
-            var ip = "127.0.161." + new Random().Next(2, 250);
+            var ip = "127.0.98." + new Random().Next(2, 250);
             NetmailCSNAgentTests.withSnmpd(ip + ":161", new[]
             {
                 "override .1.3.6.1.4.1.12740.2.1.5.1.1.1.1 integer 1",

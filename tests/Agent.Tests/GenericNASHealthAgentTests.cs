@@ -12,7 +12,7 @@ namespace Agent.Tests
         {
             // Debian's snmpd plays a QNAP with firmware 5.1.0 and one good drive whose SMART code
             // in the extended HDD table is 1 (warning).
-            var ip = "127.0.161." + new Random().Next(2, 250);
+            var ip = "127.0.135." + new Random().Next(2, 250);
             const string hdd = ".1.3.6.1.4.1.24681.1.4.1.1.1.1.5.2.1.";
             NetmailCSNAgentTests.withSnmpd(ip + ":161", new[]
             {

@@ -56,7 +56,7 @@ namespace Agent.Tests
                 + "state=OK; [ $(( $(date +%s) - $(cat " + dir + "/first) )) -lt 8 ] && state=Degraded\n"
                 + "if [ \"$1\" = -g ] && [ \"$2\" = $oid ] || [ \"$1\" = -n ] && [ \"$2\" = .1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3 ]; then\n"
                 + "  printf '%s\\nstring\\n%s\\n' $oid $state\nfi\n");
-            var ip = "127.0.161." + new Random().Next(2, 250);
+            var ip = "127.0.172." + new Random().Next(2, 250);
             NetmailCSNAgentTests.withSnmpd(ip + ":161", chassis("pass .1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3 " + pool), () =>
             {
                 var agent = AgentRunTests.setUp(new IntelModularHealthAgent(), new TestLink(), new Dictionary<string, string> { ["ip"] = ip });
@@ -73,7 +73,7 @@ namespace Agent.Tests
         [Fact]
         public void A_second_run_reports_only_its_own_text()
         {
-            var ip = "127.0.161." + new Random().Next(2, 250);
+            var ip = "127.0.172." + new Random().Next(2, 250);
             NetmailCSNAgentTests.withSnmpd(ip + ":161", chassis("override .1.3.6.1.4.1.343.2.19.1.2.10.208.5.1.3.1 octet_str OK"), () =>
             {
                 var agent = AgentRunTests.setUp(new IntelModularHealthAgent(), new TestLink(), new Dictionary<string, string> { ["ip"] = ip });
