@@ -7,6 +7,7 @@ using System.Threading;
 
 using QuaneVex.Agents.Helpers.SSHWrapper;
 using QuaneVex.Agents.Helpers.NetworkInfo;
+using QuaneVex.Agents.Helpers.OCC;
 
 using QuaneVex.DataTypes.Agents;
 using QuaneVex.Agent.Generics;
@@ -127,8 +128,8 @@ namespace QuaneVex.Agents.FreeNasStatusAgent
             StringBuilder stringBuilder = new StringBuilder();
             SSH sSHWrapper = null;
             string rsp = string.Empty;
-            List<string> ignoredPools = ignorePools.Split(new string[] { "|,|", "," }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToList();
-            List<string> ignoredDisks = ignoreDisks.Split(new string[] { "|,|", "," }, StringSplitOptions.RemoveEmptyEntries).Select(d => d.Trim()).ToList();
+            List<string> ignoredPools = OCCRemoteListParser.parseRemoteList(ignorePools);
+            List<string> ignoredDisks = OCCRemoteListParser.parseRemoteList(ignoreDisks);
             try
             {
                 //Check if host can be reached
