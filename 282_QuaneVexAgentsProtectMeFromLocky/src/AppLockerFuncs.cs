@@ -403,10 +403,10 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                                         System.Threading.Thread.Sleep(20000);
                                         sessions = (List<ITerminalServicesSession>)server.GetSessions();
                                     }
-                                    // Only the first session that is active, has a user name and
-                                    // whose admin check succeeds is judged. A non-admin user, or
-                                    // an admin with UAC on, ends the loop with the break below,
-                                    // and later sessions are not looked at.
+                                    // Each active session with a user name is judged in turn. A
+                                    // non-admin user, or an admin with UAC on, moves on to the next
+                                    // session; the first admin with UAC off is reported and ends
+                                    // the loop.
                                     foreach (ITerminalServicesSession session in sessions)
                                     {
                                         if (!string.IsNullOrEmpty(session.UserName))
@@ -489,7 +489,7 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                                             // administrator on a machine with UAC off.
                                             if ((!userIsAdmin) || enableLua)
                                             {
-                                                break;
+                                                continue;
                                             }
 
                                             if (!adminsEffected)

@@ -529,13 +529,13 @@ namespace QuaneVex.Agents.ProtectMeFromLockyAgent
                                         continue;
                                     }
 
-                                    // Sessions are checked in enumeration order. The first
-                                    // non-admin session, or the first admin session with UAC
-                                    // enabled, stops the loop, so later admin sessions are not
+                                    // Sessions are checked in enumeration order. A non-admin
+                                    // session, or an admin session with UAC enabled, moves on to
+                                    // the next session, so a later admin session is still
                                     // reported.
                                     if (!isAdmin || UACEnabled)
                                     {
-                                        break;
+                                        continue;
                                     }
 
                                     if (!adminsEffected)
