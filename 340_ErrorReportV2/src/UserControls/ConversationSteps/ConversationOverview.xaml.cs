@@ -283,7 +283,9 @@ namespace ErrorReportV2.UserControls.ConversationSteps
             {
                 msg.isCustomerMessage = false;
             }
-            if (await Task.Run(() => {return ErtAPIActions.sendConversationReply(email, selectedTicketEntry.id, msg);}))
+            // Attachments that could not be loaded or uploaded (null) send nothing, and the reply
+            // with its attachments stays for another try.
+            if (msg.attachments != null && await Task.Run(() => {return ErtAPIActions.sendConversationReply(email, selectedTicketEntry.id, msg);}))
             {
                 //Copy Atachments to temporary ticketFolder
                 foreach (var element in msg.attachments ?? new Attachment[0])
