@@ -716,6 +716,7 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                             int successCounterVpn2 = 0;
                             // Htabellen auslesen            
                             List<ResultValue> valueVpnRealGroups = new List<ResultValue>();
+                            List<string> foundVpnTunnel = new List<string>();
                             for (int zaehler = 0; zaehler < rows; zaehler++) {
                                 string phase1String = string.Empty;
                                 string phase2String = string.Empty;
@@ -738,6 +739,7 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                                 // with no phase 2 must be listed as "phase1|-|". Since the list is
                                 // non-empty here, the Count <= 0 branch never applies.
                                 if (remoteVpnTunnel.Count <= 0 || remoteVpnTunnel.Contains(phase1String + "|-|" + phase2String)) {
+                                    foundVpnTunnel.Add(phase1String + "|-|" + phase2String);
                                     this.oldMessage.AppendLine("(" + vpnName + "):");
                                     ResultValue valueVpn = new ResultValue(ResultState.Information);
                                     // parse
@@ -762,6 +764,16 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                                         successCounterVpn2++;
                                     }
                                     valueVpn.addValue("name", vpnName);
+                                    valueVpnRealGroups.Add(valueVpn);
+                                }
+                            }
+                            // A configured tunnel with no row in the table gets a Bad entry, so the
+                            // success count below marks the overview and the result Bad.
+                            foreach (var vpnRemoteName in remoteVpnTunnel) {
+                                if (!foundVpnTunnel.Contains(vpnRemoteName)) {
+                                    ResultValue valueVpn = new ResultValue(ResultState.Bad);
+                                    this.oldMessage.AppendLine("--ERROR: VPNTunnel " + vpnRemoteName + " not found");
+                                    valueVpn.addValue("name", vpnRemoteName);
                                     valueVpnRealGroups.Add(valueVpn);
                                 }
                             }
@@ -798,6 +810,7 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                             String vpnName = string.Empty;
                             // Htabellen auslesen            
                             List<ResultValue> valueVpnRealGroupsIPsec = new List<ResultValue>();
+                            List<string> foundVpnTunnel2 = new List<string>();
                             Int32 successCounterVpn = 0;
                             for (int zaehler = 0; zaehler < rows; zaehler++) {
                                 string vpn = string.Empty;
@@ -819,6 +832,7 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                                 }
                                 // Same "phase1|-|phase2" matching rule as the first tunnel table.
                                 if (remoteVpnTunnel2.Count <= 0 || remoteVpnTunnel2.Contains(vpn + "|-|" + phase2String)) {
+                                    foundVpnTunnel2.Add(vpn + "|-|" + phase2String);
                                     this.oldMessage.AppendLine("(" + vpnName + "):");
                                     ResultValue valueVpn = new ResultValue(ResultState.Information);
                                     // parse
@@ -841,6 +855,15 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                                         successCounterVpn++;
                                     }
                                     valueVpn.addValue("name", vpnName);
+                                    valueVpnRealGroupsIPsec.Add(valueVpn);
+                                }
+                            }
+                            // Same rule for a configured IPsec tunnel with no row in the table.
+                            foreach (var vpnRemoteName in remoteVpnTunnel2) {
+                                if (!foundVpnTunnel2.Contains(vpnRemoteName)) {
+                                    ResultValue valueVpn = new ResultValue(ResultState.Bad);
+                                    this.oldMessage.AppendLine("--ERROR: VPNTunnel " + vpnRemoteName + " not found");
+                                    valueVpn.addValue("name", vpnRemoteName);
                                     valueVpnRealGroupsIPsec.Add(valueVpn);
                                 }
                             }
