@@ -736,10 +736,13 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                                     vpnName = phase1String + "/" + phase2String;
                                 }
                                 // Configured entries are matched as "phase1|-|phase2". A tunnel
-                                // with no phase 2 must be listed as "phase1|-|". Since the list is
-                                // non-empty here, the Count <= 0 branch never applies.
-                                if (remoteVpnTunnel.Count <= 0 || remoteVpnTunnel.Contains(phase1String + "|-|" + phase2String)) {
+                                // with no phase 2 matches as "phase1|-|" or, as the remote tunnel
+                                // list names it, as "phase1". Since the list is non-empty here,
+                                // the Count <= 0 branch never applies.
+                                string vpnKey = string.IsNullOrEmpty(phase2String) ? phase1String : phase1String + "|-|" + phase2String;
+                                if (remoteVpnTunnel.Count <= 0 || remoteVpnTunnel.Contains(phase1String + "|-|" + phase2String) || remoteVpnTunnel.Contains(vpnKey)) {
                                     foundVpnTunnel.Add(phase1String + "|-|" + phase2String);
+                                    foundVpnTunnel.Add(vpnKey);
                                     this.oldMessage.AppendLine("(" + vpnName + "):");
                                     ResultValue valueVpn = new ResultValue(ResultState.Information);
                                     // parse
@@ -830,9 +833,11 @@ namespace QuaneVex.Agents.FortygateHealthAgent {
                                 } else {
                                     vpnName = vpn + "/" + phase2String;
                                 }
-                                // Same "phase1|-|phase2" matching rule as the first tunnel table.
-                                if (remoteVpnTunnel2.Count <= 0 || remoteVpnTunnel2.Contains(vpn + "|-|" + phase2String)) {
+                                // Same matching rule as the first tunnel table.
+                                string vpnKey = string.IsNullOrEmpty(phase2String) ? vpn : vpn + "|-|" + phase2String;
+                                if (remoteVpnTunnel2.Count <= 0 || remoteVpnTunnel2.Contains(vpn + "|-|" + phase2String) || remoteVpnTunnel2.Contains(vpnKey)) {
                                     foundVpnTunnel2.Add(vpn + "|-|" + phase2String);
+                                    foundVpnTunnel2.Add(vpnKey);
                                     this.oldMessage.AppendLine("(" + vpnName + "):");
                                     ResultValue valueVpn = new ResultValue(ResultState.Information);
                                     // parse
